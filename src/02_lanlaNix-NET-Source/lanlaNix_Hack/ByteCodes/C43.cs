@@ -1,0 +1,8 @@
+namespace lanlaNix.ByteCodes
+{
+    internal sealed class C43
+    {
+        public long f139;
+        public long f140;
+    }
+}

@@ -1,0 +1,8 @@
+namespace lanlaNix.ByteCodes
+{
+    internal sealed class C41
+    {
+        public long startTime;
+        public long endTime;
+    }
+}

@@ -1,0 +1,7 @@
+namespace lanlaNix.ByteCodes
+{
+    internal interface I256
+    {
+         void write(I250 r);
+    }
+}

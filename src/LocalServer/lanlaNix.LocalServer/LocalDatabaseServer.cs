@@ -1,0 +1,7 @@
+using lanlaNix.LocalServer.IO;
+
+using lanlaNix.ByteCodes;
+using lanlaNix.LocalServer.TableSchemaSpace;
+namespace lanlaNix.LocalServer
+{
+}

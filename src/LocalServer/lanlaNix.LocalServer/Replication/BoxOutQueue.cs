@@ -1,0 +1,297 @@
+using lanlaNix.ByteCodes;
+using lanlaNix.LocalServer.IO;
+using System;
+using System.Collections.Generic;
+namespace lanlaNix.LocalServer.Replication
+{
+    public class QBuffer : IDisposable
+    {
+        static readonly C86 soc = C107.f322;
+
+        const long FreeLength = long.MaxValue - 12;
+        const int ItemHeaderLength = 40;
+
+        C72 ar2, lar2;
+        Guid lar2S = Guid.Empty;
+        List<Zone> udp = new List<Zone>() { Zone.Create(12, FreeLength) };
+        C174 lbuf;
+        C256 mirror;
+
+        public static string GetBufferName(string name)
+        {
+            return name + ".buf";
+        }
+
+        public QBuffer(string name, DatabaseConfig config)
+        {
+            config.ReadStreamCount = 1;
+            this.mirror = C256.Create(config, name, null);
+            this.ar2 = C72.Empty;
+            this.lar2 = C72.Empty;
+
+            lbuf = C47.Create(32);
+            if (!this.mirror.Started)
+            {
+                this.mirror.Setup();
+                lbuf.p19 = 0;
+                lbuf.WriteLong(28);
+                this.mirror.Setup().Read(0, lbuf.GetBuffer(), 0, 12);
+
+                this.ar2 = lbuf.ReadAR2V();
+                var x = this.ar2;
+                while (!x.IsEmpty())
+                {
+                    lar2 = x;
+                    this.niCollect(lar2);
+                    this.mirror.Setup().Read(lar2.Address, lbuf.GetBuffer(), 0, 16);
+
+                    lbuf.p19 = 0;
+                    this.lar2S = lbuf.ReadGuid();
+
+                    lbuf.p19 = 0;
+                    this.mirror.Setup().Read(lar2.Address + lar2.Length - 12, lbuf.GetBuffer(), 0, 12);
+
+                    x = lbuf.ReadAR2V();
+                }
+            }
+
+        }
+
+        C72 niCalloc(int size)
+        {
+            for (int i = 0; i < this.udp.Count; i++)
+            {
+                var x = this.udp[i];
+                if (x.Length == size)
+                {
+                    this.udp.RemoveAt(i);
+                    return C72.Create(x.Address, (int)x.Length);
+                }
+                if (x.Length > size)
+                {
+                    var ret = C72.Create(x.Address, size);
+                    x = Zone.Create(x.Address + size, x.Length - size);
+                    this.udp[i] = x;
+                    return ret;
+                }
+            }
+            return Throw.Out<C72>();
+
+        }
+        void niCollect(C72 p)
+        {
+            for (int i = 0; i < this.udp.Count; i++)
+            {
+                var x = this.udp[i];
+                if (p.Address >= x.Address && p.p2 <= x.Last)
+                {
+                    var a = Zone.Create(x.Address, p.Address - x.Address);
+                    var b = Zone.Create(p.p3, x.Last - p.p2);
+                    if (b.Length > 0)
+                    {
+                        this.udp[i] = b;
+                    }
+                    else
+                    {
+                        this.udp.RemoveAt(i);
+                    }
+                    if (a.Length > 0)
+                    {
+                        this.udp.Insert(i, a);
+                    }
+                    return;
+                }
+            }
+            C280.f708.m509("AC");
+        }
+
+
+        void niLink(C72 p)
+        {
+            for (int i = 0; i < this.udp.Count; i++)
+            {
+                var x = this.udp[i];
+
+                if (p.p3 == x.Address)
+                {
+                    x = Zone.Create(p.Address, x.Length + p.Length);
+                    this.udp[i] = x;
+                    return;
+                }
+                else if (x.End == p.Address)
+                {
+                    x = Zone.Create(x.Address, x.Length + p.Length);
+                    this.udp[i] = x;
+                    var next = this.udp[i + 1];
+                    if (x.End == next.Address)
+                    {
+                        next = Zone.Create(x.Address, next.Length + x.Length);
+                        this.udp[i + 1] = next;
+                        this.udp.RemoveAt(i);
+                    }
+                    return;
+                }
+                else if (p.p3 < x.Address)
+                {
+                    this.udp.Insert(i, Zone.Create(p.Address, p.Length));
+                    return;
+                }
+
+            }
+            C280.f708.m509("DA");
+        }
+
+        public bool Enqueue(Socket socket, byte[] item)
+        {
+            lock (this)
+            {
+                if (item == null)
+                {
+                    return false;
+                }
+                if (socket.ID != Guid.Empty && lar2S == socket.ID)
+                {
+                    return false;
+                }
+                if (item.Length < 1)
+                {
+                    return false;
+                }
+
+                this.lar2S = socket.ID;
+
+
+                int length = ItemHeaderLength + item.Length + 12;
+                var v = this.niCalloc(length);
+                var tems = new ByteTree(Socket.Empty);
+
+                lbuf.p19 = 0;
+                lbuf.WriteAR2V(v);
+                soc.Store(lbuf, socket);
+                lbuf.WriteValue(item);
+                lbuf.WriteAR2V(C72.Empty);
+                if (!this.lar2.IsEmpty())
+                {
+                    long off = this.lar2.Address + this.lar2.Length - 12;
+
+                    C23.Write(tems, off, 12, lbuf.GetBuffer(), 0);
+                }
+
+                this.lar2 = v;
+
+                C23.Write(tems, v.Address, v.Length, lbuf.GetBuffer(), 12);
+
+                if (this.ar2.IsEmpty())
+                {
+                    this.ar2 = v;
+                    C23.Write(tems, 0, 12, lbuf.GetBuffer(), 0);
+                }
+                this.mirror.BtWrite(tems);
+
+                return true;
+
+
+            }
+        }
+
+        public bool Peek(out Socket socket, out byte[] item)
+        {
+            lock (this)
+            {
+                if (this.ar2.IsEmpty())
+                {
+                    item = null;
+                    socket = Socket.Empty;
+                    return false;
+                }
+
+                lbuf.p19 = 0;
+                lbuf.WriteLong(this.ar2.Length);
+                this.mirror.Setup().Read(this.ar2.Address, lbuf.GetBuffer(), 0, this.ar2.Length);
+
+                socket = (Socket)soc.Read(lbuf);
+                item = new byte[this.ar2.Length - 12 - ItemHeaderLength];
+                lbuf.ReadBuffer(item, 0, item.Length);
+
+                return true;
+            }
+        }
+
+        public bool Dequeue()
+        {
+            lock (this)
+            {
+                if (this.ar2.IsEmpty())
+                {
+                    return false;
+                }
+
+
+                this.niLink(this.ar2);
+
+                var off = this.ar2.Address + this.ar2.Length - 12;
+                lbuf.p19 = 0;
+                this.mirror.Setup().Read(off, lbuf.GetBuffer(), 0, 12);
+
+                this.ar2 = lbuf.ReadAR2V();
+                if (this.ar2.IsEmpty())
+                {
+                    this.lar2 = C72.Empty;
+                }
+
+                var tems = new ByteTree(Socket.Empty);
+                C23.Write(tems, 0, 12, lbuf.GetBuffer(), 0);
+                this.mirror.BtWrite(tems);
+
+                return true;
+            }
+        }
+
+        public void Dispose()
+        {
+            lock (this)
+            {
+                if (this.lbuf != null)
+                {
+                    if (this.ar2.IsEmpty())
+                    {
+                        if (this.udp.Count != 1 || this.udp[0].Length != FreeLength || this.udp[0].Address != 12)
+                        {
+                            Throw.Out();
+                        }
+                    }
+                    this.mirror = ObjectTool.Dispose(this.mirror);
+                    this.lbuf = ObjectTool.Dispose(this.lbuf);
+                }
+            }
+        }
+
+        private sealed class Zone
+        {
+            public readonly long Address;
+            public readonly long Length;
+
+            public static Zone Create(long address, long length)
+            {
+                return new Zone(address, length);
+            }
+
+            private Zone(long address, long length)
+            {
+                this.Address = address;
+                this.Length = length;
+            }
+
+            public long Last
+            {
+                get { return checked(this.Address + this.Length - 1); }
+            }
+
+            public long End
+            {
+                get { return this.Address + this.Length; }
+            }
+        }
+
+    }
+}

@@ -1,0 +1,6 @@
+namespace lanlaNix
+{
+    public sealed class lanlaNixRelease
+    {
+    }
+}

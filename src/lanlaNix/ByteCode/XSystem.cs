@@ -1,0 +1,49 @@
+using lanlaNix.LocalServer;
+using System.Threading;
+
+
+namespace lanlaNix.ByteCodes
+{
+    internal sealed class XSystem
+    {
+        private static readonly object _lock = new object();
+        private static long g_LongAdd(ref long x, long y)
+        {
+            object obj = _lock;
+            lock (obj)
+            {
+                x += y;
+                return x;
+            }
+        }
+
+        public static long Add(ref long x, long y)
+        {
+            try
+            {
+                return System.Threading.Interlocked.Add(ref x, y);
+            }
+            catch
+            {
+                return g_LongAdd(ref x, y);
+            }
+        }
+
+        public static int Add(ref int x, int y)
+        {
+            return System.Threading.Interlocked.Add(ref x, y);
+        }
+
+        public static string GetCurrent(string key)
+        {
+            return LocalServer.BoxSystem.UE.GetCurrent(key);
+        }
+
+        public static void Initial()
+        {
+            LocalServer.BoxSystem.UE.Initial();
+        }
+    }
+
+
+}
