@@ -18,7 +18,7 @@ namespace lanlaNix.ByteCodes
         {
             return function.Execute(argCount, args);
         }
-        internal Object[] GetIFunObjs(int len)
+        internal Object[] m28(int len)
         {
             if (iFunObjs == null)
             {

@@ -3,17 +3,17 @@ using lanlaNix.LocalServer.Replication;
 
 namespace lanlaNix.ByteCodes
 {
-    interface ICallbackTarget
+    interface I42
     {
-        void Register(D41 callback);
+        void m130(D41 callback);
     }
 
-    interface IElementAcceptor
+    interface I259
     {
-        void Accept(I253 element);
+        void m72(I253 element);
     }
-    interface IBuilderFactory
+    interface I260
     {
-        I258 Build(C263 source);
+        I258 m168(C263 source);
     }
 }

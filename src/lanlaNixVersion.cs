@@ -63,7 +63,7 @@ namespace lanlaNix.ByteCodes
 
         internal static bool CheckEnabled = true;
 
-        public static readonly C6 Instance = new C6();
+        public static readonly C6 f3 = new C6();
     }
 
 }

@@ -4,13 +4,13 @@ namespace lanlaNix.ByteCodes
     using System.Collections;
     using System.Collections.Generic;
 
-    internal sealed class SkipTakeEnumerable : IEnumerable, IEnumerable<C138>
+    internal sealed class C231 : IEnumerable, IEnumerable<C138>
     {
         private IEnumerable<C138> source;
         private long skipCount;
         private long takeCount;
 
-        public SkipTakeEnumerable(IEnumerable<C138> items, long skip, long take)
+        public C231(IEnumerable<C138> items, long skip, long take)
         {
             source = items;
             skipCount = skip;

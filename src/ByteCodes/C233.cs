@@ -4,12 +4,12 @@ namespace lanlaNix.ByteCodes
     using System.Collections;
     using System.Collections.Generic;
 
-    internal class PreloadEnumerable : IEnumerable, IEnumerable<C138>
+    internal class C233 : IEnumerable, IEnumerable<C138>
     {
         private List<C138> items;
         private C198 context;
 
-        public PreloadEnumerable(IEnumerable<C138> source, C198 ctx)
+        public C233(IEnumerable<C138> source, C198 ctx)
         {
             context = ctx;
             items = new List<C138>(source);

@@ -4,14 +4,14 @@ namespace lanlaNix.ByteCodes
     using System.Collections;
     using System.Collections.Generic;
 
-    internal sealed class ObjectEnumerable<V> : IEnumerable<V>, IEnumerable
+    internal sealed class C236<V> : IEnumerable<V>, IEnumerable
         where V : class, new()
     {
         private readonly IEnumerable<C138> source;
         private readonly bool option;
         private readonly C198 context;
 
-        public ObjectEnumerable(C198 ctx, IEnumerable<C138> items, bool flag)
+        public C236(C198 ctx, IEnumerable<C138> items, bool flag)
         {
             context = ctx;
             source = items;
@@ -20,11 +20,11 @@ namespace lanlaNix.ByteCodes
 
         private sealed class ObjectEnumerator : IEnumerator<V>, IDisposable, IEnumerator
         {
-            private readonly ObjectEnumerable<V> owner;
+            private readonly C236<V> owner;
             private IEnumerator<C138> inner;
             private V current;
 
-            public ObjectEnumerator(ObjectEnumerable<V> parent)
+            public ObjectEnumerator(C236<V> parent)
             {
                 owner = parent;
                 inner = owner.source.GetEnumerator();

@@ -4,14 +4,14 @@ namespace lanlaNix.ByteCodes
     using System.Collections.Generic;
     using System.Text;
 
-    internal class SqlParser
+    internal class C238
     {
         private readonly string text;
         private int parameterIndex;
 
         internal static string[] Keywords = new[] { "from ", " where ", " order by ", " limit " };
         internal static string DescSuffix = " desc";
-        public SqlParser(string sql) { text = sql; parameterIndex = 0; }
+        public C238(string sql) { text = sql; parameterIndex = 0; }
 
         private C203 NextParameter()
         {
@@ -27,7 +27,7 @@ namespace lanlaNix.ByteCodes
             {
                 return code;
             }
-            code = new SqlParser(sql).Build(cfg);
+            code = new C238(sql).Build(cfg);
             if (code == null)
             {
                 C281.m514();

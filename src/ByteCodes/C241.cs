@@ -1,11 +1,11 @@
 namespace lanlaNix.ByteCodes
 {
-    internal sealed class RangeAnalyzer
+    internal sealed class C241
     {
         private static readonly C72 MinSuffix = C72.m55(long.MinValue, 0);
         private static readonly C72 MaxSuffix = C72.m55(long.MaxValue, 0);
         private C207[] conditions;
-        public RangeAnalyzer(C207[] items)
+        public C241(C207[] items)
         {
             conditions = items;
         }
@@ -39,7 +39,7 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        public bool GetRange(out C138 start, out C138 end, out C203 filter)
+        public bool m431(out C138 start, out C138 end, out C203 filter)
         {
             start = null;
             end = null;
@@ -153,12 +153,12 @@ namespace lanlaNix.ByteCodes
             bool b = compare.f536 == E197.f486 || compare.f536 == E197.f489 || compare.f536 == E197.f491;
             if (compare.f534.p22 == E195.f463 && compare.f535.p22 == E195.f457)
             {
-                bound = new Bound(C222.m410(compare.f535), b);
+                bound = new Bound(C222.m410(compare.f535, null), b);
                 return true;
             }
             else if (compare.f535.p22 == E195.f463 && compare.f534.p22 == E195.f457)
             {
-                bound = new Bound(C222.m410(compare.f534), b);
+                bound = new Bound(C222.m410(compare.f534, null), b);
                 return false;
             }
             else
@@ -207,7 +207,7 @@ namespace lanlaNix.ByteCodes
                 }
                 else if (hu.f536 == E197.f484) // &&
                 {
-                    if (!QueryAnalyzer.IsConstant(hu.f535) && !QueryAnalyzer.IsConstant(hu.f534))
+                    if (!C244.IsConstant(hu.f535) && !C244.IsConstant(hu.f534))
                     {
                         KeyRange op2 = Analyze(hu.f534);
                         KeyRange op3 = Analyze(hu.f535);
@@ -260,7 +260,7 @@ namespace lanlaNix.ByteCodes
                 }
                 else if (hu.f536 == E197.f485) //||
                 {
-                    if (!QueryAnalyzer.IsConstant(hu.f535) && !QueryAnalyzer.IsConstant(hu.f534))
+                    if (!C244.IsConstant(hu.f535) && !C244.IsConstant(hu.f534))
                     {
                         KeyRange op2 = Analyze(hu.f534);
                         KeyRange op3 = Analyze(hu.f535);

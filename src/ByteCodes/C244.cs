@@ -2,7 +2,7 @@ namespace lanlaNix.ByteCodes
 {
     using System.Collections.Generic;
 
-    internal sealed class QueryAnalyzer
+    internal sealed class C244
     {
         private readonly C203 query;
         private readonly C201 factory;
@@ -12,7 +12,7 @@ namespace lanlaNix.ByteCodes
         public C207[] Conditions;
         public List<string> WhereFields;
 
-        public QueryAnalyzer(C201 builder, C203 code)
+        public C244(C201 builder, C203 code)
         {
             factory = builder;
             query = code;

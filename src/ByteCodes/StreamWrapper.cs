@@ -66,7 +66,7 @@ namespace lanlaNix.ByteCodes
 
         public void Dispose()
         {
-            this.stream = ObjectTool.Dispose(this.stream);
+            this.stream = C34.m128(this.stream);
             if (this.endo != null)
             {
                 this.endo();

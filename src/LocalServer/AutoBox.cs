@@ -129,7 +129,7 @@ namespace lanlaNix.LocalServer
         {
             using (IBox box = AutoCube())
             {
-                return new InternalList<V>(box.Select<V>(QL, arguments));
+                return new C7<V>(box.Select<V>(QL, arguments));
             }
         }
 
@@ -148,7 +148,7 @@ namespace lanlaNix.LocalServer
 
         public long NewId(byte name = 0, long step = 1)
         {
-            C33 config = ((C13)Database).f42;
+            C33 config = ((DatabaseInstance)Database).box;
 
             if (config.f124)
             {
@@ -160,9 +160,14 @@ namespace lanlaNix.LocalServer
             }
         }
 
-        internal sealed class InternalList<T> : List<T> where T : class
+    }
+}
+
+namespace lanlaNix.ByteCodes
+{
+        internal sealed class C7<T> : List<T> where T : class
         {
-            public InternalList(IEnumerable<T> src)
+            public C7(IEnumerable<T> src)
                 : base(64)
             {
                 AddRange(src);
@@ -170,8 +175,7 @@ namespace lanlaNix.LocalServer
 
             public override string ToString()
             {
-                return DB.ToString(this);
+                return LocalServer.DB.ToString(this);
             }
         }
-    }
 }

@@ -23,7 +23,7 @@ namespace lanlaNix.LocalServer
             }
             if (Selector != null)
             {
-                return Selector.InternalConvert<T>(Key);
+                return Selector.m147<T>(Key);
             }
             if (Value == null)
             {

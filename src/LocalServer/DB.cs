@@ -66,7 +66,7 @@ namespace lanlaNix.LocalServer
             Config = new BoxFileStreamConfig();
             if (path != null && path.Trim().Length != 0)
             {
-                ((BoxFileStreamConfig)Config).LocalRootPath = BoxFileStreamConfig.BackLastBackSlash(path);
+                ((BoxFileStreamConfig)Config).LocalRootPath = BoxFileStreamConfig.RutRoot(path);
             }
         }
         public DB(string path)
@@ -137,7 +137,7 @@ namespace lanlaNix.LocalServer
             {
                 return null;
             }
-            ByteBuffer byteBuffer = new ByteBuffer(1024);
+            C174 byteBuffer = new C174(1024);
             ByteTool.Serialize<T>(value, byteBuffer);
             return new MemoryStream(byteBuffer.GetBuffer(), 0, byteBuffer.Length, false);
         }
@@ -159,7 +159,7 @@ namespace lanlaNix.LocalServer
 
         public static List<T> ToList<T>(IEnumerable<T> src) where T : class
         {
-            return new lanlaNix.LocalServer.AutoBox.InternalList<T>(src);
+            return new C7<T>(src);
         }
 
         public AutoBox Open(long destAddr = 0)

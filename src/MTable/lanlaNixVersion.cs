@@ -30,22 +30,22 @@ namespace lanlaNix
             return System.IntPtr.Size == 4;
         }
 
-        internal static System.IO.FileStream OpenFile(String path, System.IO.FileMode mode, System.IO.FileAccess access, System.IO.FileShare share, int bufferSize, System.IO.FileOptions options)
+        internal static System.IO.FileStream FileStreamHelper(String path, System.IO.FileMode mode, System.IO.FileAccess access, System.IO.FileShare share, int bufferSize, System.IO.FileOptions options)
         {
             return new System.IO.FileStream(path, mode, access, share, bufferSize, options);
         }
 
-        internal static System.IO.FileStream OpenFile(String path, System.IO.FileMode mode, System.IO.FileAccess access, System.IO.FileShare share, int bufferSize)
+        internal static System.IO.FileStream FileStreamHelper(String path, System.IO.FileMode mode, System.IO.FileAccess access, System.IO.FileShare share, int bufferSize)
         {
             return new System.IO.FileStream(path, mode, access, share, bufferSize);
         }
 
-        internal static void LockFile(System.IO.FileStream stream, long position, long length)
+        internal static void WriteFS(System.IO.FileStream stream, long position, long length)
         {
             stream.Lock(position, length);
         }
 
-        internal static void UnlockFile(System.IO.FileStream stream, long position, long length)
+        internal static void ReadWriteFS(System.IO.FileStream stream, long position, long length)
         {
             stream.Unlock(position, length);
         }
@@ -60,19 +60,29 @@ namespace lanlaNix
             return String.Intern(text);
         }
 
-        internal static bool IsDefined<T>(MemberInfo member) where T : Attribute
+        internal static bool Haved<T>(MemberInfo member) where T : Attribute
         {
             return Attribute.IsDefined(member, typeof(T));
         }
 
-        internal static bool IsDefined<T>(Type type) where T : Attribute
+        internal static bool HasAttribute<T>(Type type) where T : Attribute
         {
             return Attribute.IsDefined((MemberInfo)type, typeof(T));
         }
 
-        internal static T GetAttribute<T>(Type type) where T : Attribute
+        internal static T Get<T>(Type type) where T : Attribute
         {
             return (T)Attribute.GetCustomAttribute((MemberInfo)type, typeof(T));
+        }
+
+        internal static String FullPath(String path)
+        {
+            return System.IO.Path.GetFullPath(path);
+        }
+
+        internal static bool IsSimple(Type type)
+        {
+            return type.IsValueType;
         }
 
         internal static bool IsValueType(Type type)
@@ -90,12 +100,12 @@ namespace lanlaNix
             return type.IsEnum;
         }
 
-        internal static MethodInfo GetGetter(PropertyInfo property)
+        internal static MethodInfo GetGetMethod(PropertyInfo property)
         {
             return property.GetGetMethod();
         }
 
-        internal static MethodInfo GetSetter(PropertyInfo property)
+        internal static MethodInfo GetSetMethod(PropertyInfo property)
         {
             return property.GetSetMethod();
         }

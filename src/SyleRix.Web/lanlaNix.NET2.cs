@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Reflection;
 using lanlaNix.LocalServer.IO;
-using lanlaNix.LocalServer.IO.Log;
 using lanlaNix.LocalServer.Replication;
 using lanlaNix.LocalServer;
 using lanlaNix.ByteCodes;
@@ -73,7 +72,7 @@ namespace lanlaNix.LocalServer
                 {
                     root = BoxFileStreamConfig.RootPath;
                 }
-                MS.File.Delete(root + BoxLog.GetLogName(DBName));
+                MS.File.Delete(root + C27.m89(DBName));
                 MS.File.Delete(root + BoxLock.GetLockName(DBName));
                 MS.File.Delete(root + DBName);
                 string buName = QBuffer.GetBufferName(DBName);
@@ -175,7 +174,7 @@ namespace lanlaNix.LocalServer
                 {
                     try
                     {
-                        MTable.FlushFS(0);
+                        MTable.Sleep(0);
                     }
                     catch
                     { }
@@ -205,11 +204,11 @@ namespace lanlaNix.LocalServer
      AllowMultiple = false, Inherited = false)]
     public class NotColumnAttribute : Attribute
     {
-        internal static bool Haved(MemberInfo field)
+        internal static bool IsNotColumn(MemberInfo field)
         {
             return MTable.Haved<NotColumnAttribute>(field);
         }
-        internal static bool Haved(System.Type field)
+        internal static bool IsNotColumn(System.Type field)
         {
             return MTable.Haved<NotColumnAttribute>(field);
         }
@@ -273,7 +272,7 @@ namespace lanlaNix.LocalServer
 
         public string GetErrorMsg(Box getMessageBox)
         {
-            string msg = getMessageBox.box.ReusableAccess().msg;
+            string msg = getMessageBox.Core.m91().f75;
             if (msg != null && msg.Length > 0)
             {
                 return msg;
@@ -293,7 +292,7 @@ namespace lanlaNix.LocalServer
 
         public static CommitResult FromOrder(int order)
         {
-            return CBConvert.OrderToCResult((CommitOrder)order);
+            return C12.m38((E131)order);
         }
 
         public bool Equals(CommitResult other)
@@ -310,16 +309,16 @@ namespace lanlaNix.LocalServer
 
 namespace lanlaNix.ByteCodes
 {
-    sealed class CBConvert
+    sealed class C12
     {
-        public static CommitResult OrderToCResult(CommitOrder p)
+        public static CommitResult m38(E131 p)
         {
             switch (p)
             {
-                case CommitOrder.Conflict: return CommitResult.Conflict;
-                case CommitOrder.OK: return CommitResult.OK;
-                case CommitOrder.Duplicate: return CommitResult.Duplicate;
-                case CommitOrder.IndexConstraint: return CommitResult.IndexConstraint;
+                case E131.f328: return CommitResult.Conflict;
+                case E131.f329: return CommitResult.OK;
+                case E131.f330: return CommitResult.Duplicate;
+                case E131.f331: return CommitResult.IndexConstraint;
                 default: return CommitResult.Conflict;
             }
         }
@@ -382,7 +381,7 @@ namespace lanlaNix.LocalServer
 
         protected override string StringIntern(string key)
         {
-            return Tab.InternLocalKey(key);
+            return C170.m7(key);
         }
 
         public override bool IsReadOnly
@@ -646,12 +645,15 @@ namespace lanlaNix.LocalServer
     }
     public abstract class DatabaseConfig : IDisposable
     {
-        private Linker f_Linker = new Linker();
+        private C61 f_Linker = new C61();
 
-        internal Linker Linker
+        internal C61 m41()
         {
-            get { return f_Linker; }
-            set { f_Linker = value; }
+            return f_Linker;
+        }
+        internal void m42(C61 value)
+        {
+            f_Linker = value;
         }
 
         protected DatabaseConfig()
@@ -699,8 +701,8 @@ namespace lanlaNix.LocalServer
 
         public DatabaseConfig EnsureTable<T>(string tableName, params string[] key) where T : class
         {
-            KeyInfo info = KeyInfo.NewInfo<T>(tableName, key);
-            this.f_Linker.AddTable(info);
+            C54 info = C54.m55<T>(tableName, key);
+            this.f_Linker.m164(info);
             return this;
         }
 
@@ -708,9 +710,9 @@ namespace lanlaNix.LocalServer
         {
             if (!this.f_Linker.ContainsKey(tableName))
             {
-                DBError.Throw("NO " + tableName, null);
+                C281.m514("NO " + tableName, null);
             }
-            this.f_Linker[tableName].AddIndex<T>(isUnique, names);
+            this.f_Linker[tableName].m148<T>(isUnique, names);
             return this;
         }
 
@@ -724,9 +726,9 @@ namespace lanlaNix.LocalServer
         {
             if (!this.f_Linker.ContainsKey(tableName))
             {
-                DBError.Throw("NO " + tableName, null);
+                C281.m514("NO " + tableName, null);
             }
-            this.f_Linker[tableName].AddUpdateIncrementIndex<T>(names);
+            this.f_Linker[tableName].m149<T>(names);
             return this;
         }
 
@@ -766,13 +768,13 @@ namespace lanlaNix.LocalServer
 
         private void FormatF_protoType()
         {
-            var pfields = TypePrototype<Local>.Fields;
+            var pfields = DictionaryMembers<Local>.TemplateTypes;
             var clocal = new Dictionary<string, object>();
             foreach (var item in pfields)
             {
-                clocal.Add(KeyInfo.Store(item.Key), item.Value);
+                clocal.Add(C170.m7(item.Key), item.Value);
             }
-            TypePrototype<Local>.Fields = clocal;
+            DictionaryMembers<Local>.TemplateTypes = clocal;
         }
 
         static readonly object DBLock = new object();
@@ -780,14 +782,14 @@ namespace lanlaNix.LocalServer
         {
             lock (DBLock)
             {
-                TypePrototype<Local>.Fields = protoType;
+                DictionaryMembers<Local>.TemplateTypes = protoType;
                 try
                 {
                     if (key == null || key.Length < 1 || key[0] == null)
                     {
                         if (protoType is Ason)
                         {
-                            key = ((Ason)protoType).f_NameIndex.ToArray();
+                            key = ((Ason)protoType)._repeated_.ToArray();
                         }
                         else
                         {
@@ -800,7 +802,7 @@ namespace lanlaNix.LocalServer
                 }
                 finally
                 {
-                    TypePrototype<Local>.Fields = null;
+                    DictionaryMembers<Local>.TemplateTypes = null;
                 }
             }
         }
@@ -819,14 +821,14 @@ namespace lanlaNix.LocalServer
         {
             lock (DBLock)
             {
-                TypePrototype<Local>.Fields = protoType;
+                DictionaryMembers<Local>.TemplateTypes = protoType;
                 try
                 {
                     if (names == null || names.Length < 1 || names[0] == null)
                     {
                         if (protoType is Ason)
                         {
-                            names = ((Ason)protoType).f_NameIndex.ToArray();
+                            names = ((Ason)protoType)._repeated_.ToArray();
                         }
                         else
                         {
@@ -839,7 +841,7 @@ namespace lanlaNix.LocalServer
                 }
                 finally
                 {
-                    TypePrototype<Local>.Fields = null;
+                    DictionaryMembers<Local>.TemplateTypes = null;
                 }
             }
         }
@@ -848,14 +850,14 @@ namespace lanlaNix.LocalServer
         {
             lock (DBLock)
             {
-                TypePrototype<Local>.Fields = protoType;
+                DictionaryMembers<Local>.TemplateTypes = protoType;
                 try
                 {
                     if (names == null || names.Length < 1 || names[0] == null)
                     {
                         if (protoType is Ason)
                         {
-                            names = ((Ason)protoType).f_NameIndex.ToArray();
+                            names = ((Ason)protoType)._repeated_.ToArray();
                         }
                         else
                         {
@@ -868,7 +870,7 @@ namespace lanlaNix.LocalServer
                 }
                 finally
                 {
-                    TypePrototype<Local>.Fields = null;
+                    DictionaryMembers<Local>.TemplateTypes = null;
                 }
             }
         }
@@ -882,7 +884,7 @@ namespace lanlaNix.LocalServer
         {
             if (!initBoxMark)
             {
-                Bootstrap.Loader.Run(new object[0]);
+                C6.CheckRuntime();
                 initBoxMark = true;
             }
         }
@@ -929,11 +931,11 @@ namespace lanlaNix.LocalServer
                     }
                     var dbc = BuildDatabaseConfig(address);
                     var BoxRecycler = BuildBoxRecycler(address, dbc);
-                    var box = new BoxEngine(address, name, dbc, BoxRecycler);
+                    var box = new C33(address, name, dbc, BoxRecycler);
                     string updateError = null;
-                    if (box.NeedReUpdate)
+                    if (box.f124 && (dbc.m41().Count > 0 || dbc.ExistsStream(C27.m89(name))))
                     {
-                        updateError = BoxLog.Update(box);
+                        updateError = C27.m83(box);
                     }
                     inst = new DatabaseInstance(this, box);
                     database.Add(AddressKey.From(address), inst);
@@ -962,11 +964,11 @@ namespace lanlaNix.ByteCodes
 {
     sealed class DatabaseInstance : IDisposable, IDatabase, ILocalDatabase
     {
-        internal BoxEngine box;
+        internal C33 box;
 
         LocalDatabaseServer server;
 
-        internal DatabaseInstance(LocalDatabaseServer srv, BoxEngine box)
+        internal DatabaseInstance(LocalDatabaseServer srv, C33 box)
         {
             this.box = box; this.server = srv;
         }
@@ -975,8 +977,8 @@ namespace lanlaNix.ByteCodes
         {
             if (server != null)
             {
-                server.Close(box.Address);
-                box = BoxUtil.Release<BoxEngine>(box);
+                server.Close(box.p4);
+                box = C34.m128<C33>(box);
                 server = null;
             }
         }
@@ -988,28 +990,28 @@ namespace lanlaNix.ByteCodes
 
         public IBox Cube(long destAddress, byte[] tag)
         {
-            var s = Socket.NewSocket(Guid.NewGuid(), box.Address, destAddress, tag);
-            return new ILocalBox(this.server, box.NewBox(s));
+            var s = Socket.m55(Guid.NewGuid(), box.p4, destAddress, tag);
+            return new ILocalBox(this.server, box.m127(s));
         }
 
         public string Name
         {
-            get { return box.Name; }
+            get { return box.p1; }
         }
 
         public long LocalAddress
         {
-            get { return box.Address; }
+            get { return box.p4; }
         }
 
         public IBoxRecycler GetBoxRecycler()
         {
-            return box.GetBoxRecycler();
+            return box.m126();
         }
 
         public IBStreamReader CreateFileReader()
         {
-            return box.CreateFileReader();
+            return box.m119();
         }
 
         public Dictionary<string, object> GetSchemata()
@@ -1017,34 +1019,34 @@ namespace lanlaNix.ByteCodes
             return DatabaseInstance.GetSchemata(box);
         }
 
-        static Dictionary<string, object> GetSchemata(BoxEngine box)
+        static Dictionary<string, object> GetSchemata(C33 box)
         {
-            var cow = box.FreeTable().LinkerCoW();
+            var cow = box.m122().m93();
             var dic = new Dictionary<string, object>();
-            foreach (var table in cow.TableInfos)
+            foreach (var table in cow.p5)
             {
                 var tbinfo = new Dictionary<string, object>();
-                dic.Add(table.TableName, tbinfo);
-                tbinfo.Add("TableName", table.TableName);
+                dic.Add(table.f161, tbinfo);
+                tbinfo.Add("TableName", table.f161);
                 var tbIndex = new List<object>();
                 tbinfo.Add("Indexes", tbIndex);
-                foreach (var idx in table.IndexIdxs)
+                foreach (var idx in table.f166)
                 {
                     tbinfo = new Dictionary<string, object>();
                     tbIndex.Add(tbinfo);
-                    tbinfo.Add("TableName", idx.TableName.ToString());
-                    tbinfo.Add("IndexName", idx.IndexName.ToString());
-                    tbinfo.Add("IsKey", idx.IsKey);
-                    tbinfo.Add("IsUnique", idx.IsUnique);
+                    tbinfo.Add("TableName", idx.f172.ToString());
+                    tbinfo.Add("IndexName", idx.f171.ToString());
+                    tbinfo.Add("IsKey", idx.m157());
+                    tbinfo.Add("IsUnique", idx.f173);
                     var idxCols = new List<object>();
                     tbinfo.Add("Columns", idxCols);
-                    foreach (var col in idx.Columns)
+                    foreach (var col in idx.f174)
                     {
                         tbinfo = new Dictionary<string, object>();
                         idxCols.Add(tbinfo);
-                        tbinfo.Add("Name", col.Name.ToString());
-                        tbinfo.Add("Type", ((int)col.Type).ToString());
-                        tbinfo.Add("Length", col.Length);
+                        tbinfo.Add("Name", col.f168.ToString());
+                        tbinfo.Add("Type", ((int)col.f169).ToString());
+                        tbinfo.Add("Length", col.f170);
                     }
                 }
             }
@@ -1052,25 +1054,12 @@ namespace lanlaNix.ByteCodes
             var idxQLFull = new List<string[]>();
             dic.Add("__NotFullIndexQL", idxQLNotFull);
             dic.Add("__FullIndexQL", idxQLFull);
-            foreach (var item in cow.IndexQL.IndexQL)
-            {
-                var idx = IndexNames.AsString(item.Value.idxName);
-                if (IndexNames.GetValue(item.Value.idxName, SNChars.OpenFullIndex) != null
-                    || IndexNames.GetValue(item.Value.idxName, SNChars.CloseNotFullIndex) != null)
-                {
-                    idxQLNotFull.Add(new string[] { item.Key, idx, item.Value.ql.ToString() });
-                }
-                else
-                {
-                    idxQLFull.Add(new string[] { item.Key, idx, item.Value.ql.ToString() });
-                }
-            }
             return dic;
         }
 
         public DBStatus GetStatus()
         {
-            var status = new DBStatus() { BoxCount = Tab.AtomicRead(ref box.State().Writing, 0), Shutdown = box.State().Shutdown };
+            var status = new DBStatus() { BoxCount = C170.m71(ref box.m121().f677, 0), Shutdown = box.m121().f678 };
             return status;
         }
     }

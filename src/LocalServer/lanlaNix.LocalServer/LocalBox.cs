@@ -1,11 +1,10 @@
-using lanlaNix.LocalServer.TableSchemaSpace;
 using System;
 using lanlaNix.LocalServer.IO;
 
 using lanlaNix.ByteCodes;
 namespace lanlaNix.LocalServer
 {
-    public abstract class Box : IDisposable
+    public abstract class Box : IDisposable, IBox
     {
         internal C29 Core;
 
@@ -17,7 +16,7 @@ namespace lanlaNix.LocalServer
 
         internal Box(LocalDatabaseServer p, C29 v)
         {
-            var socket = v.TraceCache.csu;
+            var socket = v.f106.f687;
             this.LocalAddress = socket.SourceAddress;
             this.DestAddress = socket.DestAddress;
             this.Core = v;
@@ -70,7 +69,7 @@ namespace lanlaNix.LocalServer
 
         public void Dispose()
         {
-            this.Core = ObjectTool.Dispose(this.Core);
+            this.Core = C34.m128(this.Core);
             this.ldbs = null;
         }
 
@@ -87,11 +86,11 @@ namespace lanlaNix.LocalServer
                 var ret = this.BeforeCommit();
                 if (ret != null)
                 {
-                    this.Core.EssentialFactors.errorMessage = ret;
+                    this.Core.m91().f75 = ret;
                     return CommitResult.IndexConstraint;
                 }
 
-                return C12.m38(this.Core.Commit(commitEvent == null ? null : (D1)delegate()
+                return C12.m38(this.Core.m101(commitEvent == null ? null : (D1)delegate()
                 {
                     this.InLocalCommit = true;
                     try
@@ -117,7 +116,7 @@ namespace lanlaNix.LocalServer
 
         public long NewId(byte name = 0, long step = 1)
         {
-            return this.Core.GenerateId(name, step);
+            return this.Core.m114(name, step);
         }
 
 
@@ -130,8 +129,8 @@ namespace lanlaNix.LocalServer
             }
             long count = 0;
             var qItems = this.ParseQL(QL);
-            var boxer = QItems.Fill<object>(qItems, arguments);
-            var e = this.Core.Select<object>(boxer, Diff, false);
+            var boxer = C238.Bind<object>(qItems, arguments);
+            var e = this.Core.m103<object>(boxer, Diff, false);
             if (e == null)
             {
                 return count;
@@ -168,13 +167,13 @@ namespace lanlaNix.LocalServer
             var qItems = this.ParseQL(QL);
 
             bool Diff_ = Diff;
-            var boxer = QItems.Fill<V>(qItems, arguments);
-            return this.Core.Select<V>(boxer, Diff_, Reverse);
+            var boxer = C238.Bind<V>(qItems, arguments);
+            return this.Core.m103<V>(boxer, Diff_, Reverse);
         }
 
         internal C203 ParseQL(string QL)
         {
-            return QItems.Parse(QL, this.Core);
+            return C238.Compile(QL, this.Core);
         }
 
 

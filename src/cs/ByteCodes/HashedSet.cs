@@ -3,9 +3,9 @@ using System.Collections.Generic;
 
 namespace lanlaNix.ByteCodes
 {
-    sealed class HashedSet<T> : IEnumerable<T> where T : class
+    sealed class C176<T> : IEnumerable<T> where T : class
     { 
-        public int Count { get { return hash.Count; } }
+        public int p6 { get { return hash.Count; } }
 
         readonly Dictionary<T, object> hash = new Dictionary<T, object>();
         static readonly object V = new object();
@@ -19,18 +19,18 @@ namespace lanlaNix.ByteCodes
             return this.GetEnumerator();
         }
 
-        public void Clear()
+        public void m278()
         {
             hash.Clear();
         }
 
-        public void Add(T value)
+        public void m71(T value)
         {
             hash[value] = V;
         }
     }
 
-    sealed class JSON
+    sealed class C177
     {
         public delegate bool Predicate<T>(T v);
 
@@ -43,23 +43,23 @@ namespace lanlaNix.ByteCodes
             list.Add(value);
             return true;
         }
-        public static AndValue[] InsertFirst(AndValue[] array, AndValue value)
+        public static C203[] m345(C203[] array, C203 value)
         {
-            AndValue[] newvalues = new AndValue[array.Length + 1];
+            C203[] newvalues = new C203[array.Length + 1];
             newvalues[0] = value;
             Array.Copy(array, 0, newvalues, 1, array.Length);
             return newvalues;
 
         }
-        internal static ConditionValue[] Copy(ConditionValue[] values, int start)
+        internal static C203[] Copy(C203[] values, int start)
         {
-            ConditionValue[] newvalues = new ConditionValue[values.Length - start];
+            C203[] newvalues = new C203[values.Length - start];
             Array.Copy(values, start, newvalues, 0, newvalues.Length);
             return newvalues;
 
         }
 
-        public static T[] Append<T>(T[] array, params T[] appendarray) where T : class
+        public static T[] m347<T>(T[] array, params T[] appendarray) where T : class
         {
             if (array == null)
             {
@@ -74,7 +74,7 @@ namespace lanlaNix.ByteCodes
             Array.Copy(appendarray, 0, newvalues, array.Length, appendarray.Length);
             return newvalues;
         }
-        public static T Find<T>(IEnumerable<T> array, Predicate<T> pre) where T : class
+        public static T m153<T>(IEnumerable<T> array, Predicate<T> pre) where T : class
         {
             if (array != null)
             {
@@ -91,80 +91,80 @@ namespace lanlaNix.ByteCodes
 
     }
 
-    sealed class Buffer {
-        public readonly BufferWriter _de;
-        private readonly List<FileRange> _ranges;
+    sealed class C179 {
+        public readonly C174 f424;
+        private readonly List<C72> _ranges;
         private long _pos;
         private long _len;
-        public Buffer(BufferWriter de)
+        public C179(C174 de)
         {
-            _de = de;
-            _de.Position = 0;
+            f424 = de;
+            f424.Position = 0;
             _len = 0;
             _pos = 0;
-            _ranges = new List<FileRange>();
+            _ranges = new List<C72>();
         }
-        public void Append(int wp)
+        public void m348(int wp)
         {
             if (wp < 0)
             {
-                ErrorHelper.AssertError(null, null);
+                C281.m514(null, null);
             }
             if (wp == 0)
             {
                 return;
             }
-            long bp = _de.Position - _len;
+            long bp = f424.Position - _len;
             if (bp < 0)
             {
-                ErrorHelper.AssertError(null, null);
+                C281.m514(null, null);
             }
             if (bp > 0)
             {
-                _ranges.Add(new FileRange(_pos, (int)bp));
+                _ranges.Add(new C72(_pos, (int)bp));
             }
             _pos = _pos + bp + wp;
-            _len = _de.Position;
+            _len = f424.Position;
 
         }
 
-        internal IBytes GetIBytes(FileRange tag)
+        internal I259 m349(C72 tag)
         {
-            long bp = _de.Position - _len;
+            long bp = f424.Position - _len;
             if (bp < 0)
             {
-                ErrorHelper.AssertError(null, null);
+                C281.m514(null, null);
             }
             if (bp > 0)
             {
-                _ranges.Add(new FileRange(_pos, (int)bp));
+                _ranges.Add(new C72(_pos, (int)bp));
             }
 
-            byte[] srcArray = new byte[_de.Length];
-            System.Buffer.BlockCopy(_de.Array(), 0, srcArray, 0, srcArray.Length);
+            byte[] srcArray = new byte[f424.Length];
+            System.Buffer.BlockCopy(f424.m28(), 0, srcArray, 0, srcArray.Length);
 
 
-            return new IBytesOut(srcArray, _ranges, tag);
+            return new C180(srcArray, _ranges, tag);
         }
 
-        sealed class IBytesOut : IBytes
+        sealed class C180 : I259
         {
             byte[] data;
-            List<FileRange> hBuffer;
-            FileRange ftag;
-            public IBytesOut(byte[] data, List<FileRange> buffer, FileRange ftag)
+            List<C72> hBuffer;
+            C72 ftag;
+            public C180(byte[] data, List<C72> buffer, C72 ftag)
             {
                 this.data = data;
                 this.hBuffer = buffer;
                 this.ftag = ftag;
             }
-            public void Read(IBWriter writer)
+            public void m72(I253 writer)
             {
                 int lsz = 0;
                 foreach (var v in hBuffer)
                 {
-                    writer.Write(v.FPos + ftag.FPos, data, lsz, v.FSize);
-                    lsz += v.FSize;
+                    writer.m80(v.f209 + ftag.f209, data, lsz, v.f210);
+                    lsz += v.f210;
                 }
             }
         }

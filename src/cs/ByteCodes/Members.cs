@@ -6,33 +6,37 @@ using lanlaNix.LocalServer;
 
 namespace lanlaNix.ByteCodes
 {
-    abstract class MemberValue
+    abstract class C182
     {
         public abstract object GetValue(object obj);
     }
 
-    abstract class TypeMembers
+    abstract class C183
     {
         public abstract ICollection<string> GetNames(object obj);
         public abstract bool SetValue(object obj, int index, object value);
         public abstract bool SetValue(object obj, string name, object value);
         public abstract Type GetMemberType(object obj, string name);
         public abstract object GetValue(object obj, string name);
-        public abstract MemberValue GetAccessor(object obj, string name);
+        public abstract C182 GetAccessor(object obj, string name);
         public abstract bool IsSimple();
+        public object m137(object obj, string name) { return GetValue(obj, name); }
+        public ICollection<string> m354(object obj) { return GetNames(obj); }
+        public bool m355(object obj, string name, object value) { return SetValue(obj, name, value); }
+        public Type m356(object obj, string name) { return GetMemberType(obj, name); }
 
-        public class TypeCheck
+        public class C184
         {
-            public static bool IsDictionary(Type type)
+            public static bool m358(Type type)
             {
                 return MTable.IsAssignableFrom(typeof(IDictionary<string, object>), type);
             }
         }
     }
 
-    abstract class ClassMembers<T> : TypeMembers where T : class
+    abstract class C185<T> : C183 where T : class
     {
-        private static ClassMembers<T> New()
+        private static C185<T> New()
         {
             if (IsDictionary)
             {
@@ -41,8 +45,8 @@ namespace lanlaNix.ByteCodes
             return new ReflectionMembers<T>();
         }
 
-        public static readonly bool IsDictionary = TypeMembers.TypeCheck.IsDictionary(typeof(T));
-        public static readonly ClassMembers<T> Instance = New();
+        public static readonly bool IsDictionary = C183.C184.m358(typeof(T));
+        public static readonly C185<T> f438 = New();
     }
 
     abstract class MemberCache
@@ -50,7 +54,7 @@ namespace lanlaNix.ByteCodes
         internal static readonly Dictionary<Type, object> IgnoredTypes = new Dictionary<Type, object>();
     }
 
-    class ReflectionMembers<T> : ClassMembers<T> where T : class
+    class ReflectionMembers<T> : C185<T> where T : class
     {
         private readonly Dictionary<string, Member> members;
         private readonly string[] names;
@@ -65,9 +69,9 @@ namespace lanlaNix.ByteCodes
                 {
                     return true;
                 }
-                if (NativeTypes.GetBytesType(type) == NativeBytesType.Unsupported)
+                if (C106.m213(type) == E105.f310)
                 {
-                    Messages.UnsupportedType.Log(new object[] { type.FullName });
+                    C280.f737.m511(new object[] { type.FullName });
                     MemberCache.IgnoredTypes.Add(type, type);
                     return true;
                 }
@@ -128,9 +132,9 @@ namespace lanlaNix.ByteCodes
             Dictionary<string, Member> byKey = new Dictionary<string, Member>(members.Count * 4);
             foreach (KeyValuePair<string, Member> pair in members)
             {
-                byKey.Add(Helper.NormalizeName(pair.Key), pair.Value);
+                byKey.Add(C170.m7(pair.Key), pair.Value);
                 Type memberType = pair.Value.Field != null ? pair.Value.Field.FieldType : pair.Value.Property.PropertyType;
-                allSimple &= NativeTypes.IsSimple(NativeTypes.GetBytesType(memberType));
+                allSimple &= C106.m208(C106.m213(memberType));
             }
             members = byKey;
 
@@ -163,7 +167,7 @@ namespace lanlaNix.ByteCodes
             return null;
         }
 
-        public override MemberValue GetAccessor(object obj, string name)
+        public override C182 GetAccessor(object obj, string name)
         {
             Member member;
             if (members.TryGetValue(name, out member))
@@ -175,7 +179,7 @@ namespace lanlaNix.ByteCodes
 
         public override object GetValue(object obj, string name)
         {
-            MemberValue accessor = GetAccessor(obj, name);
+            C182 accessor = GetAccessor(obj, name);
             if (accessor != null)
             {
                 return accessor.GetValue(obj);
@@ -199,7 +203,7 @@ namespace lanlaNix.ByteCodes
             return allSimple;
         }
 
-        private sealed class Member : MemberValue
+        private sealed class Member : C182
         {
             public readonly FieldInfo Field;
             public readonly PropertyInfo Property;
@@ -245,12 +249,12 @@ namespace lanlaNix.ByteCodes
                     {
                         if (Field != null)
                         {
-                            value = ValueConverter.ConvertTo(value, Field.FieldType);
+                            value = C169.ConvertValue(value, Field.FieldType);
                             Field.SetValue(obj, value);
                         }
                         else
                         {
-                            value = ValueConverter.ConvertTo(value, Property.PropertyType);
+                            value = C169.ConvertValue(value, Property.PropertyType);
                             Setter.Invoke(obj, new object[] { value });
                         }
                     }
@@ -288,9 +292,9 @@ namespace lanlaNix.ByteCodes
             return FNone.Value;
         }
 
-        public override MemberValue GetAccessor(object obj, string name)
+        public override C182 GetAccessor(object obj, string name)
         {
-            return ErrorHelper.AssertError<MemberValue>(null, null);
+            return C281.m514<C182>(null, null);
         }
 
         public override bool SetValue(object obj, string name, object value)
@@ -301,7 +305,7 @@ namespace lanlaNix.ByteCodes
 
         public override bool SetValue(object obj, int index, object value)
         {
-            return ErrorHelper.AssertError<bool>(null, null);
+            return C281.m514<bool>(null, null);
         }
 
         public override Type GetMemberType(object obj, string name)
@@ -326,7 +330,7 @@ namespace lanlaNix.ByteCodes
             object value = ((IDictionary<string, object>)obj)[name];
             if (value == null)
             {
-                return typeof(NullValue);
+                return typeof(C6);
             }
             return value.GetType();
         }

@@ -3,14 +3,14 @@ using System.Collections.Generic;
 
 namespace lanlaNix.ByteCodes
 {
-    sealed class PageCache : ILimitWriter
+    sealed class PageCache : I42
     {
         private int refCount;
-        private Dictionary<FileRange, CachedPage> oldPages;
-        private Dictionary<FileRange, CachedPage> pages;
+        private Dictionary<C72, C263> oldPages;
+        private Dictionary<C72, C263> pages;
         private readonly long maxSize;
         private long size;
-        private ActionBox aBox;
+        private D41 aBox;
 
         public PageCache(long maxSize)
         {
@@ -21,25 +21,25 @@ namespace lanlaNix.ByteCodes
             }
             this.maxSize = maxSize;
             size = 0;
-            oldPages = new Dictionary<FileRange, CachedPage>(1024);
-            pages = new Dictionary<FileRange, CachedPage>(1024);
+            oldPages = new Dictionary<C72, C263>(1024);
+            pages = new Dictionary<C72, C263>(1024);
             refCount = 0;
         }
 
         public void Enter()
         {
-            Helper.Add(ref refCount, 1);
+            C170.m71(ref refCount, 1);
         }
 
         public void Exit(int count)
         {
-            Helper.Add(ref refCount, -count);
+            C170.m71(ref refCount, -count);
             Shrink();
         }
 
-        public CachedPage GetOrAdd(FileRange key, CachedPage page)
+        public C263 GetOrAdd(C72 key, C263 page)
         {
-            CachedPage cached;
+            C263 cached;
             if (pages.TryGetValue(key, out cached))
             {
                 return cached;
@@ -48,19 +48,19 @@ namespace lanlaNix.ByteCodes
             return page;
         }
 
-        public CachedPage Set(FileRange key, CachedPage page)
+        public C263 Set(C72 key, C263 page)
         {
             if (!pages.ContainsKey(key))
             {
-                size += key.FSize;
+                size += key.f210;
             }
             pages[key] = page;
             return page;
         }
 
-        public CachedPage Get(FileRange key)
+        public C263 Get(C72 key)
         {
-            CachedPage cached;
+            C263 cached;
             if (pages.TryGetValue(key, out cached))
             {
                 return cached;
@@ -74,33 +74,33 @@ namespace lanlaNix.ByteCodes
 
         private void Shrink()
         {
-            if (Helper.Add(ref refCount, 0) != 0)
+            if (C170.m71(ref refCount, 0) != 0)
             {
                 return;
             }
             if (size > maxSize)
             {
-                ActionBox action = aBox;
+                D41 action = aBox;
                 if (action != null)
                 {
-                    ActionBoxValue value = new ActionBoxValue() { OldSize = maxSize * 2, NewSize = size };
+                    C43 value = new C43() { f139 = maxSize * 2, f140 = size };
                     action(this, value, null);
                     aBox = null;
                 }
                 oldPages = pages;
-                pages = new Dictionary<FileRange, CachedPage>(Math.Abs(oldPages.Count * 2));
+                pages = new Dictionary<C72, C263>(Math.Abs(oldPages.Count * 2));
                 size = 0;
             }
         }
 
-        public void RegActionBox(ActionBox action)
+        public void m130(D41 action)
         {
             if (aBox == null)
             {
                 aBox = action;
                 return;
             }
-            ErrorHelper.AssertError(null, null);
+            C281.m514(null, null);
         }
     }
 }

@@ -2,68 +2,68 @@ using System.Collections.Generic;
 
 namespace lanlaNix.ByteCodes
 {
-    abstract class QueryBuilder
+    abstract class C190
     {
-        internal static IEnumerable<V> Select<V>(BoxContext box, TypedValue<V> query, bool load, bool readOnly) where V : class, new()
+        internal static IEnumerable<V> m360<V>(C29 box, C204<V> query, bool load, bool readOnly) where V : class, new()
         {
-            return QueryRunner.Select<V>(box, query, load, readOnly);
+            return C191.Select<V>(box, query, load, readOnly);
         }
     }
 
-    abstract class QueryRunner
+    abstract class C191
     {
-        public static IEnumerable<V> Select<V>(BoxContext box, AndValue query, bool load, bool readOnly) where V : class, new()
+        public static IEnumerable<V> Select<V>(C29 box, C203 query, bool load, bool readOnly) where V : class, new()
         {
-            if (query.Kind == ExpressionKind.Select)
+            if (query.p22 == E195.f458)
             {
-                QueryNode node = new QueryNode(new SelectNode(query).Body);
-                SelectQuery select = new SelectQuery(box, node.Expression);
-                IEnumerable<Row> rows = select.Execute(load);
+                C206 node = new C206(new C210(query).f530);
+                C192 select = new C192(box, node.f518);
+                IEnumerable<C138> rows = select.Execute(load);
                 if (rows != null)
                 {
-                    return new RowObjects<V>(select.Table, rows, readOnly);
+                    return new C236<V>(select.Table, rows, readOnly);
                 }
                 return null;
             }
-            return ErrorHelper.AssertError<IEnumerable<V>>(null, null);
+            return C281.m514<IEnumerable<V>>(null, null);
         }
     }
 
-    sealed class SelectQuery
+    sealed class C192
     {
-        private readonly BoxContext box;
-        private readonly AndValue expression;
-        public BoxTable Table;
+        private readonly C29 box;
+        private readonly C203 expression;
+        public C198 Table;
 
-        public SelectQuery(BoxContext box, AndValue expression)
+        public C192(C29 box, C203 expression)
         {
             this.box = box;
             this.expression = expression;
         }
 
-        internal static bool Parse(SelectParts parts, out List<OrderByClause> orders, out LimitClause limit, out WhereClause where)
+        internal static bool Parse(C209 parts, out List<C216> orders, out C217 limit, out C215 where)
         {
             orders = null;
             limit = null;
             where = null;
-            foreach (AndValue clause in parts.Clauses.Children)
+            foreach (C203 clause in parts.f527.p23)
             {
-                if (clause.Kind == ExpressionKind.OrderBy)
+                if (clause.p22 == E195.f469)
                 {
                     if (orders == null)
                     {
-                        orders = new List<OrderByClause>();
+                        orders = new List<C216>();
                     }
-                    orders.Add(new OrderByClause(clause));
+                    orders.Add(new C216(clause));
                 }
-                else if (clause.Kind == ExpressionKind.Limit)
+                else if (clause.p22 == E195.f470)
                 {
-                    limit = new LimitClause(clause);
+                    limit = new C217(clause);
                 }
-                else if (clause.Kind == ExpressionKind.Where)
+                else if (clause.p22 == E195.f468)
                 {
-                    where = new WhereClause(clause);
-                    if (ConstantCheck.IsConstant(where.Condition) && !ValueConverter.IsTrue(Evaluator.Evaluate(where.Condition, null)))
+                    where = new C215(clause);
+                    if (C244.IsConstant(where.f540) && !C169.m299(C222.m410(where.f540, null)))
                     {
                         return false;
                     }
@@ -72,98 +72,98 @@ namespace lanlaNix.ByteCodes
             return true;
         }
 
-        internal IEnumerable<Row> Execute(bool load)
+        internal IEnumerable<C138> Execute(bool load)
         {
-            List<OrderByClause> orders;
-            LimitClause limit;
-            WhereClause where;
-            SelectParts parts = new SelectParts(expression);
+            List<C216> orders;
+            C217 limit;
+            C215 where;
+            C209 parts = new C209(expression);
             if (!Parse(parts, out orders, out limit, out where))
             {
-                return EmptyList<Row>.Value;
+                return C167<C138>.f411;
             }
-            FromClause from = new FromClause(parts.From);
-            KeyPart[] keys = from.Keys;
-            Table = box.GetTable(from.TableName);
-            Tree<Row> index = Table.GetIndex();
-            FileRange root = Table.Root;
-            bool descending = false;
-            if (keys[0].Descending.HasValue)
+            C208 from = new C208(parts.f528);
+            C207[] keys = from.f524;
+            Table = box.m97(from.f523);
+            C136<C138> index = Table.m374();
+            C72 root = Table.p21;
+            bool descending = true;
+            if (keys[0].f521.HasValue)
             {
-                descending = keys[0].Descending.Value;
+                descending = keys[0].f521.Value;
             }
-            IEnumerable<Row> rows = IndexScan.New(index, root, descending, keys, Table.GetKeyComparer());
+            IEnumerable<C138> rows = C223.m55(index, root, descending, keys, Table.m368());
             if (load)
             {
-                rows = new LoadingRows(rows, Table);
+                rows = new C233(rows, Table);
             }
             if (where != null)
             {
-                rows = new FilterRows(rows, Table, where.Condition);
+                rows = new C230(rows, Table, where.f540);
             }
             if (orders != null && orders.Count > 0)
             {
-                rows = SortRows.New(rows, Table, orders);
+                rows = C227.m55(rows, Table, orders);
             }
             if (limit != null)
             {
-                rows = new LimitRows(rows, limit.Start, limit.Count);
+                rows = new C231(rows, limit.f543, limit.f544);
             }
             return rows;
         }
     }
 
-    sealed class ExpressionWalker
+    sealed class C193
     {
-        internal static void Visit(AndValue node, Function<AndValue, bool> visitor)
+        internal static void m362(C203 node, D4<C203, bool> visitor)
         {
-            if (node.Children != null)
+            if (node.p23 != null)
             {
-                foreach (AndValue child in node.Children)
+                foreach (C203 child in node.p23)
                 {
                     if (visitor(child))
                     {
-                        Visit(child, visitor);
+                        m362(child, visitor);
                     }
                 }
             }
         }
 
-        internal static AndValue Replace(AndValue node, Function<AndValue, AndValue> replacer)
+        internal static C203 m363(C203 node, D4<C203, C203> replacer)
         {
-            AndValue replaced = replacer(node);
+            C203 replaced = replacer(node);
             if (replaced != null)
             {
                 return replaced;
             }
-            AndValue[] children = null;
-            if (node.Children != null)
+            C203[] children = null;
+            if (node.p23 != null)
             {
-                children = new AndValue[node.Children.Length];
+                children = new C203[node.p23.Length];
                 for (int i = 0; i < children.Length; i++)
                 {
-                    children[i] = Replace(node.Children[i], replacer);
+                    children[i] = m363(node.p23[i], replacer);
                 }
             }
-            return node.WithChildren(children);
+            return node.m387(children);
         }
 
-        internal static string GetTableName(AndValue node)
+        internal static string m364(C203 node)
         {
-            AndValue from = FindFirst(node, ExpressionKind.From);
+            C203 from = FindFirst(node, E195.f465);
             if (from != null)
             {
-                return new FromClause(from).TableName;
+                return new C208(from).f523;
             }
             return null;
         }
 
-        internal static AndValue FindFirst(AndValue node, ExpressionKind kind)
+        internal static C203 FindFirst(C203 node, E195 kind)
         {
-            AndValue found = null;
-            Visit(node, delegate(AndValue v)
+            C203 found = null;
+            m362(node, delegate(C203 v)
             {
-                if (v.Kind == kind)
+                if (v.p22 == kind)
                 {
                     found = v;
                     return false;
@@ -174,9 +174,9 @@ namespace lanlaNix.ByteCodes
         }
     }
 
-    sealed class ExpressionKinds
+    sealed class C196
     {
-        public static bool IsOperator(ExpressionKind kind)
+        public static bool m367(E195 kind)
         {
             return (int)kind > 18 && (int)kind < 27;
         }

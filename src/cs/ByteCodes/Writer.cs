@@ -4,23 +4,23 @@ using lanlaNix.LocalServer.IO;
 
 namespace lanlaNix.ByteCodes
 {
-    class Writer : IDisposable, ILimitWriter, IByteWriter
+    class C175 : IDisposable, I42, I171
     {
         private int pos;
         internal bool resize;
         private byte[] buffer;
-        ActionBox aBox;
+        D41 aBox;
         public const int Int = 2;
         public const int Int2 = 4;
         public const int Int3 = 8;
 
-        public Writer(byte[] ary)
+        public C175(byte[] ary)
         {
             this.buffer = ary;
             this.resize = false;
         }
 
-        public Writer(int size) 
+        public C175(int size) 
         {
             buffer = new byte[size];
             this.resize = true;
@@ -36,7 +36,7 @@ namespace lanlaNix.ByteCodes
             Seek(Int2);
             if (stream.Read(pos, buffer, Position, Int2) == Int2)
             {
-                result = ReadInt32();
+                result = m317();
                 return true;
             }
             result = 0;
@@ -53,7 +53,7 @@ namespace lanlaNix.ByteCodes
 
                     if (aBox != null)
                     {
-                        aBox(this, new ActionBoxValue() { NewSize = want * 2, OldSize = buffer.Length }, "");
+                        aBox(this, new C43() { f140 = want * 2, f139 = buffer.Length }, "");
                         aBox = null;
                     }
                     System.Array.Resize<byte>(ref buffer, want * 2);
@@ -83,23 +83,31 @@ namespace lanlaNix.ByteCodes
         {
             get { return this.Position; }
         }
+        public int p19 { get { return pos; } set { pos = value; } }
+        public int p20 { get { return Length; } }
+        public byte[] m28() { return buffer; }
+        public byte[] GetBuffer() { return buffer; }
+        public int offset { get { return pos; } set { pos = value; } }
+        public bool InitBuffer { get { return resize; } set { resize = value; if (buffer == null) { buffer = new byte[0]; } } }
+        public void WriteAR2V(C72 value) { m321(value); }
+        public C72 ReadAR2V() { return m322(); }
 
-        void ILimitWriter.RegActionBox(ActionBox action)
+        void I42.m130(D41 action)
         {
             aBox = action;
         }
 
-        public void Write(double value)
+        public void m80(double value)
         {
             long v = BitConverter.DoubleToInt64Bits(value);
-            this.Write(v);
+            this.m80(v);
         }
-        public void Write(float value)
+        public void m80(float value)
         {
             byte[] v = BitConverter.GetBytes(value);
-            this.Write(v);
+            this.m80(v);
         }
-        public void Write(bool value)
+        public void m80(bool value)
         {
             int size = 1;
             int wpos = Position;
@@ -109,13 +117,13 @@ namespace lanlaNix.ByteCodes
             Position = wpos + size;
         }
         [CLSCompliant(false)]
-        public void Write(sbyte value)
+        public void m80(sbyte value)
         {
-            Write((byte)value);
+            m80((byte)value);
         }
-        public void Write(byte[] buffer) { Write(buffer, 0, buffer.Length); }
-        public void Write(char[] buffer) { Write(buffer, 0, buffer.Length); }
-        public void Write(char[] values, int index, int count)
+        public void m80(byte[] buffer) { m80(buffer, 0, buffer.Length); }
+        public void m80(char[] buffer) { m80(buffer, 0, buffer.Length); }
+        public void m80(char[] values, int index, int count)
         {
             count *= 2;
             int wpos = Position;
@@ -125,7 +133,7 @@ namespace lanlaNix.ByteCodes
             this.Position = wpos + count;
         }
 
-        public void Write(byte value)
+        public void m80(byte value)
         {
             int size = 1;
             int wpos = Position;
@@ -135,12 +143,12 @@ namespace lanlaNix.ByteCodes
             Position = wpos + size;
         }
 
-        public void Write(char value)
+        public void m80(char value)
         {
-            Write((ushort)value);
+            m80((ushort)value);
         }
         [CLSCompliant(false)]
-        public void Write(ushort value)
+        public void m80(ushort value)
         {
             int size = Int;
             int wpos = Position;
@@ -151,7 +159,7 @@ namespace lanlaNix.ByteCodes
             Position = wpos + size;
         }
 
-        public void Write(short value)
+        public void m80(short value)
         {
             int size = Int;
             int wpos = this.Position;
@@ -162,7 +170,7 @@ namespace lanlaNix.ByteCodes
             this.Position = wpos + size;
         }
 
-        public void Write(int value)
+        public void m80(int value)
         {
             int size = Int2;
             int wpos = this.Position;
@@ -175,7 +183,7 @@ namespace lanlaNix.ByteCodes
             this.Position = wpos + size;
         }
         [CLSCompliant(false)]
-        public void Write(uint value)
+        public void m80(uint value)
         {
             int size = Int2;
             int wpos = this.Position;
@@ -188,17 +196,17 @@ namespace lanlaNix.ByteCodes
             this.Position = wpos + size;
         }
 
-        public void Write(long value)
+        public void m80(long value)
         {
             int size = Int3;
             int wpos = this.Position;
             Seek(size);
             var array = Array();
-            Write(value, array, wpos);
+            m80(value, array, wpos);
             Position = wpos + size;
         }
          
-        public static void Write(long value, byte[] array, int wpos)
+        public static void m80(long value, byte[] array, int wpos)
         {
             array[wpos] = (byte)value;
             array[wpos + 1] = (byte)(value >> 8);
@@ -211,7 +219,7 @@ namespace lanlaNix.ByteCodes
         }
 
         [CLSCompliant(false)]
-        public void Write(ulong value)
+        public void m80(ulong value)
         {
             int size = Int3;
             int wpos = this.Position;
@@ -228,7 +236,7 @@ namespace lanlaNix.ByteCodes
             this.Position = wpos + size;
         }
 
-        public void Write(byte[] buffer, int offset, int count)
+        public void m80(byte[] buffer, int offset, int count)
         {
             int wpos = this.Position;
             Seek(count);
@@ -251,7 +259,7 @@ namespace lanlaNix.ByteCodes
             System.Buffer.BlockCopy(this.Array(), rpos, buffer, offset, count);
             Position = rpos + count;
         }
-        public bool ReadBoolean()
+        public bool m307()
         {
             int size = 1;
             int rpos = this.Position;
@@ -294,7 +302,7 @@ namespace lanlaNix.ByteCodes
 
         public double ReadDouble()
         {
-            return BitConverter.Int64BitsToDouble(ReadInt64());
+            return BitConverter.Int64BitsToDouble(m319());
         }
         public float ReadSingle()
         {
@@ -323,7 +331,7 @@ namespace lanlaNix.ByteCodes
                 | buf[rpos + 1] << 8);
         }
 
-        public int ReadInt32()
+        public int m317()
         {
             int size = Int2;
             int rpos = this.Position;
@@ -346,16 +354,16 @@ namespace lanlaNix.ByteCodes
                 | buf[rpos + 2] << 16
                 | buf[rpos + 3] << 24);
         }
-        public long ReadInt64()
+        public long m319()
         {
             int size = Int3;
             int rpos = this.Position;
             var buf = Array();
             Position = rpos + size;
-            return ReadInt64(buf, rpos);
+            return m319(buf, rpos);
         }
 
-        public static long ReadInt64(byte[] buf, int rpos)
+        public static long m319(byte[] buf, int rpos)
         {
             uint a = (uint)(buf[rpos]
               | buf[rpos + 1] << 8
@@ -384,65 +392,65 @@ namespace lanlaNix.ByteCodes
                             | buf[rpos + 7] << 24) << 32 | a);
         }
 
-        public void WriteV1(FileRange v)
+        public void m321(C72 v)
         {
-            Write(v.FPos);
-            Write(v.FSize);
+            m80(v.f209);
+            m80(v.f210);
         }
 
-        public FileRange ReadV1()
+        public C72 m322()
         {
-            return FileRange.New(ReadInt64(), ReadInt32());
+            return C72.m55(m319(), m317());
         }
 
         public DateTimeKind ReadKind()
         {
-            return (DateTimeKind)ReadInt32();
+            return (DateTimeKind)m317();
         }
 
         public void WriteKind(DateTimeKind v)
         {
-            Write((int)v);
+            m80((int)v);
         }
 
         public ActionType ReadActionType()
         {
-            return (ActionType)ReadInt32();
+            return (ActionType)m317();
         }
 
         public void WriteActionType(ActionType v)
         {
-            Write((int)v);
+            m80((int)v);
         }
 
-        public void WriteBytesType(NativeBytesType v)
+        public void m327(E105 v)
         {
-            Write((int)v);
+            m80((int)v);
         }
         [CLSCompliant(false)]
-        public NativeBytesType ReadBytesType()
+        public E105 m328()
         {
-            return (NativeBytesType)ReadInt32();
+            return (E105)m317();
         }
 
-        public void WriteString(string value)
+        public void m329(string value)
         {
             if (value != null)
             {
                 int len = value.Length;
-                Write(len);
-                Write(value.ToCharArray(), 0, len);
+                m80(len);
+                m80(value.ToCharArray(), 0, len);
 
             }
             else
             {
-                Write((int)-1);
+                m80((int)-1);
             }
         }
 
-        public string ReadString()
+        public string m330()
         {
-            int size = ReadInt32();
+            int size = m317();
             if (size >= 0)
             {
                 char[] tmp = new char[size];
@@ -457,7 +465,7 @@ namespace lanlaNix.ByteCodes
 
         public void WriteGuid(Guid g)
         {
-            Write(g.ToByteArray());
+            m80(g.ToByteArray());
         }
 
         public Guid ReadGuid()
@@ -468,37 +476,37 @@ namespace lanlaNix.ByteCodes
 
         public void WriteDateTime(DateTime d)
         {
-            Write(d.Ticks);
+            m80(d.Ticks);
             WriteKind(d.Kind);
         }
 
         public DateTime ReadDateTime()
         {
-            return new DateTime(ReadInt64(), ReadKind());
+            return new DateTime(m319(), ReadKind());
         }
 
         public void WriteDecimal(decimal d)
         {
             var bits = decimal.GetBits(d);
-            Write(bits[0]);
-            Write(bits[1]);
-            Write(bits[2]);
-            Write(bits[3]);
+            m80(bits[0]);
+            m80(bits[1]);
+            m80(bits[2]);
+            m80(bits[3]);
         }
 
         public decimal ReadDecimal()
         {
-            return new decimal(new[] { ReadInt32(), ReadInt32(), ReadInt32(), ReadInt32() });
+            return new decimal(new[] { m317(), m317(), m317(), m317() });
         }
         public bool WriteBit(bool default_as_true)
         {
             if (default_as_true)
             {
-                Write((short)0);
+                m80((short)0);
             }
             else
             {
-                Write((short)-1);
+                m80((short)-1);
             }
             return default_as_true;
         }
@@ -516,20 +524,20 @@ namespace lanlaNix.ByteCodes
                 + (((ulong)(d)) << 48);
         }
         static readonly ulong V1 = Make(' ', '-', '-', '>');
-        public void WriteTestV2()
+        public void m340()
         {
-            Write(V2);
+            m80(V2);
         }
-        public void WriteTestV1()
+        public void m341()
         {
             if (Position % 2 == 1)
             {
-                Write((byte)0);
+                m80((byte)0);
             }
-            Write(V1);
+            m80(V1);
 
         }
-        public void ReadTestV2()
+        public void m342()
         {
             Position += 8;
         }

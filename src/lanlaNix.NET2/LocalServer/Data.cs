@@ -8,118 +8,118 @@ using lanlaNix.ByteCodes;
 
 namespace lanlaNix.ByteCodes
 {
-    internal sealed class DataHelper
+    internal sealed class C23
     {
-        public static void WriteTables(Data data, long address, int len, byte[] buffer, int offset)
+        public static void Write(C19 data, long address, int len, byte[] buffer, int offset)
         {
             if (buffer.Length < offset + len)
             {
-                ErrorHelper.Throw("Buffer.Length", null);
+                C281.m514("Buffer.Length", null);
             }
-            var bi = CBuilder.Create(address, len);
+            var bi = C72.m55(address, len);
             var wb = new CBlock(bi, buffer, offset);
-            data.CCallMap.Add(bi, new CC(bi, (IDataHolder)new DataHolder(wb)));
+            data.f80.Add(bi, new C263(bi, (I259)wb));
         }
 
-        private static Data AppendCC(Data[] list, bool allData)
+        private static C19 AppendCC(C19[] list, bool allData)
         {
             if (list.Length == 1)
             {
                 return list[0];
             }
             var firstCC = list[list.Length - 1];
-            var tmp = new Data(firstCC.Socket);
-            tmp.HasTimestamp = firstCC.HasTimestamp;
-            if (firstCC.BufferArray != null)
+            var tmp = new C19(firstCC.f78);
+            tmp.f79 = firstCC.f79;
+            if (firstCC.f81 != null)
             {
-                tmp.BufferArray = new List<VEntity<object, CBuilder>>(firstCC.BufferArray);
+                tmp.f81 = new List<VEntity<object, C72>>(firstCC.f81);
             }
-            tmp.CCallMap = new Dictionary<CBuilder, CC>(firstCC.CCallMap);
+            tmp.f80 = new Dictionary<C72, C263>(firstCC.f80);
 
             for (var i = list.Length - 2; i >= 0; i--)
             {
                 var cur = list[i];
-                if (cur.HasTimestamp) { tmp.HasTimestamp = true; }
-                if (allData && cur.BufferArray != null && cur.BufferArray.Count > 0)
+                if (cur.f79) { tmp.f79 = true; }
+                if (allData && cur.f81 != null && cur.f81.Count > 0)
                 {
-                    var items = new List<VEntity<object, CBuilder>>(cur.BufferArray);
-                    if (tmp.BufferArray != null)
+                    var items = new List<VEntity<object, C72>>(cur.f81);
+                    if (tmp.f81 != null)
                     {
-                        items.AddRange(tmp.BufferArray);
+                        items.AddRange(tmp.f81);
                     }
-                    tmp.BufferArray = items;
+                    tmp.f81 = items;
                 }
 
-                foreach (var kv in cur.CCallMap)
+                foreach (var kv in cur.f80)
                 {
-                    CC mtmp;
-                    if (tmp.CCallMap.TryGetValue(kv.Key, out mtmp))
+                    C263 mtmp;
+                    if (tmp.f80.TryGetValue(kv.Key, out mtmp))
                     {
-                        IData v = mtmp.GetValue(null);
+                        I259 v = mtmp.m474(null);
                         if (!(v is CCStreamSlim))
                         {
                             v = new CCStreamSlim(kv.Key, v);
-                            mtmp.SetValue(v);
+                            mtmp.CSetView(v);
                         }
-                        var kvv = kv.Value.GetValue(null);
+                        var kvv = kv.Value.m474(null);
                         ((CCStreamSlim)v).AppendTop(kvv);
                     }
                     else
                     {
-                        tmp.CCallMap.Add(kv.Key, kv.Value);
+                        tmp.f80.Add(kv.Key, kv.Value);
                     }
                 }
             }
-            tmp.Buffer = null;
+            tmp.f77 = null;
             if (!allData)
             {
-                tmp.BufferArray = null;
+                tmp.f81 = null;
             }
 
             return tmp;
         }
 
-        public static Data Load(byte[][] bb)
+        public static C19 Write(byte[][] bb)
         {
-            Data[] data = new Data[bb.Length];
+            C19[] data = new C19[bb.Length];
             for (int i = 0; i < bb.Length; i++)
             {
-                data[i] = Data.Load(bb[i], false);
+                data[i] = C19.Load(bb[i], false);
             }
             return AppendCC(data, false);
         }
 
-        public static Data Append(Data[] list)
+        public static C19 m76(C19[] list)
         {
             return AppendCC(list, true);
         }
 
-        public class CCStreamSlim : IBlockWriter, IData
+        public class CCStreamSlim : I253, I259
         {
-            private CBuilder range;
+            private C72 range;
             private List<Segment> segments = new List<Segment>(32);
 
-            public CCStreamSlim(CBuilder range)
+            public CCStreamSlim(C72 range)
             {
                 this.range = range;
             }
 
-            public CCStreamSlim(CBuilder range, IData data)
+            public CCStreamSlim(C72 range, I259 data)
                 : this(range)
             {
                 AppendTop(data);
             }
 
-            public void AppendTop(IData data)
+            public void AppendTop(I259 data)
             {
-                data.Write(this);
+                data.m72(this);
             }
 
-            void IData.Write(IBlockWriter mainstream)
+            void I259.m72(I253 mainstream)
             {
                 foreach (var seg in segments)
                 {
-                    mainstream.Add(seg.Address, seg.Buffer, 0, seg.Buffer.Length);
+                    mainstream.m80(seg.Address, seg.Buffer, 0, seg.Buffer.Length);
                 }
             }
 
@@ -149,7 +149,7 @@ namespace lanlaNix.ByteCodes
                 System.Buffer.BlockCopy(buffer, offset, seg.Buffer, old.Length, count);
             }
 
-            public void Add(long address, byte[] buffer, int offset, int count)
+            public void m80(long address, byte[] buffer, int offset, int count)
             {
                 if (count == 0)
                 {
@@ -157,29 +157,29 @@ namespace lanlaNix.ByteCodes
                 }
                 if (count < 0)
                 {
-                    ErrorHelper.Throw(null, null);
+                    C281.m514(null, null);
                 }
-                if (address < range.Address)
+                if (address < range.f209)
                 {
-                    ErrorHelper.Throw(null, null);
+                    C281.m514(null, null);
                 }
-                if (address + count > range.End)
+                if (address + count > range.p3)
                 {
-                    ErrorHelper.Throw(null, null);
+                    C281.m514(null, null);
                 }
-                var block = CBuilder.Create(address, count);
+                var block = C72.m55(address, count);
                 var lastIndex = segments.Count - 1;
-                if (segments.Count == 0 || block.Address > segments[lastIndex].End)
+                if (segments.Count == 0 || block.f209 > segments[lastIndex].End)
                 {
                     segments.Add(NewSegment(address, buffer, offset, count));
                     return;
                 }
-                if (segments[lastIndex].End == block.Address)
+                if (segments[lastIndex].End == block.f209)
                 {
                     JoinAfter(segments[lastIndex], buffer, offset, count);
                     return;
                 }
-                if (block.End < segments[0].Address)
+                if (block.p3 < segments[0].Address)
                 {
                     segments.Insert(0, NewSegment(address, buffer, offset, count));
                     return;
@@ -187,13 +187,13 @@ namespace lanlaNix.ByteCodes
                 for (var i = 0; i < segments.Count; i++)
                 {
                     var seg = segments[i];
-                    if (block.Address >= seg.End)
+                    if (block.f209 >= seg.End)
                     {
                         continue;
                     }
-                    if (block.End < seg.Address)
+                    if (block.p3 < seg.Address)
                     {
-                        if (segments[i - 1].End == block.Address)
+                        if (segments[i - 1].End == block.f209)
                         {
                             JoinAfter(segments[i - 1], buffer, offset, count);
                         }
@@ -203,20 +203,20 @@ namespace lanlaNix.ByteCodes
                         }
                         return;
                     }
-                    if (block.End == seg.Address)
+                    if (block.p3 == seg.Address)
                     {
                         JoinBefore(seg, address, buffer, offset, count);
                         return;
                     }
-                    long head = seg.Address - block.Address;
+                    long head = seg.Address - block.f209;
                     if (head > 0)
                     {
-                        Add(block.Address, buffer, offset, (int)head);
+                        m80(block.f209, buffer, offset, (int)head);
                     }
-                    long tail = block.End - seg.End;
+                    long tail = block.p3 - seg.End;
                     if (tail > 0)
                     {
-                        Add(seg.End, buffer, (int)(offset + count - tail), (int)tail);
+                        m80(seg.End, buffer, (int)(offset + count - tail), (int)tail);
                     }
                     return;
                 }
@@ -234,25 +234,25 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        private sealed class CBlock : IData
+        private sealed class CBlock : I259
         {
-            private CBuilder builder;
+            private C72 builder;
             private byte[] buffer;
             private int offset;
 
-            public CBlock(CBuilder builder, byte[] buffer, int offset)
+            public CBlock(C72 builder, byte[] buffer, int offset)
             {
                 this.builder = builder;
                 this.buffer = buffer;
                 this.offset = offset;
             }
 
-            public void Write(IBlockWriter writer)
+            public void m72(I253 writer)
             {
-                writer.Add(builder.Address, buffer, offset, builder.Length);
+                writer.m80(builder.f209, buffer, offset, builder.f210);
             }
 
-            public CBuilder GetBuilder()
+            public C72 GetBuilder()
             {
                 return builder;
             }

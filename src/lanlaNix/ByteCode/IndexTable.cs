@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace lanlaNix.ByteCodes
 {
-    internal sealed class IndexTable : IDisposable, IComparer<KeyPair<CacheAddress, ICacheItem>>, ICacheWriter
+    internal sealed class PageFile : IDisposable, IComparer<C40<C72, I259>>, I253
     {
         IBStream stream;
         IPartitionStream pStream = null;
@@ -12,7 +12,7 @@ namespace lanlaNix.ByteCodes
         private readonly int extendsize;
         private readonly bool suitable;
 
-        public IndexTable(IBStream stream, int esize)
+        public PageFile(IBStream stream, int esize)
         {
             if (esize < 0)
             {
@@ -25,9 +25,9 @@ namespace lanlaNix.ByteCodes
             suitable = pStream != null;
         }
 
-        public bool Suitable(CacheAddress address)
+        public bool CTryRead(C72 address)
         {
-            return !suitable || pStream.Suitable(address.position, address.size);
+            return !suitable || pStream.Suitable(address.f209, address.f210);
         }
 
         public IBStream Stream
@@ -40,7 +40,7 @@ namespace lanlaNix.ByteCodes
 
         public void Dispose()
         {
-            stream = DisposeUtil.TryDispose(stream);
+            stream = C34.m128(stream);
         }
 
         void Extend(long position)
@@ -52,30 +52,30 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        internal void Save(Dictionary<CacheAddress, ICacheBlock> querys)
+        internal void Save(Dictionary<C72, C263> querys)
         {
             int count = querys.Count;
             if (count <= 0)
             {
                 return;
             }
-            List<KeyPair<CacheAddress, ICacheItem>> list = new List<KeyPair<CacheAddress, ICacheItem>>(count);
-            foreach (KeyValuePair<CacheAddress, ICacheBlock> q in querys)
+            List<C40<C72, I259>> list = new List<C40<C72, I259>>(count);
+            foreach (KeyValuePair<C72, C263> q in querys)
             {
-                list.Add(new KeyPair<CacheAddress, ICacheItem>(q.Key, q.Value.Copy(null)));
-                q.Value.UnsetChanged();
+                list.Add(new C40<C72, I259>(q.Key, q.Value.m474(null)));
+                q.Value.f645 = false;
             }
 
             list.Sort(this);
 
-            CacheAddress position = list[list.Count - 1].Key;
-            long newPos = position.position + position.size;
+            C72 position = list[list.Count - 1].f137;
+            long newPos = position.f209 + position.f210;
             Extend(newPos);
 
-            foreach (KeyPair<CacheAddress, ICacheItem> q in list)
+            foreach (C40<C72, I259> q in list)
             {
-                stream.BeginWrite(q.Key.position, q.Key.size);
-                q.Value.WriteTo(this);
+                stream.BeginWrite(q.f137.f209, q.f137.f210);
+                q.f138.m72(this);
                 stream.EndWrite();
             }
 
@@ -83,12 +83,12 @@ namespace lanlaNix.ByteCodes
             list = null;
         }
 
-        public int Compare(KeyPair<CacheAddress, ICacheItem> x, KeyPair<CacheAddress, ICacheItem> y)
+        public int Compare(C40<C72, I259> x, C40<C72, I259> y)
         {
-            return x.Key.position.CompareTo(y.Key.position);
+            return x.f137.f209.CompareTo(y.f137.f209);
         }
 
-        void ICacheWriter.Write(long address, byte[] buffer, int offset, int count)
+        void I253.m80(long address, byte[] buffer, int offset, int count)
         {
             stream.Write(address, buffer, offset, count);
         }

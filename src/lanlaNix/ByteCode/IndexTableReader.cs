@@ -4,11 +4,11 @@ using System;
 namespace lanlaNix.ByteCodes
 {
 
-    internal sealed class IndexTableReader : IDisposable, ICacheReader
+    internal sealed class ReadOnlyPageFile : IDisposable, I254
     {
         IBStream stream;
 
-        public IndexTableReader(IBStream stream)
+        public ReadOnlyPageFile(IBStream stream)
         {
             this.stream = stream;
         }
@@ -27,9 +27,14 @@ namespace lanlaNix.ByteCodes
             return count;
         }
 
+        int I254.m294(long position, byte[] buffer, int offset, int count)
+        {
+            return Read(position, buffer, offset, count);
+        }
+
         public void Dispose()
         {
-            stream = DisposeUtil.TryDispose(stream);
+            stream = C34.m128(stream);
         }
     }
 }

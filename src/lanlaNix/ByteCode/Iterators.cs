@@ -10,14 +10,14 @@ namespace lanlaNix.ByteCodes
         where T : class
     {
         protected C state;
-        protected ItemStack<S> stack;
+        protected LinkedList<S> stack;
         protected T current;
 
         public abstract bool MoveNext();
 
         public EnumeratorBase()
         {
-            stack = ItemStack<S>.Create();
+            stack = LinkedList<S>.Create();
         }
 
         public T Current
@@ -46,44 +46,44 @@ namespace lanlaNix.ByteCodes
         }
     }
 
-    internal class ItemStack
+    internal class LLS
     {
-        public static void PushItem<T1, T2, T3, T4>(ItemStack<KeyValues<T1, T2, T3, T4>> stack, T1 first, T2 second, T3 third, T4 fourth)
+        public static void Push<T1, T2, T3, T4>(LinkedList<SV<T1, T2, T3, T4>> stack, T1 first, T2 second, T3 third, T4 fourth)
             where T1 : class
             where T2 : class
             where T3 : class
             where T4 : class
         {
-            stack.Push(new KeyValues<T1, T2, T3, T4>(first, second, third, fourth));
+            stack.Push(new SV<T1, T2, T3, T4>(first, second, third, fourth));
         }
 
-        public static void PushItem<T1, T2>(ItemStack<KeyValue<T1, T2>> stack, T1 key, T2 value)
+        public static void Push<T1, T2>(LinkedList<SV<T1, T2>> stack, T1 key, T2 value)
             where T1 : class
             where T2 : class
         {
-            stack.Push(new KeyValue<T1, T2>(key, value));
+            stack.Push(new SV<T1, T2>(key, value));
         }
 
         public static readonly int DefaultCapacity = 32;
     }
 
-    internal sealed class ItemStack<T> : ItemStack where T : class
+    internal sealed class LinkedList<T> : LLS where T : class
     {
         private List<T> items;
         private int capacity;
 
-        public static ItemStack<T> Create()
+        public static LinkedList<T> Create()
         {
-            return new ItemStack<T>(DefaultCapacity);
+            return new LinkedList<T>(DefaultCapacity);
         }
 
-        private ItemStack(int capacity)
+        private LinkedList(int capacity)
         {
             this.capacity = capacity;
             items = new List<T>(capacity);
         }
 
-        public ItemStack()
+        public LinkedList()
         {
             items = new List<T>();
         }
@@ -115,11 +115,11 @@ namespace lanlaNix.ByteCodes
         }
     }
 
-    internal sealed class EnumeratorWrapper<T> : IEnumerable<T>, IEnumerable where T : class
+    internal sealed class C167<T> : IEnumerable<T>, IEnumerable where T : class
     {
         private IEnumerator<T> enumerator;
 
-        public EnumeratorWrapper(IEnumerator<T> enumerator)
+        public C167(IEnumerator<T> enumerator)
         {
             this.enumerator = enumerator;
         }
@@ -134,7 +134,7 @@ namespace lanlaNix.ByteCodes
             return GetEnumerator();
         }
 
-        public static readonly EnumeratorWrapper<T> Empty = new EnumeratorWrapper<T>(new EmptyEnumerator());
+        public static readonly C167<T> f411 = new C167<T>(new EmptyEnumerator());
 
         public class EmptyEnumerator : IEnumerator<T>, IDisposable, IEnumerator
         {

@@ -1,36 +1,36 @@
 namespace lanlaNix.ByteCodes
 {
-    internal sealed class KeyValue<T1, T2>
+    internal sealed class SV<T1, T2>
         where T1 : class
         where T2 : class
     {
-        public readonly T1 Key;
-        public readonly T2 Value;
+        public readonly T1 sV;
+        public readonly T2 V;
 
-        public KeyValue(T1 key, T2 value)
+        public SV(T1 key, T2 value)
         {
-            this.Key = key;
-            this.Value = value;
+            this.sV = key;
+            this.V = value;
         }
     }
 
-    internal sealed class KeyValues<T1, T2, T3, T4>
+    internal sealed class SV<T1, T2, T3, T4>
         where T1 : class
         where T2 : class
         where T3 : class
         where T4 : class
     {
-        public readonly T1 First;
-        public readonly T2 Second;
-        public readonly T3 Third;
-        public readonly T4 Fourth;
+        public readonly T1 sV;
+        public readonly T2 V;
+        public readonly T3 V2;
+        public readonly T4 V1;
 
-        public KeyValues(T1 first, T2 second, T3 third, T4 fourth)
+        public SV(T1 first, T2 second, T3 third, T4 fourth)
         {
-            this.First = first;
-            this.Second = second;
-            this.Third = third;
-            this.Fourth = fourth;
+            this.sV = first;
+            this.V = second;
+            this.V2 = third;
+            this.V1 = fourth;
         }
     }
 }

@@ -1,47 +1,47 @@
 namespace lanlaNix.ByteCodes
 {
-    internal abstract class LazyCache<T> : CacheProvider<BKBlock<T>, T> where T : class
+    internal abstract class C147<T> : C137<C144<T>, T> where T : class
     {
-        protected readonly BlockCache.Session itable;
-        protected readonly BTreeCache cacheprovider;
-        protected readonly ICacheFillZero fillProvider;
-        public LazyCache(BlockCache.Session p1, BTreeCache p2)
+        protected readonly C270.C272 itable;
+        protected readonly C98 cacheprovider;
+        protected readonly C148 fillProvider;
+        public C147(C270.C272 p1, C98 p2)
         {
             itable = p1;
             cacheprovider = p2;
-            fillProvider = new ICacheFillZero(p2);
+            fillProvider = new C148(p2);
         }
 
-        protected CacheAddress MakeAddress(long p1)
+        protected C72 MakeAddress(long p1)
         {
-            return CacheAddress.From(p1, BKBlock.BLOCK_SIZE(BTreeCacheInfo.BLOCK_BASESIZE(cacheprovider)));
+            return C72.m55(p1, C62.m172(C130.Length(cacheprovider)));
         }
 
-        public BKBlock<T> Read(long p1)
+        public C144<T> Read(long p1)
         {
-            CacheAddress addr = MakeAddress(p1);
-            return (BKBlock<T>)itable.Get(addr).Resolve(fillProvider);
+            C72 addr = MakeAddress(p1);
+            return (C144<T>)itable.m37(addr).m473(fillProvider);
         }
 
-        protected class ICacheFillZero : ICacheFill
+        protected class C148 : I260
         {
-            private readonly BTreeCache cacheProvider;
-            public ICacheFillZero(BTreeCache p1)
+            private readonly C98 cacheProvider;
+            public C148(C98 p1)
             {
                 cacheProvider = p1;
             }
-            public BKBlock<T> Create(CacheAddress addr)
+            public C144<T> Create(C72 addr)
             {
-                BKBlock<T> block = new BKBlock<T>(cacheProvider, addr);
+                C144<T> block = new C144<T>(cacheProvider, addr);
                 block.Init();
                 return block;
             }
 
-            public ICacheNode Load(ICacheBlock p1)
+            public I258 m168(C263 p1)
             {
-                NC buffer = p1.GetBuffer();
-                BKBlock<T> block = new BKBlock<T>(cacheProvider, p1.GetAddress());
-                block.Load(buffer);
+                C174 buffer = p1.m476();
+                C144<T> block = new C144<T>(cacheProvider, p1.m81());
+                block.LoadFromBinaryReader(buffer);
                 return block;
             }
         }

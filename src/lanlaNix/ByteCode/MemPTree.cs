@@ -4,35 +4,35 @@ using lanlaNix.LocalServer.IO;
 
 namespace lanlaNix.ByteCodes
 {
-    internal sealed class MemPTree<T> : LazyCache<T>
+    internal sealed class C150<T> : C147<T>
         where T : class
     {
-        private Dictionary<BlockKey, BKBlock<T>> Dict;
+        private Dictionary<long, C144<T>> Dict;
         long id = -1;
 
-        public MemPTree(BlockCache.Session p1, BTreeCache p2)
+        public C150(C270.C272 p1, C98 p2)
             : base(p1, p2)
         {
-            Dict = new Dictionary<BlockKey, BKBlock<T>>();
+            Dict = new Dictionary<long, C144<T>>();
         }
 
-        public override void Alloc(long p1)
+        public override void SetCacheWillUpdate(long p1)
         {
-            BKBlock<T> cb;
-            if (Dict.TryGetValue(BlockKey.From(p1), out cb))
+            C144<T> cb;
+            if (Dict.TryGetValue(p1, out cb))
             {
                 if (cb == null)
                 {
-                    Helper.Throw(null, null);
+                    C281.m514(null, null);
                 }
             }
-            Dict[BlockKey.From(p1)] = null;
+            Dict[p1] = null;
         }
 
-        public override BKBlock<T> Find(long p1)
+        public override C144<T> MoveFrom(long p1)
         {
-            BKBlock<T> block;
-            if (Dict.TryGetValue(BlockKey.From(p1), out block))
+            C144<T> block;
+            if (Dict.TryGetValue(p1, out block))
             {
                 return block;
             }
@@ -41,30 +41,30 @@ namespace lanlaNix.ByteCodes
             return block;
         }
 
-        public override BKBlock<T> New()
+        public override C144<T> m169()
         {
             long _id = (--id);
-            BKBlock<T> block = new BKBlock<T>(cacheprovider, CacheAddress.From(_id, 0));
+            C144<T> block = new C144<T>(cacheprovider, C72.m55(_id, 0));
             block.Init();
-            Dict.Add(BlockKey.From(_id), block);
+            Dict.Add(_id, block);
             return block;
 
         }
 
-        public override BKBlock<T> Clone(long p1)
+        public override C144<T> DuplicatePage(long p1)
         {
-            BKBlock<T> block;
-            if (Dict.TryGetValue(BlockKey.From(p1), out block))
+            C144<T> block;
+            if (Dict.TryGetValue(p1, out block))
             {
                 return block;
             }
             block = Read(p1);
-            BKBlock<T> nblock = block.MemClone(false);
-            Dict.Add(BlockKey.From(p1), nblock);
+            C144<T> nblock = block.CalcCopyOnWrite(false);
+            Dict.Add(p1, nblock);
             return nblock;
         }
 
-        internal void Clear()
+        internal void m278()
         {
             Dict.Clear();
         }

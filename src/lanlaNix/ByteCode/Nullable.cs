@@ -4,9 +4,9 @@ using lanlaNix.LocalServer;
 
 namespace lanlaNix.ByteCodes
 {
-    internal sealed class NDB
+    internal sealed class C169
     {
-        public static bool ValueOf(object value)
+        public static bool m299(object value)
         {
             if (value is bool)
             {
@@ -16,7 +16,7 @@ namespace lanlaNix.ByteCodes
         }
 
         //Object/ Nullable /converable 
-        public static object AsType(object value, System.Type asType)
+        public static object ConvertValue(object value, System.Type asType)
         {
             if (value == null || asType == null)
             {
@@ -54,9 +54,9 @@ namespace lanlaNix.ByteCodes
                 if (long.TryParse(value.ToString(), out keyL))
                 {
                     byte[] keyBuffer = new byte[16];
-                    NC idsw = new NC(keyBuffer);
-                    idsw.Write(0L);
-                    idsw.Write(keyL);
+                    C174 idsw = new C174(keyBuffer);
+                    idsw.m80(0L);
+                    idsw.m80(keyL);
                     return new Guid(keyBuffer);
                 }
             }
@@ -66,37 +66,37 @@ namespace lanlaNix.ByteCodes
     }
 
 
-    internal class NIB : BufferWriter
+    internal class C172 : C175
     {
-        public NIB(byte[] bs)
+        public C172(byte[] bs)
             : base(bs)
         {
         }
-        public NIB(int size)
+        public C172(int size)
             : base(size)
         {
         }
     }
 
-    internal class NB : NIB
+    internal class C173 : C172
     {
-        public NB(byte[] bs)
+        public C173(byte[] bs)
             : base(bs)
         {
         }
-        public NB(int size)
+        public C173(int size)
             : base(size)
         {
         }
     }
 
-    internal sealed class NC : NB
+    internal sealed class C174 : C173
     {
-        public NC(byte[] bs)
+        public C174(byte[] bs)
             : base(bs)
         {
         }
-        public NC(int size)
+        public C174(int size)
             : base(size)
         {
         }

@@ -3,39 +3,39 @@ using System.Threading;
 
 namespace lanlaNix.ByteCodes
 {
-    internal sealed class OrderedRunner : IDisposable
+    internal sealed class C158 : IDisposable
     {
         private int count;
-        private ActionHandler waitAction;
+        private D1 waitAction;
         private int turn = 1;
         private ManualResetEvent signal = new ManualResetEvent(true);
 
-        public OrderedRunner()
+        public C158()
         {
-            waitAction = new ActionHandler(XSystem.Initial);
+            waitAction = new D1(C170.Initial);
         }
 
-        public FuncHandler<CommitResult> Wrap(FuncHandler<CommitResult> func)
+        public D3<C19> m55(D3<C19> func)
         {
-            int ticket = XSystem.Add(ref count, 1);
+            int ticket = C170.m71(ref count, 1);
             return delegate
             {
-                while (ticket != XSystem.Add(ref turn, 0))
+                while (ticket != C170.m71(ref turn, 0))
                 {
                     waitAction();
                     signal.WaitOne();
                 }
                 signal.Reset();
-                CommitResult result = func();
+                C19 result = func();
                 signal.Set();
-                XSystem.Add(ref turn, 1);
+                C170.m71(ref turn, 1);
                 return result;
             };
         }
 
         public void Dispose()
         {
-            signal = DisposeUtil.TryDispose(signal);
+            signal = C34.m128(signal);
             waitAction = null;
         }
     }

@@ -3,53 +3,53 @@ using System.Collections.Generic;
 
 namespace lanlaNix.ByteCodes
 {
-    internal class PTree<T> where T : class
+    internal class C152<T> where T : class
     {
         private const byte MaxItems = 240;
-        private LazyCache<T> cache;
-        private CacheAddress root;
+        private C147<T> cache;
+        private C72 root;
 
-        public PTree(LazyCache<T> cache, CacheAddress root)
+        public C152(C147<T> cache, C72 root)
         {
             this.cache = cache;
             this.root = root;
         }
 
-        public LazyCache<T> GetCache()
+        public C147<T> GetCache()
         {
             return cache;
         }
 
-        public List<BKBlock<T>> GetBlocks()
+        public List<C144<T>> GetBlocks()
         {
-            List<BKBlock<T>> result = new List<BKBlock<T>>(1024);
-            List<BKBlock<T>> level = new List<BKBlock<T>>();
-            BKBlock<T> rootBlock = cache.Find(root.position);
+            List<C144<T>> result = new List<C144<T>>(1024);
+            List<C144<T>> level = new List<C144<T>>();
+            C144<T> rootBlock = cache.MoveFrom(root.f209);
             result.Add(rootBlock);
-            if (rootBlock.Items.Count == 0)
+            if (rootBlock.dataArray.Count == 0)
             {
                 return result;
             }
             level.Add(rootBlock);
             while (level.Count > 0)
             {
-                BKBlock<T>[] blocks = level.ToArray();
+                C144<T>[] blocks = level.ToArray();
                 level.Clear();
                 for (int i = 0; i < blocks.Length; i++)
                 {
-                    BKBlock<T> block = blocks[i];
-                    byte count = block.Items.Count;
+                    C144<T> block = blocks[i];
+                    byte count = block.dataArray.Count;
                     for (int j = 1; j <= count; j++)
                     {
-                        long child = block.Items.Child(j);
+                        long child = block.dataArray.ToSuffixLeft(j);
                         if (child != 0L)
                         {
-                            BKBlock<T> childBlock = cache.Find(child);
+                            C144<T> childBlock = cache.MoveFrom(child);
                             level.Add(childBlock);
                             result.Add(childBlock);
-                            if (childBlock.Items.Count == 0)
+                            if (childBlock.dataArray.Count == 0)
                             {
-                                Helper.Throw(null, null);
+                                C281.m514(null, null);
                             }
                         }
                     }
@@ -58,117 +58,117 @@ namespace lanlaNix.ByteCodes
             return result;
         }
 
-        public IEnumerable<T> Select(bool ascending)
+        public IEnumerable<T> iEnumerator(bool reverse)
         {
-            return Select(new Bound(), new Bound(), ascending);
+            return m281(new C154(), new C154(), !reverse);
         }
 
-        public IEnumerable<T> Select(Bound low, Bound high, bool ascending)
+        public IEnumerable<T> m281(C154 low, C154 high, bool ascending)
         {
-            BKBlock<T> rootBlock = cache.Find(root.position);
-            if (rootBlock.Items.Count == 0)
+            C144<T> rootBlock = cache.MoveFrom(root.f209);
+            if (rootBlock.dataArray.Count == 0)
             {
-                return EnumeratorWrapper<T>.Empty;
+                return C167<T>.f411;
             }
             if (low != null && low.Comparison != null && high != null && high.Comparison != null
                 && low.Comparison(low.Value, high.Value) > 0)
             {
-                return EnumeratorWrapper<T>.Empty;
+                return C167<T>.f411;
             }
-            Position stop;
+            C153 stop;
             if (ascending)
             {
-                stop = Position.Empty;
+                stop = C153.Empty;
                 if (high.Comparison != null)
                 {
                     stop = Locate(cache, rootBlock, high.Comparison, high.Value);
                 }
-                return Iterator.Create(cache, rootBlock, stop, low, ascending);
+                return C155.Create(cache, rootBlock, stop, low, ascending);
             }
-            Position first = Position.Empty;
+            C153 first = C153.Empty;
             if (low.Comparison != null)
             {
                 first = Locate(cache, rootBlock, low.Comparison, low.Value);
             }
-            return Iterator.Create(cache, rootBlock, first, high, ascending);
+            return C155.Create(cache, rootBlock, first, high, ascending);
         }
 
-        public Position Find(Comparison<T> comparison, T value)
+        public C153 search(Comparison<T> comparison, T value)
         {
-            BKBlock<T> rootBlock = cache.Find(root.position);
-            if (rootBlock.Items.Count == 0)
+            C144<T> rootBlock = cache.MoveFrom(root.f209);
+            if (rootBlock.dataArray.Count == 0)
             {
-                return Position.Empty;
+                return C153.Empty;
             }
             return Locate(cache, rootBlock, comparison, value);
         }
 
-        private static Position Locate(LazyCache<T> cache, BKBlock<T> block, Comparison<T> comparison, T value)
+        private static C153 Locate(C147<T> cache, C144<T> block, Comparison<T> comparison, T value)
         {
             bool hasParent = false;
-            Position parent = Position.Empty;
+            C153 parent = C153.Empty;
             int index;
             while (true)
             {
-                index = block.Items.Search(value, comparison);
+                index = block.dataArray.Search(value, comparison);
                 if (index >= 0)
                 {
                     break;
                 }
                 int next = ~index;
-                if (next > block.Items.Count)
+                if (next > block.dataArray.Count)
                 {
                     if (hasParent)
                     {
                         return parent;
                     }
-                    return Position.Create(block, index);
+                    return C153.Create(block, index);
                 }
-                long child = block.Items.Child(next);
+                long child = block.dataArray.ToSuffixLeft(next);
                 if (child == 0L)
                 {
-                    return Position.Create(block, index);
+                    return C153.Create(block, index);
                 }
-                parent = Position.Create(block, index);
+                parent = C153.Create(block, index);
                 hasParent = true;
-                block = cache.Find(child);
+                block = cache.MoveFrom(child);
             }
-            return Position.Create(block, index);
+            return C153.Create(block, index);
         }
 
-        public sealed class Position
+        public sealed class C153
         {
             public readonly int Index;
-            public readonly BKBlock<T> Block;
+            public readonly C144<T> Block;
 
-            public static Position Empty
+            public static C153 Empty
             {
                 get
                 {
-                    return Position.Create(null, 0);
+                    return C153.Create(null, 0);
                 }
             }
 
-            public static Position Create(BKBlock<T> block, int index)
+            public static C153 Create(C144<T> block, int index)
             {
-                return new Position(block, index);
+                return new C153(block, index);
             }
 
-            private Position(BKBlock<T> block, int index)
+            private C153(C144<T> block, int index)
             {
                 Block = block;
                 Index = index;
             }
 
-            public T Value
+            public T M
             {
                 get
                 {
-                    return Block.Items[Index];
+                    return Block.dataArray[Index];
                 }
             }
 
-            public bool Found
+            public bool HasM
             {
                 get
                 {
@@ -189,36 +189,36 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        public sealed class Bound
+        public sealed class C154
         {
             public readonly Comparison<T> Comparison;
             public readonly T Value;
 
-            public Bound(Comparison<T> comparison, T value)
+            public C154(Comparison<T> comparison, T value)
             {
                 Comparison = comparison;
                 Value = value;
             }
 
-            public Bound()
+            public C154()
             {
             }
         }
 
-        private sealed class Iterator : EnumeratorBase<Iterator.State, Iterator.Frame, T>
+        private sealed class C155 : EnumeratorBase<C155.C156, C155.C157, T>
         {
-            public static IEnumerable<T> Create(LazyCache<T> cache, BKBlock<T> rootBlock, Position stop, Bound bound, bool ascending)
+            public static IEnumerable<T> Create(C147<T> cache, C144<T> rootBlock, C153 stop, C154 bound, bool ascending)
             {
-                State st = new State() { Cache = cache, Ascending = ascending, Started = false, Bound = bound, Stop = stop };
-                Iterator iterator = new Iterator() { state = st };
-                Frame frame = new Frame() { Block = rootBlock, Start = 1, End = rootBlock.Items.Count, Visited = false };
+                C156 st = new C156() { Cache = cache, Ascending = ascending, Started = false, Bound = bound, Stop = stop };
+                C155 iterator = new C155() { state = st };
+                C157 frame = new C157() { Block = rootBlock, Start = 1, End = rootBlock.dataArray.Count, Visited = false };
                 iterator.Seek(frame);
                 if (frame.Start > frame.End)
                 {
-                    return EnumeratorWrapper<T>.Empty;
+                    return C167<T>.f411;
                 }
                 iterator.stack.Push(frame);
-                return new EnumeratorWrapper<T>(iterator);
+                return new C167<T>(iterator);
             }
 
             public override bool MoveNext()
@@ -234,16 +234,16 @@ namespace lanlaNix.ByteCodes
                 return MoveDescending();
             }
 
-            private void Seek(Frame frame)
+            private void Seek(C157 frame)
             {
                 if (!state.Started)
                 {
-                    BKBlock<T> block = frame.Block;
+                    C144<T> block = frame.Block;
                     if (state.Ascending)
                     {
                         if (state.Bound.Comparison != null)
                         {
-                            int index = block.Items.Search(state.Bound.Value, state.Bound.Comparison);
+                            int index = block.dataArray.Search(state.Bound.Value, state.Bound.Comparison);
                             if (index > 0)
                             {
                                 frame.Start = (byte)index;
@@ -257,7 +257,7 @@ namespace lanlaNix.ByteCodes
                     }
                     if (state.Bound.Comparison != null)
                     {
-                        int index = block.Items.Search(state.Bound.Value, state.Bound.Comparison);
+                        int index = block.dataArray.Search(state.Bound.Value, state.Bound.Comparison);
                         if (index > 0)
                         {
                             frame.End = (byte)index;
@@ -279,22 +279,22 @@ namespace lanlaNix.ByteCodes
 
             private bool MoveAscending()
             {
-                Frame frame = stack.Pop();
+                C157 frame = stack.Pop();
                 while (true)
                 {
                     if (frame.Visited)
                     {
                         break;
                     }
-                    long child = frame.Block.Items.Child(frame.Start);
+                    long child = frame.Block.dataArray.ToSuffixLeft(frame.Start);
                     if (child == 0L)
                     {
                         break;
                     }
                     frame.Visited = true;
                     stack.Push(frame);
-                    BKBlock<T> block = state.Cache.Find(child);
-                    frame = new Frame() { Block = block, Start = 1, End = block.Items.Count, Visited = false };
+                    C144<T> block = state.Cache.MoveFrom(child);
+                    frame = new C157() { Block = block, Start = 1, End = block.dataArray.Count, Visited = false };
                     Seek(frame);
                     if (frame.Start > frame.End)
                     {
@@ -317,7 +317,7 @@ namespace lanlaNix.ByteCodes
                     }
                 }
                 state.Started = true;
-                current = frame.Block.Items[frame.Start];
+                current = frame.Block.dataArray[frame.Start];
                 frame.Start++;
                 frame.Visited = false;
                 if (frame.Start <= frame.End)
@@ -329,7 +329,7 @@ namespace lanlaNix.ByteCodes
 
             private bool MoveDescending()
             {
-                Frame frame = stack.Pop();
+                C157 frame = stack.Pop();
                 while (true)
                 {
                     bool last = false;
@@ -363,7 +363,7 @@ namespace lanlaNix.ByteCodes
                     found = false;
                     if (state.Started)
                     {
-                        current = frame.Block.Items[frame.End];
+                        current = frame.Block.dataArray[frame.End];
                         found = true;
                     }
                     if (last)
@@ -372,7 +372,7 @@ namespace lanlaNix.ByteCodes
                     }
                     else
                     {
-                        long child = frame.Block.Items.Child(frame.End);
+                        long child = frame.Block.dataArray.ToSuffixLeft(frame.End);
                         frame.End--;
                         frame.Visited = true;
                         if (frame.End >= frame.Start)
@@ -381,8 +381,8 @@ namespace lanlaNix.ByteCodes
                         }
                         if (child != 0L)
                         {
-                            BKBlock<T> block = state.Cache.Find(child);
-                            frame = new Frame() { Block = block, Start = 1, End = block.Items.Count, Visited = false };
+                            C144<T> block = state.Cache.MoveFrom(child);
+                            frame = new C157() { Block = block, Start = 1, End = block.dataArray.Count, Visited = false };
                             Seek(frame);
                             if (frame.End >= frame.Start)
                             {
@@ -403,18 +403,18 @@ namespace lanlaNix.ByteCodes
                 return false;
             }
 
-            internal sealed class State
+            internal sealed class C156
             {
-                public LazyCache<T> Cache;
+                public C147<T> Cache;
                 public bool Ascending;
                 public bool Started;
-                public Position Stop;
-                public Bound Bound;
+                public C153 Stop;
+                public C154 Bound;
             }
 
-            internal sealed class Frame
+            internal sealed class C157
             {
-                public BKBlock<T> Block;
+                public C144<T> Block;
                 public byte Start;
                 public byte End;
                 public bool Visited;

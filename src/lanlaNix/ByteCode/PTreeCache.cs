@@ -3,46 +3,46 @@ using lanlaNix.LocalServer.IO;
 
 namespace lanlaNix.ByteCodes
 {
-    internal sealed class PTreeCache<T> : LazyCache<T>
+    internal sealed class C151<T> : C147<T>
        where T : class
  
     {
         private bool cloneOption;
 
-        public PTreeCache(BlockCache.Session p1, BTreeCache p2, bool p3)
+        public C151(C270.C272 p1, C98 p2, bool p3)
             : base(p1, p2)
         { 
             cloneOption = p3;
         }
 
-        public override void Alloc(long p1)
+        public override void SetCacheWillUpdate(long p1)
         {
-            CacheAddress addr = MakeAddress(p1);
-            itable.Alloc(addr);
+            C72 addr = MakeAddress(p1);
+            itable.m177(addr);
         }
 
-        public override BKBlock<T> Clone(long p1)
+        public override C144<T> DuplicatePage(long p1)
         {
-            BKBlock<T> result = Find(p1);
+            C144<T> result = MoveFrom(p1);
             if (result.IsPersisted)
             {
-                result = result.MemClone(cloneOption);
-                itable.Put(result.GetAddress(), result);
+                result = result.CalcCopyOnWrite(cloneOption);
+                itable.m108(result.m81(), result);
             }
             return result;
         }
 
-        public override BKBlock<T> Find(long p1)
+        public override C144<T> MoveFrom(long p1)
         {
             return Read(p1);
         }
 
-        public override BKBlock<T> New()
+        public override C144<T> m169()
         {
-            int size = MakeAddress(0L).size;
-            ICacheBlock allocated = itable.Allocate(size, null);
-            BKBlock<T> block = fillProvider.Create(allocated.GetAddress());
-            itable.Put(allocated.GetAddress(), block);
+            int size = MakeAddress(0L).f210;
+            C263 allocated = itable.m176(size, null);
+            C144<T> block = fillProvider.Create(allocated.m81());
+            itable.m108(allocated.m81(), block);
             return block;
         }
     }

@@ -2,10 +2,10 @@ using System;
 
 namespace lanlaNix.ByteCodes
 {
-    internal sealed class PTreeFactory<T> where T : class
+    internal sealed class C149<T> where T : class
     {
-        private BlockCache.Session table;
-        private BTreeCache cache;
+        private C270.C272 table;
+        private C98 cache;
         private string name;
 
         public string Name
@@ -16,7 +16,7 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        public BTreeCache Cache
+        public C98 Cache
         {
             get
             {
@@ -24,7 +24,7 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        public BlockCache.Session Table
+        public C270.C272 Table
         {
             get
             {
@@ -32,26 +32,26 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        public PTreeFactory(BTreeCache cache, BlockCache.Session table, string name)
+        public C149(C98 cache, C270.C272 table, string name)
         {
             this.name = name;
             this.table = table;
             this.cache = cache;
         }
 
-        public static BTree<T> CreateTree(TreeProvider<T> provider, CacheAddress root, Comparison<T> comparison)
+        public static C143<T> Create(C136<T> provider, C72 root, Comparison<T> comparison)
         {
-            return new BTree<T>(provider, root, comparison);
+            return new C143<T>(provider, root, comparison);
         }
 
-        public PTreeCache<T> CreateCache(bool cloneOption)
+        public C151<T> GetEnumerator(bool cloneOption)
         {
-            return new PTreeCache<T>(Table, Cache, cloneOption);
+            return new C151<T>(Table, Cache, cloneOption);
         }
 
-        public MemPTree<T> CreateMemCache()
+        public C150<T> GetMovePageRun()
         {
-            return new MemPTree<T>(Table, Cache);
+            return new C150<T>(Table, Cache);
         }
     }
 }

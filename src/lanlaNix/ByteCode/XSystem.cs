@@ -4,7 +4,7 @@ using System.Threading;
 
 namespace lanlaNix.ByteCodes
 {
-    internal sealed class XSystem
+    internal sealed class C170
     {
         private static readonly object _lock = new object();
         private static long g_LongAdd(ref long x, long y)
@@ -17,7 +17,7 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        public static long Add(ref long x, long y)
+        public static long m71(ref long x, long y)
         {
             try
             {
@@ -29,19 +29,19 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        public static int Add(ref int x, int y)
+        public static int m71(ref int x, int y)
         {
             return System.Threading.Interlocked.Add(ref x, y);
         }
 
-        public static string GetCurrent(string key)
+        public static string m7(string key)
         {
-            return LocalServer.BoxSystem.UE.GetCurrent(key);
+            return MTable.Intern(key);
         }
 
         public static void Initial()
         {
-            LocalServer.BoxSystem.UE.Initial();
+            MTable.Sleep(0);
         }
     }
 

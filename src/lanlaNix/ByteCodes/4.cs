@@ -4,7 +4,7 @@ using System.IO;
 
 namespace lanlaNix.ByteCodes
 {
-	sealed class MemoryStreamSerializer : B93
+	sealed class C116 : C93
 	{
 		public static Int32 SerialBytesCount(int? l)
 		{
@@ -18,33 +18,33 @@ namespace lanlaNix.ByteCodes
             }
 		}
 
-		public override void SerialBytes_(B173 s, object o)
+		public override void m161(C173 s, object o)
 		{
 			MemoryStream v = (MemoryStream)o;
 			if (v == null)
 			{
-				s.ToBytes(-1);
+				s.m80(-1);
 				return;
 			}
 			byte[] bs = v.ToArray();
 			var length = bs.Length;
-			s.ToBytes(length);
-			s.ToBytes(bs);
+			s.m80(length);
+			s.m80(bs);
 		}
 
-		public override object Deserialize(B172 s)
+		public override object m162(C172 s)
 		{
-			var length = s.ToInt32();
+			var length = s.m317();
 			object result;
 			if (length >= 0)
 			{
 				try
 				{
-					result = new MemoryStream(s.Data(), s.Offset, length, false); 
+					result = new MemoryStream(s.m28(), s.p19, length, false); 
 				}
 				finally
 				{
-					s.Offset += length;
+					s.p19 += length;
 				}
 				return result; 
 			}
@@ -52,107 +52,107 @@ namespace lanlaNix.ByteCodes
 		}
 	}
 
-	sealed class Int16Serializer : B93
+	sealed class C117 : C93
 	{
-		public override void SerialBytes_(B173 s, object o)
+		public override void m161(C173 s, object o)
 		{
-			s.ToBytes((Int16)o);
+			s.m80((Int16)o);
 		}
 
-		public override object Deserialize(B172 s)
+		public override object m162(C172 s)
 		{
-			return s.ToInt16();
+			return s.ReadInt16();
 		}
 	}
 
-	sealed class UInt32Serializer : B93
+	sealed class C118 : C93
 	{
-		public override void SerialBytes_(B173 s, object o)
+		public override void m161(C173 s, object o)
 		{
-			s.ToBytes((UInt32)o);
+			s.m80((UInt32)o);
 		}
 
-		public override object Deserialize(B172 s)
+		public override object m162(C172 s)
 		{
-			return s.ToUInt32();
+			return s.ReadUInt32();
 		}
 	}
 
-	sealed class UInt16Serializer : B93
+	sealed class C119 : C93
 	{
-		public override void SerialBytes_(B173 s, object o)
+		public override void m161(C173 s, object o)
 		{
-			s.ToBytes((UInt16)o);
+			s.m80((UInt16)o);
 		}
 
-		public override object Deserialize(B172 s)
+		public override object m162(C172 s)
 		{
-			return s.ToUInt16();
+			return s.ReadUInt16();
 		}
 	}
 
-	class SingleSerializer : B93
+	class C120 : C93
 	{
-		public override void SerialBytes_(B173 s, object o)
+		public override void m161(C173 s, object o)
 		{
-			s.ToBytes((Single)o);
+			s.m80((Single)o);
 		}
 
-		public override object Deserialize(B172 s)
+		public override object m162(C172 s)
 		{
-			return s.ToSingle();
+			return s.ReadSingle();
 		}
 	}
 
-	sealed class DoubleSerializer : B93
+	sealed class C121 : C93
 	{
-		public override void SerialBytes_(B173 s, object o)
+		public override void m161(C173 s, object o)
 		{
-			s.ToBytes((Double)o);
+			s.m80((Double)o);
 		}
 
-		public override object Deserialize(B172 s)
+		public override object m162(C172 s)
 		{
-			return s.ToDouble();
+			return s.ReadDouble();
 		}
 	}
 
-	sealed class BooleanSerializer : B93
+	sealed class C122 : C93
 	{
-		public override void SerialBytes_(B173 s, object o)
+		public override void m161(C173 s, object o)
 		{
-			s.ToBytes((Boolean)o);
+			s.m80((Boolean)o);
 		}
 
-		public override object Deserialize(B172 s)
+		public override object m162(C172 s)
 		{
-			return s.ToBoolean();
+			return s.m307();
 		}
 	}
 
-	sealed class DecimalSerializer : B93
+	sealed class C123 : C93
 	{
-		public override void SerialBytes_(B173 s, object o)
+		public override void m161(C173 s, object o)
 		{
-			s.ToDecimalBytes((Decimal)o);
+			s.WriteDecimal((Decimal)o);
 		}
 
-		public override object Deserialize(B172 s)
+		public override object m162(C172 s)
 		{
-			return s.ToDecimal();
+			return s.ReadDecimal();
 		}
 	}
 
-	sealed class CharSerializer : B93
+	sealed class C124 : C93
 	{
-		public override void SerialBytes_(B173 s, object o)
+		public override void m161(C173 s, object o)
 		{
-			s.ToBytes((Char)o);
+			s.m80((Char)o);
 		}
 
-		public override object Deserialize(B172 s)
+		public override object m162(C172 s)
 		{
-			return s.ToChar();
+			return s.ReadChar();
 		}
 
 		public Int32 SerialBytesCount()
@@ -161,87 +161,87 @@ namespace lanlaNix.ByteCodes
 		}
 	}
 
-	sealed class ByteSerializer : B93
+	sealed class C125 : C93
 	{
-		public override void SerialBytes_(B173 s, object o)
+		public override void m161(C173 s, object o)
 		{
-			s.ToBytes((Byte)o);
+			s.m80((Byte)o);
 		}
 
-		public override object Deserialize(B172 s)
+		public override object m162(C172 s)
 		{
-			return s.ToByte();
+			return s.ReadByte();
 		}
 	}
 
-	sealed class SByteSerializer : B93
+	sealed class C126 : C93
 	{
-		public override void SerialBytes_(B173 s, object o)
+		public override void m161(C173 s, object o)
 		{
-			s.ToBytes((SByte)o);
+			s.m80((SByte)o);
 		}
 
-		public override object Deserialize(B172 s)
+		public override object m162(C172 s)
 		{
-			return s.ToSByte();
+			return s.ReadSByte();
 		}
 	}
 
-	sealed class DateTimeSerializer : B93
+	sealed class C127 : C93
 	{
 		public const int TotalBytes = sizeof(Int64) + sizeof(int);
-		public override void SerialBytes_(B173 s, object o)
+		public override void m161(C173 s, object o)
 		{
 			DateTime dt = (DateTime)o;
-			s.ToDateTimeBytes(dt);
+			s.WriteDateTime(dt);
 		}
 
-		public override object Deserialize(B172 s)
+		public override object m162(C172 s)
 		{
-			return s.ToDateTime();
+			return s.ReadDateTime();
 		}
 	}
 
-	sealed class NoneSerializer : B93 
+	sealed class C128 : C93 
 	{
-		public override void SerialBytes_(B173 s, object o)
+		public override void m161(C173 s, object o)
 		{
-			s.ToBytes(0);
+			s.m80(0);
 		}
 
-		public override object Deserialize(B172 s)
+		public override object m162(C172 s)
 		{
-			s.ToInt32();
+			s.m317();
 			return LocalServer.FNone.Value;
 		}
 	}
 
-	sealed class NullFlagSerializer : B93 
+	sealed class C129 : C93 
 	{
 		public const int TotalBytes = 2;
-		public override void SerialBytes_(B173 s, object o)
+		public override void m161(C173 s, object o)
 		{
-			s.ToNullFlagBytes(o == null); 
+			s.WriteBit(o == null); 
 		}
 
-		public override object Deserialize(B172 s)
+		public override object m162(C172 s)
 		{
-			return s.ToNullFlag() ? (object)null : B6.AllType;
+			return s.ReadBit() ? (object)null : C6.f3;
 		}
 	}
 
-	abstract class PageBase : IDB
+	abstract class C130 : I258
 	{
 		public const byte EMap = 240;
 
-		public abstract I259 SerializeOrder(C263 ic, LanlaNixContext context);
+		public abstract I259 m174(C263 ic, C174 context);
 
-		public static Int32 Length(B98 si)
+		public static Int32 Length(C98 si)
 		{
-			int colsLen = si.Length();
+			int colsLen = si.m175();
 			if (colsLen <= 0)
 			{
-				ExceptionServer.Throw();
+				C281.m514();
 			}
 			return 1 + EMap
 				+ colsLen * EMap + 8 * EMap
@@ -249,107 +249,107 @@ namespace lanlaNix.ByteCodes
 		}
 	}
 
-	abstract class Page<T> : PageBase
+	abstract class C131<T> : C130
 		where T : class
 	{ }
 
-	class ResultConverter
+	class C132
 	{
 		public static E131 Convert(bool b)
 		{
 			if (b)
 			{
-				return E131.Yes;
+				return E131.f329;
 			}
-			return E131.Fail;
+			return E131.f328;
 		}
 	}
 
-	abstract class PageRuns 
+	abstract class C133 
 	{
-		public static PageRun<Row> CreateUpdatePageRun(B99 si, B270.B272 dbIdx, string tableName)
+		public static C134<C138> m219(C99 si, C270.C272 dbIdx, string tableName)
 		{
-			return new PageRun<Row>(si, dbIdx, tableName);
+			return new C134<C138>(si, dbIdx, tableName);
 		}
 
-		public static PageRun<B72> CreatePosPageRun(B270.B272 dbIdx)
+		public static C134<C72> m220(C270.C272 dbIdx)
 		{
 			string tableName = null;
-			return new PageRun<B72>(B107.PosInstance, dbIdx, tableName);
+			return new C134<C72>(C107.f320, dbIdx, tableName);
 		}
 
-		public static PageRun<B67> createLockPageRun(B270.B272 dbIdx)
+		public static C134<C67> m221(C270.C272 dbIdx)
 		{
 			string tableName = null;
-			return new PageRun<B67>(B107.LockInstance, dbIdx, tableName);
+			return new C134<C67>(C107.f319, dbIdx, tableName);
 		}
 
-		public static KeyManager<T> CreateKeyManager<T>(PageManager<T> page, B72 dbIndex, System.Comparison<T> comparer) where T : class
+		public static C143<T> m222<T>(C136<T> page, C72 dbIndex, System.Comparison<T> comparer) where T : class
 		{
-			return B149<T>.Create(page, dbIndex, comparer);
+			return C149<T>.Create(page, dbIndex, comparer);
 		}
 		
 	}
 
-	sealed class PageRun<T>
+	sealed class C134<T>
 		where T : class
 	{
-		B149<T> mgr;
-		public PageRun(B98 si, B270.B272 dbIdx, string tableName)
+		C149<T> mgr;
+		public C134(C98 si, C270.C272 dbIdx, string tableName)
 		{
-			mgr = new B149<T>(si, dbIdx, tableName);
+			mgr = new C149<T>(si, dbIdx, tableName);
 		}
 
-		public B151<T> GetEnumerator()
+		public C151<T> m223()
 		{
 			return mgr.GetEnumerator(false);
 		}
 
-		public B151<T> GetReverseEnumerator()
+		public C151<T> m224()
 		{
             return mgr.GetEnumerator(true);
 		}
 
-		public B150<T> GetMovePageRun()
+		public C150<T> m225()
 		{
 			return mgr.GetMovePageRun();
 		}
 	}
 
-	abstract class PageManagerBase { }
+	abstract class C135 { }
 
-	abstract class PageManager<T> : PageManagerBase
+	abstract class C136<T> : C135
 		where T : class
 	{ }
 
-	abstract class PageStore<BT, T> : PageManager<T>
-		where BT : Page<T>
+	abstract class C137<BT, T> : C136<T>
+		where BT : C131<T>
 		where T : class
 	{
 		public abstract void SetCacheWillUpdate(Int64 pos); 
 
 		public abstract BT MoveFrom(Int64 pos);
 
-		public abstract BT NewPage();
+		public abstract BT m169();
 
         public abstract BT DuplicatePage(Int64 pos);
 	}
 
-	sealed class Row
+	sealed class C138
 	{
-		readonly B72 pos;
+		readonly C72 pos;
 		readonly object key;
-        public static Row CreateADBEntity(B72 pos, object key)
+        public static C138 m55(C72 pos, object key)
 		{
-			return new Row(pos, key);
+			return new C138(pos, key);
 		}
 
-		public Row()
+		public C138()
 		{
-			ExceptionServer.Throw();
+			C281.m514();
 		}
 
-		public Row(B72 pos, object key)
+		public C138(C72 pos, object key)
 		{
 			this.pos = pos;
 			this.key = key;
@@ -358,45 +358,45 @@ namespace lanlaNix.ByteCodes
 
 		readonly object[] isObjs;
 
-		public object[] GetKeyIfObjects()
+		public object[] m227()
 		{
 			return isObjs;
 		}
 
-		public B72 GetPos()
+		public C72 m81()
 		{
 			return pos;
 		}
 
-		public Int64 GetAppID()
+		public Int64 m228()
 		{
-			return pos.AppID;
+			return pos.f209;
 		}
 
-		public object GetKey()
+		public object m229()
 		{
 			return key;
 		}
 
-		internal LocalServer.Local GetArray(B198 c)
+		internal LocalServer.Local m230(C198 c)
 		{
 			LocalServer.Local table;
-			if (c.ReadOnly)
+			if (c.f499)
 			{
-                return c.Database.CachedRow<LocalServer.Local>(this.key);
+                return c.f498.m147<LocalServer.Local>(this.key);
 			}
 			else
 			{
-				B276.B277 cache = c.Store.CacheStore.getCache(pos);
-				cache.UsageFree = true;
-				table = cache.table;
+				C276.C277 cache = c.f506.f682.m503(pos);
+				cache.f699 = true;
+				table = cache.f700;
 				if (table == null)
 				{
-                    table = LocalServer.Helper.ByteTool.Convert<LocalServer.Local>(cache.Data(), 0);
+                    table = LocalServer.Helper.ByteTool.Convert<LocalServer.Local>(cache.m28(), 0);
 					table.Entity = GetADBEntity(c);
 					table.Entity.Key = LocalServer.FNone.Value;
-					table.Prepare();
-					cache.table = table;
+					table.SetReadOnly();
+					cache.f700 = table;
 				}
 				else
 				{
@@ -406,57 +406,57 @@ namespace lanlaNix.ByteCodes
 			return table;
 		}
 
-		LocalServer.BEntity GetADBEntity(B198 c)
+		LocalServer.BEntity GetADBEntity(C198 c)
 		{
 			LocalServer.BEntity BEntity = new LocalServer.BEntity();
-			BEntity.AppID = pos.AppID;
-			BEntity.Length = pos.Length;
+			BEntity.AppID = pos.f209;
+			BEntity.Length = pos.f210;
 			BEntity.ActionType = LocalServer.ActionType.SelectByKey;
 			BEntity.Key = key;
-			if (c.ReadOnly)
+			if (c.f499)
 			{
 				BEntity.Value = null;
-				BEntity.Database = c.Database;
+				BEntity.Selector = c.f498;
 			}
 			else
 			{
-				BEntity.Value = Data(c);
+				BEntity.Value = m28(c);
 			}
 			return BEntity;
 		}
 
-		T ToM<T>(B198 c)
+		T ToM<T>(C198 c)
 			where T : class, new()
 		{
-			if (c.ReadOnly)
+			if (c.f499)
 			{
-				return c.Database.CachedRow<T>(this.key);
+				return c.f498.m147<T>(this.key);
 			}
 			else
 			{
-				var cache = c.Store.CacheStore.getCache(pos);
-				cache.UsageFree = true;
-				B183 s = B185<T>.s;
-				if (s.HasColunms())
+				var cache = c.f506.f682.m503(pos);
+				cache.f699 = true;
+				C183 s = C185<T>.f438;
+				if (s.IsSimple())
 				{
-					object[] fields = cache.tableClass;
+					object[] fields = cache.f701;
 					if (fields == null)
 					{
-						cache.tableClass = FIELDS_TABLE_NULL_KEY;
-                        return LocalServer.Helper.ByteTool.Convert<T>(cache.Data(), 0);
+						cache.f701 = FIELDS_TABLE_NULL_KEY;
+                        return LocalServer.Helper.ByteTool.Convert<T>(cache.m28(), 0);
 					}
 
-					string[] names = (String[])s.GetColunms(null);
+					string[] names = (String[])s.GetNames(null);
 					if (fields == FIELDS_TABLE_NULL_KEY)
 					{
 						fields = new object[names.Length + 1];
 						fields[fields.Length - 1] = typeof(T);
-						var value = LocalServer.Helper.ByteTool.Convert<T>(cache.Data(), 0);
+						var value = LocalServer.Helper.ByteTool.Convert<T>(cache.m28(), 0);
 						for (int i = 0; i < names.Length; i++)
 						{
-							fields[i] = s.GetColunm(value, names[i]);
+							fields[i] = s.GetValue(value, names[i]);
 						}
-						cache.tableClass = fields;
+						cache.f701 = fields;
 						return value;
 					}
 					else if (fields[fields.Length - 1] == (object)typeof(T))
@@ -464,31 +464,31 @@ namespace lanlaNix.ByteCodes
 						T table = new T();
 						for (int i = 0; i < names.Length; i++)
 						{
-							s.SetColunm(table, i, fields[i]);
+							s.SetValue(table, i, fields[i]);
 						}
 						return table;
 					}
 				}
-                return LocalServer.Helper.ByteTool.Convert<T>(cache.Data(), 0);
+                return LocalServer.Helper.ByteTool.Convert<T>(cache.m28(), 0);
 			}
 		}
 
-        public Byte[] Data(B198 c)
+        public Byte[] m28(C198 c)
         {
-            return c.Store.CacheStore.getCache(pos).Data();
+            return c.f506.f682.m503(pos).m28();
         }
 
-        public bool HasCache(B198 c)
+        public bool m232(C198 c)
         {
-            return c.Store.CacheStore.getCache(pos).UsageFree;
+            return c.f506.f682.m503(pos).f699;
         }
  
-		public T GetValue<T>(B198 c, bool syncPos)
+		public T m233<T>(C198 c, bool syncPos)
 			where T : class, new()
 		{
             if (syncPos)
             {
-                c.Store.syncPos(pos);
+                c.f506.m487(pos);
             }
 			Type t = typeof(T);
 			if (t == typeof(Object))
@@ -497,7 +497,7 @@ namespace lanlaNix.ByteCodes
 			}
 			if (t == typeof(LocalServer.Local))
 			{
-				return (T)(Object)GetArray(c);
+				return (T)(Object)m230(c);
 			}
 			if (t == typeof(LocalServer.BEntity))
 			{
@@ -510,76 +510,76 @@ namespace lanlaNix.ByteCodes
 
     }
 
-	class CompressStrategies
+	class C139
 	{
-		public static B102<T> GetCompressStrategy<T>() where T : class
+		public static C102<T> m202<T>() where T : class
 		{
 			if (typeof(T) == typeof(byte[]))
 			{
-				return (B102<T>)(object)GetBinaryStrategy();
+				return (C102<T>)(object)GetBinaryStrategy();
 			}
 			return GetMStrategy<T>();
 		}
-		private static B91<T> GetMStrategy<T>()
+		private static C91<T> GetMStrategy<T>()
 	  		where T : class
 		{  
-			return Container<T>.mStrategy;
+			return C140<T>.mStrategy;
 		}
 
-		private static B102<Byte[]> GetBinaryStrategy()
+		private static C102<Byte[]> GetBinaryStrategy()
 		{
-			return BinaryStrategy.BStrategy;
+			return C141.BStrategy;
 		}
 
-		private sealed class Container<T>
+		private sealed class C140<T>
 			where T : class
 		{
-			static B91<T> MGetStrategy()
+			static C91<T> MGetStrategy()
 			{
-				return new B91<T>(new B76<T>());
+				return new C91<T>(new C76<T>());
 			}
 
-			public static readonly B91<T> mStrategy = MGetStrategy();
+			public static readonly C91<T> mStrategy = MGetStrategy();
 		}
 
-		private sealed class BinaryStrategy : B102<byte[]>
+		private sealed class C141 : C102<byte[]>
 		{
-			public override void SerialBytes(B173 s, object v, B94 keyInfo)
+			public override void m161(C173 s, object v, C94 keyInfo)
 			{
-                s.ToBytes((Byte[])v);
+                s.m80((Byte[])v);
 			}
 
-			public override void SerialBytes(B173 s, object v)
+			public override void m161(C173 s, object v)
 			{
-				SerialBytes(s, v, keyInfo: null);
+				m161(s, v, keyInfo: null);
 			}
 
-			public override object Deserialize(B172 s)
+			public override object m162(C172 s)
 			{
-                return ExceptionServer.Throw<object>();
+                return C281.m514<object>();
 			}
 
-			private BinaryStrategy() { }
+			private C141() { }
 
-			public static readonly BinaryStrategy BStrategy = new BinaryStrategy();
+			public static readonly C141 BStrategy = new C141();
 
 		}
 	}
 
-	sealed class BTree<T>
+	sealed class C142<T>
 	  where T : class
     {
-        const Byte ORDER_MAX = PageBase.EMap;
+        const Byte ORDER_MAX = C130.EMap;
         System.Comparison<T> comparer;
-        readonly B147<T> mgr;
-        readonly B72 rootbucket;
+        readonly C147<T> mgr;
+        readonly C72 rootbucket;
         readonly Int64 rootpos;
         bool deleteAllNode;
 
-        internal BTree(B147<T> mgr, B72 rootbucket, System.Comparison<T> comparer)
+        internal C142(C147<T> mgr, C72 rootbucket, System.Comparison<T> comparer)
         {
             this.rootbucket = rootbucket;
-            this.rootpos = rootbucket.AppID;
+            this.rootpos = rootbucket.f209;
             this.mgr = mgr;
             this.comparer = comparer;
             deleteAllNode = false;
@@ -597,20 +597,20 @@ namespace lanlaNix.ByteCodes
 
         bool delete(Int64 pos, T key, out T result)
         {
-            LinkedList<SV<BTreePage<T>, B36>> stack = LinkedList<SV<BTreePage<T>, B36>>.Create();
+            LinkedList<SV<C144<T>, C36>> stack = LinkedList<SV<C144<T>, C36>>.Create();
             while (true)
             {
-                BTreePage<T> node = mgr.MoveFrom(pos);
+                C144<T> node = mgr.MoveFrom(pos);
                 if (node.dataArray.Count == 0)
                 {
-                    ExceptionServer.Throw();
+                    C281.m514();
                 }
                 var check = node.dataArray.Search(key, comparer);
                 if (check > 0)
                 {
                     splitleft(ref node);
                 }
-                LLS.Push<BTreePage<T>, B36>(stack, node, B36.From(check));
+                LLS.Push<C144<T>, C36>(stack, node, C36.m129(check));
                 if (check > 0)
                 {
                     Int64 p = node.dataArray.ToSuffixLeft(check);
@@ -621,7 +621,7 @@ namespace lanlaNix.ByteCodes
                         break;
                     }
                     Byte count = node.dataArray.Count;
-                    BTreePage<T> bNext = mgr.MoveFrom(p);
+                    C144<T> bNext = mgr.MoveFrom(p);
                     if ((count + bNext.dataArray.Count) < ORDER_MAX)
                     {
                         Copy(ref bNext, 1, bNext.dataArray.Count, ref node, (Byte)(check - 1), false);
@@ -654,15 +654,15 @@ namespace lanlaNix.ByteCodes
                     }
                     continue;
                 }
-                ExceptionServer.Throw();
+                C281.m514();
             }
 
             bool rootpageDeleted = false;
             do
             {
-                SV<BTreePage<T>, B36> sv = stack.Pop();
-                BTreePage<T> node = sv.sV;
-                int check = sv.V.V;
+                SV<C144<T>, C36> sv = stack.Pop();
+                C144<T> node = sv.sV;
+                int check = sv.V.f133;
                 if (check > 0)
                 {
                     if (node.PagePos == rootpos)
@@ -690,7 +690,7 @@ namespace lanlaNix.ByteCodes
             return true;
         }
 
-        void balanceKeys(ref BTreePage<T> nodeA, Byte index)
+        void balanceKeys(ref C144<T> nodeA, Byte index)
         {
             if (index < nodeA.dataArray.Count)
             {
@@ -698,8 +698,8 @@ namespace lanlaNix.ByteCodes
                 Int64 rightPos = nodeA.dataArray.ToSuffixLeft((Byte)(index + 1));
                 if (leftPos != 0 && rightPos != 0)
                 {
-                    BTreePage<T> nodeL = mgr.MoveFrom(leftPos);
-                    BTreePage<T> nodeR = mgr.MoveFrom(rightPos);
+                    C144<T> nodeL = mgr.MoveFrom(leftPos);
+                    C144<T> nodeR = mgr.MoveFrom(rightPos);
                     if ((nodeL.dataArray.Count + nodeR.dataArray.Count + 1) < ORDER_MAX)
                     {
                         splitleft(ref nodeA);
@@ -722,10 +722,10 @@ namespace lanlaNix.ByteCodes
         E131 insertOrUpate(Int64 pos, T value, Int64 valuepos)
         {
             Int64 setPosAfterInsert = pos;
-            var stack = LinkedList<SV<BTreePage<T>, B36>>.Create();
+            var stack = LinkedList<SV<C144<T>, C36>>.Create();
             while (true)
             {
-                BTreePage<T> node = mgr.MoveFrom(pos);
+                C144<T> node = mgr.MoveFrom(pos);
                 Byte count = node.dataArray.Count;
                 if (count == 0)
                 {
@@ -734,10 +734,10 @@ namespace lanlaNix.ByteCodes
                 var check = node.dataArray.Search(value, comparer);
                 if (check >= 0)
                 {
-                    return E131.No;
+                    return E131.f330;
                 }
                 check = ~check;
-                LLS.Push<BTreePage<T>, B36>(stack, node, B36.From(check));
+                LLS.Push<C144<T>, C36>(stack, node, C36.m129(check));
                 if (check > count)
                 {
                     break;
@@ -753,9 +753,9 @@ namespace lanlaNix.ByteCodes
             do
             {
                 loopCount++;
-                SV<BTreePage<T>, B36> tpl = stack.Pop();
-                BTreePage<T> node = tpl.sV;
-                int check = tpl.V.V;
+                SV<C144<T>, C36> tpl = stack.Pop();
+                C144<T> node = tpl.sV;
+                int check = tpl.V.f133;
                 Byte count = node.dataArray.Count;
                 if (count < ORDER_MAX && check <= ORDER_MAX)
                 {
@@ -766,7 +766,7 @@ namespace lanlaNix.ByteCodes
                     splitleft(ref node);
                     node.dataArray.Insert(check, value, valuepos);
 
-                    return E131.Yes;
+                    return E131.f329;
                 }
 
                 if (check <= ORDER_MAX)
@@ -795,10 +795,10 @@ namespace lanlaNix.ByteCodes
             {
                 insertAndBalanceBucket(mroot, value, valuepos);
             }
-            return E131.Yes;
+            return E131.f329;
         }
 
-        void splitright(ref BTreePage<T> node, T value, Int64 valuepos, out T retValue, out Int64 retValuepos)
+        void splitright(ref C144<T> node, T value, Int64 valuepos, out T retValue, out Int64 retValuepos)
         {
             Byte middle = getMOverHalfOrder();
 
@@ -821,7 +821,7 @@ namespace lanlaNix.ByteCodes
                 }
             }
 
-            BTreePage<T> newnode = mgr.NewPage();
+            C144<T> newnode = mgr.m169();
             rightPos = newnode.PagePos;
             Copy(ref node, 1, (Byte)(middle - 1), ref newnode, 0, true);
 
@@ -831,13 +831,13 @@ namespace lanlaNix.ByteCodes
             retValuepos = rightPos;
         }
 
-        void insertAndBalanceBucket(BTreePage<T> node, T value, Int64 valuepos)
+        void insertAndBalanceBucket(C144<T> node, T value, Int64 valuepos)
         {
             splitleft(ref node);
 
             while (true)
             {
-                BTreePage<T> valueNode = mgr.MoveFrom(valuepos);
+                C144<T> valueNode = mgr.MoveFrom(valuepos);
                 var leftPos = valueNode.dataArray.ToSuffixLeft(1);
                 if (leftPos == 0)
                 {
@@ -864,7 +864,7 @@ namespace lanlaNix.ByteCodes
                     node.dataArray.Value(1, leftPos);
                 }
 
-                BTreePage<T> next = mgr.MoveFrom(leftPos);
+                C144<T> next = mgr.MoveFrom(leftPos);
                 splitleft(ref next);
                 if (next.dataArray.Count < ORDER_MAX)
                 {
@@ -877,30 +877,30 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        E131 createNewNode(ref BTreePage<T> node, T value, Int64 valuepos)
+        E131 createNewNode(ref C144<T> node, T value, Int64 valuepos)
         {
             splitleft(ref node);
-            return ResultConverter.Convert(node.dataArray.Insert(node.dataArray.Count + 1, value, valuepos));
+            return C132.Convert(node.dataArray.Insert(node.dataArray.Count + 1, value, valuepos));
         }
 
         T removeSubMax(Int64 pos, out bool gotRemoveMax)
         {
             if (pos == 0)
             {
-                ExceptionServer.Throw();
+                C281.m514();
             }
-            var stack = LinkedList<SV<BTreePage<T>, B35, T, B37>>.Create();
+            var stack = LinkedList<SV<C144<T>, C35, T, C37>>.Create();
             gotRemoveMax = false;
             T lastValue;
             while (true)
             {
-                BTreePage<T> node = mgr.MoveFrom(pos);
+                C144<T> node = mgr.MoveFrom(pos);
                 Byte count = node.dataArray.Count;
                 lastValue = node.dataArray[count];
                 pos = node.dataArray.ToSuffixLeft(count);
                 splitleft(ref node);
                 node.dataArray.Remove(count);
-                LLS.Push<BTreePage<T>, B35, T, B37>(stack, node, B35.From(count), lastValue, B37.From(pos));
+                LLS.Push<C144<T>, C35, T, C37>(stack, node, C35.m129(count), lastValue, C37.m129(pos));
                 if (pos == 0)
                 {
                     break;
@@ -910,10 +910,10 @@ namespace lanlaNix.ByteCodes
             lastValue = default(T);
             do
             {
-                SV<BTreePage<T>, B35, T, B37> tpl = stack.Pop();
-                BTreePage<T> node = tpl.sV;
-                Byte order = tpl.V.V;
-                pos = tpl.V1.V;
+                SV<C144<T>, C35, T, C37> tpl = stack.Pop();
+                C144<T> node = tpl.sV;
+                Byte order = tpl.V.f133;
+                pos = tpl.V1.f133;
 
                 if (pos == 0)
                 {
@@ -941,15 +941,15 @@ namespace lanlaNix.ByteCodes
         {
             if (pos == 0)
             {
-                ExceptionServer.Throw();
+                C281.m514();
             }
-            var stack = LinkedList<SV<BTreePage<T>, B37>>.Create();
+            var stack = LinkedList<SV<C144<T>, C37>>.Create();
             T fValue = default(T);
             removed = false;
             const Byte order = 1;
             do
             {
-                BTreePage<T> node = mgr.MoveFrom(pos);
+                C144<T> node = mgr.MoveFrom(pos);
                 pos = node.dataArray.ToSuffixLeft(order);
                 if (pos == 0)
                 {
@@ -957,13 +957,13 @@ namespace lanlaNix.ByteCodes
                     splitleft(ref node);
                     node.dataArray.Remove(order);
                 }
-                LLS.Push<BTreePage<T>, B37>(stack, node, B37.From(pos));
+                LLS.Push<C144<T>, C37>(stack, node, C37.m129(pos));
             } while (pos != 0);
             do
             {
-                SV<BTreePage<T>, B37> tpl = stack.Pop();
-                BTreePage<T> node = tpl.sV;
-                pos = tpl.V.V;
+                SV<C144<T>, C37> tpl = stack.Pop();
+                C144<T> node = tpl.sV;
+                pos = tpl.V.f133;
                 if (pos == 0)
                 {
                     if (node.dataArray.Count == 0)
@@ -986,7 +986,7 @@ namespace lanlaNix.ByteCodes
             return fValue;
         }
 
-        void Copy(ref BTreePage<T> left, Byte lstart, Byte lend, ref BTreePage<T> right, Byte rstart, bool deleteLeftM)
+        void Copy(ref C144<T> left, Byte lstart, Byte lend, ref C144<T> right, Byte rstart, bool deleteLeftM)
         {
             splitleft(ref right);
             Byte b = rstart;
@@ -1007,7 +1007,7 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        bool splitleft(ref BTreePage<T> node)
+        bool splitleft(ref C144<T> node)
         {
             if (node.splitLeft)
             {
@@ -1018,35 +1018,35 @@ namespace lanlaNix.ByteCodes
         }
     }
 
-    sealed class KeyManager<T> 
+    sealed class C143<T> 
         where T : class
     {
-        readonly BTree<T> treeMgr;
-        readonly B152<T> listPager;
+        readonly C142<T> treeMgr;
+        readonly C152<T> listPager;
 
-        public KeyManager(PageManager<T> page, B72 pos, System.Comparison<T> comparer)
+        public C143(C136<T> page, C72 pos, System.Comparison<T> comparer)
         {
-            var mgr = (B147<T>)(object)page;
-            treeMgr = new BTree<T>(mgr, pos, comparer);
-            listPager = new B152<T>(mgr, pos);
+            var mgr = (C147<T>)(object)page;
+            treeMgr = new C142<T>(mgr, pos, comparer);
+            listPager = new C152<T>(mgr, pos);
         }
 
-        internal E131 Insert(T value)
+        internal E131 m237(T value)
         {
             return treeMgr.Insert(value);
         }
 
-        internal bool Delete(T key, out T result)
+        internal bool m238(T key, out T result)
         {
             return treeMgr.Delete(key, out result);
         }
 
-        public IEnumerable<T> GetEnumerator(bool reverseEnumerator)
+        public IEnumerable<T> m250(bool reverseEnumerator)
         {
             return listPager.iEnumerator(reverseEnumerator);
         }
 
-        public bool Search(System.Comparison<T> comparer, T srcValue, out T dstValue)
+        public bool m251(System.Comparison<T> comparer, T srcValue, out T dstValue)
         {
             var result = listPager.search(comparer, srcValue);
             if (result.HasM)
@@ -1061,31 +1061,31 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        public B152<T> GetListPager()
+        public C152<T> m252()
         {
             return listPager;
         }
     }
 
-	sealed class BTreePage<T> : Page<T>
+	sealed class C144<T> : C131<T>
 		where T : class
 	{
-		B98 si;
+		C98 si;
 
-		public BTreePage<T>.Orders dataArray;
+		public C144<T>.C146 dataArray;
 
 		byte[] cache;
 
-		List<B35> mnumbers;
+		List<C35> mnumbers;
 
         T[] mvalues;
         Int64[] valuePoints;
-        B72 pos;
+        C72 pos;
 		bool readComplete, writeComlete;
 
-        Dictionary<B35, BTreePage<T>.OrderState> visitedMnumber;
+        Dictionary<C35, C144<T>.C145> visitedMnumber;
 
-		public static bool operator ==(BTreePage<T> c, BTreePage<T> c2)
+		public static bool operator ==(C144<T> c, C144<T> c2)
 		{
 			if (Object.ReferenceEquals(c, c2))
 			{
@@ -1099,7 +1099,7 @@ namespace lanlaNix.ByteCodes
 			return c.pos.Equals(c2.pos);
 		}
 
-		public static bool operator !=(BTreePage<T> c, BTreePage<T> c2)
+		public static bool operator !=(C144<T> c, C144<T> c2)
 		{
             if (Object.ReferenceEquals(c, c2))
 			{
@@ -1116,34 +1116,34 @@ namespace lanlaNix.ByteCodes
 
 		public override bool Equals(object obj)
 		{
-			return ExceptionServer.Throw<bool>();
+			return C281.m514<bool>();
 		}
 
 		public override int GetHashCode()
 		{
-			return ExceptionServer.Throw<int>();
+			return C281.m514<int>();
 		}
 
-		BTreePage(BTreePage<T> nm)
+		C144(C144<T> nm)
 		{
             splitLeft = false;
 			cache = (Byte[])nm.cache.Clone();
 			if (nm.mnumbers != null)
 			{
-                mnumbers = new List<B35>(nm.mnumbers);
+                mnumbers = new List<C35>(nm.mnumbers);
 			}
 			si = nm.si;
 			pos = nm.pos;
 			mvalues = (T[])nm.mvalues.Clone();
             valuePoints = (Int64[])nm.valuePoints.Clone();
-			dataArray = new Orders(this);
-            visitedMnumber = new Dictionary<B35, OrderState>();
+			dataArray = new C146(this);
+            visitedMnumber = new Dictionary<C35, C145>();
 		}
 
-		public BTreePage(B98 si, B72 pos)
+		public C144(C98 si, C72 pos)
 		{
             splitLeft = false;
-			cache = new byte[1 + PageBase.EMap];
+			cache = new byte[1 + C130.EMap];
 			mnumbers = null;
 
 			this.si = si;
@@ -1151,72 +1151,72 @@ namespace lanlaNix.ByteCodes
 
             mvalues = new T[240];
             valuePoints = new Int64[240];
-			dataArray = new Orders(this);
-            visitedMnumber = new Dictionary<B35, OrderState>();
+			dataArray = new C146(this);
+            visitedMnumber = new Dictionary<C35, C145>();
 			this.readComplete = writeComlete = true;
 		}
 
-		public BTreePage<T> CalcCopyOnWrite(bool inplace)
+		public C144<T> CalcCopyOnWrite(bool inplace)
 		{
             if (splitLeft)
             {
                 if (inplace)
                 {
                     splitLeft = false;
-                    visitedMnumber = new Dictionary<B35, OrderState>();
+                    visitedMnumber = new Dictionary<C35, C145>();
                     return this;
                 }
-                return new BTreePage<T>(this);
+                return new C144<T>(this);
             }
-			return ExceptionServer.Throw<BTreePage<T>>();
+			return C281.m514<C144<T>>();
 		}
 
-		public void LoadFromBinaryReader(B172 s)
+		public void LoadFromBinaryReader(C172 s)
 		{
-			s.Offset = 0;
-			s.BeginRead();
+			s.p19 = 0;
+			s.m342();
 
-			cache = s.GetBytes(1 + PageBase.EMap);
-			var colsLen = si.Length();
+			cache = s.ReadBytes(1 + C130.EMap);
+			var colsLen = si.m175();
 			Byte count = dataArray.Count;
 
 			for (int i = 1; i <= count; i++)
 			{
-                visitedMnumber.Add(B35.From(cache[i]), OrderState.Load);
+                visitedMnumber.Add(C35.m129(cache[i]), C145.Load);
 			}
-			List<B35> orderList = new List<B35>(visitedMnumber.Keys);
+			List<C35> orderList = new List<C35>(visitedMnumber.Keys);
 			orderList.Sort();
 
 			Byte startIndex = 0;
 			foreach (var order in orderList)
 			{
-				OrderState orderRow = visitedMnumber[order];
-				var delta = order.V - startIndex - 1;
-				s.Offset += (colsLen + 8) * delta;
+				C145 orderRow = visitedMnumber[order];
+				var delta = order.f133 - startIndex - 1;
+				s.p19 += (colsLen + 8) * delta;
 
-				startIndex = order.V;
+				startIndex = order.f133;
 
-				B87.B88 reader = new B87.B88(s, colsLen);
+				C87.C88 reader = new C87.C88(s, colsLen);
 				if (orderRow.IsNewValue)
 				{
-					mvalues[order.V - 1] = (T)si.Deserialize(s);
+					mvalues[order.f133 - 1] = (T)si.m162(s);
 				}
-				reader.Over();
+				reader.SkipToEnd();
 
 				if (orderRow.IsNewPos)
 				{
-					valuePoints[order.V - 1] = s.ToInt64();
+					valuePoints[order.f133 - 1] = s.m319();
 				}
 				else
 				{
-					s.Offset += 8;
+					s.p19 += 8;
 				}
 			}
 	 
-			s.Offset += (colsLen + 8) * (PageBase.EMap - startIndex);
+			s.p19 += (colsLen + 8) * (C130.EMap - startIndex);
 
-			this.pos = s.ToAdbPos();
-			s.Over();
+			this.pos = s.m322();
+			s.ReadTestV1();
             setClusteringPage(pos);
 
 			splitLeft = true;
@@ -1224,7 +1224,7 @@ namespace lanlaNix.ByteCodes
 			readComplete = writeComlete = false;
 		}
 
-        void setClusteringPage(B72 pos)
+        void setClusteringPage(C72 pos)
         {
 
         }
@@ -1236,7 +1236,7 @@ namespace lanlaNix.ByteCodes
 
         void NewOrderValue(Byte order, T value, Int64 posValue)
 		{
-			visitedMnumber[B35.From(order)] = OrderState.Load;
+			visitedMnumber[C35.m129(order)] = C145.Load;
             order--;
 			mvalues[order] = value;
             valuePoints[order] = posValue;
@@ -1250,102 +1250,116 @@ namespace lanlaNix.ByteCodes
 
         void NewOrderValue(Byte order, Int64 posValue)
         {
-            OrderState state;
-            if (!visitedMnumber.TryGetValue(B35.From(order), out state))
+            C145 state;
+            if (!visitedMnumber.TryGetValue(C35.m129(order), out state))
             {
-                state = OrderState.Create(false, false);
+                state = C145.Create(false, false);
             }
-            state = OrderState.Create(state.IsNewValue, true);
-            visitedMnumber[B35.From(order)] = state;
+            state = C145.Create(state.IsNewValue, true);
+            visitedMnumber[C35.m129(order)] = state;
             order--;
             valuePoints[order] = posValue;
         }
 
 		public bool splitLeft { get; private set; }
 
-		public override I259 SerializeOrder(C263 ic, LanlaNixContext context)
+		public bool IsPersisted
+		{
+			get
+			{
+				return splitLeft;
+			}
+		}
+
+		public void Init()
+		{
+			splitLeft = false;
+			readComplete = writeComlete = true;
+		}
+
+		public override I259 m174(C263 ic, C174 context)
 		{
 			if (splitLeft)
 			{
-				return ExceptionServer.Throw<I259>();
+				return C281.m514<I259>();
 			}
 			splitLeft = true;
-			B179 s = new B179(context);
+			C179 s = new C179(context);
 			if (readComplete)
 			{
-				s.cache.BeginWrite();
+				s.f424.m340();
 			}
 			else
 			{
-				s.Skip(8);
+				s.m348(8);
 			}
 			if (writeComlete)
 			{
 				int byteCount = dataArray.Count;
-				s.cache.ToBytes(cache, 0, byteCount + 1);
-				s.Skip(PageBase.EMap - byteCount);
+				s.f424.m80(cache, 0, byteCount + 1);
+				s.m348(C130.EMap - byteCount);
 			}
 			else
 			{
-				s.Skip(cache.Length);
+				s.m348(cache.Length);
 			}
 
-			var colsLen = si.Length();
+			var colsLen = si.m175();
 
 			if (colsLen < 1)
 			{
-				ExceptionServer.Throw();
+				C281.m514();
 			}
 
-            List<B35> orderList = new List<B35>(visitedMnumber.Keys);
+            List<C35> orderList = new List<C35>(visitedMnumber.Keys);
 			orderList.Sort();
 
 			Byte startIndex = 0;
 			foreach (var order in orderList)
 			{
-                OrderState orderRow = visitedMnumber[order];
-                var delta = order.V - startIndex - 1;
-				s.Skip((colsLen + 8) * delta);
-				startIndex = order.V;
+                C145 orderRow = visitedMnumber[order];
+                var delta = order.f133 - startIndex - 1;
+				s.m348((colsLen + 8) * delta);
+				startIndex = order.f133;
 
 				if (orderRow.IsNewValue)
 				{
-                    var writer = new B87.B88(s.cache, colsLen);
-					si.SerialBytes_(s.cache, mvalues[order.V - 1]);
-					s.Skip(writer.OverCount());
+                    var writer = new C87.C88(s.f424, colsLen);
+					si.m161(s.f424, mvalues[order.f133 - 1]);
+					s.m348(writer.GetRemaining());
 				}
 				else
 				{
-					s.Skip(colsLen);
+					s.m348(colsLen);
 				}
 
 				if (orderRow.IsNewPos)
 				{
-                    s.cache.ToBytes(valuePoints[order.V - 1]);
+                    s.f424.m80(valuePoints[order.f133 - 1]);
 				}
 				else
 				{
-					s.Skip(8);
+					s.m348(8);
 				}
 			}
 
-			var lastStartIndex = PageBase.EMap - startIndex;
-			s.Skip((colsLen + 8) * lastStartIndex);
+			var lastStartIndex = C130.EMap - startIndex;
+			s.m348((colsLen + 8) * lastStartIndex);
 
             setClusteringPage(pos);
 			if (readComplete)
 			{
-				s.cache.ToAdbPosBytes(pos);
-				s.cache.EndWrite();
+				s.f424.m321(pos);
+				s.f424.m341();
 			}
 
             readComplete = writeComlete = false;
             visitedMnumber = null;
 
-			return s.Complete(pos);
+			return s.m349(pos);
 		}
 
-		public B72 GetPos()
+		public C72 m81()
 		{
 			return this.pos;
 		}
@@ -1354,41 +1368,41 @@ namespace lanlaNix.ByteCodes
 		{
 			get
 			{
-				return pos.AppID;
+				return pos.f209;
 			}
 		}
 
-		sealed class OrderState
+		sealed class C145
 		{
 			public readonly bool IsNewValue;
 			public readonly bool IsNewPos;
 
-			public static OrderState Load
+			public static C145 Load
 			{
 				get
 				{
-					return OrderState.Create(true, true);
+					return C145.Create(true, true);
 				}
 			}
 
-			OrderState(bool isNewValue, bool isNewPos)
+			C145(bool isNewValue, bool isNewPos)
 			{
 				IsNewValue = isNewValue;
 				IsNewPos = isNewPos;
 			}
 
-			public static OrderState Create(bool isNewValue, bool isNewPos)
+			public static C145 Create(bool isNewValue, bool isNewPos)
 			{
-				return new OrderState(isNewValue, isNewPos);
+				return new C145(isNewValue, isNewPos);
 			}
 		}
 
-        public sealed class Orders
+        public sealed class C146
         {
             public const Byte MAX = 240;
 
-            readonly BTreePage<T> mgr;
-            public Orders(BTreePage<T> main)
+            readonly C144<T> mgr;
+            public C146(C144<T> main)
             {
                 this.mgr = main;
             }
@@ -1487,7 +1501,7 @@ namespace lanlaNix.ByteCodes
             {
                 if (mgr.splitLeft)
                 {
-                    ExceptionServer.Throw();
+                    C281.m514();
                 }
                 var array = mgr.cache;
                 Byte nextIndex = NextIndex;
@@ -1503,7 +1517,7 @@ namespace lanlaNix.ByteCodes
             {
                 if (mgr.splitLeft)
                 {
-                    ExceptionServer.Throw();
+                    C281.m514();
                 }
                 Byte index = ToOrder(order);
                 mgr.NewOrderValue(index, pvalue);
@@ -1513,7 +1527,7 @@ namespace lanlaNix.ByteCodes
             {
                 if (mgr.splitLeft)
                 {
-                    ExceptionServer.Throw();
+                    C281.m514();
                 }
                 var array = mgr.cache;
                 Byte nextIndex = array[order];
@@ -1525,13 +1539,13 @@ namespace lanlaNix.ByteCodes
                 return true;
             }
 
-            List<B35> VacancyIndexs()
+            List<C35> VacancyIndexs()
             {
                 var emptyOrderIndexList =
                     mgr.mnumbers;
                 if (emptyOrderIndexList == null)
                 {
-                    emptyOrderIndexList = new List<B35>(MAX);
+                    emptyOrderIndexList = new List<C35>(MAX);
                     mgr.mnumbers = emptyOrderIndexList;
                     bool[] eindexs = new bool[MAX + 1];
                     Byte[] array = mgr.cache;
@@ -1544,7 +1558,7 @@ namespace lanlaNix.ByteCodes
                     {
                         if (!eindexs[i])
                         {
-                            emptyOrderIndexList.Add(B35.From(i));
+                            emptyOrderIndexList.Add(C35.m129(i));
                         }
                     }
                 }
@@ -1557,22 +1571,22 @@ namespace lanlaNix.ByteCodes
                 {
                     if (mgr.splitLeft)
                     {
-                        ExceptionServer.Throw();
+                        C281.m514();
                     }
                     var tempIndexList = VacancyIndexs();
                     var count = tempIndexList.Count;
-                    B35 vacancy = tempIndexList[count - 1];
+                    C35 vacancy = tempIndexList[count - 1];
                     tempIndexList.RemoveAt(count - 1);
-                    return vacancy.V;
+                    return vacancy.f133;
                 }
             }
             void RecycleIndex(Byte index)
             {
                 if (mgr.splitLeft)
                 {
-                    ExceptionServer.Throw();
+                    C281.m514();
                 }
-                VacancyIndexs().Add(B35.From(index));
+                VacancyIndexs().Add(C35.m129(index));
             }
 
             public Byte ToOrder(int index)

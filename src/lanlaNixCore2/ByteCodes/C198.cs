@@ -1,7 +1,6 @@
 using lanlaNix.LocalServer;
 using lanlaNix.LocalServer.Helper;
 using lanlaNix.LocalServer.IO;
-using lanlaNix.LocalServer.IO.Index;
 using System;
 using System.Collections.Generic;
 using System.Linq;

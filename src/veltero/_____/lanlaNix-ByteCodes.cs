@@ -1,277 +1,277 @@
 namespace lanlaNix.ByteCodes {
-    internal sealed class TableSchemaStore {
-        private volatile TableSet tables;
-        private Address root = Address.Empty;
-        private RecordSerializer<TableDefinition> tableSerializer = new ReadableRecordSerializer<TableDefinition>(SharedSerializers.TableSchema);
-        public TableSet GetTables() {
+    internal sealed class C71 {
+        private volatile C48 tables;
+        private C72 root = C72.f207;
+        private C102<C54> tableSerializer = new C91<C54>(C107.f317);
+        public C48 m93() {
             return tables;
         }
-        public void ClearCache() {
+        public void m179() {
             tables = null;
         }
-        internal Address CreateRoot(DatabaseContext.Transaction transaction) {
-            IndexRoot<TableEntry> newRoot = IndexFactory.GetSchemaSpace(transaction).GetAllocator().CreateRoot();
-            root = Address.From<TableEntry>(newRoot);
+        internal C72 m140(C270.C272 transaction) {
+            C144<C67> newRoot = C133.m221(transaction).m224().m169();
+            root = C72.m186<C67>(newRoot);
             return root;
         }
-        internal void SetRoot(DatabaseContext.Transaction transaction, Address address) {
+        internal void m168(C270.C272 transaction, C72 address) {
             root = address;
-            Refresh(transaction);
+            m185(transaction);
         }
-        public TableDictionary ReadTables(DatabaseContext.Transaction transaction) {
-            TableDictionary result = new TableDictionary();
-            BTree<TableEntry> index = OpenTableIndex(transaction);
-            PageStorage storage = transaction.Storage;
-            foreach (TableEntry entry in index.Enumerate(false)) {
-                TableDefinition table = storage.Read<TableDefinition>(entry.Location, tableSerializer);
-                result.Add(table);
+        public C61 m180(C270.C272 transaction) {
+            C61 result = new C61();
+            C143<C67> index = OpenTableIndex(transaction);
+            C276 storage = transaction.f682;
+            foreach (C67 entry in index.m250(false)) {
+                C54 table = storage.m504<C54>(entry.f198, tableSerializer);
+                result.m164(table);
             }
             return result;
         }
-        private void CreateIndexRoot(DatabaseContext.Transaction transaction, IndexDefinition index) {
-            Address address = Address.From<IndexEntry>(IndexFactory.GetIndexSpace(new IndexKeySerializer(index), transaction, index.Name).GetAllocator().CreateRoot());
-            if (index.Root.IsEmpty()) {
-                index.Root = address;
+        private void CreateIndexRoot(C270.C272 transaction, C57 index) {
+            C72 address = C72.m186<C138>(C133.m219(new C84(index), transaction, index.f171).m224().m169());
+            if (index.f176.m187()) {
+                index.f176 = address;
                 return;
             }
-            Errors.Fail(null, null);
+            C281.m514(null, null);
         }
-        internal void AddTable(DatabaseContext.Transaction transaction, string name, TableDefinition table) {
-            if (!name.Equals(table.Name)) {
-                Errors.Fail(null, null);
+        internal void m182(C270.C272 transaction, string name, C54 table) {
+            if (!name.Equals(table.f161)) {
+                C281.m514(null, null);
             }
-            Address address;
-            foreach (IndexDefinition index in table.Indexes) {
-                index.Root = Address.Empty;
+            C72 address;
+            foreach (C57 index in table.f166) {
+                index.f176 = C72.f207;
                 CreateIndexRoot(transaction, index);
             }
-            BTree<TableEntry> tableIndex = OpenTableIndex(transaction);
-            address = transaction.Storage.Write<TableDefinition>(table, tableSerializer, null, 0);
-            if (tableIndex.Insert(new TableEntry(){Name = name, Location = address}) != InsertResult.Inserted) {
-                Errors.Fail(null, null);
+            C143<C67> tableIndex = OpenTableIndex(transaction);
+            address = transaction.f682.m505<C54>(table, tableSerializer, null, 0);
+            if (tableIndex.m237(new C67(){f197 = name, f198 = address}) != E131.f329) {
+                C281.m514(null, null);
             }
         }
-        private BTree<TableEntry> OpenTableIndex(DatabaseContext.Transaction transaction) {
-            return IndexFactory.OpenIndex<TableEntry>(IndexFactory.GetSchemaSpace(transaction).GetAllocator(), root, TableEntry.__CMP__);
+        private C143<C67> OpenTableIndex(C270.C272 transaction) {
+            return C133.m222<C67>(C133.m221(transaction).m224(), root, C67.__CMP__);
         }
-        public bool RemoveTable(DatabaseContext.Transaction transaction, string name) {
-            TableEntry entry;
-            if (OpenTableIndex(transaction).TryGet(new TableEntry(){Name = name, Location = Address.Empty}, out entry)) {
-                PageStorage storage = transaction.Storage;
-                foreach (IndexDefinition index in storage.Read<TableDefinition>(entry.Location, tableSerializer).Indexes) {
-                    storage.Free(index.Root);
+        public bool m184(C270.C272 transaction, string name) {
+            C67 entry;
+            if (OpenTableIndex(transaction).m238(new C67(){f197 = name, f198 = C72.f207}, out entry)) {
+                C276 storage = transaction.f682;
+                foreach (C57 index in storage.m504<C54>(entry.f198, tableSerializer).f166) {
+                    storage.m177(index.f176);
                 }
-                storage.Free(entry.Location);
+                storage.m177(entry.f198);
                 return true;
             }
             return false;
         }
-        internal void Refresh(DatabaseContext.Transaction transaction) {
-            TableSet set = new TableSet();
-            foreach (TableDefinition table in ReadTables(transaction).Values) {
-                set.Add(table);
+        internal void m185(C270.C272 transaction) {
+            C48 set = new C48();
+            foreach (C54 table in m180(transaction).Values) {
+                set.m71(table);
             }
-            set.Complete();
+            set.m140();
             tables = set;
         }
     }
-    internal sealed class Address : System.IEquatable<Address> {
+    internal sealed class C72 : System.IEquatable<C72> {
         public const int Size = 12;
-        public readonly long Start;
-        public readonly int Length;
-        public Address(long start, int length) {
-            Start = start;
-            Length = length;
+        public readonly long f209;
+        public readonly int f210;
+        public C72(long start, int length) {
+            f209 = start;
+            f210 = length;
         }
-        public static Address From<T>(IndexRoot<T> indexRoot) where T : class {
-            return indexRoot.GetAddress();
+        public static C72 m186<T>(C144<T> indexRoot) where T : class {
+            return indexRoot.m81();
         }
-        public bool IsEmpty() {
-            return Start == Empty.Start && Length == Empty.Length;
+        public bool m187() {
+            return f209 == f207.f209 && f210 == f207.f210;
         }
-        public long Last {
+        public long p2 {
             get {
-                return checked(Start + Length - 1L);
+                return checked(f209 + f210 - 1L);
             }
         }
-        public long End {
+        public long p3 {
             get {
-                return Start + Length;
+                return f209 + f210;
             }
         }
-        internal static Address Create(long start, int length) {
-            return new Address(start, length);
+        internal static C72 m55(long start, int length) {
+            return new C72(start, length);
         }
-        public bool Equals(Address other) {
-            if (Start == other.Start) {
-                if (Length == other.Length) {
+        public bool Equals(C72 other) {
+            if (f209 == other.f209) {
+                if (f210 == other.f210) {
                     return true;
                 }
-                return Errors.Fail<bool>(string.Concat(new object[]{Start, ":", Length, " != ", other.Length}), null);
+                return C281.m514<bool>(string.Concat(new object[]{f209, ":", f210, " != ", other.f210}), null);
             }
             return false;
         }
         public override bool Equals(object obj) {
-            return Equals((Address)obj);
+            return Equals((C72)obj);
         }
         public override int GetHashCode() {
-            return Start.GetHashCode();
+            return f209.GetHashCode();
         }
-        public static readonly Address Empty = Create(0L, 0);
-        public static readonly Address First = Create(1L, 1);
-        public static readonly System.Comparison<Address> StartComparison = (newer, older) => newer.Start.CompareTo(older.Start);
+        public static readonly C72 f207 = m55(0L, 0);
+        public static readonly C72 f208 = m55(1L, 1);
+        public static readonly System.Comparison<C72> f211 = (newer, older) => newer.f209.CompareTo(older.f209);
     }
-    internal abstract class ArraySerializers {
-        public static ArraySerializers.ArraySerializer<T> For<T>(Serializer elementSerializer) {
-            return new ArraySerializers.ArraySerializer<T>(elementSerializer);
+    internal abstract class C74 {
+        public static C74.C75<T> For<T>(C93 elementSerializer) {
+            return new C74.C75<T>(elementSerializer);
         }
-        public sealed class ArraySerializer<T> : ArraySerializerBase {
-            private Serializer elementSerializer;
+        public sealed class C75<T> : C103 {
+            private C93 elementSerializer;
             private readonly int elementSize;
-            public ArraySerializer(Serializer elementSerializer) {
+            public C75(C93 elementSerializer) {
                 if (elementSerializer == null) {
-                    Errors.Fail(null, null);
+                    C281.m514(null, null);
                 }
                 this.elementSerializer = elementSerializer;
-                FieldType type = TypeSerializers.GetFieldType(typeof(T));
-                if (TypeSerializers.IsBlockCopyable(type)) {
-                    elementSize = TypeSerializers.GetSize(type);
+                E105 type = C106.m213(typeof(T));
+                if (C106.IsBlockCopyable(type)) {
+                    elementSize = C106.m211(type);
                     return;
                 }
                 elementSize = -1;
             }
-            public override void Write(ByteWriter writer, object value) {
+            public override void m161(C173 writer, object value) {
                 T[] items = (T[])value;
                 if (items == null) {
-                    writer.Write(-1);
+                    writer.m80(-1);
                     return;
                 }
                 int count = items.Length;
-                writer.Write(count);
+                writer.m80(count);
                 if (elementSize > 0) {
                     int byteCount = count * elementSize;
-                    writer.EnsureCapacity(byteCount);
-                    System.Buffer.BlockCopy(items, 0, writer.GetBuffer(), writer.Position, byteCount);
-                    writer.Position += byteCount;
+                    writer.Seek(byteCount);
+                    System.Buffer.BlockCopy(items, 0, writer.m28(), writer.p19, byteCount);
+                    writer.p19 += byteCount;
                     return;
                 }
                 for (int i = 0; i < count; i++) {
-                    elementSerializer.Write(writer, items[i]);
+                    elementSerializer.m161(writer, items[i]);
                 }
             }
-            public override object Read(ByteReader reader) {
-                int count = reader.ReadInt32();
+            public override object m162(C172 reader) {
+                int count = reader.m317();
                 if (count == -1) {
                     return null;
                 }
                 T[] items = new T[count];
                 if (elementSize > 0) {
                     int byteCount = count * elementSize;
-                    System.Buffer.BlockCopy(reader.GetBuffer(), reader.Position, items, 0, byteCount);
-                    reader.Position += byteCount;
+                    System.Buffer.BlockCopy(reader.m28(), reader.p19, items, 0, byteCount);
+                    reader.p19 += byteCount;
                 } else {
                     for (int i = 0; i < count; i++) {
-                        items[i] = (T)elementSerializer.Read(reader);
+                        items[i] = (T)elementSerializer.m162(reader);
                     }
                 }
                 return items;
             }
         }
     }
-    internal sealed class MapSerializer<D> : MapSerializerBase<D> where D : class {
-        private static readonly ObjectAccessor<D> Accessor = ObjectAccessor<D>.Instance;
+    internal sealed class C76<D> : C97<D> where D : class {
+        private static readonly C185<D> Accessor = C185<D>.f438;
         private static readonly bool IsDictionary = typeof(D) == typeof(System.Collections.Generic.Dictionary<string, object>);
         private static readonly bool IsLocal = typeof(D) == typeof(lanlaNix.LocalServer.Local);
         private readonly byte[] header;
-        private readonly MapSerializer<D>.Field[] fixedFields;
-        public MapSerializer() {
-            if (ObjectAccessor<D>.IsDynamic) {
+        private readonly C76<D>.C77[] fixedFields;
+        public C76() {
+            if (C185<D>.IsDictionary) {
                 header = null;
                 fixedFields = null;
                 return;
             }
-            ByteBuffer buffer = Buffers.Create(8192);
+            C174 buffer = new C174(8192);
             fixedFields = BuildFields(buffer);
-            header = new byte[buffer.Length];
-            System.Buffer.BlockCopy(buffer.GetBuffer(), 0, header, 0, header.Length);
+            header = new byte[buffer.p20];
+            System.Buffer.BlockCopy(buffer.m28(), 0, header, 0, header.Length);
         }
-        private static MapSerializer<D>.Field[] BuildFields(ByteWriter writer) {
-            System.Collections.Generic.ICollection<string> names = Accessor.GetKeys(null);
-            MapSerializer<D>.Field[] fields = new MapSerializer<D>.Field[names.Count];
+        private static C76<D>.C77[] BuildFields(C173 writer) {
+            System.Collections.Generic.ICollection<string> names = Accessor.m354(null);
+            C76<D>.C77[] fields = new C76<D>.C77[names.Count];
             int index = 0;
-            writer.Write(names.Count);
+            writer.m80(names.Count);
             foreach (string name in names) {
-                System.Type memberType = Accessor.GetValueType(null, name);
-                FieldType type = TypeSerializers.GetFieldType(memberType);
-                if (type == FieldType.Unsupported) {
+                System.Type memberType = Accessor.m356(null, name);
+                E105 type = C106.m213(memberType);
+                if (type == E105.f310) {
                     fields = null;
-                    Messages.UnsupportedType.Throw(new object[]{memberType.ToString()});
+                    C280.f737.m509(new object[]{memberType.ToString()});
                 }
-                writer.WriteString(name);
-                writer.WriteFieldType(type);
-                MemberGetter getter = Accessor.GetGetter(null, name);
+                writer.m329(name);
+                writer.m327(type);
+                C182 getter = Accessor.GetAccessor(null, name);
                 if (getter == null) {
-                    Errors.Fail(null, null);
+                    C281.m514(null, null);
                 }
-                fields[index++] = new MapSerializer<D>.Field(name, TypeSerializers.GetSerializer(type), type == FieldType.Long, getter, lanlaNix.LocalServer.FNone.Value);
+                fields[index++] = new C76<D>.C77(name, C106.GetSerializer(type), type == E105.f265, getter, lanlaNix.LocalServer.FNone.Value);
             }
             return fields;
         }
-        private static MapSerializer<D>.Field[] WriteDictionaryFields(ByteWriter writer, System.Collections.Generic.IDictionary<string, object> values) {
-            MapSerializer<D>.Field[] fields = new MapSerializer<D>.Field[values.Count];
+        private static C76<D>.C77[] WriteDictionaryFields(C173 writer, System.Collections.Generic.IDictionary<string, object> values) {
+            C76<D>.C77[] fields = new C76<D>.C77[values.Count];
             int index = 0;
-            writer.Write(values.Count);
+            writer.m80(values.Count);
             foreach (System.Collections.Generic.KeyValuePair<string, object> pair in values) {
-                FieldType type = TypeSerializers.GetFieldType(pair.Value == null ? typeof(NullValue) : pair.Value.GetType());
-                if (type == FieldType.Unsupported) {
-                    return Messages.UnsupportedType.Throw<MapSerializer<D>.Field[]>(new object[]{pair.Key + "|" + pair.Value + ", use new Dictionary<string,object>( obj )"});
+                E105 type = C106.m213(pair.Value == null ? typeof(C6) : pair.Value.GetType());
+                if (type == E105.f310) {
+                    return C280.f737.m509<C76<D>.C77[]>(new object[]{pair.Key + "|" + pair.Value + ", use new Dictionary<string,object>( obj )"});
                 }
-                writer.WriteString(pair.Key);
-                writer.WriteFieldType(type);
-                fields[index++] = new MapSerializer<D>.Field(pair.Key, TypeSerializers.GetSerializer(type), type == FieldType.Long, null, pair.Value);
+                writer.m329(pair.Key);
+                writer.m327(type);
+                fields[index++] = new C76<D>.C77(pair.Key, C106.GetSerializer(type), type == E105.f265, null, pair.Value);
             }
             return fields;
         }
-        private static MapSerializer<D>.Field[] ReadFields(ByteReader reader) {
-            int count = reader.ReadInt32();
-            MapSerializer<D>.Field[] fields = new MapSerializer<D>.Field[count];
+        private static C76<D>.C77[] ReadFields(C172 reader) {
+            int count = reader.m317();
+            C76<D>.C77[] fields = new C76<D>.C77[count];
             for (int i = 0; i < count; i++) {
-                fields[i] = new MapSerializer<D>.Field(reader.ReadString(), TypeSerializers.GetSerializer(reader.ReadFieldType()), false, null, null);
+                fields[i] = new C76<D>.C77(reader.m330(), C106.GetSerializer(reader.m328()), false, null, null);
             }
             return fields;
         }
-        public override void Write(ByteWriter writer, object value) {
-            Write(writer, value, null);
+        public override void m161(C173 writer, object value) {
+            m161(writer, value, null);
         }
-        public override void Write(ByteWriter writer, object value, WriteTracker tracker) {
-            if (!writer.WriteNull(value == null)) {
-                MapSerializer<D>.Field[] fields = null;
+        public override void m161(C173 writer, object value, C94 tracker) {
+            if (!writer.WriteBit(value == null)) {
+                C76<D>.C77[] fields = null;
                 if (header != null) {
-                    writer.Write(header);
+                    writer.m80(header);
                     fields = fixedFields;
                 } else {
                     fields = WriteDictionaryFields(writer, (System.Collections.Generic.IDictionary<string, object>)value);
                 }
                 object source = value;
                 for (int i = 0; i < fields.Length; i++) {
-                    MapSerializer<D>.Field field = fields[i];
+                    C76<D>.C77 field = fields[i];
                     object fieldValue = field.Getter == null ? field.Value : field.Getter.GetValue(source);
                     if (field.IsLong && tracker != null && field.Name.Equals(tracker.FieldName)) {
-                        tracker.Offset = writer.Position;
+                        tracker.f250 = writer.p19;
                         tracker = null;
                     }
-                    field.Serializer.Write(writer, fieldValue);
+                    field.Serializer.m161(writer, fieldValue);
                 }
             }
         }
-        public override object Read(ByteReader reader) {
-            if (reader.ReadNull()) {
+        public override object m162(C172 reader) {
+            if (reader.ReadBit()) {
                 return null;
             }
             object result = CreateInstance();
-            foreach (MapSerializer<D>.Field field in ReadFields(reader)) {
-                object fieldValue = field.Serializer.Read(reader);
-                Accessor.SetValue(result, field.Name, fieldValue);
+            foreach (C76<D>.C77 field in ReadFields(reader)) {
+                object fieldValue = field.Serializer.m162(reader);
+                Accessor.m355(result, field.Name, fieldValue);
             }
             return (D)result;
         }
@@ -284,13 +284,13 @@ namespace lanlaNix.ByteCodes {
             }
             return System.Activator.CreateInstance<D>();
         }
-        private sealed class Field {
-            public readonly Serializer Serializer;
+        private sealed class C77 {
+            public readonly C93 Serializer;
             public readonly string Name;
             public readonly bool IsLong;
-            public readonly MemberGetter Getter;
+            public readonly C182 Getter;
             public readonly object Value;
-            public Field(string name, Serializer serializer, bool isLong, MemberGetter getter, object value) {
+            public C77(string name, C93 serializer, bool isLong, C182 getter, object value) {
                 Name = name;
                 Serializer = serializer;
                 IsLong = isLong;
@@ -299,64 +299,64 @@ namespace lanlaNix.ByteCodes {
             }
         }
     }
-    internal sealed class KeyColumnsSerializer : Serializer {
-        private KeyColumn[] columns;
+    internal sealed class C78 : C93 {
+        private C56[] columns;
         private int totalSize;
-        private Serializer serializer;
+        private C93 serializer;
         private System.Collections.IComparer comparer;
         private System.Collections.IComparer matchComparer;
-        public KeyColumnsSerializer(KeyColumn[] columns) {
+        public C78(C56[] columns) {
             for (int i = 0; i < columns.Length; i++) {
-                KeyColumn column = columns[i];
-                if (!TypeSerializers.IsKeyType(column.Type)) {
-                    Messages.InvalidKeyType.Throw(new object[]{column.Name.ToString(), column.Type});
+                C56 column = columns[i];
+                if (!C106.m208(column.f169)) {
+                    C280.f732.m509(new object[]{column.f168.ToString(), column.f169});
                 }
             }
             this.columns = columns;
             totalSize = 0;
-            foreach (KeyColumn column in this.columns) {
-                int size = column.Size;
+            foreach (C56 column in this.columns) {
+                int size = column.f170;
                 if (size > 0) {
                     totalSize += size;
                 } else {
-                    Errors.Fail(null, null);
+                    C281.m514(null, null);
                 }
             }
             if (totalSize < 1) {
-                Errors.Fail(null, null);
+                C281.m514(null, null);
             }
             if (this.columns.Length < 1) {
-                Errors.Fail(null, null);
+                C281.m514(null, null);
             }
             if (this.columns.Length == 1) {
-                serializer = TypeSerializers.GetSerializer(this.columns[0].Type);
-                comparer = KeyColumnsSerializer.ValueComparer.Instance;
+                serializer = C106.GetSerializer(this.columns[0].f169);
+                comparer = C78.C79.Instance;
                 matchComparer = comparer;
                 return;
             }
             {
-                Serializer[] parts = new Serializer[this.columns.Length];
+                C93[] parts = new C93[this.columns.Length];
                 for (int i = 0; i < parts.Length; i++) {
-                    parts[i] = TypeSerializers.GetSerializer(this.columns[i].Type);
+                    parts[i] = C106.GetSerializer(this.columns[i].f169);
                 }
-                serializer = new KeyColumnsSerializer.CompositeSerializer(parts);
-                comparer = new KeyColumnsSerializer.ArrayComparer(this.columns.Length);
-                matchComparer = new KeyColumnsSerializer.WildcardComparer(this.columns.Length);
+                serializer = new C78.C83(parts);
+                comparer = new C78.C80(this.columns.Length);
+                matchComparer = new C78.C81(this.columns.Length);
             }
         }
-        public override void Write(ByteWriter writer, object value) {
-            serializer.Write(writer, value);
+        public override void m161(C173 writer, object value) {
+            serializer.m161(writer, value);
         }
-        public override object Read(ByteReader reader) {
-            return serializer.Read(reader);
+        public override object m162(C172 reader) {
+            return serializer.m162(reader);
         }
-        public bool IsValidKey(object key) {
+        public bool m192(object key) {
             if (columns.Length == 1) {
-                return TypeSerializers.IsInstanceOf(columns[0].Type, key);
+                return C106.IsInstanceOf(columns[0].f169, key);
             }
             object[] values = (object[])key;
             for (int i = 0; i < columns.Length; i++) {
-                if (!TypeSerializers.IsInstanceOf(columns[i].Type, values[i])) {
+                if (!C106.IsInstanceOf(columns[i].f169, values[i])) {
                     return false;
                 }
             }
@@ -371,15 +371,15 @@ namespace lanlaNix.ByteCodes {
         public int CompareMatch(object x, object y) {
             return matchComparer.Compare(x, y);
         }
-        private sealed class ValueComparer : System.Collections.IComparer {
+        private sealed class C79 : System.Collections.IComparer {
             public int Compare(object x, object y) {
-                return ObjectComparer.CompareValues(x, y);
+                return C220.m408(x, y);
             }
-            public static readonly KeyColumnsSerializer.ValueComparer Instance = new KeyColumnsSerializer.ValueComparer();
+            public static readonly C78.C79 Instance = new C78.C79();
         }
-        private sealed class ArrayComparer : System.Collections.IComparer {
+        private sealed class C80 : System.Collections.IComparer {
             private readonly int length;
-            public ArrayComparer(int length) {
+            public C80(int length) {
                 this.length = length;
             }
             public int Compare(object x, object y) {
@@ -389,7 +389,7 @@ namespace lanlaNix.ByteCodes {
                 for (int i = 0; i < length; i++) {
                     object leftValue = left[i];
                     object rightValue = right[i];
-                    result = KeyColumnsSerializer.ValueComparer.Instance.Compare(leftValue, rightValue);
+                    result = C78.C79.Instance.Compare(leftValue, rightValue);
                     if (result != 0) {
                         break;
                     }
@@ -397,26 +397,26 @@ namespace lanlaNix.ByteCodes {
                 return result;
             }
         }
-        public sealed class WildcardComparer : System.Collections.IComparer {
+        public sealed class C81 : System.Collections.IComparer {
             private readonly int length;
-            public static bool IsAllWildcard(object[] values) {
+            public static bool m195(object[] values) {
                 for (int i = 0; i < values.Length; i++) {
-                    if (values[i] != Any) {
+                    if (values[i] != f232) {
                         return false;
                     }
                 }
                 return true;
             }
             public static int CompareWithWildcard(object left, object right) {
-                if (right == Any) {
+                if (right == f232) {
                     return 0;
                 }
-                if (left == Any) {
+                if (left == f232) {
                     return 0;
                 }
-                return KeyColumnsSerializer.ValueComparer.Instance.Compare(left, right);
+                return C78.C79.Instance.Compare(left, right);
             }
-            public WildcardComparer(int length) {
+            public C81(int length) {
                 this.length = length;
             }
             public int Compare(object x, object y) {
@@ -433,108 +433,108 @@ namespace lanlaNix.ByteCodes {
                 }
                 return result;
             }
-            public static readonly object Any = new KeyColumnsSerializer.WildcardComparer.Sentinel("Equals");
-            private class Sentinel {
+            public static readonly object f232 = new C78.C81.C82("Equals");
+            private class C82 {
                 private readonly string name;
-                public Sentinel(string name) {
+                public C82(string name) {
                     this.name = name;
                 }
             }
         }
-        private sealed class CompositeSerializer : Serializer {
-            private readonly Serializer[] parts;
-            public CompositeSerializer(Serializer[] parts) {
+        private sealed class C83 : C93 {
+            private readonly C93[] parts;
+            public C83(C93[] parts) {
                 this.parts = parts;
             }
-            public override void Write(ByteWriter writer, object value) {
+            public override void m161(C173 writer, object value) {
                 object[] values = (object[])value;
                 for (int i = 0; i < parts.Length; i++) {
-                    parts[i].Write(writer, values[i]);
+                    parts[i].m161(writer, values[i]);
                 }
             }
-            public override object Read(ByteReader reader) {
+            public override object m162(C172 reader) {
                 object[] values = new object[parts.Length];
                 for (int i = 0; i < parts.Length; i++) {
-                    values[i] = parts[i].Read(reader);
+                    values[i] = parts[i].m162(reader);
                 }
                 return values;
             }
         }
     }
-    internal sealed class IndexKeySerializer : KeySerializerBase, System.Collections.Generic.IComparer<IndexEntry> {
-        internal readonly KeyColumnsSerializer Keys;
+    internal sealed class C84 : C99, System.Collections.Generic.IComparer<C138> {
+        internal readonly C78 f236;
         private readonly int size;
         private readonly bool unique;
-        public IndexKeySerializer(IndexDefinition index) {
-            Keys = new KeyColumnsSerializer(index.Columns);
-            if (Keys.GetSize() <= 0) {
-                Errors.Fail(null, null);
+        public C84(C57 index) {
+            f236 = new C78(index.f174);
+            if (f236.GetSize() <= 0) {
+                C281.m514(null, null);
             }
-            size = Address.Size + Keys.GetSize();
-            unique = index.IsUnique;
+            size = C72.Size + f236.GetSize();
+            unique = index.f175;
         }
-        public override void Write(ByteWriter writer, object value) {
-            IndexEntry entry = (IndexEntry)value;
-            writer.WriteAddress(entry.GetAddress());
-            Keys.Write(writer, entry.GetKey());
+        public override void m161(C173 writer, object value) {
+            C138 entry = (C138)value;
+            writer.m321(entry.m81());
+            f236.m161(writer, entry.m229());
         }
-        public override object Read(ByteReader reader) {
-            Address address = reader.ReadAddress();
-            object key = Keys.Read(reader);
-            return new IndexEntry(address, key);
+        public override object m162(C172 reader) {
+            C72 address = reader.m322();
+            object key = f236.m162(reader);
+            return new C138(address, key);
         }
-        public override int GetSize() {
+        public override int m175() {
             return size;
         }
         private static long ToSortKey(long id) {
             return id;
         }
-        public int Compare(IndexEntry x, IndexEntry y) {
-            int result = Keys.Compare(x.GetKey(), y.GetKey());
+        public int Compare(C138 x, C138 y) {
+            int result = f236.Compare(x.m229(), y.m229());
             if (result == 0 && !unique) {
-                result = ToSortKey(x.GetId()).CompareTo(ToSortKey(y.GetId()));
+                result = ToSortKey(x.m228()).CompareTo(ToSortKey(y.m228()));
             }
             return result;
         }
-        public int CompareMatch(IndexEntry x, IndexEntry y) {
-            int result = Keys.CompareMatch(x.GetKey(), y.GetKey());
+        public int m198(C138 x, C138 y) {
+            int result = f236.CompareMatch(x.m229(), y.m229());
             if (result == 0) {
-                result = x.GetId().CompareTo(y.GetId());
+                result = x.m228().CompareTo(y.m228());
             }
             return result;
         }
     }
-    internal sealed class AddressSerializer : AddressSerializerBase {
+    internal sealed class C85 : C100 {
         public const int Size = 12;
-        public override int GetSize() {
+        public override int m175() {
             return Size;
         }
-        public override void Write(ByteWriter writer, object value) {
-            writer.WriteAddress((Address)value);
+        public override void m161(C173 writer, object value) {
+            writer.m321((C72)value);
         }
-        public override object Read(ByteReader reader) {
-            return reader.ReadAddress();
+        public override object m162(C172 reader) {
+            return reader.m322();
         }
     }
-    internal sealed class SocketSerializer : Serializer {
+    internal sealed class C86 : C93 {
         internal const int Size = 40;
-        public override void Write(ByteWriter writer, object value) {
+        public override void m161(C173 writer, object value) {
             lanlaNix.LocalServer.Replication.Socket socket = (lanlaNix.LocalServer.Replication.Socket)value;
             writer.WriteGuid(socket.ID);
-            writer.Write(socket.SourceAddress);
-            writer.Write(socket.DestAddress);
-            writer.Write(socket.Actions);
+            writer.m80(socket.SourceAddress);
+            writer.m80(socket.DestAddress);
+            writer.m80(socket.Actions);
             if (socket.Tag == null) {
-                writer.Write(-1);
+                writer.m80(-1);
                 return;
             }
-            writer.Write(socket.Tag.Length);
-            writer.Write(socket.Tag, 0, socket.Tag.Length);
+            writer.m80(socket.Tag.Length);
+            writer.m80(socket.Tag, 0, socket.Tag.Length);
         }
-        public override object Read(ByteReader reader) {
-            lanlaNix.LocalServer.Replication.Socket socket = lanlaNix.LocalServer.Replication.Socket.Create(reader.ReadGuid(), reader.ReadInt64(), reader.ReadInt64(), null);
-            socket.Actions = reader.ReadInt32();
-            int tagLength = reader.ReadInt32();
+        public override object m162(C172 reader) {
+            lanlaNix.LocalServer.Replication.Socket socket = lanlaNix.LocalServer.Replication.Socket.m55(reader.ReadGuid(), reader.m319(), reader.m319(), null);
+            socket.Actions = reader.m317();
+            int tagLength = reader.m317();
             if (tagLength == -1) {
                 socket.Tag = null;
             } else if (tagLength == 0) {
@@ -546,36 +546,36 @@ namespace lanlaNix.ByteCodes {
         }
         private static readonly byte[] EmptyTag = new byte[0];
     }
-    internal abstract class Regions {
-        private Regions() {
+    internal abstract class C87 {
+        private C87() {
         }
-        public sealed class FixedRegion {
+        public sealed class C88 {
             private readonly int start;
             private readonly int length;
-            private readonly IPositioned stream;
-            public FixedRegion(IPositioned stream, int length) {
+            private readonly C172 stream;
+            public C88(C172 stream, int length) {
                 if (length < 1) {
-                    Errors.Fail(null, null);
+                    C281.m514(null, null);
                 }
                 this.stream = stream;
-                start = stream.Position;
+                start = stream.p19;
                 this.length = length;
             }
             public void SkipToEnd() {
                 int remaining = GetRemaining();
                 if (remaining != 0) {
-                    stream.Position += remaining;
+                    stream.p19 += remaining;
                 }
             }
             public int GetRemaining() {
                 if (length > 0) {
-                    int used = stream.Position - start;
+                    int used = stream.p19 - start;
                     int remaining = length - used;
                     if (remaining > 0) {
                         return remaining;
                     }
                     if (remaining < 0) {
-                        throw new lanlaNix.E.OverLimitedException(Messages.OverLimited.Format(new object[]{length, used}));
+                        throw new lanlaNix.E.OverLimitedException(C280.f736.m510(new object[]{length, used}));
                     }
                     return remaining;
                 }
@@ -583,281 +583,281 @@ namespace lanlaNix.ByteCodes {
             }
         }
     }
-    internal sealed class NullableSerializers {
+    internal sealed class C89 {
         public static int GetNullableSize(int size) {
             if (size <= 0) {
-                Errors.Fail(null, null);
+                C281.m514(null, null);
             }
             return size + 2;
         }
-        public static NullableSerializers.NullableSerializer Create(Serializer inner, object defaultValue) {
-            return new NullableSerializers.NullableSerializer(inner, defaultValue);
+        public static C89.C90 Create(C93 inner, object defaultValue) {
+            return new C89.C90(inner, defaultValue);
         }
-        public sealed class NullableSerializer : Serializer {
-            private readonly Serializer inner;
+        public sealed class C90 : C93 {
+            private readonly C93 inner;
             private readonly object defaultValue;
-            public NullableSerializer(Serializer inner, object defaultValue) {
+            public C90(C93 inner, object defaultValue) {
                 this.inner = inner;
                 this.defaultValue = defaultValue;
             }
-            public override void Write(ByteWriter writer, object value) {
-                if (writer.WriteNull(value == null)) {
-                    inner.Write(writer, defaultValue);
+            public override void m161(C173 writer, object value) {
+                if (writer.WriteBit(value == null)) {
+                    inner.m161(writer, defaultValue);
                     return;
                 }
-                inner.Write(writer, value);
+                inner.m161(writer, value);
             }
-            public override object Read(ByteReader reader) {
-                if (reader.ReadNull()) {
-                    inner.Read(reader);
+            public override object m162(C172 reader) {
+                if (reader.ReadBit()) {
+                    inner.m162(reader);
                     return null;
                 }
-                return inner.Read(reader);
+                return inner.m162(reader);
             }
         }
     }
-    internal sealed class ReadableRecordSerializer<T> : RecordSerializer<T> where T : class {
+    internal sealed class C91<T> : C102<T> where T : class {
         private readonly bool writeText;
-        private readonly TrackingSerializer inner;
-        public ReadableRecordSerializer(TrackingSerializer inner) {
+        private readonly C95 inner;
+        public C91(C95 inner) {
             this.inner = inner;
-            writeText = lanlaNix.LocalServer.BoxReadableAttribute.IsDefined<T>();
+            writeText = lanlaNix.LocalServer.BoxReadableAttribute.Haved<T>();
         }
-        public override void Write(ByteWriter writer, object value, WriteTracker tracker) {
-            writer.BeginRecord();
-            inner.Write(writer, value, tracker);
-            writer.EndRecord();
+        public override void m161(C173 writer, object value, C94 tracker) {
+            writer.m340();
+            inner.m161(writer, value, tracker);
+            writer.m341();
             if (writeText) {
                 string text = lanlaNix.LocalServer.Helper.DictionaryHelper.ObjectFormat<T>((T)value, true);
-                writer.Write(text.ToCharArray());
+                writer.m80(text.ToCharArray());
             }
         }
-        public override void Write(ByteWriter writer, object value) {
-            Write(writer, value, null);
+        public override void m161(C173 writer, object value) {
+            m161(writer, value, null);
         }
-        public override object Read(ByteReader reader) {
-            reader.SkipRecordHeader();
-            return inner.Read(reader);
+        public override object m162(C172 reader) {
+            reader.m342();
+            return inner.m162(reader);
         }
     }
-    internal sealed class ObjectArraySerializer : Serializer {
-        private Serializer GetSerializer(FieldType type) {
-            return TypeSerializers.GetSerializer(type);
+    internal sealed class C92 : C93 {
+        private C93 GetSerializer(E105 type) {
+            return C106.GetSerializer(type);
         }
-        public override void Write(ByteWriter writer, object value) {
+        public override void m161(C173 writer, object value) {
             object[] items = (object[])value;
             int count = items.Length;
-            writer.Write(count);
+            writer.m80(count);
             for (int i = 0; i < count; i++) {
                 object item = items[i];
-                FieldType type = TypeSerializers.GetFieldTypeOf(item);
-                writer.WriteFieldType(type);
-                GetSerializer(type).Write(writer, item);
+                E105 type = C106.GetFieldTypeOf(item);
+                writer.m327(type);
+                GetSerializer(type).m161(writer, item);
             }
         }
-        public override object Read(ByteReader reader) {
-            int count = reader.ReadInt32();
+        public override object m162(C172 reader) {
+            int count = reader.m317();
             object[] items = new object[count];
             for (int i = 0; i < count; i++) {
-                FieldType type = reader.ReadFieldType();
-                items[i] = GetSerializer(type).Read(reader);
+                E105 type = reader.m328();
+                items[i] = GetSerializer(type).m162(reader);
             }
             return items;
         }
     }
-    internal abstract class Serializer {
-        public abstract void Write(ByteWriter writer, object value);
-        public abstract object Read(ByteReader reader);
+    internal abstract class C93 {
+        public abstract void m161(C173 writer, object value);
+        public abstract object m162(C172 reader);
     }
-    internal sealed class WriteTracker {
+    internal sealed class C94 {
         public string FieldName;
-        public int Offset;
-        public byte[] Data;
-        public WriteTracker(string fieldName) {
+        public int f250;
+        public byte[] f251;
+        public C94(string fieldName) {
             FieldName = fieldName;
-            Offset = -1;
+            f250 = -1;
         }
     }
-    internal abstract class TrackingSerializer : Serializer {
-        public abstract void Write(ByteWriter writer, object value, WriteTracker tracker);
+    internal abstract class C95 : C93 {
+        public abstract void m161(C173 writer, object value, C94 tracker);
     }
-    internal abstract class ObjectSerializerBase : TrackingSerializer {
+    internal abstract class C96 : C95 {
     }
-    internal abstract class MapSerializerBase<D> : TrackingSerializer where D : class {
+    internal abstract class C97<D> : C95 where D : class {
     }
-    internal abstract class FixedSizeSerializer : Serializer {
-        public abstract int GetSize();
+    internal abstract class C98 : C93 {
+        public abstract int m175();
     }
-    internal abstract class KeySerializerBase : FixedSizeSerializer {
+    internal abstract class C99 : C98 {
     }
-    internal abstract class AddressSerializerBase : FixedSizeSerializer {
+    internal abstract class C100 : C98 {
     }
-    internal abstract class SlotSerializerBase : FixedSizeSerializer {
+    internal abstract class C101 : C98 {
     }
-    internal abstract class RecordSerializer<T> : TrackingSerializer where T : class {
+    internal abstract class C102<T> : C95 where T : class {
     }
-    internal abstract class ArraySerializerBase : Serializer {
+    internal abstract class C103 : C93 {
     }
-    internal sealed class TypeSerializers {
-        public static readonly int DefaultStringSize;
+    internal sealed class C106 {
+        public static readonly int f311;
         private const int InitialCapacity = 512;
         private const int NullableOffset = 20;
         private const int ArrayOffset = 40;
         private static readonly System.Collections.Generic.Dictionary<System.Type, FieldTypeInfo> typeMap;
-        private static readonly Serializer[] serializers;
-        static TypeSerializers() {
-            DefaultStringSize = StringSerializer.GetEncodedSize(32);
-            NullValue.Initialize();
+        private static readonly C93[] serializers;
+        static C106() {
+            f311 = C110.m201(32);
+            C6.CheckRuntime();
             typeMap = new System.Collections.Generic.Dictionary<System.Type, FieldTypeInfo>(InitialCapacity);
-            serializers = new Serializer[214];
-            for (FieldType type = FieldType.Bool; type <= FieldType.Guid; type++) {
+            serializers = new C93[214];
+            for (E105 type = E105.f257; type <= E105.f271; type++) {
                 RegisterBuiltIn(type);
             }
-            typeMap.Add(typeof(string), FieldTypeInfo.Create(FieldType.String));
-            serializers[(int)FieldType.String] = new StringSerializer();
-            typeMap.Add(typeof(string[]), FieldTypeInfo.Create(FieldType.StringArray));
-            serializers[(int)FieldType.StringArray] = ArraySerializers.For<string>(new StringSerializer());
-            typeMap.Add(typeof(lanlaNix.LocalServer.UString), FieldTypeInfo.Create(FieldType.UString));
-            serializers[(int)FieldType.UString] = new UStringSerializer();
-            typeMap.Add(typeof(System.IO.MemoryStream), FieldTypeInfo.Create(FieldType.MemoryStream));
-            serializers[(int)FieldType.MemoryStream] = new MemoryStreamSerializer();
-            typeMap.Add(typeof(System.Collections.Generic.Dictionary<string, object>), FieldTypeInfo.Create(FieldType.Dictionary));
-            serializers[(int)FieldType.Dictionary] = new MapSerializer<System.Collections.Generic.Dictionary<string, object>>();
-            typeMap.Add(typeof(lanlaNix.LocalServer.FNone), FieldTypeInfo.Create(FieldType.NoneValue));
-            serializers[(int)FieldType.NoneValue] = new NoneValueSerializer();
-            typeMap.Add(typeof(object[]), FieldTypeInfo.Create(FieldType.ObjectArray));
-            serializers[(int)FieldType.ObjectArray] = new ObjectArraySerializer();
-            typeMap.Add(typeof(NullValue), FieldTypeInfo.Create(FieldType.Null));
-            serializers[(int)FieldType.Null] = new NullSerializer();
+            typeMap.Add(typeof(string), FieldTypeInfo.Create(E105.f302));
+            serializers[(int)E105.f302] = new C110();
+            typeMap.Add(typeof(string[]), FieldTypeInfo.Create(E105.f303));
+            serializers[(int)E105.f303] = C74.For<string>(new C110());
+            typeMap.Add(typeof(lanlaNix.LocalServer.UString), FieldTypeInfo.Create(E105.f304));
+            serializers[(int)E105.f304] = new C111();
+            typeMap.Add(typeof(System.IO.MemoryStream), FieldTypeInfo.Create(E105.f305));
+            serializers[(int)E105.f305] = new C116();
+            typeMap.Add(typeof(System.Collections.Generic.Dictionary<string, object>), FieldTypeInfo.Create(E105.f306));
+            serializers[(int)E105.f306] = new C76<System.Collections.Generic.Dictionary<string, object>>();
+            typeMap.Add(typeof(lanlaNix.LocalServer.FNone), FieldTypeInfo.Create(E105.f307));
+            serializers[(int)E105.f307] = new C128();
+            typeMap.Add(typeof(object[]), FieldTypeInfo.Create(E105.f308));
+            serializers[(int)E105.f308] = new C92();
+            typeMap.Add(typeof(C6), FieldTypeInfo.Create(E105.f309));
+            serializers[(int)E105.f309] = new C129();
         }
-        public static bool IsFixedType(FieldType type) {
-            if (type >= FieldType.Bool && type <= FieldType.Guid) {
+        public static bool IsFixedType(E105 type) {
+            if (type >= E105.f257 && type <= E105.f271) {
                 return true;
             }
             return false;
         }
-        public static bool IsNullableType(FieldType type) {
-            if ((int)type >= (int)FieldType.Bool + NullableOffset && (int)type <= (int)FieldType.Guid + NullableOffset) {
+        public static bool IsNullableType(E105 type) {
+            if ((int)type >= (int)E105.f257 + NullableOffset && (int)type <= (int)E105.f271 + NullableOffset) {
                 return true;
             }
             return false;
         }
-        public static FieldType GetUnderlyingType(FieldType type) {
+        public static E105 GetUnderlyingType(E105 type) {
             if (IsNullableType(type)) {
-                return (FieldType)((int)type - NullableOffset);
+                return (E105)((int)type - NullableOffset);
             }
-            return FieldType.None;
+            return E105.f256;
         }
-        public static bool IsBlockCopyable(FieldType type) {
-            return type >= FieldType.Bool && !(type > FieldType.Double);
+        public static bool IsBlockCopyable(E105 type) {
+            return type >= E105.f257 && !(type > E105.f268);
         }
-        public static bool IsArrayType(FieldType type) {
-            if ((int)type >= (int)FieldType.Bool + ArrayOffset && (int)type <= (int)FieldType.Guid + ArrayOffset) {
+        public static bool IsArrayType(E105 type) {
+            if ((int)type >= (int)E105.f257 + ArrayOffset && (int)type <= (int)E105.f271 + ArrayOffset) {
                 return true;
             }
-            return type == FieldType.StringArray;
+            return type == E105.f303;
         }
-        public static bool IsKeyType(FieldType type) {
-            if ((int)type >= (int)FieldType.Bool && (int)type <= (int)FieldType.Guid + NullableOffset) {
+        public static bool m208(E105 type) {
+            if ((int)type >= (int)E105.f257 && (int)type <= (int)E105.f271 + NullableOffset) {
                 return true;
             }
-            return type == FieldType.String;
+            return type == E105.f302;
         }
-        public static bool IsIndexableType(FieldType type) {
-            if (IsKeyType(type)) {
+        public static bool IsIndexableType(E105 type) {
+            if (m208(type)) {
                 return true;
             }
-            return type == FieldType.UString;
+            return type == E105.f304;
         }
-        public static Serializer GetSerializer(FieldType type) {
-            Serializer serializer = serializers[(int)type];
+        public static C93 GetSerializer(E105 type) {
+            C93 serializer = serializers[(int)type];
             if (serializer != null) {
                 return serializer;
             }
-            return Messages.UnsupportedType.Throw<Serializer>(new object[]{""});
+            return C280.f737.m509<C93>(new object[]{""});
         }
-        private static System.Type Register<T>(FieldType type, Serializer serializer) where T : struct {
+        private static System.Type Register<T>(E105 type, C93 serializer) where T : struct {
             typeMap.Add(typeof(T), FieldTypeInfo.Create(type));
             serializers[(int)type] = serializer;
-            FieldType nullableType = (FieldType)((int)type + NullableOffset);
+            E105 nullableType = (E105)((int)type + NullableOffset);
             typeMap.Add(typeof(System.Nullable<T>), FieldTypeInfo.Create(nullableType));
-            serializers[(int)nullableType] = NullableSerializers.Create(serializer, GetDefaultValue(type));
-            FieldType arrayType = (FieldType)((int)type + ArrayOffset);
+            serializers[(int)nullableType] = C89.Create(serializer, GetDefaultValue(type));
+            E105 arrayType = (E105)((int)type + ArrayOffset);
             typeMap.Add(typeof(T[]), FieldTypeInfo.Create(arrayType));
-            serializers[(int)arrayType] = ArraySerializers.For<T>(serializer);
+            serializers[(int)arrayType] = C74.For<T>(serializer);
             return typeof(T);
         }
-        private static System.Type RegisterBuiltIn(FieldType type) {
+        private static System.Type RegisterBuiltIn(E105 type) {
             switch (type) {
-            case FieldType.None:
+            case E105.f256:
                 return null;
-            case FieldType.Bool:
-                return Register<bool>(type, new BooleanSerializer());
-            case FieldType.Byte:
-                return Register<byte>(type, new ByteSerializer());
-            case FieldType.SByte:
-                return Register<sbyte>(type, new SByteSerializer());
-            case FieldType.Char:
-                return Register<char>(type, new CharSerializer());
-            case FieldType.Short:
-                return Register<short>(type, new Int16Serializer());
-            case FieldType.UShort:
-                return Register<ushort>(type, new UInt16Serializer());
-            case FieldType.Int:
-                return Register<int>(type, new Int32Serializer());
-            case FieldType.UInt:
-                return Register<uint>(type, new UInt32Serializer());
-            case FieldType.Long:
-                return Register<long>(type, new Int64Serializer());
-            case FieldType.ULong:
-                return Register<ulong>(type, new UInt64Serializer());
-            case FieldType.Float:
-                return Register<float>(type, new SingleSerializer());
-            case FieldType.Double:
-                return Register<double>(type, new DoubleSerializer());
-            case FieldType.Decimal:
-                return Register<decimal>(type, new DecimalSerializer());
-            case FieldType.DateTime:
-                return Register<System.DateTime>(type, new DateTimeSerializer());
-            case FieldType.Guid:
-                return Register<System.Guid>(type, new GuidSerializer());
+            case E105.f257:
+                return Register<bool>(type, new C122());
+            case E105.f258:
+                return Register<byte>(type, new C125());
+            case E105.f259:
+                return Register<sbyte>(type, new C126());
+            case E105.f260:
+                return Register<char>(type, new C124());
+            case E105.f261:
+                return Register<short>(type, new C117());
+            case E105.f262:
+                return Register<ushort>(type, new C119());
+            case E105.f263:
+                return Register<int>(type, new C112());
+            case E105.f264:
+                return Register<uint>(type, new C118());
+            case E105.f265:
+                return Register<long>(type, new C113());
+            case E105.f266:
+                return Register<ulong>(type, new C114());
+            case E105.f267:
+                return Register<float>(type, new C120());
+            case E105.f268:
+                return Register<double>(type, new C121());
+            case E105.f269:
+                return Register<decimal>(type, new C123());
+            case E105.f270:
+                return Register<System.DateTime>(type, new C127());
+            case E105.f271:
+                return Register<System.Guid>(type, new C109());
             default:
                 return null;
             }
         }
-        public static bool IsInstanceOf(FieldType type, object value) {
+        public static bool IsInstanceOf(E105 type, object value) {
             switch (type) {
-            case FieldType.Bool:
+            case E105.f257:
                 return value is bool;
-            case FieldType.Byte:
+            case E105.f258:
                 return value is byte;
-            case FieldType.SByte:
+            case E105.f259:
                 return value is sbyte;
-            case FieldType.Char:
+            case E105.f260:
                 return value is char;
-            case FieldType.Short:
+            case E105.f261:
                 return value is short;
-            case FieldType.UShort:
+            case E105.f262:
                 return value is ushort;
-            case FieldType.Int:
+            case E105.f263:
                 return value is int;
-            case FieldType.UInt:
+            case E105.f264:
                 return value is uint;
-            case FieldType.Long:
+            case E105.f265:
                 return value is long;
-            case FieldType.ULong:
+            case E105.f266:
                 return value is ulong;
-            case FieldType.Float:
+            case E105.f267:
                 return value is float;
-            case FieldType.Double:
+            case E105.f268:
                 return value is double;
-            case FieldType.Decimal:
+            case E105.f269:
                 return value is decimal;
-            case FieldType.DateTime:
+            case E105.f270:
                 return value is System.DateTime;
-            case FieldType.Guid:
+            case E105.f271:
                 return value is System.Guid;
-            case FieldType.String:
+            case E105.f302:
                 return value is string || value == null;
             default:
                 if (IsNullableType(type)) {
@@ -869,142 +869,142 @@ namespace lanlaNix.ByteCodes {
                 return false;
             }
         }
-        public static int GetSize(FieldType type) {
+        public static int m211(E105 type) {
             switch (type) {
-            case FieldType.Bool:
+            case E105.f257:
                 return 1;
-            case FieldType.Byte:
+            case E105.f258:
                 return 1;
-            case FieldType.SByte:
+            case E105.f259:
                 return 1;
-            case FieldType.Char:
+            case E105.f260:
                 return 2;
-            case FieldType.Short:
+            case E105.f261:
                 return 2;
-            case FieldType.UShort:
+            case E105.f262:
                 return 2;
-            case FieldType.Int:
+            case E105.f263:
                 return 4;
-            case FieldType.UInt:
+            case E105.f264:
                 return 4;
-            case FieldType.Long:
+            case E105.f265:
                 return 8;
-            case FieldType.ULong:
+            case E105.f266:
                 return 8;
-            case FieldType.Float:
+            case E105.f267:
                 return 4;
-            case FieldType.Double:
+            case E105.f268:
                 return 8;
-            case FieldType.Decimal:
+            case E105.f269:
                 return 16;
-            case FieldType.DateTime:
+            case E105.f270:
                 return 12;
-            case FieldType.Guid:
+            case E105.f271:
                 return 16;
-            case FieldType.Null:
+            case E105.f309:
                 return 2;
             default:
                 if (IsNullableType(type)) {
-                    return NullableSerializers.GetNullableSize(GetSize(GetUnderlyingType(type)));
+                    return C89.GetNullableSize(m211(GetUnderlyingType(type)));
                 }
                 return -1;
             }
         }
-        public static object GetDefaultValue(FieldType type) {
+        public static object GetDefaultValue(E105 type) {
             switch (type) {
-            case FieldType.Bool:
+            case E105.f257:
                 return false;
-            case FieldType.Byte:
+            case E105.f258:
                 return (byte)0;
-            case FieldType.SByte:
+            case E105.f259:
                 return (sbyte)0;
-            case FieldType.Char:
+            case E105.f260:
                 return '\0';
-            case FieldType.Short:
+            case E105.f261:
                 return (short)0;
-            case FieldType.UShort:
+            case E105.f262:
                 return (ushort)0;
-            case FieldType.Int:
+            case E105.f263:
                 return 0;
-            case FieldType.UInt:
+            case E105.f264:
                 return 0u;
-            case FieldType.Long:
+            case E105.f265:
                 return 0L;
-            case FieldType.ULong:
+            case E105.f266:
                 return 0ul;
-            case FieldType.Float:
+            case E105.f267:
                 return 0f;
-            case FieldType.Double:
+            case E105.f268:
                 return 0d;
-            case FieldType.Decimal:
+            case E105.f269:
                 return decimal.Zero;
-            case FieldType.DateTime:
+            case E105.f270:
                 return System.DateTime.MinValue;
-            case FieldType.Guid:
+            case E105.f271:
                 return System.Guid.Empty;
             default:
-                return Errors.Fail<object>(null, null);
+                return C281.m514<object>(null, null);
             }
         }
-        public static FieldType GetFieldType(System.Type type) {
+        public static E105 m213(System.Type type) {
             FieldTypeInfo info;
             if (typeMap.TryGetValue(type, out info)) {
                 return info.Type;
             }
-            return FieldType.Unsupported;
+            return E105.f310;
         }
-        public static void WriteValue(ByteWriter writer, object value) {
-            FieldType type = GetFieldTypeOf(value);
-            writer.WriteFieldType(type);
-            GetSerializer(type).Write(writer, value);
+        public static void WriteValue(C173 writer, object value) {
+            E105 type = GetFieldTypeOf(value);
+            writer.m327(type);
+            GetSerializer(type).m161(writer, value);
         }
-        public static object ReadValue(ByteReader reader) {
-            return GetSerializer(reader.ReadFieldType()).Read(reader);
+        public static object ReadValue(C172 reader) {
+            return GetSerializer(reader.m328()).m162(reader);
         }
-        internal static FieldType GetFieldTypeOf(object value) {
+        internal static E105 GetFieldTypeOf(object value) {
             if (value == null) {
-                return FieldType.Null;
+                return E105.f309;
             }
-            return GetFieldType(value.GetType());
+            return m213(value.GetType());
         }
     }
-    internal sealed class SharedSerializers {
-        public static readonly NullSerializer Null = new NullSerializer();
-        public static readonly IndexDefinitionSerializer IndexSchema = new IndexDefinitionSerializer();
-        public static readonly TableDefinitionSerializer TableSchema = new TableDefinitionSerializer();
-        public static readonly KeyColumnDefinitionSerializer KeyColumn = new KeyColumnDefinitionSerializer();
-        public static readonly TableEntrySerializer TableEntries = new TableEntrySerializer();
-        public static readonly AddressSerializer Addresses = new AddressSerializer();
-        public static readonly NoneValueSerializer NoneValue = new NoneValueSerializer();
-        public static readonly SocketSerializer Sockets = new SocketSerializer();
+    internal sealed class C107 {
+        public static readonly C129 f315 = new C129();
+        public static readonly C59 f316 = new C59();
+        public static readonly C58 f317 = new C58();
+        public static readonly C60 f318 = new C60();
+        public static readonly C69 f319 = new C69();
+        public static readonly C85 f320 = new C85();
+        public static readonly C128 f321 = new C128();
+        public static readonly C86 f322 = new C86();
     }
-    internal sealed class SerializerCatalog {
+    internal sealed class C108 {
     }
-    internal sealed class GuidSerializer : Serializer {
+    internal sealed class C109 : C93 {
         public const int Size = 16;
-        public override void Write(ByteWriter writer, object value) {
+        public override void m161(C173 writer, object value) {
             writer.WriteGuid((System.Guid)value);
         }
-        public override object Read(ByteReader reader) {
+        public override object m162(C172 reader) {
             return reader.ReadGuid();
         }
     }
-    internal sealed class StringSerializer : Serializer {
-        public override void Write(ByteWriter writer, object value) {
-            writer.WriteString((string)value);
+    internal sealed class C110 : C93 {
+        public override void m161(C173 writer, object value) {
+            writer.m329((string)value);
         }
-        public override object Read(ByteReader reader) {
-            return reader.ReadString();
+        public override object m162(C172 reader) {
+            return reader.m330();
         }
-        public static int GetEncodedSize(System.Nullable<int> length) {
+        public static int m201(System.Nullable<int> length) {
             if (length.HasValue) {
                 return 4 + length.Value * 2;
             }
             return 4;
         }
     }
-    internal sealed class UStringSerializer : Serializer {
-        public override void Write(ByteWriter writer, object value) {
+    internal sealed class C111 : C93 {
+        public override void m161(C173 writer, object value) {
             lanlaNix.LocalServer.UString text = (lanlaNix.LocalServer.UString)value;
             int length = -1;
             byte[] bytes = null;
@@ -1012,13 +1012,13 @@ namespace lanlaNix.ByteCodes {
                 bytes = System.Text.Encoding.UTF8.GetBytes(text.ToString());
                 length = bytes.Length;
             }
-            writer.Write(length);
+            writer.m80(length);
             if (length > 0) {
-                writer.Write(bytes);
+                writer.m80(bytes);
             }
         }
-        public override object Read(ByteReader reader) {
-            int length = reader.ReadInt32();
+        public override object m162(C172 reader) {
+            int length = reader.m317();
             if (length == -1) {
                 return null;
             }
@@ -1030,27 +1030,27 @@ namespace lanlaNix.ByteCodes {
         }
         private readonly lanlaNix.LocalServer.UString empty = new lanlaNix.LocalServer.UString("");
     }
-    internal sealed class Int32Serializer : Serializer {
-        public override void Write(ByteWriter writer, object value) {
-            writer.Write((int)value);
+    internal sealed class C112 : C93 {
+        public override void m161(C173 writer, object value) {
+            writer.m80((int)value);
         }
-        public override object Read(ByteReader reader) {
-            return reader.ReadInt32();
-        }
-    }
-    internal sealed class Int64Serializer : Serializer {
-        public override void Write(ByteWriter writer, object value) {
-            writer.Write((long)value);
-        }
-        public override object Read(ByteReader reader) {
-            return reader.ReadInt64();
+        public override object m162(C172 reader) {
+            return reader.m317();
         }
     }
-    internal sealed class UInt64Serializer : Serializer {
-        public override void Write(ByteWriter writer, object value) {
-            writer.Write((ulong)value);
+    internal sealed class C113 : C93 {
+        public override void m161(C173 writer, object value) {
+            writer.m80((long)value);
         }
-        public override object Read(ByteReader reader) {
+        public override object m162(C172 reader) {
+            return reader.m319();
+        }
+    }
+    internal sealed class C114 : C93 {
+        public override void m161(C173 writer, object value) {
+            writer.m80((ulong)value);
+        }
+        public override object m162(C172 reader) {
             return reader.ReadUInt64();
         }
     }

@@ -1,5 +1,4 @@
 using lanlaNix.LocalServer;
-using lanlaNix.LocalServer.AutoBox;
 using lanlaNix.LocalServer.Helper;
 using lanlaNix.LocalServer.IO;
 using lanlaNix.LocalServer.Replication;

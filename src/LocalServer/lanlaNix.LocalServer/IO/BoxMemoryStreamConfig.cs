@@ -13,7 +13,7 @@ namespace lanlaNix.LocalServer.IO
         public BoxMemoryStreamConfig(byte[] ms)
         {
             this.mainMS = new MSWrap(ms);
-            this.FileIncSize = (int)DatabaseConfig.MB(10);
+            this.FileIncSize = (int)MB(10);
             this.SwapFileBuffer = 1;
         }
 
@@ -59,7 +59,7 @@ namespace lanlaNix.LocalServer.IO
         public override void Dispose()
         {
             base.Dispose();
-            this.mainMS = ObjectTool.Dispose(this.mainMS);
+            this.mainMS = ByteCodes.C34.m128(this.mainMS);
             this.dic = null;
             this.mainPath = null;
         }

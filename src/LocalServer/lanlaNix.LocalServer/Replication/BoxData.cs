@@ -31,10 +31,10 @@ namespace lanlaNix.LocalServer.Replication
 
         public Actions GetActions()
         {
-            var tree = ByteTree.C64(this.value, true);
-            var sPhases = tree.EntitySets;
+            var tree = C19.Load(this.value, true);
+            var sPhases = tree.f81;
             var ret = new Actions();
-            ret.Socket = tree.ElementBox;
+            ret.Socket = tree.f78;
             if (sPhases == null)
             {
                 return ret;
@@ -48,7 +48,7 @@ namespace lanlaNix.LocalServer.Replication
                     case ActionType.Update:
                         if (!IsKeyOnlyTable(block.TableName))
                         {
-                            obj = ((ByteTree.PageX)tree.Pages[block.Value].GetVBuffer(null)).GetOBuffer();
+                            obj = ((C19.CCBlock)tree.f80[block.Value].m474(null)).ToBytes();
                         }
                         break;
                     case ActionType.Delete:
@@ -63,8 +63,8 @@ namespace lanlaNix.LocalServer.Replication
                     ActionType = block.ActionType,
                     Key = block.Key,
                     Value = obj,
-                    Length = block.Value.Length,
-                    AppID = block.Value.Address
+                    Length = block.Value.f210,
+                    AppID = block.Value.f209
                 });
 
             }
@@ -167,12 +167,12 @@ namespace lanlaNix.LocalServer.Replication
 
                 
             }
-            return Throw.Out<bool>();
+            return C281.m514<bool>();
         }
 
         public static bool IsKeyOnlyTable(string tableName)
         {
-            return TableWorker.KeyOnlyTable(tableName);
+            return C61.m165(tableName);
         }
     }
 

@@ -17,8 +17,8 @@ namespace lanlaNix.LocalServer.Replication
 
         public static bool Copy(ILocalDatabase ldb, string toNewFile)
         {
-            var miniDB = ((LocalDatabase)ldb).ldb;
-            return miniDB.CopyDatabase(toNewFile);
+            var miniDB = ((DatabaseInstance)ldb).box;
+            return C27.m82(miniDB, toNewFile);
         }
 
 

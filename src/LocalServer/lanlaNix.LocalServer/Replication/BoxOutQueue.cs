@@ -26,30 +26,30 @@ namespace lanlaNix.LocalServer.Replication
         {
             config.ReadStreamCount = 1;
             this.mirror = C256.Create(config, name, null);
-            this.ar2 = C72.Empty;
-            this.lar2 = C72.Empty;
+            this.ar2 = C72.f207;
+            this.lar2 = C72.f207;
 
-            lbuf = C47.Create(32);
+            lbuf = C47.m134(32);
             if (!this.mirror.Started)
             {
                 this.mirror.Setup();
                 lbuf.p19 = 0;
-                lbuf.WriteLong(28);
+                lbuf.Seek(28);
                 this.mirror.Setup().Read(0, lbuf.GetBuffer(), 0, 12);
 
                 this.ar2 = lbuf.ReadAR2V();
                 var x = this.ar2;
-                while (!x.IsEmpty())
+                while (!x.m187())
                 {
                     lar2 = x;
                     this.niCollect(lar2);
-                    this.mirror.Setup().Read(lar2.Address, lbuf.GetBuffer(), 0, 16);
+                    this.mirror.Setup().Read(lar2.f209, lbuf.GetBuffer(), 0, 16);
 
                     lbuf.p19 = 0;
                     this.lar2S = lbuf.ReadGuid();
 
                     lbuf.p19 = 0;
-                    this.mirror.Setup().Read(lar2.Address + lar2.Length - 12, lbuf.GetBuffer(), 0, 12);
+                    this.mirror.Setup().Read(lar2.f209 + lar2.f210 - 12, lbuf.GetBuffer(), 0, 12);
 
                     x = lbuf.ReadAR2V();
                 }
@@ -65,17 +65,17 @@ namespace lanlaNix.LocalServer.Replication
                 if (x.Length == size)
                 {
                     this.udp.RemoveAt(i);
-                    return C72.Create(x.Address, (int)x.Length);
+                    return C72.m55(x.Address, (int)x.Length);
                 }
                 if (x.Length > size)
                 {
-                    var ret = C72.Create(x.Address, size);
+                    var ret = C72.m55(x.Address, size);
                     x = Zone.Create(x.Address + size, x.Length - size);
                     this.udp[i] = x;
                     return ret;
                 }
             }
-            return Throw.Out<C72>();
+            return C281.m514<C72>();
 
         }
         void niCollect(C72 p)
@@ -83,9 +83,9 @@ namespace lanlaNix.LocalServer.Replication
             for (int i = 0; i < this.udp.Count; i++)
             {
                 var x = this.udp[i];
-                if (p.Address >= x.Address && p.p2 <= x.Last)
+                if (p.f209 >= x.Address && p.p2 <= x.Last)
                 {
-                    var a = Zone.Create(x.Address, p.Address - x.Address);
+                    var a = Zone.Create(x.Address, p.f209 - x.Address);
                     var b = Zone.Create(p.p3, x.Last - p.p2);
                     if (b.Length > 0)
                     {
@@ -114,13 +114,13 @@ namespace lanlaNix.LocalServer.Replication
 
                 if (p.p3 == x.Address)
                 {
-                    x = Zone.Create(p.Address, x.Length + p.Length);
+                    x = Zone.Create(p.f209, x.Length + p.f210);
                     this.udp[i] = x;
                     return;
                 }
-                else if (x.End == p.Address)
+                else if (x.End == p.f209)
                 {
-                    x = Zone.Create(x.Address, x.Length + p.Length);
+                    x = Zone.Create(x.Address, x.Length + p.f210);
                     this.udp[i] = x;
                     var next = this.udp[i + 1];
                     if (x.End == next.Address)
@@ -133,7 +133,7 @@ namespace lanlaNix.LocalServer.Replication
                 }
                 else if (p.p3 < x.Address)
                 {
-                    this.udp.Insert(i, Zone.Create(p.Address, p.Length));
+                    this.udp.Insert(i, Zone.Create(p.f209, p.f210));
                     return;
                 }
 
@@ -163,25 +163,25 @@ namespace lanlaNix.LocalServer.Replication
 
                 int length = ItemHeaderLength + item.Length + 12;
                 var v = this.niCalloc(length);
-                var tems = new ByteTree(Socket.Empty);
+                var tems = new C19(Socket.Empty);
 
                 lbuf.p19 = 0;
                 lbuf.WriteAR2V(v);
-                soc.Store(lbuf, socket);
-                lbuf.WriteValue(item);
-                lbuf.WriteAR2V(C72.Empty);
-                if (!this.lar2.IsEmpty())
+                soc.m161(lbuf, socket);
+                lbuf.m80(item);
+                lbuf.WriteAR2V(C72.f207);
+                if (!this.lar2.m187())
                 {
-                    long off = this.lar2.Address + this.lar2.Length - 12;
+                    long off = this.lar2.f209 + this.lar2.f210 - 12;
 
                     C23.Write(tems, off, 12, lbuf.GetBuffer(), 0);
                 }
 
                 this.lar2 = v;
 
-                C23.Write(tems, v.Address, v.Length, lbuf.GetBuffer(), 12);
+                C23.Write(tems, v.f209, v.f210, lbuf.GetBuffer(), 12);
 
-                if (this.ar2.IsEmpty())
+                if (this.ar2.m187())
                 {
                     this.ar2 = v;
                     C23.Write(tems, 0, 12, lbuf.GetBuffer(), 0);
@@ -198,7 +198,7 @@ namespace lanlaNix.LocalServer.Replication
         {
             lock (this)
             {
-                if (this.ar2.IsEmpty())
+                if (this.ar2.m187())
                 {
                     item = null;
                     socket = Socket.Empty;
@@ -206,12 +206,12 @@ namespace lanlaNix.LocalServer.Replication
                 }
 
                 lbuf.p19 = 0;
-                lbuf.WriteLong(this.ar2.Length);
-                this.mirror.Setup().Read(this.ar2.Address, lbuf.GetBuffer(), 0, this.ar2.Length);
+                lbuf.Seek(this.ar2.f210);
+                this.mirror.Setup().Read(this.ar2.f209, lbuf.GetBuffer(), 0, this.ar2.f210);
 
-                socket = (Socket)soc.Read(lbuf);
-                item = new byte[this.ar2.Length - 12 - ItemHeaderLength];
-                lbuf.ReadBuffer(item, 0, item.Length);
+                socket = (Socket)soc.m162(lbuf);
+                item = new byte[this.ar2.f210 - 12 - ItemHeaderLength];
+                lbuf.ReadBytes(item, 0, item.Length);
 
                 return true;
             }
@@ -221,7 +221,7 @@ namespace lanlaNix.LocalServer.Replication
         {
             lock (this)
             {
-                if (this.ar2.IsEmpty())
+                if (this.ar2.m187())
                 {
                     return false;
                 }
@@ -229,17 +229,17 @@ namespace lanlaNix.LocalServer.Replication
 
                 this.niLink(this.ar2);
 
-                var off = this.ar2.Address + this.ar2.Length - 12;
+                var off = this.ar2.f209 + this.ar2.f210 - 12;
                 lbuf.p19 = 0;
                 this.mirror.Setup().Read(off, lbuf.GetBuffer(), 0, 12);
 
                 this.ar2 = lbuf.ReadAR2V();
-                if (this.ar2.IsEmpty())
+                if (this.ar2.m187())
                 {
-                    this.lar2 = C72.Empty;
+                    this.lar2 = C72.f207;
                 }
 
-                var tems = new ByteTree(Socket.Empty);
+                var tems = new C19(Socket.Empty);
                 C23.Write(tems, 0, 12, lbuf.GetBuffer(), 0);
                 this.mirror.BtWrite(tems);
 
@@ -253,15 +253,15 @@ namespace lanlaNix.LocalServer.Replication
             {
                 if (this.lbuf != null)
                 {
-                    if (this.ar2.IsEmpty())
+                    if (this.ar2.m187())
                     {
                         if (this.udp.Count != 1 || this.udp[0].Length != FreeLength || this.udp[0].Address != 12)
                         {
-                            Throw.Out();
+                            C281.m514();
                         }
                     }
-                    this.mirror = ObjectTool.Dispose(this.mirror);
-                    this.lbuf = ObjectTool.Dispose(this.lbuf);
+                    this.mirror = C34.m128(this.mirror);
+                    this.lbuf = C34.m128(this.lbuf);
                 }
             }
         }

@@ -38,7 +38,7 @@ namespace lanlaNix.LocalServer.Replication
         public HeaderInfo ReadHeaderInfo()
         {
             var buffer = new byte[HeaderInfo.MaxLength];
-            this.Read(BWHString.BWHLength - HeaderInfo.MaxLength, buffer, 0, buffer.Length);
+            this.Read(C62.C63.f189 - HeaderInfo.MaxLength, buffer, 0, buffer.Length);
             return new HeaderInfo(buffer);
         }
 
@@ -53,7 +53,7 @@ namespace lanlaNix.LocalServer.Replication
 
         public void Dispose()
         {
-            this.defstream = ObjectTool.Dispose(this.defstream);
+            this.defstream = C34.m128(this.defstream);
         }
 
 
@@ -66,7 +66,7 @@ namespace lanlaNix.LocalServer.Replication
     public sealed class HeaderInfo
     {
         public static readonly int MaxLength = 64;
-        public static readonly int Start = BWHString.BWHLength - MaxLength;
+        public static readonly int Start = C62.C63.f189 - MaxLength;
         public readonly byte[] Buffer;
         public HeaderInfo(byte[] bs)
         {
@@ -77,10 +77,10 @@ namespace lanlaNix.LocalServer.Replication
         { }
         public BoxData AsBoxData()
         {
-            var tree = new ByteTree(Socket.Empty);
-            C23.Write(tree, BWHString.BWHLength - HeaderInfo.MaxLength, HeaderInfo.MaxLength, this.Buffer, 0);
+            var tree = new C19(Socket.Empty);
+            C23.Write(tree, C62.C63.f189 - HeaderInfo.MaxLength, HeaderInfo.MaxLength, this.Buffer, 0);
             var buf = new C174(512);
-            tree.ReadBuffer(buf);
+            tree.ToStream(buf);
             var buffer = new byte[buf.p20];
             System.Buffer.BlockCopy(buf.GetBuffer(), 0, buffer, 0, buffer.Length);
             return new BoxData(buffer);
@@ -92,7 +92,7 @@ namespace lanlaNix.LocalServer.Replication
             {
                 pos = MaxLength + pos;
             }
-            new C174(this.Buffer) { p19 = pos }.WriteLong(value);
+            new C174(this.Buffer) { p19 = pos }.m80(value);
         }
 
         public long ReadLong(int pos)
@@ -101,7 +101,7 @@ namespace lanlaNix.LocalServer.Replication
             {
                 pos = MaxLength + pos;
             }
-            return new C174(this.Buffer) { p19 = pos }.ReadLong();
+            return new C174(this.Buffer) { p19 = pos }.m319();
         }
 
     }

@@ -12,7 +12,7 @@ namespace lanlaNix.LocalServer.Replication
             var config = new BoxFileStreamConfig();
             if (backupRoot != null)
             {
-                config.LocalRootPath = BoxFileStreamConfig.FixPath(backupRoot);
+                config.LocalRootPath = BoxFileStreamConfig.RutRoot(backupRoot);
             }
             if (!useSwap)
             {
@@ -54,7 +54,7 @@ namespace lanlaNix.LocalServer.Replication
 
         public void Write(long position, byte[] buffer, int offset, int count)
         {
-            var btree = new ByteTree(null);
+            var btree = new C19(null);
             C23.Write(btree, position, count, buffer, offset);
             mirror.BtWrite(btree);
         }
@@ -63,8 +63,8 @@ namespace lanlaNix.LocalServer.Replication
 
         public void Dispose()
         {
-            this.mirror = ObjectTool.Dispose(this.mirror);
-            this.config = ObjectTool.Dispose(this.config);
+            this.mirror = C34.m128(this.mirror);
+            this.config = C34.m128(this.config);
         }
     }
 }

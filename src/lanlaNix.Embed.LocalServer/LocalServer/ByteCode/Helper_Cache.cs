@@ -3,55 +3,55 @@ using lanlaNix.LocalServer.IO;
 
 namespace lanlaNix.ByteCodes
 {
-    sealed class ConstParsedPage : IPageParsed
+    sealed class C261 : I258
     {
-        readonly IPageView m_View;
-        public static readonly ConstParsedPage Default = new ConstParsedPage(EmptyView.Instance);
+        readonly I259 m_View;
+        public static readonly C261 f642 = new C261(C262.Instance);
 
-        public ConstParsedPage(IPageView view)
+        public C261(I259 view)
         {
             m_View = view;
         }
 
-        public IPageView CCreateView(CachePage page, ByteBuffer buffer)
+        public I259 m174(C263 page, C174 buffer)
         {
             return m_View;
         }
 
-        public class EmptyView : IPageView
+        public class C262 : I259
         {
-            public static readonly EmptyView Instance = new EmptyView();
+            public static readonly C262 Instance = new C262();
 
-            public void CWriteTo(IPageWriter writer)
+            public void m72(I253 writer)
             {
 
             }
         }
     }
 
-    class CachePage : IPageWriter
+    class C263 : I253
     {
-        public bool Changed = false;
-        public bool ReleaseBytes = false;
-        public PageState State;
+        public bool f645 = false;
+        public bool f646 = false;
+        public C266 f647;
 
-        volatile IPageParsed m_Parsed;
-        IPageView m_View;
+        volatile I258 m_Parsed;
+        I259 m_View;
 
-        public void CSetView(IPageView view)
+        public void CSetView(I259 view)
         {
             m_View = view;
         }
 
-        public void CSetParsed(IPageParsed parsed)
+        public void m472(I258 parsed)
         {
             m_Parsed = parsed;
         }
 
-        readonly PageKey m_Key;
+        readonly C72 m_Key;
         byte[] m_Bytes;
 
-        public IPageParsed CGetParsed(IPageParser parser)
+        public I258 m473(I260 parser)
         {
             if (m_Parsed != null)
             {
@@ -65,8 +65,8 @@ namespace lanlaNix.ByteCodes
                     return m_Parsed;
                 }
 
-                m_Parsed = parser.CCreateParsed(this);
-                if (ReleaseBytes)
+                m_Parsed = parser.m168(this);
+                if (f646)
                 {
                     m_Bytes = null;            
                 }
@@ -74,11 +74,11 @@ namespace lanlaNix.ByteCodes
             return m_Parsed;
         }
 
-        public IPageView CGetView(ByteBuffer buffer)
+        public I259 m474(C174 buffer)
         {
             if (m_View == null)
             {
-                m_View = m_Parsed.CCreateView(this, buffer);
+                m_View = m_Parsed.m174(this, buffer);
             }
             return m_View;
         }
@@ -88,142 +88,150 @@ namespace lanlaNix.ByteCodes
             m_View = null;
         }
 
-        public CachePage(PageKey key, IPageParsed parsed)
+        public C263(C72 key, I258 parsed)
         {
             m_Key = key;
             m_Bytes = null;
             m_Parsed = parsed;
         }
 
-        public CachePage(PageKey key, IPageView view)
+        public C263(C72 key, I259 view)
         {
             m_Key = key;
             m_View = view;
-            m_Bytes = new byte[key.Length];
+            m_Bytes = new byte[key.f210];
         }
 
-        public byte[] GetBytes()
+        public byte[] m28()
         {
             return m_Bytes;
         }
 
-        public ByteBuffer CToBuffer()
+        public C174 m476()
         {
             if (m_Bytes == null)
             {
-                Errors.CThrow();
+                C281.m514();
             }
-            return new ByteBuffer(m_Bytes);
+            return new C174(m_Bytes);
         }
 
         public long Address
         {
-            get { return m_Key.Address; }
+            get { return m_Key.f209; }
         }
 
-        public PageKey CGetKey()
+        public C72 m81()
         {
             return m_Key;
         }
 
-        void IPageWriter.Write(long address, byte[] _buffer, int offset, int count)
+        void I253.m80(long address, byte[] _buffer, int offset, int count)
         {
-            int ID = ((int)(address - m_Key.Address));
+            int ID = ((int)(address - m_Key.f209));
             Buffer.BlockCopy(_buffer, offset, m_Bytes, ID, count);
         }
     }
 
-    sealed class BlankPage : CachePage
+    sealed class C264 : C263
     {
-        public BlankPage(PageKey key)
-            : base(key, ConstParsedPage.Default)
+        public C264(C72 key)
+            : base(key, C261.f642)
         {
         }
     }
 
-    class PageState
+    sealed class C265 : C263
     {
-        protected PageState(string name)
+        public C265(C72 key)
+            : base(key, (I259)null)
+        {
+        }
+    }
+
+    class C266
+    {
+        protected C266(string name)
         {
             m_ToString = name;
         }
 
-        public static readonly PageState Load = new PageState("Load");
-        public static readonly PageState UpdateBK = new PageState("Update_BK");
-        public static readonly PageState CallDe = new PageState("Call_De");
-        public static readonly PageState CallUpdate = new PageState("Call_Update");
-        public static readonly PageState NewMEnd = new NewPageState("NewM_End");
-        public static readonly PageState NewM = new NewPageState("NewM");
-        public static readonly PageState MewC = new NewPageState("MewC");
+        public static readonly C266 f652 = new C266("Load");
+        public static readonly C266 f653 = new C266("Update_BK");
+        public static readonly C266 f654 = new C266("Call_De");
+        public static readonly C266 f655 = new C266("Call_Update");
+        public static readonly C266 f656 = new C267("NewM_End");
+        public static readonly C266 f657 = new C267("NewM");
+        public static readonly C266 f658 = new C267("MewC");
         readonly string m_ToString;
     }
 
-    sealed class NewPageState : PageState
+    sealed class C267 : C266
     {
-        public NewPageState(string name)
+        public C267(string name)
             : base(name)
         {
 
         }
     }
 
-    sealed class PageCacheManager : IDisposable
+    sealed class C268 : IDisposable
     {
-        SwapFile m_Swap;
-        IPageReader[] m_ReadStreams;
+        C256 m_Swap;
+        I254[] m_ReadStreams;
         PageCache m_Cache;
         readonly bool m_ReleaseBytes;
-        readonly CacheLimit m_CacheLimit;
-        volatile CommitLog[] m_Logs;
+        readonly C269 m_CacheLimit;
+        volatile C19[] m_Logs;
         volatile byte m_NextStream;
-        public PageCacheManager(SwapFile swap, long cacheLength, bool releaseBytes)
+        public C268(C256 swap, long cacheLength, bool releaseBytes)
         {
             m_ReleaseBytes = releaseBytes;
-            m_Logs = new CommitLog[0];
+            m_Logs = new C19[0];
             m_Swap = swap;
             m_ReadStreams = swap.CGetReadStreams();
-            m_CacheLimit = new CacheLimit(cacheLength, "DatabaseConfig.CacheLength");
+            m_CacheLimit = new C269(cacheLength, "DatabaseConfig.CacheLength");
             m_Cache = new PageCache(cacheLength);
             m_CacheLimit.CRegister(m_Cache);
         }
 
         public void Dispose()
         {
-            m_Swap = Disposer.CDispose(m_Swap);
+            m_Swap = C34.m128(m_Swap);
             m_ReadStreams = null;
             m_Cache = null;
             m_Logs = null;
         }
 
-        public CommitLog[] CGetLogs()
+        public C19[] m477()
         {
             return m_Logs;
         }
 
-        public SwapFile CGetSwap()
+        public C256 m478()
         {
             return m_Swap;
         }
 
-        CachePage CReadPage(PageKey key)
+        C263 CReadPage(C72 key)
         {
-            if (key.Length < 0)
+            if (key.f210 < 0)
             {
-                return Errors.CThrow<CachePage>();
+                return C281.m514<C263>();
             }
-            CachePage page = new CachePage(key, (IPageView)null);
+            C263 page = new C263(key, (I259)null);
             return CReadPage(page);
         }
 
-        CachePage CReadPage(CachePage page)
+        C263 CReadPage(C263 page)
         {
-            PageKey key = page.CGetKey();
-            IPageReader Sel = m_ReadStreams[CNextStream()];
+            C72 key = page.m81();
+            I254 Sel = m_ReadStreams[CNextStream()];
             lock (Sel)
             {
-                Sel.CSeek_Read(key.Address, page.GetBytes(), 0, key.Length);
+                Sel.m294(key.f209, page.m28(), 0, key.f210);
             }
-            page.ReleaseBytes = m_ReleaseBytes;
+            page.f646 = m_ReleaseBytes;
             return page;
         }
 
@@ -232,88 +240,95 @@ namespace lanlaNix.ByteCodes
             return ++m_NextStream % m_ReadStreams.Length;
         }
 
-        public void CAddLog(CommitLog log, System.Collections.Generic.List<KeyValue<PageKey, CachePage>> pages, PageManager.UpdateBatch batch)
+        public void m481(C19 log, System.Collections.Generic.List<C40<C72, C263>> pages, C270.C275 batch)
         {
-            System.Collections.Generic.Dictionary<PageKey, CachePage> m_List = new System.Collections.Generic.Dictionary<PageKey, CachePage>(pages.Count + 1);
+            System.Collections.Generic.Dictionary<C72, C263> m_List = new System.Collections.Generic.Dictionary<C72, C263>(pages.Count + 1);
             lock (m_Cache)
             {
-                foreach (KeyValue<PageKey, CachePage> pair in pages)
+                foreach (C40<C72, C263> pair in pages)
                 {
-                    CachePage page;
-                    if (pair.Value.State is NewPageState)
+                    C263 page;
+                    if (pair.f138.f647 is C267)
                     {
-                        page = new NewPage(pair.Key);
+                        page = new C265(pair.f137);
                     }
                     else
                     {
-                        page = CGetPage(pair.Key);
+                        page = m483(pair.f137);
                     }
-                    page.State = PageState.UpdateBK;
-                    m_List.Add(pair.Key, page);
+                    page.f647 = C266.f653;
+                    m_List.Add(pair.f137, page);
                 }
-                batch.CApply(m_List);
-                m_Cache.CPrepare();
-                m_Logs = ArrayUtil.CConcat(m_Logs, new CommitLog[] { log });
-                foreach (KeyValue<PageKey, CachePage> pair in pages)
+                batch.m500(m_List);
+                m_Cache.Enter();
+                m_Logs = C177.m347(m_Logs, new C19[] { log });
+                foreach (C40<C72, C263> pair in pages)
                 {
-                    m_Cache.CPut(pair.Key, pair.Value);
+                    m_Cache.Set(pair.f137, pair.f138);
                 }
             }
         }
 
-        internal void CRemoveLogs(CommitLog[] logs)
+        internal void m482(C19[] logs)
         {
             for (int I = 0; I < logs.Length; I++)
             {
                 if (!Object.ReferenceEquals(logs[I], m_Logs[I]))
                 {
-                    Errors.CThrow();
+                    C281.m514();
                 }
             }
             lock (m_Cache)
             {
-                m_Logs = ArrayUtil.CRemoveFirst(m_Logs, logs.Length);
-                m_Cache.CCommit(logs.Length);
+                m_Logs = CRemoveFirst(m_Logs, logs.Length);
+                m_Cache.Exit(logs.Length);
             }
         }
 
-        public CachePage CGetPage(PageKey key)
+        static T[] CRemoveFirst<T>(T[] array, int count)
         {
-            CachePage page = null;
+            T[] result = new T[array.Length - count];
+            Array.Copy(array, count, result, 0, result.Length);
+            return result;
+        }
+
+        public C263 m483(C72 key)
+        {
+            C263 page = null;
             lock (m_Cache)
             {
-                page = m_Cache.CGet(key);
+                page = m_Cache.Get(key);
                 if (page != null)
                 {
                     return page;
                 }
-                m_Cache.CPrepare();
+                m_Cache.Enter();
             }
             page = CReadPage(key);
 
             lock (m_Cache)
             {
-                page.State = PageState.Load;
-                page = m_Cache.CAdd(key, page);
-                m_Cache.CCommit(1);
+                page.f647 = C266.f652;
+                page = m_Cache.GetOrAdd(key, page);
+                m_Cache.Exit(1);
                 return page;
             }
         }
 
 
-        class CacheLimit
+        class C269
         {
             long m_MaxLength;
             string m_Name;
-            public CacheLimit(long maxLength, string name)
+            public C269(long maxLength, string name)
             {
                 m_MaxLength = maxLength;
                 m_Name = name;
             }
 
-            public void CRegister(ISizeLimited target)
+            public void CRegister(I42 target)
             {
-                ConfigRegistry.CAdd(target, m_Name, m_MaxLength, null);
+                C44.m131(target, m_Name, m_MaxLength, null);
             }
         }
     }

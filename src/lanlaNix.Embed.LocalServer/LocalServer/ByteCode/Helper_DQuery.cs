@@ -4,19 +4,19 @@ using lanlaNix.LocalServer.IO;
 
 namespace lanlaNix.ByteCodes
 {
-    sealed class DQueryHelper
+    sealed class C246
     {
-        readonly CodeBuilder m_Builder;
-        readonly QueryInfo m_Query;
-        readonly TableCatalog m_Catalog;
-        readonly CodeNode m_Node;
-        CodeNode m_IndexNode;
-        Dictionary<string, IntBox> m_IDLenCache;
-        public DQueryHelper(CodeBuilder builder, CodeNode node, TableCatalog catalog)
+        readonly C201 m_Builder;
+        readonly C244 m_Query;
+        readonly C48 m_Catalog;
+        readonly C203 m_Node;
+        C203 m_IndexNode;
+        Dictionary<string, C36> m_IDLenCache;
+        public C246(C201 builder, C203 node, C48 catalog)
         {
             m_Node = node;
             m_Builder = builder;
-            m_Query = new QueryInfo(builder, node);
+            m_Query = new C244(builder, node);
             m_Catalog = catalog;
             m_IndexNode = null;
             m_IDLenCache = null;
@@ -24,75 +24,75 @@ namespace lanlaNix.ByteCodes
             CQuery_SetIndex();
         }
 
-        public CodeNode CReadExec()
+        public C203 m440()
         {
-            CodeNode exec = QueryExecUtil.CCreateIndexQueryExecUtil(m_Builder, m_Node, m_IndexNode);
+            C203 exec = C209.m397(m_Builder, m_Node, m_IndexNode);
             ReadParserHelper parser = new ReadParserHelper(m_Builder, exec);
             return parser.CReadExec();
         }
 
         void CQuery_SetIndex()
         {
-            TableSchema found = null;
-            if (m_Query.Table == null)
+            C54 found = null;
+            if (m_Query.TableName == null)
             {
-                Errors.CThrow();
+                C281.m514();
             }
-            if (!(m_Catalog.CGetTableAndCache(m_Query.Table, out found)))
+            if (!(m_Catalog.m137(m_Query.TableName, out found)))
             {
-                Msg.TableNotFound.Raise(m_Query.Table);
+                C280.f733.m509(m_Query.TableName);
             }
             else
             {
-                TableSchema table = found;
+                C54 table = found;
 
-                List<IndexSchema> indexes = table.Indexes;
+                List<C57> indexes = table.f166;
 
                 if (CQuery_SetIndexByColumns(indexes))
                 {
                     return;
                 }
-                IndexSchema newIndex = table.CCreateNewIndex();
+                C57 newIndex = table.m151();
                 m_IndexNode = CMakeQueryIndex(s_NoFields, new Rank(newIndex, 0));
             }
         }
 
-        static FieldValue[] s_NoFields = new FieldValue[0];
+        static C207[] s_NoFields = new C207[0];
 
-        CodeNode CMakeQueryIndex(FieldValue[] fields, Rank rank)
+        C203 CMakeQueryIndex(C207[] fields, Rank rank)
         {
-            IndexSchema index = rank.Index;
-            FieldValue[] indexFields = new FieldValue[index.Columns.Length];
+            C57 index = rank.Index;
+            C207[] indexFields = new C207[index.f174.Length];
             bool? asc = null;
-            if (m_Query.Keys.Count > 0)
+            if (m_Query.OrderBy.Count > 0)
             {
-                for (int i = 0; i < index.Columns.Length; i++)
+                for (int i = 0; i < index.f174.Length; i++)
                 {
-                    if ((index.Columns[i].Name.Equals(m_Query.Keys[0].Name)))
+                    if ((index.f174[i].f168.Equals(m_Query.OrderBy[0].f519)))
                     {
-                        asc = m_Query.Keys[0].Asc;
+                        asc = m_Query.OrderBy[0].f521;
                         break;
                     }
                 }
             }
-            for (int i = 0; i < index.Columns.Length; i++)
+            for (int i = 0; i < index.f174.Length; i++)
             {
-                IndexColumn column = index.Columns[i];
-                FieldValue field = ArrayUtil.CFind(fields, delegate(FieldValue CE)
+                C56 column = index.f174[i];
+                C207 field = C177.m153(fields, delegate(C207 CE)
                 {
-                    return column.Name.Equals(CE.Name);
+                    return column.f168.Equals(CE.f519);
                 }
                 );
-                if (field != null && field.Value != null)
+                if (field != null && field.f520 != null)
                 {
-                    indexFields[i] = new FieldValue(field.Name, field.Value, asc);
+                    indexFields[i] = new C207(field.f519, field.f520, asc);
                 }
                 else
                 {
-                    indexFields[i] = new FieldValue(column.Name, WhereValueNode.CMakeValueBox(m_Builder, column.Name), asc);
+                    indexFields[i] = new C207(column.f168, C213.m394(m_Builder, column.f168), asc);
                 }
             }
-            return WhereIndexFake.CMakeWhereIndexFakeBox(m_Builder, index.Name, indexFields);
+            return C208.m394(m_Builder, index.f171, indexFields);
         }
 
         List<string> CScanColumns(List<string> columns)
@@ -100,28 +100,28 @@ namespace lanlaNix.ByteCodes
             List<string> result = new List<string>();
             foreach (string column in columns)
             {
-                ArrayUtil.CAdd(result, column);
+                C177.IsNotExist(result, column);
             }
             return result;
         }
 
 
-        bool CQuery_SetIndexByColumns(List<IndexSchema> indexes)
+        bool CQuery_SetIndexByColumns(List<C57> indexes)
         {
-            if (m_Query.WhereEquals != null)
+            if (m_Query.Conditions != null)
             {
-                List<Rank> hitRanks = CSortToHitRank(m_Query.WhereEquals, indexes);
-                bool preferShort = (m_Query.OrderBy == null || (CScanColumns(m_Query.OrderBy).Count == 1));
+                List<Rank> hitRanks = CSortToHitRank(m_Query.Conditions, indexes);
+                bool preferShort = (m_Query.WhereFields == null || (CScanColumns(m_Query.WhereFields).Count == 1));
                 Rank best = CSortRank(hitRanks, preferShort);
                 if (best.Index != null)
                 {
-                    m_IndexNode = CMakeQueryIndex(m_Query.WhereEquals, best);
+                    m_IndexNode = CMakeQueryIndex(m_Query.Conditions, best);
                 }
             }
 
-            if (m_IndexNode == null && m_Query.OrderBy != null)
+            if (m_IndexNode == null && m_Query.WhereFields != null)
             {
-                List<Rank> orderRanks = CSortToRank(m_Query.OrderBy, indexes);
+                List<Rank> orderRanks = CSortToRank(m_Query.WhereFields, indexes);
                 Rank best = CSortRank(orderRanks, false);
                 if (best.Index != null)
                 {
@@ -129,7 +129,7 @@ namespace lanlaNix.ByteCodes
                 }
             }
 
-            if (m_IndexNode == null && m_Query.Keys.Count > 0)
+            if (m_IndexNode == null && m_Query.OrderBy.Count > 0)
             {
                 List<Rank> idRanks = CSortIDRank(indexes);
                 Rank best = CSortRank(idRanks, true);
@@ -144,30 +144,30 @@ namespace lanlaNix.ByteCodes
 
         sealed class Rank
         {
-            public readonly IndexSchema Index;
+            public readonly C57 Index;
             public readonly int Score;
 
-            public Rank(IndexSchema index, int score)
+            public Rank(C57 index, int score)
             {
                 Index = index;
                 Score = score;
             }
         }
 
-        int CGetIDLen(IndexSchema index)
+        int CGetIDLen(C57 index)
         {
             if (m_IDLenCache == null)
             {
-                m_IDLenCache = new Dictionary<string, IntBox>();
+                m_IDLenCache = new Dictionary<string, C36>();
             }
-            IntBox cached;
-            if (m_IDLenCache.TryGetValue(index.Name, out cached))
+            C36 cached;
+            if (m_IDLenCache.TryGetValue(index.f171, out cached))
             {
-                return cached.Value;
+                return cached.f133;
             }
             int len = 0;
-            List<FieldValue> keys = m_Query.Keys;
-            IndexColumn[] columns = index.Columns;
+            List<C207> keys = m_Query.OrderBy;
+            C56[] columns = index.f174;
             if (keys.Count < 1)
             {
                 len = 0;
@@ -177,13 +177,13 @@ namespace lanlaNix.ByteCodes
                 for (int i = 0; i < columns.Length; i++)
                 {
                     int k = 0;
-                    if (columns[i].Name == keys[k].Name)
+                    if (columns[i].f168 == keys[k].f519)
                     {
                         len = 1;
                         k = 1;
                         for (; k < keys.Count; k++)
                         {
-                            if (columns.Length > (i + k) && (columns[i + k].Name == keys[k].Name))
+                            if (columns.Length > (i + k) && (columns[i + k].f168 == keys[k].f519))
                             {
                                 len++;
                             }
@@ -196,7 +196,7 @@ namespace lanlaNix.ByteCodes
                     }
                 }
             }
-            m_IDLenCache.Add(index.Name, IntBox.From(len));
+            m_IDLenCache.Add(index.f171, C36.m129(len));
             return len;
         }
 
@@ -212,7 +212,7 @@ namespace lanlaNix.ByteCodes
                 int CC = CA.Score.CompareTo(CB.Score);
                 if (CC == 0 && CA.Score > 0)
                 {
-                    if (CA.Index.Name == CB.Index.Name)
+                    if (CA.Index.f171 == CB.Index.f171)
                     {
                         return 0;
                     }
@@ -221,15 +221,15 @@ namespace lanlaNix.ByteCodes
                     CC = CD.CompareTo(CE);
                     if (CC == 0)
                     {
-                        if (CA.Index.CContainsOnlyID())
+                        if (CA.Index.m157())
                         {
                             return 1;
                         }
-                        if (CB.Index.CContainsOnlyID())
+                        if (CB.Index.m157())
                         {
                             return -1;
                         }
-                        int CF = CA.Index.Columns.Length - CB.Index.Columns.Length;
+                        int CF = CA.Index.f174.Length - CB.Index.f174.Length;
                         if (preferShort)
                         {
                             CF = 0 - CF;
@@ -243,10 +243,10 @@ namespace lanlaNix.ByteCodes
             return ranks[ranks.Count - 1];
         }
 
-        List<Rank> CSortToHitRank(FieldValue[] fields, List<IndexSchema> indexes)
+        List<Rank> CSortToHitRank(C207[] fields, List<C57> indexes)
         {
             List<Rank> ranks = new List<Rank>();
-            foreach (IndexSchema index in indexes)
+            foreach (C57 index in indexes)
             {
                 ranks.Add(CSortToHitRank_one(fields, index));
             }
@@ -255,15 +255,15 @@ namespace lanlaNix.ByteCodes
 
         const int HitRank = 33554432;
 
-        Rank CSortToHitRank_one(FieldValue[] fields, IndexSchema index)
+        Rank CSortToHitRank_one(C207[] fields, C57 index)
         {
-            IndexColumn[] columns = index.Columns;
+            C56[] columns = index.f174;
             if (fields.Length <= columns.Length)
             {
                 List<string> names = new List<string>();
-                foreach (FieldValue field in fields)
+                foreach (C207 field in fields)
                 {
-                    names.Add(field.Name);
+                    names.Add(field.f519);
                 }
                 bool hit = true;
                 for (int i = 0; i < columns.Length; i++)
@@ -272,7 +272,7 @@ namespace lanlaNix.ByteCodes
                     {
                         break;
                     }
-                    if (!(names.Contains(columns[i].Name)))
+                    if (!(names.Contains(columns[i].f168)))
                     {
                         hit = false;
                         break;
@@ -286,7 +286,7 @@ namespace lanlaNix.ByteCodes
                     {
                         score += (idLen * 2);
                     }
-                    if (fields[0].Name.Equals(columns[0].Name))
+                    if (fields[0].f519.Equals(columns[0].f168))
                     {
                         score += 1;
                     }
@@ -301,7 +301,7 @@ namespace lanlaNix.ByteCodes
                 bool matched = false;
                 for (int k = 0; k < fields.Length; k++)
                 {
-                    if (columns[i].Name.Equals(fields[k].Name))
+                    if (columns[i].f168.Equals(fields[k].f519))
                     {
                         matched = true;
                         double weight = Math.Pow(2, (fields.Length - k));
@@ -315,7 +315,7 @@ namespace lanlaNix.ByteCodes
                 }
             }
 
-            if (fields.Length > 1 && rank.Score > 0 && fields[0].Name.Equals(columns[0].Name))
+            if (fields.Length > 1 && rank.Score > 0 && fields[0].f519.Equals(columns[0].f168))
             {
                 rank = new Rank(index, rank.Score + HitRank / 4);//plus lower rank
             }
@@ -325,10 +325,10 @@ namespace lanlaNix.ByteCodes
 
 
 
-        List<Rank> CSortIDRank(List<IndexSchema> indexes)
+        List<Rank> CSortIDRank(List<C57> indexes)
         {
             List<Rank> ranks = new List<Rank>();
-            foreach (IndexSchema index in indexes)
+            foreach (C57 index in indexes)
             {
                 Rank rank = new Rank(null ,0);
                 int idLen = CGetIDLen(index);
@@ -342,32 +342,32 @@ namespace lanlaNix.ByteCodes
         }
 
 
-        List<Rank> CSortToRank(List<string> orderBy, List<IndexSchema> indexes)
+        List<Rank> CSortToRank(List<string> orderBy, List<C57> indexes)
         {
             List<Rank> ranks = new List<Rank>();
-            foreach (IndexSchema index in indexes)
+            foreach (C57 index in indexes)
             {
                 ranks.Add(CSortToRank_one(orderBy, index));
             }
             return ranks;
         }
 
-        Rank CSortToRank_one(List<string> orderBy, IndexSchema index)
+        Rank CSortToRank_one(List<string> orderBy, C57 index)
         {
-            IndexColumn[] columns = index.Columns;
+            C56[] columns = index.f174;
             Rank rank = new Rank(null ,0);
             foreach (string name in orderBy)
             {
                 for (int i = 0; i < columns.Length; i++)
                 {
-                    if (columns[i].Name.Equals(name))
+                    if (columns[i].f168.Equals(name))
                     {
                         rank = new Rank(index,rank.Score + 1);
                     }
                 }
             }
 
-            if (orderBy.Count > 1 && rank.Score > 0 && orderBy[0].Equals(columns[0].Name))
+            if (orderBy.Count > 1 && rank.Score > 0 && orderBy[0].Equals(columns[0].f168))
             {
                  rank = new Rank(index,rank.Score + 256);
             }

@@ -4,9 +4,9 @@ using lanlaNix.LocalServer.IO;
 
 namespace lanlaNix.ByteCodes
 {
-    sealed class DirectSwapFile : SwapFile
+    sealed class DirectSwapFile : C256
     {
-        IPageReader[] m_ReadStreams;
+        I254[] m_ReadStreams;
         PageFile m_File;
         lanlaNix.LocalServer.Replication.IBoxRecycler2 m_Recycler2;
         public DirectSwapFile(string path, lanlaNix.LocalServer.DatabaseConfig config, lanlaNix.LocalServer.Replication.IBoxRecycler recycler)
@@ -14,7 +14,7 @@ namespace lanlaNix.ByteCodes
         {
             if (config.ExistsStream(LastSwapFile.CMakeSwapFileName(path)))
             {
-                Msg.SwapFileExists.Raise(lanlaNix.LocalServer.SwapType.Last, LastSwapFile.CMakeSwapFileName(path));
+                C280.f710.m509(lanlaNix.LocalServer.SwapType.Last, LastSwapFile.CMakeSwapFileName(path));
             }
             if (config.ReadStreamCount < 0)
             {
@@ -41,63 +41,63 @@ namespace lanlaNix.ByteCodes
             {
                 for (int i = 0; i < m_ReadStreams.Length; i++)
                 {
-                    m_ReadStreams[i] = Disposer.CDispose((ReadOnlyPageFile)m_ReadStreams[i]);
+                    m_ReadStreams[i] = C34.m128((ReadOnlyPageFile)m_ReadStreams[i]);
                 }
             }
             m_ReadStreams = null;
-            m_File = Disposer.CDispose(m_File);
+            m_File = C34.m128(m_File);
         }
 
-        public override bool CTryRead(PageKey key)
+        public override bool m463(C72 key)
         {
             return m_File.CTryRead(key);
         }
 
-        public override IPageReader[] CGetReadStreams()
+        public override I254[] CGetReadStreams()
         {
             return m_ReadStreams;
         }
 
-        public override bool IsEmpty
+        public override bool p26
         {
             get { return m_File.Stream.Length == 0; }
         }
 
-        public override void CWriteLog(CommitLog log)
+        public override void m466(C19 log)
         {
-            if (log.Actions != null)
+            if (log.f81 != null)
             {
-                log.Header.Actions = log.Actions.Count;
+                log.f78.Actions = log.f81.Count;
             }
             if (m_Recycler2 != null)
             {
-                m_Recycler2.OnReceiving(log.Header);
+                m_Recycler2.OnReceiving(log.f78);
             }
             lanlaNix.LocalServer.Replication.IBoxRecycler recycler = CGetRecycler();
-            ByteBuffer buffer = CGetBuffer();
+            C174 buffer = CGetBuffer();
             if (recycler != null)
             {
-                log.CWriteTo(buffer);
+                log.ToStream(buffer);
             }
-            m_File.CWriteAll(log.Pages);
+            m_File.Save(log.f80);
             lanlaNix.LocalServer.Replication.BoxData boxData = null;
             if (recycler != null)
             {
                 if (recycler is lanlaNix.LocalServer.Replication.IBoxRecycler3 ? ((lanlaNix.LocalServer.Replication.IBoxRecycler3)recycler).Enabled() : true)
                 {
-                    byte[] data = log.Data;
+                    byte[] data = log.f77;
                     if (data == null)
                     {
-                        data = new byte[buffer.Length];
-                        Buffer.BlockCopy(buffer.GetBytes(), 0, data, 0, data.Length);
+                        data = new byte[buffer.p20];
+                        Buffer.BlockCopy(buffer.m28(), 0, data, 0, data.Length);
                     }
                     boxData = lanlaNix.LocalServer.Replication.BoxData.Create(data);
-                    recycler.OnReceived(log.Header, boxData, true);
+                    recycler.OnReceived(log.f78, boxData, true);
                 }
             }
             if (m_Recycler2 != null)
             {
-                m_Recycler2.OnFlushed(log.Header);
+                m_Recycler2.OnFlushed(log.f78);
             }
         }
     }

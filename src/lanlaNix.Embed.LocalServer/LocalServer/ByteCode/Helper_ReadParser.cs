@@ -7,31 +7,31 @@ namespace lanlaNix.ByteCodes
 {
     sealed class ReadParserHelper
     {
-        QueryExecUtil m_Exec;
-        CodeNode m_Node;
-        CodeBuilder m_Builder;
-        public ReadParserHelper(CodeBuilder builder, CodeNode node)
+        C209 m_Exec;
+        C203 m_Node;
+        C201 m_Builder;
+        public ReadParserHelper(C201 builder, C203 node)
         {
             m_Node = node;
-            m_Exec = new QueryExecUtil(node);
+            m_Exec = new C209(node);
             m_Builder = builder;
         }
-        public CodeNode CReadExec()
+        public C203 CReadExec()
         {
-            if (m_Exec.Source is TableSource)
+            if (m_Exec.f525 is C205)
             {
-                WhereIndexFake CFake = new WhereIndexFake(m_Exec.Index);
-                List<CodeNode> items = new List<CodeNode>();
-                bool hasIDIndex = Scan_HasIDIndex(m_Exec.Where.Children, CFake.Fields);
+                C208 CFake = new C208(m_Exec.f528);
+                List<C203> items = new List<C203>();
+                bool hasIDIndex = Scan_HasIDIndex(m_Exec.f527.p23, CFake.f524);
 
-                foreach (CodeNode ARow in m_Exec.Where.Children)
+                foreach (C203 ARow in m_Exec.f527.p23)
                 {
-                    CodeNode item = ARow;
-                    if (ARow.Type == NodeType.ID && hasIDIndex)
+                    C203 item = ARow;
+                    if (ARow.p22 == E195.f469 && hasIDIndex)
                     {
                         item = null;
                     }
-                    else if (ARow.Type == NodeType.WhereIndex)
+                    else if (ARow.p22 == E195.f468)
                     {
                         item = Scan_WhereSubOrDel(ARow, CFake);
                     }
@@ -41,30 +41,30 @@ namespace lanlaNix.ByteCodes
                     }
                 }
 
-                CodeNode where = m_Exec.Where.CCloneChildStubType2(items.ToArray());
-                CodeNode query = QueryExecUtil.CMakeQueryItems(m_Builder, m_Exec.Source, QueryExecUtil.CMakeAllFields(m_Builder), where, m_Exec.Index);
-                return Touch_WhereEqual_Index(m_Builder, query, CFake.Fields);
+                C203 where = m_Exec.f527.m387(items.ToArray());
+                C203 query = C209.m399(m_Builder, m_Exec.f525, C209.m398(m_Builder), where, m_Exec.f528);
+                return Touch_WhereEqual_Index(m_Builder, query, CFake.f524);
             }
-            return Errors.CThrow<CodeNode>();
+            return C281.m514<C203>();
         }
 
 
-        static CodeNode Touch_WhereEqual_Index(CodeBuilder builder, CodeNode node, FieldValue[] fields)
+        static C203 Touch_WhereEqual_Index(C201 builder, C203 node, C207[] fields)
         {
-            return NodeWalker.CLookupTopRight(node, delegate(CodeNode CA)
+            return C193.m363(node, delegate(C203 CA)
             {
-                if (CA.Type == NodeType.WhereEqual)
+                if (CA.p22 == E195.f462)
                 {
-                    WhereValueNode CIndex = new WhereValueNode(CA);
+                    C213 CIndex = new C213(CA);
                     for (int Out = 0; Out < fields.Length; Out++)
                     {
-                        if (CIndex.FieldName == fields[Out].Name)
+                        if (CIndex.f537 == fields[Out].f519)
                         {
                             if (fields.Length == 1)
                             {
-                                return IndexConstNode.CMakeIndexConstBox(builder, -1);
+                                return C214.m394(builder, -1);
                             }
-                            return IndexConstNode.CMakeIndexConstBox(builder, Out);
+                            return C214.m394(builder, Out);
                         }
                     }
                 }
@@ -73,22 +73,22 @@ namespace lanlaNix.ByteCodes
             );
         }
 
-        List<IDNode> ScanIDInChildren(CodeNode[] children)
+        List<C216> ScanIDInChildren(C203[] children)
         {
             bool? Beign = null;
-            List<IDNode> IDs = new List<IDNode>();
-            foreach (CodeNode sn in children)
+            List<C216> IDs = new List<C216>();
+            foreach (C203 sn in children)
             {
-                if (sn.Type == NodeType.ID)
+                if (sn.p22 == E195.f469)
                 {
-                    IDNode ID = new IDNode(sn);
-                    if (ID.Value.Type == NodeType.WhereEqual)
+                    C216 ID = new C216(sn);
+                    if (ID.f541.p22 == E195.f462)
                     {
-                        if (Beign != null && ID.Asc != Beign.Value)
+                        if (Beign != null && ID.f542 != Beign.Value)
                         {
                             return null;
                         }
-                        Beign = ID.Asc;
+                        Beign = ID.f542;
                         IDs.Add(ID);
                     }
                     else
@@ -100,16 +100,16 @@ namespace lanlaNix.ByteCodes
             return IDs;
         }
 
-        bool CIsOrAndWhereEqual(CodeNode node)
+        bool CIsOrAndWhereEqual(C203 node)
         {
-            if (NodeTypes.CIsWhereEx(node.Type))
+            if (C196.m367(node.p22))
             {
-                WhereExNode ex = new WhereExNode(node);
-                if (ex.Op == WhereOp.OR)
+                C212 ex = new C212(node);
+                if (ex.f536 == E197.f486)
                 {
-                    if (ex.Left.Type == NodeType.WhereConst || ex.Right.Type == NodeType.WhereConst)
+                    if (ex.f534.p22 == E195.f467 || ex.f535.p22 == E195.f467)
                     {
-                        if (ex.Left.Type == NodeType.WhereEqual || ex.Right.Type == NodeType.WhereEqual)
+                        if (ex.f534.p22 == E195.f462 || ex.f535.p22 == E195.f462)
                         {
                             return true;
                         }
@@ -120,26 +120,26 @@ namespace lanlaNix.ByteCodes
         }
 
 
-        bool Scan_HasIDIndex(CodeNode[] children, FieldValue[] fields)
+        bool Scan_HasIDIndex(C203[] children, C207[] fields)
         {
 
-            List<IDNode> ids = ScanIDInChildren(children);
+            List<C216> ids = ScanIDInChildren(children);
             if (ids == null || ids.Count < 1)
             {
                 return false;
             }
 
             int start = -1;
-            WhereValueNode first = new WhereValueNode(ids[0].Value);
+            C213 first = new C213(ids[0].f541);
             for (int i = 0; i < fields.Length; i++)
             {
-                FieldValue field = fields[i];
-                if (field.Name == first.FieldName)
+                C207 field = fields[i];
+                if (field.f519 == first.f537)
                 {
                     start = i;
                     break;
                 }
-                if (!CIsOrAndWhereEqual(field.Value))
+                if (!CIsOrAndWhereEqual(field.f520))
                 {
                     return false;
                 }
@@ -156,8 +156,8 @@ namespace lanlaNix.ByteCodes
 
             for (int i = start; i < start + ids.Count; i++)
             {
-                FieldValue field = fields[i];
-                if (field.Asc != null && field.Asc == ids[i - start].Asc && field.Name == (new WhereValueNode(ids[i - start].Value).FieldName))
+                C207 field = fields[i];
+                if (field.f521 != null && field.f521 == ids[i - start].f542 && field.f519 == (new C213(ids[i - start].f541).f537))
                 {
                     continue;
                 }
@@ -166,31 +166,31 @@ namespace lanlaNix.ByteCodes
             return true;
         }
 
-        CodeNode Scan_WhereSubOrDel(CodeNode p11, WhereIndexFake fake)
+        C203 Scan_WhereSubOrDel(C203 p11, C208 fake)
         {
-            CodeNode inner = new WhereSubNode(p11).Inner;
-            List<CodeNode> needDel = Get_ID_Or_Gt(fake);
+            C203 inner = new C215(p11).f540;
+            List<C203> needDel = Get_ID_Or_Gt(fake);
             inner = Scan_FilterNeedDelItems(inner, needDel);
             if (inner != null)
             {
-                inner = WhereSubNode.CMake(m_Builder, inner);
+                inner = C215.m394(m_Builder, inner);
             }
             return inner;
         }
 
-        CodeNode Scan_FilterNeedDelItems(CodeNode node, List<CodeNode> needDel)
+        C203 Scan_FilterNeedDelItems(C203 node, List<C203> needDel)
         {
             if (needDel.Contains(node))
             {
                 return null;
             }
-            if (NodeTypes.CIsWhereEx(node.Type))
+            if (C196.m367(node.p22))
             {
-                WhereExNode ex = new WhereExNode(node);
-                if (ex.Op == WhereOp.AND)
+                C212 ex = new C212(node);
+                if (ex.f536 == E197.f484)
                 {
-                    CodeNode left = Scan_FilterNeedDelItems(ex.Left, needDel);
-                    CodeNode right = Scan_FilterNeedDelItems(ex.Right, needDel);
+                    C203 left = Scan_FilterNeedDelItems(ex.f534, needDel);
+                    C203 right = Scan_FilterNeedDelItems(ex.f535, needDel);
                     if (left == null)
                     {
                         return right;
@@ -199,34 +199,34 @@ namespace lanlaNix.ByteCodes
                     {
                         return left;
                     }
-                    return WhereExNode.CMake(m_Builder, left, WhereOp.AND, right);
+                    return C212.m394(m_Builder, left, E197.f484, right);
                 }
             }
             return node;
         }
 
-        List<CodeNode> Get_ID_Or_Gt(WhereIndexFake fake)
+        List<C203> Get_ID_Or_Gt(C208 fake)
         {
-            List<CodeNode> result = new List<CodeNode>();
-            foreach (FieldValue field in fake.Fields)
+            List<C203> result = new List<C203>();
+            foreach (C207 field in fake.f524)
             {
-                CScan_Touch_ID_Or_Gt(field.Value, result);
+                CScan_Touch_ID_Or_Gt(field.f520, result);
             }
             return result;
         }
 
 
-        void CScan_Touch_ID_Or_Gt(CodeNode node, List<CodeNode> result)
+        void CScan_Touch_ID_Or_Gt(C203 node, List<C203> result)
         {
             result.Add(node);
 
-            if (NodeTypes.CIsWhereEx(node.Type))
+            if (C196.m367(node.p22))
             {
-                WhereExNode ex = new WhereExNode(node);
-                if (ex.Op == WhereOp.AND)
+                C212 ex = new C212(node);
+                if (ex.f536 == E197.f484)
                 {
-                    CScan_Touch_ID_Or_Gt(ex.Left, result);
-                    CScan_Touch_ID_Or_Gt(ex.Right, result);
+                    CScan_Touch_ID_Or_Gt(ex.f534, result);
+                    CScan_Touch_ID_Or_Gt(ex.f535, result);
                 }
             }
         }

@@ -3,22 +3,22 @@ using lanlaNix.LocalServer.IO;
 
 namespace lanlaNix.ByteCodes
 {
-    abstract class SwapFile : IDisposable
+    abstract class C256 : IDisposable
     {
-        ByteBuffer m_Buffer;
+        C174 m_Buffer;
         lanlaNix.LocalServer.Replication.IBoxRecycler m_Recycler;
-        public abstract bool IsEmpty { get; }
-        public abstract IPageReader[] CGetReadStreams();
-        public abstract bool CTryRead(PageKey key);
-        public abstract void CWriteLog(CommitLog log);
+        public abstract bool p26 { get; }
+        public abstract I254[] CGetReadStreams();
+        public abstract bool m463(C72 key);
+        public abstract void m466(C19 log);
 
-        public SwapFile(lanlaNix.LocalServer.DatabaseConfig config, lanlaNix.LocalServer.Replication.IBoxRecycler recycler)
+        public C256(lanlaNix.LocalServer.DatabaseConfig config, lanlaNix.LocalServer.Replication.IBoxRecycler recycler)
         {
-            m_Buffer = BufferPool.CAlloc(config.SwapFileBuffer);
+            m_Buffer = C47.m134(config.SwapFileBuffer);
             m_Recycler = recycler;
         }
 
-        protected ByteBuffer CGetBuffer()
+        protected C174 CGetBuffer()
         {
             return m_Buffer;
         }
@@ -30,18 +30,18 @@ namespace lanlaNix.ByteCodes
         
         public virtual void Dispose()
         {
-            m_Buffer = Disposer.CDispose(m_Buffer);
+            m_Buffer = C34.m128(m_Buffer);
             m_Recycler = null;
         }
      
-        public IPageReader CGetFirstReadStream()
+        public I254 CGetFirstReadStream()
         {
             return CGetReadStreams()[0];
         }
 
-        public static SwapFile CCreate(lanlaNix.LocalServer.DatabaseConfig config, string path, lanlaNix.LocalServer.Replication.IBoxRecycler recycler)
+        public static C256 m191(lanlaNix.LocalServer.DatabaseConfig config, string path, lanlaNix.LocalServer.Replication.IBoxRecycler recycler)
         {
-            SwapFile swap;
+            C256 swap;
             if (config.GetSwapType() == lanlaNix.LocalServer.SwapType.Last)
             {
                 swap = new LastSwapFile(path, config, recycler);
@@ -51,6 +51,26 @@ namespace lanlaNix.ByteCodes
                 swap = new DirectSwapFile(path, config, recycler);
             }
             return swap;
+        }
+
+        public static C256 Create(lanlaNix.LocalServer.DatabaseConfig config, string path, lanlaNix.LocalServer.Replication.IBoxRecycler recycler)
+        {
+            return m191(config, path, recycler);
+        }
+
+        public bool Started
+        {
+            get { return !p26; }
+        }
+
+        public ReadOnlyPageFile Setup()
+        {
+            return (ReadOnlyPageFile)CGetFirstReadStream();
+        }
+
+        public void BtWrite(C19 log)
+        {
+            m466(log);
         }
     }
 }

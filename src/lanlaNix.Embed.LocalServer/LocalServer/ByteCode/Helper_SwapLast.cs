@@ -5,9 +5,9 @@ using lanlaNix.LocalServer.Replication;
 
 namespace lanlaNix.ByteCodes
 {
-    class LastSwapFile : SwapFile
+    class LastSwapFile : C256
     {
-        IPageReader[] m_ReadStreams;
+        I254[] m_ReadStreams;
         PageFile m_File;
         IBStream m_SwapStream;
         IBoxRecycler2 m_Recycler2;
@@ -39,42 +39,42 @@ namespace lanlaNix.ByteCodes
             {
                 m_ReadStreams[i] = new ReadOnlyPageFile(config.CreateStream(path, lanlaNix.LocalServer.StreamAccess.Read));
             }
-            ByteBuffer buffer = CGetBuffer();
-            buffer.Position = 0;
+            C174 buffer = CGetBuffer();
+            buffer.p19 = 0;
             bool recovered = true;
             if (m_SwapStream.Length > 0)
             {
                 try
                 {
                     int Len;
-                    if (buffer.CReadLength(m_SwapStream, 0, out Len) && Len != 0)
+                    if (buffer.Read(m_SwapStream, 0, out Len) && Len != 0)
                     {
-                        Msg.Trace.Log("Begin");
+                        C280.f711.m511("Begin");
 
                         recovered = false;
                         byte[] Bs = new byte[Len];
                         if (m_SwapStream.Read(0, Bs, 0, Bs.Length) == Bs.Length)
                         {
-                            CommitLog log = CommitLog.CParse(Bs, true);
+                            C19 log = C19.Load(Bs, true);
                             if (log != null)
                             {
                                 try
                                 {
-                                    m_File.CWriteAll(log.Pages);
+                                    m_File.Save(log.f80);
                                     if (recycler != null)
                                     {
                                         if (recycler is IBoxRecycler3 ? ((IBoxRecycler3)recycler).Enabled() : true)
                                         {
-                                            recycler.OnReceived(log.Header, BoxData.Create(log.Data), false);
+                                            recycler.OnReceived(log.f78, BoxData.Create(log.f77), false);
                                         }
                                     }
-                                    Msg.Trace.Log("Fixed");
+                                    C280.f711.m511("Fixed");
 
                                     recovered = true;
                                 }
                                 catch (Exception Er)
                                 {
-                                    Msg.Fatal.Log(Er.Message);
+                                    C280.f713.m511(Er.Message);
                                     return;
                                 }
                             }
@@ -83,20 +83,20 @@ namespace lanlaNix.ByteCodes
                 }
                 catch (Exception Er)
                 {
-                    Msg.Fatal.Log(Er.Message);
+                    C280.f713.m511(Er.Message);
                 }
             }
             if (!recovered)
             {
-                Msg.Fatal.Log("Ignore");
+                C280.f713.m511("Ignore");
             }
             m_SwapStream.BeginWrite(0, 0);
             m_SwapStream.Write(0, s_Empty, 0, s_Empty.Length);
             m_SwapStream.EndWrite();
             m_SwapStream.Flush();
-            if (m_SwapStream.Length < buffer.GetBytes().Length)
+            if (m_SwapStream.Length < buffer.m28().Length)
             {
-                m_SwapStream.SetLength(buffer.GetBytes().Length);
+                m_SwapStream.SetLength(buffer.m28().Length);
             }
 
             m_Recycler2 = recycler as IBoxRecycler2;
@@ -111,56 +111,56 @@ namespace lanlaNix.ByteCodes
             {
                 for (int i = 0; i < m_ReadStreams.Length; i++)
                 {
-                    m_ReadStreams[i] = Disposer.CDispose((ReadOnlyPageFile)m_ReadStreams[i]);
+                    m_ReadStreams[i] = C34.m128((ReadOnlyPageFile)m_ReadStreams[i]);
                 }
             }
             m_ReadStreams = null;
-            m_File = Disposer.CDispose(m_File);
-            m_SwapStream = Disposer.CDispose(m_SwapStream);
+            m_File = C34.m128(m_File);
+            m_SwapStream = C34.m128(m_SwapStream);
         }
 
-        public override bool CTryRead(PageKey key)
+        public override bool m463(C72 key)
         {
             return m_File.CTryRead(key);
         }
 
-        public override IPageReader[] CGetReadStreams()
+        public override I254[] CGetReadStreams()
         {
             return m_ReadStreams;
         }
 
-        public override bool IsEmpty
+        public override bool p26
         {
             get { return m_File.Stream.Length == 0; }
         }
 
-        public override void CWriteLog(CommitLog log)
+        public override void m466(C19 log)
         {
-            if (log.Pages.Count >0)
+            if (log.f80.Count >0)
             {
                 if (!m_Ready)
                 {
-                    Msg.Fatal.Raise("DBFile");
+                    C280.f713.m509("DBFile");
                 }
                 m_Ready = false;
 
-                if (log.Actions != null)
+                if (log.f81 != null)
                 {
-                    log.Header.Actions = log.Actions.Count;
+                    log.f78.Actions = log.f81.Count;
                 }
                 if (m_Recycler2 != null)
                 {
-                    m_Recycler2.OnReceiving(log.Header);
+                    m_Recycler2.OnReceiving(log.f78);
                 }
                                 
-                ByteBuffer buffer = CGetBuffer();
-                log.CWriteTo(buffer);
+                C174 buffer = CGetBuffer();
+                log.ToStream(buffer);
                 m_SwapStream.BeginWrite(0, 0);
-                m_SwapStream.Write(0, buffer.GetBytes(), 0, buffer.Length);
+                m_SwapStream.Write(0, buffer.m28(), 0, buffer.p20);
                 m_SwapStream.EndWrite();
                 m_SwapStream.Flush();
                 
-                m_File.CWriteAll(log.Pages);
+                m_File.Save(log.f80);
 
                 lanlaNix.LocalServer.Replication.IBoxRecycler recycler = CGetRecycler();
                 lanlaNix.LocalServer.Replication.BoxData boxData = null;
@@ -168,14 +168,14 @@ namespace lanlaNix.ByteCodes
                 {
                     if (recycler is lanlaNix.LocalServer.Replication.IBoxRecycler3 ? ((lanlaNix.LocalServer.Replication.IBoxRecycler3)recycler).Enabled() : true)
                     {
-                        byte[] data = log.Data;
+                        byte[] data = log.f77;
                         if (data == null)
                         {
-                            data = new byte[buffer.Length];
-                            Buffer.BlockCopy(buffer.GetBytes(), 0, data, 0, data.Length);
+                            data = new byte[buffer.p20];
+                            Buffer.BlockCopy(buffer.m28(), 0, data, 0, data.Length);
                         }
                         boxData = lanlaNix.LocalServer.Replication.BoxData.Create(data);
-                        recycler.OnReceived(log.Header, boxData, true);
+                        recycler.OnReceived(log.f78, boxData, true);
                     }
                 }
                 
@@ -187,7 +187,7 @@ namespace lanlaNix.ByteCodes
 
                 if (m_Recycler2 != null)
                 {
-                    m_Recycler2.OnFlushed(log.Header);
+                    m_Recycler2.OnFlushed(log.f78);
                 }
 
                 m_Ready = true;

@@ -8,9 +8,9 @@ using lanlaNix.ByteCodes;
 
 namespace lanlaNix.LocalServer.Helper
 {
-    public sealed class ObjectStringHelper
+    public static class ObjectStringHelper
     {
-        public static String ToObjectString<T>(T obj) where T : class
+        public static String ToObjectString<T>(this T obj) where T : class
         {
             try
             {

@@ -7,54 +7,54 @@ using lanlaNix.LocalServer.Replication;
 
 namespace lanlaNix.ByteCodes
 {
-    internal sealed class Data
+    internal sealed class C19
     {
         private static readonly System.Guid Buf = new System.Guid("{A9BD3659-D43A-434F-9690-E597373DB6D5}");
-        private static readonly SerialHelper SoleIO = BPool.Instance;
-        public string obj_table_name;
+        private static readonly C86 SoleIO = C107.f322;
+        public string f75;
 
-        public volatile bool IsCompleted = false;
+        public volatile bool f76 = false;
 
-        public byte[] Buffer;
-        public Socket Socket;
-        public bool HasTimestamp;
-        internal List<VEntity<object, CBuilder>> BufferArray;
+        public byte[] f77;
+        public Socket f78;
+        public bool f79;
+        internal List<VEntity<object, C72>> f81;
 
-        public Dictionary<CBuilder, CC> CCallMap = new Dictionary<CBuilder, CC>();
-        public Data(Socket so)
+        public Dictionary<C72, C263> f80 = new Dictionary<C72, C263>();
+        public C19(Socket so)
         {
-            HasTimestamp = false;
-            Socket = so;
+            f79 = false;
+            f78 = so;
         }
 
-        internal void Add(string table, ActionType type, RefMemory w)
+        internal void Add(string table, ActionType type, C138 w)
         {
-            if (BufferArray == null)
+            if (f81 == null)
             {
-                BufferArray = new List<VEntity<object, CBuilder>>();
-                BufferArray.Add(new VEntity<object, CBuilder>()
+                f81 = new List<VEntity<object, C72>>();
+                f81.Add(new VEntity<object, C72>()
                 {
                     TableName = string.Empty,
                     ActionType = ActionType.Begin,
-                    Key = Socket.ID,
-                    Value = CBuilder.Empty
+                    Key = f78.ID,
+                    Value = C72.f207
                 });
             }
-            BufferArray.Add(new VEntity<object, CBuilder>()
+            f81.Add(new VEntity<object, C72>()
             {
                 TableName = table,
                 ActionType = type,
-                Key = w.GetKey(),
-                Value = w.getValue()
+                Key = w.m229(),
+                Value = w.m81()
             });
         }
-        internal static Data Load(byte[] Buffer, bool includeBoxes)
+        internal static C19 Load(byte[] Buffer, bool includeBoxes)
         {
-            Data tmp = new Data(Socket.Empty);
-            tmp.Buffer = Buffer;
-            using (BPack ms = new BPack(Buffer))
+            C19 tmp = new C19(Socket.Empty);
+            tmp.f77 = Buffer;
+            using (C174 ms = new C174(Buffer))
             {
-                if (ms.ReadInt32() != Buffer.Length)
+                if (ms.m317() != Buffer.Length)
                 {
                     return null;
                 }
@@ -64,34 +64,34 @@ namespace lanlaNix.ByteCodes
                     return null;
                 }
 
-                tmp.Socket = (Socket)SoleIO.Instance(ms);
-                tmp.HasTimestamp = ms.ReadBoolean();
-                ReadHelper(ms, tmp.CCallMap);
+                tmp.f78 = (Socket)SoleIO.m162(ms);
+                tmp.f79 = ms.m307();
+                ReadHelper(ms, tmp.f80);
 
-                if (ms.ReadGuid() != tmp.Socket.ID)
+                if (ms.ReadGuid() != tmp.f78.ID)
                 {
                     return null;
                 }
 
                 if (includeBoxes)
                 {
-                    if (!ms.TestEnd())
+                    if (!ms.ReadBit())
                     {
-                        int c = ms.ReadInt32();
-                        tmp.BufferArray = new List<VEntity<object, CBuilder>>();
+                        int c = ms.m317();
+                        tmp.f81 = new List<VEntity<object, C72>>();
                         for (int i = 0; i < c; i++)
                         {
-                            VEntity<object, CBuilder> ve = new VEntity<object, CBuilder>()
+                            VEntity<object, C72> ve = new VEntity<object, C72>()
                             {
-                                TableName = ms.ReadString(),
+                                TableName = ms.m330(),
                                 ActionType = ms.ReadActionType(),
-                                Key = BinarySerializer.DeSerialize(ms),
-                                Value = ms.ReadBuilder(),
+                                Key = C106.ReadValue(ms),
+                                Value = ms.m322(),
                             };
-                            tmp.BufferArray.Add(ve);
+                            tmp.f81.Add(ve);
                         }
                     }
-                    if (ms.ReadGuid() != tmp.Socket.ID)
+                    if (ms.ReadGuid() != tmp.f78.ID)
                     {
                         return null;
                     }
@@ -100,76 +100,76 @@ namespace lanlaNix.ByteCodes
             return tmp;
         }
 
-        internal void ToStream(BPack ms)
+        internal void ToStream(C174 ms)
         {
-            BPack ms2 = ms;
-            ms2.offset = 0;
-            if (Buffer != null)
+            C174 ms2 = ms;
+            ms2.p19 = 0;
+            if (f77 != null)
             {
-                ms2.WriteBuffer(Buffer);
+                ms2.m80(f77);
                 return;
             }
 
-            ms2.WriteInt32(-1);
+            ms2.m80(-1);
             ms2.WriteGuid(Buf);
-            SoleIO.Instance(ms2, Socket);
-            ms2.WriteBoolean(HasTimestamp);
-            WriteHelper(CCallMap, ms2);
-            ms2.WriteGuid(Socket.ID);
+            SoleIO.m161(ms2, f78);
+            ms2.m80(f79);
+            WriteHelper(f80, ms2);
+            ms2.WriteGuid(f78.ID);
 
-            if (!ms2.WriteFlag(BufferArray == null))
+            if (!ms2.WriteBit(f81 == null))
             {
-                ms2.WriteInt32(BufferArray.Count);
-                foreach (VEntity<object, CBuilder> ve in BufferArray)
+                ms2.m80(f81.Count);
+                foreach (VEntity<object, C72> ve in f81)
                 {
-                    ms2.WriteString(ve.TableName);
+                    ms2.m329(ve.TableName);
                     ms2.WriteActionType(ve.ActionType);
-                    BinarySerializer.Serialize(ms2, ve.Key);
-                    ms2.WriteBuilder(ve.Value);
+                    C106.WriteValue(ms2, ve.Key);
+                    ms2.m321(ve.Value);
                 }
             }
-            ms2.WriteGuid(Socket.ID);
+            ms2.WriteGuid(f78.ID);
 
-            var eFlag = ms2.length;
-            ms2.offset = 0;
-            ms2.WriteInt32(eFlag);
-            ms2.offset = eFlag;
+            var eFlag = ms2.p20;
+            ms2.p19 = 0;
+            ms2.m80(eFlag);
+            ms2.p19 = eFlag;
         }
-        public static void WriteHelper(Dictionary<CBuilder, CC> CCallMap, BWriter ms)
+        public static void WriteHelper(Dictionary<C72, C263> CCallMap, C173 ms)
         {
             Cbuild tIO = new Cbuild(ms);
             foreach (var kv in CCallMap)
             {
-                ms.WriteBuilder(kv.Key);
-                kv.Value.GetValue(null).Write(tIO);
-                ms.WriteLong(-1);
+                ms.m321(kv.Key);
+                kv.Value.m474(null).m72(tIO);
+                ms.m80(-1L);
             }
-            ms.WriteBuilder(CBuilder.Empty);
+            ms.m321(C72.f207);
         }
 
 
-        public static void ReadHelper(BReader ms, Dictionary<CBuilder, CC> CCallMap)
+        public static void ReadHelper(C172 ms, Dictionary<C72, C263> CCallMap)
         {
             while (true)
             {
-                CBuilder len = ms.ReadBuilder();
-                if (len.IsEmpty())
+                C72 len = ms.m322();
+                if (len.m187())
                 {
                     break;
                 }
-                Data.CCBlock block = new CCBlock(ms.GetBuffer());
+                C19.CCBlock block = new CCBlock(ms.m28());
                 while (true)
                 {
-                    var address = ms.ReadLong();
+                    var address = ms.m319();
                     if (address == -1)
                     {
                         break;
                     }
-                    int count = ms.ReadInt32();
-                    block.Write(address, count, ms.offset);
-                    ms.offset += count;
+                    int count = ms.m317();
+                    block.Write(address, count, ms.p19);
+                    ms.p19 += count;
                 }
-                CC cc = new CC(len, (IData)block);
+                C263 cc = new C263(len, (I259)block);
                 CCallMap.Add(len, cc);
             }
         }
@@ -178,24 +178,24 @@ namespace lanlaNix.ByteCodes
         {
         }
 
-        private sealed class Cbuild : IBlockWriter
+        private sealed class Cbuild : I253
         {
-            private BWriter ms;
+            private C173 ms;
 
-            public Cbuild(BWriter m)
+            public Cbuild(C173 m)
             {
                 ms = m;
             }
 
-            void IBlockWriter.Add(Int64 address, byte[] buf, int off, int count)
+            void I253.m80(Int64 address, byte[] buf, int off, int count)
             {
-                ms.WriteLong(address);
-                ms.WriteInt32(count);
-                ms.WriteBuffer(buf, off, count);
+                ms.m80(address);
+                ms.m80(count);
+                ms.m80(buf, off, count);
             }
         }
 
-        public sealed class CCBlock : IData
+        public sealed class CCBlock : I259
         {
             private List<Slot> slots;
             public readonly byte[] Buffer;
@@ -210,8 +210,8 @@ namespace lanlaNix.ByteCodes
                 if (slots != null && slots.Count == 1)
                 {
                     var slot = slots[0];
-                    var result = new byte[slot.Builder.Length];
-                    System.Buffer.BlockCopy(Buffer, slot.Offset, result, 0, slot.Builder.Length);
+                    var result = new byte[slot.Builder.f210];
+                    System.Buffer.BlockCopy(Buffer, slot.Offset, result, 0, slot.Builder.f210);
                     return result;
                 }
                 return null;
@@ -223,31 +223,31 @@ namespace lanlaNix.ByteCodes
                 {
                     slots = new List<Slot>();
                 }
-                slots.Add(Slot.Create(CBuilder.Create(address, count), offset));
+                slots.Add(Slot.Create(C72.m55(address, count), offset));
             }
 
-            public void Write(IBlockWriter writer)
+            public void m72(I253 writer)
             {
                 if (slots != null)
                 {
                     foreach (var slot in slots)
                     {
-                        writer.Add(slot.Builder.Address, Buffer, slot.Offset, slot.Builder.Length);
+                        writer.m80(slot.Builder.f209, Buffer, slot.Offset, slot.Builder.f210);
                     }
                 }
             }
 
             private sealed class Slot
             {
-                public readonly CBuilder Builder;
+                public readonly C72 Builder;
                 public readonly int Offset;
 
-                public static Slot Create(CBuilder builder, int offset)
+                public static Slot Create(C72 builder, int offset)
                 {
                     return new Slot(builder, offset);
                 }
 
-                private Slot(CBuilder builder, int offset)
+                private Slot(C72 builder, int offset)
                 {
                     Builder = builder;
                     Offset = offset;

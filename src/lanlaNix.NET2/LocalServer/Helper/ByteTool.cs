@@ -11,13 +11,13 @@ namespace lanlaNix.LocalServer.Helper
             {
                 return (T)(object)buffer;
             }
-            var ms = new BPack(buffer);
+            var ms = new C174(buffer);
             ms.offset = start;
-            return (T)SerialPool.Get<T>().Instance(ms);
+            return (T)C139.m202<T>().m162(ms);
         }
         public static int Serialize<V>(V value, ref byte[] cache, int start) where V : class
         {
-            var ms = new BPack(cache);
+            var ms = new C174(cache);
             ms.InitBuffer = true;
             ms.offset = start;
             Serialize(value, ms);
@@ -25,34 +25,34 @@ namespace lanlaNix.LocalServer.Helper
             return ms.offset - start;
         }
 
-        internal static void Serialize<V>(V value, BPack ms) where V : class
+        internal static void Serialize<V>(V value, C174 ms) where V : class
         {
             if (value is byte[])
             {
                 byte[] bt = (byte[])(object)value;
-                ms.WriteBuffer(bt);
+                ms.m80(bt);
                 return;
             }
-            SerialPool.Get<V>().Instance(ms, value);
+            C139.m202<V>().m161(ms, value);
         }
 
         public static int Serialize(object[] objs, ref byte[] cache, int start)
         {
-            var ms = new BPack(cache);
+            var ms = new C174(cache);
             ms.InitBuffer = true;
             ms.offset = start;
-            BinarySerializer.Serialize(ms, objs);
+            new C92().m161(ms, objs);
             cache = ms.GetBuffer();
             return ms.offset - start;
         }
 
         public static Object[] DeSerialize(byte[] cache, ref int start)
         {
-            var ms = new BPack(cache);
+            var ms = new C174(cache);
             ms.offset = start;
             try
             {
-                return (Object[])BinarySerializer.DeSerialize(ms);
+                return (Object[])new C92().m162(ms);
             }
             finally
             {

@@ -21,10 +21,10 @@ namespace lanlaNix.LocalServer.Helper
 
         public static String ObjectFormat<T>(T src, bool addP) where T : class
         {
-            var acc = MemberAccessor<T>.Accessor;
+            var acc = C185<T>.f438;
             if (BoxReadableAttribute.ObjectFormat != null)
             {
-                return BoxReadableAttribute.ObjectFormat(typeof(T), src, acc.GetMemberNames(src));
+                return BoxReadableAttribute.ObjectFormat(typeof(T), src, acc.m354(src));
             }
             var buf = new StringBuilder();
             if (addP)
@@ -35,7 +35,7 @@ namespace lanlaNix.LocalServer.Helper
             {
                 buf.Append("{");
                 var isF = false;
-                IEnumerable<String> names = acc.GetMemberNames(src);
+                IEnumerable<String> names = acc.m354(src);
                 if (src is IDictionary<String, Object>)
                 {
                     var ss = new List<String>(names).ToArray();
@@ -49,7 +49,7 @@ namespace lanlaNix.LocalServer.Helper
                         buf.Append(',');
                     }
                     buf.Append(n).Append(':');
-                    var v = acc.GetValue(src, n);
+                    var v = acc.m137(src, n);
                     if (v != null)
                     {
                         var vv = ObjectStringHelper.ToObjectString(v);
@@ -108,10 +108,10 @@ namespace lanlaNix.LocalServer.Helper
 
             {
                 var n_obj = new Dictionary<String, Object>();
-                var acc = MemberAccessor<D>.Accessor;
-                foreach (var key in acc.GetMemberNames(obj))
+                var acc = C185<D>.f438;
+                foreach (var key in acc.m354(obj))
                 {
-                    var val = acc.GetValue(obj, key);
+                    var val = acc.m137(obj, key);
                     n_obj.Add(key.ToString(), val);
                 }
                 return n_obj;

@@ -90,7 +90,7 @@ namespace lanlaNix.LocalServer.IO
         private IBStream CreateStream(bool flushBeforeRead, String path, StreamAccess access)
         {
             var fullPath = GetFullPath(path);
-            Function closeEvent = null;
+            D1 closeEvent = null;
             var strTwice = "File Opened Twice, ";
             if (AppTimeout == 0 && access == StreamAccess.ReadWrite && _openedFiles != null)
             {
@@ -98,7 +98,7 @@ namespace lanlaNix.LocalServer.IO
                 {
                     if (_openedFiles.ContainsKey(fullPath))
                     {
-                        ErrorHelper.Throw(strTwice + fullPath + ", Threads", null);
+                        C281.m514(strTwice + fullPath + ", Threads", null);
                     }
                     else
                     {
@@ -108,11 +108,11 @@ namespace lanlaNix.LocalServer.IO
                 closeEvent = delegate { lock (_openedFiles) { _openedFiles.Remove(fullPath); } };
             }
             var fs = _fileStream(fullPath, access);
-            if (access == StreamAccess.ReadWrite && _openedFiles != null && !BoxSystem.FileHelper.TryLock(fs, long.MaxValue - 16, 1, AppTimeout))
+            if (access == StreamAccess.ReadWrite && _openedFiles != null && !BoxSystem.MS.File.Space(fs, long.MaxValue - 16, 1, AppTimeout))
             {
-                ErrorHelper.Throw(strTwice + fullPath + ", Applications", null);
+                C281.m514(strTwice + fullPath + ", Applications", null);
             }
-            return StreamFactory.CreateSectionStream(flushBeforeRead, closeEvent, fs);
+            return StreamWrapper.Wrap(flushBeforeRead, closeEvent, fs);
         }
 
         public string GetFullPath(String path)
@@ -125,7 +125,7 @@ namespace lanlaNix.LocalServer.IO
             {
                 return adapter.ExistsStream(path);
             }
-            return BoxSystem.FileHelper.ExistsFile(GetFullPath(path));
+            return BoxSystem.MS.File.Exists(GetFullPath(path));
         }
 
         public override SwapType GetSwapType()
@@ -139,7 +139,7 @@ namespace lanlaNix.LocalServer.IO
 
         public override void Dispose()
         {
-            adapter = Disposer.SetNull(adapter);
+            adapter = C34.m128(adapter);
             base.Dispose();
         }
     }
