@@ -144,15 +144,15 @@ namespace lanlaNix.ByteCodes
             System.Buffer.BlockCopy(f424.m28(), 0, srcArray, 0, srcArray.Length);
 
 
-            return new C180(srcArray, _ranges, tag);
+            return new IBytesOut(srcArray, _ranges, tag);
         }
 
-        sealed class C180 : I259
+        sealed class IBytesOut : I259
         {
             byte[] data;
             List<C72> hBuffer;
             C72 ftag;
-            public C180(byte[] data, List<C72> buffer, C72 ftag)
+            public IBytesOut(byte[] data, List<C72> buffer, C72 ftag)
             {
                 this.data = data;
                 this.hBuffer = buffer;

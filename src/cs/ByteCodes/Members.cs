@@ -6,7 +6,7 @@ using lanlaNix.LocalServer;
 
 namespace lanlaNix.ByteCodes
 {
-    abstract class C182
+    abstract class MemberValue
     {
         public abstract object GetValue(object obj);
     }
@@ -18,7 +18,7 @@ namespace lanlaNix.ByteCodes
         public abstract bool SetValue(object obj, string name, object value);
         public abstract Type GetMemberType(object obj, string name);
         public abstract object GetValue(object obj, string name);
-        public abstract C182 GetAccessor(object obj, string name);
+        public abstract MemberValue GetAccessor(object obj, string name);
         public abstract bool IsSimple();
         public object m137(object obj, string name) { return GetValue(obj, name); }
         public ICollection<string> m354(object obj) { return GetNames(obj); }
@@ -167,7 +167,7 @@ namespace lanlaNix.ByteCodes
             return null;
         }
 
-        public override C182 GetAccessor(object obj, string name)
+        public override MemberValue GetAccessor(object obj, string name)
         {
             Member member;
             if (members.TryGetValue(name, out member))
@@ -179,7 +179,7 @@ namespace lanlaNix.ByteCodes
 
         public override object GetValue(object obj, string name)
         {
-            C182 accessor = GetAccessor(obj, name);
+            MemberValue accessor = GetAccessor(obj, name);
             if (accessor != null)
             {
                 return accessor.GetValue(obj);
@@ -203,7 +203,7 @@ namespace lanlaNix.ByteCodes
             return allSimple;
         }
 
-        private sealed class Member : C182
+        private sealed class Member : MemberValue
         {
             public readonly FieldInfo Field;
             public readonly PropertyInfo Property;
@@ -292,9 +292,9 @@ namespace lanlaNix.ByteCodes
             return FNone.Value;
         }
 
-        public override C182 GetAccessor(object obj, string name)
+        public override MemberValue GetAccessor(object obj, string name)
         {
-            return C281.m514<C182>(null, null);
+            return C281.m514<MemberValue>(null, null);
         }
 
         public override bool SetValue(object obj, string name, object value)

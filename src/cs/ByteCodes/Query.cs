@@ -6,18 +6,18 @@ namespace lanlaNix.ByteCodes
     {
         internal static IEnumerable<V> m360<V>(C29 box, C204<V> query, bool load, bool readOnly) where V : class, new()
         {
-            return C191.Select<V>(box, query, load, readOnly);
+            return QueryRunner.Select<V>(box, query, load, readOnly);
         }
     }
 
-    abstract class C191
+    abstract class QueryRunner
     {
         public static IEnumerable<V> Select<V>(C29 box, C203 query, bool load, bool readOnly) where V : class, new()
         {
             if (query.p22 == E195.f458)
             {
                 C206 node = new C206(new C210(query).f530);
-                C192 select = new C192(box, node.f518);
+                SelectQuery select = new SelectQuery(box, node.f518);
                 IEnumerable<C138> rows = select.Execute(load);
                 if (rows != null)
                 {
@@ -29,13 +29,13 @@ namespace lanlaNix.ByteCodes
         }
     }
 
-    sealed class C192
+    sealed class SelectQuery
     {
         private readonly C29 box;
         private readonly C203 expression;
         public C198 Table;
 
-        public C192(C29 box, C203 expression)
+        public SelectQuery(C29 box, C203 expression)
         {
             this.box = box;
             this.expression = expression;

@@ -1,20 +1,20 @@
 namespace lanlaNix.ByteCodes
 {
-    internal abstract class C147<T> : C137<C144<T>, T> where T : class
+    internal abstract class LazyCache<T> : PageStore<C144<T>, T> where T : class
     {
         protected readonly C270.C272 itable;
-        protected readonly C98 cacheprovider;
-        protected readonly C148 fillProvider;
-        public C147(C270.C272 p1, C98 p2)
+        protected readonly FixedSizeSerializer cacheprovider;
+        protected readonly ICacheFillZero fillProvider;
+        public LazyCache(C270.C272 p1, FixedSizeSerializer p2)
         {
             itable = p1;
             cacheprovider = p2;
-            fillProvider = new C148(p2);
+            fillProvider = new ICacheFillZero(p2);
         }
 
         protected C72 MakeAddress(long p1)
         {
-            return C72.m55(p1, C62.m172(C130.Length(cacheprovider)));
+            return C72.m55(p1, C62.m172(PageBase.Length(cacheprovider)));
         }
 
         public C144<T> Read(long p1)
@@ -23,10 +23,10 @@ namespace lanlaNix.ByteCodes
             return (C144<T>)itable.m37(addr).m473(fillProvider);
         }
 
-        protected class C148 : I260
+        protected class ICacheFillZero : I260
         {
-            private readonly C98 cacheProvider;
-            public C148(C98 p1)
+            private readonly FixedSizeSerializer cacheProvider;
+            public ICacheFillZero(FixedSizeSerializer p1)
             {
                 cacheProvider = p1;
             }

@@ -4,13 +4,13 @@ using lanlaNix.LocalServer.IO;
 
 namespace lanlaNix.ByteCodes
 {
-    internal sealed class C150<T> : C147<T>
+    internal sealed class C150<T> : LazyCache<T>
         where T : class
     {
         private Dictionary<long, C144<T>> Dict;
         long id = -1;
 
-        public C150(C270.C272 p1, C98 p2)
+        public C150(C270.C272 p1, FixedSizeSerializer p2)
             : base(p1, p2)
         {
             Dict = new Dictionary<long, C144<T>>();

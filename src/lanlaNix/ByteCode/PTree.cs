@@ -6,16 +6,16 @@ namespace lanlaNix.ByteCodes
     internal class C152<T> where T : class
     {
         private const byte MaxItems = 240;
-        private C147<T> cache;
+        private LazyCache<T> cache;
         private C72 root;
 
-        public C152(C147<T> cache, C72 root)
+        public C152(LazyCache<T> cache, C72 root)
         {
             this.cache = cache;
             this.root = root;
         }
 
-        public C147<T> GetCache()
+        public LazyCache<T> GetCache()
         {
             return cache;
         }
@@ -75,38 +75,38 @@ namespace lanlaNix.ByteCodes
             {
                 return C167<T>.f411;
             }
-            C153 stop;
+            Position stop;
             if (ascending)
             {
-                stop = C153.Empty;
+                stop = Position.Empty;
                 if (high.Comparison != null)
                 {
                     stop = Locate(cache, rootBlock, high.Comparison, high.Value);
                 }
-                return C155.Create(cache, rootBlock, stop, low, ascending);
+                return Iterator.Create(cache, rootBlock, stop, low, ascending);
             }
-            C153 first = C153.Empty;
+            Position first = Position.Empty;
             if (low.Comparison != null)
             {
                 first = Locate(cache, rootBlock, low.Comparison, low.Value);
             }
-            return C155.Create(cache, rootBlock, first, high, ascending);
+            return Iterator.Create(cache, rootBlock, first, high, ascending);
         }
 
-        public C153 search(Comparison<T> comparison, T value)
+        public Position search(Comparison<T> comparison, T value)
         {
             C144<T> rootBlock = cache.MoveFrom(root.f209);
             if (rootBlock.dataArray.Count == 0)
             {
-                return C153.Empty;
+                return Position.Empty;
             }
             return Locate(cache, rootBlock, comparison, value);
         }
 
-        private static C153 Locate(C147<T> cache, C144<T> block, Comparison<T> comparison, T value)
+        private static Position Locate(LazyCache<T> cache, C144<T> block, Comparison<T> comparison, T value)
         {
             bool hasParent = false;
-            C153 parent = C153.Empty;
+            Position parent = Position.Empty;
             int index;
             while (true)
             {
@@ -122,39 +122,39 @@ namespace lanlaNix.ByteCodes
                     {
                         return parent;
                     }
-                    return C153.Create(block, index);
+                    return Position.Create(block, index);
                 }
                 long child = block.dataArray.ToSuffixLeft(next);
                 if (child == 0L)
                 {
-                    return C153.Create(block, index);
+                    return Position.Create(block, index);
                 }
-                parent = C153.Create(block, index);
+                parent = Position.Create(block, index);
                 hasParent = true;
                 block = cache.MoveFrom(child);
             }
-            return C153.Create(block, index);
+            return Position.Create(block, index);
         }
 
-        public sealed class C153
+        public sealed class Position
         {
             public readonly int Index;
             public readonly C144<T> Block;
 
-            public static C153 Empty
+            public static Position Empty
             {
                 get
                 {
-                    return C153.Create(null, 0);
+                    return Position.Create(null, 0);
                 }
             }
 
-            public static C153 Create(C144<T> block, int index)
+            public static Position Create(C144<T> block, int index)
             {
-                return new C153(block, index);
+                return new Position(block, index);
             }
 
-            private C153(C144<T> block, int index)
+            private Position(C144<T> block, int index)
             {
                 Block = block;
                 Index = index;
@@ -205,13 +205,13 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        private sealed class C155 : EnumeratorBase<C155.C156, C155.C157, T>
+        private sealed class Iterator : EnumeratorBase<Iterator.State, Iterator.Frame, T>
         {
-            public static IEnumerable<T> Create(C147<T> cache, C144<T> rootBlock, C153 stop, C154 bound, bool ascending)
+            public static IEnumerable<T> Create(LazyCache<T> cache, C144<T> rootBlock, Position stop, C154 bound, bool ascending)
             {
-                C156 st = new C156() { Cache = cache, Ascending = ascending, Started = false, Bound = bound, Stop = stop };
-                C155 iterator = new C155() { state = st };
-                C157 frame = new C157() { Block = rootBlock, Start = 1, End = rootBlock.dataArray.Count, Visited = false };
+                State st = new State() { Cache = cache, Ascending = ascending, Started = false, Bound = bound, Stop = stop };
+                Iterator iterator = new Iterator() { state = st };
+                Frame frame = new Frame() { Block = rootBlock, Start = 1, End = rootBlock.dataArray.Count, Visited = false };
                 iterator.Seek(frame);
                 if (frame.Start > frame.End)
                 {
@@ -234,7 +234,7 @@ namespace lanlaNix.ByteCodes
                 return MoveDescending();
             }
 
-            private void Seek(C157 frame)
+            private void Seek(Frame frame)
             {
                 if (!state.Started)
                 {
@@ -279,7 +279,7 @@ namespace lanlaNix.ByteCodes
 
             private bool MoveAscending()
             {
-                C157 frame = stack.Pop();
+                Frame frame = stack.Pop();
                 while (true)
                 {
                     if (frame.Visited)
@@ -294,7 +294,7 @@ namespace lanlaNix.ByteCodes
                     frame.Visited = true;
                     stack.Push(frame);
                     C144<T> block = state.Cache.MoveFrom(child);
-                    frame = new C157() { Block = block, Start = 1, End = block.dataArray.Count, Visited = false };
+                    frame = new Frame() { Block = block, Start = 1, End = block.dataArray.Count, Visited = false };
                     Seek(frame);
                     if (frame.Start > frame.End)
                     {
@@ -329,7 +329,7 @@ namespace lanlaNix.ByteCodes
 
             private bool MoveDescending()
             {
-                C157 frame = stack.Pop();
+                Frame frame = stack.Pop();
                 while (true)
                 {
                     bool last = false;
@@ -382,7 +382,7 @@ namespace lanlaNix.ByteCodes
                         if (child != 0L)
                         {
                             C144<T> block = state.Cache.MoveFrom(child);
-                            frame = new C157() { Block = block, Start = 1, End = block.dataArray.Count, Visited = false };
+                            frame = new Frame() { Block = block, Start = 1, End = block.dataArray.Count, Visited = false };
                             Seek(frame);
                             if (frame.End >= frame.Start)
                             {
@@ -403,16 +403,16 @@ namespace lanlaNix.ByteCodes
                 return false;
             }
 
-            internal sealed class C156
+            internal sealed class State
             {
-                public C147<T> Cache;
+                public LazyCache<T> Cache;
                 public bool Ascending;
                 public bool Started;
-                public C153 Stop;
+                public Position Stop;
                 public C154 Bound;
             }
 
-            internal sealed class C157
+            internal sealed class Frame
             {
                 public C144<T> Block;
                 public byte Start;

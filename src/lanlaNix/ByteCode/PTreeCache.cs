@@ -3,13 +3,13 @@ using lanlaNix.LocalServer.IO;
 
 namespace lanlaNix.ByteCodes
 {
-    internal sealed class C151<T> : C147<T>
+    internal sealed class PTreeCache<T> : LazyCache<T>
        where T : class
  
     {
         private bool cloneOption;
 
-        public C151(C270.C272 p1, C98 p2, bool p3)
+        public PTreeCache(C270.C272 p1, FixedSizeSerializer p2, bool p3)
             : base(p1, p2)
         { 
             cloneOption = p3;

@@ -2,10 +2,10 @@ using System;
 
 namespace lanlaNix.ByteCodes
 {
-    internal sealed class C149<T> where T : class
+    internal sealed class PTreeFactory<T> where T : class
     {
         private C270.C272 table;
-        private C98 cache;
+        private FixedSizeSerializer cache;
         private string name;
 
         public string Name
@@ -16,7 +16,7 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        public C98 Cache
+        public FixedSizeSerializer Cache
         {
             get
             {
@@ -32,7 +32,7 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        public C149(C98 cache, C270.C272 table, string name)
+        public PTreeFactory(FixedSizeSerializer cache, C270.C272 table, string name)
         {
             this.name = name;
             this.table = table;
@@ -44,9 +44,9 @@ namespace lanlaNix.ByteCodes
             return new C143<T>(provider, root, comparison);
         }
 
-        public C151<T> GetEnumerator(bool cloneOption)
+        public PTreeCache<T> GetEnumerator(bool cloneOption)
         {
-            return new C151<T>(Table, Cache, cloneOption);
+            return new PTreeCache<T>(Table, Cache, cloneOption);
         }
 
         public C150<T> GetMovePageRun()

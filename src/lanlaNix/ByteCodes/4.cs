@@ -4,7 +4,7 @@ using System.IO;
 
 namespace lanlaNix.ByteCodes
 {
-	sealed class C116 : C93
+	sealed class MemoryStreamSerializer : C93
 	{
 		public static Int32 SerialBytesCount(int? l)
 		{
@@ -52,7 +52,7 @@ namespace lanlaNix.ByteCodes
 		}
 	}
 
-	sealed class C117 : C93
+	sealed class Int16Serializer : C93
 	{
 		public override void m161(C173 s, object o)
 		{
@@ -65,7 +65,7 @@ namespace lanlaNix.ByteCodes
 		}
 	}
 
-	sealed class C118 : C93
+	sealed class UInt32Serializer : C93
 	{
 		public override void m161(C173 s, object o)
 		{
@@ -78,7 +78,7 @@ namespace lanlaNix.ByteCodes
 		}
 	}
 
-	sealed class C119 : C93
+	sealed class UInt16Serializer : C93
 	{
 		public override void m161(C173 s, object o)
 		{
@@ -91,7 +91,7 @@ namespace lanlaNix.ByteCodes
 		}
 	}
 
-	class C120 : C93
+	class SingleSerializer : C93
 	{
 		public override void m161(C173 s, object o)
 		{
@@ -104,7 +104,7 @@ namespace lanlaNix.ByteCodes
 		}
 	}
 
-	sealed class C121 : C93
+	sealed class DoubleSerializer : C93
 	{
 		public override void m161(C173 s, object o)
 		{
@@ -117,7 +117,7 @@ namespace lanlaNix.ByteCodes
 		}
 	}
 
-	sealed class C122 : C93
+	sealed class BooleanSerializer : C93
 	{
 		public override void m161(C173 s, object o)
 		{
@@ -130,7 +130,7 @@ namespace lanlaNix.ByteCodes
 		}
 	}
 
-	sealed class C123 : C93
+	sealed class DecimalSerializer : C93
 	{
 		public override void m161(C173 s, object o)
 		{
@@ -143,7 +143,7 @@ namespace lanlaNix.ByteCodes
 		}
 	}
 
-	sealed class C124 : C93
+	sealed class CharSerializer : C93
 	{
 		public override void m161(C173 s, object o)
 		{
@@ -161,7 +161,7 @@ namespace lanlaNix.ByteCodes
 		}
 	}
 
-	sealed class C125 : C93
+	sealed class ByteSerializer : C93
 	{
 		public override void m161(C173 s, object o)
 		{
@@ -174,7 +174,7 @@ namespace lanlaNix.ByteCodes
 		}
 	}
 
-	sealed class C126 : C93
+	sealed class SByteSerializer : C93
 	{
 		public override void m161(C173 s, object o)
 		{
@@ -187,7 +187,7 @@ namespace lanlaNix.ByteCodes
 		}
 	}
 
-	sealed class C127 : C93
+	sealed class DateTimeSerializer : C93
 	{
 		public const int TotalBytes = sizeof(Int64) + sizeof(int);
 		public override void m161(C173 s, object o)
@@ -202,7 +202,7 @@ namespace lanlaNix.ByteCodes
 		}
 	}
 
-	sealed class C128 : C93 
+	sealed class NoneSerializer : C93 
 	{
 		public override void m161(C173 s, object o)
 		{
@@ -216,7 +216,7 @@ namespace lanlaNix.ByteCodes
 		}
 	}
 
-	sealed class C129 : C93 
+	sealed class NullFlagSerializer : C93 
 	{
 		public const int TotalBytes = 2;
 		public override void m161(C173 s, object o)
@@ -230,13 +230,13 @@ namespace lanlaNix.ByteCodes
 		}
 	}
 
-	abstract class C130 : I258
+	abstract class PageBase : I258
 	{
 		public const byte EMap = 240;
 
 		public abstract I259 m174(C263 ic, C174 context);
 
-		public static Int32 Length(C98 si)
+		public static Int32 Length(FixedSizeSerializer si)
 		{
 			int colsLen = si.m175();
 			if (colsLen <= 0)
@@ -249,11 +249,11 @@ namespace lanlaNix.ByteCodes
 		}
 	}
 
-	abstract class C131<T> : C130
+	abstract class Page<T> : PageBase
 		where T : class
 	{ }
 
-	class C132
+	class ResultConverter
 	{
 		public static E131 Convert(bool b)
 		{
@@ -267,7 +267,7 @@ namespace lanlaNix.ByteCodes
 
 	abstract class C133 
 	{
-		public static C134<C138> m219(C99 si, C270.C272 dbIdx, string tableName)
+		public static C134<C138> m219(KeySerializerBase si, C270.C272 dbIdx, string tableName)
 		{
 			return new C134<C138>(si, dbIdx, tableName);
 		}
@@ -286,7 +286,7 @@ namespace lanlaNix.ByteCodes
 
 		public static C143<T> m222<T>(C136<T> page, C72 dbIndex, System.Comparison<T> comparer) where T : class
 		{
-			return C149<T>.Create(page, dbIndex, comparer);
+			return PTreeFactory<T>.Create(page, dbIndex, comparer);
 		}
 		
 	}
@@ -294,18 +294,18 @@ namespace lanlaNix.ByteCodes
 	sealed class C134<T>
 		where T : class
 	{
-		C149<T> mgr;
-		public C134(C98 si, C270.C272 dbIdx, string tableName)
+		PTreeFactory<T> mgr;
+		public C134(FixedSizeSerializer si, C270.C272 dbIdx, string tableName)
 		{
-			mgr = new C149<T>(si, dbIdx, tableName);
+			mgr = new PTreeFactory<T>(si, dbIdx, tableName);
 		}
 
-		public C151<T> m223()
+		public PTreeCache<T> m223()
 		{
 			return mgr.GetEnumerator(false);
 		}
 
-		public C151<T> m224()
+		public PTreeCache<T> m224()
 		{
             return mgr.GetEnumerator(true);
 		}
@@ -316,14 +316,14 @@ namespace lanlaNix.ByteCodes
 		}
 	}
 
-	abstract class C135 { }
+	abstract class PageManagerBase { }
 
-	abstract class C136<T> : C135
+	abstract class C136<T> : PageManagerBase
 		where T : class
 	{ }
 
-	abstract class C137<BT, T> : C136<T>
-		where BT : C131<T>
+	abstract class PageStore<BT, T> : C136<T>
+		where BT : Page<T>
 		where T : class
 	{
 		public abstract void SetCacheWillUpdate(Int64 pos); 
@@ -520,29 +520,29 @@ namespace lanlaNix.ByteCodes
 			}
 			return GetMStrategy<T>();
 		}
-		private static C91<T> GetMStrategy<T>()
+		private static ReadableRecordSerializer<T> GetMStrategy<T>()
 	  		where T : class
 		{  
-			return C140<T>.mStrategy;
+			return Container<T>.mStrategy;
 		}
 
 		private static C102<Byte[]> GetBinaryStrategy()
 		{
-			return C141.BStrategy;
+			return BinaryStrategy.BStrategy;
 		}
 
-		private sealed class C140<T>
+		private sealed class Container<T>
 			where T : class
 		{
-			static C91<T> MGetStrategy()
+			static ReadableRecordSerializer<T> MGetStrategy()
 			{
-				return new C91<T>(new C76<T>());
+				return new ReadableRecordSerializer<T>(new MapSerializer<T>());
 			}
 
-			public static readonly C91<T> mStrategy = MGetStrategy();
+			public static readonly ReadableRecordSerializer<T> mStrategy = MGetStrategy();
 		}
 
-		private sealed class C141 : C102<byte[]>
+		private sealed class BinaryStrategy : C102<byte[]>
 		{
 			public override void m161(C173 s, object v, C94 keyInfo)
 			{
@@ -559,24 +559,24 @@ namespace lanlaNix.ByteCodes
                 return C281.m514<object>();
 			}
 
-			private C141() { }
+			private BinaryStrategy() { }
 
-			public static readonly C141 BStrategy = new C141();
+			public static readonly BinaryStrategy BStrategy = new BinaryStrategy();
 
 		}
 	}
 
-	sealed class C142<T>
+	sealed class BTree<T>
 	  where T : class
     {
-        const Byte ORDER_MAX = C130.EMap;
+        const Byte ORDER_MAX = PageBase.EMap;
         System.Comparison<T> comparer;
-        readonly C147<T> mgr;
+        readonly LazyCache<T> mgr;
         readonly C72 rootbucket;
         readonly Int64 rootpos;
         bool deleteAllNode;
 
-        internal C142(C147<T> mgr, C72 rootbucket, System.Comparison<T> comparer)
+        internal BTree(LazyCache<T> mgr, C72 rootbucket, System.Comparison<T> comparer)
         {
             this.rootbucket = rootbucket;
             this.rootpos = rootbucket.f209;
@@ -880,7 +880,7 @@ namespace lanlaNix.ByteCodes
         E131 createNewNode(ref C144<T> node, T value, Int64 valuepos)
         {
             splitleft(ref node);
-            return C132.Convert(node.dataArray.Insert(node.dataArray.Count + 1, value, valuepos));
+            return ResultConverter.Convert(node.dataArray.Insert(node.dataArray.Count + 1, value, valuepos));
         }
 
         T removeSubMax(Int64 pos, out bool gotRemoveMax)
@@ -1021,13 +1021,13 @@ namespace lanlaNix.ByteCodes
     sealed class C143<T> 
         where T : class
     {
-        readonly C142<T> treeMgr;
+        readonly BTree<T> treeMgr;
         readonly C152<T> listPager;
 
         public C143(C136<T> page, C72 pos, System.Comparison<T> comparer)
         {
-            var mgr = (C147<T>)(object)page;
-            treeMgr = new C142<T>(mgr, pos, comparer);
+            var mgr = (LazyCache<T>)(object)page;
+            treeMgr = new BTree<T>(mgr, pos, comparer);
             listPager = new C152<T>(mgr, pos);
         }
 
@@ -1067,12 +1067,12 @@ namespace lanlaNix.ByteCodes
         }
     }
 
-	sealed class C144<T> : C131<T>
+	sealed class C144<T> : Page<T>
 		where T : class
 	{
-		C98 si;
+		FixedSizeSerializer si;
 
-		public C144<T>.C146 dataArray;
+		public C144<T>.Orders dataArray;
 
 		byte[] cache;
 
@@ -1083,7 +1083,7 @@ namespace lanlaNix.ByteCodes
         C72 pos;
 		bool readComplete, writeComlete;
 
-        Dictionary<C35, C144<T>.C145> visitedMnumber;
+        Dictionary<C35, C144<T>.OrderState> visitedMnumber;
 
 		public static bool operator ==(C144<T> c, C144<T> c2)
 		{
@@ -1136,14 +1136,14 @@ namespace lanlaNix.ByteCodes
 			pos = nm.pos;
 			mvalues = (T[])nm.mvalues.Clone();
             valuePoints = (Int64[])nm.valuePoints.Clone();
-			dataArray = new C146(this);
-            visitedMnumber = new Dictionary<C35, C145>();
+			dataArray = new Orders(this);
+            visitedMnumber = new Dictionary<C35, OrderState>();
 		}
 
-		public C144(C98 si, C72 pos)
+		public C144(FixedSizeSerializer si, C72 pos)
 		{
             splitLeft = false;
-			cache = new byte[1 + C130.EMap];
+			cache = new byte[1 + PageBase.EMap];
 			mnumbers = null;
 
 			this.si = si;
@@ -1151,8 +1151,8 @@ namespace lanlaNix.ByteCodes
 
             mvalues = new T[240];
             valuePoints = new Int64[240];
-			dataArray = new C146(this);
-            visitedMnumber = new Dictionary<C35, C145>();
+			dataArray = new Orders(this);
+            visitedMnumber = new Dictionary<C35, OrderState>();
 			this.readComplete = writeComlete = true;
 		}
 
@@ -1163,7 +1163,7 @@ namespace lanlaNix.ByteCodes
                 if (inplace)
                 {
                     splitLeft = false;
-                    visitedMnumber = new Dictionary<C35, C145>();
+                    visitedMnumber = new Dictionary<C35, OrderState>();
                     return this;
                 }
                 return new C144<T>(this);
@@ -1176,13 +1176,13 @@ namespace lanlaNix.ByteCodes
 			s.p19 = 0;
 			s.m342();
 
-			cache = s.ReadBytes(1 + C130.EMap);
+			cache = s.ReadBytes(1 + PageBase.EMap);
 			var colsLen = si.m175();
 			Byte count = dataArray.Count;
 
 			for (int i = 1; i <= count; i++)
 			{
-                visitedMnumber.Add(C35.m129(cache[i]), C145.Load);
+                visitedMnumber.Add(C35.m129(cache[i]), OrderState.Load);
 			}
 			List<C35> orderList = new List<C35>(visitedMnumber.Keys);
 			orderList.Sort();
@@ -1190,13 +1190,13 @@ namespace lanlaNix.ByteCodes
 			Byte startIndex = 0;
 			foreach (var order in orderList)
 			{
-				C145 orderRow = visitedMnumber[order];
+				OrderState orderRow = visitedMnumber[order];
 				var delta = order.f133 - startIndex - 1;
 				s.p19 += (colsLen + 8) * delta;
 
 				startIndex = order.f133;
 
-				C87.C88 reader = new C87.C88(s, colsLen);
+				Regions.FixedRegion reader = new Regions.FixedRegion(s, colsLen);
 				if (orderRow.IsNewValue)
 				{
 					mvalues[order.f133 - 1] = (T)si.m162(s);
@@ -1213,7 +1213,7 @@ namespace lanlaNix.ByteCodes
 				}
 			}
 	 
-			s.p19 += (colsLen + 8) * (C130.EMap - startIndex);
+			s.p19 += (colsLen + 8) * (PageBase.EMap - startIndex);
 
 			this.pos = s.m322();
 			s.ReadTestV1();
@@ -1236,7 +1236,7 @@ namespace lanlaNix.ByteCodes
 
         void NewOrderValue(Byte order, T value, Int64 posValue)
 		{
-			visitedMnumber[C35.m129(order)] = C145.Load;
+			visitedMnumber[C35.m129(order)] = OrderState.Load;
             order--;
 			mvalues[order] = value;
             valuePoints[order] = posValue;
@@ -1250,12 +1250,12 @@ namespace lanlaNix.ByteCodes
 
         void NewOrderValue(Byte order, Int64 posValue)
         {
-            C145 state;
+            OrderState state;
             if (!visitedMnumber.TryGetValue(C35.m129(order), out state))
             {
-                state = C145.Create(false, false);
+                state = OrderState.Create(false, false);
             }
-            state = C145.Create(state.IsNewValue, true);
+            state = OrderState.Create(state.IsNewValue, true);
             visitedMnumber[C35.m129(order)] = state;
             order--;
             valuePoints[order] = posValue;
@@ -1297,7 +1297,7 @@ namespace lanlaNix.ByteCodes
 			{
 				int byteCount = dataArray.Count;
 				s.f424.m80(cache, 0, byteCount + 1);
-				s.m348(C130.EMap - byteCount);
+				s.m348(PageBase.EMap - byteCount);
 			}
 			else
 			{
@@ -1317,14 +1317,14 @@ namespace lanlaNix.ByteCodes
 			Byte startIndex = 0;
 			foreach (var order in orderList)
 			{
-                C145 orderRow = visitedMnumber[order];
+                OrderState orderRow = visitedMnumber[order];
                 var delta = order.f133 - startIndex - 1;
 				s.m348((colsLen + 8) * delta);
 				startIndex = order.f133;
 
 				if (orderRow.IsNewValue)
 				{
-                    var writer = new C87.C88(s.f424, colsLen);
+                    var writer = new Regions.FixedRegion(s.f424, colsLen);
 					si.m161(s.f424, mvalues[order.f133 - 1]);
 					s.m348(writer.GetRemaining());
 				}
@@ -1343,7 +1343,7 @@ namespace lanlaNix.ByteCodes
 				}
 			}
 
-			var lastStartIndex = C130.EMap - startIndex;
+			var lastStartIndex = PageBase.EMap - startIndex;
 			s.m348((colsLen + 8) * lastStartIndex);
 
             setClusteringPage(pos);
@@ -1372,37 +1372,37 @@ namespace lanlaNix.ByteCodes
 			}
 		}
 
-		sealed class C145
+		sealed class OrderState
 		{
 			public readonly bool IsNewValue;
 			public readonly bool IsNewPos;
 
-			public static C145 Load
+			public static OrderState Load
 			{
 				get
 				{
-					return C145.Create(true, true);
+					return OrderState.Create(true, true);
 				}
 			}
 
-			C145(bool isNewValue, bool isNewPos)
+			OrderState(bool isNewValue, bool isNewPos)
 			{
 				IsNewValue = isNewValue;
 				IsNewPos = isNewPos;
 			}
 
-			public static C145 Create(bool isNewValue, bool isNewPos)
+			public static OrderState Create(bool isNewValue, bool isNewPos)
 			{
-				return new C145(isNewValue, isNewPos);
+				return new OrderState(isNewValue, isNewPos);
 			}
 		}
 
-        public sealed class C146
+        public sealed class Orders
         {
             public const Byte MAX = 240;
 
             readonly C144<T> mgr;
-            public C146(C144<T> main)
+            public Orders(C144<T> main)
             {
                 this.mgr = main;
             }

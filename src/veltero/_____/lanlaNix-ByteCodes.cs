@@ -2,7 +2,7 @@ namespace lanlaNix.ByteCodes {
     internal sealed class C71 {
         private volatile C48 tables;
         private C72 root = C72.f207;
-        private C102<C54> tableSerializer = new C91<C54>(C107.f317);
+        private C102<C54> tableSerializer = new ReadableRecordSerializer<C54>(C107.f317);
         public C48 m93() {
             return tables;
         }
@@ -121,14 +121,14 @@ namespace lanlaNix.ByteCodes {
         public static readonly C72 f208 = m55(1L, 1);
         public static readonly System.Comparison<C72> f211 = (newer, older) => newer.f209.CompareTo(older.f209);
     }
-    internal abstract class C74 {
-        public static C74.C75<T> For<T>(C93 elementSerializer) {
-            return new C74.C75<T>(elementSerializer);
+    internal abstract class ArraySerializers {
+        public static ArraySerializers.ArraySerializer<T> For<T>(C93 elementSerializer) {
+            return new ArraySerializers.ArraySerializer<T>(elementSerializer);
         }
-        public sealed class C75<T> : C103 {
+        public sealed class ArraySerializer<T> : ArraySerializerBase {
             private C93 elementSerializer;
             private readonly int elementSize;
-            public C75(C93 elementSerializer) {
+            public ArraySerializer(C93 elementSerializer) {
                 if (elementSerializer == null) {
                     C281.m514(null, null);
                 }
@@ -178,13 +178,13 @@ namespace lanlaNix.ByteCodes {
             }
         }
     }
-    internal sealed class C76<D> : C97<D> where D : class {
+    internal sealed class MapSerializer<D> : MapSerializerBase<D> where D : class {
         private static readonly C185<D> Accessor = C185<D>.f438;
         private static readonly bool IsDictionary = typeof(D) == typeof(System.Collections.Generic.Dictionary<string, object>);
         private static readonly bool IsLocal = typeof(D) == typeof(lanlaNix.LocalServer.Local);
         private readonly byte[] header;
-        private readonly C76<D>.C77[] fixedFields;
-        public C76() {
+        private readonly MapSerializer<D>.Field[] fixedFields;
+        public MapSerializer() {
             if (C185<D>.IsDictionary) {
                 header = null;
                 fixedFields = null;
@@ -195,9 +195,9 @@ namespace lanlaNix.ByteCodes {
             header = new byte[buffer.p20];
             System.Buffer.BlockCopy(buffer.m28(), 0, header, 0, header.Length);
         }
-        private static C76<D>.C77[] BuildFields(C173 writer) {
+        private static MapSerializer<D>.Field[] BuildFields(C173 writer) {
             System.Collections.Generic.ICollection<string> names = Accessor.m354(null);
-            C76<D>.C77[] fields = new C76<D>.C77[names.Count];
+            MapSerializer<D>.Field[] fields = new MapSerializer<D>.Field[names.Count];
             int index = 0;
             writer.m80(names.Count);
             foreach (string name in names) {
@@ -209,34 +209,34 @@ namespace lanlaNix.ByteCodes {
                 }
                 writer.m329(name);
                 writer.m327(type);
-                C182 getter = Accessor.GetAccessor(null, name);
+                MemberValue getter = Accessor.GetAccessor(null, name);
                 if (getter == null) {
                     C281.m514(null, null);
                 }
-                fields[index++] = new C76<D>.C77(name, C106.GetSerializer(type), type == E105.f265, getter, lanlaNix.LocalServer.FNone.Value);
+                fields[index++] = new MapSerializer<D>.Field(name, C106.GetSerializer(type), type == E105.f265, getter, lanlaNix.LocalServer.FNone.Value);
             }
             return fields;
         }
-        private static C76<D>.C77[] WriteDictionaryFields(C173 writer, System.Collections.Generic.IDictionary<string, object> values) {
-            C76<D>.C77[] fields = new C76<D>.C77[values.Count];
+        private static MapSerializer<D>.Field[] WriteDictionaryFields(C173 writer, System.Collections.Generic.IDictionary<string, object> values) {
+            MapSerializer<D>.Field[] fields = new MapSerializer<D>.Field[values.Count];
             int index = 0;
             writer.m80(values.Count);
             foreach (System.Collections.Generic.KeyValuePair<string, object> pair in values) {
                 E105 type = C106.m213(pair.Value == null ? typeof(C6) : pair.Value.GetType());
                 if (type == E105.f310) {
-                    return C280.f737.m509<C76<D>.C77[]>(new object[]{pair.Key + "|" + pair.Value + ", use new Dictionary<string,object>( obj )"});
+                    return C280.f737.m509<MapSerializer<D>.Field[]>(new object[]{pair.Key + "|" + pair.Value + ", use new Dictionary<string,object>( obj )"});
                 }
                 writer.m329(pair.Key);
                 writer.m327(type);
-                fields[index++] = new C76<D>.C77(pair.Key, C106.GetSerializer(type), type == E105.f265, null, pair.Value);
+                fields[index++] = new MapSerializer<D>.Field(pair.Key, C106.GetSerializer(type), type == E105.f265, null, pair.Value);
             }
             return fields;
         }
-        private static C76<D>.C77[] ReadFields(C172 reader) {
+        private static MapSerializer<D>.Field[] ReadFields(C172 reader) {
             int count = reader.m317();
-            C76<D>.C77[] fields = new C76<D>.C77[count];
+            MapSerializer<D>.Field[] fields = new MapSerializer<D>.Field[count];
             for (int i = 0; i < count; i++) {
-                fields[i] = new C76<D>.C77(reader.m330(), C106.GetSerializer(reader.m328()), false, null, null);
+                fields[i] = new MapSerializer<D>.Field(reader.m330(), C106.GetSerializer(reader.m328()), false, null, null);
             }
             return fields;
         }
@@ -245,7 +245,7 @@ namespace lanlaNix.ByteCodes {
         }
         public override void m161(C173 writer, object value, C94 tracker) {
             if (!writer.WriteBit(value == null)) {
-                C76<D>.C77[] fields = null;
+                MapSerializer<D>.Field[] fields = null;
                 if (header != null) {
                     writer.m80(header);
                     fields = fixedFields;
@@ -254,7 +254,7 @@ namespace lanlaNix.ByteCodes {
                 }
                 object source = value;
                 for (int i = 0; i < fields.Length; i++) {
-                    C76<D>.C77 field = fields[i];
+                    MapSerializer<D>.Field field = fields[i];
                     object fieldValue = field.Getter == null ? field.Value : field.Getter.GetValue(source);
                     if (field.IsLong && tracker != null && field.Name.Equals(tracker.FieldName)) {
                         tracker.f250 = writer.p19;
@@ -269,7 +269,7 @@ namespace lanlaNix.ByteCodes {
                 return null;
             }
             object result = CreateInstance();
-            foreach (C76<D>.C77 field in ReadFields(reader)) {
+            foreach (MapSerializer<D>.Field field in ReadFields(reader)) {
                 object fieldValue = field.Serializer.m162(reader);
                 Accessor.m355(result, field.Name, fieldValue);
             }
@@ -284,13 +284,13 @@ namespace lanlaNix.ByteCodes {
             }
             return System.Activator.CreateInstance<D>();
         }
-        private sealed class C77 {
+        private sealed class Field {
             public readonly C93 Serializer;
             public readonly string Name;
             public readonly bool IsLong;
-            public readonly C182 Getter;
+            public readonly MemberValue Getter;
             public readonly object Value;
-            public C77(string name, C93 serializer, bool isLong, C182 getter, object value) {
+            public Field(string name, C93 serializer, bool isLong, MemberValue getter, object value) {
                 Name = name;
                 Serializer = serializer;
                 IsLong = isLong;
@@ -330,7 +330,7 @@ namespace lanlaNix.ByteCodes {
             }
             if (this.columns.Length == 1) {
                 serializer = C106.GetSerializer(this.columns[0].f169);
-                comparer = C78.C79.Instance;
+                comparer = C78.ValueComparer.Instance;
                 matchComparer = comparer;
                 return;
             }
@@ -339,8 +339,8 @@ namespace lanlaNix.ByteCodes {
                 for (int i = 0; i < parts.Length; i++) {
                     parts[i] = C106.GetSerializer(this.columns[i].f169);
                 }
-                serializer = new C78.C83(parts);
-                comparer = new C78.C80(this.columns.Length);
+                serializer = new C78.CompositeSerializer(parts);
+                comparer = new C78.ArrayComparer(this.columns.Length);
                 matchComparer = new C78.C81(this.columns.Length);
             }
         }
@@ -371,15 +371,15 @@ namespace lanlaNix.ByteCodes {
         public int CompareMatch(object x, object y) {
             return matchComparer.Compare(x, y);
         }
-        private sealed class C79 : System.Collections.IComparer {
+        private sealed class ValueComparer : System.Collections.IComparer {
             public int Compare(object x, object y) {
                 return C220.m408(x, y);
             }
-            public static readonly C78.C79 Instance = new C78.C79();
+            public static readonly C78.ValueComparer Instance = new C78.ValueComparer();
         }
-        private sealed class C80 : System.Collections.IComparer {
+        private sealed class ArrayComparer : System.Collections.IComparer {
             private readonly int length;
-            public C80(int length) {
+            public ArrayComparer(int length) {
                 this.length = length;
             }
             public int Compare(object x, object y) {
@@ -389,7 +389,7 @@ namespace lanlaNix.ByteCodes {
                 for (int i = 0; i < length; i++) {
                     object leftValue = left[i];
                     object rightValue = right[i];
-                    result = C78.C79.Instance.Compare(leftValue, rightValue);
+                    result = C78.ValueComparer.Instance.Compare(leftValue, rightValue);
                     if (result != 0) {
                         break;
                     }
@@ -414,7 +414,7 @@ namespace lanlaNix.ByteCodes {
                 if (left == f232) {
                     return 0;
                 }
-                return C78.C79.Instance.Compare(left, right);
+                return C78.ValueComparer.Instance.Compare(left, right);
             }
             public C81(int length) {
                 this.length = length;
@@ -433,17 +433,17 @@ namespace lanlaNix.ByteCodes {
                 }
                 return result;
             }
-            public static readonly object f232 = new C78.C81.C82("Equals");
-            private class C82 {
+            public static readonly object f232 = new C78.C81.Sentinel("Equals");
+            private class Sentinel {
                 private readonly string name;
-                public C82(string name) {
+                public Sentinel(string name) {
                     this.name = name;
                 }
             }
         }
-        private sealed class C83 : C93 {
+        private sealed class CompositeSerializer : C93 {
             private readonly C93[] parts;
-            public C83(C93[] parts) {
+            public CompositeSerializer(C93[] parts) {
                 this.parts = parts;
             }
             public override void m161(C173 writer, object value) {
@@ -461,7 +461,7 @@ namespace lanlaNix.ByteCodes {
             }
         }
     }
-    internal sealed class C84 : C99, System.Collections.Generic.IComparer<C138> {
+    internal sealed class C84 : KeySerializerBase, System.Collections.Generic.IComparer<C138> {
         internal readonly C78 f236;
         private readonly int size;
         private readonly bool unique;
@@ -504,7 +504,7 @@ namespace lanlaNix.ByteCodes {
             return result;
         }
     }
-    internal sealed class C85 : C100 {
+    internal sealed class AddressSerializer : AddressSerializerBase {
         public const int Size = 12;
         public override int m175() {
             return Size;
@@ -546,14 +546,14 @@ namespace lanlaNix.ByteCodes {
         }
         private static readonly byte[] EmptyTag = new byte[0];
     }
-    internal abstract class C87 {
-        private C87() {
+    internal abstract class Regions {
+        private Regions() {
         }
-        public sealed class C88 {
+        public sealed class FixedRegion {
             private readonly int start;
             private readonly int length;
             private readonly C172 stream;
-            public C88(C172 stream, int length) {
+            public FixedRegion(C172 stream, int length) {
                 if (length < 1) {
                     C281.m514(null, null);
                 }
@@ -583,20 +583,20 @@ namespace lanlaNix.ByteCodes {
             }
         }
     }
-    internal sealed class C89 {
+    internal sealed class NullableSerializers {
         public static int GetNullableSize(int size) {
             if (size <= 0) {
                 C281.m514(null, null);
             }
             return size + 2;
         }
-        public static C89.C90 Create(C93 inner, object defaultValue) {
-            return new C89.C90(inner, defaultValue);
+        public static NullableSerializers.NullableSerializer Create(C93 inner, object defaultValue) {
+            return new NullableSerializers.NullableSerializer(inner, defaultValue);
         }
-        public sealed class C90 : C93 {
+        public sealed class NullableSerializer : C93 {
             private readonly C93 inner;
             private readonly object defaultValue;
-            public C90(C93 inner, object defaultValue) {
+            public NullableSerializer(C93 inner, object defaultValue) {
                 this.inner = inner;
                 this.defaultValue = defaultValue;
             }
@@ -616,10 +616,10 @@ namespace lanlaNix.ByteCodes {
             }
         }
     }
-    internal sealed class C91<T> : C102<T> where T : class {
+    internal sealed class ReadableRecordSerializer<T> : C102<T> where T : class {
         private readonly bool writeText;
-        private readonly C95 inner;
-        public C91(C95 inner) {
+        private readonly TrackingSerializer inner;
+        public ReadableRecordSerializer(TrackingSerializer inner) {
             this.inner = inner;
             writeText = lanlaNix.LocalServer.BoxReadableAttribute.Haved<T>();
         }
@@ -640,7 +640,7 @@ namespace lanlaNix.ByteCodes {
             return inner.m162(reader);
         }
     }
-    internal sealed class C92 : C93 {
+    internal sealed class ObjectArraySerializer : C93 {
         private C93 GetSerializer(E105 type) {
             return C106.GetSerializer(type);
         }
@@ -678,25 +678,25 @@ namespace lanlaNix.ByteCodes {
             f250 = -1;
         }
     }
-    internal abstract class C95 : C93 {
+    internal abstract class TrackingSerializer : C93 {
         public abstract void m161(C173 writer, object value, C94 tracker);
     }
-    internal abstract class C96 : C95 {
+    internal abstract class C96 : TrackingSerializer {
     }
-    internal abstract class C97<D> : C95 where D : class {
+    internal abstract class MapSerializerBase<D> : TrackingSerializer where D : class {
     }
-    internal abstract class C98 : C93 {
+    internal abstract class FixedSizeSerializer : C93 {
         public abstract int m175();
     }
-    internal abstract class C99 : C98 {
+    internal abstract class KeySerializerBase : FixedSizeSerializer {
     }
-    internal abstract class C100 : C98 {
+    internal abstract class AddressSerializerBase : FixedSizeSerializer {
     }
-    internal abstract class C101 : C98 {
+    internal abstract class C101 : FixedSizeSerializer {
     }
-    internal abstract class C102<T> : C95 where T : class {
+    internal abstract class C102<T> : TrackingSerializer where T : class {
     }
-    internal abstract class C103 : C93 {
+    internal abstract class ArraySerializerBase : C93 {
     }
     internal sealed class C106 {
         public static readonly int f311;
@@ -716,19 +716,19 @@ namespace lanlaNix.ByteCodes {
             typeMap.Add(typeof(string), FieldTypeInfo.Create(E105.f302));
             serializers[(int)E105.f302] = new C110();
             typeMap.Add(typeof(string[]), FieldTypeInfo.Create(E105.f303));
-            serializers[(int)E105.f303] = C74.For<string>(new C110());
+            serializers[(int)E105.f303] = ArraySerializers.For<string>(new C110());
             typeMap.Add(typeof(lanlaNix.LocalServer.UString), FieldTypeInfo.Create(E105.f304));
-            serializers[(int)E105.f304] = new C111();
+            serializers[(int)E105.f304] = new UStringSerializer();
             typeMap.Add(typeof(System.IO.MemoryStream), FieldTypeInfo.Create(E105.f305));
-            serializers[(int)E105.f305] = new C116();
+            serializers[(int)E105.f305] = new MemoryStreamSerializer();
             typeMap.Add(typeof(System.Collections.Generic.Dictionary<string, object>), FieldTypeInfo.Create(E105.f306));
-            serializers[(int)E105.f306] = new C76<System.Collections.Generic.Dictionary<string, object>>();
+            serializers[(int)E105.f306] = new MapSerializer<System.Collections.Generic.Dictionary<string, object>>();
             typeMap.Add(typeof(lanlaNix.LocalServer.FNone), FieldTypeInfo.Create(E105.f307));
-            serializers[(int)E105.f307] = new C128();
+            serializers[(int)E105.f307] = new NoneSerializer();
             typeMap.Add(typeof(object[]), FieldTypeInfo.Create(E105.f308));
-            serializers[(int)E105.f308] = new C92();
+            serializers[(int)E105.f308] = new ObjectArraySerializer();
             typeMap.Add(typeof(C6), FieldTypeInfo.Create(E105.f309));
-            serializers[(int)E105.f309] = new C129();
+            serializers[(int)E105.f309] = new NullFlagSerializer();
         }
         public static bool IsFixedType(E105 type) {
             if (type >= E105.f257 && type <= E105.f271) {
@@ -781,10 +781,10 @@ namespace lanlaNix.ByteCodes {
             serializers[(int)type] = serializer;
             E105 nullableType = (E105)((int)type + NullableOffset);
             typeMap.Add(typeof(System.Nullable<T>), FieldTypeInfo.Create(nullableType));
-            serializers[(int)nullableType] = C89.Create(serializer, GetDefaultValue(type));
+            serializers[(int)nullableType] = NullableSerializers.Create(serializer, GetDefaultValue(type));
             E105 arrayType = (E105)((int)type + ArrayOffset);
             typeMap.Add(typeof(T[]), FieldTypeInfo.Create(arrayType));
-            serializers[(int)arrayType] = C74.For<T>(serializer);
+            serializers[(int)arrayType] = ArraySerializers.For<T>(serializer);
             return typeof(T);
         }
         private static System.Type RegisterBuiltIn(E105 type) {
@@ -792,35 +792,35 @@ namespace lanlaNix.ByteCodes {
             case E105.f256:
                 return null;
             case E105.f257:
-                return Register<bool>(type, new C122());
+                return Register<bool>(type, new BooleanSerializer());
             case E105.f258:
-                return Register<byte>(type, new C125());
+                return Register<byte>(type, new ByteSerializer());
             case E105.f259:
-                return Register<sbyte>(type, new C126());
+                return Register<sbyte>(type, new SByteSerializer());
             case E105.f260:
-                return Register<char>(type, new C124());
+                return Register<char>(type, new CharSerializer());
             case E105.f261:
-                return Register<short>(type, new C117());
+                return Register<short>(type, new Int16Serializer());
             case E105.f262:
-                return Register<ushort>(type, new C119());
+                return Register<ushort>(type, new UInt16Serializer());
             case E105.f263:
-                return Register<int>(type, new C112());
+                return Register<int>(type, new Int32Serializer());
             case E105.f264:
-                return Register<uint>(type, new C118());
+                return Register<uint>(type, new UInt32Serializer());
             case E105.f265:
-                return Register<long>(type, new C113());
+                return Register<long>(type, new Int64Serializer());
             case E105.f266:
-                return Register<ulong>(type, new C114());
+                return Register<ulong>(type, new UInt64Serializer());
             case E105.f267:
-                return Register<float>(type, new C120());
+                return Register<float>(type, new SingleSerializer());
             case E105.f268:
-                return Register<double>(type, new C121());
+                return Register<double>(type, new DoubleSerializer());
             case E105.f269:
-                return Register<decimal>(type, new C123());
+                return Register<decimal>(type, new DecimalSerializer());
             case E105.f270:
-                return Register<System.DateTime>(type, new C127());
+                return Register<System.DateTime>(type, new DateTimeSerializer());
             case E105.f271:
-                return Register<System.Guid>(type, new C109());
+                return Register<System.Guid>(type, new GuidSerializer());
             default:
                 return null;
             }
@@ -905,7 +905,7 @@ namespace lanlaNix.ByteCodes {
                 return 2;
             default:
                 if (IsNullableType(type)) {
-                    return C89.GetNullableSize(m211(GetUnderlyingType(type)));
+                    return NullableSerializers.GetNullableSize(m211(GetUnderlyingType(type)));
                 }
                 return -1;
             }
@@ -969,18 +969,18 @@ namespace lanlaNix.ByteCodes {
         }
     }
     internal sealed class C107 {
-        public static readonly C129 f315 = new C129();
+        public static readonly NullFlagSerializer f315 = new NullFlagSerializer();
         public static readonly C59 f316 = new C59();
         public static readonly C58 f317 = new C58();
         public static readonly C60 f318 = new C60();
         public static readonly C69 f319 = new C69();
-        public static readonly C85 f320 = new C85();
-        public static readonly C128 f321 = new C128();
+        public static readonly AddressSerializer f320 = new AddressSerializer();
+        public static readonly NoneSerializer f321 = new NoneSerializer();
         public static readonly C86 f322 = new C86();
     }
-    internal sealed class C108 {
+    internal sealed class SerializerCatalog {
     }
-    internal sealed class C109 : C93 {
+    internal sealed class GuidSerializer : C93 {
         public const int Size = 16;
         public override void m161(C173 writer, object value) {
             writer.WriteGuid((System.Guid)value);
@@ -1003,7 +1003,7 @@ namespace lanlaNix.ByteCodes {
             return 4;
         }
     }
-    internal sealed class C111 : C93 {
+    internal sealed class UStringSerializer : C93 {
         public override void m161(C173 writer, object value) {
             lanlaNix.LocalServer.UString text = (lanlaNix.LocalServer.UString)value;
             int length = -1;
@@ -1030,7 +1030,7 @@ namespace lanlaNix.ByteCodes {
         }
         private readonly lanlaNix.LocalServer.UString empty = new lanlaNix.LocalServer.UString("");
     }
-    internal sealed class C112 : C93 {
+    internal sealed class Int32Serializer : C93 {
         public override void m161(C173 writer, object value) {
             writer.m80((int)value);
         }
@@ -1038,7 +1038,7 @@ namespace lanlaNix.ByteCodes {
             return reader.m317();
         }
     }
-    internal sealed class C113 : C93 {
+    internal sealed class Int64Serializer : C93 {
         public override void m161(C173 writer, object value) {
             writer.m80((long)value);
         }
@@ -1046,7 +1046,7 @@ namespace lanlaNix.ByteCodes {
             return reader.m319();
         }
     }
-    internal sealed class C114 : C93 {
+    internal sealed class UInt64Serializer : C93 {
         public override void m161(C173 writer, object value) {
             writer.m80((ulong)value);
         }

@@ -6,7 +6,7 @@ namespace lanlaNix.ByteCodes
     sealed class C261 : I258
     {
         readonly I259 m_View;
-        public static readonly C261 f642 = new C261(C262.Instance);
+        public static readonly C261 f642 = new C261(EmptyView.Instance);
 
         public C261(I259 view)
         {
@@ -18,9 +18,9 @@ namespace lanlaNix.ByteCodes
             return m_View;
         }
 
-        public class C262 : I259
+        public class EmptyView : I259
         {
-            public static readonly C262 Instance = new C262();
+            public static readonly EmptyView Instance = new EmptyView();
 
             public void m72(I253 writer)
             {
@@ -181,7 +181,7 @@ namespace lanlaNix.ByteCodes
         I254[] m_ReadStreams;
         PageCache m_Cache;
         readonly bool m_ReleaseBytes;
-        readonly C269 m_CacheLimit;
+        readonly CacheLimit m_CacheLimit;
         volatile C19[] m_Logs;
         volatile byte m_NextStream;
         public C268(C256 swap, long cacheLength, bool releaseBytes)
@@ -190,7 +190,7 @@ namespace lanlaNix.ByteCodes
             m_Logs = new C19[0];
             m_Swap = swap;
             m_ReadStreams = swap.CGetReadStreams();
-            m_CacheLimit = new C269(cacheLength, "DatabaseConfig.CacheLength");
+            m_CacheLimit = new CacheLimit(cacheLength, "DatabaseConfig.CacheLength");
             m_Cache = new PageCache(cacheLength);
             m_CacheLimit.CRegister(m_Cache);
         }
@@ -316,11 +316,11 @@ namespace lanlaNix.ByteCodes
         }
 
 
-        class C269
+        class CacheLimit
         {
             long m_MaxLength;
             string m_Name;
-            public C269(long maxLength, string name)
+            public CacheLimit(long maxLength, string name)
             {
                 m_MaxLength = maxLength;
                 m_Name = name;

@@ -41,7 +41,7 @@ namespace lanlaNix.LocalServer.Helper
             var ms = new C174(cache);
             ms.InitBuffer = true;
             ms.offset = start;
-            new C92().m161(ms, objs);
+            new ObjectArraySerializer().m161(ms, objs);
             cache = ms.GetBuffer();
             return ms.offset - start;
         }
@@ -52,7 +52,7 @@ namespace lanlaNix.LocalServer.Helper
             ms.offset = start;
             try
             {
-                return (Object[])new C92().m162(ms);
+                return (Object[])new ObjectArraySerializer().m162(ms);
             }
             finally
             {
