@@ -1054,6 +1054,19 @@ namespace lanlaNix.ByteCodes
             var idxQLFull = new List<string[]>();
             dic.Add("__NotFullIndexQL", idxQLNotFull);
             dic.Add("__FullIndexQL", idxQLFull);
+            foreach (var item in cow.m136().f153)
+            {
+                var idx = IndexNames.AsString(item.Value.f151);
+                if (IndexNames.GetValue(item.Value.f151, SNChars.OpenFullIndex) != null
+                    || IndexNames.GetValue(item.Value.f151, SNChars.CloseNotFullIndex) != null)
+                {
+                    idxQLNotFull.Add(new string[] { item.Key, idx, item.Value.f152.ToString() });
+                }
+                else
+                {
+                    idxQLFull.Add(new string[] { item.Key, idx, item.Value.f152.ToString() });
+                }
+            }
             return dic;
         }
 

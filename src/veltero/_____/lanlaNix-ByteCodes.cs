@@ -471,7 +471,7 @@ namespace lanlaNix.ByteCodes {
                 C281.m514(null, null);
             }
             size = C72.Size + f236.GetSize();
-            unique = index.f175;
+            unique = index.f173;
         }
         public override void m161(C173 writer, object value) {
             C138 entry = (C138)value;

@@ -60,7 +60,7 @@ namespace lanlaNix.ByteCodes
 
         public bool Started
         {
-            get { return !p26; }
+            get { return p26; }
         }
 
         public ReadOnlyPageFile Setup()
