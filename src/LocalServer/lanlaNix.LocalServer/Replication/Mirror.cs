@@ -54,7 +54,7 @@ namespace lanlaNix.LocalServer.Replication
 
         public void Write(long position, byte[] buffer, int offset, int count)
         {
-            var btree = new C19(null);
+            var btree = new C19(Socket.Empty);
             C23.Write(btree, position, count, buffer, offset);
             mirror.BtWrite(btree);
         }
