@@ -12,7 +12,7 @@ db.GetConfig().EnsureIndex<Member>("Member", "Name");
 var auto = db.Open();
 
 auto.Insert("Member", new Member { Id = 1, Name = "Ann", Age = 31 });
-if (auto.Get<Member>("Member", 2L) == null) auto.Insert("Member", new Member { Id = 2, Name = "Bob", Age = 25 });
+auto.Replace("Member", new Member { Id = 2, Name = "Bob", Age = 25 });
 Console.WriteLine("Get 1:    " + DB.ToString(auto.Get<Member>("Member", 1L)));
 
 auto.Update("Member", new Member { Id = 2, Name = "Bob", Age = 26 });
