@@ -223,6 +223,23 @@ namespace lanlaNix.Tests.Core
             });
         }
 
+        [Fact]
+        public void OpenThatFailsOnAFile_LeavesItFreeForTheNextOpen()
+        {
+            InTemp(folder =>
+            {
+                var swap = Path.Combine(folder, DatabaseConfig.GetNameByAddrDefault(1) + ".swp");
+                Directory.CreateDirectory(swap);
+                var d1 = NewDb(folder);
+                Assert.ThrowsAny<Exception>(() => d1.Open());
+                d1.Dispose();
+                Directory.Delete(swap);
+                var d2 = NewDb(folder);
+                try { Assert.True(d2.Open().Insert("Member", new Member { Id = 1, Name = "Ann" })); }
+                finally { d2.Dispose(); }
+            });
+        }
+
         sealed class FolderServer : LocalDatabaseServer
         {
             readonly string folder;

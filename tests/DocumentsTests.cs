@@ -137,6 +137,8 @@ namespace lanlaNix.Tests.Documents
             Assert.Contains("Ann", a.ToDBString());
             Assert.StartsWith("Ason(", a.ToString());
             Assert.Contains("\"Id:\",5L", a.ToString());
+            Assert.Equal("Ason()", new Ason().ToString());
+            Assert.Equal("Ason(\"A:\",ason(),\"B:\",null)", new Ason("A:", new object[0], "B:", null).ToString());
 
             var c = a.Cast();
             Assert.IsNotType<Ason>(c);
@@ -226,6 +228,8 @@ namespace lanlaNix.Tests.Documents
                 Assert.Equal(4L, got.Id);
                 Assert.Equal("Ann", got.Name);
                 Assert.Equal("Ann", e.Select()["Name"]);
+                Assert.False(e.Equals(null));
+                Assert.False(e.Equals("Item"));
             }, dest: 2);
         }
 
@@ -261,6 +265,7 @@ namespace lanlaNix.Tests.Documents
 
             var add = new IFunction((n, args) => (int)args[0] + (int)args[1]);
             Assert.Equal(7, add.Bind(3).Execute(1, new object[] { 4 }));
+            Assert.Equal(1, new IFunction((n, args) => n).Bind(null).Execute(1, new object[] { 4 }));
 
             var list = new IFunction.JoinList();
             var row = list.NewRow(new Dictionary<string, object> { { "A", 1 } })
@@ -270,6 +275,7 @@ namespace lanlaNix.Tests.Documents
             Assert.Equal(2, row["B"]);
             Assert.Null(row["C"]);
             Assert.Contains("B", list.ToString());
+            Assert.Null(list.NewRow(new Dictionary<string, object> { { "A", 1 } })["C"]);
 
             var locked = new object();
             object seen = null;

@@ -109,6 +109,10 @@ namespace lanlaNix.Tests.Replication
                 try
                 {
                     var rauto = replica.Open();
+                    // a box whose bytes do not load is refused, and the replica still takes the good ones
+                    var bad = new BoxData(new byte[] { 1, 2, 3, 4 });
+                    Assert.Throws<lanlaNix.E.UnexpectedException>(() => bad.SlaveReplicate(rauto.GetDatabase()));
+                    Assert.Throws<lanlaNix.E.UnexpectedException>(() => BoxData.SlaveReplicate(rauto.GetDatabase(), boxes[0], bad));
                     foreach (var b in boxes)
                     {
                         Assert.Equal(CommitResult.OK, b.SlaveReplicate(rauto.GetDatabase()));
@@ -156,6 +160,48 @@ namespace lanlaNix.Tests.Replication
                         ? new[] { "Receiving", "Enabled", "Received:True", "Flushed" }
                         : new[] { "Receiving", "Enabled", "Flushed" };
                     Assert.Equal(expected, rec.Calls);
+                }
+                finally { db.Dispose(); }
+            });
+        }
+
+        [Fact]
+        public void RecyclerThatThrows_FailsItsCommit_AndTheCommitQueuedBehindItEnds()
+        {
+            InTemp((dir, _) =>
+            {
+                var db = NewDb(dir);
+                var entered = new ManualResetEventSlim();
+                db.SetBoxRecycler((socket, outBox, normal) =>
+                {
+                    if (outBox.GetActions().Count > 0 && !entered.IsSet)
+                    {
+                        entered.Set();
+                        Thread.Sleep(300);
+                        throw new IOException("recycler down");
+                    }
+                });
+                try
+                {
+                    var auto = db.Open();
+                    Exception firstError = null;
+                    var first = new Thread(() =>
+                    {
+                        try { auto.Insert("Item", new Item { Id = 1, Name = "a" }); }
+                        catch (Exception e) { firstError = e; }
+                    });
+                    var second = new Thread(() =>
+                    {
+                        try { auto.Insert("Item", new Item { Id = 2, Name = "b" }); }
+                        catch (Exception) { }
+                    }) { IsBackground = true };
+                    first.Start();
+                    Assert.True(entered.Wait(5000));
+                    second.Start();
+                    first.Join();
+                    Assert.IsType<IOException>(firstError);
+                    // the second commit took its turn behind the first one; it ends once the first one failed
+                    Assert.True(second.Join(5000));
                 }
                 finally { db.Dispose(); }
             });

@@ -144,7 +144,10 @@ namespace lanlaNix.LocalServer
                 sb.Append("\"").Append(k).Append(":\",");
                 sb.Append(InternalAsonToDBString(map[k])).Append(",");
             }
-            sb = new StringBuilder(sb.ToString().Substring(0, sb.Length - 1));
+            if (keys.Count > 0)
+            {
+                sb = new StringBuilder(sb.ToString().Substring(0, sb.Length - 1));
+            }
             sb.Append(")");
             return sb;
         }
@@ -170,7 +173,10 @@ namespace lanlaNix.LocalServer
                 {
                     sb.Append(InternalAsonToDBString(ele)).Append(",");
                 }
-                sb = new StringBuilder(sb.ToString().Substring(0, sb.Length - 1));
+                if (objs.Length > 0)
+                {
+                    sb = new StringBuilder(sb.ToString().Substring(0, sb.Length - 1));
+                }
                 sb.Append(")");
                 return sb;
             }
@@ -189,6 +195,10 @@ namespace lanlaNix.LocalServer
             else if (o is IFunction)
             {
                 return new StringBuilder(" new IFunction(null)");
+            }
+            else if (o == null)
+            {
+                return new StringBuilder("null");
             }
             else
             {

@@ -49,12 +49,12 @@ namespace lanlaNix.LocalServer
 
         public override bool Equals(Object obj)
         {
-            return ((IEquatable<BEntity>)this).Equals((BEntity)obj);
+            return ((IEquatable<BEntity>)this).Equals(obj as BEntity);
         }
 
         bool IEquatable<BEntity>.Equals(BEntity other)
         {
-            return AppID == other.AppID;
+            return other != null && AppID == other.AppID;
         }
 
     }

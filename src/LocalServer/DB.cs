@@ -178,8 +178,8 @@ namespace lanlaNix.LocalServer
                         throw e;
                     }
                 }
+                return new AutoBox(database, destAddr, Config, this);
             }
-            return new AutoBox(database, destAddr, Config, this);
         }
 
         public delegate void OnReceived(Socket socket, BoxData outBox, bool normal);

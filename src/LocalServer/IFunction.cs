@@ -45,7 +45,7 @@ namespace lanlaNix.LocalServer
                 {
                     list.AddRange(passArgs);
                 }
-                return this.Execute(args.Length + argCount, list.ToArray());
+                return this.Execute((args == null ? 0 : args.Length) + argCount, list.ToArray());
             });
         }
 
@@ -83,7 +83,7 @@ namespace lanlaNix.LocalServer
             {
                 if (list.Count == 1)
                 {
-                    return Get(0, field);
+                    return Get(0).ContainsKey(field) ? Get(0, field) : null;
                 }
                 else
                 {

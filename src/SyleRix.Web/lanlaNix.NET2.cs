@@ -357,7 +357,7 @@ namespace lanlaNix.LocalServer
 
         public override bool Equals(object obj)
         {
-            return ((IEquatable<Local>)this).Equals((Local)obj);
+            return obj is Local && ((IEquatable<Local>)this).Equals((Local)obj);
         }
 
         public override int GetHashCode()
@@ -611,8 +611,8 @@ namespace lanlaNix.LocalServer
 
         public override bool Equals(object obj)
         {
-            var s = (DirectRef)obj;
-            return this.Address == s.Address && this.Length == s.Length;
+            var s = obj as DirectRef;
+            return s != null && this.Address == s.Address && this.Length == s.Length;
         }
 
         public override int GetHashCode()

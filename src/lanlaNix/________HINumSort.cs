@@ -897,7 +897,7 @@ namespace lanlaNix.ByteCodes
             {
                 C280.f729.m509(new object[]
 				{
-					name.ToString()
+					name
 				});
             }
             string text = name.ToString();

@@ -279,6 +279,10 @@ namespace lanlaNix.ByteCodes
 
         public override ICollection<string> GetNames(object obj)
         {
+            if (obj == null)
+            {
+                return TemplateTypes != null ? TemplateTypes.Keys : (ICollection<string>)new string[0];
+            }
             return ((IDictionary<string, object>)obj).Keys;
         }
 
@@ -326,8 +330,13 @@ namespace lanlaNix.ByteCodes
                     }
                     return (Type)template;
                 }
+                return null;
             }
-            object value = ((IDictionary<string, object>)obj)[name];
+            object value;
+            if (!((IDictionary<string, object>)obj).TryGetValue(name, out value))
+            {
+                return null;
+            }
             if (value == null)
             {
                 return typeof(C6);

@@ -163,7 +163,7 @@ namespace lanlaNix.ByteCodes
             C203 found = null;
             m362(node, delegate(C203 v)
             {
-                if (v.p22 == kind)
+                if (found == null && v.p22 == kind)
                 {
                     found = v;
                     return false;

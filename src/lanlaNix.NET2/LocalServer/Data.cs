@@ -85,6 +85,10 @@ namespace lanlaNix.ByteCodes
             for (int i = 0; i < bb.Length; i++)
             {
                 data[i] = C19.Load(bb[i], false);
+                if (data[i] == null)
+                {
+                    C281.m514("BoxData", null);
+                }
             }
             return AppendCC(data, false);
         }

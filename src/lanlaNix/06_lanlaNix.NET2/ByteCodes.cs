@@ -213,8 +213,13 @@ namespace lanlaNix.ByteCodes
                     }
                     return t.GetType();
                 }
+                return null;
             }
-            object v = ((IDictionary<string, object>)obj)[name];
+            object v;
+            if (!((IDictionary<string, object>)obj).TryGetValue(name, out v))
+            {
+                return null;
+            }
             if (v == null)
             {
                 return typeof(C6);

@@ -211,7 +211,7 @@ namespace lanlaNix.ByteCodes
                 switch (c)
                 {
                     case '<':
-                        if (expr[i + 1] == '=')
+                        if (i + 1 < expr.Length && expr[i + 1] == '=')
                         {
                             m4 = OP.Le;
                             skip = 2;
@@ -223,7 +223,7 @@ namespace lanlaNix.ByteCodes
                         }
                         break;
                     case '>':
-                        if (expr[i + 1] == '=')
+                        if (i + 1 < expr.Length && expr[i + 1] == '=')
                         {
                             m4 = OP.Ge;
                             skip = 2;
@@ -235,12 +235,12 @@ namespace lanlaNix.ByteCodes
                         }
                         break;
                     case '!':
-                        m4 = expr[i + 1] == '=' ? OP.Ne : ErrorCodes.SyntaxError.Throw<OP>(new object[] { expr });
+                        m4 = i + 1 < expr.Length && expr[i + 1] == '=' ? OP.Ne : ErrorCodes.SyntaxError.Throw<OP>(new object[] { expr });
                         skip = 2;
                         break;
                     case '=':
                         m4 = OP.Eq;
-                        skip = expr[i + 1] == '=' ? 2 : 1;
+                        skip = i + 1 < expr.Length && expr[i + 1] == '=' ? 2 : 1;
                         break;
                     case '&':
                         m4 = OP.And;

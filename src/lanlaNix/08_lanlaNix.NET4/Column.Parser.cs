@@ -173,7 +173,7 @@ namespace lanlaNix.ByteCodes
 
             public static Cursor New(String expr, int offsetStart)
             {
-                for (; expr[offsetStart] == ' '; offsetStart++) ;
+                for (; offsetStart < expr.Length && expr[offsetStart] == ' '; offsetStart++) ;
                 return new Cursor(expr, offsetStart);
             }
 

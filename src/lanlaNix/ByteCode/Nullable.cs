@@ -44,7 +44,7 @@ namespace lanlaNix.ByteCodes
 
 
             
-            if (typeof(char) == asType && (value is string))
+            if (typeof(char) == asType && (value is string) && ((string)value).Length > 0)
             {
                 return value.ToString()[0];
             }

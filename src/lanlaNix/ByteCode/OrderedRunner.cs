@@ -26,10 +26,16 @@ namespace lanlaNix.ByteCodes
                     signal.WaitOne();
                 }
                 signal.Reset();
-                C19 result = func();
-                signal.Set();
-                C170.m71(ref turn, 1);
-                return result;
+                try
+                {
+                    C19 result = func();
+                    return result;
+                }
+                finally
+                {
+                    signal.Set();
+                    C170.m71(ref turn, 1);
+                }
             };
         }
 

@@ -107,10 +107,26 @@ namespace lanlaNix.LocalServer.IO
                 }
                 closeEvent = delegate { lock (_openedFiles) { _openedFiles.Remove(fullPath); } };
             }
-            var fs = _fileStream(fullPath, access);
-            if (access == StreamAccess.ReadWrite && _openedFiles != null && !BoxSystem.MS.File.Space(fs, long.MaxValue - 16, 1, AppTimeout))
+            FileStream fs = null;
+            try
             {
-                C281.m514(strTwice + fullPath + ", Applications", null);
+                fs = _fileStream(fullPath, access);
+                if (access == StreamAccess.ReadWrite && _openedFiles != null && !BoxSystem.MS.File.Space(fs, long.MaxValue - 16, 1, AppTimeout))
+                {
+                    C281.m514(strTwice + fullPath + ", Applications", null);
+                }
+            }
+            catch
+            {
+                if (fs != null)
+                {
+                    fs.Dispose();
+                }
+                if (closeEvent != null)
+                {
+                    closeEvent();
+                }
+                throw;
             }
             return StreamWrapper.Wrap(flushBeforeRead, closeEvent, fs);
         }
