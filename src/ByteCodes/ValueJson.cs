@@ -9,8 +9,8 @@ namespace lanlaNix.ByteCodes
         internal readonly C270.C272 f697;
         public static I259 m502(C263 entry, C174 buffer)
         {
-            var bs = new byte[buffer.p20];
-            Buffer.BlockCopy(buffer.m28(), 0, bs, 0, bs.Length);
+            var bs = new byte[buffer.Length];
+            Buffer.BlockCopy(buffer.GetBuffer(), 0, bs, 0, bs.Length);
             var ws = new C277(bs);
             return ws.m174(entry, null);
         }
@@ -65,10 +65,10 @@ namespace lanlaNix.ByteCodes
         public C72 m505<V>(V value, C102<V> serializer, C94 context, int size) where V : class
         {
             var buffer = f697.m488();
-            buffer.p19 = 0;//start
+            buffer.Position = 0;//start
             C173 after = buffer;
             serializer.m161(after, value, context);
-            var p20 = after.p20;
+            var p20 = after.Length;
 
             if (size > 0)
             {
@@ -81,7 +81,7 @@ namespace lanlaNix.ByteCodes
             {
                 p20 = C62.m173(p20);
             }
-            return this.m53(p20, after.m28(), 0, after.p20);
+            return this.m53(p20, after.GetBuffer(), 0, after.Length);
         }
 
         /// <summary>
@@ -94,14 +94,14 @@ namespace lanlaNix.ByteCodes
                 C281.m514();
             }
             var buffer = f697.m488();
-            buffer.p19 = 0;//start
+            buffer.Position = 0;//start
             C173 after = buffer;
             serializer.m161(after, value);
-            if (after.p20 > address.f210)
+            if (after.Length > address.f210)
             {
-                C280.f714.m509(address.f210, after.p20);
+                C280.f714.m509(address.f210, after.Length);
             }
-            this.m108(address, after.m28(), 0, after.p20);
+            this.m108(address, after.GetBuffer(), 0, after.Length);
         }
 
         /// <summary>
@@ -114,20 +114,20 @@ namespace lanlaNix.ByteCodes
                 return C281.m514<C72>();
             }
             var buffer = f697.m488();
-            buffer.p19 = 0;//start
+            buffer.Position = 0;//start
             C173 after = buffer;
             serializer.m161(after, value, context);
 
-            if (after.p20 <= address.f210)
+            if (after.Length <= address.f210)
             {
-                m108(address, after.m28(), 0, after.p20);
+                m108(address, after.GetBuffer(), 0, after.Length);
                 return address;//old address
             }
             else
             {
                 m177(address);
-                var size = C62.m173(after.p20);
-                return m53(size, after.m28(), 0, after.p20);
+                var size = C62.m173(after.Length);
+                return m53(size, after.GetBuffer(), 0, after.Length);
             }
         }
 

@@ -331,7 +331,7 @@ namespace lanlaNix.ByteCodes
             {
                 return this.m146<V>(C185<V>.f438, value, this.fieldNames);
             }
-            return C185<V>.f438.m137(value, this.singleField);
+            return C185<V>.f438.GetValue(value, this.singleField);
         }
 
         private object m146<T>(C185<T> accessor, T value, params string[] names)where T:class
@@ -340,7 +340,7 @@ namespace lanlaNix.ByteCodes
             object target = value;
             for (int i = 0; i < names.Length; i++)
             {
-                values[i] = accessor.m137(target, names[i]);
+                values[i] = accessor.GetValue(target, names[i]);
                 if (values[i] == (object)FNone.Value)
                 {
                     return FNone.Value;
@@ -359,12 +359,12 @@ namespace lanlaNix.ByteCodes
                 object[] keys = (object[])key;
                 for (int i = 0; i < this.fieldNames.Length; i++)
                 {
-                    ok &= accessor.m355(result, this.fieldNames[i], keys[i]);
+                    ok &= accessor.SetValue(result, this.fieldNames[i], keys[i]);
                 }
             }
             else
             {
-                ok &= accessor.m355(result, this.singleField, key);
+                ok &= accessor.SetValue(result, this.singleField, key);
             }
             if (ok)
             {
@@ -479,7 +479,7 @@ namespace lanlaNix.ByteCodes
 					});
                 }
             }
-            if (!(C185<T>.f438.m356(null, fieldNames[fieldNames.Length - 1])).Equals(typeof(long)))
+            if (!(C185<T>.f438.GetMemberType(null, fieldNames[fieldNames.Length - 1])).Equals(typeof(long)))
             {
                 C280.f719.m509(new object[]
 				{
@@ -605,13 +605,13 @@ namespace lanlaNix.ByteCodes
                 {
                     length = Int32.Parse(fieldName.Substring(bracket + 1).Replace(')', ' ').Trim());
                 }
-                Type type = accessor.m356(null, name);
+                Type type = accessor.GetMemberType(null, name);
                 if (type == null)
                 {
                     return C280.f717.m509<List<C56>>(new object[]
 					{
 						name,
-						accessor.m354(null).ToObjectString()
+						accessor.GetNames(null).ToObjectString()
 					});
                 }
                 E105 kind = C106.m213(type);
@@ -968,7 +968,7 @@ namespace lanlaNix.ByteCodes
                 public I258 m168(C263 page)
                 {
                     C174 buffer = page.m476();
-                    buffer.p19 = C62.C63.f189 - 8 - 36 - 4;
+                    buffer.Position = C62.C63.f189 - 8 - 36 - 4;
                     int version = buffer.m317();
                     if (lanlaNixVersion.Version != version)
                     {
@@ -998,7 +998,7 @@ namespace lanlaNix.ByteCodes
             public I259 m174(C263 page, C174 output)
             {
                 C174 buffer = output;
-                buffer.p19 = 0;
+                buffer.Position = 0;
                 buffer.m80((ushort)65279);
                 buffer.m80(C62.C63.f187);
                 buffer.m340();
@@ -1018,7 +1018,7 @@ namespace lanlaNix.ByteCodes
                 buffer.m321(this.f193);
                 buffer.m321(this.f192);
                 buffer.m341();
-                if (buffer.p20 != C62.C63.f189)
+                if (buffer.Length != C62.C63.f189)
                 {
                     C281.m514(null, null);
                 }
@@ -1050,14 +1050,14 @@ namespace lanlaNix.ByteCodes
             public I259 m174(C263 page, C174 output)
             {
                 C174 buffer = output;
-                buffer.p19 = 0;
+                buffer.Position = 0;
                 buffer.m340();
                 for (int i = 0; i < f195.Length; i++)
                 {
                     buffer.m80(this.f195[i]);
                 }
                 buffer.m341();
-                if (buffer.p20 != C65.f196)
+                if (buffer.Length != C65.f196)
                 {
                     C281.m514(null, null);
                 }

@@ -141,7 +141,7 @@ namespace lanlaNix.ByteCodes
             }
 
             byte[] srcArray = new byte[f424.Length];
-            System.Buffer.BlockCopy(f424.m28(), 0, srcArray, 0, srcArray.Length);
+            System.Buffer.BlockCopy(f424.GetBuffer(), 0, srcArray, 0, srcArray.Length);
 
 
             return new IBytesOut(srcArray, _ranges, tag);

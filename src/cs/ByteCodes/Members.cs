@@ -20,10 +20,6 @@ namespace lanlaNix.ByteCodes
         public abstract object GetValue(object obj, string name);
         public abstract MemberValue GetAccessor(object obj, string name);
         public abstract bool IsSimple();
-        public object m137(object obj, string name) { return GetValue(obj, name); }
-        public ICollection<string> m354(object obj) { return GetNames(obj); }
-        public bool m355(object obj, string name, object value) { return SetValue(obj, name, value); }
-        public Type m356(object obj, string name) { return GetMemberType(obj, name); }
 
         public class C184
         {

@@ -74,7 +74,7 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        public byte[] Array()
+        public byte[] GetBuffer()
         {
             return buffer;
         }
@@ -83,14 +83,7 @@ namespace lanlaNix.ByteCodes
         {
             get { return this.Position; }
         }
-        public int p19 { get { return pos; } set { pos = value; } }
-        public int p20 { get { return Length; } }
-        public byte[] m28() { return buffer; }
-        public byte[] GetBuffer() { return buffer; }
-        public int offset { get { return pos; } set { pos = value; } }
         public bool InitBuffer { get { return resize; } set { resize = value; if (buffer == null) { buffer = new byte[0]; } } }
-        public void WriteAR2V(C72 value) { m321(value); }
-        public C72 ReadAR2V() { return m322(); }
 
         void I42.m130(D41 action)
         {
@@ -113,7 +106,7 @@ namespace lanlaNix.ByteCodes
             int wpos = Position;
             Seek(size);
 
-            Array()[wpos] = value ? (byte)1 : (byte)0;
+            GetBuffer()[wpos] = value ? (byte)1 : (byte)0;
             Position = wpos + size;
         }
         [CLSCompliant(false)]
@@ -128,7 +121,7 @@ namespace lanlaNix.ByteCodes
             count *= 2;
             int wpos = Position;
             Seek(count);
-            byte[] array = this.Array();
+            byte[] array = this.GetBuffer();
             System.Buffer.BlockCopy(values, index * 2, array, wpos, count);
             this.Position = wpos + count;
         }
@@ -139,7 +132,7 @@ namespace lanlaNix.ByteCodes
             int wpos = Position;
             Seek(size);
 
-            Array()[wpos] = value;
+            GetBuffer()[wpos] = value;
             Position = wpos + size;
         }
 
@@ -153,7 +146,7 @@ namespace lanlaNix.ByteCodes
             int size = Int;
             int wpos = Position;
             Seek(size);
-            var dbytes = Array();
+            var dbytes = GetBuffer();
             dbytes[wpos] = (byte)value;
             dbytes[wpos + 1] = (byte)(value >> 8);
             Position = wpos + size;
@@ -164,7 +157,7 @@ namespace lanlaNix.ByteCodes
             int size = Int;
             int wpos = this.Position;
             Seek(size);
-            var dbytes = Array();
+            var dbytes = GetBuffer();
             dbytes[wpos] = (byte)value;
             dbytes[wpos + 1] = (byte)(value >> 8);
             this.Position = wpos + size;
@@ -175,7 +168,7 @@ namespace lanlaNix.ByteCodes
             int size = Int2;
             int wpos = this.Position;
             Seek(size);
-            var dbytes = Array();
+            var dbytes = GetBuffer();
             dbytes[wpos] = (byte)value;
             dbytes[wpos + 1] = (byte)(value >> 8);
             dbytes[wpos + 2] = (byte)(value >> 16);
@@ -188,7 +181,7 @@ namespace lanlaNix.ByteCodes
             int size = Int2;
             int wpos = this.Position;
             Seek(size);
-            var dbytes = Array();
+            var dbytes = GetBuffer();
             dbytes[wpos] = (byte)value;
             dbytes[wpos + 1] = (byte)(value >> 8);
             dbytes[wpos + 2] = (byte)(value >> 16);
@@ -201,7 +194,7 @@ namespace lanlaNix.ByteCodes
             int size = Int3;
             int wpos = this.Position;
             Seek(size);
-            var array = Array();
+            var array = GetBuffer();
             m80(value, array, wpos);
             Position = wpos + size;
         }
@@ -224,7 +217,7 @@ namespace lanlaNix.ByteCodes
             int size = Int3;
             int wpos = this.Position;
             Seek(size);
-            var dbytes = Array();
+            var dbytes = GetBuffer();
             dbytes[wpos] = (byte)value;
             dbytes[wpos + 1] = (byte)(value >> 8);
             dbytes[wpos + 2] = (byte)(value >> 16);
@@ -240,7 +233,7 @@ namespace lanlaNix.ByteCodes
         {
             int wpos = this.Position;
             Seek(count);
-            byte[] array = this.Array();
+            byte[] array = this.GetBuffer();
             System.Buffer.BlockCopy(buffer, offset, array, wpos, count);
             this.Position = wpos + count;
         }
@@ -249,21 +242,21 @@ namespace lanlaNix.ByteCodes
         {
 
             int rpos = Position;
-            System.Buffer.BlockCopy(this.Array(), rpos, buffer, offset, count);
+            System.Buffer.BlockCopy(this.GetBuffer(), rpos, buffer, offset, count);
             Position = rpos + count;
         }
         public void ReadBytes(char[] buffer, int offset, int count)
         {
             count *= 2;
             int rpos = Position;
-            System.Buffer.BlockCopy(this.Array(), rpos, buffer, offset, count);
+            System.Buffer.BlockCopy(this.GetBuffer(), rpos, buffer, offset, count);
             Position = rpos + count;
         }
         public bool m307()
         {
             int size = 1;
             int rpos = this.Position;
-            var buf = Array();
+            var buf = GetBuffer();
             Position = rpos + size;
             return buf[rpos] != 0;
         }
@@ -271,7 +264,7 @@ namespace lanlaNix.ByteCodes
         {
             int size = 1;
             int rpos = Position;
-            var buf = Array();
+            var buf = GetBuffer();
             Position = rpos + size;
             return buf[rpos];
         }
@@ -280,7 +273,7 @@ namespace lanlaNix.ByteCodes
         {
             int size = 1;
             int rpos = Position;
-            var buf = Array();
+            var buf = GetBuffer();
             Position = rpos + size;
             return (sbyte)buf[rpos];
         }
@@ -306,7 +299,7 @@ namespace lanlaNix.ByteCodes
         }
         public float ReadSingle()
         {
-            var buf = Array();
+            var buf = GetBuffer();
             float v = BitConverter.ToSingle(buf, Position);
             Position += 4;
             return v;
@@ -315,7 +308,7 @@ namespace lanlaNix.ByteCodes
         {
             int size = Int;
             int rpos = this.Position;
-            var buf = this.Array();
+            var buf = this.GetBuffer();
             Position = rpos + size;
             return (short)(buf[rpos]
                 | buf[rpos + 1] << 8);
@@ -325,7 +318,7 @@ namespace lanlaNix.ByteCodes
         {
             int size = Int;
             int rpos = this.Position;
-            var buf = Array();
+            var buf = GetBuffer();
             Position = rpos + size;
             return (ushort)(buf[rpos]
                 | buf[rpos + 1] << 8);
@@ -335,7 +328,7 @@ namespace lanlaNix.ByteCodes
         {
             int size = Int2;
             int rpos = this.Position;
-            var buf = Array();
+            var buf = GetBuffer();
             Position = rpos + size;
             return buf[rpos]
                 | buf[rpos + 1] << 8
@@ -347,7 +340,7 @@ namespace lanlaNix.ByteCodes
         {
             int size = Int2;
             int rpos = this.Position;
-            var buf = Array();
+            var buf = GetBuffer();
             Position = rpos + size;
             return (uint)(buf[rpos]
                 | buf[rpos + 1] << 8
@@ -358,7 +351,7 @@ namespace lanlaNix.ByteCodes
         {
             int size = Int3;
             int rpos = this.Position;
-            var buf = Array();
+            var buf = GetBuffer();
             Position = rpos + size;
             return m319(buf, rpos);
         }
@@ -380,7 +373,7 @@ namespace lanlaNix.ByteCodes
         {
             int size = Int3;
             int rpos = this.Position;
-            var buf = Array();
+            var buf = GetBuffer();
             Position = rpos + size;
             uint a = (uint)(buf[rpos]
               | buf[rpos + 1] << 8

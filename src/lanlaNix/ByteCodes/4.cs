@@ -40,11 +40,11 @@ namespace lanlaNix.ByteCodes
 			{
 				try
 				{
-					result = new MemoryStream(s.m28(), s.p19, length, false); 
+					result = new MemoryStream(s.GetBuffer(), s.Position, length, false); 
 				}
 				finally
 				{
-					s.p19 += length;
+					s.Position += length;
 				}
 				return result; 
 			}
@@ -1173,7 +1173,7 @@ namespace lanlaNix.ByteCodes
 
 		public void LoadFromBinaryReader(C172 s)
 		{
-			s.p19 = 0;
+			s.Position = 0;
 			s.m342();
 
 			cache = s.ReadBytes(1 + PageBase.EMap);
@@ -1192,7 +1192,7 @@ namespace lanlaNix.ByteCodes
 			{
 				OrderState orderRow = visitedMnumber[order];
 				var delta = order.f133 - startIndex - 1;
-				s.p19 += (colsLen + 8) * delta;
+				s.Position += (colsLen + 8) * delta;
 
 				startIndex = order.f133;
 
@@ -1209,11 +1209,11 @@ namespace lanlaNix.ByteCodes
 				}
 				else
 				{
-					s.p19 += 8;
+					s.Position += 8;
 				}
 			}
 	 
-			s.p19 += (colsLen + 8) * (PageBase.EMap - startIndex);
+			s.Position += (colsLen + 8) * (PageBase.EMap - startIndex);
 
 			this.pos = s.m322();
 			s.ReadTestV1();

@@ -151,8 +151,8 @@ namespace lanlaNix.ByteCodes {
                 if (elementSize > 0) {
                     int byteCount = count * elementSize;
                     writer.Seek(byteCount);
-                    System.Buffer.BlockCopy(items, 0, writer.m28(), writer.p19, byteCount);
-                    writer.p19 += byteCount;
+                    System.Buffer.BlockCopy(items, 0, writer.GetBuffer(), writer.Position, byteCount);
+                    writer.Position += byteCount;
                     return;
                 }
                 for (int i = 0; i < count; i++) {
@@ -167,8 +167,8 @@ namespace lanlaNix.ByteCodes {
                 T[] items = new T[count];
                 if (elementSize > 0) {
                     int byteCount = count * elementSize;
-                    System.Buffer.BlockCopy(reader.m28(), reader.p19, items, 0, byteCount);
-                    reader.p19 += byteCount;
+                    System.Buffer.BlockCopy(reader.GetBuffer(), reader.Position, items, 0, byteCount);
+                    reader.Position += byteCount;
                 } else {
                     for (int i = 0; i < count; i++) {
                         items[i] = (T)elementSerializer.m162(reader);
@@ -192,16 +192,16 @@ namespace lanlaNix.ByteCodes {
             }
             C174 buffer = new C174(8192);
             fixedFields = BuildFields(buffer);
-            header = new byte[buffer.p20];
-            System.Buffer.BlockCopy(buffer.m28(), 0, header, 0, header.Length);
+            header = new byte[buffer.Length];
+            System.Buffer.BlockCopy(buffer.GetBuffer(), 0, header, 0, header.Length);
         }
         private static MapSerializer<D>.Field[] BuildFields(C173 writer) {
-            System.Collections.Generic.ICollection<string> names = Accessor.m354(null);
+            System.Collections.Generic.ICollection<string> names = Accessor.GetNames(null);
             MapSerializer<D>.Field[] fields = new MapSerializer<D>.Field[names.Count];
             int index = 0;
             writer.m80(names.Count);
             foreach (string name in names) {
-                System.Type memberType = Accessor.m356(null, name);
+                System.Type memberType = Accessor.GetMemberType(null, name);
                 E105 type = C106.m213(memberType);
                 if (type == E105.f310) {
                     fields = null;
@@ -257,7 +257,7 @@ namespace lanlaNix.ByteCodes {
                     MapSerializer<D>.Field field = fields[i];
                     object fieldValue = field.Getter == null ? field.Value : field.Getter.GetValue(source);
                     if (field.IsLong && tracker != null && field.Name.Equals(tracker.FieldName)) {
-                        tracker.f250 = writer.p19;
+                        tracker.f250 = writer.Position;
                         tracker = null;
                     }
                     field.Serializer.m161(writer, fieldValue);
@@ -271,7 +271,7 @@ namespace lanlaNix.ByteCodes {
             object result = CreateInstance();
             foreach (MapSerializer<D>.Field field in ReadFields(reader)) {
                 object fieldValue = field.Serializer.m162(reader);
-                Accessor.m355(result, field.Name, fieldValue);
+                Accessor.SetValue(result, field.Name, fieldValue);
             }
             return (D)result;
         }
@@ -558,18 +558,18 @@ namespace lanlaNix.ByteCodes {
                     C281.m514(null, null);
                 }
                 this.stream = stream;
-                start = stream.p19;
+                start = stream.Position;
                 this.length = length;
             }
             public void SkipToEnd() {
                 int remaining = GetRemaining();
                 if (remaining != 0) {
-                    stream.p19 += remaining;
+                    stream.Position += remaining;
                 }
             }
             public int GetRemaining() {
                 if (length > 0) {
-                    int used = stream.p19 - start;
+                    int used = stream.Position - start;
                     int remaining = length - used;
                     if (remaining > 0) {
                         return remaining;

@@ -547,7 +547,7 @@ namespace lanlaNix.ByteCodes
                     if (!C183.C184.m358(typeof(V)))
                     {
                         list.Add("::Reference::");
-                        list.AddRange((IEnumerable<string>)C185<V>.f438.m354(null));
+                        list.AddRange((IEnumerable<string>)C185<V>.f438.GetNames(null));
                     }
                     string text = ObjectStringHelper.ToObjectString(list);
                     return action + " " + text;

@@ -25,19 +25,19 @@ namespace lanlaNix.LocalServer.Replication
         public QBuffer(string name, DatabaseConfig config)
         {
             config.ReadStreamCount = 1;
-            this.mirror = C256.Create(config, name, null);
+            this.mirror = C256.m191(config, name, null);
             this.ar2 = C72.f207;
             this.lar2 = C72.f207;
 
             lbuf = C47.m134(32);
-            if (!this.mirror.Started)
+            if (!this.mirror.p26)
             {
                 this.mirror.Setup();
-                lbuf.p19 = 0;
+                lbuf.Position = 0;
                 lbuf.Seek(28);
                 this.mirror.Setup().Read(0, lbuf.GetBuffer(), 0, 12);
 
-                this.ar2 = lbuf.ReadAR2V();
+                this.ar2 = lbuf.m322();
                 var x = this.ar2;
                 while (!x.m187())
                 {
@@ -45,13 +45,13 @@ namespace lanlaNix.LocalServer.Replication
                     this.niCollect(lar2);
                     this.mirror.Setup().Read(lar2.f209, lbuf.GetBuffer(), 0, 16);
 
-                    lbuf.p19 = 0;
+                    lbuf.Position = 0;
                     this.lar2S = lbuf.ReadGuid();
 
-                    lbuf.p19 = 0;
+                    lbuf.Position = 0;
                     this.mirror.Setup().Read(lar2.f209 + lar2.f210 - 12, lbuf.GetBuffer(), 0, 12);
 
-                    x = lbuf.ReadAR2V();
+                    x = lbuf.m322();
                 }
             }
 
@@ -165,11 +165,11 @@ namespace lanlaNix.LocalServer.Replication
                 var v = this.niCalloc(length);
                 var tems = new C19(Socket.Empty);
 
-                lbuf.p19 = 0;
-                lbuf.WriteAR2V(v);
+                lbuf.Position = 0;
+                lbuf.m321(v);
                 soc.m161(lbuf, socket);
                 lbuf.m80(item);
-                lbuf.WriteAR2V(C72.f207);
+                lbuf.m321(C72.f207);
                 if (!this.lar2.m187())
                 {
                     long off = this.lar2.f209 + this.lar2.f210 - 12;
@@ -186,7 +186,7 @@ namespace lanlaNix.LocalServer.Replication
                     this.ar2 = v;
                     C23.Write(tems, 0, 12, lbuf.GetBuffer(), 0);
                 }
-                this.mirror.BtWrite(tems);
+                this.mirror.m466(tems);
 
                 return true;
 
@@ -205,7 +205,7 @@ namespace lanlaNix.LocalServer.Replication
                     return false;
                 }
 
-                lbuf.p19 = 0;
+                lbuf.Position = 0;
                 lbuf.Seek(this.ar2.f210);
                 this.mirror.Setup().Read(this.ar2.f209, lbuf.GetBuffer(), 0, this.ar2.f210);
 
@@ -230,10 +230,10 @@ namespace lanlaNix.LocalServer.Replication
                 this.niLink(this.ar2);
 
                 var off = this.ar2.f209 + this.ar2.f210 - 12;
-                lbuf.p19 = 0;
+                lbuf.Position = 0;
                 this.mirror.Setup().Read(off, lbuf.GetBuffer(), 0, 12);
 
-                this.ar2 = lbuf.ReadAR2V();
+                this.ar2 = lbuf.m322();
                 if (this.ar2.m187())
                 {
                     this.lar2 = C72.f207;
@@ -241,7 +241,7 @@ namespace lanlaNix.LocalServer.Replication
 
                 var tems = new C19(Socket.Empty);
                 C23.Write(tems, 0, 12, lbuf.GetBuffer(), 0);
-                this.mirror.BtWrite(tems);
+                this.mirror.m466(tems);
 
                 return true;
             }

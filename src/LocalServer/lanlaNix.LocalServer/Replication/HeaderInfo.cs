@@ -81,7 +81,7 @@ namespace lanlaNix.LocalServer.Replication
             C23.Write(tree, C62.C63.f189 - HeaderInfo.MaxLength, HeaderInfo.MaxLength, this.Buffer, 0);
             var buf = new C174(512);
             tree.ToStream(buf);
-            var buffer = new byte[buf.p20];
+            var buffer = new byte[buf.Length];
             System.Buffer.BlockCopy(buf.GetBuffer(), 0, buffer, 0, buffer.Length);
             return new BoxData(buffer);
         }
@@ -92,7 +92,7 @@ namespace lanlaNix.LocalServer.Replication
             {
                 pos = MaxLength + pos;
             }
-            new C174(this.Buffer) { p19 = pos }.m80(value);
+            new C174(this.Buffer) { Position = pos }.m80(value);
         }
 
         public long ReadLong(int pos)
@@ -101,7 +101,7 @@ namespace lanlaNix.LocalServer.Replication
             {
                 pos = MaxLength + pos;
             }
-            return new C174(this.Buffer) { p19 = pos }.m319();
+            return new C174(this.Buffer) { Position = pos }.m319();
         }
 
     }

@@ -35,7 +35,7 @@ namespace lanlaNix.LocalServer.Replication
 
         public Mirror(DatabaseConfig config, string name)
         {
-            this.mirror = C256.Create(config, name, null);
+            this.mirror = C256.m191(config, name, null);
             this.config = config;
         }
 
@@ -49,14 +49,14 @@ namespace lanlaNix.LocalServer.Replication
             var boxBts = BoxData.GetBoxBytes(outBox);
 
             var btree = C23.Write(boxBts);
-            mirror.BtWrite(btree);
+            mirror.m466(btree);
         }
 
         public void Write(long position, byte[] buffer, int offset, int count)
         {
             var btree = new C19(Socket.Empty);
             C23.Write(btree, position, count, buffer, offset);
-            mirror.BtWrite(btree);
+            mirror.m466(btree);
         }
 
 

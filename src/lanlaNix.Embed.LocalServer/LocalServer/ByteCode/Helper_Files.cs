@@ -88,8 +88,8 @@ namespace lanlaNix.ByteCodes
                     byte[] data = log.f77;
                     if (data == null)
                     {
-                        data = new byte[buffer.p20];
-                        Buffer.BlockCopy(buffer.m28(), 0, data, 0, data.Length);
+                        data = new byte[buffer.Length];
+                        Buffer.BlockCopy(buffer.GetBuffer(), 0, data, 0, data.Length);
                     }
                     boxData = lanlaNix.LocalServer.Replication.BoxData.Create(data);
                     recycler.OnReceived(log.f78, boxData, true);

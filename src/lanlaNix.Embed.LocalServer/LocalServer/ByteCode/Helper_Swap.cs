@@ -53,24 +53,9 @@ namespace lanlaNix.ByteCodes
             return swap;
         }
 
-        public static C256 Create(lanlaNix.LocalServer.DatabaseConfig config, string path, lanlaNix.LocalServer.Replication.IBoxRecycler recycler)
-        {
-            return m191(config, path, recycler);
-        }
-
-        public bool Started
-        {
-            get { return p26; }
-        }
-
         public ReadOnlyPageFile Setup()
         {
             return (ReadOnlyPageFile)CGetFirstReadStream();
-        }
-
-        public void BtWrite(C19 log)
-        {
-            m466(log);
         }
     }
 }

@@ -40,7 +40,7 @@ namespace lanlaNix.ByteCodes
                 m_ReadStreams[i] = new ReadOnlyPageFile(config.CreateStream(path, lanlaNix.LocalServer.StreamAccess.Read));
             }
             C174 buffer = CGetBuffer();
-            buffer.p19 = 0;
+            buffer.Position = 0;
             bool recovered = true;
             if (m_SwapStream.Length > 0)
             {
@@ -94,9 +94,9 @@ namespace lanlaNix.ByteCodes
             m_SwapStream.Write(0, s_Empty, 0, s_Empty.Length);
             m_SwapStream.EndWrite();
             m_SwapStream.Flush();
-            if (m_SwapStream.Length < buffer.m28().Length)
+            if (m_SwapStream.Length < buffer.GetBuffer().Length)
             {
-                m_SwapStream.SetLength(buffer.m28().Length);
+                m_SwapStream.SetLength(buffer.GetBuffer().Length);
             }
 
             m_Recycler2 = recycler as IBoxRecycler2;
@@ -156,7 +156,7 @@ namespace lanlaNix.ByteCodes
                 C174 buffer = CGetBuffer();
                 log.ToStream(buffer);
                 m_SwapStream.BeginWrite(0, 0);
-                m_SwapStream.Write(0, buffer.m28(), 0, buffer.p20);
+                m_SwapStream.Write(0, buffer.GetBuffer(), 0, buffer.Length);
                 m_SwapStream.EndWrite();
                 m_SwapStream.Flush();
                 
@@ -171,8 +171,8 @@ namespace lanlaNix.ByteCodes
                         byte[] data = log.f77;
                         if (data == null)
                         {
-                            data = new byte[buffer.p20];
-                            Buffer.BlockCopy(buffer.m28(), 0, data, 0, data.Length);
+                            data = new byte[buffer.Length];
+                            Buffer.BlockCopy(buffer.GetBuffer(), 0, data, 0, data.Length);
                         }
                         boxData = lanlaNix.LocalServer.Replication.BoxData.Create(data);
                         recycler.OnReceived(log.f78, boxData, true);

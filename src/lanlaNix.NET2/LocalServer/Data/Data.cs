@@ -103,7 +103,7 @@ namespace lanlaNix.ByteCodes
         internal void ToStream(C174 ms)
         {
             C174 ms2 = ms;
-            ms2.p19 = 0;
+            ms2.Position = 0;
             if (f77 != null)
             {
                 ms2.m80(f77);
@@ -130,10 +130,10 @@ namespace lanlaNix.ByteCodes
             }
             ms2.WriteGuid(f78.ID);
 
-            var eFlag = ms2.p20;
-            ms2.p19 = 0;
+            var eFlag = ms2.Length;
+            ms2.Position = 0;
             ms2.m80(eFlag);
-            ms2.p19 = eFlag;
+            ms2.Position = eFlag;
         }
         public static void WriteHelper(Dictionary<C72, C263> CCallMap, C173 ms)
         {
@@ -157,7 +157,7 @@ namespace lanlaNix.ByteCodes
                 {
                     break;
                 }
-                C19.CCBlock block = new CCBlock(ms.m28());
+                C19.CCBlock block = new CCBlock(ms.GetBuffer());
                 while (true)
                 {
                     var address = ms.m319();
@@ -166,8 +166,8 @@ namespace lanlaNix.ByteCodes
                         break;
                     }
                     int count = ms.m317();
-                    block.Write(address, count, ms.p19);
-                    ms.p19 += count;
+                    block.Write(address, count, ms.Position);
+                    ms.Position += count;
                 }
                 C263 cc = new C263(len, (I259)block);
                 CCallMap.Add(len, cc);

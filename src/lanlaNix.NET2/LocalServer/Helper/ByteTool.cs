@@ -12,17 +12,17 @@ namespace lanlaNix.LocalServer.Helper
                 return (T)(object)buffer;
             }
             var ms = new C174(buffer);
-            ms.offset = start;
+            ms.Position = start;
             return (T)C139.m202<T>().m162(ms);
         }
         public static int Serialize<V>(V value, ref byte[] cache, int start) where V : class
         {
             var ms = new C174(cache);
             ms.InitBuffer = true;
-            ms.offset = start;
+            ms.Position = start;
             Serialize(value, ms);
             cache = ms.GetBuffer();
-            return ms.offset - start;
+            return ms.Position - start;
         }
 
         internal static void Serialize<V>(V value, C174 ms) where V : class
@@ -40,23 +40,23 @@ namespace lanlaNix.LocalServer.Helper
         {
             var ms = new C174(cache);
             ms.InitBuffer = true;
-            ms.offset = start;
+            ms.Position = start;
             new ObjectArraySerializer().m161(ms, objs);
             cache = ms.GetBuffer();
-            return ms.offset - start;
+            return ms.Position - start;
         }
 
         public static Object[] DeSerialize(byte[] cache, ref int start)
         {
             var ms = new C174(cache);
-            ms.offset = start;
+            ms.Position = start;
             try
             {
                 return (Object[])new ObjectArraySerializer().m162(ms);
             }
             finally
             {
-                start = ms.offset;
+                start = ms.Position;
             }
         }
     }

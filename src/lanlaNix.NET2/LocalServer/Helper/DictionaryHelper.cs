@@ -24,7 +24,7 @@ namespace lanlaNix.LocalServer.Helper
             var acc = C185<T>.f438;
             if (BoxReadableAttribute.ObjectFormat != null)
             {
-                return BoxReadableAttribute.ObjectFormat(typeof(T), src, acc.m354(src));
+                return BoxReadableAttribute.ObjectFormat(typeof(T), src, acc.GetNames(src));
             }
             var buf = new StringBuilder();
             if (addP)
@@ -35,7 +35,7 @@ namespace lanlaNix.LocalServer.Helper
             {
                 buf.Append("{");
                 var isF = false;
-                IEnumerable<String> names = acc.m354(src);
+                IEnumerable<String> names = acc.GetNames(src);
                 if (src is IDictionary<String, Object>)
                 {
                     var ss = new List<String>(names).ToArray();
@@ -49,7 +49,7 @@ namespace lanlaNix.LocalServer.Helper
                         buf.Append(',');
                     }
                     buf.Append(n).Append(':');
-                    var v = acc.m137(src, n);
+                    var v = acc.GetValue(src, n);
                     if (v != null)
                     {
                         var vv = ObjectStringHelper.ToObjectString(v);
@@ -109,9 +109,9 @@ namespace lanlaNix.LocalServer.Helper
             {
                 var n_obj = new Dictionary<String, Object>();
                 var acc = C185<D>.f438;
-                foreach (var key in acc.m354(obj))
+                foreach (var key in acc.GetNames(obj))
                 {
-                    var val = acc.m137(obj, key);
+                    var val = acc.GetValue(obj, key);
                     n_obj.Add(key.ToString(), val);
                 }
                 return n_obj;

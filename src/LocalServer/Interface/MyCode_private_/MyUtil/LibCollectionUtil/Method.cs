@@ -152,13 +152,13 @@ namespace lanlaNix.ByteCodes
     }
     internal interface I171 : IDisposable
     {
-        byte[] m28();
-        int p19
+        byte[] GetBuffer();
+        int Position
         {
             get;
             set;
         }
-        int p20
+        int Length
         {
             get;
         }
