@@ -3,13 +3,13 @@ using lanlaNix.LocalServer;
 
 namespace lanlaNix.ByteCodes
 {
-    sealed class C10 : IFunction
+    sealed class FunctionWrapper : IFunction
     {
         private readonly IFunction function;
 
         private object[] iFunObjs;
 
-        public C10(IFunction _function)
+        public FunctionWrapper(IFunction _function)
         {
             function = _function;
         }
@@ -18,7 +18,7 @@ namespace lanlaNix.ByteCodes
         {
             return function.Execute(argCount, args);
         }
-        internal Object[] m28(int len)
+        internal Object[] GetArgumentArray(int len)
         {
             if (iFunObjs == null)
             {

@@ -3,17 +3,17 @@ using lanlaNix.LocalServer.Replication;
 
 namespace lanlaNix.ByteCodes
 {
-    interface I42
+    interface ILimitNotifier
     {
-        void m130(D41 callback);
+        void RegisterLimitHandler(LimitExceededHandler callback);
     }
 
-    interface I259
+    interface IPageContent
     {
-        void m72(I253 element);
+        void WriteInto(IRandomAccessWriter element);
     }
-    interface I260
+    interface IPageDecoder
     {
-        I258 m168(C263 source);
+        IParsedPage DecodePage(PageEntry source);
     }
 }

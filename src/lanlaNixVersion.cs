@@ -37,7 +37,7 @@ namespace lanlaNix.ByteCodes
 
         internal static void CheckRuntime()
         {
-            C280.f706.ToString();
+            MessageTemplate.Copyright.ToString();
             if ("EmptyClass" == typeof(C6).Name && CheckEnabled)
             {
                 throw new PlatformNotSupportedException();
@@ -63,7 +63,7 @@ namespace lanlaNix.ByteCodes
 
         internal static bool CheckEnabled = true;
 
-        public static readonly C6 f3 = new C6();
+        public static readonly C6 Instance = new C6();
     }
 
 }

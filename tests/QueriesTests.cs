@@ -95,14 +95,14 @@ namespace lanlaNix.Tests.Queries
 
             Assert.Equal(new long[] { 2, 3 }, Ids("from Member limit 1,2"));
             Assert.Equal(new long[] { 6, 2 }, Ids("from Member order by Age desc limit ?,?", 2, 2));
-            // one number is the start: C217.m394 makes the count -1 (all the rest)
+            // one number is the start: LimitNode.CreateNode makes the count -1 (all the rest)
             Assert.Equal(new long[] { 3, 4, 5, 6 }, Ids("from Member limit 2"));
         }
 
         [Fact]
         public void StarPrefixPreloadsTheSameRows()
         {
-            // '*' sets C29.m103 flagA → QueryRunner load → C233, which reads the rows in file order first;
+            // '*' sets BoxContext.Select flagA → QueryRunner load → RowPreloader, which reads the rows in file order first;
             // reopen so nothing is cached and the preload really reads.
             db.Dispose();
             Open();

@@ -4,27 +4,27 @@ namespace lanlaNix.ByteCodes
     using System.Collections;
     using System.Collections.Generic;
 
-    internal sealed class C231 : IEnumerable, IEnumerable<C138>
+    internal sealed class SkipTakeEnumerable : IEnumerable, IEnumerable<IndexRow>
     {
-        private IEnumerable<C138> source;
+        private IEnumerable<IndexRow> source;
         private long skipCount;
         private long takeCount;
 
-        public C231(IEnumerable<C138> items, long skip, long take)
+        public SkipTakeEnumerable(IEnumerable<IndexRow> items, long skip, long take)
         {
             source = items;
             skipCount = skip;
             takeCount = take;
         }
 
-        private sealed class SkipTakeEnumerator : IEnumerator, IDisposable, IEnumerator<C138>
+        private sealed class SkipTakeEnumerator : IEnumerator, IDisposable, IEnumerator<IndexRow>
         {
-            private IEnumerator<C138> inner;
+            private IEnumerator<IndexRow> inner;
             private readonly long skipCount;
             private readonly long takeCount;
             private long remaining;
 
-            public SkipTakeEnumerator(IEnumerator<C138> enumerator, long skip, long take)
+            public SkipTakeEnumerator(IEnumerator<IndexRow> enumerator, long skip, long take)
             {
                 inner = enumerator;
                 takeCount = take;
@@ -33,7 +33,7 @@ namespace lanlaNix.ByteCodes
                 SkipLeading();
             }
 
-            public C138 Current
+            public IndexRow Current
             {
                 get
                 {
@@ -43,7 +43,7 @@ namespace lanlaNix.ByteCodes
 
             public void Dispose()
             {
-                inner = C34.m128<IEnumerator<C138>>(inner);
+                inner = DisposeHelper.SafeDispose<IEnumerator<IndexRow>>(inner);
             }
 
             public bool MoveNext()
@@ -103,7 +103,7 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        public IEnumerator<C138> GetEnumerator()
+        public IEnumerator<IndexRow> GetEnumerator()
         {
             return new SkipTakeEnumerator(source.GetEnumerator(), skipCount, takeCount);
         }

@@ -4,25 +4,25 @@ namespace lanlaNix.ByteCodes
     using System.Collections;
     using System.Collections.Generic;
 
-    internal class C233 : IEnumerable, IEnumerable<C138>
+    internal class RowPreloader : IEnumerable, IEnumerable<IndexRow>
     {
-        private List<C138> items;
-        private C198 context;
+        private List<IndexRow> items;
+        private TransactionIndex context;
 
-        public C233(IEnumerable<C138> source, C198 ctx)
+        public RowPreloader(IEnumerable<IndexRow> source, TransactionIndex ctx)
         {
             context = ctx;
-            items = new List<C138>(source);
+            items = new List<IndexRow>(source);
         }
 
-        private class PreloadEnumerator : IDisposable, IEnumerator, IEnumerator<C138>
+        private class PreloadEnumerator : IDisposable, IEnumerator, IEnumerator<IndexRow>
         {
-            private List<C138> pending;
-            private IEnumerator<C138> inner;
-            private C198 context;
+            private List<IndexRow> pending;
+            private IEnumerator<IndexRow> inner;
+            private TransactionIndex context;
             private int pendingIndex;
 
-            public PreloadEnumerator(List<C138> list, C198 ctx)
+            public PreloadEnumerator(List<IndexRow> list, TransactionIndex ctx)
             {
                 inner = list.GetEnumerator();
                 context = ctx;
@@ -33,20 +33,20 @@ namespace lanlaNix.ByteCodes
                     int[] K = new[] { 0, list.Count - 1, list.Count / 2, list.Count / 3 };
                     foreach (int ii in K)
                     {
-                        if (list[ii].m232(context))
+                        if (list[ii].WasAccessed(context))
                         {
                             k++;
                         }
                     }
                     if (k != K.Length)
                     {
-                        pending = new List<C138>(list);
-                        pending.Sort((a, b) => C72.f211(a.m81(), b.m81()));
+                        pending = new List<IndexRow>(list);
+                        pending.Sort((a, b) => FileAddress.CompareByStart(a.GetFileAddress(), b.GetFileAddress()));
                     }
                 }
             }
 
-            public C138 Current
+            public IndexRow Current
             {
                 get
                 {
@@ -64,7 +64,7 @@ namespace lanlaNix.ByteCodes
 
             public void Dispose()
             {
-                inner = C34.m128<IEnumerator<C138>>(inner);
+                inner = DisposeHelper.SafeDispose<IEnumerator<IndexRow>>(inner);
             }
 
             public bool MoveNext()
@@ -73,15 +73,15 @@ namespace lanlaNix.ByteCodes
                 {
                     if (pending != null)
                     {
-                        C138 current = inner.Current;
+                        IndexRow current = inner.Current;
                         while (pendingIndex < pending.Count)
                         {
-                            C138 x = pending[pendingIndex];
-                            if (x.m228() > current.m228())
+                            IndexRow x = pending[pendingIndex];
+                            if (x.GetPosition() > current.GetPosition())
                             {
                                 break;
                             }
-                            x.m28(context);
+                            x.GetData(context);
                             pendingIndex++;
                         }
                     }
@@ -99,7 +99,7 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        public IEnumerator<C138> GetEnumerator()
+        public IEnumerator<IndexRow> GetEnumerator()
         {
             return new PreloadEnumerator(items, context);
         }

@@ -4,14 +4,14 @@ namespace lanlaNix.ByteCodes
     using System.Collections;
     using System.Collections.Generic;
 
-    internal sealed class C236<V> : IEnumerable<V>, IEnumerable
+    internal sealed class MaterializedRows<V> : IEnumerable<V>, IEnumerable
         where V : class, new()
     {
-        private readonly IEnumerable<C138> source;
+        private readonly IEnumerable<IndexRow> source;
         private readonly bool option;
-        private readonly C198 context;
+        private readonly TransactionIndex context;
 
-        public C236(C198 ctx, IEnumerable<C138> items, bool flag)
+        public MaterializedRows(TransactionIndex ctx, IEnumerable<IndexRow> items, bool flag)
         {
             context = ctx;
             source = items;
@@ -20,11 +20,11 @@ namespace lanlaNix.ByteCodes
 
         private sealed class ObjectEnumerator : IEnumerator<V>, IDisposable, IEnumerator
         {
-            private readonly C236<V> owner;
-            private IEnumerator<C138> inner;
+            private readonly MaterializedRows<V> owner;
+            private IEnumerator<IndexRow> inner;
             private V current;
 
-            public ObjectEnumerator(C236<V> parent)
+            public ObjectEnumerator(MaterializedRows<V> parent)
             {
                 owner = parent;
                 inner = owner.source.GetEnumerator();
@@ -40,14 +40,14 @@ namespace lanlaNix.ByteCodes
 
             public void Dispose()
             {
-                inner = C34.m128<IEnumerator<C138>>(inner);
+                inner = DisposeHelper.SafeDispose<IEnumerator<IndexRow>>(inner);
             }
 
             public bool MoveNext()
             {
                 if (inner.MoveNext())
                 {
-                    current = inner.Current.m233<V>(owner.context, owner.option);
+                    current = inner.Current.ReadAs<V>(owner.context, owner.option);
                     return true;
                 }
 

@@ -4,68 +4,68 @@ namespace lanlaNix.ByteCodes
     using System.Collections.Generic;
     using System.Text;
 
-    internal class C238
+    internal class SqlParser
     {
         private readonly string text;
         private int parameterIndex;
 
         internal static string[] Keywords = new[] { "from ", " where ", " order by ", " limit " };
         internal static string DescSuffix = " desc";
-        public C238(string sql) { text = sql; parameterIndex = 0; }
+        public SqlParser(string sql) { text = sql; parameterIndex = 0; }
 
-        private C203 NextParameter()
+        private ExpressionNode NextParameter()
         {
-            return C218.m394(C202.f513, (parameterIndex++).ToString());
+            return ParameterNode.CreateNode(NodeBuilders.Shared, (parameterIndex++).ToString());
         }
 
-        public static C203 Compile(string sql, C29 owner)
+        public static ExpressionNode Compile(string sql, BoxContext owner)
         {
-            C48 cfg = owner.m93();
-            C48.C50 sq = cfg.m136();
-            C203 code = sq.m37(sql);
+            SchemaCatalog cfg = owner.GetSchema();
+            SchemaCatalog.CompiledQueryCache sq = cfg.GetQueryCache();
+            ExpressionNode code = sq.GetQuery(sql);
             if (code != null)
             {
                 return code;
             }
-            code = new C238(sql).Build(cfg);
+            code = new SqlParser(sql).Build(cfg);
             if (code == null)
             {
-                C281.m514();
+                ExceptionHelper.Throw();
             }
-            sq.m108(sql, code);
+            sq.AddQuery(sql, code);
             return code;
         }
 
-        private C203 Build(C48 config)
+        private ExpressionNode Build(SchemaCatalog config)
         {
-            C203 query = Parse();
-            query = C206.m392(C202.f513, query, config);
+            ExpressionNode query = Parse();
+            query = QueryRoot.BuildQuery(NodeBuilders.Shared, query, config);
             return query;
         }
 
-        public static C204<T> Bind<T>(C203 code, object[] args) where T : class
+        public static TypedExpressionNode<T> Bind<T>(ExpressionNode code, object[] args) where T : class
         {
-            code = C218.m405(C202.f513, code, args);
-            return C210.m394<T>(C202.f513, code);
+            code = ParameterNode.BindArguments(NodeBuilders.Shared, code, args);
+            return TypedSelectNode.CreateNode<T>(NodeBuilders.Shared, code);
         }
 
         static char[] OperatorChars = new[] { ' ', '<', '>', '=', '!', '(', ')' };
 
-        internal C203 Parse()
+        internal ExpressionNode Parse()
         {
             string sql = text.TrimStart().Replace("   ", " ").Replace("  ", " ").Replace("&&", "&").Replace("||", "|");
             if (sql.StartsWith(Keywords[0], StringComparison.OrdinalIgnoreCase))
             {
                 string[] hits = SplitClauses(sql);
-                C203 result;
+                ExpressionNode result;
                 //from
-                result = C209.m396(C202.f513, hits[0].Trim());
+                result = StatementParts.CreateForTable(NodeBuilders.Shared, hits[0].Trim());
 
                 //where
                 if (hits[1] != null)
                 {
-                    C203 las = C215.m394(C202.f513, ParseCondition(hits[1]));
-                    result = C209.m400(C202.f513, result, las);
+                    ExpressionNode las = WhereNode.CreateNode(NodeBuilders.Shared, ParseCondition(hits[1]));
+                    result = StatementParts.AddClause(NodeBuilders.Shared, result, las);
                 }
 
                 //order by
@@ -79,7 +79,7 @@ namespace lanlaNix.ByteCodes
                         {
                             if (las != null)
                             {
-                                return C280.f707.m509<C203>(hits[2]);
+                                return MessageTemplate.QuerySyntax.ThrowError<ExpressionNode>(hits[2]);
                             }
                             if (v.IndexOf(']') <= -1)
                             {
@@ -118,16 +118,16 @@ namespace lanlaNix.ByteCodes
                                 hv = hv.Substring(0, hv.Length - DescSuffix.Length);
                             }
                         }
-                        C203 wf = C216.m394(C202.f513, ParseCondition(hv), des);
-                        result = C209.m400(C202.f513, result, wf);
+                        ExpressionNode wf = OrderByNode.CreateNode(NodeBuilders.Shared, ParseCondition(hv), des);
+                        result = StatementParts.AddClause(NodeBuilders.Shared, result, wf);
                     }
                 }
 
                 //limit
                 if (hits[3] != null)
                 {
-                    C203 whv;
-                    C203 subput = null;
+                    ExpressionNode whv;
+                    ExpressionNode subput = null;
                     string[] gx = hits[3].Split(',');
                     for (int ss = 0; ss < gx.Length; ss++)
                     {
@@ -137,7 +137,7 @@ namespace lanlaNix.ByteCodes
                     long lng;
                     if (long.TryParse(gx[0], out lng))
                     {
-                        whv = C202.f513.m383(lng);
+                        whv = NodeBuilders.Shared.CreateValue(lng);
                     }
                     else if (gx[0][0] == '?')
                     {
@@ -145,14 +145,14 @@ namespace lanlaNix.ByteCodes
                     }
                     else
                     {
-                        return C280.f707.m509<C203>(hits[3]);
+                        return MessageTemplate.QuerySyntax.ThrowError<ExpressionNode>(hits[3]);
                     }
 
                     if (gx.Length > 1)
                     {
                         if (long.TryParse(gx[1], out lng))
                         {
-                            subput = C202.f513.m383(lng);
+                            subput = NodeBuilders.Shared.CreateValue(lng);
                         }
                         else if (gx[1][0] == '?')
                         {
@@ -160,46 +160,46 @@ namespace lanlaNix.ByteCodes
                         }
                         else
                         {
-                            return C280.f707.m509<C203>(hits[3]);
+                            return MessageTemplate.QuerySyntax.ThrowError<ExpressionNode>(hits[3]);
                         }
                     }
-                    C203 ls = C217.m394(C202.f513, whv, subput);
-                    result = C209.m400(C202.f513, result, ls);
+                    ExpressionNode ls = LimitNode.CreateNode(NodeBuilders.Shared, whv, subput);
+                    result = StatementParts.AddClause(NodeBuilders.Shared, result, ls);
                 }
 
                 return result;
             }
-            return C280.f723.m509<C203>("from", sql);
+            return MessageTemplate.UnexpectedNodeKind.ThrowError<ExpressionNode>("from", sql);
         }
 
-        private C203 ParseCondition(string condition)
+        private ExpressionNode ParseCondition(string condition)
         {
             int point = 0;
             condition = "(" + condition + ")";
-            C203 las = ParseGroup(condition, ref point, condition.Length);
+            ExpressionNode las = ParseGroup(condition, ref point, condition.Length);
             if (point != condition.Length)
             {
-                return C280.f707.m509<C203>(condition);
+                return MessageTemplate.QuerySyntax.ThrowError<ExpressionNode>(condition);
             }
             return ResolveTexts(las);
         }
 
-        private C203 ResolveTexts(C203 code)
+        private ExpressionNode ResolveTexts(ExpressionNode code)
         {
-            return C193.m363(code, (node) =>
+            return ExpressionTreeWalker.Replace(code, (node) =>
             {
-                C205 ps = C205.m390(node);
+                ValueNode ps = ValueNode.AsStringValue(node);
                 if (ps != null)
                 {
-                    return ParseComparison((string)ps.p24);
+                    return ParseComparison((string)ps.ConstantValue);
                 }
                 return null;
             });
         }
 
-        private C203 ParseComparison(string expression)
+        private ExpressionNode ParseComparison(string expression)
         {
-            var comparetype = E197.f482;//=
+            var comparetype = BinaryOperator.NoOperator;//=
             string branch1 = null;
             string branch2 = null;
             int point;
@@ -211,41 +211,41 @@ namespace lanlaNix.ByteCodes
                     case '<':
                         if (expression[point + 1] == '=')
                         {
-                            comparetype = E197.f489; //<=
+                            comparetype = BinaryOperator.LessThanOrEqual; //<=
                             width = 2;
                         }
                         else
                         {
-                            comparetype = E197.f488; //<
+                            comparetype = BinaryOperator.LessThan; //<
                             width = 1;
                         }
                         break;
                     case '>':
                         if (expression[point + 1] == '=')
                         {
-                            comparetype = E197.f491; //>=
+                            comparetype = BinaryOperator.GreaterThanOrEqual; //>=
                             width = 2;
                         }
                         else
                         {
-                            comparetype = E197.f490; //>
+                            comparetype = BinaryOperator.GreaterThan; //>
                             width = 1;
                         }
                         break;
                     case '!':
-                        comparetype = expression[point + 1] == '=' ? E197.f487 : C280.f707.m509<E197>(expression); //!=
+                        comparetype = expression[point + 1] == '=' ? BinaryOperator.NotEqual : MessageTemplate.QuerySyntax.ThrowError<BinaryOperator>(expression); //!=
                         width = 2;
                         break;
                     case '=':
-                        comparetype = E197.f486; //==
+                        comparetype = BinaryOperator.Equal; //==
                         width = expression[point + 1] == '=' ? 2 : 1;
                         break;
                     case '&':
-                        comparetype = E197.f484; //&&
+                        comparetype = BinaryOperator.AndAlso; //&&
                         width = 1;
                         break;
                     case '|':
-                        comparetype = E197.f485; //||
+                        comparetype = BinaryOperator.OrElse; //||
                         width = 1;
                         break;
                     default:
@@ -256,38 +256,38 @@ namespace lanlaNix.ByteCodes
                     branch1 = expression.Substring(0, point);
                     branch2 = expression.Substring(point + width);
                 }
-                if (comparetype != E197.f482)
+                if (comparetype != BinaryOperator.NoOperator)
                 {
                     break;
                 }
             }
 
-            if (comparetype == E197.f482)
+            if (comparetype == BinaryOperator.NoOperator)
             {
                 return ParseOperand(expression);
             }
-            C203 b1 = ParseOperand(branch1);
-            C203 b2 = ParseOperand(branch2);
-            return C212.m394(C202.f513, b1, comparetype, b2);
+            ExpressionNode b1 = ParseOperand(branch1);
+            ExpressionNode b2 = ParseOperand(branch2);
+            return BinaryNode.CreateNode(NodeBuilders.Shared, b1, comparetype, b2);
         }
 
-        private C203 ParseOperand(string operand)
+        private ExpressionNode ParseOperand(string operand)
         {
             operand = operand.Trim();
             if (operand.Length < 1)
             {
-                return C280.f707.m509<C203>("expected ?");
+                return MessageTemplate.QuerySyntax.ThrowError<ExpressionNode>("expected ?");
             }
             if (operand[0] == '[')
             {
                 if (operand[operand.Length - 1] != ']')
                 {
-                    return C280.f707.m509<C203>(operand);
+                    return MessageTemplate.QuerySyntax.ThrowError<ExpressionNode>(operand);
                 }
-                C203 fx = NextParameter();
+                ExpressionNode fx = NextParameter();
                 operand = operand.Substring(1, operand.Length - 2);
                 string[] x = operand.Split(',');
-                List<C203> hr = new List<C203>();
+                List<ExpressionNode> hr = new List<ExpressionNode>();
                 for (int i = 0; i < x.Length; i++)
                 {
                     string k = x[i].Trim();
@@ -299,11 +299,11 @@ namespace lanlaNix.ByteCodes
                         }
                         else
                         {
-                            hr.Add(C213.m394(C202.f513, k));
+                            hr.Add(FieldNode.CreateNode(NodeBuilders.Shared, k));
                         }
                     }
                 }
-                return C211.m394(C202.f513, fx, hr.ToArray());
+                return FunctionCallNode.CreateNode(NodeBuilders.Shared, fx, hr.ToArray());
             }
             else if (operand[0] == '?')
             {
@@ -314,19 +314,19 @@ namespace lanlaNix.ByteCodes
                 }
                 else if (operand.IndexOfAny(OperatorChars) > 0)
                 {
-                    return C280.f707.m509<C203>(operand);
+                    return MessageTemplate.QuerySyntax.ThrowError<ExpressionNode>(operand);
                 }
                 return NextParameter();
             }
             else
             {
-                return C213.m394(C202.f513, operand);
+                return FieldNode.CreateNode(NodeBuilders.Shared, operand);
             }
         }
 
-        private C203 Constant<T>(T value) where T : class
+        private ExpressionNode Constant<T>(T value) where T : class
         {
-            return C202.f513.m383(value);
+            return NodeBuilders.Shared.CreateValue(value);
         }
 
         private bool IsBlank(string value)
@@ -349,11 +349,11 @@ namespace lanlaNix.ByteCodes
             return true;
         }
 
-        private C203 ParseGroup(string source, ref int position, int end)
+        private ExpressionNode ParseGroup(string source, ref int position, int end)
         {
-            C203 x = null;
-            C203 y = null;
-            E197 c = E197.f482;
+            ExpressionNode x = null;
+            ExpressionNode y = null;
+            BinaryOperator c = BinaryOperator.NoOperator;
             int tmp = position;
             while (position < end)
             {
@@ -365,10 +365,10 @@ namespace lanlaNix.ByteCodes
                             string s = source.Substring(tmp, position - tmp);
                             if (!IsBlank(s))
                             {
-                                return C280.f707.m509<C203>(source);
+                                return MessageTemplate.QuerySyntax.ThrowError<ExpressionNode>(source);
                             }
                             position++;
-                            C203 c2 = ParseGroup(source, ref position, end);
+                            ExpressionNode c2 = ParseGroup(source, ref position, end);
                             if (x == null)
                             {
                                 x = c2;
@@ -404,22 +404,22 @@ namespace lanlaNix.ByteCodes
                 tmp = position + 1;
                 if (x != null && y != null)
                 {
-                    if (c == E197.f482)
+                    if (c == BinaryOperator.NoOperator)
                     {
-                        return C280.f707.m509<C203>(source);
+                        return MessageTemplate.QuerySyntax.ThrowError<ExpressionNode>(source);
                     }
-                    x = C212.m394(C202.f513, x, c, y);
+                    x = BinaryNode.CreateNode(NodeBuilders.Shared, x, c, y);
                     y = null;
-                    c = E197.f482;
+                    c = BinaryOperator.NoOperator;
                 }
 
                 if (ch == '&')
                 {
-                    c = E197.f484;//&&
+                    c = BinaryOperator.AndAlso;//&&
                 }
                 else if (ch == '|')
                 {
-                    c = E197.f485; //||
+                    c = BinaryOperator.OrElse; //||
                 }
                 else if (ch == ')')
                 {

@@ -1,11 +1,11 @@
 namespace lanlaNix.ByteCodes
 {
-    internal sealed class C241
+    internal sealed class KeyRangeAnalyzer
     {
-        private static readonly C72 MinSuffix = C72.m55(long.MinValue, 0);
-        private static readonly C72 MaxSuffix = C72.m55(long.MaxValue, 0);
-        private C207[] conditions;
-        public C241(C207[] items)
+        private static readonly FileAddress MinSuffix = FileAddress.Create(long.MinValue, 0);
+        private static readonly FileAddress MaxSuffix = FileAddress.Create(long.MaxValue, 0);
+        private IndexField[] conditions;
+        public KeyRangeAnalyzer(IndexField[] items)
         {
             conditions = items;
         }
@@ -27,11 +27,11 @@ namespace lanlaNix.ByteCodes
         {
             public readonly Bound Upper;
             public readonly Bound Lower;
-            public readonly C203 Filter;
+            public readonly ExpressionNode Filter;
             public KeyRange() : this(null, null) { }
 
             public KeyRange(Bound upper, Bound lower) : this(upper, lower, null) { }
-            public KeyRange(Bound upper, Bound lower, C203 filter)
+            public KeyRange(Bound upper, Bound lower, ExpressionNode filter)
             {
                 Upper = upper;
                 Lower = lower;
@@ -39,23 +39,23 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        public bool m431(out C138 start, out C138 end, out C203 filter)
+        public bool TryGetKeyRange(out IndexRow start, out IndexRow end, out ExpressionNode filter)
         {
             start = null;
             end = null;
             filter = null;
             if (conditions.Length == 0)
             {
-                C281.m514();
+                ExceptionHelper.Throw();
             }
             else if (conditions.Length == 1)
             {
-                KeyRange l01 = Analyze(conditions[0].f520);
+                KeyRange l01 = Analyze(conditions[0].ConditionNode);
                 Bound v = l01.Lower;
-                start = v != null ? new C138(v.Inclusive ? MinSuffix : MaxSuffix, v.Value) : null;
+                start = v != null ? new IndexRow(v.Inclusive ? MinSuffix : MaxSuffix, v.Value) : null;
 
                 Bound v2 = l01.Upper;
-                end = v2 != null ? new C138(v2.Inclusive ? MaxSuffix : MinSuffix, v2.Value) : null;
+                end = v2 != null ? new IndexRow(v2.Inclusive ? MaxSuffix : MinSuffix, v2.Value) : null;
 
                 filter = l01.Filter;
             }
@@ -69,18 +69,18 @@ namespace lanlaNix.ByteCodes
                 bool ib = true;
                 for (int i = 0; i < conditions.Length; i++)
                 {
-                    a[i] = C78.C81.f232;
-                    b[i] = C78.C81.f232;
+                    a[i] = ColumnKeySerializer.WildcardArrayComparer.Wildcard;
+                    b[i] = ColumnKeySerializer.WildcardArrayComparer.Wildcard;
 
-                    KeyRange l01 = Analyze(conditions[i].f520);
+                    KeyRange l01 = Analyze(conditions[i].ConditionNode);
                     if (i == 0)
                     {
                         filter = l01.Filter;
                     }
                     else
                     {
-                        C203 wc = conditions[i].f520;
-                        if (wc.p22 != E195.f463)
+                        ExpressionNode wc = conditions[i].ConditionNode;
+                        if (wc.NodeKind != NodeKind.KeyColumnReference)
                         {
                             if (filter == null)
                             {
@@ -88,7 +88,7 @@ namespace lanlaNix.ByteCodes
                             }
                             else
                             {
-                                filter = C212.m394(C202.f513, filter, E197.f484, wc);
+                                filter = BinaryNode.CreateNode(NodeBuilders.Shared, filter, BinaryOperator.AndAlso, wc);
                             }
                         }
                     }
@@ -127,38 +127,38 @@ namespace lanlaNix.ByteCodes
                     }
                 }
 
-                if (ai && C78.C81.m195(a))
+                if (ai && ColumnKeySerializer.WildcardArrayComparer.AreAllWildcards(a))
                 {
                     start = null;
                 }
                 else
                 {
-                    start = new C138(ai ? MinSuffix : MaxSuffix, (object)a);
+                    start = new IndexRow(ai ? MinSuffix : MaxSuffix, (object)a);
                 }
 
-                if (aj && C78.C81.m195(b))
+                if (aj && ColumnKeySerializer.WildcardArrayComparer.AreAllWildcards(b))
                 {
                     end = null;
                 }
                 else
                 {
-                    end = new C138(aj ? MaxSuffix : MinSuffix, (object)b);
+                    end = new IndexRow(aj ? MaxSuffix : MinSuffix, (object)b);
                 }
             }
             return true;
         }
 
-        private static bool? GetBound(C212 compare, out Bound bound)
+        private static bool? GetBound(BinaryNode compare, out Bound bound)
         {
-            bool b = compare.f536 == E197.f486 || compare.f536 == E197.f489 || compare.f536 == E197.f491;
-            if (compare.f534.p22 == E195.f463 && compare.f535.p22 == E195.f457)
+            bool b = compare.Operator == BinaryOperator.Equal || compare.Operator == BinaryOperator.LessThanOrEqual || compare.Operator == BinaryOperator.GreaterThanOrEqual;
+            if (compare.LeftOperand.NodeKind == NodeKind.KeyColumnReference && compare.RightOperand.NodeKind == NodeKind.ConstantValue)
             {
-                bound = new Bound(C222.m410(compare.f535, null), b);
+                bound = new Bound(ExpressionEvaluator.Evaluate(compare.RightOperand, null), b);
                 return true;
             }
-            else if (compare.f535.p22 == E195.f463 && compare.f534.p22 == E195.f457)
+            else if (compare.RightOperand.NodeKind == NodeKind.KeyColumnReference && compare.LeftOperand.NodeKind == NodeKind.ConstantValue)
             {
-                bound = new Bound(C222.m410(compare.f534, null), b);
+                bound = new Bound(ExpressionEvaluator.Evaluate(compare.LeftOperand, null), b);
                 return false;
             }
             else
@@ -168,17 +168,17 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        private static KeyRange Analyze(C203 code)
+        private static KeyRange Analyze(ExpressionNode code)
         {
-            if (code.p22 == E195.f463)
+            if (code.NodeKind == NodeKind.KeyColumnReference)
             {
                 return new KeyRange();
             }
 
-            if (C196.m367(code.p22))
+            if (ExpressionKinds.IsOperator(code.NodeKind))
             {
-                C212 hu = new C212(code);
-                if (hu.f536 == E197.f486)
+                BinaryNode hu = new BinaryNode(code);
+                if (hu.Operator == BinaryOperator.Equal)
                 {
                     Bound bound;
                     bool? h = GetBound(hu, out bound);
@@ -187,7 +187,7 @@ namespace lanlaNix.ByteCodes
                         return new KeyRange(bound, bound);
                     }
                 }
-                else if (hu.f536 == E197.f488 || hu.f536 == E197.f489)
+                else if (hu.Operator == BinaryOperator.LessThan || hu.Operator == BinaryOperator.LessThanOrEqual)
                 {
                     Bound bound;
                     bool? h = GetBound(hu, out bound);
@@ -196,7 +196,7 @@ namespace lanlaNix.ByteCodes
                         return h.Value ? new KeyRange(bound, null) : new KeyRange(null, bound);
                     }
                 }
-                else if (hu.f536 == E197.f490 || hu.f536 == E197.f491)
+                else if (hu.Operator == BinaryOperator.GreaterThan || hu.Operator == BinaryOperator.GreaterThanOrEqual)
                 {
                     Bound bound;
                     bool? h = GetBound(hu, out bound);
@@ -205,20 +205,20 @@ namespace lanlaNix.ByteCodes
                         return h.Value ? new KeyRange(null, bound) : new KeyRange(bound, null);
                     }
                 }
-                else if (hu.f536 == E197.f484) // &&
+                else if (hu.Operator == BinaryOperator.AndAlso) // &&
                 {
-                    if (!C244.IsConstant(hu.f535) && !C244.IsConstant(hu.f534))
+                    if (!QueryAnalysis.IsConstant(hu.RightOperand) && !QueryAnalysis.IsConstant(hu.LeftOperand))
                     {
-                        KeyRange op2 = Analyze(hu.f534);
-                        KeyRange op3 = Analyze(hu.f535);
+                        KeyRange op2 = Analyze(hu.LeftOperand);
+                        KeyRange op3 = Analyze(hu.RightOperand);
                         Bound o11 = op2.Upper;
                         Bound o12 = op2.Lower;
-                        C203 n3 = op2.Filter;
+                        ExpressionNode n3 = op2.Filter;
                         if (o12 != null)
                         {
                             if (op3.Lower != null)
                             {
-                                int cm = C220.m408(o12.Value, op3.Lower.Value);
+                                int cm = ObjectComparer.CompareObjects(o12.Value, op3.Lower.Value);
                                 if (cm < 0 || (cm == 0 && o12.Inclusive))
                                 {
                                     o12 = op3.Lower;
@@ -233,7 +233,7 @@ namespace lanlaNix.ByteCodes
                         {
                             if (op3.Upper != null)
                             {
-                                int bm = C220.m408(o11.Value, op3.Upper.Value);
+                                int bm = ObjectComparer.CompareObjects(o11.Value, op3.Upper.Value);
                                 if (bm > 0 || (bm == 0 && o11.Inclusive))
                                 {
                                     o11 = op3.Upper;
@@ -252,25 +252,25 @@ namespace lanlaNix.ByteCodes
                         {
                             if (op3.Filter != null)
                             {
-                                n3 = C212.m394(C202.f513, n3, E197.f484, op3.Filter);
+                                n3 = BinaryNode.CreateNode(NodeBuilders.Shared, n3, BinaryOperator.AndAlso, op3.Filter);
                             }
                         }
                         return new KeyRange(o11, o12, n3);
                     }
                 }
-                else if (hu.f536 == E197.f485) //||
+                else if (hu.Operator == BinaryOperator.OrElse) //||
                 {
-                    if (!C244.IsConstant(hu.f535) && !C244.IsConstant(hu.f534))
+                    if (!QueryAnalysis.IsConstant(hu.RightOperand) && !QueryAnalysis.IsConstant(hu.LeftOperand))
                     {
-                        KeyRange op2 = Analyze(hu.f534);
-                        KeyRange op3 = Analyze(hu.f535);
+                        KeyRange op2 = Analyze(hu.LeftOperand);
+                        KeyRange op3 = Analyze(hu.RightOperand);
                         Bound o11 = op2.Upper;
                         Bound o12 = op2.Lower;
                         if (o12 != null)
                         {
                             if (op3.Lower != null)
                             {
-                                int bm = C220.m408(o12.Value, op3.Lower.Value);
+                                int bm = ObjectComparer.CompareObjects(o12.Value, op3.Lower.Value);
                                 if (bm > 0 || (bm == 0 && !o12.Inclusive))
                                 {
                                     o12 = op3.Lower;
@@ -285,7 +285,7 @@ namespace lanlaNix.ByteCodes
                         {
                             if (op3.Upper != null)
                             {
-                                int n3 = C220.m408(o11.Value, op3.Upper.Value);
+                                int n3 = ObjectComparer.CompareObjects(o11.Value, op3.Upper.Value);
                                 if (n3 < 0 || (n3 == 0 && !o11.Inclusive))
                                 {
                                     o11 = op3.Upper;

@@ -2,22 +2,22 @@ namespace lanlaNix.ByteCodes
 {
     using System.Collections.Generic;
 
-    internal sealed class C244
+    internal sealed class QueryAnalysis
     {
-        private readonly C203 query;
-        private readonly C201 factory;
+        private readonly ExpressionNode query;
+        private readonly NodeBuilder factory;
 
         public string TableName;
-        public List<C207> OrderBy;
-        public C207[] Conditions;
+        public List<IndexField> OrderBy;
+        public IndexField[] Conditions;
         public List<string> WhereFields;
 
-        public C244(C201 builder, C203 code)
+        public QueryAnalysis(NodeBuilder builder, ExpressionNode code)
         {
             factory = builder;
             query = code;
             TableName = null;
-            OrderBy = new List<C207>();
+            OrderBy = new List<IndexField>();
             Conditions = null;
             WhereFields = null;
             Analyze();
@@ -30,12 +30,12 @@ namespace lanlaNix.ByteCodes
             {
             }
 
-            internal bool Collect(C203 node)
+            internal bool Collect(ExpressionNode node)
             {
-                if (node.p22 == E195.f462)
+                if (node.NodeKind == NodeKind.FieldReference)
                 {
-                    C213 ps = new C213(node);
-                    Names.Add(ps.f537);
+                    FieldNode ps = new FieldNode(node);
+                    Names.Add(ps.FieldName);
                 }
                 return true;
             }
@@ -43,22 +43,22 @@ namespace lanlaNix.ByteCodes
 
         private void Analyze()
         {
-            C209 queryCode = new C209(query);
-            C205 tbs = queryCode.f525 as C205;
-            TableName = (string)tbs.p24;
-            C203 whProc = queryCode.f527;
+            StatementParts queryCode = new StatementParts(query);
+            ValueNode tbs = queryCode.TableNode as ValueNode;
+            TableName = (string)tbs.ConstantValue;
+            ExpressionNode whProc = queryCode.ClauseList;
             bool param = false;
             bool order = false;
-            foreach (C203 aw in whProc.p23)
+            foreach (ExpressionNode aw in whProc.ChildNodes)
             {
-                if (!param && aw.p22 == E195.f469)
+                if (!param && aw.NodeKind == NodeKind.Ordering)
                 {
-                    C216 ab = new C216(aw);
-                    C203 cc = ab.f541;
-                    if (cc.p22 == E195.f462)
+                    OrderByNode ab = new OrderByNode(aw);
+                    ExpressionNode cc = ab.SortExpression;
+                    if (cc.NodeKind == NodeKind.FieldReference)
                     {
-                        C213 ef = new C213(cc);
-                        OrderBy.Add(new C207(ef.f537, cc, ab.f542));
+                        FieldNode ef = new FieldNode(cc);
+                        OrderBy.Add(new IndexField(ef.FieldName, cc, ab.IsAscending));
                     }
                     else
                     {
@@ -66,7 +66,7 @@ namespace lanlaNix.ByteCodes
                     }
                 }
 
-                if (aw.p22 == E195.f468)
+                if (aw.NodeKind == NodeKind.WhereCondition)
                 {
                     if (!order)
                     {
@@ -75,43 +75,43 @@ namespace lanlaNix.ByteCodes
                         Conditions = ExtractConditions(aw);
                         hj.Names = new List<string>();
 
-                        C193.m362(aw, hj.Collect);
+                        ExpressionTreeWalker.VisitChildren(aw, hj.Collect);
 
                         WhereFields = hj.Names.Count > 0 ? hj.Names : null;
                     }
                     else
                     {
-                        C281.m514();
+                        ExceptionHelper.Throw();
                     }
                 }
             }
         }
 
-        private C207[] ExtractConditions(C203 where)
+        private IndexField[] ExtractConditions(ExpressionNode where)
         {
-            C215 yk = new C215(where);
-            if (IsConstant(yk.f540))
+            WhereNode yk = new WhereNode(where);
+            if (IsConstant(yk.ConditionNode))
             {
                 return null;
             }
-            return SplitConditions(yk.f540);
+            return SplitConditions(yk.ConditionNode);
         }
 
-        private C207[] SplitConditions(C203 condition)
+        private IndexField[] SplitConditions(ExpressionNode condition)
         {
             string field = FindField(condition);
             if (field != null)
             {
-                return new C207[] { new C207(field, condition) };
+                return new IndexField[] { new IndexField(field, condition) };
             }
 
-            if (C196.m367(condition.p22))
+            if (ExpressionKinds.IsOperator(condition.NodeKind))
             {
-                C212 hu = new C212(condition);
-                if (hu.f536 == E197.f484)
+                BinaryNode hu = new BinaryNode(condition);
+                if (hu.Operator == BinaryOperator.AndAlso)
                 {
-                    C207[] rt1 = SplitConditions(hu.f534);
-                    C207[] rt2 = SplitConditions(hu.f535);
+                    IndexField[] rt1 = SplitConditions(hu.LeftOperand);
+                    IndexField[] rt2 = SplitConditions(hu.RightOperand);
 
                     if (rt1 == null)
                     {
@@ -123,34 +123,34 @@ namespace lanlaNix.ByteCodes
                         return rt1;
                     }
 
-                    List<C207> zz = new List<C207>(rt2);
+                    List<IndexField> zz = new List<IndexField>(rt2);
                     for (int i = 0; i < rt1.Length; i++)
                     {
-                        List<C36> deIndex = new List<C36>();
-                        C207 m12 = rt1[i];
+                        List<IntKey> deIndex = new List<IntKey>();
+                        IndexField m12 = rt1[i];
 
                         for (int j = 0; j < zz.Count; j++)
                         {
-                            C207 m13 = zz[j];
-                            if (m12.f519 == m13.f519)
+                            IndexField m13 = zz[j];
+                            if (m12.Name == m13.Name)
                             {
-                                m12 = new C207(m12.f519, C212.m394(factory, m12.f520, E197.f484, m13.f520));
-                                deIndex.Add(C36.m129(j));
+                                m12 = new IndexField(m12.Name, BinaryNode.CreateNode(factory, m12.ConditionNode, BinaryOperator.AndAlso, m13.ConditionNode));
+                                deIndex.Add(IntKey.From(j));
                             }
                         }
                         rt1[i] = m12;
-                        foreach (C36 j in deIndex)
+                        foreach (IntKey j in deIndex)
                         {
-                            zz.RemoveAt(j.f133);
+                            zz.RemoveAt(j.Value);
                         }
                     }
-                    return C177.m347<C207>(rt1, zz.ToArray());
+                    return ArrayHelper.ConcatArrays<IndexField>(rt1, zz.ToArray());
                 }
             }
             return null;
         }
 
-        private string FindField(C203 code)
+        private string FindField(ExpressionNode code)
         {
             string field = SingleField(code);
             if (field != null)
@@ -158,23 +158,23 @@ namespace lanlaNix.ByteCodes
                 return field;
             }
 
-            if (C196.m367(code.p22))
+            if (ExpressionKinds.IsOperator(code.NodeKind))
             {
-                C212 hu = new C212(code);
+                BinaryNode hu = new BinaryNode(code);
 
-                if (IsConstant(hu.f535))
+                if (IsConstant(hu.RightOperand))
                 {
-                    return FindField(hu.f534);
+                    return FindField(hu.LeftOperand);
                 }
-                else if (IsConstant(hu.f534))
+                else if (IsConstant(hu.LeftOperand))
                 {
-                    return FindField(hu.f535);
+                    return FindField(hu.RightOperand);
                 }
-                else if (hu.f536 == E197.f484 ||
-                  hu.f536 == E197.f485)
+                else if (hu.Operator == BinaryOperator.AndAlso ||
+                  hu.Operator == BinaryOperator.OrElse)
                 {
-                    string left = FindField(hu.f534);
-                    string right = FindField(hu.f535);
+                    string left = FindField(hu.LeftOperand);
+                    string right = FindField(hu.RightOperand);
                     if (left != null)
                     {
                         if (left == right)
@@ -189,14 +189,14 @@ namespace lanlaNix.ByteCodes
             return null;
         }
 
-        private string SingleField(C203 code)
+        private string SingleField(ExpressionNode code)
         {
-            if (code.p22 == E195.f462) // field
+            if (code.NodeKind == NodeKind.FieldReference) // field
             {
-                C213 ef = new C213(code);
-                return ef.f537;
+                FieldNode ef = new FieldNode(code);
+                return ef.FieldName;
             }
-            else if (code.p22 == E195.f476) // param
+            else if (code.NodeKind == NodeKind.NotEqual) // param
             {
                 return null;
             }
@@ -204,32 +204,32 @@ namespace lanlaNix.ByteCodes
             {
                 return null;
             }
-            else if (C196.m367(code.p22))
+            else if (ExpressionKinds.IsOperator(code.NodeKind))
             {
-                C212 hu = new C212(code);
-                if (hu.f534.p22 == E195.f462 && IsConstant(hu.f535))
+                BinaryNode hu = new BinaryNode(code);
+                if (hu.LeftOperand.NodeKind == NodeKind.FieldReference && IsConstant(hu.RightOperand))
                 {
-                    return SingleField(hu.f534);
+                    return SingleField(hu.LeftOperand);
                 }
-                else if (hu.f535.p22 == E195.f462 && IsConstant(hu.f534))
+                else if (hu.RightOperand.NodeKind == NodeKind.FieldReference && IsConstant(hu.LeftOperand))
                 {
-                    return SingleField(hu.f535);
+                    return SingleField(hu.RightOperand);
                 }
             }
             return null;
         }
 
-        internal static bool IsConstant(C203 code)
+        internal static bool IsConstant(ExpressionNode code)
         {
-            if (code.p22 == E195.f467 || code.p22 == E195.f457)
+            if (code.NodeKind == NodeKind.Parameter || code.NodeKind == NodeKind.ConstantValue)
             {
                 return true;
             }
 
-            if (C196.m367(code.p22))
+            if (ExpressionKinds.IsOperator(code.NodeKind))
             {
-                C212 hu = new C212(code);
-                return (IsConstant(hu.f534) && IsConstant(hu.f535));
+                BinaryNode hu = new BinaryNode(code);
+                return (IsConstant(hu.LeftOperand) && IsConstant(hu.RightOperand));
             }
 
             return false;

@@ -9,41 +9,41 @@ namespace lanlaNix.ByteCodes
         public const char CloseNotFullIndex = '?';
     }
 
-    // The index a QL compiled by C238.Compile (C48.C50 cache value) runs on.
+    // The index a QL compiled by SqlParser.Compile (SchemaCatalog.CompiledQueryCache value) runs on.
     internal static class IndexNames
     {
-        private static C209 Exec(C203 code)
+        private static StatementParts Exec(ExpressionNode code)
         {
-            if (code.p22 == E195.f459)
+            if (code.NodeKind == NodeKind.QueryExpression)
             {
-                code = code.p23[0];
+                code = code.ChildNodes[0];
             }
-            return code.p22 == E195.f464 ? new C209(code) : null;
+            return code.NodeKind == NodeKind.Statement ? new StatementParts(code) : null;
         }
 
-        public static string AsString(C203 code)
+        public static string AsString(ExpressionNode code)
         {
-            C209 exec = Exec(code);
-            return exec == null ? null : new C208(exec.f528).f523;
+            StatementParts exec = Exec(code);
+            return exec == null ? null : new FromNode(exec.From).SourceIndexName;
         }
 
-        public static object GetValue(C203 code, char mark)
+        public static object GetValue(ExpressionNode code, char mark)
         {
-            C209 exec = Exec(code);
+            StatementParts exec = Exec(code);
             if (exec == null)
             {
                 return null;
             }
             if (mark == SNChars.OpenFullIndex)
             {
-                C207[] fields = new C208(exec.f528).f524;
-                return C196.m367(fields[0].f520.p22) ? null : fields[0];
+                IndexField[] fields = new FromNode(exec.From).IndexFields;
+                return ExpressionKinds.IsOperator(fields[0].ConditionNode.NodeKind) ? null : fields[0];
             }
             if (mark == SNChars.CloseNotFullIndex)
             {
-                foreach (C203 item in exec.f527.p23)
+                foreach (ExpressionNode item in exec.ClauseList.ChildNodes)
                 {
-                    if (item.p22 == E195.f468 || item.p22 == E195.f469)
+                    if (item.NodeKind == NodeKind.WhereCondition || item.NodeKind == NodeKind.Ordering)
                     {
                         return item;
                     }

@@ -10,7 +10,7 @@ namespace lanlaNix.ByteCodes
             return new WrappedStream<S>(false, null, stream);
 
         }
-        public static WrappedStream<S> Wrap<S>(bool v, D1 endo, S stream) where S : Stream
+        public static WrappedStream<S> Wrap<S>(bool v, ActionCallback endo, S stream) where S : Stream
         {
             return new WrappedStream<S>(v, endo, stream);
         }
@@ -20,9 +20,9 @@ namespace lanlaNix.ByteCodes
     {
         S stream;
         readonly bool flush;
-        D1 endo;
+        ActionCallback endo;
 
-        public WrappedStream(bool v, D1 endo, S stream)
+        public WrappedStream(bool v, ActionCallback endo, S stream)
         {
             this.stream = stream;
             this.flush = v;
@@ -66,7 +66,7 @@ namespace lanlaNix.ByteCodes
 
         public void Dispose()
         {
-            this.stream = C34.m128(this.stream);
+            this.stream = DisposeHelper.SafeDispose(this.stream);
             if (this.endo != null)
             {
                 this.endo();

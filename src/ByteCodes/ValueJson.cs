@@ -4,70 +4,70 @@ using lanlaNix.LocalServer.IO;
 
 namespace lanlaNix.ByteCodes
 {
-    internal sealed class C276
+    internal sealed class RecordStorage
     {
-        internal readonly C270.C272 f697;
-        public static I259 m502(C263 entry, C174 buffer)
+        internal readonly TransactionManager.PageTransaction OwningTransaction;
+        public static IPageContent CreateView(PageEntry entry, ByteArrayBuffer buffer)
         {
             var bs = new byte[buffer.Length];
             Buffer.BlockCopy(buffer.GetBuffer(), 0, bs, 0, bs.Length);
-            var ws = new C277(bs);
-            return ws.m174(entry, null);
+            var ws = new RecordData(bs);
+            return ws.CreateView(entry, null);
         }
-        public C276(C270.C272 session)
+        public RecordStorage(TransactionManager.PageTransaction session)
         {
-            this.f697 = session;
+            this.OwningTransaction = session;
         }
-        public C72 m53(int size, byte[] data, int offset, int count)
+        public FileAddress AllocateAndWrite(int size, byte[] data, int offset, int count)
         {
             if (count > size)
             {
-                C281.m514();
+                ExceptionHelper.Throw();
             }
             if (data == null)
             {
-                return this.f697.m176(size, C261.f642).m81();
+                return this.OwningTransaction.Allocate(size, ConstParsedPage.Default).GetFileAddress();
             }
             byte[] bytes = new byte[count];
             System.Buffer.BlockCopy(data, offset, bytes, 0, bytes.Length);
-            var value = new C277(bytes);
-            return this.f697.m176(size, value).m81();
+            var value = new RecordData(bytes);
+            return this.OwningTransaction.Allocate(size, value).GetFileAddress();
         }
-        public void m108(C72 address, byte[] data, int offset, int count)
+        public void WriteBytes(FileAddress address, byte[] data, int offset, int count)
         {
-            if (count > address.f210)
+            if (count > address.Length)
             {
-                C281.m514();
+                ExceptionHelper.Throw();
             }
             byte[] bytes = new byte[count];
             System.Buffer.BlockCopy(data, offset, bytes, 0, bytes.Length);
-            var value = new C277(bytes);
-            this.f697.m108(address, value);
+            var value = new RecordData(bytes);
+            this.OwningTransaction.PutPage(address, value);
         }
-        public void m177(C72 address)
+        public void Deallocate(FileAddress address)
         {
-            this.f697.m177(address);
+            this.OwningTransaction.Deallocate(address);
         }
-        public C277 m503(C72 address)
+        public RecordData GetRecord(FileAddress address)
         {
-            return (C277)this.f697.m37(address).m473(C277.C278.f702);
+            return (RecordData)this.OwningTransaction.Get(address).GetParsed(RecordData.Parser.Instance);
         }
-        public byte[] m28(C72 address)
+        public byte[] ReadBytes(FileAddress address)
         {
-            return this.m503(address).m28();
+            return this.GetRecord(address).GetData();
         }
-        internal V m504<V>(C72 address, C102<V> serializer) where V : class
+        internal V Read<V>(FileAddress address, RecordSerializerBase<V> serializer) where V : class
         {
-            var buffer = new C174(this.m28(address));
-            return (V)serializer.m162(buffer);
+            var buffer = new ByteArrayBuffer(this.ReadBytes(address));
+            return (V)serializer.ReadObject(buffer);
         }
 
-        public C72 m505<V>(V value, C102<V> serializer, C94 context, int size) where V : class
+        public FileAddress Insert<V>(V value, RecordSerializerBase<V> serializer, IncrementTracker context, int size) where V : class
         {
-            var buffer = f697.m488();
+            var buffer = OwningTransaction.GetByteBuffer();
             buffer.Position = 0;//start
-            C173 after = buffer;
-            serializer.m161(after, value, context);
+            ByteArrayWriter after = buffer;
+            serializer.Write(after, value, context);
             var p20 = after.Length;
 
             if (size > 0)
@@ -79,101 +79,101 @@ namespace lanlaNix.ByteCodes
             }
             else
             {
-                p20 = C62.m173(p20);
+                p20 = FileHeader.RoundUpToPowerOfTwo(p20);
             }
-            return this.m53(p20, after.GetBuffer(), 0, after.Length);
+            return this.AllocateAndWrite(p20, after.GetBuffer(), 0, after.Length);
         }
 
         /// <summary>
         /// update : limited by keyaddress.Size
         /// </summary>
-        public void m506<V>(C72 address, V value, C102<V> serializer) where V : class
+        public void Update<V>(FileAddress address, V value, RecordSerializerBase<V> serializer) where V : class
         {
-            if (address.m187())
+            if (address.IsEmpty())
             {
-                C281.m514();
+                ExceptionHelper.Throw();
             }
-            var buffer = f697.m488();
+            var buffer = OwningTransaction.GetByteBuffer();
             buffer.Position = 0;//start
-            C173 after = buffer;
-            serializer.m161(after, value);
-            if (after.Length > address.f210)
+            ByteArrayWriter after = buffer;
+            serializer.WriteObject(after, value);
+            if (after.Length > address.Length)
             {
-                C280.f714.m509(address.f210, after.Length);
+                MessageTemplate.OverAllocatedSpace.ThrowError(address.Length, after.Length);
             }
-            this.m108(address, after.GetBuffer(), 0, after.Length);
+            this.WriteBytes(address, after.GetBuffer(), 0, after.Length);
         }
 
         /// <summary>
         /// return oldAddress, or a new one when the value no longer fits
         /// </summary>
-        internal C72 m507<V>(C72 address, V value, C102<V> serializer, C94 context) where V : class
+        internal FileAddress Replace<V>(FileAddress address, V value, RecordSerializerBase<V> serializer, IncrementTracker context) where V : class
         {
-            if (address.m187())
+            if (address.IsEmpty())
             {
-                return C281.m514<C72>();
+                return ExceptionHelper.Throw<FileAddress>();
             }
-            var buffer = f697.m488();
+            var buffer = OwningTransaction.GetByteBuffer();
             buffer.Position = 0;//start
-            C173 after = buffer;
-            serializer.m161(after, value, context);
+            ByteArrayWriter after = buffer;
+            serializer.Write(after, value, context);
 
-            if (after.Length <= address.f210)
+            if (after.Length <= address.Length)
             {
-                m108(address, after.GetBuffer(), 0, after.Length);
+                WriteBytes(address, after.GetBuffer(), 0, after.Length);
                 return address;//old address
             }
             else
             {
-                m177(address);
-                var size = C62.m173(after.Length);
-                return m53(size, after.GetBuffer(), 0, after.Length);
+                Deallocate(address);
+                var size = FileHeader.RoundUpToPowerOfTwo(after.Length);
+                return AllocateAndWrite(size, after.GetBuffer(), 0, after.Length);
             }
         }
 
-        internal sealed class C277 : I258
+        internal sealed class RecordData : IParsedPage
         {
             private byte[] data;
-            public bool f699;
-            public lanlaNix.LocalServer.Local f700;
-            public object[] f701;
-            public C277(byte[] bytes)
+            public bool Accessed;
+            public lanlaNix.LocalServer.Local CachedLocal;
+            public object[] CachedFields;
+            public RecordData(byte[] bytes)
             {
                 this.data = bytes;
             }
-            public byte[] m28()
+            public byte[] GetData()
             {
                 return this.data;
             }
-            public I259 m174(C263 entry, C174 buffer)
+            public IPageContent CreateView(PageEntry entry, ByteArrayBuffer buffer)
             {
-                return new Writer(this, entry.m81());
+                return new Writer(this, entry.GetFileAddress());
             }
-            public sealed class C278 : I260
+            public sealed class Parser : IPageDecoder
             {
-                public I258 m168(C263 entry)
+                public IParsedPage DecodePage(PageEntry entry)
                 {
-                    return new C277(entry.m28());
+                    return new RecordData(entry.GetBytes());
                 }
-                public static readonly C278 f702;
-                static C278()
+                public static readonly Parser Instance;
+                static Parser()
                 {
-                    f702 = new C278();
+                    Instance = new Parser();
                 }
             }
-            private sealed class Writer : I259
+            private sealed class Writer : IPageContent
             {
-                private C277 owner;
-                private C72 address;
-                public Writer(C277 value, C72 target)
+                private RecordData owner;
+                private FileAddress address;
+                public Writer(RecordData value, FileAddress target)
                 {
                     this.owner = value;
                     this.address = target;
                 }
-                public void m72(I253 output)
+                public void WriteInto(IRandomAccessWriter output)
                 {
-                    var len = Math.Min(this.owner.data.Length, this.address.f210);
-                    output.m80(this.address.f209, this.owner.data, 0, len);
+                    var len = Math.Min(this.owner.data.Length, this.address.Length);
+                    output.Write(this.address.Start, this.owner.data, 0, len);
                 }
             }
         }

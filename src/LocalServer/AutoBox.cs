@@ -129,7 +129,7 @@ namespace lanlaNix.LocalServer
         {
             using (IBox box = AutoCube())
             {
-                return new C7<V>(box.Select<V>(QL, arguments));
+                return new ResultList<V>(box.Select<V>(QL, arguments));
             }
         }
 
@@ -148,11 +148,11 @@ namespace lanlaNix.LocalServer
 
         public long NewId(byte name = 0, long step = 1)
         {
-            C33 config = ((DatabaseInstance)Database).box;
+            DatabaseEngine config = ((DatabaseInstance)Database).box;
 
-            if (config.f124)
+            if (config.IsMaster)
             {
-                return C29.m115(config, name, step);
+                return BoxContext.NewId(config, name, step);
             }
             using (IBox box = AutoCube())
             {
@@ -165,9 +165,9 @@ namespace lanlaNix.LocalServer
 
 namespace lanlaNix.ByteCodes
 {
-        internal sealed class C7<T> : List<T> where T : class
+        internal sealed class ResultList<T> : List<T> where T : class
         {
-            public C7(IEnumerable<T> src)
+            public ResultList(IEnumerable<T> src)
                 : base(64)
             {
                 AddRange(src);

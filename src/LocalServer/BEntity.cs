@@ -9,7 +9,7 @@ namespace lanlaNix.LocalServer
 
     public sealed class BEntity : BEntityAntecedent<byte[]>, IEquatable<BEntity>
     {
-        internal C53 Selector;
+        internal KeyMapper Selector;
 
         public long AppID;
 
@@ -23,7 +23,7 @@ namespace lanlaNix.LocalServer
             }
             if (Selector != null)
             {
-                return Selector.m147<T>(Key);
+                return Selector.CreateFromKey<T>(Key);
             }
             if (Value == null)
             {

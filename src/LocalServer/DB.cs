@@ -137,7 +137,7 @@ namespace lanlaNix.LocalServer
             {
                 return null;
             }
-            C174 byteBuffer = new C174(1024);
+            ByteArrayBuffer byteBuffer = new ByteArrayBuffer(1024);
             ByteTool.Serialize<T>(value, byteBuffer);
             return new MemoryStream(byteBuffer.GetBuffer(), 0, byteBuffer.Length, false);
         }
@@ -159,7 +159,7 @@ namespace lanlaNix.LocalServer
 
         public static List<T> ToList<T>(IEnumerable<T> src) where T : class
         {
-            return new C7<T>(src);
+            return new ResultList<T>(src);
         }
 
         public AutoBox Open(long destAddr = 0)

@@ -22,7 +22,7 @@ namespace lanlaNix.LocalServer
             {
                 return raw;
             }
-            this.raw = C169.ConvertValue(raw, valueType);
+            this.raw = ValueConversions.ConvertValue(raw, valueType);
             return raw;
         }
 

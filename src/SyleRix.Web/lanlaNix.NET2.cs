@@ -72,7 +72,7 @@ namespace lanlaNix.LocalServer
                 {
                     root = BoxFileStreamConfig.RootPath;
                 }
-                MS.File.Delete(root + C27.m89(DBName));
+                MS.File.Delete(root + DatabaseMaintenance.GetFragmentPath(DBName));
                 MS.File.Delete(root + BoxLock.GetLockName(DBName));
                 MS.File.Delete(root + DBName);
                 string buName = QBuffer.GetBufferName(DBName);
@@ -272,7 +272,7 @@ namespace lanlaNix.LocalServer
 
         public string GetErrorMsg(Box getMessageBox)
         {
-            string msg = getMessageBox.Core.m91().f75;
+            string msg = getMessageBox.Core.GetCommitLog().ErrorMessage;
             if (msg != null && msg.Length > 0)
             {
                 return msg;
@@ -292,7 +292,7 @@ namespace lanlaNix.LocalServer
 
         public static CommitResult FromOrder(int order)
         {
-            return C12.m38((E131)order);
+            return CommitResultConverter.FromStatus((CommitStatus)order);
         }
 
         public bool Equals(CommitResult other)
@@ -309,16 +309,16 @@ namespace lanlaNix.LocalServer
 
 namespace lanlaNix.ByteCodes
 {
-    sealed class C12
+    sealed class CommitResultConverter
     {
-        public static CommitResult m38(E131 p)
+        public static CommitResult FromStatus(CommitStatus p)
         {
             switch (p)
             {
-                case E131.f328: return CommitResult.Conflict;
-                case E131.f329: return CommitResult.OK;
-                case E131.f330: return CommitResult.Duplicate;
-                case E131.f331: return CommitResult.IndexConstraint;
+                case CommitStatus.Conflict: return CommitResult.Conflict;
+                case CommitStatus.Success: return CommitResult.OK;
+                case CommitStatus.DuplicateKey: return CommitResult.Duplicate;
+                case CommitStatus.IndexConstraint: return CommitResult.IndexConstraint;
                 default: return CommitResult.Conflict;
             }
         }
@@ -381,7 +381,7 @@ namespace lanlaNix.LocalServer
 
         protected override string StringIntern(string key)
         {
-            return C170.m7(key);
+            return PlatformHelper.InternString(key);
         }
 
         public override bool IsReadOnly
@@ -645,13 +645,13 @@ namespace lanlaNix.LocalServer
     }
     public abstract class DatabaseConfig : IDisposable
     {
-        private C61 f_Linker = new C61();
+        private TableMap f_Linker = new TableMap();
 
-        internal C61 m41()
+        internal TableMap GetTableDefinitions()
         {
             return f_Linker;
         }
-        internal void m42(C61 value)
+        internal void SetTableDefinitions(TableMap value)
         {
             f_Linker = value;
         }
@@ -701,8 +701,8 @@ namespace lanlaNix.LocalServer
 
         public DatabaseConfig EnsureTable<T>(string tableName, params string[] key) where T : class
         {
-            C54 info = C54.m55<T>(tableName, key);
-            this.f_Linker.m164(info);
+            TableDescriptor info = TableDescriptor.DefineTable<T>(tableName, key);
+            this.f_Linker.RegisterTable(info);
             return this;
         }
 
@@ -710,9 +710,9 @@ namespace lanlaNix.LocalServer
         {
             if (!this.f_Linker.ContainsKey(tableName))
             {
-                C281.m514("NO " + tableName, null);
+                ExceptionHelper.Throw("NO " + tableName, null);
             }
-            this.f_Linker[tableName].m148<T>(isUnique, names);
+            this.f_Linker[tableName].AddIndex<T>(isUnique, names);
             return this;
         }
 
@@ -726,9 +726,9 @@ namespace lanlaNix.LocalServer
         {
             if (!this.f_Linker.ContainsKey(tableName))
             {
-                C281.m514("NO " + tableName, null);
+                ExceptionHelper.Throw("NO " + tableName, null);
             }
-            this.f_Linker[tableName].m149<T>(names);
+            this.f_Linker[tableName].DefineUpdateIncrementIndex<T>(names);
             return this;
         }
 
@@ -772,7 +772,7 @@ namespace lanlaNix.LocalServer
             var clocal = new Dictionary<string, object>();
             foreach (var item in pfields)
             {
-                clocal.Add(C170.m7(item.Key), item.Value);
+                clocal.Add(PlatformHelper.InternString(item.Key), item.Value);
             }
             DictionaryMembers<Local>.TemplateTypes = clocal;
         }
@@ -931,11 +931,11 @@ namespace lanlaNix.LocalServer
                     }
                     var dbc = BuildDatabaseConfig(address);
                     var BoxRecycler = BuildBoxRecycler(address, dbc);
-                    var box = new C33(address, name, dbc, BoxRecycler);
+                    var box = new DatabaseEngine(address, name, dbc, BoxRecycler);
                     string updateError = null;
-                    if (box.f124 && (dbc.m41().Count > 0 || dbc.ExistsStream(C27.m89(name))))
+                    if (box.IsMaster && (dbc.GetTableDefinitions().Count > 0 || dbc.ExistsStream(DatabaseMaintenance.GetFragmentPath(name))))
                     {
-                        updateError = C27.m83(box);
+                        updateError = DatabaseMaintenance.UpdateSchema(box);
                     }
                     inst = new DatabaseInstance(this, box);
                     database.Add(AddressKey.From(address), inst);
@@ -964,11 +964,11 @@ namespace lanlaNix.ByteCodes
 {
     sealed class DatabaseInstance : IDisposable, IDatabase, ILocalDatabase
     {
-        internal C33 box;
+        internal DatabaseEngine box;
 
         LocalDatabaseServer server;
 
-        internal DatabaseInstance(LocalDatabaseServer srv, C33 box)
+        internal DatabaseInstance(LocalDatabaseServer srv, DatabaseEngine box)
         {
             this.box = box; this.server = srv;
         }
@@ -977,8 +977,8 @@ namespace lanlaNix.ByteCodes
         {
             if (server != null)
             {
-                server.Close(box.p4);
-                box = C34.m128<C33>(box);
+                server.Close(box.LocalAddress);
+                box = DisposeHelper.SafeDispose<DatabaseEngine>(box);
                 server = null;
             }
         }
@@ -990,28 +990,28 @@ namespace lanlaNix.ByteCodes
 
         public IBox Cube(long destAddress, byte[] tag)
         {
-            var s = Socket.m55(Guid.NewGuid(), box.p4, destAddress, tag);
-            return new ILocalBox(this.server, box.m127(s));
+            var s = Socket.CreateSocket(Guid.NewGuid(), box.LocalAddress, destAddress, tag);
+            return new ILocalBox(this.server, box.NewBox(s));
         }
 
         public string Name
         {
-            get { return box.p1; }
+            get { return box.Name; }
         }
 
         public long LocalAddress
         {
-            get { return box.p4; }
+            get { return box.LocalAddress; }
         }
 
         public IBoxRecycler GetBoxRecycler()
         {
-            return box.m126();
+            return box.GetBoxRecycler();
         }
 
         public IBStreamReader CreateFileReader()
         {
-            return box.m119();
+            return box.CreateFileReader();
         }
 
         public Dictionary<string, object> GetSchemata()
@@ -1019,34 +1019,34 @@ namespace lanlaNix.ByteCodes
             return DatabaseInstance.GetSchemata(box);
         }
 
-        static Dictionary<string, object> GetSchemata(C33 box)
+        static Dictionary<string, object> GetSchemata(DatabaseEngine box)
         {
-            var cow = box.m122().m93();
+            var cow = box.GetTableStore().GetCatalog();
             var dic = new Dictionary<string, object>();
-            foreach (var table in cow.p5)
+            foreach (var table in cow.Tables)
             {
                 var tbinfo = new Dictionary<string, object>();
-                dic.Add(table.f161, tbinfo);
-                tbinfo.Add("TableName", table.f161);
+                dic.Add(table.Name, tbinfo);
+                tbinfo.Add("TableName", table.Name);
                 var tbIndex = new List<object>();
                 tbinfo.Add("Indexes", tbIndex);
-                foreach (var idx in table.f166)
+                foreach (var idx in table.IndexList)
                 {
                     tbinfo = new Dictionary<string, object>();
                     tbIndex.Add(tbinfo);
-                    tbinfo.Add("TableName", idx.f172.ToString());
-                    tbinfo.Add("IndexName", idx.f171.ToString());
-                    tbinfo.Add("IsKey", idx.m157());
-                    tbinfo.Add("IsUnique", idx.f173);
+                    tbinfo.Add("TableName", idx.OwnerTableName.ToString());
+                    tbinfo.Add("IndexName", idx.Name.ToString());
+                    tbinfo.Add("IsKey", idx.IsPrimaryKey());
+                    tbinfo.Add("IsUnique", idx.IsUnique);
                     var idxCols = new List<object>();
                     tbinfo.Add("Columns", idxCols);
-                    foreach (var col in idx.f174)
+                    foreach (var col in idx.KeyColumns)
                     {
                         tbinfo = new Dictionary<string, object>();
                         idxCols.Add(tbinfo);
-                        tbinfo.Add("Name", col.f168.ToString());
-                        tbinfo.Add("Type", ((int)col.f169).ToString());
-                        tbinfo.Add("Length", col.f170);
+                        tbinfo.Add("Name", col.Name.ToString());
+                        tbinfo.Add("Type", ((int)col.Type).ToString());
+                        tbinfo.Add("Length", col.ColumnLength);
                     }
                 }
             }
@@ -1054,17 +1054,17 @@ namespace lanlaNix.ByteCodes
             var idxQLFull = new List<string[]>();
             dic.Add("__NotFullIndexQL", idxQLNotFull);
             dic.Add("__FullIndexQL", idxQLFull);
-            foreach (var item in cow.m136().f153)
+            foreach (var item in cow.GetQueryCache().Entries)
             {
-                var idx = IndexNames.AsString(item.Value.f151);
-                if (IndexNames.GetValue(item.Value.f151, SNChars.OpenFullIndex) != null
-                    || IndexNames.GetValue(item.Value.f151, SNChars.CloseNotFullIndex) != null)
+                var idx = IndexNames.AsString(item.Value.QueryCode);
+                if (IndexNames.GetValue(item.Value.QueryCode, SNChars.OpenFullIndex) != null
+                    || IndexNames.GetValue(item.Value.QueryCode, SNChars.CloseNotFullIndex) != null)
                 {
-                    idxQLNotFull.Add(new string[] { item.Key, idx, item.Value.f152.ToString() });
+                    idxQLNotFull.Add(new string[] { item.Key, idx, item.Value.HitCount.ToString() });
                 }
                 else
                 {
-                    idxQLFull.Add(new string[] { item.Key, idx, item.Value.f152.ToString() });
+                    idxQLFull.Add(new string[] { item.Key, idx, item.Value.HitCount.ToString() });
                 }
             }
             return dic;
@@ -1072,7 +1072,7 @@ namespace lanlaNix.ByteCodes
 
         public DBStatus GetStatus()
         {
-            var status = new DBStatus() { BoxCount = C170.m71(ref box.m121().f677, 0), Shutdown = box.m121().f678 };
+            var status = new DBStatus() { BoxCount = PlatformHelper.AtomicAdd(ref box.GetTransactionManager().OpenTransactionCount, 0), Shutdown = box.GetTransactionManager().ShutdownError };
             return status;
         }
     }

@@ -7,9 +7,9 @@ namespace lanlaNix.ByteCodes
     using lanlaNix.LocalServer;
     using lanlaNix.LocalServer.Helper;
 
-    internal sealed class C44
+    internal sealed class LimitReporter
     {
-        public static D41 m131(I42 target, string name, long size, D1 onReport = null)
+        public static LimitExceededHandler AttachReporter(ILimitNotifier target, string name, long size, ActionCallback onReport = null)
         {
             ReportState state = new ReportState()
             {
@@ -20,14 +20,14 @@ namespace lanlaNix.ByteCodes
             };
             if (BoxSystem.Performance.Enable)
             {
-                D41 handler = new D41(state.Report);
-                target.m130(handler);
+                LimitExceededHandler handler = new LimitExceededHandler(state.Report);
+                target.RegisterLimitHandler(handler);
                 return handler;
             }
             return null;
         }
 
-        public C44()
+        public LimitReporter()
         {
         }
 
@@ -37,20 +37,20 @@ namespace lanlaNix.ByteCodes
 
             public long Size;
 
-            public D1 Callback;
+            public ActionCallback Callback;
 
             public ReportState()
             {
             }
 
-            internal void Report(I42 source, C43 info, string message)
+            internal void Report(ILimitNotifier source, ResizeArgs info, string message)
             {
-                C280.f728.m511(new object[]
+                MessageTemplate.LimitUsageReport.Log(new object[]
 				{
 					this.Name,
 					this.Size,
-					info.f139,
-					info.f140,
+					info.OldLength,
+					info.NewLength,
 					message
 				});
                 if (this.Callback != null)
@@ -61,19 +61,19 @@ namespace lanlaNix.ByteCodes
         }
     }
 
-    internal sealed class C46
+    internal sealed class SwapMemoryBufferFactory
     {
 
-        public static C174 m134(int size)
+        public static ByteArrayBuffer Create(int size)
         {
             if (size < 1)
             {
                 size = 1;
             }
-            C174 buffer = new C174(size);
+            ByteArrayBuffer buffer = new ByteArrayBuffer(size);
             if (reportEnabled)
             {
-                C44.m131(buffer, "DatabaseConfig.SwapMemoryBuffer", size, delegate
+                LimitReporter.AttachReporter(buffer, "DatabaseConfig.SwapMemoryBuffer", size, delegate
                 {
                     reportEnabled = false;
                 });
@@ -81,150 +81,150 @@ namespace lanlaNix.ByteCodes
             return buffer;
         }
 
-        public C46()
+        public SwapMemoryBufferFactory()
         {
         }
 
-        private static C46 instance = new C46();
+        private static SwapMemoryBufferFactory instance = new SwapMemoryBufferFactory();
 
         private static bool reportEnabled = BoxSystem.Performance.Enable;
     }
 
-    internal class C47
+    internal class SwapFileBufferFactory
     {
-        public static C174 m134(int size)
+        public static ByteArrayBuffer Create(int size)
         {
             if (size < 1)
             {
                 size = 1;
             }
-            C174 buffer = new C174(size);
-            C44.m131(buffer, "DatabaseConfig.SwapFileBuffer", size, (D1)null);
+            ByteArrayBuffer buffer = new ByteArrayBuffer(size);
+            LimitReporter.AttachReporter(buffer, "DatabaseConfig.SwapFileBuffer", size, (ActionCallback)null);
             return buffer;
         }
 
-        public C47()
+        public SwapFileBufferFactory()
         {
         }
     }
 
-    internal sealed class C48
+    internal sealed class SchemaCatalog
     {
-        public sealed class C49
+        public sealed class CompiledQuery
         {
-            public readonly C203 f151;
+            public readonly ExpressionNode QueryCode;
 
-            public long f152;
+            public long HitCount;
 
-            public C49(C203 value)
+            public CompiledQuery(ExpressionNode value)
             {
-                this.f151 = value;
-                this.f152 = 1L;
+                this.QueryCode = value;
+                this.HitCount = 1L;
             }
         }
 
-        public sealed class C50
+        public sealed class CompiledQueryCache
         {
-            internal volatile Dictionary<string, C49> f153;
+            internal volatile Dictionary<string, CompiledQuery> Entries;
 
-            public C50()
+            public CompiledQueryCache()
             {
-                this.f153 = new Dictionary<string, C49>();
+                this.Entries = new Dictionary<string, CompiledQuery>();
             }
 
-            public C203 m37(string key)
+            public ExpressionNode GetQuery(string key)
             {
-                C49 entry;
-                if (this.f153.TryGetValue(key, out entry))
+                CompiledQuery entry;
+                if (this.Entries.TryGetValue(key, out entry))
                 {
-                    entry.f152 += 1L;
-                    return entry.f151;
+                    entry.HitCount += 1L;
+                    return entry.QueryCode;
                 }
                 return null;
             }
 
-            public void m108(string key, C203 value)
+            public void AddQuery(string key, ExpressionNode value)
             {
                 if (value == null)
                 {
-                    C281.m514(null, null);
+                    ExceptionHelper.Throw(null, null);
                 }
-                C193.m362(value, delegate (C203 node)
+                ExpressionTreeWalker.VisitChildren(value, delegate (ExpressionNode node)
                 {
-                    if (C196.m367(node.p22))
+                    if (ExpressionKinds.IsOperator(node.NodeKind))
                     {
-                        C212 pair = new C212(node);
-                        if (pair.f534.p22 == E195.f462 && pair.f535.p22 == E195.f462)
+                        BinaryNode pair = new BinaryNode(node);
+                        if (pair.LeftOperand.NodeKind == NodeKind.FieldReference && pair.RightOperand.NodeKind == NodeKind.FieldReference)
                         {
-                            string left = new C213(pair.f534).f537;
-                            string right = new C213(pair.f535).f537;
+                            string left = new FieldNode(pair.LeftOperand).FieldName;
+                            string right = new FieldNode(pair.RightOperand).FieldName;
                             if (left.Equals(right))
                             {
-                                C281.m514(left + " N," + key, null);
+                                ExceptionHelper.Throw(left + " N," + key, null);
                             }
                         }
-                        if (pair.f534.p22 == E195.f463 && pair.f535.p22 == E195.f463)
+                        if (pair.LeftOperand.NodeKind == NodeKind.KeyColumnReference && pair.RightOperand.NodeKind == NodeKind.KeyColumnReference)
                         {
-                            int leftNumber = new C214(pair.f534).f539;
-                            int rightNumber = new C214(pair.f535).f539;
+                            int leftNumber = new KeyColumnNode(pair.LeftOperand).ColumnIndex;
+                            int rightNumber = new KeyColumnNode(pair.RightOperand).ColumnIndex;
                             if (leftNumber.Equals(rightNumber))
                             {
-                                C281.m514(leftNumber + " I," + key, null);
+                                ExceptionHelper.Throw(leftNumber + " I," + key, null);
                             }
                         }
                     }
                     return true;
                 });
-                Dictionary<string, C49> dictionary = new Dictionary<string, C49>(this.f153.Count * 2);
-                foreach (KeyValuePair<string, C49> keyValuePair in this.f153)
+                Dictionary<string, CompiledQuery> dictionary = new Dictionary<string, CompiledQuery>(this.Entries.Count * 2);
+                foreach (KeyValuePair<string, CompiledQuery> keyValuePair in this.Entries)
                 {
                     dictionary[keyValuePair.Key] = keyValuePair.Value;
                 }
-                dictionary[key] = new C49(value);
-                this.f153 = dictionary;
+                dictionary[key] = new CompiledQuery(value);
+                this.Entries = dictionary;
             }
 
         }
 
         private const int InitialCapacity = 512;
 
-        private readonly Dictionary<string, D4<C270.C272, C198>> builders;
+        private readonly Dictionary<string, UnaryFunction<TransactionManager.PageTransaction, TransactionIndex>> builders;
 
-        private readonly Dictionary<string, C54> tables;
+        private readonly Dictionary<string, TableDescriptor> tables;
 
-        private readonly Dictionary<string, C54> lowerCaseTables;
+        private readonly Dictionary<string, TableDescriptor> lowerCaseTables;
 
-        internal readonly C50 f150;
+        internal readonly CompiledQueryCache QueryCache;
 
-        public static D4<C270.C272, C198> m135(C57 index)
+        public static UnaryFunction<TransactionManager.PageTransaction, TransactionIndex> CreateIndexBuilder(IndexDescriptor index)
         {
-            C84 indexHelper = new C84(index);
-            C53 keyMapper = new C53(index);
-            return (C270.C272 box) => new C198(box, index, indexHelper, keyMapper);
+            IndexKeySerializer indexHelper = new IndexKeySerializer(index);
+            KeyMapper keyMapper = new KeyMapper(index);
+            return (TransactionManager.PageTransaction box) => new TransactionIndex(box, index, indexHelper, keyMapper);
         }
 
-        public C48()
+        public SchemaCatalog()
         {
-            this.builders = new Dictionary<string, D4<C270.C272, C198>>(2048);
-            this.tables = new Dictionary<string, C54>(512);
-            this.lowerCaseTables = new Dictionary<string, C54>(512);
-            this.f150 = new C50();
+            this.builders = new Dictionary<string, UnaryFunction<TransactionManager.PageTransaction, TransactionIndex>>(2048);
+            this.tables = new Dictionary<string, TableDescriptor>(512);
+            this.lowerCaseTables = new Dictionary<string, TableDescriptor>(512);
+            this.QueryCache = new CompiledQueryCache();
         }
 
-        public C50 m136()
+        public CompiledQueryCache GetQueryCache()
         {
-            return this.f150;
+            return this.QueryCache;
         }
 
-        internal void m71(C54 table)
+        internal void RegisterTable(TableDescriptor table)
         {
-            table.m151();
-            string name = table.f161;
+            table.GetPrimaryKey();
+            string name = table.Name;
             this.tables.Add(name, table);
-            this.lowerCaseTables.Add(C170.m7(name.ToLower()), table);
+            this.lowerCaseTables.Add(PlatformHelper.InternString(name.ToLower()), table);
         }
 
-        internal bool m137(string name, out C54 table)
+        internal bool TryGetTable(string name, out TableDescriptor table)
         {
             if (this.tables.TryGetValue(name, out table))
             {
@@ -237,7 +237,7 @@ namespace lanlaNix.ByteCodes
             return false;
         }
 
-        public Dictionary<string, C54>.ValueCollection p5
+        public Dictionary<string, TableDescriptor>.ValueCollection Tables
         {
             get
             {
@@ -245,7 +245,7 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        internal int p6
+        internal int TableCount
         {
             get
             {
@@ -253,20 +253,20 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        internal void m140()
+        internal void PrepareIndexBuilders()
         {
-            foreach (C54 table in this.p5)
+            foreach (TableDescriptor table in this.Tables)
             {
-                foreach (C57 index in table.f166)
+                foreach (IndexDescriptor index in table.IndexList)
                 {
-                    builders.Add(index.f171, m135(index));
+                    builders.Add(index.Name, CreateIndexBuilder(index));
                 }
             }
         }
 
-        public D4<C270.C272, C198> m141(string name)
+        public UnaryFunction<TransactionManager.PageTransaction, TransactionIndex> GetIndexBuilder(string name)
         {
-            D4<C270.C272, C198> result;
+            UnaryFunction<TransactionManager.PageTransaction, TransactionIndex> result;
             if (this.builders.TryGetValue(name, out result))
             {
                 return result;
@@ -275,34 +275,34 @@ namespace lanlaNix.ByteCodes
         }
     }
 
-    internal sealed class C53
+    internal sealed class KeyMapper
     {
-        private C57 index;
+        private IndexDescriptor index;
 
         private string singleField;
 
         private string[] fieldNames;
 
-        public C53(C57 index)
+        public KeyMapper(IndexDescriptor index)
         {
-            if (index.f174.Length < 1)
+            if (index.KeyColumns.Length < 1)
             {
-                C281.m514(null, null);
+                ExceptionHelper.Throw(null, null);
             }
             this.index = index;
-            if (this.index.f174.Length == 1)
+            if (this.index.KeyColumns.Length == 1)
             {
-                this.singleField = this.index.f174[0].f168;
+                this.singleField = this.index.KeyColumns[0].Name;
                 return;
             }
-            this.fieldNames = new string[this.index.f174.Length];
+            this.fieldNames = new string[this.index.KeyColumns.Length];
             for (int i = 0; i < this.fieldNames.Length; i++)
             {
-                this.fieldNames[i] = this.index.f174[i].f168;
+                this.fieldNames[i] = this.index.KeyColumns[i].Name;
             }
         }
 
-        public object m144<V>(V value)where V:class
+        public object ExtractKey<V>(V value)where V:class
         {
             if (this.fieldNames != null)
             {
@@ -322,19 +322,19 @@ namespace lanlaNix.ByteCodes
                     return value;
                 }
             }
-            return this.m145<V>(value);
+            return this.ReadKey<V>(value);
         }
 
-        private object m145<V>(V value)where V:class
+        private object ReadKey<V>(V value)where V:class
         {
             if (this.fieldNames != null)
             {
-                return this.m146<V>(C185<V>.f438, value, this.fieldNames);
+                return this.ReadValues<V>(MembersOf<V>.Shared, value, this.fieldNames);
             }
-            return C185<V>.f438.GetValue(value, this.singleField);
+            return MembersOf<V>.Shared.GetValue(value, this.singleField);
         }
 
-        private object m146<T>(C185<T> accessor, T value, params string[] names)where T:class
+        private object ReadValues<T>(MembersOf<T> accessor, T value, params string[] names)where T:class
         {
             object[] values = new object[names.Length];
             object target = value;
@@ -349,11 +349,11 @@ namespace lanlaNix.ByteCodes
             return values;
         }
 
-        public V m147<V>(object key)where V:class, new()
+        public V CreateFromKey<V>(object key)where V:class, new()
         {
             bool ok = true;
             V result = new V();
-            C185<V> accessor = C185<V>.f438;
+            MembersOf<V> accessor = MembersOf<V>.Shared;
             if (this.fieldNames != null)
             {
                 object[] keys = (object[])key;
@@ -375,66 +375,66 @@ namespace lanlaNix.ByteCodes
 
     }
 
-    internal sealed class C54:IEquatable<C54>
+    internal sealed class TableDescriptor:IEquatable<TableDescriptor>
     {
-        internal string f161;
+        internal string Name;
 
-        internal string f162;
+        internal string UpdateIncrementField;
 
-        internal string[] f163;
+        internal string[] IndexedFieldNames;
 
-        private C57 primaryKey;
+        private IndexDescriptor primaryKey;
 
-        private C57[] indexArray;
+        private IndexDescriptor[] indexArray;
 
-        internal List<C57> f166 = new List<C57>();
+        internal List<IndexDescriptor> IndexList = new List<IndexDescriptor>();
 
-        public static C54 m55<T>(string tableName, params string[] fieldNames) where T : class
+        public static TableDescriptor DefineTable<T>(string tableName, params string[] fieldNames) where T : class
         {
-            if (tableName != null && tableName.Length > 0 && C61.m165(tableName))
+            if (tableName != null && tableName.Length > 0 && TableMap.HasKeyOnlyPrefix(tableName))
             {
-                C61.m166(tableName.Substring(1));
+                TableMap.CheckName(tableName.Substring(1));
             }
             else
             {
-                C61.m166(tableName);
+                TableMap.CheckName(tableName);
             }
             if (tableName.Length > GlobalDatabaseConfig.C.MaxTableNameLength)
             {
-                C280.f734.m509(new object[0]);
+                MessageTemplate.TableNameTooLong.ThrowError(new object[0]);
             }
-            C56[] fields = C54.m155<T>(fieldNames).ToArray();
-            return new C54
+            KeyColumnDefinition[] fields = TableDescriptor.CreateColumns<T>(fieldNames).ToArray();
+            return new TableDescriptor
             {
-                f161 = tableName
+                Name = tableName
                 ,
-                f166 =
+                IndexList =
                 {
-                    C57.m55(tableName, true, fields, true)
+                    IndexDescriptor.DefineIndex(tableName, true, fields, true)
                 }
             };
         }
 
-        public void m148<T>(bool unique, params string[] fieldNames)where T:class
+        public void AddIndex<T>(bool unique, params string[] fieldNames)where T:class
         {
-            if (C61.m165(this.f161))
+            if (TableMap.HasKeyOnlyPrefix(this.Name))
             {
-                C280.f720.m509(new object[]
+                MessageTemplate.KeyOnlyTable.ThrowError(new object[]
 				{
-					this.f161
+					this.Name
 				});
             }
-            foreach (var index in this.f166)
+            foreach (var index in this.IndexList)
             {
-                if (index.m158())
+                if (index.IsUpdateIncrementIndex())
                 {
                     string[] array = fieldNames;
                     for (int i = 0; i < array.Length; i++)
                     {
                         string fieldName = array[i];
-                        if (index.f174[index.f174.Length - 1].f168.Equals(fieldName))
+                        if (index.KeyColumns[index.KeyColumns.Length - 1].Name.Equals(fieldName))
                         {
-                            C280.f719.m509(new object[]
+                            MessageTemplate.UpdateIncrementContract.ThrowError(new object[]
 							{
 								"Index2 " + fieldName
 							});
@@ -445,43 +445,43 @@ namespace lanlaNix.ByteCodes
             this.AddIndex<T>(unique, false, fieldNames);
         }
 
-        public void m149<T>(params string[] fieldNames)where T:class
+        public void DefineUpdateIncrementIndex<T>(params string[] fieldNames)where T:class
         {
-            if (C61.m165(this.f161))
+            if (TableMap.HasKeyOnlyPrefix(this.Name))
             {
-                C280.f720.m509(new object[]
+                MessageTemplate.KeyOnlyTable.ThrowError(new object[]
 				{
-					this.f161
+					this.Name
 				});
             }
-            foreach (var index in this.f166)
+            foreach (var index in this.IndexList)
             {
-                if (index.m157() || index.m159())
+                if (index.IsPrimaryKey() || index.IsOrdinaryIndex())
                 {
-                    C56[] fields = index.f174;
+                    KeyColumnDefinition[] fields = index.KeyColumns;
                     for (int i = 0; i < fields.Length; i++)
                     {
                         var currentField = fields[i];
-                        if (currentField.f168.Equals(fieldNames[fieldNames.Length - 1]))
+                        if (currentField.Name.Equals(fieldNames[fieldNames.Length - 1]))
                         {
-                            C280.f719.m509(new object[]
+                            MessageTemplate.UpdateIncrementContract.ThrowError(new object[]
 							{
 								"Index " + fieldNames[fieldNames.Length - 1]
 							});
                         }
                     }
                 }
-                if (index.m158() && !index.f174[index.f174.Length - 1].f168.Equals(fieldNames[fieldNames.Length - 1]))
+                if (index.IsUpdateIncrementIndex() && !index.KeyColumns[index.KeyColumns.Length - 1].Name.Equals(fieldNames[fieldNames.Length - 1]))
                 {
-                    C280.f719.m509(new object[]
+                    MessageTemplate.UpdateIncrementContract.ThrowError(new object[]
 					{
-						"TwoIncFields(Last is incField) " + fieldNames[fieldNames.Length - 1] + "," + index.f174[index.f174.Length - 1].f168
+						"TwoIncFields(Last is incField) " + fieldNames[fieldNames.Length - 1] + "," + index.KeyColumns[index.KeyColumns.Length - 1].Name
 					});
                 }
             }
-            if (!(C185<T>.f438.GetMemberType(null, fieldNames[fieldNames.Length - 1])).Equals(typeof(long)))
+            if (!(MembersOf<T>.Shared.GetMemberType(null, fieldNames[fieldNames.Length - 1])).Equals(typeof(long)))
             {
-                C280.f719.m509(new object[]
+                MessageTemplate.UpdateIncrementContract.ThrowError(new object[]
 				{
 					fieldNames[fieldNames.Length - 1] + " Not Int64(long) Type"
 				});
@@ -491,82 +491,82 @@ namespace lanlaNix.ByteCodes
 
         private void AddIndex<T>(bool primary, bool isKey, params string[] fieldNames)where T:class
         {
-            C56[] fields = C54.m155<T>(fieldNames).ToArray();
-            C57 index = C57.m55(this.f161, primary, fields, isKey);
-            if (this.m153(index.f171) != null)
+            KeyColumnDefinition[] fields = TableDescriptor.CreateColumns<T>(fieldNames).ToArray();
+            IndexDescriptor index = IndexDescriptor.DefineIndex(this.Name, primary, fields, isKey);
+            if (this.FindIndex(index.Name) != null)
             {
-                C280.f731.m509(new object[]
+                MessageTemplate.TableOrIndexExists.ThrowError(new object[]
 				{
-					index.f171.ToString()
+					index.Name.ToString()
 				});
             }
-            this.f166.Add(index);
+            this.IndexList.Add(index);
         }
 
-        internal C57 m151()
+        internal IndexDescriptor GetPrimaryKey()
         {
             if (this.primaryKey == null)
             {
-                this.f161 = C170.m7(this.f161);
-                this.indexArray = this.f166.ToArray();
-                foreach (var index in this.f166)
+                this.Name = PlatformHelper.InternString(this.Name);
+                this.indexArray = this.IndexList.ToArray();
+                foreach (var index in this.IndexList)
                 {
-                    if (index.m157())
+                    if (index.IsPrimaryKey())
                     {
                         if (this.primaryKey != null && this.primaryKey != index)
                         {
-                            C281.m514(null, null);
+                            ExceptionHelper.Throw(null, null);
                         }
                         this.primaryKey = index;
                     }
-                    if (index.m158())
+                    if (index.IsUpdateIncrementIndex())
                     {
-                        this.f162 = index.f174[index.f174.Length - 1].f168;
+                        this.UpdateIncrementField = index.KeyColumns[index.KeyColumns.Length - 1].Name;
                     }
                 }
-                if (this.f162 != null)
+                if (this.UpdateIncrementField != null)
                 {
-                    this.f162 = C170.m7(this.f162);
+                    this.UpdateIncrementField = PlatformHelper.InternString(this.UpdateIncrementField);
                 }
                 Dictionary<string, C6> dictionary = new Dictionary<string, C6>();
-                C57[] array = this.indexArray;
+                IndexDescriptor[] array = this.indexArray;
                 for (int i = 0; i < array.Length; i++)
                 {
                     var item = array[i];
-                    item.f171 = C170.m7(item.f171);
-                    item.f172 = C170.m7(item.f172);
-                    C56[] fields = item.f174;
+                    item.Name = PlatformHelper.InternString(item.Name);
+                    item.OwnerTableName = PlatformHelper.InternString(item.OwnerTableName);
+                    KeyColumnDefinition[] fields = item.KeyColumns;
                     for (int j = 0; j < fields.Length; j++)
                     {
                         var field = fields[j];
-                        field.f168 = C170.m7(field.f168);
-                        dictionary[field.f168] = C6.f3;
+                        field.Name = PlatformHelper.InternString(field.Name);
+                        dictionary[field.Name] = C6.Instance;
                     }
                 }
-                this.f163 = new string[dictionary.Count];
-                dictionary.Keys.CopyTo(this.f163, 0);
+                this.IndexedFieldNames = new string[dictionary.Count];
+                dictionary.Keys.CopyTo(this.IndexedFieldNames, 0);
             }
             return this.primaryKey;
         }
 
-        internal C57[] m152()
+        internal IndexDescriptor[] GetIndexArray()
         {
             return this.indexArray;
         }
 
-        internal C57 m153(string name)
+        internal IndexDescriptor FindIndex(string name)
         {
-            return C177.m153<C57>(this.f166, (C57 index) => index.f171.Equals(name));
+            return ArrayHelper.FirstMatch<IndexDescriptor>(this.IndexList, (IndexDescriptor index) => index.Name.Equals(name));
         }
 
-        public bool Equals(C54 other)
+        public bool Equals(TableDescriptor other)
         {
 
-            if (this.f161.Equals(other.f161) && this.f166.Count == other.f166.Count)
+            if (this.Name.Equals(other.Name) && this.IndexList.Count == other.IndexList.Count)
             {
-                for (int i = 0; i < this.f166.Count; i++)
+                for (int i = 0; i < this.IndexList.Count; i++)
                 {
-                    if (!this.f166[i].Equals(other.f166[i]))
+                    if (!this.IndexList[i].Equals(other.IndexList[i]))
                     {
                         return false;
                     }
@@ -576,7 +576,7 @@ namespace lanlaNix.ByteCodes
             return false;
         }
 
-        public static string m154(string fieldName)
+        public static string GetFieldName(string fieldName)
         {
             int bracket = fieldName.IndexOf('(');
             if (bracket < 0)
@@ -586,20 +586,20 @@ namespace lanlaNix.ByteCodes
             return fieldName.Substring(0, bracket).Trim();
         }
 
-        private static List<C56> m155<T>(string[] fieldNames)where T:class
+        private static List<KeyColumnDefinition> CreateColumns<T>(string[] fieldNames)where T:class
         {
             if (fieldNames == null || fieldNames.Length < 1)
             {
                 throw new ArgumentNullException("fieldNames");
             }
-            List<C56> list = new List<C56>();
-            C185<T> accessor = C185<T>.f438;
+            List<KeyColumnDefinition> list = new List<KeyColumnDefinition>();
+            MembersOf<T> accessor = MembersOf<T>.Shared;
             string[] array = fieldNames;
             for (int i = 0; i < array.Length; i++)
             {
                 string fieldName = array[i];
                 int length = -1;
-                string name = C54.m154(fieldName);
+                string name = TableDescriptor.GetFieldName(fieldName);
                 int bracket = fieldName.IndexOf('(');
                 if (bracket > 0)
                 {
@@ -608,69 +608,69 @@ namespace lanlaNix.ByteCodes
                 Type type = accessor.GetMemberType(null, name);
                 if (type == null)
                 {
-                    return C280.f717.m509<List<C56>>(new object[]
+                    return MessageTemplate.CannotFindField.ThrowError<List<KeyColumnDefinition>>(new object[]
 					{
 						name,
 						accessor.GetNames(null).ToObjectString()
 					});
                 }
-                E105 kind = C106.m213(type);
-                if (C106.m208(kind))
+                FieldType kind = FieldTypeRegistry.LookupFieldType(type);
+                if (FieldTypeRegistry.IsKeyColumnType(kind))
                 {
-                    int fixedLength = C106.m211(kind);
+                    int fixedLength = FieldTypeRegistry.GetSize(kind);
                     if (fixedLength > 0)
                     {
                         length = fixedLength;
                     }
                     if (type == typeof(string) && length > 0)
                     {
-                        length = C110.m201(new int?(length));
+                        length = StringSerializer.GetEncodedSize(new int?(length));
                     }
                 }
                 else
                 {
-                    return C280.f730.m509<List<C56>>(new object[]
+                    return MessageTemplate.TypeNotPrimitive.ThrowError<List<KeyColumnDefinition>>(new object[]
 					{
 						name
 					});
                 }
                 if (length < 1)
                 {
-                    length = C106.f311;
+                    length = FieldTypeRegistry.DefaultStringByteSize;
                 }
-                list.Add(C56.m55(name, kind, length));
+                list.Add(KeyColumnDefinition.DefineColumn(name, kind, length));
             }
             return list;
         }
     }
 
-    internal sealed class C56:IEquatable<C56>
+    internal sealed class KeyColumnDefinition:IEquatable<KeyColumnDefinition>
     {
-        internal string f168;
+        internal string Name;
 
-        internal E105 f169;
+        internal FieldType Type;
 
-        internal int f170;
+        internal int ColumnLength;
 
-        internal static C56 m55(string name, E105 type, int length)
+        internal static KeyColumnDefinition DefineColumn(string name, FieldType type, int length)
         {
-            C61.m166(name);
-            return new C56
+            TableMap.CheckName(name);
+            return new KeyColumnDefinition
             {
-                f168 = name,
-                f169 = type,
-                f170 = length
+                Name = name,
+                Type = type,
+                ColumnLength = length
             };
         }
 
-        private C56()
+        private KeyColumnDefinition()
         {
         }
 
-        public bool Equals(C56 other)
+        public bool Equals(KeyColumnDefinition other)
         {
 
-            if (this.f169 == other.f169 && this.f170 == other.f170 && this.f168.Equals(other.f168))
+            if (this.Type == other.Type && this.ColumnLength == other.ColumnLength && this.Name.Equals(other.Name))
             {
                 return true;
             }
@@ -678,65 +678,65 @@ namespace lanlaNix.ByteCodes
         }
     }
 
-    internal sealed class C57 : IEquatable<C57>
+    internal sealed class IndexDescriptor : IEquatable<IndexDescriptor>
     {
-        internal string f171;
+        internal string Name;
 
-        internal string f172;
+        internal string OwnerTableName;
 
-        internal bool f173;
+        internal bool IsUnique;
 
-        internal C56[] f174;
+        internal KeyColumnDefinition[] KeyColumns;
 
-        internal bool f175;
+        internal bool IsKeyIndex;
 
-        internal C72 f176;
+        internal FileAddress RootAddress;
 
 
-        internal bool m157()
+        internal bool IsPrimaryKey()
         {
-            return this.f175 && this.f173;
+            return this.IsKeyIndex && this.IsUnique;
         }
 
-        internal bool m158()
+        internal bool IsUpdateIncrementIndex()
         {
-            return this.f175 && !this.f173;
+            return this.IsKeyIndex && !this.IsUnique;
         }
 
-        internal bool m159()
+        internal bool IsOrdinaryIndex()
         {
-            return !this.f175;
+            return !this.IsKeyIndex;
         }
 
-        internal C57()
+        internal IndexDescriptor()
         {
         }
 
-        internal static C57 m55(string tableName, bool primary, C56[] fields, bool isKey)
+        internal static IndexDescriptor DefineIndex(string tableName, bool primary, KeyColumnDefinition[] fields, bool isKey)
         {
             if (fields.Length < 1)
             {
-                C280.f738.m509(new object[0]);
+                MessageTemplate.ColumnSizeLessThanOne.ThrowError(new object[0]);
             }
-            return new C57
+            return new IndexDescriptor
             {
-                f172 = tableName,
-                f173 = primary,
-                f174 = fields,
-                f171 = C61.m167(tableName, fields),
-                f175 = isKey,
-                f176 = C72.f207
+                OwnerTableName = tableName,
+                IsUnique = primary,
+                KeyColumns = fields,
+                Name = TableMap.BuildIndexName(tableName, fields),
+                IsKeyIndex = isKey,
+                RootAddress = FileAddress.Empty
             };
         }
 
-        public bool Equals(C57 tobj)
+        public bool Equals(IndexDescriptor tobj)
         {
 
-            if (GetType() == tobj.GetType() && f171.Equals(tobj.f171) && f173 == tobj.f173 && f175 == tobj.f175 && f174.Length == tobj.f174.Length)
+            if (GetType() == tobj.GetType() && Name.Equals(tobj.Name) && IsUnique == tobj.IsUnique && IsKeyIndex == tobj.IsKeyIndex && KeyColumns.Length == tobj.KeyColumns.Length)
             {
-                for (int i = 0; i < f174.Length; i++)
+                for (int i = 0; i < KeyColumns.Length; i++)
                 {
-                    if (!f174[i].Equals(tobj.f174[i]))
+                    if (!KeyColumns[i].Equals(tobj.KeyColumns[i]))
                     {
                         return false;
                     }
@@ -750,152 +750,152 @@ namespace lanlaNix.ByteCodes
 
         public override bool Equals(object obj)
         {
-            return C281.m514<bool>(null, null);
+            return ExceptionHelper.Throw<bool>(null, null);
         }
 
         public override int GetHashCode()
         {
-            return C281.m514<int>(null, null);
+            return ExceptionHelper.Throw<int>(null, null);
         }
 
 
     }
 
-    internal sealed class C58 : C96
+    internal sealed class TableDefinitionSerializer : ObjectSerializerBase
     {
-        private static C60 IndexSerializer()
+        private static IndexDefinitionSerializer IndexSerializer()
         {
-            return C107.f318;
+            return StandardSerializers.IndexDefinitions;
         }
 
-        public override void m161(C173 writer, object value, C94 context)
+        public override void Write(ByteArrayWriter writer, object value, IncrementTracker context)
         {
-            C54 table = (C54)value;
-            writer.m329(table.f161);
-            writer.m80(table.f166.Count);
-            foreach (C57 index in table.f166)
+            TableDescriptor table = (TableDescriptor)value;
+            writer.WriteString(table.Name);
+            writer.Write(table.IndexList.Count);
+            foreach (IndexDescriptor index in table.IndexList)
             {
-                IndexSerializer().m161(writer, index);
+                IndexSerializer().WriteObject(writer, index);
             }
         }
 
-        public override void m161(C173 writer, object value)
+        public override void WriteObject(ByteArrayWriter writer, object value)
         {
-            this.m161(writer, value, null);
+            this.Write(writer, value, null);
         }
 
-        public override object m162(C172 reader)
+        public override object ReadObject(ByteArrayReader reader)
         {
-            C54 table = new C54();
-            table.f161 = reader.m330();
-            int count = reader.m317();
+            TableDescriptor table = new TableDescriptor();
+            table.Name = reader.ReadString();
+            int count = reader.ReadInt32();
             for (int i = 0; i < count; i++)
             {
-                C57 index = (C57)IndexSerializer().m162(reader);
-                table.f166.Add(index);
+                IndexDescriptor index = (IndexDescriptor)IndexSerializer().ReadObject(reader);
+                table.IndexList.Add(index);
             }
             return table;
         }
     }
 
-    internal sealed class C59 : C93
+    internal sealed class KeyColumnDefinitionSerializer : Serializer
     {
 
-        public override void m161(C173 writer, object value)
+        public override void WriteObject(ByteArrayWriter writer, object value)
         {
-            C56 field = (C56)value;
-            writer.m329(field.f168);
-            writer.m327(field.f169);
-            writer.m80(field.f170);
+            KeyColumnDefinition field = (KeyColumnDefinition)value;
+            writer.WriteString(field.Name);
+            writer.WriteFieldType(field.Type);
+            writer.Write(field.ColumnLength);
         }
 
-        public override object m162(C172 reader)
+        public override object ReadObject(ByteArrayReader reader)
         {
-            return C56.m55(reader.m330(), reader.m328(), reader.m317());
+            return KeyColumnDefinition.DefineColumn(reader.ReadString(), reader.ReadFieldType(), reader.ReadInt32());
         }
     }
 
-    internal sealed class C60 : C93
+    internal sealed class IndexDefinitionSerializer : Serializer
     {
-        private static C59 FieldSerializer()
+        private static KeyColumnDefinitionSerializer FieldSerializer()
         {
-            return C107.f316;
+            return StandardSerializers.KeyColumns;
         }
 
-        public override void m161(C173 writer, object value)
+        public override void WriteObject(ByteArrayWriter writer, object value)
         {
-            C57 index = (C57)value;
-            writer.m329(index.f172);
-            writer.m80(index.f175);
-            writer.m80(index.f173);
-            writer.m321(index.f176);
-            writer.m80(index.f174.Length);
-            for (int i = 0; i < index.f174.Length; i++)
+            IndexDescriptor index = (IndexDescriptor)value;
+            writer.WriteString(index.OwnerTableName);
+            writer.Write(index.IsKeyIndex);
+            writer.Write(index.IsUnique);
+            writer.WriteFileAddress(index.RootAddress);
+            writer.Write(index.KeyColumns.Length);
+            for (int i = 0; i < index.KeyColumns.Length; i++)
             {
-                C60.FieldSerializer().m161(writer, index.f174[i]);
+                IndexDefinitionSerializer.FieldSerializer().WriteObject(writer, index.KeyColumns[i]);
             }
         }
 
-        public override object m162(C172 reader)
+        public override object ReadObject(ByteArrayReader reader)
         {
-            C57 index = new C57();
-            index.f172 = reader.m330();
-            index.f175 = reader.m307();
-            index.f173 = reader.m307();
-            index.f176 = reader.m322();
-            index.f174 = new C56[reader.m317()];
-            for (int i = 0; i < index.f174.Length; i++)
+            IndexDescriptor index = new IndexDescriptor();
+            index.OwnerTableName = reader.ReadString();
+            index.IsKeyIndex = reader.ReadBoolean();
+            index.IsUnique = reader.ReadBoolean();
+            index.RootAddress = reader.ReadFileAddress();
+            index.KeyColumns = new KeyColumnDefinition[reader.ReadInt32()];
+            for (int i = 0; i < index.KeyColumns.Length; i++)
             {
-                index.f174[i] = (C56)C60.FieldSerializer().m162(reader);
+                index.KeyColumns[i] = (KeyColumnDefinition)IndexDefinitionSerializer.FieldSerializer().ReadObject(reader);
             }
-            index.f171 = C61.m167(index.f172, index.f174);
+            index.Name = TableMap.BuildIndexName(index.OwnerTableName, index.KeyColumns);
             return index;
         }
     }
 
-    internal class C61 : Dictionary<string, C54>
+    internal class TableMap : Dictionary<string, TableDescriptor>
     {
-        public const string f177 = "@";
+        public const string IndexNameSeparator = "@";
 
-        public const char f178 = '#';
+        public const char FieldSeparator = '#';
 
-        public C61()
+        public TableMap()
         {
         }
 
-        public C61(Dictionary<string, C54> tables)
+        public TableMap(Dictionary<string, TableDescriptor> tables)
         {
             foreach (var table in tables.Values)
             {
-                this.m164(table);
+                this.RegisterTable(table);
             }
         }
 
-        public void m164(C54 table)
+        public void RegisterTable(TableDescriptor table)
         {
             foreach (var name in base.Keys)
             {
-                if (name.ToLower() == table.f161.ToLower())
+                if (name.ToLower() == table.Name.ToLower())
                 {
-                    C280.f731.m509(new object[]
+                    MessageTemplate.TableOrIndexExists.ThrowError(new object[]
 					{
-						table.f161
+						table.Name
 					});
                 }
             }
-            base.Add(table.f161, table);
+            base.Add(table.Name, table);
         }
 
-        internal static bool m165(string name)
+        internal static bool HasKeyOnlyPrefix(string name)
         {
             return name[0] == '/';
         }
 
-        internal static void m166(string name)
+        internal static void CheckName(string name)
         {
             if (name == null || name.Trim() == "")
             {
-                C280.f729.m509(new object[]
+                MessageTemplate.NameMustBeLetterOrDigit.ThrowError(new object[]
 				{
 					name
 				});
@@ -906,7 +906,7 @@ namespace lanlaNix.ByteCodes
                 char c = text[i];
                 if (!Char.IsLetterOrDigit(c) && c != '_')
                 {
-                    C280.f729.m509(new object[]
+                    MessageTemplate.NameMustBeLetterOrDigit.ThrowError(new object[]
 					{
 						name.ToString()
 					});
@@ -914,19 +914,19 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        internal static string m167(string tableName, C56[] fields)
+        internal static string BuildIndexName(string tableName, KeyColumnDefinition[] fields)
         {
             List<string> list = new List<string>();
-            C56[] array = fields;
+            KeyColumnDefinition[] array = fields;
             for (int i = 0; i < array.Length; i++)
             {
-                C56 field = array[i];
-                list.Add(field.f168);
+                KeyColumnDefinition field = array[i];
+                list.Add(field.Name);
             }
-            return C61.m167(tableName, list.ToArray());
+            return TableMap.BuildIndexName(tableName, list.ToArray());
         }
 
-        internal static string m167(string tableName, string[] fieldNames)
+        internal static string BuildIndexName(string tableName, string[] fieldNames)
         {
             StringBuilder stringBuilder = new StringBuilder();
             string[] array = fieldNames;
@@ -935,136 +935,136 @@ namespace lanlaNix.ByteCodes
                 string value = array[i];
                 if (stringBuilder.Length > 0)
                 {
-                    stringBuilder.Append(C61.f178);
+                    stringBuilder.Append(TableMap.FieldSeparator);
                 }
                 stringBuilder.Append(value);
             }
-            return tableName + C61.f177 + stringBuilder.ToString();
+            return tableName + TableMap.IndexNameSeparator + stringBuilder.ToString();
         }
     }
 
-    internal sealed class C62 : IDisposable
+    internal sealed class FileHeader : IDisposable
     {
-        public sealed class C63 : I258
+        public sealed class HeaderPage : IParsedPage
         {
             private const int NameLength = 128;
 
-            public static readonly char[] f187 = "<html><head><title>lanlaNix</title></head><body>".ToCharArray();
+            public static readonly char[] Signature = "<html><head><title>lanlaNix</title></head><body>".ToCharArray();
 
-            public static readonly int f188 = 2 * (f187.Length + 1) + 8 + 2 * 128;
+            public static readonly int PrefixSize = 2 * (Signature.Length + 1) + 8 + 2 * 128;
 
-            public static readonly int f189 = C62.C63.f188 + 8 + 16 + 6 + 16 + 4 + 36;
+            public static readonly int HeaderSize = FileHeader.HeaderPage.PrefixSize + 8 + 16 + 6 + 16 + 4 + 36;
 
-            public C72 f191;
+            public FileAddress FreeSpaceRoot;
 
-            public C72 f192;
+            public FileAddress ReservedRoot;
 
-            public C72 f193;
+            public FileAddress TableRoot;
 
-            public char[] f190;
+            public char[] DatabaseName;
 
-            public sealed class C64 : I260
+            public sealed class HeaderPageParser : IPageDecoder
             {
-                public I258 m168(C263 page)
+                public IParsedPage DecodePage(PageEntry page)
                 {
-                    C174 buffer = page.m476();
-                    buffer.Position = C62.C63.f189 - 8 - 36 - 4;
-                    int version = buffer.m317();
+                    ByteArrayBuffer buffer = page.ToBuffer();
+                    buffer.Position = FileHeader.HeaderPage.HeaderSize - 8 - 36 - 4;
+                    int version = buffer.ReadInt32();
                     if (lanlaNixVersion.Version != version)
                     {
                         throw new BoxDBVersionException("DBFileIs " + version + " AssemblyIs " + lanlaNixVersion.Version);
                     }
-                    return new C63(null)
+                    return new HeaderPage(null)
                     {
-                        f191 = buffer.m322(),
-                        f193 = buffer.m322(),
-                        f192 = buffer.m322()
+                        FreeSpaceRoot = buffer.ReadFileAddress(),
+                        TableRoot = buffer.ReadFileAddress(),
+                        ReservedRoot = buffer.ReadFileAddress()
                     };
                 }
             }
 
-            public C63(string name)
+            public HeaderPage(string name)
             {
-                this.f190 = new char[128];
+                this.DatabaseName = new char[128];
                 if (name == null)
                 {
                     name = "";
                 }
                 char[] array = name.ToCharArray();
-                int count = Math.Min(array.Length, this.f190.Length);
-                Buffer.BlockCopy(array, 0, this.f190, 0, count * 2);
+                int count = Math.Min(array.Length, this.DatabaseName.Length);
+                Buffer.BlockCopy(array, 0, this.DatabaseName, 0, count * 2);
             }
 
-            public I259 m174(C263 page, C174 output)
+            public IPageContent CreateView(PageEntry page, ByteArrayBuffer output)
             {
-                C174 buffer = output;
+                ByteArrayBuffer buffer = output;
                 buffer.Position = 0;
-                buffer.m80((ushort)65279);
-                buffer.m80(C62.C63.f187);
-                buffer.m340();
-                buffer.m80(this.f190);
-                buffer.m341();
-                buffer.m340();
-                buffer.m80(new char[]
+                buffer.Write((ushort)65279);
+                buffer.Write(FileHeader.HeaderPage.Signature);
+                buffer.WriteStartMarker();
+                buffer.Write(this.DatabaseName);
+                buffer.WriteEndMarker();
+                buffer.WriteStartMarker();
+                buffer.Write(new char[]
 				{
 					'Y',
 					'C',
 					'L'
 				});
-                buffer.m341();
-                buffer.m340();
-                buffer.m80(lanlaNixVersion.Version);
-                buffer.m321(this.f191);
-                buffer.m321(this.f193);
-                buffer.m321(this.f192);
-                buffer.m341();
-                if (buffer.Length != C62.C63.f189)
+                buffer.WriteEndMarker();
+                buffer.WriteStartMarker();
+                buffer.Write(lanlaNixVersion.Version);
+                buffer.WriteFileAddress(this.FreeSpaceRoot);
+                buffer.WriteFileAddress(this.TableRoot);
+                buffer.WriteFileAddress(this.ReservedRoot);
+                buffer.WriteEndMarker();
+                if (buffer.Length != FileHeader.HeaderPage.HeaderSize)
                 {
-                    C281.m514(null, null);
+                    ExceptionHelper.Throw(null, null);
                 }
-                return C276.m502(page, buffer);
+                return RecordStorage.CreateView(page, buffer);
             }
         }
 
-        public sealed class C65 : I258
+        public sealed class CounterPage : IParsedPage
         {
-            public const int f194 = 257;
+            public const int CounterCount = 257;
 
-            public long[] f195 = new long[f194];
+            public long[] Counters = new long[CounterCount];
 
-            public sealed class C66 : I260
+            public sealed class CounterPageParser : IPageDecoder
             {
-                public I258 m168(C263 page)
+                public IParsedPage DecodePage(PageEntry page)
                 {
-                    C62.C65 counters = new C62.C65();
-                    C174 buffer = page.m476();
-                    buffer.m342();
-                    for (int i = 0; i < counters.f195.Length; i++)
+                    FileHeader.CounterPage counters = new FileHeader.CounterPage();
+                    ByteArrayBuffer buffer = page.ToBuffer();
+                    buffer.SkipStartMarker();
+                    for (int i = 0; i < counters.Counters.Length; i++)
                     {
-                        counters.f195[i] = buffer.m319();
+                        counters.Counters[i] = buffer.ReadInt64();
                     }
                     return counters;
                 }
             }
 
-            public I259 m174(C263 page, C174 output)
+            public IPageContent CreateView(PageEntry page, ByteArrayBuffer output)
             {
-                C174 buffer = output;
+                ByteArrayBuffer buffer = output;
                 buffer.Position = 0;
-                buffer.m340();
-                for (int i = 0; i < f195.Length; i++)
+                buffer.WriteStartMarker();
+                for (int i = 0; i < Counters.Length; i++)
                 {
-                    buffer.m80(this.f195[i]);
+                    buffer.Write(this.Counters[i]);
                 }
-                buffer.m341();
-                if (buffer.Length != C65.f196)
+                buffer.WriteEndMarker();
+                if (buffer.Length != CounterPage.Size)
                 {
-                    C281.m514(null, null);
+                    ExceptionHelper.Throw(null, null);
                 }
-                return C276.m502(page, buffer);
+                return RecordStorage.CreateView(page, buffer);
             }
 
-            public readonly static int f196 = 2072;
+            public readonly static int Size = 2072;
 
 
         }
@@ -1073,63 +1073,63 @@ namespace lanlaNix.ByteCodes
 
         private long[] counters;
 
-        private C176<C36> dirtySlots;
+        private DictionarySet<IntKey> dirtySlots;
 
-        private List<C36> pendingSlots;
+        private List<IntKey> pendingSlots;
 
-        private readonly C72 headerAddress;
+        private readonly FileAddress headerAddress;
 
-        private readonly C72 countersAddress;
+        private readonly FileAddress countersAddress;
 
         private bool justCreated;
 
-        public C62()
+        public FileHeader()
         {
-            this.headerAddress = C72.m55(0L, C62.m172(C62.C63.f189));
-            this.countersAddress = C72.m55(this.headerAddress.p3, C62.m172(C62.C65.f196));
-            this.dirtySlots = new C176<C36>();
-            this.pendingSlots = new List<C36>();
+            this.headerAddress = FileAddress.Create(0L, FileHeader.AlignSize(FileHeader.HeaderPage.HeaderSize));
+            this.countersAddress = FileAddress.Create(this.headerAddress.End, FileHeader.AlignSize(FileHeader.CounterPage.Size));
+            this.dirtySlots = new DictionarySet<IntKey>();
+            this.pendingSlots = new List<IntKey>();
             this.justCreated = false;
         }
 
-        internal C62.C63 m140(C270.C272 box, string name)
+        internal FileHeader.HeaderPage CreateHeader(TransactionManager.PageTransaction box, string name)
         {
-            C62.C63 header = new C62.C63(name);
-            C62.C65 counterPage = new C62.C65();
-            for (int i = 0; i < counterPage.f195.Length; i++)
+            FileHeader.HeaderPage header = new FileHeader.HeaderPage(name);
+            FileHeader.CounterPage counterPage = new FileHeader.CounterPage();
+            for (int i = 0; i < counterPage.Counters.Length; i++)
             {
-                counterPage.f195[i] = 0L;
+                counterPage.Counters[i] = 0L;
             }
-            this.counters = counterPage.f195;
-            if (!box.m176(this.headerAddress.f210, header).m81().Equals(this.headerAddress))
+            this.counters = counterPage.Counters;
+            if (!box.Allocate(this.headerAddress.Length, header).GetFileAddress().Equals(this.headerAddress))
             {
-                C281.m514(null, null);
+                ExceptionHelper.Throw(null, null);
             }
-            if (!box.m176(this.countersAddress.f210, counterPage).m81().Equals(this.countersAddress))
+            if (!box.Allocate(this.countersAddress.Length, counterPage).GetFileAddress().Equals(this.countersAddress))
             {
-                C281.m514(null, null);
+                ExceptionHelper.Throw(null, null);
             }
             this.justCreated = true;
             return header;
         }
 
-        internal C62.C63 m168(C270.C272 box)
+        internal FileHeader.HeaderPage LoadHeader(TransactionManager.PageTransaction box)
         {
-            C62.C63 header = (C62.C63)box.m37(this.headerAddress).m473(new C62.C63.C64());
-            C62.C65 counterPage = (C62.C65)box.m37(this.countersAddress).m473(new C62.C65.C66());
-            this.counters = counterPage.f195;
+            FileHeader.HeaderPage header = (FileHeader.HeaderPage)box.Get(this.headerAddress).GetParsed(new FileHeader.HeaderPage.HeaderPageParser());
+            FileHeader.CounterPage counterPage = (FileHeader.CounterPage)box.Get(this.countersAddress).GetParsed(new FileHeader.CounterPage.CounterPageParser());
+            this.counters = counterPage.Counters;
             return header;
         }
 
-        internal void m72(C270.C272 box)
+        internal void SaveCounters(TransactionManager.PageTransaction box)
         {
             this.pendingSlots.Clear();
             lock (this.dirtySlots)
             {
-                if (this.dirtySlots.p6 > 0)
+                if (this.dirtySlots.Count > 0)
                 {
                     this.pendingSlots.AddRange(this.dirtySlots);
-                    this.dirtySlots.m278();
+                    this.dirtySlots.Clear();
                 }
             }
             if (this.justCreated)
@@ -1142,56 +1142,56 @@ namespace lanlaNix.ByteCodes
                 if (count > 0)
                 {
                     this.pendingSlots.Sort();
-                    C179 writer = new C179(box.m488());
-                    writer.m348(8);
+                    SparseWriter writer = new SparseWriter(box.GetByteBuffer());
+                    writer.Skip(8);
                     int previous = -1;
                     for (int i = 0; i < count; i++)
                     {
-                        int slot = this.pendingSlots[i].f133;
-                        writer.m348((slot - previous - 1) * 8);
-                        writer.f424.m80(C170.m71(ref this.counters[slot], 0L));
+                        int slot = this.pendingSlots[i].Value;
+                        writer.Skip((slot - previous - 1) * 8);
+                        writer.Output.Write(PlatformHelper.AtomicAdd(ref this.counters[slot], 0L));
                         previous = slot;
                     }
-                    box.m108(this.countersAddress, new C261(writer.m349(this.countersAddress)));
+                    box.PutPage(this.countersAddress, new ConstParsedPage(writer.Finish(this.countersAddress)));
                 }
             }
         }
 
-        public C72 m169(int size)
+        public FileAddress AllocateAddress(int size)
         {
-            return C72.m55(this.Add(0, size) - size, size);
+            return FileAddress.Create(this.Add(0, size) - size, size);
         }
 
-        public long m170(byte slot, long delta)
+        public long IncrementCounter(byte slot, long delta)
         {
             return this.Add((int)(slot + 1), delta);
         }
 
         private long Add(int slot, long delta)
         {
-            long result = C170.m71(ref this.counters[slot], delta);
+            long result = PlatformHelper.AtomicAdd(ref this.counters[slot], delta);
             if (delta != 0L)
             {
                 lock (this.dirtySlots)
                 {
-                    this.dirtySlots.m71(C36.m129(slot));
+                    this.dirtySlots.Add(IntKey.From(slot));
                 }
             }
             return result;
         }
 
-        internal long m170(C270.C272 box, byte slot, long delta)
+        internal long IncrementCounter(TransactionManager.PageTransaction box, byte slot, long delta)
         {
             int index = (int)(slot + 1);
-            return ((C62.C65)box.m37(this.countersAddress).m473(new C62.C65.C66())).f195[index] + delta;
+            return ((FileHeader.CounterPage)box.Get(this.countersAddress).GetParsed(new FileHeader.CounterPage.CounterPageParser())).Counters[index] + delta;
         }
 
-        public static int m172(int size)
+        public static int AlignSize(int size)
         {
             return (size + 32 - 1) / 32 * 32;
         }
 
-        public static int m173(int size)
+        public static int RoundUpToPowerOfTwo(int size)
         {
             int result = 64;
             while (size > result)
@@ -1206,82 +1206,82 @@ namespace lanlaNix.ByteCodes
         }
     }
 
-    internal sealed class C67
+    internal sealed class TableLocation
     {
-        public string f197;
+        public string Name;
 
-        public C72 f198;
+        public FileAddress Location;
 
-        public static readonly Comparison<C67> __CMP__ = (C67 left, C67 right) => string.CompareOrdinal(left.f197, right.f197);
+        public static readonly Comparison<TableLocation> __CMP__ = (TableLocation left, TableLocation right) => string.CompareOrdinal(left.Name, right.Name);
     }
 
 
-    internal sealed class C69 : C101
+    internal sealed class TableEntrySerializer : SlotSerializerBase
     {
         private readonly int maxSize;
 
-        public C69()
+        public TableEntrySerializer()
         {
-            this.maxSize = C110.m201(new int?(GlobalDatabaseConfig.C.MaxTableNameLength)) + 12;
+            this.maxSize = StringSerializer.GetEncodedSize(new int?(GlobalDatabaseConfig.C.MaxTableNameLength)) + 12;
         }
 
-        public override void m161(C173 writer, object value)
+        public override void WriteObject(ByteArrayWriter writer, object value)
         {
-            C67 entry = (C67)value;
-            writer.m321(entry.f198);
-            writer.m329(entry.f197);
+            TableLocation entry = (TableLocation)value;
+            writer.WriteFileAddress(entry.Location);
+            writer.WriteString(entry.Name);
         }
 
-        public override object m162(C172 reader)
+        public override object ReadObject(ByteArrayReader reader)
         {
-            return new C67
+            return new TableLocation
             {
-                f198 = reader.m322(),
-                f197 = reader.m330()
+                Location = reader.ReadFileAddress(),
+                Name = reader.ReadString()
             };
         }
 
-        public override int m175()
+        public override int GetSize()
         {
             return this.maxSize;
         }
     }
 
-    internal sealed class C70
+    internal sealed class FreeSpaceManager
     {
-        private Dictionary<C36, List<C72>> freeSpaces;
+        private Dictionary<IntKey, List<FileAddress>> freeSpaces;
 
-        private C72 root = C72.f207;
+        private FileAddress root = FileAddress.Empty;
 
 
-        public C72 m176(int size)
+        public FileAddress TakeFreeSpace(int size)
         {
             lock (this.freeSpaces)
             {
-                List<C72> list;
-                this.freeSpaces.TryGetValue(C36.m129(size), out list);
+                List<FileAddress> list;
+                this.freeSpaces.TryGetValue(IntKey.From(size), out list);
                 if (list != null)
                 {
                     int count = list.Count;
                     if (count > 0)
                     {
-                        C72 result = list[count - 1];
+                        FileAddress result = list[count - 1];
                         list.RemoveAt(count - 1);
                         return result;
                     }
                 }
             }
-            return C72.f207;
+            return FileAddress.Empty;
         }
 
-        public long m177(IEnumerable<C72> addresses)
+        public long AddFreeSpaces(IEnumerable<FileAddress> addresses)
         {
             long count = 0L;
             if (addresses == null)
             {
                 return count;
             }
-            IList<C72> list = addresses as IList<C72>;
+            IList<FileAddress> list = addresses as IList<FileAddress>;
             if (list != null && list.Count == 0)
             {
                 return count;
@@ -1291,11 +1291,11 @@ namespace lanlaNix.ByteCodes
                 foreach (var address in addresses)
                 {
                     count += 1L;
-                    List<C72> sameSize;
-                    if (!this.freeSpaces.TryGetValue(C36.m129(address.f210), out sameSize))
+                    List<FileAddress> sameSize;
+                    if (!this.freeSpaces.TryGetValue(IntKey.From(address.Length), out sameSize))
                     {
-                        sameSize = new List<C72>();
-                        this.freeSpaces.Add(C36.m129(address.f210), sameSize);
+                        sameSize = new List<FileAddress>();
+                        this.freeSpaces.Add(IntKey.From(address.Length), sameSize);
                     }
                     sameSize.Add(address);
                 }
@@ -1303,62 +1303,62 @@ namespace lanlaNix.ByteCodes
             return count;
         }
 
-        internal void m108(C270.C272 box, bool committed, Dictionary<C72, C263> pages)
+        internal void ApplyPageChanges(TransactionManager.PageTransaction box, bool committed, Dictionary<FileAddress, PageEntry> pages)
         {
             if (pages != null && pages.Count > 0)
             {
-                C143<C72> tree = C133.m222<C72>(C133.m220(box).m224(), this.root, C72.f211);
+                BTreeIndex<FileAddress> tree = IndexTreeFactory.OpenTree<FileAddress>(IndexTreeFactory.GetAddressSpace(box).GetCopyOnWritePages(), this.root, FileAddress.CompareByStart);
                 foreach (var entry in pages)
                 {
                     if (committed)
                     {
-                        if (entry.Value.f647 == C266.f657)
+                        if (entry.Value.Status == PageStatus.Reused)
                         {
-                            C72 removed;
-                            if (!tree.m238(entry.Key, out removed))
+                            FileAddress removed;
+                            if (!tree.DeleteItem(entry.Key, out removed))
                             {
-                                C281.m514("FP1", null);
+                                ExceptionHelper.Throw("FP1", null);
                             }
-                            entry.Value.f647 = C266.f656;
+                            entry.Value.Status = PageStatus.ReusedCommitted;
                         }
-                        if (entry.Value is C264)
+                        if (entry.Value is RemovedPage)
                         {
-                            E131 result = tree.m237(entry.Key);
-                            if (result != E131.f329)
+                            CommitStatus result = tree.InsertItem(entry.Key);
+                            if (result != CommitStatus.Success)
                             {
-                                C281.m514("FP2 " + result, null);
+                                ExceptionHelper.Throw("FP2 " + result, null);
                             }
                         }
                     }
                     else
                     {
-                        if (entry.Value.f647 == C266.f658 && tree.m237(entry.Key) != E131.f329)
+                        if (entry.Value.Status == PageStatus.Appended && tree.InsertItem(entry.Key) != CommitStatus.Success)
                         {
-                            C281.m514("FP3", null);
+                            ExceptionHelper.Throw("FP3", null);
                         }
                     }
                 }
             }
         }
 
-        internal C72 m140(C270.C272 box)
+        internal FileAddress CreateRootPage(TransactionManager.PageTransaction box)
         {
-            C144<C72> rootPage = C133.m220(box).m224().m169();
-            this.root = C72.m186<C72>(rootPage);
+            TreePage<FileAddress> rootPage = IndexTreeFactory.GetAddressSpace(box).GetCopyOnWritePages().AllocatePage();
+            this.root = FileAddress.From<FileAddress>(rootPage);
             return this.root;
         }
 
-        public void m178()
+        public void ClearFreeSpaces()
         {
-            this.freeSpaces = new Dictionary<C36, List<C72>>(67);
+            this.freeSpaces = new Dictionary<IntKey, List<FileAddress>>(67);
         }
 
-        internal long m168(C270.C272 box, C72 root)
+        internal long LoadFreeSpaces(TransactionManager.PageTransaction box, FileAddress root)
         {
-            this.m178();
+            this.ClearFreeSpaces();
             this.root = root;
-            C143<C72> tree = C133.m222<C72>(C133.m220(box).m225(), this.root, null);
-            return this.m177(tree.m250(false));
+            BTreeIndex<FileAddress> tree = IndexTreeFactory.OpenTree<FileAddress>(IndexTreeFactory.GetAddressSpace(box).GetMemoryPages(), this.root, null);
+            return this.AddFreeSpaces(tree.EnumerateAll(false));
         }
     }
 }

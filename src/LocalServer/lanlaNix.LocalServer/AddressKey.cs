@@ -37,7 +37,7 @@ namespace lanlaNix.ByteCodes
     {
         public static string GetLockName(string name)
         {
-            return LastSwapFile.CMakeSwapFileName(name);
+            return LastSwapFile.MakeSwapFileName(name);
         }
     }
 

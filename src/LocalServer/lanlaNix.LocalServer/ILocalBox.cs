@@ -23,9 +23,9 @@ namespace lanlaNix.LocalServer
 
     public class ILocalBox : Box
     {
-        private List<D3<string>> entities;
+        private List<ResultCallback<string>> entities;
 
-        internal ILocalBox(LocalDatabaseServer p, C29 v)
+        internal ILocalBox(LocalDatabaseServer p, BoxContext v)
             : base(p, v)
         {
         }
@@ -33,49 +33,49 @@ namespace lanlaNix.LocalServer
         public V SelectByKey<K, V>(string tableName, bool keep, K key) where K : class where V : class, new()
         {
             V value = null;
-            this.Core.m105<K, V>(tableName, keep, key, ref value);
+            this.Core.SelectByKey<K, V>(tableName, keep, key, ref value);
             return value;
         }
 
         public V CreateObjectFromKey<V>(string tableName, object key) where V : class, new()
         {
-            return this.Core.m104<V>(tableName, key);
+            return this.Core.LoadByKey<V>(tableName, key);
         }
 
         public DirectRef Insert<V>(string tableName, V value, int length = 0) where V : class
         {
-            return Log(tableName, ActionType.Insert, this.Core.m109<V>(tableName, value, length));
+            return Log(tableName, ActionType.Insert, this.Core.Insert<V>(tableName, value, length));
         }
 
         public DirectRef Update<K, V>(string tableName, K key, V value) where K : class where V : class
         {
-            return Log(tableName, ActionType.Update, this.Core.m108<K, V>(tableName, key, value));
+            return Log(tableName, ActionType.Update, this.Core.UpdateRecord<K, V>(tableName, key, value));
         }
 
         public DirectRef Delete<K>(string tableName, K key) where K : class
         {
-            return Log(tableName, ActionType.Delete, this.Core.m110<K>(tableName, key));
+            return Log(tableName, ActionType.Delete, this.Core.Delete<K>(tableName, key));
         }
 
-        private DirectRef Log(string tableName, ActionType type, C138 row)
+        private DirectRef Log(string tableName, ActionType type, IndexRow row)
         {
             if (row == null)
             {
                 return DirectRef.Default;
             }
-            if (this.Core.m90())
+            if (this.Core.HasRecycler())
             {
-                this.Core.m91().Add(tableName, type, row);
+                this.Core.GetCommitLog().Add(tableName, type, row);
             }
-            C72 pos = row.m81();
-            return new DirectRef(pos.f209, pos.f210);
+            FileAddress pos = row.GetFileAddress();
+            return new DirectRef(pos.Start, pos.Length);
         }
 
         public void SubmitBEntity<V>(BEntityAntecedent<V> entity) where V : class
         {
             if (entities == null)
             {
-                entities = new List<D3<string>>();
+                entities = new List<ResultCallback<string>>();
             }
             entities.Add(delegate()
             {
@@ -108,7 +108,7 @@ namespace lanlaNix.LocalServer
 
         public CommitResult Commit(byte[][] data)
         {
-            return C12.m38(this.Core.m102(C23.Write(data)));
+            return CommitResultConverter.FromStatus(this.Core.ApplyLog(CommitLogHelper.Write(data)));
         }
     }
 }

@@ -6,7 +6,7 @@ namespace lanlaNix.LocalServer
 {
     public abstract class Box : IDisposable, IBox
     {
-        internal C29 Core;
+        internal BoxContext Core;
 
         internal LocalDatabaseServer ldbs;
         public readonly long LocalAddress;
@@ -14,9 +14,9 @@ namespace lanlaNix.LocalServer
 
         private bool InLocalCommit = false;
 
-        internal Box(LocalDatabaseServer p, C29 v)
+        internal Box(LocalDatabaseServer p, BoxContext v)
         {
-            var socket = v.f106.f687;
+            var socket = v.CurrentTransaction.ReplicationSocket;
             this.LocalAddress = socket.SourceAddress;
             this.DestAddress = socket.DestAddress;
             this.Core = v;
@@ -69,7 +69,7 @@ namespace lanlaNix.LocalServer
 
         public void Dispose()
         {
-            this.Core = C34.m128(this.Core);
+            this.Core = DisposeHelper.SafeDispose(this.Core);
             this.ldbs = null;
         }
 
@@ -86,11 +86,11 @@ namespace lanlaNix.LocalServer
                 var ret = this.BeforeCommit();
                 if (ret != null)
                 {
-                    this.Core.m91().f75 = ret;
+                    this.Core.GetCommitLog().ErrorMessage = ret;
                     return CommitResult.IndexConstraint;
                 }
 
-                return C12.m38(this.Core.m101(commitEvent == null ? null : (D1)delegate()
+                return CommitResultConverter.FromStatus(this.Core.CommitChanges(commitEvent == null ? null : (ActionCallback)delegate()
                 {
                     this.InLocalCommit = true;
                     try
@@ -116,7 +116,7 @@ namespace lanlaNix.LocalServer
 
         public long NewId(byte name = 0, long step = 1)
         {
-            return this.Core.m114(name, step);
+            return this.Core.NewId(name, step);
         }
 
 
@@ -129,8 +129,8 @@ namespace lanlaNix.LocalServer
             }
             long count = 0;
             var qItems = this.ParseQL(QL);
-            var boxer = C238.Bind<object>(qItems, arguments);
-            var e = this.Core.m103<object>(boxer, Diff, false);
+            var boxer = SqlParser.Bind<object>(qItems, arguments);
+            var e = this.Core.Select<object>(boxer, Diff, false);
             if (e == null)
             {
                 return count;
@@ -167,13 +167,13 @@ namespace lanlaNix.LocalServer
             var qItems = this.ParseQL(QL);
 
             bool Diff_ = Diff;
-            var boxer = C238.Bind<V>(qItems, arguments);
-            return this.Core.m103<V>(boxer, Diff_, Reverse);
+            var boxer = SqlParser.Bind<V>(qItems, arguments);
+            return this.Core.Select<V>(boxer, Diff_, Reverse);
         }
 
-        internal C203 ParseQL(string QL)
+        internal ExpressionNode ParseQL(string QL)
         {
-            return C238.Compile(QL, this.Core);
+            return SqlParser.Compile(QL, this.Core);
         }
 
 

@@ -2,96 +2,96 @@ using System;
 
 namespace lanlaNix.ByteCodes
 {
-    internal sealed class C35 : IComparable<C35>
+    internal sealed class ByteKey : IComparable<ByteKey>
     {
-        public readonly byte f133;
+        public readonly byte Value;
 
-        private C35(byte value)
+        private ByteKey(byte value)
         {
-            f133 = value;
+            Value = value;
         }
 
-        public static C35 m129(byte value)
+        public static ByteKey From(byte value)
         {
-            return new C35(value);
+            return new ByteKey(value);
         }
 
         public override bool Equals(object obj)
         {
-            C35 other = obj as C35;
-            return other != null && other.f133 == f133;
+            ByteKey other = obj as ByteKey;
+            return other != null && other.Value == Value;
         }
 
         public override int GetHashCode()
         {
-            return f133;
+            return Value;
         }
 
-        public int CompareTo(C35 other)
+        public int CompareTo(ByteKey other)
         {
-            return f133.CompareTo(other.f133);
+            return Value.CompareTo(other.Value);
         }
     }
 
-    internal sealed class C36 : IComparable<C36>
+    internal sealed class IntKey : IComparable<IntKey>
     {
-        public readonly int f133;
+        public readonly int Value;
 
-        private C36(int value)
+        private IntKey(int value)
         {
-            f133 = value;
+            Value = value;
         }
 
-        public static C36 m129(int value)
+        public static IntKey From(int value)
         {
-            return new C36(value);
+            return new IntKey(value);
         }
 
         public override bool Equals(object obj)
         {
-            C36 other = obj as C36;
-            return other != null && other.f133 == f133;
+            IntKey other = obj as IntKey;
+            return other != null && other.Value == Value;
         }
 
         public override int GetHashCode()
         {
-            return f133;
+            return Value;
         }
 
-        public int CompareTo(C36 other)
+        public int CompareTo(IntKey other)
         {
-            return f133.CompareTo(other.f133);
+            return Value.CompareTo(other.Value);
         }
     }
 
-    internal sealed class C37 : IComparable<C37>
+    internal sealed class LongKey : IComparable<LongKey>
     {
-        public readonly long f133;
+        public readonly long Value;
 
-        private C37(long value)
+        private LongKey(long value)
         {
-            f133 = value;
+            Value = value;
         }
 
-        public static C37 m129(long value)
+        public static LongKey From(long value)
         {
-            return new C37(value);
+            return new LongKey(value);
         }
 
         public override bool Equals(object obj)
         {
-            C37 other = obj as C37;
-            return other != null && other.f133 == f133;
+            LongKey other = obj as LongKey;
+            return other != null && other.Value == Value;
         }
 
         public override int GetHashCode()
         {
-            return f133.GetHashCode();
+            return Value.GetHashCode();
         }
 
-        public int CompareTo(C37 other)
+        public int CompareTo(LongKey other)
         {
-            return f133.CompareTo(other.f133);
+            return Value.CompareTo(other.Value);
         }
     }
 }

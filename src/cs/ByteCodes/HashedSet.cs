@@ -3,9 +3,9 @@ using System.Collections.Generic;
 
 namespace lanlaNix.ByteCodes
 {
-    sealed class C176<T> : IEnumerable<T> where T : class
+    sealed class DictionarySet<T> : IEnumerable<T> where T : class
     { 
-        public int p6 { get { return hash.Count; } }
+        public int Count { get { return hash.Count; } }
 
         readonly Dictionary<T, object> hash = new Dictionary<T, object>();
         static readonly object V = new object();
@@ -19,18 +19,18 @@ namespace lanlaNix.ByteCodes
             return this.GetEnumerator();
         }
 
-        public void m278()
+        public void Clear()
         {
             hash.Clear();
         }
 
-        public void m71(T value)
+        public void Add(T value)
         {
             hash[value] = V;
         }
     }
 
-    sealed class C177
+    sealed class ArrayHelper
     {
         public delegate bool Predicate<T>(T v);
 
@@ -43,23 +43,23 @@ namespace lanlaNix.ByteCodes
             list.Add(value);
             return true;
         }
-        public static C203[] m345(C203[] array, C203 value)
+        public static ExpressionNode[] InsertFirst(ExpressionNode[] array, ExpressionNode value)
         {
-            C203[] newvalues = new C203[array.Length + 1];
+            ExpressionNode[] newvalues = new ExpressionNode[array.Length + 1];
             newvalues[0] = value;
             Array.Copy(array, 0, newvalues, 1, array.Length);
             return newvalues;
 
         }
-        internal static C203[] Copy(C203[] values, int start)
+        internal static ExpressionNode[] Copy(ExpressionNode[] values, int start)
         {
-            C203[] newvalues = new C203[values.Length - start];
+            ExpressionNode[] newvalues = new ExpressionNode[values.Length - start];
             Array.Copy(values, start, newvalues, 0, newvalues.Length);
             return newvalues;
 
         }
 
-        public static T[] m347<T>(T[] array, params T[] appendarray) where T : class
+        public static T[] ConcatArrays<T>(T[] array, params T[] appendarray) where T : class
         {
             if (array == null)
             {
@@ -74,7 +74,7 @@ namespace lanlaNix.ByteCodes
             Array.Copy(appendarray, 0, newvalues, array.Length, appendarray.Length);
             return newvalues;
         }
-        public static T m153<T>(IEnumerable<T> array, Predicate<T> pre) where T : class
+        public static T FirstMatch<T>(IEnumerable<T> array, Predicate<T> pre) where T : class
         {
             if (array != null)
             {
@@ -91,80 +91,80 @@ namespace lanlaNix.ByteCodes
 
     }
 
-    sealed class C179 {
-        public readonly C174 f424;
-        private readonly List<C72> _ranges;
+    sealed class SparseWriter {
+        public readonly ByteArrayBuffer Output;
+        private readonly List<FileAddress> _ranges;
         private long _pos;
         private long _len;
-        public C179(C174 de)
+        public SparseWriter(ByteArrayBuffer de)
         {
-            f424 = de;
-            f424.Position = 0;
+            Output = de;
+            Output.Position = 0;
             _len = 0;
             _pos = 0;
-            _ranges = new List<C72>();
+            _ranges = new List<FileAddress>();
         }
-        public void m348(int wp)
+        public void Skip(int wp)
         {
             if (wp < 0)
             {
-                C281.m514(null, null);
+                ExceptionHelper.Throw(null, null);
             }
             if (wp == 0)
             {
                 return;
             }
-            long bp = f424.Position - _len;
+            long bp = Output.Position - _len;
             if (bp < 0)
             {
-                C281.m514(null, null);
+                ExceptionHelper.Throw(null, null);
             }
             if (bp > 0)
             {
-                _ranges.Add(new C72(_pos, (int)bp));
+                _ranges.Add(new FileAddress(_pos, (int)bp));
             }
             _pos = _pos + bp + wp;
-            _len = f424.Position;
+            _len = Output.Position;
 
         }
 
-        internal I259 m349(C72 tag)
+        internal IPageContent Finish(FileAddress tag)
         {
-            long bp = f424.Position - _len;
+            long bp = Output.Position - _len;
             if (bp < 0)
             {
-                C281.m514(null, null);
+                ExceptionHelper.Throw(null, null);
             }
             if (bp > 0)
             {
-                _ranges.Add(new C72(_pos, (int)bp));
+                _ranges.Add(new FileAddress(_pos, (int)bp));
             }
 
-            byte[] srcArray = new byte[f424.Length];
-            System.Buffer.BlockCopy(f424.GetBuffer(), 0, srcArray, 0, srcArray.Length);
+            byte[] srcArray = new byte[Output.Length];
+            System.Buffer.BlockCopy(Output.GetBuffer(), 0, srcArray, 0, srcArray.Length);
 
 
             return new IBytesOut(srcArray, _ranges, tag);
         }
 
-        sealed class IBytesOut : I259
+        sealed class IBytesOut : IPageContent
         {
             byte[] data;
-            List<C72> hBuffer;
-            C72 ftag;
-            public IBytesOut(byte[] data, List<C72> buffer, C72 ftag)
+            List<FileAddress> hBuffer;
+            FileAddress ftag;
+            public IBytesOut(byte[] data, List<FileAddress> buffer, FileAddress ftag)
             {
                 this.data = data;
                 this.hBuffer = buffer;
                 this.ftag = ftag;
             }
-            public void m72(I253 writer)
+            public void WriteInto(IRandomAccessWriter writer)
             {
                 int lsz = 0;
                 foreach (var v in hBuffer)
                 {
-                    writer.m80(v.f209 + ftag.f209, data, lsz, v.f210);
-                    lsz += v.f210;
+                    writer.Write(v.Start + ftag.Start, data, lsz, v.Length);
+                    lsz += v.Length;
                 }
             }
         }

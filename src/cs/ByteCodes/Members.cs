@@ -11,7 +11,7 @@ namespace lanlaNix.ByteCodes
         public abstract object GetValue(object obj);
     }
 
-    abstract class C183
+    abstract class TypeMembers
     {
         public abstract ICollection<string> GetNames(object obj);
         public abstract bool SetValue(object obj, int index, object value);
@@ -21,18 +21,18 @@ namespace lanlaNix.ByteCodes
         public abstract MemberValue GetAccessor(object obj, string name);
         public abstract bool IsSimple();
 
-        public class C184
+        public class TypeCheck
         {
-            public static bool m358(Type type)
+            public static bool IsDictionary(Type type)
             {
                 return MTable.IsAssignableFrom(typeof(IDictionary<string, object>), type);
             }
         }
     }
 
-    abstract class C185<T> : C183 where T : class
+    abstract class MembersOf<T> : TypeMembers where T : class
     {
-        private static C185<T> New()
+        private static MembersOf<T> New()
         {
             if (IsDictionary)
             {
@@ -41,8 +41,8 @@ namespace lanlaNix.ByteCodes
             return new ReflectionMembers<T>();
         }
 
-        public static readonly bool IsDictionary = C183.C184.m358(typeof(T));
-        public static readonly C185<T> f438 = New();
+        public static readonly bool IsDictionary = TypeMembers.TypeCheck.IsDictionary(typeof(T));
+        public static readonly MembersOf<T> Shared = New();
     }
 
     abstract class MemberCache
@@ -50,7 +50,7 @@ namespace lanlaNix.ByteCodes
         internal static readonly Dictionary<Type, object> IgnoredTypes = new Dictionary<Type, object>();
     }
 
-    class ReflectionMembers<T> : C185<T> where T : class
+    class ReflectionMembers<T> : MembersOf<T> where T : class
     {
         private readonly Dictionary<string, Member> members;
         private readonly string[] names;
@@ -65,9 +65,9 @@ namespace lanlaNix.ByteCodes
                 {
                     return true;
                 }
-                if (C106.m213(type) == E105.f310)
+                if (FieldTypeRegistry.LookupFieldType(type) == FieldType.Unsupported)
                 {
-                    C280.f737.m511(new object[] { type.FullName });
+                    MessageTemplate.TypeNotSupported.Log(new object[] { type.FullName });
                     MemberCache.IgnoredTypes.Add(type, type);
                     return true;
                 }
@@ -128,9 +128,9 @@ namespace lanlaNix.ByteCodes
             Dictionary<string, Member> byKey = new Dictionary<string, Member>(members.Count * 4);
             foreach (KeyValuePair<string, Member> pair in members)
             {
-                byKey.Add(C170.m7(pair.Key), pair.Value);
+                byKey.Add(PlatformHelper.InternString(pair.Key), pair.Value);
                 Type memberType = pair.Value.Field != null ? pair.Value.Field.FieldType : pair.Value.Property.PropertyType;
-                allSimple &= C106.m208(C106.m213(memberType));
+                allSimple &= FieldTypeRegistry.IsKeyColumnType(FieldTypeRegistry.LookupFieldType(memberType));
             }
             members = byKey;
 
@@ -245,12 +245,12 @@ namespace lanlaNix.ByteCodes
                     {
                         if (Field != null)
                         {
-                            value = C169.ConvertValue(value, Field.FieldType);
+                            value = ValueConversions.ConvertValue(value, Field.FieldType);
                             Field.SetValue(obj, value);
                         }
                         else
                         {
-                            value = C169.ConvertValue(value, Property.PropertyType);
+                            value = ValueConversions.ConvertValue(value, Property.PropertyType);
                             Setter.Invoke(obj, new object[] { value });
                         }
                     }
@@ -294,7 +294,7 @@ namespace lanlaNix.ByteCodes
 
         public override MemberValue GetAccessor(object obj, string name)
         {
-            return C281.m514<MemberValue>(null, null);
+            return ExceptionHelper.Throw<MemberValue>(null, null);
         }
 
         public override bool SetValue(object obj, string name, object value)
@@ -305,7 +305,7 @@ namespace lanlaNix.ByteCodes
 
         public override bool SetValue(object obj, int index, object value)
         {
-            return C281.m514<bool>(null, null);
+            return ExceptionHelper.Throw<bool>(null, null);
         }
 
         public override Type GetMemberType(object obj, string name)

@@ -3,14 +3,14 @@ using System.Collections.Generic;
 
 namespace lanlaNix.ByteCodes
 {
-    sealed class PageCache : I42
+    sealed class PageCache : ILimitNotifier
     {
         private int refCount;
-        private Dictionary<C72, C263> oldPages;
-        private Dictionary<C72, C263> pages;
+        private Dictionary<FileAddress, PageEntry> oldPages;
+        private Dictionary<FileAddress, PageEntry> pages;
         private readonly long maxSize;
         private long size;
-        private D41 aBox;
+        private LimitExceededHandler aBox;
 
         public PageCache(long maxSize)
         {
@@ -21,25 +21,25 @@ namespace lanlaNix.ByteCodes
             }
             this.maxSize = maxSize;
             size = 0;
-            oldPages = new Dictionary<C72, C263>(1024);
-            pages = new Dictionary<C72, C263>(1024);
+            oldPages = new Dictionary<FileAddress, PageEntry>(1024);
+            pages = new Dictionary<FileAddress, PageEntry>(1024);
             refCount = 0;
         }
 
         public void Enter()
         {
-            C170.m71(ref refCount, 1);
+            PlatformHelper.AtomicAdd(ref refCount, 1);
         }
 
         public void Exit(int count)
         {
-            C170.m71(ref refCount, -count);
+            PlatformHelper.AtomicAdd(ref refCount, -count);
             Shrink();
         }
 
-        public C263 GetOrAdd(C72 key, C263 page)
+        public PageEntry GetOrAdd(FileAddress key, PageEntry page)
         {
-            C263 cached;
+            PageEntry cached;
             if (pages.TryGetValue(key, out cached))
             {
                 return cached;
@@ -48,19 +48,19 @@ namespace lanlaNix.ByteCodes
             return page;
         }
 
-        public C263 Set(C72 key, C263 page)
+        public PageEntry Set(FileAddress key, PageEntry page)
         {
             if (!pages.ContainsKey(key))
             {
-                size += key.f210;
+                size += key.Length;
             }
             pages[key] = page;
             return page;
         }
 
-        public C263 Get(C72 key)
+        public PageEntry Get(FileAddress key)
         {
-            C263 cached;
+            PageEntry cached;
             if (pages.TryGetValue(key, out cached))
             {
                 return cached;
@@ -74,33 +74,33 @@ namespace lanlaNix.ByteCodes
 
         private void Shrink()
         {
-            if (C170.m71(ref refCount, 0) != 0)
+            if (PlatformHelper.AtomicAdd(ref refCount, 0) != 0)
             {
                 return;
             }
             if (size > maxSize)
             {
-                D41 action = aBox;
+                LimitExceededHandler action = aBox;
                 if (action != null)
                 {
-                    C43 value = new C43() { f139 = maxSize * 2, f140 = size };
+                    ResizeArgs value = new ResizeArgs() { OldLength = maxSize * 2, NewLength = size };
                     action(this, value, null);
                     aBox = null;
                 }
                 oldPages = pages;
-                pages = new Dictionary<C72, C263>(Math.Abs(oldPages.Count * 2));
+                pages = new Dictionary<FileAddress, PageEntry>(Math.Abs(oldPages.Count * 2));
                 size = 0;
             }
         }
 
-        public void m130(D41 action)
+        public void RegisterLimitHandler(LimitExceededHandler action)
         {
             if (aBox == null)
             {
                 aBox = action;
                 return;
             }
-            C281.m514(null, null);
+            ExceptionHelper.Throw(null, null);
         }
     }
 }

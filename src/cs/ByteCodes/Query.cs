@@ -2,9 +2,9 @@ using System.Collections.Generic;
 
 namespace lanlaNix.ByteCodes
 {
-    abstract class C190
+    abstract class QueryEntryPoint
     {
-        internal static IEnumerable<V> m360<V>(C29 box, C204<V> query, bool load, bool readOnly) where V : class, new()
+        internal static IEnumerable<V> Select<V>(BoxContext box, TypedExpressionNode<V> query, bool load, bool readOnly) where V : class, new()
         {
             return QueryRunner.Select<V>(box, query, load, readOnly);
         }
@@ -12,58 +12,58 @@ namespace lanlaNix.ByteCodes
 
     abstract class QueryRunner
     {
-        public static IEnumerable<V> Select<V>(C29 box, C203 query, bool load, bool readOnly) where V : class, new()
+        public static IEnumerable<V> Select<V>(BoxContext box, ExpressionNode query, bool load, bool readOnly) where V : class, new()
         {
-            if (query.p22 == E195.f458)
+            if (query.NodeKind == NodeKind.TypedSelect)
             {
-                C206 node = new C206(new C210(query).f530);
-                SelectQuery select = new SelectQuery(box, node.f518);
-                IEnumerable<C138> rows = select.Execute(load);
+                QueryRoot node = new QueryRoot(new TypedSelectNode(query).InnerQuery);
+                SelectQuery select = new SelectQuery(box, node.InnerNode);
+                IEnumerable<IndexRow> rows = select.Execute(load);
                 if (rows != null)
                 {
-                    return new C236<V>(select.Table, rows, readOnly);
+                    return new MaterializedRows<V>(select.Table, rows, readOnly);
                 }
                 return null;
             }
-            return C281.m514<IEnumerable<V>>(null, null);
+            return ExceptionHelper.Throw<IEnumerable<V>>(null, null);
         }
     }
 
     sealed class SelectQuery
     {
-        private readonly C29 box;
-        private readonly C203 expression;
-        public C198 Table;
+        private readonly BoxContext box;
+        private readonly ExpressionNode expression;
+        public TransactionIndex Table;
 
-        public SelectQuery(C29 box, C203 expression)
+        public SelectQuery(BoxContext box, ExpressionNode expression)
         {
             this.box = box;
             this.expression = expression;
         }
 
-        internal static bool Parse(C209 parts, out List<C216> orders, out C217 limit, out C215 where)
+        internal static bool Parse(StatementParts parts, out List<OrderByNode> orders, out LimitNode limit, out WhereNode where)
         {
             orders = null;
             limit = null;
             where = null;
-            foreach (C203 clause in parts.f527.p23)
+            foreach (ExpressionNode clause in parts.ClauseList.ChildNodes)
             {
-                if (clause.p22 == E195.f469)
+                if (clause.NodeKind == NodeKind.Ordering)
                 {
                     if (orders == null)
                     {
-                        orders = new List<C216>();
+                        orders = new List<OrderByNode>();
                     }
-                    orders.Add(new C216(clause));
+                    orders.Add(new OrderByNode(clause));
                 }
-                else if (clause.p22 == E195.f470)
+                else if (clause.NodeKind == NodeKind.RowLimit)
                 {
-                    limit = new C217(clause);
+                    limit = new LimitNode(clause);
                 }
-                else if (clause.p22 == E195.f468)
+                else if (clause.NodeKind == NodeKind.WhereCondition)
                 {
-                    where = new C215(clause);
-                    if (C244.IsConstant(where.f540) && !C169.m299(C222.m410(where.f540, null)))
+                    where = new WhereNode(clause);
+                    if (QueryAnalysis.IsConstant(where.ConditionNode) && !ValueConversions.AsBoolean(ExpressionEvaluator.Evaluate(where.ConditionNode, null)))
                     {
                         return false;
                     }
@@ -72,98 +72,98 @@ namespace lanlaNix.ByteCodes
             return true;
         }
 
-        internal IEnumerable<C138> Execute(bool load)
+        internal IEnumerable<IndexRow> Execute(bool load)
         {
-            List<C216> orders;
-            C217 limit;
-            C215 where;
-            C209 parts = new C209(expression);
+            List<OrderByNode> orders;
+            LimitNode limit;
+            WhereNode where;
+            StatementParts parts = new StatementParts(expression);
             if (!Parse(parts, out orders, out limit, out where))
             {
-                return C167<C138>.f411;
+                return EnumeratorAdapter<IndexRow>.Empty;
             }
-            C208 from = new C208(parts.f528);
-            C207[] keys = from.f524;
-            Table = box.m97(from.f523);
-            C136<C138> index = Table.m374();
-            C72 root = Table.p21;
+            FromNode from = new FromNode(parts.From);
+            IndexField[] keys = from.IndexFields;
+            Table = box.GetTable(from.SourceIndexName);
+            TypedPageManager<IndexRow> index = Table.GetPageManager();
+            FileAddress root = Table.RootAddress;
             bool descending = true;
-            if (keys[0].f521.HasValue)
+            if (keys[0].SortAscending.HasValue)
             {
-                descending = keys[0].f521.Value;
+                descending = keys[0].SortAscending.Value;
             }
-            IEnumerable<C138> rows = C223.m55(index, root, descending, keys, Table.m368());
+            IEnumerable<IndexRow> rows = IndexRangeScan.Create(index, root, descending, keys, Table.GetMatchComparison());
             if (load)
             {
-                rows = new C233(rows, Table);
+                rows = new RowPreloader(rows, Table);
             }
             if (where != null)
             {
-                rows = new C230(rows, Table, where.f540);
+                rows = new FilterRows(rows, Table, where.ConditionNode);
             }
             if (orders != null && orders.Count > 0)
             {
-                rows = C227.m55(rows, Table, orders);
+                rows = SortedRows.Create(rows, Table, orders);
             }
             if (limit != null)
             {
-                rows = new C231(rows, limit.f543, limit.f544);
+                rows = new SkipTakeEnumerable(rows, limit.Start, limit.MaxCount);
             }
             return rows;
         }
     }
 
-    sealed class C193
+    sealed class ExpressionTreeWalker
     {
-        internal static void m362(C203 node, D4<C203, bool> visitor)
+        internal static void VisitChildren(ExpressionNode node, UnaryFunction<ExpressionNode, bool> visitor)
         {
-            if (node.p23 != null)
+            if (node.ChildNodes != null)
             {
-                foreach (C203 child in node.p23)
+                foreach (ExpressionNode child in node.ChildNodes)
                 {
                     if (visitor(child))
                     {
-                        m362(child, visitor);
+                        VisitChildren(child, visitor);
                     }
                 }
             }
         }
 
-        internal static C203 m363(C203 node, D4<C203, C203> replacer)
+        internal static ExpressionNode Replace(ExpressionNode node, UnaryFunction<ExpressionNode, ExpressionNode> replacer)
         {
-            C203 replaced = replacer(node);
+            ExpressionNode replaced = replacer(node);
             if (replaced != null)
             {
                 return replaced;
             }
-            C203[] children = null;
-            if (node.p23 != null)
+            ExpressionNode[] children = null;
+            if (node.ChildNodes != null)
             {
-                children = new C203[node.p23.Length];
+                children = new ExpressionNode[node.ChildNodes.Length];
                 for (int i = 0; i < children.Length; i++)
                 {
-                    children[i] = m363(node.p23[i], replacer);
+                    children[i] = Replace(node.ChildNodes[i], replacer);
                 }
             }
-            return node.m387(children);
+            return node.WithChildNodes(children);
         }
 
-        internal static string m364(C203 node)
+        internal static string FindTableName(ExpressionNode node)
         {
-            C203 from = FindFirst(node, E195.f465);
+            ExpressionNode from = FindFirst(node, NodeKind.FromTable);
             if (from != null)
             {
-                return new C208(from).f523;
+                return new FromNode(from).SourceIndexName;
             }
             return null;
         }
 
-        internal static C203 FindFirst(C203 node, E195 kind)
+        internal static ExpressionNode FindFirst(ExpressionNode node, NodeKind kind)
         {
-            C203 found = null;
-            m362(node, delegate(C203 v)
+            ExpressionNode found = null;
+            VisitChildren(node, delegate(ExpressionNode v)
             {
-                if (found == null && v.p22 == kind)
+                if (found == null && v.NodeKind == kind)
                 {
                     found = v;
                     return false;
@@ -174,9 +174,9 @@ namespace lanlaNix.ByteCodes
         }
     }
 
-    sealed class C196
+    sealed class ExpressionKinds
     {
-        public static bool m367(E195 kind)
+        public static bool IsOperator(NodeKind kind)
         {
             return (int)kind > 18 && (int)kind < 27;
         }

@@ -4,23 +4,23 @@ using lanlaNix.LocalServer.IO;
 
 namespace lanlaNix.ByteCodes
 {
-    class C175 : IDisposable, I42, I171
+    class ByteArrayStream : IDisposable, ILimitNotifier, IOutputBuffer
     {
         private int pos;
         internal bool resize;
         private byte[] buffer;
-        D41 aBox;
+        LimitExceededHandler aBox;
         public const int Int = 2;
         public const int Int2 = 4;
         public const int Int3 = 8;
 
-        public C175(byte[] ary)
+        public ByteArrayStream(byte[] ary)
         {
             this.buffer = ary;
             this.resize = false;
         }
 
-        public C175(int size) 
+        public ByteArrayStream(int size) 
         {
             buffer = new byte[size];
             this.resize = true;
@@ -36,7 +36,7 @@ namespace lanlaNix.ByteCodes
             Seek(Int2);
             if (stream.Read(pos, buffer, Position, Int2) == Int2)
             {
-                result = m317();
+                result = ReadInt32();
                 return true;
             }
             result = 0;
@@ -53,7 +53,7 @@ namespace lanlaNix.ByteCodes
 
                     if (aBox != null)
                     {
-                        aBox(this, new C43() { f140 = want * 2, f139 = buffer.Length }, "");
+                        aBox(this, new ResizeArgs() { NewLength = want * 2, OldLength = buffer.Length }, "");
                         aBox = null;
                     }
                     System.Array.Resize<byte>(ref buffer, want * 2);
@@ -85,22 +85,22 @@ namespace lanlaNix.ByteCodes
         }
         public bool InitBuffer { get { return resize; } set { resize = value; if (buffer == null) { buffer = new byte[0]; } } }
 
-        void I42.m130(D41 action)
+        void ILimitNotifier.RegisterLimitHandler(LimitExceededHandler action)
         {
             aBox = action;
         }
 
-        public void m80(double value)
+        public void Write(double value)
         {
             long v = BitConverter.DoubleToInt64Bits(value);
-            this.m80(v);
+            this.Write(v);
         }
-        public void m80(float value)
+        public void Write(float value)
         {
             byte[] v = BitConverter.GetBytes(value);
-            this.m80(v);
+            this.Write(v);
         }
-        public void m80(bool value)
+        public void Write(bool value)
         {
             int size = 1;
             int wpos = Position;
@@ -110,13 +110,13 @@ namespace lanlaNix.ByteCodes
             Position = wpos + size;
         }
         [CLSCompliant(false)]
-        public void m80(sbyte value)
+        public void Write(sbyte value)
         {
-            m80((byte)value);
+            Write((byte)value);
         }
-        public void m80(byte[] buffer) { m80(buffer, 0, buffer.Length); }
-        public void m80(char[] buffer) { m80(buffer, 0, buffer.Length); }
-        public void m80(char[] values, int index, int count)
+        public void Write(byte[] buffer) { Write(buffer, 0, buffer.Length); }
+        public void Write(char[] buffer) { Write(buffer, 0, buffer.Length); }
+        public void Write(char[] values, int index, int count)
         {
             count *= 2;
             int wpos = Position;
@@ -126,7 +126,7 @@ namespace lanlaNix.ByteCodes
             this.Position = wpos + count;
         }
 
-        public void m80(byte value)
+        public void Write(byte value)
         {
             int size = 1;
             int wpos = Position;
@@ -136,12 +136,12 @@ namespace lanlaNix.ByteCodes
             Position = wpos + size;
         }
 
-        public void m80(char value)
+        public void Write(char value)
         {
-            m80((ushort)value);
+            Write((ushort)value);
         }
         [CLSCompliant(false)]
-        public void m80(ushort value)
+        public void Write(ushort value)
         {
             int size = Int;
             int wpos = Position;
@@ -152,7 +152,7 @@ namespace lanlaNix.ByteCodes
             Position = wpos + size;
         }
 
-        public void m80(short value)
+        public void Write(short value)
         {
             int size = Int;
             int wpos = this.Position;
@@ -163,7 +163,7 @@ namespace lanlaNix.ByteCodes
             this.Position = wpos + size;
         }
 
-        public void m80(int value)
+        public void Write(int value)
         {
             int size = Int2;
             int wpos = this.Position;
@@ -176,7 +176,7 @@ namespace lanlaNix.ByteCodes
             this.Position = wpos + size;
         }
         [CLSCompliant(false)]
-        public void m80(uint value)
+        public void Write(uint value)
         {
             int size = Int2;
             int wpos = this.Position;
@@ -189,17 +189,17 @@ namespace lanlaNix.ByteCodes
             this.Position = wpos + size;
         }
 
-        public void m80(long value)
+        public void Write(long value)
         {
             int size = Int3;
             int wpos = this.Position;
             Seek(size);
             var array = GetBuffer();
-            m80(value, array, wpos);
+            Write(value, array, wpos);
             Position = wpos + size;
         }
          
-        public static void m80(long value, byte[] array, int wpos)
+        public static void Write(long value, byte[] array, int wpos)
         {
             array[wpos] = (byte)value;
             array[wpos + 1] = (byte)(value >> 8);
@@ -212,7 +212,7 @@ namespace lanlaNix.ByteCodes
         }
 
         [CLSCompliant(false)]
-        public void m80(ulong value)
+        public void Write(ulong value)
         {
             int size = Int3;
             int wpos = this.Position;
@@ -229,7 +229,7 @@ namespace lanlaNix.ByteCodes
             this.Position = wpos + size;
         }
 
-        public void m80(byte[] buffer, int offset, int count)
+        public void Write(byte[] buffer, int offset, int count)
         {
             int wpos = this.Position;
             Seek(count);
@@ -252,7 +252,7 @@ namespace lanlaNix.ByteCodes
             System.Buffer.BlockCopy(this.GetBuffer(), rpos, buffer, offset, count);
             Position = rpos + count;
         }
-        public bool m307()
+        public bool ReadBoolean()
         {
             int size = 1;
             int rpos = this.Position;
@@ -295,7 +295,7 @@ namespace lanlaNix.ByteCodes
 
         public double ReadDouble()
         {
-            return BitConverter.Int64BitsToDouble(m319());
+            return BitConverter.Int64BitsToDouble(ReadInt64());
         }
         public float ReadSingle()
         {
@@ -324,7 +324,7 @@ namespace lanlaNix.ByteCodes
                 | buf[rpos + 1] << 8);
         }
 
-        public int m317()
+        public int ReadInt32()
         {
             int size = Int2;
             int rpos = this.Position;
@@ -347,16 +347,16 @@ namespace lanlaNix.ByteCodes
                 | buf[rpos + 2] << 16
                 | buf[rpos + 3] << 24);
         }
-        public long m319()
+        public long ReadInt64()
         {
             int size = Int3;
             int rpos = this.Position;
             var buf = GetBuffer();
             Position = rpos + size;
-            return m319(buf, rpos);
+            return ReadInt64(buf, rpos);
         }
 
-        public static long m319(byte[] buf, int rpos)
+        public static long ReadInt64(byte[] buf, int rpos)
         {
             uint a = (uint)(buf[rpos]
               | buf[rpos + 1] << 8
@@ -385,65 +385,65 @@ namespace lanlaNix.ByteCodes
                             | buf[rpos + 7] << 24) << 32 | a);
         }
 
-        public void m321(C72 v)
+        public void WriteFileAddress(FileAddress v)
         {
-            m80(v.f209);
-            m80(v.f210);
+            Write(v.Start);
+            Write(v.Length);
         }
 
-        public C72 m322()
+        public FileAddress ReadFileAddress()
         {
-            return C72.m55(m319(), m317());
+            return FileAddress.Create(ReadInt64(), ReadInt32());
         }
 
         public DateTimeKind ReadKind()
         {
-            return (DateTimeKind)m317();
+            return (DateTimeKind)ReadInt32();
         }
 
         public void WriteKind(DateTimeKind v)
         {
-            m80((int)v);
+            Write((int)v);
         }
 
         public ActionType ReadActionType()
         {
-            return (ActionType)m317();
+            return (ActionType)ReadInt32();
         }
 
         public void WriteActionType(ActionType v)
         {
-            m80((int)v);
+            Write((int)v);
         }
 
-        public void m327(E105 v)
+        public void WriteFieldType(FieldType v)
         {
-            m80((int)v);
+            Write((int)v);
         }
         [CLSCompliant(false)]
-        public E105 m328()
+        public FieldType ReadFieldType()
         {
-            return (E105)m317();
+            return (FieldType)ReadInt32();
         }
 
-        public void m329(string value)
+        public void WriteString(string value)
         {
             if (value != null)
             {
                 int len = value.Length;
-                m80(len);
-                m80(value.ToCharArray(), 0, len);
+                Write(len);
+                Write(value.ToCharArray(), 0, len);
 
             }
             else
             {
-                m80((int)-1);
+                Write((int)-1);
             }
         }
 
-        public string m330()
+        public string ReadString()
         {
-            int size = m317();
+            int size = ReadInt32();
             if (size >= 0)
             {
                 char[] tmp = new char[size];
@@ -458,7 +458,7 @@ namespace lanlaNix.ByteCodes
 
         public void WriteGuid(Guid g)
         {
-            m80(g.ToByteArray());
+            Write(g.ToByteArray());
         }
 
         public Guid ReadGuid()
@@ -469,37 +469,37 @@ namespace lanlaNix.ByteCodes
 
         public void WriteDateTime(DateTime d)
         {
-            m80(d.Ticks);
+            Write(d.Ticks);
             WriteKind(d.Kind);
         }
 
         public DateTime ReadDateTime()
         {
-            return new DateTime(m319(), ReadKind());
+            return new DateTime(ReadInt64(), ReadKind());
         }
 
         public void WriteDecimal(decimal d)
         {
             var bits = decimal.GetBits(d);
-            m80(bits[0]);
-            m80(bits[1]);
-            m80(bits[2]);
-            m80(bits[3]);
+            Write(bits[0]);
+            Write(bits[1]);
+            Write(bits[2]);
+            Write(bits[3]);
         }
 
         public decimal ReadDecimal()
         {
-            return new decimal(new[] { m317(), m317(), m317(), m317() });
+            return new decimal(new[] { ReadInt32(), ReadInt32(), ReadInt32(), ReadInt32() });
         }
         public bool WriteBit(bool default_as_true)
         {
             if (default_as_true)
             {
-                m80((short)0);
+                Write((short)0);
             }
             else
             {
-                m80((short)-1);
+                Write((short)-1);
             }
             return default_as_true;
         }
@@ -517,20 +517,20 @@ namespace lanlaNix.ByteCodes
                 + (((ulong)(d)) << 48);
         }
         static readonly ulong V1 = Make(' ', '-', '-', '>');
-        public void m340()
+        public void WriteStartMarker()
         {
-            m80(V2);
+            Write(V2);
         }
-        public void m341()
+        public void WriteEndMarker()
         {
             if (Position % 2 == 1)
             {
-                m80((byte)0);
+                Write((byte)0);
             }
-            m80(V1);
+            Write(V1);
 
         }
-        public void m342()
+        public void SkipStartMarker()
         {
             Position += 8;
         }

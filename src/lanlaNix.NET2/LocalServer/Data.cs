@@ -8,122 +8,122 @@ using lanlaNix.ByteCodes;
 
 namespace lanlaNix.ByteCodes
 {
-    internal sealed class C23
+    internal sealed class CommitLogHelper
     {
-        public static void Write(C19 data, long address, int len, byte[] buffer, int offset)
+        public static void Write(CommitRecord data, long address, int len, byte[] buffer, int offset)
         {
             if (buffer.Length < offset + len)
             {
-                C281.m514("Buffer.Length", null);
+                ExceptionHelper.Throw("Buffer.Length", null);
             }
-            var bi = C72.m55(address, len);
+            var bi = FileAddress.Create(address, len);
             var wb = new CBlock(bi, buffer, offset);
-            data.f80.Add(bi, new C263(bi, (I259)wb));
+            data.ChangedPages.Add(bi, new PageEntry(bi, (IPageContent)wb));
         }
 
-        private static C19 AppendCC(C19[] list, bool allData)
+        private static CommitRecord AppendCC(CommitRecord[] list, bool allData)
         {
             if (list.Length == 1)
             {
                 return list[0];
             }
             var firstCC = list[list.Length - 1];
-            var tmp = new C19(firstCC.f78);
-            tmp.f79 = firstCC.f79;
-            if (firstCC.f81 != null)
+            var tmp = new CommitRecord(firstCC.ReplicationSocket);
+            tmp.HasSchemaChange = firstCC.HasSchemaChange;
+            if (firstCC.LoggedActions != null)
             {
-                tmp.f81 = new List<VEntity<object, C72>>(firstCC.f81);
+                tmp.LoggedActions = new List<VEntity<object, FileAddress>>(firstCC.LoggedActions);
             }
-            tmp.f80 = new Dictionary<C72, C263>(firstCC.f80);
+            tmp.ChangedPages = new Dictionary<FileAddress, PageEntry>(firstCC.ChangedPages);
 
             for (var i = list.Length - 2; i >= 0; i--)
             {
                 var cur = list[i];
-                if (cur.f79) { tmp.f79 = true; }
-                if (allData && cur.f81 != null && cur.f81.Count > 0)
+                if (cur.HasSchemaChange) { tmp.HasSchemaChange = true; }
+                if (allData && cur.LoggedActions != null && cur.LoggedActions.Count > 0)
                 {
-                    var items = new List<VEntity<object, C72>>(cur.f81);
-                    if (tmp.f81 != null)
+                    var items = new List<VEntity<object, FileAddress>>(cur.LoggedActions);
+                    if (tmp.LoggedActions != null)
                     {
-                        items.AddRange(tmp.f81);
+                        items.AddRange(tmp.LoggedActions);
                     }
-                    tmp.f81 = items;
+                    tmp.LoggedActions = items;
                 }
 
-                foreach (var kv in cur.f80)
+                foreach (var kv in cur.ChangedPages)
                 {
-                    C263 mtmp;
-                    if (tmp.f80.TryGetValue(kv.Key, out mtmp))
+                    PageEntry mtmp;
+                    if (tmp.ChangedPages.TryGetValue(kv.Key, out mtmp))
                     {
-                        I259 v = mtmp.m474(null);
+                        IPageContent v = mtmp.GetView(null);
                         if (!(v is CCStreamSlim))
                         {
                             v = new CCStreamSlim(kv.Key, v);
-                            mtmp.CSetView(v);
+                            mtmp.SetView(v);
                         }
-                        var kvv = kv.Value.m474(null);
+                        var kvv = kv.Value.GetView(null);
                         ((CCStreamSlim)v).AppendTop(kvv);
                     }
                     else
                     {
-                        tmp.f80.Add(kv.Key, kv.Value);
+                        tmp.ChangedPages.Add(kv.Key, kv.Value);
                     }
                 }
             }
-            tmp.f77 = null;
+            tmp.Buffer = null;
             if (!allData)
             {
-                tmp.f81 = null;
+                tmp.LoggedActions = null;
             }
 
             return tmp;
         }
 
-        public static C19 Write(byte[][] bb)
+        public static CommitRecord Write(byte[][] bb)
         {
-            C19[] data = new C19[bb.Length];
+            CommitRecord[] data = new CommitRecord[bb.Length];
             for (int i = 0; i < bb.Length; i++)
             {
-                data[i] = C19.Load(bb[i], false);
+                data[i] = CommitRecord.Load(bb[i], false);
                 if (data[i] == null)
                 {
-                    C281.m514("BoxData", null);
+                    ExceptionHelper.Throw("BoxData", null);
                 }
             }
             return AppendCC(data, false);
         }
 
-        public static C19 m76(C19[] list)
+        public static CommitRecord MergeRecords(CommitRecord[] list)
         {
             return AppendCC(list, true);
         }
 
-        public class CCStreamSlim : I253, I259
+        public class CCStreamSlim : IRandomAccessWriter, IPageContent
         {
-            private C72 range;
+            private FileAddress range;
             private List<Segment> segments = new List<Segment>(32);
 
-            public CCStreamSlim(C72 range)
+            public CCStreamSlim(FileAddress range)
             {
                 this.range = range;
             }
 
-            public CCStreamSlim(C72 range, I259 data)
+            public CCStreamSlim(FileAddress range, IPageContent data)
                 : this(range)
             {
                 AppendTop(data);
             }
 
-            public void AppendTop(I259 data)
+            public void AppendTop(IPageContent data)
             {
-                data.m72(this);
+                data.WriteInto(this);
             }
 
-            void I259.m72(I253 mainstream)
+            void IPageContent.WriteInto(IRandomAccessWriter mainstream)
             {
                 foreach (var seg in segments)
                 {
-                    mainstream.m80(seg.Address, seg.Buffer, 0, seg.Buffer.Length);
+                    mainstream.Write(seg.Address, seg.Buffer, 0, seg.Buffer.Length);
                 }
             }
 
@@ -153,7 +153,7 @@ namespace lanlaNix.ByteCodes
                 System.Buffer.BlockCopy(buffer, offset, seg.Buffer, old.Length, count);
             }
 
-            public void m80(long address, byte[] buffer, int offset, int count)
+            public void Write(long address, byte[] buffer, int offset, int count)
             {
                 if (count == 0)
                 {
@@ -161,29 +161,29 @@ namespace lanlaNix.ByteCodes
                 }
                 if (count < 0)
                 {
-                    C281.m514(null, null);
+                    ExceptionHelper.Throw(null, null);
                 }
-                if (address < range.f209)
+                if (address < range.Start)
                 {
-                    C281.m514(null, null);
+                    ExceptionHelper.Throw(null, null);
                 }
-                if (address + count > range.p3)
+                if (address + count > range.End)
                 {
-                    C281.m514(null, null);
+                    ExceptionHelper.Throw(null, null);
                 }
-                var block = C72.m55(address, count);
+                var block = FileAddress.Create(address, count);
                 var lastIndex = segments.Count - 1;
-                if (segments.Count == 0 || block.f209 > segments[lastIndex].End)
+                if (segments.Count == 0 || block.Start > segments[lastIndex].End)
                 {
                     segments.Add(NewSegment(address, buffer, offset, count));
                     return;
                 }
-                if (segments[lastIndex].End == block.f209)
+                if (segments[lastIndex].End == block.Start)
                 {
                     JoinAfter(segments[lastIndex], buffer, offset, count);
                     return;
                 }
-                if (block.p3 < segments[0].Address)
+                if (block.End < segments[0].Address)
                 {
                     segments.Insert(0, NewSegment(address, buffer, offset, count));
                     return;
@@ -191,13 +191,13 @@ namespace lanlaNix.ByteCodes
                 for (var i = 0; i < segments.Count; i++)
                 {
                     var seg = segments[i];
-                    if (block.f209 >= seg.End)
+                    if (block.Start >= seg.End)
                     {
                         continue;
                     }
-                    if (block.p3 < seg.Address)
+                    if (block.End < seg.Address)
                     {
-                        if (segments[i - 1].End == block.f209)
+                        if (segments[i - 1].End == block.Start)
                         {
                             JoinAfter(segments[i - 1], buffer, offset, count);
                         }
@@ -207,20 +207,20 @@ namespace lanlaNix.ByteCodes
                         }
                         return;
                     }
-                    if (block.p3 == seg.Address)
+                    if (block.End == seg.Address)
                     {
                         JoinBefore(seg, address, buffer, offset, count);
                         return;
                     }
-                    long head = seg.Address - block.f209;
+                    long head = seg.Address - block.Start;
                     if (head > 0)
                     {
-                        m80(block.f209, buffer, offset, (int)head);
+                        Write(block.Start, buffer, offset, (int)head);
                     }
-                    long tail = block.p3 - seg.End;
+                    long tail = block.End - seg.End;
                     if (tail > 0)
                     {
-                        m80(seg.End, buffer, (int)(offset + count - tail), (int)tail);
+                        Write(seg.End, buffer, (int)(offset + count - tail), (int)tail);
                     }
                     return;
                 }
@@ -238,25 +238,25 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        private sealed class CBlock : I259
+        private sealed class CBlock : IPageContent
         {
-            private C72 builder;
+            private FileAddress builder;
             private byte[] buffer;
             private int offset;
 
-            public CBlock(C72 builder, byte[] buffer, int offset)
+            public CBlock(FileAddress builder, byte[] buffer, int offset)
             {
                 this.builder = builder;
                 this.buffer = buffer;
                 this.offset = offset;
             }
 
-            public void m72(I253 writer)
+            public void WriteInto(IRandomAccessWriter writer)
             {
-                writer.m80(builder.f209, buffer, offset, builder.f210);
+                writer.Write(builder.Start, buffer, offset, builder.Length);
             }
 
-            public C72 GetBuilder()
+            public FileAddress GetBuilder()
             {
                 return builder;
             }

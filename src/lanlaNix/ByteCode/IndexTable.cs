@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace lanlaNix.ByteCodes
 {
-    internal sealed class PageFile : IDisposable, IComparer<C40<C72, I259>>, I253
+    internal sealed class PageFile : IDisposable, IComparer<KeyValueEntry<FileAddress, IPageContent>>, IRandomAccessWriter
     {
         IBStream stream;
         IPartitionStream pStream = null;
@@ -25,9 +25,9 @@ namespace lanlaNix.ByteCodes
             suitable = pStream != null;
         }
 
-        public bool CTryRead(C72 address)
+        public bool TryRead(FileAddress address)
         {
-            return !suitable || pStream.Suitable(address.f209, address.f210);
+            return !suitable || pStream.Suitable(address.Start, address.Length);
         }
 
         public IBStream Stream
@@ -40,7 +40,7 @@ namespace lanlaNix.ByteCodes
 
         public void Dispose()
         {
-            stream = C34.m128(stream);
+            stream = DisposeHelper.SafeDispose(stream);
         }
 
         void Extend(long position)
@@ -52,30 +52,30 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        internal void Save(Dictionary<C72, C263> querys)
+        internal void Save(Dictionary<FileAddress, PageEntry> querys)
         {
             int count = querys.Count;
             if (count <= 0)
             {
                 return;
             }
-            List<C40<C72, I259>> list = new List<C40<C72, I259>>(count);
-            foreach (KeyValuePair<C72, C263> q in querys)
+            List<KeyValueEntry<FileAddress, IPageContent>> list = new List<KeyValueEntry<FileAddress, IPageContent>>(count);
+            foreach (KeyValuePair<FileAddress, PageEntry> q in querys)
             {
-                list.Add(new C40<C72, I259>(q.Key, q.Value.m474(null)));
-                q.Value.f645 = false;
+                list.Add(new KeyValueEntry<FileAddress, IPageContent>(q.Key, q.Value.GetView(null)));
+                q.Value.IsProcessed = false;
             }
 
             list.Sort(this);
 
-            C72 position = list[list.Count - 1].f137;
-            long newPos = position.f209 + position.f210;
+            FileAddress position = list[list.Count - 1].Key;
+            long newPos = position.Start + position.Length;
             Extend(newPos);
 
-            foreach (C40<C72, I259> q in list)
+            foreach (KeyValueEntry<FileAddress, IPageContent> q in list)
             {
-                stream.BeginWrite(q.f137.f209, q.f137.f210);
-                q.f138.m72(this);
+                stream.BeginWrite(q.Key.Start, q.Key.Length);
+                q.Value.WriteInto(this);
                 stream.EndWrite();
             }
 
@@ -83,12 +83,12 @@ namespace lanlaNix.ByteCodes
             list = null;
         }
 
-        public int Compare(C40<C72, I259> x, C40<C72, I259> y)
+        public int Compare(KeyValueEntry<FileAddress, IPageContent> x, KeyValueEntry<FileAddress, IPageContent> y)
         {
-            return x.f137.f209.CompareTo(y.f137.f209);
+            return x.Key.Start.CompareTo(y.Key.Start);
         }
 
-        void I253.m80(long address, byte[] buffer, int offset, int count)
+        void IRandomAccessWriter.Write(long address, byte[] buffer, int offset, int count)
         {
             stream.Write(address, buffer, offset, count);
         }

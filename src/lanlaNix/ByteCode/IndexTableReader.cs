@@ -4,7 +4,7 @@ using System;
 namespace lanlaNix.ByteCodes
 {
 
-    internal sealed class ReadOnlyPageFile : IDisposable, I254
+    internal sealed class ReadOnlyPageFile : IDisposable, IRandomAccessReader
     {
         IBStream stream;
 
@@ -27,14 +27,14 @@ namespace lanlaNix.ByteCodes
             return count;
         }
 
-        int I254.m294(long position, byte[] buffer, int offset, int count)
+        int IRandomAccessReader.ReadAt(long position, byte[] buffer, int offset, int count)
         {
             return Read(position, buffer, offset, count);
         }
 
         public void Dispose()
         {
-            stream = C34.m128(stream);
+            stream = DisposeHelper.SafeDispose(stream);
         }
     }
 }

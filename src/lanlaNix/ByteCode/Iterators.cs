@@ -115,11 +115,11 @@ namespace lanlaNix.ByteCodes
         }
     }
 
-    internal sealed class C167<T> : IEnumerable<T>, IEnumerable where T : class
+    internal sealed class EnumeratorAdapter<T> : IEnumerable<T>, IEnumerable where T : class
     {
         private IEnumerator<T> enumerator;
 
-        public C167(IEnumerator<T> enumerator)
+        public EnumeratorAdapter(IEnumerator<T> enumerator)
         {
             this.enumerator = enumerator;
         }
@@ -134,7 +134,7 @@ namespace lanlaNix.ByteCodes
             return GetEnumerator();
         }
 
-        public static readonly C167<T> f411 = new C167<T>(new EmptyEnumerator());
+        public static readonly EnumeratorAdapter<T> Empty = new EnumeratorAdapter<T>(new EmptyEnumerator());
 
         public class EmptyEnumerator : IEnumerator<T>, IDisposable, IEnumerator
         {

@@ -4,34 +4,34 @@ using lanlaNix.LocalServer.IO;
 
 namespace lanlaNix.ByteCodes
 {
-    internal sealed class C150<T> : LazyCache<T>
+    internal sealed class MemoryPageCache<T> : LazyCache<T>
         where T : class
     {
-        private Dictionary<long, C144<T>> Dict;
+        private Dictionary<long, TreePage<T>> Dict;
         long id = -1;
 
-        public C150(C270.C272 p1, FixedSizeSerializer p2)
+        public MemoryPageCache(TransactionManager.PageTransaction p1, FixedSizeSerializer p2)
             : base(p1, p2)
         {
-            Dict = new Dictionary<long, C144<T>>();
+            Dict = new Dictionary<long, TreePage<T>>();
         }
 
         public override void SetCacheWillUpdate(long p1)
         {
-            C144<T> cb;
+            TreePage<T> cb;
             if (Dict.TryGetValue(p1, out cb))
             {
                 if (cb == null)
                 {
-                    C281.m514(null, null);
+                    ExceptionHelper.Throw(null, null);
                 }
             }
             Dict[p1] = null;
         }
 
-        public override C144<T> MoveFrom(long p1)
+        public override TreePage<T> MoveFrom(long p1)
         {
-            C144<T> block;
+            TreePage<T> block;
             if (Dict.TryGetValue(p1, out block))
             {
                 return block;
@@ -41,30 +41,30 @@ namespace lanlaNix.ByteCodes
             return block;
         }
 
-        public override C144<T> m169()
+        public override TreePage<T> AllocatePage()
         {
             long _id = (--id);
-            C144<T> block = new C144<T>(cacheprovider, C72.m55(_id, 0));
+            TreePage<T> block = new TreePage<T>(cacheprovider, FileAddress.Create(_id, 0));
             block.Init();
             Dict.Add(_id, block);
             return block;
 
         }
 
-        public override C144<T> DuplicatePage(long p1)
+        public override TreePage<T> DuplicatePage(long p1)
         {
-            C144<T> block;
+            TreePage<T> block;
             if (Dict.TryGetValue(p1, out block))
             {
                 return block;
             }
             block = Read(p1);
-            C144<T> nblock = block.CalcCopyOnWrite(false);
+            TreePage<T> nblock = block.CalcCopyOnWrite(false);
             Dict.Add(p1, nblock);
             return nblock;
         }
 
-        internal void m278()
+        internal void Clear()
         {
             Dict.Clear();
         }

@@ -4,9 +4,9 @@ using lanlaNix.LocalServer;
 
 namespace lanlaNix.ByteCodes
 {
-    internal sealed class C169
+    internal sealed class ValueConversions
     {
-        public static bool m299(object value)
+        public static bool AsBoolean(object value)
         {
             if (value is bool)
             {
@@ -54,9 +54,9 @@ namespace lanlaNix.ByteCodes
                 if (long.TryParse(value.ToString(), out keyL))
                 {
                     byte[] keyBuffer = new byte[16];
-                    C174 idsw = new C174(keyBuffer);
-                    idsw.m80(0L);
-                    idsw.m80(keyL);
+                    ByteArrayBuffer idsw = new ByteArrayBuffer(keyBuffer);
+                    idsw.Write(0L);
+                    idsw.Write(keyL);
                     return new Guid(keyBuffer);
                 }
             }
@@ -66,37 +66,37 @@ namespace lanlaNix.ByteCodes
     }
 
 
-    internal class C172 : C175
+    internal class ByteArrayReader : ByteArrayStream
     {
-        public C172(byte[] bs)
+        public ByteArrayReader(byte[] bs)
             : base(bs)
         {
         }
-        public C172(int size)
+        public ByteArrayReader(int size)
             : base(size)
         {
         }
     }
 
-    internal class C173 : C172
+    internal class ByteArrayWriter : ByteArrayReader
     {
-        public C173(byte[] bs)
+        public ByteArrayWriter(byte[] bs)
             : base(bs)
         {
         }
-        public C173(int size)
+        public ByteArrayWriter(int size)
             : base(size)
         {
         }
     }
 
-    internal sealed class C174 : C173
+    internal sealed class ByteArrayBuffer : ByteArrayWriter
     {
-        public C174(byte[] bs)
+        public ByteArrayBuffer(byte[] bs)
             : base(bs)
         {
         }
-        public C174(int size)
+        public ByteArrayBuffer(int size)
             : base(size)
         {
         }

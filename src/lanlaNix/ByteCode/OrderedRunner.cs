@@ -3,24 +3,24 @@ using System.Threading;
 
 namespace lanlaNix.ByteCodes
 {
-    internal sealed class C158 : IDisposable
+    internal sealed class OrderedRunner : IDisposable
     {
         private int count;
-        private D1 waitAction;
+        private ActionCallback waitAction;
         private int turn = 1;
         private ManualResetEvent signal = new ManualResetEvent(true);
 
-        public C158()
+        public OrderedRunner()
         {
-            waitAction = new D1(C170.Initial);
+            waitAction = new ActionCallback(PlatformHelper.Initial);
         }
 
-        public D3<C19> m55(D3<C19> func)
+        public ResultCallback<CommitRecord> WrapInOrder(ResultCallback<CommitRecord> func)
         {
-            int ticket = C170.m71(ref count, 1);
+            int ticket = PlatformHelper.AtomicAdd(ref count, 1);
             return delegate
             {
-                while (ticket != C170.m71(ref turn, 0))
+                while (ticket != PlatformHelper.AtomicAdd(ref turn, 0))
                 {
                     waitAction();
                     signal.WaitOne();
@@ -28,20 +28,20 @@ namespace lanlaNix.ByteCodes
                 signal.Reset();
                 try
                 {
-                    C19 result = func();
+                    CommitRecord result = func();
                     return result;
                 }
                 finally
                 {
                     signal.Set();
-                    C170.m71(ref turn, 1);
+                    PlatformHelper.AtomicAdd(ref turn, 1);
                 }
             };
         }
 
         public void Dispose()
         {
-            signal = C34.m128(signal);
+            signal = DisposeHelper.SafeDispose(signal);
             waitAction = null;
         }
     }

@@ -3,13 +3,13 @@ using System.Collections.Generic;
 
 namespace lanlaNix.ByteCodes
 {
-    internal class C152<T> where T : class
+    internal class TreeScanner<T> where T : class
     {
         private const byte MaxItems = 240;
         private LazyCache<T> cache;
-        private C72 root;
+        private FileAddress root;
 
-        public C152(LazyCache<T> cache, C72 root)
+        public TreeScanner(LazyCache<T> cache, FileAddress root)
         {
             this.cache = cache;
             this.root = root;
@@ -20,11 +20,11 @@ namespace lanlaNix.ByteCodes
             return cache;
         }
 
-        public List<C144<T>> GetBlocks()
+        public List<TreePage<T>> GetBlocks()
         {
-            List<C144<T>> result = new List<C144<T>>(1024);
-            List<C144<T>> level = new List<C144<T>>();
-            C144<T> rootBlock = cache.MoveFrom(root.f209);
+            List<TreePage<T>> result = new List<TreePage<T>>(1024);
+            List<TreePage<T>> level = new List<TreePage<T>>();
+            TreePage<T> rootBlock = cache.MoveFrom(root.Start);
             result.Add(rootBlock);
             if (rootBlock.dataArray.Count == 0)
             {
@@ -33,23 +33,23 @@ namespace lanlaNix.ByteCodes
             level.Add(rootBlock);
             while (level.Count > 0)
             {
-                C144<T>[] blocks = level.ToArray();
+                TreePage<T>[] blocks = level.ToArray();
                 level.Clear();
                 for (int i = 0; i < blocks.Length; i++)
                 {
-                    C144<T> block = blocks[i];
+                    TreePage<T> block = blocks[i];
                     byte count = block.dataArray.Count;
                     for (int j = 1; j <= count; j++)
                     {
                         long child = block.dataArray.ToSuffixLeft(j);
                         if (child != 0L)
                         {
-                            C144<T> childBlock = cache.MoveFrom(child);
+                            TreePage<T> childBlock = cache.MoveFrom(child);
                             level.Add(childBlock);
                             result.Add(childBlock);
                             if (childBlock.dataArray.Count == 0)
                             {
-                                C281.m514(null, null);
+                                ExceptionHelper.Throw(null, null);
                             }
                         }
                     }
@@ -60,20 +60,20 @@ namespace lanlaNix.ByteCodes
 
         public IEnumerable<T> iEnumerator(bool reverse)
         {
-            return m281(new C154(), new C154(), !reverse);
+            return ScanRange(new Bound(), new Bound(), !reverse);
         }
 
-        public IEnumerable<T> m281(C154 low, C154 high, bool ascending)
+        public IEnumerable<T> ScanRange(Bound low, Bound high, bool ascending)
         {
-            C144<T> rootBlock = cache.MoveFrom(root.f209);
+            TreePage<T> rootBlock = cache.MoveFrom(root.Start);
             if (rootBlock.dataArray.Count == 0)
             {
-                return C167<T>.f411;
+                return EnumeratorAdapter<T>.Empty;
             }
             if (low != null && low.Comparison != null && high != null && high.Comparison != null
                 && low.Comparison(low.Value, high.Value) > 0)
             {
-                return C167<T>.f411;
+                return EnumeratorAdapter<T>.Empty;
             }
             Position stop;
             if (ascending)
@@ -95,7 +95,7 @@ namespace lanlaNix.ByteCodes
 
         public Position search(Comparison<T> comparison, T value)
         {
-            C144<T> rootBlock = cache.MoveFrom(root.f209);
+            TreePage<T> rootBlock = cache.MoveFrom(root.Start);
             if (rootBlock.dataArray.Count == 0)
             {
                 return Position.Empty;
@@ -103,7 +103,7 @@ namespace lanlaNix.ByteCodes
             return Locate(cache, rootBlock, comparison, value);
         }
 
-        private static Position Locate(LazyCache<T> cache, C144<T> block, Comparison<T> comparison, T value)
+        private static Position Locate(LazyCache<T> cache, TreePage<T> block, Comparison<T> comparison, T value)
         {
             bool hasParent = false;
             Position parent = Position.Empty;
@@ -139,7 +139,7 @@ namespace lanlaNix.ByteCodes
         public sealed class Position
         {
             public readonly int Index;
-            public readonly C144<T> Block;
+            public readonly TreePage<T> Block;
 
             public static Position Empty
             {
@@ -149,12 +149,12 @@ namespace lanlaNix.ByteCodes
                 }
             }
 
-            public static Position Create(C144<T> block, int index)
+            public static Position Create(TreePage<T> block, int index)
             {
                 return new Position(block, index);
             }
 
-            private Position(C144<T> block, int index)
+            private Position(TreePage<T> block, int index)
             {
                 Block = block;
                 Index = index;
@@ -189,25 +189,25 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        public sealed class C154
+        public sealed class Bound
         {
             public readonly Comparison<T> Comparison;
             public readonly T Value;
 
-            public C154(Comparison<T> comparison, T value)
+            public Bound(Comparison<T> comparison, T value)
             {
                 Comparison = comparison;
                 Value = value;
             }
 
-            public C154()
+            public Bound()
             {
             }
         }
 
         private sealed class Iterator : EnumeratorBase<Iterator.State, Iterator.Frame, T>
         {
-            public static IEnumerable<T> Create(LazyCache<T> cache, C144<T> rootBlock, Position stop, C154 bound, bool ascending)
+            public static IEnumerable<T> Create(LazyCache<T> cache, TreePage<T> rootBlock, Position stop, Bound bound, bool ascending)
             {
                 State st = new State() { Cache = cache, Ascending = ascending, Started = false, Bound = bound, Stop = stop };
                 Iterator iterator = new Iterator() { state = st };
@@ -215,10 +215,10 @@ namespace lanlaNix.ByteCodes
                 iterator.Seek(frame);
                 if (frame.Start > frame.End)
                 {
-                    return C167<T>.f411;
+                    return EnumeratorAdapter<T>.Empty;
                 }
                 iterator.stack.Push(frame);
-                return new C167<T>(iterator);
+                return new EnumeratorAdapter<T>(iterator);
             }
 
             public override bool MoveNext()
@@ -238,7 +238,7 @@ namespace lanlaNix.ByteCodes
             {
                 if (!state.Started)
                 {
-                    C144<T> block = frame.Block;
+                    TreePage<T> block = frame.Block;
                     if (state.Ascending)
                     {
                         if (state.Bound.Comparison != null)
@@ -293,7 +293,7 @@ namespace lanlaNix.ByteCodes
                     }
                     frame.Visited = true;
                     stack.Push(frame);
-                    C144<T> block = state.Cache.MoveFrom(child);
+                    TreePage<T> block = state.Cache.MoveFrom(child);
                     frame = new Frame() { Block = block, Start = 1, End = block.dataArray.Count, Visited = false };
                     Seek(frame);
                     if (frame.Start > frame.End)
@@ -381,7 +381,7 @@ namespace lanlaNix.ByteCodes
                         }
                         if (child != 0L)
                         {
-                            C144<T> block = state.Cache.MoveFrom(child);
+                            TreePage<T> block = state.Cache.MoveFrom(child);
                             frame = new Frame() { Block = block, Start = 1, End = block.dataArray.Count, Visited = false };
                             Seek(frame);
                             if (frame.End >= frame.Start)
@@ -409,12 +409,12 @@ namespace lanlaNix.ByteCodes
                 public bool Ascending;
                 public bool Started;
                 public Position Stop;
-                public C154 Bound;
+                public Bound Bound;
             }
 
             internal sealed class Frame
             {
-                public C144<T> Block;
+                public TreePage<T> Block;
                 public byte Start;
                 public byte End;
                 public bool Visited;

@@ -9,7 +9,7 @@ namespace lanlaNix.ByteCodes
     {
         private bool cloneOption;
 
-        public PTreeCache(C270.C272 p1, FixedSizeSerializer p2, bool p3)
+        public PTreeCache(TransactionManager.PageTransaction p1, FixedSizeSerializer p2, bool p3)
             : base(p1, p2)
         { 
             cloneOption = p3;
@@ -17,32 +17,32 @@ namespace lanlaNix.ByteCodes
 
         public override void SetCacheWillUpdate(long p1)
         {
-            C72 addr = MakeAddress(p1);
-            itable.m177(addr);
+            FileAddress addr = MakeAddress(p1);
+            itable.Deallocate(addr);
         }
 
-        public override C144<T> DuplicatePage(long p1)
+        public override TreePage<T> DuplicatePage(long p1)
         {
-            C144<T> result = MoveFrom(p1);
+            TreePage<T> result = MoveFrom(p1);
             if (result.IsPersisted)
             {
                 result = result.CalcCopyOnWrite(cloneOption);
-                itable.m108(result.m81(), result);
+                itable.PutPage(result.GetFileAddress(), result);
             }
             return result;
         }
 
-        public override C144<T> MoveFrom(long p1)
+        public override TreePage<T> MoveFrom(long p1)
         {
             return Read(p1);
         }
 
-        public override C144<T> m169()
+        public override TreePage<T> AllocatePage()
         {
-            int size = MakeAddress(0L).f210;
-            C263 allocated = itable.m176(size, null);
-            C144<T> block = fillProvider.Create(allocated.m81());
-            itable.m108(allocated.m81(), block);
+            int size = MakeAddress(0L).Length;
+            PageEntry allocated = itable.Allocate(size, null);
+            TreePage<T> block = fillProvider.Create(allocated.GetFileAddress());
+            itable.PutPage(allocated.GetFileAddress(), block);
             return block;
         }
     }

@@ -4,7 +4,7 @@ namespace lanlaNix.ByteCodes
 {
     internal sealed class PTreeFactory<T> where T : class
     {
-        private C270.C272 table;
+        private TransactionManager.PageTransaction table;
         private FixedSizeSerializer cache;
         private string name;
 
@@ -24,7 +24,7 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        public C270.C272 Table
+        public TransactionManager.PageTransaction Table
         {
             get
             {
@@ -32,16 +32,16 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        public PTreeFactory(FixedSizeSerializer cache, C270.C272 table, string name)
+        public PTreeFactory(FixedSizeSerializer cache, TransactionManager.PageTransaction table, string name)
         {
             this.name = name;
             this.table = table;
             this.cache = cache;
         }
 
-        public static C143<T> Create(C136<T> provider, C72 root, Comparison<T> comparison)
+        public static BTreeIndex<T> Create(TypedPageManager<T> provider, FileAddress root, Comparison<T> comparison)
         {
-            return new C143<T>(provider, root, comparison);
+            return new BTreeIndex<T>(provider, root, comparison);
         }
 
         public PTreeCache<T> GetEnumerator(bool cloneOption)
@@ -49,9 +49,9 @@ namespace lanlaNix.ByteCodes
             return new PTreeCache<T>(Table, Cache, cloneOption);
         }
 
-        public C150<T> GetMovePageRun()
+        public MemoryPageCache<T> GetMovePageRun()
         {
-            return new C150<T>(Table, Cache);
+            return new MemoryPageCache<T>(Table, Cache);
         }
     }
 }

@@ -4,7 +4,7 @@ using System.Threading;
 
 namespace lanlaNix.ByteCodes
 {
-    internal sealed class C170
+    internal sealed class PlatformHelper
     {
         private static readonly object _lock = new object();
         private static long g_LongAdd(ref long x, long y)
@@ -17,7 +17,7 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        public static long m71(ref long x, long y)
+        public static long AtomicAdd(ref long x, long y)
         {
             try
             {
@@ -29,12 +29,12 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        public static int m71(ref int x, int y)
+        public static int AtomicAdd(ref int x, int y)
         {
             return System.Threading.Interlocked.Add(ref x, y);
         }
 
-        public static string m7(string key)
+        public static string InternString(string key)
         {
             return MTable.Intern(key);
         }

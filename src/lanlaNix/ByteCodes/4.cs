@@ -4,7 +4,7 @@ using System.IO;
 
 namespace lanlaNix.ByteCodes
 {
-	sealed class MemoryStreamSerializer : C93
+	sealed class MemoryStreamSerializer : Serializer
 	{
 		public static Int32 SerialBytesCount(int? l)
 		{
@@ -18,23 +18,23 @@ namespace lanlaNix.ByteCodes
             }
 		}
 
-		public override void m161(C173 s, object o)
+		public override void WriteObject(ByteArrayWriter s, object o)
 		{
 			MemoryStream v = (MemoryStream)o;
 			if (v == null)
 			{
-				s.m80(-1);
+				s.Write(-1);
 				return;
 			}
 			byte[] bs = v.ToArray();
 			var length = bs.Length;
-			s.m80(length);
-			s.m80(bs);
+			s.Write(length);
+			s.Write(bs);
 		}
 
-		public override object m162(C172 s)
+		public override object ReadObject(ByteArrayReader s)
 		{
-			var length = s.m317();
+			var length = s.ReadInt32();
 			object result;
 			if (length >= 0)
 			{
@@ -52,105 +52,105 @@ namespace lanlaNix.ByteCodes
 		}
 	}
 
-	sealed class Int16Serializer : C93
+	sealed class Int16Serializer : Serializer
 	{
-		public override void m161(C173 s, object o)
+		public override void WriteObject(ByteArrayWriter s, object o)
 		{
-			s.m80((Int16)o);
+			s.Write((Int16)o);
 		}
 
-		public override object m162(C172 s)
+		public override object ReadObject(ByteArrayReader s)
 		{
 			return s.ReadInt16();
 		}
 	}
 
-	sealed class UInt32Serializer : C93
+	sealed class UInt32Serializer : Serializer
 	{
-		public override void m161(C173 s, object o)
+		public override void WriteObject(ByteArrayWriter s, object o)
 		{
-			s.m80((UInt32)o);
+			s.Write((UInt32)o);
 		}
 
-		public override object m162(C172 s)
+		public override object ReadObject(ByteArrayReader s)
 		{
 			return s.ReadUInt32();
 		}
 	}
 
-	sealed class UInt16Serializer : C93
+	sealed class UInt16Serializer : Serializer
 	{
-		public override void m161(C173 s, object o)
+		public override void WriteObject(ByteArrayWriter s, object o)
 		{
-			s.m80((UInt16)o);
+			s.Write((UInt16)o);
 		}
 
-		public override object m162(C172 s)
+		public override object ReadObject(ByteArrayReader s)
 		{
 			return s.ReadUInt16();
 		}
 	}
 
-	class SingleSerializer : C93
+	class SingleSerializer : Serializer
 	{
-		public override void m161(C173 s, object o)
+		public override void WriteObject(ByteArrayWriter s, object o)
 		{
-			s.m80((Single)o);
+			s.Write((Single)o);
 		}
 
-		public override object m162(C172 s)
+		public override object ReadObject(ByteArrayReader s)
 		{
 			return s.ReadSingle();
 		}
 	}
 
-	sealed class DoubleSerializer : C93
+	sealed class DoubleSerializer : Serializer
 	{
-		public override void m161(C173 s, object o)
+		public override void WriteObject(ByteArrayWriter s, object o)
 		{
-			s.m80((Double)o);
+			s.Write((Double)o);
 		}
 
-		public override object m162(C172 s)
+		public override object ReadObject(ByteArrayReader s)
 		{
 			return s.ReadDouble();
 		}
 	}
 
-	sealed class BooleanSerializer : C93
+	sealed class BooleanSerializer : Serializer
 	{
-		public override void m161(C173 s, object o)
+		public override void WriteObject(ByteArrayWriter s, object o)
 		{
-			s.m80((Boolean)o);
+			s.Write((Boolean)o);
 		}
 
-		public override object m162(C172 s)
+		public override object ReadObject(ByteArrayReader s)
 		{
-			return s.m307();
+			return s.ReadBoolean();
 		}
 	}
 
-	sealed class DecimalSerializer : C93
+	sealed class DecimalSerializer : Serializer
 	{
-		public override void m161(C173 s, object o)
+		public override void WriteObject(ByteArrayWriter s, object o)
 		{
 			s.WriteDecimal((Decimal)o);
 		}
 
-		public override object m162(C172 s)
+		public override object ReadObject(ByteArrayReader s)
 		{
 			return s.ReadDecimal();
 		}
 	}
 
-	sealed class CharSerializer : C93
+	sealed class CharSerializer : Serializer
 	{
-		public override void m161(C173 s, object o)
+		public override void WriteObject(ByteArrayWriter s, object o)
 		{
-			s.m80((Char)o);
+			s.Write((Char)o);
 		}
 
-		public override object m162(C172 s)
+		public override object ReadObject(ByteArrayReader s)
 		{
 			return s.ReadChar();
 		}
@@ -161,87 +161,87 @@ namespace lanlaNix.ByteCodes
 		}
 	}
 
-	sealed class ByteSerializer : C93
+	sealed class ByteSerializer : Serializer
 	{
-		public override void m161(C173 s, object o)
+		public override void WriteObject(ByteArrayWriter s, object o)
 		{
-			s.m80((Byte)o);
+			s.Write((Byte)o);
 		}
 
-		public override object m162(C172 s)
+		public override object ReadObject(ByteArrayReader s)
 		{
 			return s.ReadByte();
 		}
 	}
 
-	sealed class SByteSerializer : C93
+	sealed class SByteSerializer : Serializer
 	{
-		public override void m161(C173 s, object o)
+		public override void WriteObject(ByteArrayWriter s, object o)
 		{
-			s.m80((SByte)o);
+			s.Write((SByte)o);
 		}
 
-		public override object m162(C172 s)
+		public override object ReadObject(ByteArrayReader s)
 		{
 			return s.ReadSByte();
 		}
 	}
 
-	sealed class DateTimeSerializer : C93
+	sealed class DateTimeSerializer : Serializer
 	{
 		public const int TotalBytes = sizeof(Int64) + sizeof(int);
-		public override void m161(C173 s, object o)
+		public override void WriteObject(ByteArrayWriter s, object o)
 		{
 			DateTime dt = (DateTime)o;
 			s.WriteDateTime(dt);
 		}
 
-		public override object m162(C172 s)
+		public override object ReadObject(ByteArrayReader s)
 		{
 			return s.ReadDateTime();
 		}
 	}
 
-	sealed class NoneSerializer : C93 
+	sealed class NoneSerializer : Serializer 
 	{
-		public override void m161(C173 s, object o)
+		public override void WriteObject(ByteArrayWriter s, object o)
 		{
-			s.m80(0);
+			s.Write(0);
 		}
 
-		public override object m162(C172 s)
+		public override object ReadObject(ByteArrayReader s)
 		{
-			s.m317();
+			s.ReadInt32();
 			return LocalServer.FNone.Value;
 		}
 	}
 
-	sealed class NullFlagSerializer : C93 
+	sealed class NullFlagSerializer : Serializer 
 	{
 		public const int TotalBytes = 2;
-		public override void m161(C173 s, object o)
+		public override void WriteObject(ByteArrayWriter s, object o)
 		{
 			s.WriteBit(o == null); 
 		}
 
-		public override object m162(C172 s)
+		public override object ReadObject(ByteArrayReader s)
 		{
-			return s.ReadBit() ? (object)null : C6.f3;
+			return s.ReadBit() ? (object)null : C6.Instance;
 		}
 	}
 
-	abstract class PageBase : I258
+	abstract class PageBase : IParsedPage
 	{
 		public const byte EMap = 240;
 
-		public abstract I259 m174(C263 ic, C174 context);
+		public abstract IPageContent CreateView(PageEntry ic, ByteArrayBuffer context);
 
 		public static Int32 Length(FixedSizeSerializer si)
 		{
-			int colsLen = si.m175();
+			int colsLen = si.GetSize();
 			if (colsLen <= 0)
 			{
-				C281.m514();
+				ExceptionHelper.Throw();
 			}
 			return 1 + EMap
 				+ colsLen * EMap + 8 * EMap
@@ -255,62 +255,62 @@ namespace lanlaNix.ByteCodes
 
 	class ResultConverter
 	{
-		public static E131 Convert(bool b)
+		public static CommitStatus Convert(bool b)
 		{
 			if (b)
 			{
-				return E131.f329;
+				return CommitStatus.Success;
 			}
-			return E131.f328;
+			return CommitStatus.Conflict;
 		}
 	}
 
-	abstract class C133 
+	abstract class IndexTreeFactory 
 	{
-		public static C134<C138> m219(KeySerializerBase si, C270.C272 dbIdx, string tableName)
+		public static IndexSpace<IndexRow> GetTableIndexSpace(KeySerializerBase si, TransactionManager.PageTransaction dbIdx, string tableName)
 		{
-			return new C134<C138>(si, dbIdx, tableName);
+			return new IndexSpace<IndexRow>(si, dbIdx, tableName);
 		}
 
-		public static C134<C72> m220(C270.C272 dbIdx)
-		{
-			string tableName = null;
-			return new C134<C72>(C107.f320, dbIdx, tableName);
-		}
-
-		public static C134<C67> m221(C270.C272 dbIdx)
+		public static IndexSpace<FileAddress> GetAddressSpace(TransactionManager.PageTransaction dbIdx)
 		{
 			string tableName = null;
-			return new C134<C67>(C107.f319, dbIdx, tableName);
+			return new IndexSpace<FileAddress>(StandardSerializers.FileAddresses, dbIdx, tableName);
 		}
 
-		public static C143<T> m222<T>(C136<T> page, C72 dbIndex, System.Comparison<T> comparer) where T : class
+		public static IndexSpace<TableLocation> GetCatalogSpace(TransactionManager.PageTransaction dbIdx)
+		{
+			string tableName = null;
+			return new IndexSpace<TableLocation>(StandardSerializers.CatalogEntries, dbIdx, tableName);
+		}
+
+		public static BTreeIndex<T> OpenTree<T>(TypedPageManager<T> page, FileAddress dbIndex, System.Comparison<T> comparer) where T : class
 		{
 			return PTreeFactory<T>.Create(page, dbIndex, comparer);
 		}
 		
 	}
 
-	sealed class C134<T>
+	sealed class IndexSpace<T>
 		where T : class
 	{
 		PTreeFactory<T> mgr;
-		public C134(FixedSizeSerializer si, C270.C272 dbIdx, string tableName)
+		public IndexSpace(FixedSizeSerializer si, TransactionManager.PageTransaction dbIdx, string tableName)
 		{
 			mgr = new PTreeFactory<T>(si, dbIdx, tableName);
 		}
 
-		public PTreeCache<T> m223()
+		public PTreeCache<T> GetPages()
 		{
 			return mgr.GetEnumerator(false);
 		}
 
-		public PTreeCache<T> m224()
+		public PTreeCache<T> GetCopyOnWritePages()
 		{
             return mgr.GetEnumerator(true);
 		}
 
-		public C150<T> m225()
+		public MemoryPageCache<T> GetMemoryPages()
 		{
 			return mgr.GetMovePageRun();
 		}
@@ -318,11 +318,11 @@ namespace lanlaNix.ByteCodes
 
 	abstract class PageManagerBase { }
 
-	abstract class C136<T> : PageManagerBase
+	abstract class TypedPageManager<T> : PageManagerBase
 		where T : class
 	{ }
 
-	abstract class PageStore<BT, T> : C136<T>
+	abstract class PageStore<BT, T> : TypedPageManager<T>
 		where BT : Page<T>
 		where T : class
 	{
@@ -330,26 +330,26 @@ namespace lanlaNix.ByteCodes
 
 		public abstract BT MoveFrom(Int64 pos);
 
-		public abstract BT m169();
+		public abstract BT AllocatePage();
 
         public abstract BT DuplicatePage(Int64 pos);
 	}
 
-	sealed class C138
+	sealed class IndexRow
 	{
-		readonly C72 pos;
+		readonly FileAddress pos;
 		readonly object key;
-        public static C138 m55(C72 pos, object key)
+        public static IndexRow CreateRow(FileAddress pos, object key)
 		{
-			return new C138(pos, key);
+			return new IndexRow(pos, key);
 		}
 
-		public C138()
+		public IndexRow()
 		{
-			C281.m514();
+			ExceptionHelper.Throw();
 		}
 
-		public C138(C72 pos, object key)
+		public IndexRow(FileAddress pos, object key)
 		{
 			this.pos = pos;
 			this.key = key;
@@ -358,45 +358,45 @@ namespace lanlaNix.ByteCodes
 
 		readonly object[] isObjs;
 
-		public object[] m227()
+		public object[] GetKeyValues()
 		{
 			return isObjs;
 		}
 
-		public C72 m81()
+		public FileAddress GetFileAddress()
 		{
 			return pos;
 		}
 
-		public Int64 m228()
+		public Int64 GetPosition()
 		{
-			return pos.f209;
+			return pos.Start;
 		}
 
-		public object m229()
+		public object GetRowKey()
 		{
 			return key;
 		}
 
-		internal LocalServer.Local m230(C198 c)
+		internal LocalServer.Local GetLocal(TransactionIndex c)
 		{
 			LocalServer.Local table;
-			if (c.f499)
+			if (c.IsKeyOnly)
 			{
-                return c.f498.m147<LocalServer.Local>(this.key);
+                return c.KeyMapper.CreateFromKey<LocalServer.Local>(this.key);
 			}
 			else
 			{
-				C276.C277 cache = c.f506.f682.m503(pos);
-				cache.f699 = true;
-				table = cache.f700;
+				RecordStorage.RecordData cache = c.OwnerTransaction.RecordStorage.GetRecord(pos);
+				cache.Accessed = true;
+				table = cache.CachedLocal;
 				if (table == null)
 				{
-                    table = LocalServer.Helper.ByteTool.Convert<LocalServer.Local>(cache.m28(), 0);
+                    table = LocalServer.Helper.ByteTool.Convert<LocalServer.Local>(cache.GetData(), 0);
 					table.Entity = GetADBEntity(c);
 					table.Entity.Key = LocalServer.FNone.Value;
 					table.SetReadOnly();
-					cache.f700 = table;
+					cache.CachedLocal = table;
 				}
 				else
 				{
@@ -406,44 +406,44 @@ namespace lanlaNix.ByteCodes
 			return table;
 		}
 
-		LocalServer.BEntity GetADBEntity(C198 c)
+		LocalServer.BEntity GetADBEntity(TransactionIndex c)
 		{
 			LocalServer.BEntity BEntity = new LocalServer.BEntity();
-			BEntity.AppID = pos.f209;
-			BEntity.Length = pos.f210;
+			BEntity.AppID = pos.Start;
+			BEntity.Length = pos.Length;
 			BEntity.ActionType = LocalServer.ActionType.SelectByKey;
 			BEntity.Key = key;
-			if (c.f499)
+			if (c.IsKeyOnly)
 			{
 				BEntity.Value = null;
-				BEntity.Selector = c.f498;
+				BEntity.Selector = c.KeyMapper;
 			}
 			else
 			{
-				BEntity.Value = m28(c);
+				BEntity.Value = GetData(c);
 			}
 			return BEntity;
 		}
 
-		T ToM<T>(C198 c)
+		T ToM<T>(TransactionIndex c)
 			where T : class, new()
 		{
-			if (c.f499)
+			if (c.IsKeyOnly)
 			{
-				return c.f498.m147<T>(this.key);
+				return c.KeyMapper.CreateFromKey<T>(this.key);
 			}
 			else
 			{
-				var cache = c.f506.f682.m503(pos);
-				cache.f699 = true;
-				C183 s = C185<T>.f438;
+				var cache = c.OwnerTransaction.RecordStorage.GetRecord(pos);
+				cache.Accessed = true;
+				TypeMembers s = MembersOf<T>.Shared;
 				if (s.IsSimple())
 				{
-					object[] fields = cache.f701;
+					object[] fields = cache.CachedFields;
 					if (fields == null)
 					{
-						cache.f701 = FIELDS_TABLE_NULL_KEY;
-                        return LocalServer.Helper.ByteTool.Convert<T>(cache.m28(), 0);
+						cache.CachedFields = FIELDS_TABLE_NULL_KEY;
+                        return LocalServer.Helper.ByteTool.Convert<T>(cache.GetData(), 0);
 					}
 
 					string[] names = (String[])s.GetNames(null);
@@ -451,12 +451,12 @@ namespace lanlaNix.ByteCodes
 					{
 						fields = new object[names.Length + 1];
 						fields[fields.Length - 1] = typeof(T);
-						var value = LocalServer.Helper.ByteTool.Convert<T>(cache.m28(), 0);
+						var value = LocalServer.Helper.ByteTool.Convert<T>(cache.GetData(), 0);
 						for (int i = 0; i < names.Length; i++)
 						{
 							fields[i] = s.GetValue(value, names[i]);
 						}
-						cache.f701 = fields;
+						cache.CachedFields = fields;
 						return value;
 					}
 					else if (fields[fields.Length - 1] == (object)typeof(T))
@@ -469,26 +469,26 @@ namespace lanlaNix.ByteCodes
 						return table;
 					}
 				}
-                return LocalServer.Helper.ByteTool.Convert<T>(cache.m28(), 0);
+                return LocalServer.Helper.ByteTool.Convert<T>(cache.GetData(), 0);
 			}
 		}
 
-        public Byte[] m28(C198 c)
+        public Byte[] GetData(TransactionIndex c)
         {
-            return c.f506.f682.m503(pos).m28();
+            return c.OwnerTransaction.RecordStorage.GetRecord(pos).GetData();
         }
 
-        public bool m232(C198 c)
+        public bool WasAccessed(TransactionIndex c)
         {
-            return c.f506.f682.m503(pos).f699;
+            return c.OwnerTransaction.RecordStorage.GetRecord(pos).Accessed;
         }
  
-		public T m233<T>(C198 c, bool syncPos)
+		public T ReadAs<T>(TransactionIndex c, bool syncPos)
 			where T : class, new()
 		{
             if (syncPos)
             {
-                c.f506.m487(pos);
+                c.OwnerTransaction.Watch(pos);
             }
 			Type t = typeof(T);
 			if (t == typeof(Object))
@@ -497,7 +497,7 @@ namespace lanlaNix.ByteCodes
 			}
 			if (t == typeof(LocalServer.Local))
 			{
-				return (T)(Object)m230(c);
+				return (T)(Object)GetLocal(c);
 			}
 			if (t == typeof(LocalServer.BEntity))
 			{
@@ -510,13 +510,13 @@ namespace lanlaNix.ByteCodes
 
     }
 
-	class C139
+	class RecordSerializers
 	{
-		public static C102<T> m202<T>() where T : class
+		public static RecordSerializerBase<T> ForType<T>() where T : class
 		{
 			if (typeof(T) == typeof(byte[]))
 			{
-				return (C102<T>)(object)GetBinaryStrategy();
+				return (RecordSerializerBase<T>)(object)GetBinaryStrategy();
 			}
 			return GetMStrategy<T>();
 		}
@@ -526,7 +526,7 @@ namespace lanlaNix.ByteCodes
 			return Container<T>.mStrategy;
 		}
 
-		private static C102<Byte[]> GetBinaryStrategy()
+		private static RecordSerializerBase<Byte[]> GetBinaryStrategy()
 		{
 			return BinaryStrategy.BStrategy;
 		}
@@ -542,21 +542,21 @@ namespace lanlaNix.ByteCodes
 			public static readonly ReadableRecordSerializer<T> mStrategy = MGetStrategy();
 		}
 
-		private sealed class BinaryStrategy : C102<byte[]>
+		private sealed class BinaryStrategy : RecordSerializerBase<byte[]>
 		{
-			public override void m161(C173 s, object v, C94 keyInfo)
+			public override void Write(ByteArrayWriter s, object v, IncrementTracker keyInfo)
 			{
-                s.m80((Byte[])v);
+                s.Write((Byte[])v);
 			}
 
-			public override void m161(C173 s, object v)
+			public override void WriteObject(ByteArrayWriter s, object v)
 			{
-				m161(s, v, keyInfo: null);
+				Write(s, v, keyInfo: null);
 			}
 
-			public override object m162(C172 s)
+			public override object ReadObject(ByteArrayReader s)
 			{
-                return C281.m514<object>();
+                return ExceptionHelper.Throw<object>();
 			}
 
 			private BinaryStrategy() { }
@@ -572,20 +572,20 @@ namespace lanlaNix.ByteCodes
         const Byte ORDER_MAX = PageBase.EMap;
         System.Comparison<T> comparer;
         readonly LazyCache<T> mgr;
-        readonly C72 rootbucket;
+        readonly FileAddress rootbucket;
         readonly Int64 rootpos;
         bool deleteAllNode;
 
-        internal BTree(LazyCache<T> mgr, C72 rootbucket, System.Comparison<T> comparer)
+        internal BTree(LazyCache<T> mgr, FileAddress rootbucket, System.Comparison<T> comparer)
         {
             this.rootbucket = rootbucket;
-            this.rootpos = rootbucket.f209;
+            this.rootpos = rootbucket.Start;
             this.mgr = mgr;
             this.comparer = comparer;
             deleteAllNode = false;
         }
 
-        public E131 Insert(T value)
+        public CommitStatus Insert(T value)
         {
             return insertOrUpate(rootpos, value, 0);
         }
@@ -597,20 +597,20 @@ namespace lanlaNix.ByteCodes
 
         bool delete(Int64 pos, T key, out T result)
         {
-            LinkedList<SV<C144<T>, C36>> stack = LinkedList<SV<C144<T>, C36>>.Create();
+            LinkedList<SV<TreePage<T>, IntKey>> stack = LinkedList<SV<TreePage<T>, IntKey>>.Create();
             while (true)
             {
-                C144<T> node = mgr.MoveFrom(pos);
+                TreePage<T> node = mgr.MoveFrom(pos);
                 if (node.dataArray.Count == 0)
                 {
-                    C281.m514();
+                    ExceptionHelper.Throw();
                 }
                 var check = node.dataArray.Search(key, comparer);
                 if (check > 0)
                 {
                     splitleft(ref node);
                 }
-                LLS.Push<C144<T>, C36>(stack, node, C36.m129(check));
+                LLS.Push<TreePage<T>, IntKey>(stack, node, IntKey.From(check));
                 if (check > 0)
                 {
                     Int64 p = node.dataArray.ToSuffixLeft(check);
@@ -621,7 +621,7 @@ namespace lanlaNix.ByteCodes
                         break;
                     }
                     Byte count = node.dataArray.Count;
-                    C144<T> bNext = mgr.MoveFrom(p);
+                    TreePage<T> bNext = mgr.MoveFrom(p);
                     if ((count + bNext.dataArray.Count) < ORDER_MAX)
                     {
                         Copy(ref bNext, 1, bNext.dataArray.Count, ref node, (Byte)(check - 1), false);
@@ -654,15 +654,15 @@ namespace lanlaNix.ByteCodes
                     }
                     continue;
                 }
-                C281.m514();
+                ExceptionHelper.Throw();
             }
 
             bool rootpageDeleted = false;
             do
             {
-                SV<C144<T>, C36> sv = stack.Pop();
-                C144<T> node = sv.sV;
-                int check = sv.V.f133;
+                SV<TreePage<T>, IntKey> sv = stack.Pop();
+                TreePage<T> node = sv.sV;
+                int check = sv.V.Value;
                 if (check > 0)
                 {
                     if (node.PagePos == rootpos)
@@ -690,7 +690,7 @@ namespace lanlaNix.ByteCodes
             return true;
         }
 
-        void balanceKeys(ref C144<T> nodeA, Byte index)
+        void balanceKeys(ref TreePage<T> nodeA, Byte index)
         {
             if (index < nodeA.dataArray.Count)
             {
@@ -698,8 +698,8 @@ namespace lanlaNix.ByteCodes
                 Int64 rightPos = nodeA.dataArray.ToSuffixLeft((Byte)(index + 1));
                 if (leftPos != 0 && rightPos != 0)
                 {
-                    C144<T> nodeL = mgr.MoveFrom(leftPos);
-                    C144<T> nodeR = mgr.MoveFrom(rightPos);
+                    TreePage<T> nodeL = mgr.MoveFrom(leftPos);
+                    TreePage<T> nodeR = mgr.MoveFrom(rightPos);
                     if ((nodeL.dataArray.Count + nodeR.dataArray.Count + 1) < ORDER_MAX)
                     {
                         splitleft(ref nodeA);
@@ -719,13 +719,13 @@ namespace lanlaNix.ByteCodes
             return 160;
         }
 
-        E131 insertOrUpate(Int64 pos, T value, Int64 valuepos)
+        CommitStatus insertOrUpate(Int64 pos, T value, Int64 valuepos)
         {
             Int64 setPosAfterInsert = pos;
-            var stack = LinkedList<SV<C144<T>, C36>>.Create();
+            var stack = LinkedList<SV<TreePage<T>, IntKey>>.Create();
             while (true)
             {
-                C144<T> node = mgr.MoveFrom(pos);
+                TreePage<T> node = mgr.MoveFrom(pos);
                 Byte count = node.dataArray.Count;
                 if (count == 0)
                 {
@@ -734,10 +734,10 @@ namespace lanlaNix.ByteCodes
                 var check = node.dataArray.Search(value, comparer);
                 if (check >= 0)
                 {
-                    return E131.f330;
+                    return CommitStatus.DuplicateKey;
                 }
                 check = ~check;
-                LLS.Push<C144<T>, C36>(stack, node, C36.m129(check));
+                LLS.Push<TreePage<T>, IntKey>(stack, node, IntKey.From(check));
                 if (check > count)
                 {
                     break;
@@ -753,9 +753,9 @@ namespace lanlaNix.ByteCodes
             do
             {
                 loopCount++;
-                SV<C144<T>, C36> tpl = stack.Pop();
-                C144<T> node = tpl.sV;
-                int check = tpl.V.f133;
+                SV<TreePage<T>, IntKey> tpl = stack.Pop();
+                TreePage<T> node = tpl.sV;
+                int check = tpl.V.Value;
                 Byte count = node.dataArray.Count;
                 if (count < ORDER_MAX && check <= ORDER_MAX)
                 {
@@ -766,7 +766,7 @@ namespace lanlaNix.ByteCodes
                     splitleft(ref node);
                     node.dataArray.Insert(check, value, valuepos);
 
-                    return E131.f329;
+                    return CommitStatus.Success;
                 }
 
                 if (check <= ORDER_MAX)
@@ -795,10 +795,10 @@ namespace lanlaNix.ByteCodes
             {
                 insertAndBalanceBucket(mroot, value, valuepos);
             }
-            return E131.f329;
+            return CommitStatus.Success;
         }
 
-        void splitright(ref C144<T> node, T value, Int64 valuepos, out T retValue, out Int64 retValuepos)
+        void splitright(ref TreePage<T> node, T value, Int64 valuepos, out T retValue, out Int64 retValuepos)
         {
             Byte middle = getMOverHalfOrder();
 
@@ -821,7 +821,7 @@ namespace lanlaNix.ByteCodes
                 }
             }
 
-            C144<T> newnode = mgr.m169();
+            TreePage<T> newnode = mgr.AllocatePage();
             rightPos = newnode.PagePos;
             Copy(ref node, 1, (Byte)(middle - 1), ref newnode, 0, true);
 
@@ -831,13 +831,13 @@ namespace lanlaNix.ByteCodes
             retValuepos = rightPos;
         }
 
-        void insertAndBalanceBucket(C144<T> node, T value, Int64 valuepos)
+        void insertAndBalanceBucket(TreePage<T> node, T value, Int64 valuepos)
         {
             splitleft(ref node);
 
             while (true)
             {
-                C144<T> valueNode = mgr.MoveFrom(valuepos);
+                TreePage<T> valueNode = mgr.MoveFrom(valuepos);
                 var leftPos = valueNode.dataArray.ToSuffixLeft(1);
                 if (leftPos == 0)
                 {
@@ -864,7 +864,7 @@ namespace lanlaNix.ByteCodes
                     node.dataArray.Value(1, leftPos);
                 }
 
-                C144<T> next = mgr.MoveFrom(leftPos);
+                TreePage<T> next = mgr.MoveFrom(leftPos);
                 splitleft(ref next);
                 if (next.dataArray.Count < ORDER_MAX)
                 {
@@ -877,7 +877,7 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        E131 createNewNode(ref C144<T> node, T value, Int64 valuepos)
+        CommitStatus createNewNode(ref TreePage<T> node, T value, Int64 valuepos)
         {
             splitleft(ref node);
             return ResultConverter.Convert(node.dataArray.Insert(node.dataArray.Count + 1, value, valuepos));
@@ -887,20 +887,20 @@ namespace lanlaNix.ByteCodes
         {
             if (pos == 0)
             {
-                C281.m514();
+                ExceptionHelper.Throw();
             }
-            var stack = LinkedList<SV<C144<T>, C35, T, C37>>.Create();
+            var stack = LinkedList<SV<TreePage<T>, ByteKey, T, LongKey>>.Create();
             gotRemoveMax = false;
             T lastValue;
             while (true)
             {
-                C144<T> node = mgr.MoveFrom(pos);
+                TreePage<T> node = mgr.MoveFrom(pos);
                 Byte count = node.dataArray.Count;
                 lastValue = node.dataArray[count];
                 pos = node.dataArray.ToSuffixLeft(count);
                 splitleft(ref node);
                 node.dataArray.Remove(count);
-                LLS.Push<C144<T>, C35, T, C37>(stack, node, C35.m129(count), lastValue, C37.m129(pos));
+                LLS.Push<TreePage<T>, ByteKey, T, LongKey>(stack, node, ByteKey.From(count), lastValue, LongKey.From(pos));
                 if (pos == 0)
                 {
                     break;
@@ -910,10 +910,10 @@ namespace lanlaNix.ByteCodes
             lastValue = default(T);
             do
             {
-                SV<C144<T>, C35, T, C37> tpl = stack.Pop();
-                C144<T> node = tpl.sV;
-                Byte order = tpl.V.f133;
-                pos = tpl.V1.f133;
+                SV<TreePage<T>, ByteKey, T, LongKey> tpl = stack.Pop();
+                TreePage<T> node = tpl.sV;
+                Byte order = tpl.V.Value;
+                pos = tpl.V1.Value;
 
                 if (pos == 0)
                 {
@@ -941,15 +941,15 @@ namespace lanlaNix.ByteCodes
         {
             if (pos == 0)
             {
-                C281.m514();
+                ExceptionHelper.Throw();
             }
-            var stack = LinkedList<SV<C144<T>, C37>>.Create();
+            var stack = LinkedList<SV<TreePage<T>, LongKey>>.Create();
             T fValue = default(T);
             removed = false;
             const Byte order = 1;
             do
             {
-                C144<T> node = mgr.MoveFrom(pos);
+                TreePage<T> node = mgr.MoveFrom(pos);
                 pos = node.dataArray.ToSuffixLeft(order);
                 if (pos == 0)
                 {
@@ -957,13 +957,13 @@ namespace lanlaNix.ByteCodes
                     splitleft(ref node);
                     node.dataArray.Remove(order);
                 }
-                LLS.Push<C144<T>, C37>(stack, node, C37.m129(pos));
+                LLS.Push<TreePage<T>, LongKey>(stack, node, LongKey.From(pos));
             } while (pos != 0);
             do
             {
-                SV<C144<T>, C37> tpl = stack.Pop();
-                C144<T> node = tpl.sV;
-                pos = tpl.V.f133;
+                SV<TreePage<T>, LongKey> tpl = stack.Pop();
+                TreePage<T> node = tpl.sV;
+                pos = tpl.V.Value;
                 if (pos == 0)
                 {
                     if (node.dataArray.Count == 0)
@@ -986,7 +986,7 @@ namespace lanlaNix.ByteCodes
             return fValue;
         }
 
-        void Copy(ref C144<T> left, Byte lstart, Byte lend, ref C144<T> right, Byte rstart, bool deleteLeftM)
+        void Copy(ref TreePage<T> left, Byte lstart, Byte lend, ref TreePage<T> right, Byte rstart, bool deleteLeftM)
         {
             splitleft(ref right);
             Byte b = rstart;
@@ -1007,7 +1007,7 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        bool splitleft(ref C144<T> node)
+        bool splitleft(ref TreePage<T> node)
         {
             if (node.splitLeft)
             {
@@ -1018,35 +1018,35 @@ namespace lanlaNix.ByteCodes
         }
     }
 
-    sealed class C143<T> 
+    sealed class BTreeIndex<T> 
         where T : class
     {
         readonly BTree<T> treeMgr;
-        readonly C152<T> listPager;
+        readonly TreeScanner<T> listPager;
 
-        public C143(C136<T> page, C72 pos, System.Comparison<T> comparer)
+        public BTreeIndex(TypedPageManager<T> page, FileAddress pos, System.Comparison<T> comparer)
         {
             var mgr = (LazyCache<T>)(object)page;
             treeMgr = new BTree<T>(mgr, pos, comparer);
-            listPager = new C152<T>(mgr, pos);
+            listPager = new TreeScanner<T>(mgr, pos);
         }
 
-        internal E131 m237(T value)
+        internal CommitStatus InsertItem(T value)
         {
             return treeMgr.Insert(value);
         }
 
-        internal bool m238(T key, out T result)
+        internal bool DeleteItem(T key, out T result)
         {
             return treeMgr.Delete(key, out result);
         }
 
-        public IEnumerable<T> m250(bool reverseEnumerator)
+        public IEnumerable<T> EnumerateAll(bool reverseEnumerator)
         {
             return listPager.iEnumerator(reverseEnumerator);
         }
 
-        public bool m251(System.Comparison<T> comparer, T srcValue, out T dstValue)
+        public bool Search(System.Comparison<T> comparer, T srcValue, out T dstValue)
         {
             var result = listPager.search(comparer, srcValue);
             if (result.HasM)
@@ -1061,31 +1061,31 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        public C152<T> m252()
+        public TreeScanner<T> GetScanner()
         {
             return listPager;
         }
     }
 
-	sealed class C144<T> : Page<T>
+	sealed class TreePage<T> : Page<T>
 		where T : class
 	{
 		FixedSizeSerializer si;
 
-		public C144<T>.Orders dataArray;
+		public TreePage<T>.Orders dataArray;
 
 		byte[] cache;
 
-		List<C35> mnumbers;
+		List<ByteKey> mnumbers;
 
         T[] mvalues;
         Int64[] valuePoints;
-        C72 pos;
+        FileAddress pos;
 		bool readComplete, writeComlete;
 
-        Dictionary<C35, C144<T>.OrderState> visitedMnumber;
+        Dictionary<ByteKey, TreePage<T>.OrderState> visitedMnumber;
 
-		public static bool operator ==(C144<T> c, C144<T> c2)
+		public static bool operator ==(TreePage<T> c, TreePage<T> c2)
 		{
 			if (Object.ReferenceEquals(c, c2))
 			{
@@ -1099,7 +1099,7 @@ namespace lanlaNix.ByteCodes
 			return c.pos.Equals(c2.pos);
 		}
 
-		public static bool operator !=(C144<T> c, C144<T> c2)
+		public static bool operator !=(TreePage<T> c, TreePage<T> c2)
 		{
             if (Object.ReferenceEquals(c, c2))
 			{
@@ -1116,31 +1116,31 @@ namespace lanlaNix.ByteCodes
 
 		public override bool Equals(object obj)
 		{
-			return C281.m514<bool>();
+			return ExceptionHelper.Throw<bool>();
 		}
 
 		public override int GetHashCode()
 		{
-			return C281.m514<int>();
+			return ExceptionHelper.Throw<int>();
 		}
 
-		C144(C144<T> nm)
+		TreePage(TreePage<T> nm)
 		{
             splitLeft = false;
 			cache = (Byte[])nm.cache.Clone();
 			if (nm.mnumbers != null)
 			{
-                mnumbers = new List<C35>(nm.mnumbers);
+                mnumbers = new List<ByteKey>(nm.mnumbers);
 			}
 			si = nm.si;
 			pos = nm.pos;
 			mvalues = (T[])nm.mvalues.Clone();
             valuePoints = (Int64[])nm.valuePoints.Clone();
 			dataArray = new Orders(this);
-            visitedMnumber = new Dictionary<C35, OrderState>();
+            visitedMnumber = new Dictionary<ByteKey, OrderState>();
 		}
 
-		public C144(FixedSizeSerializer si, C72 pos)
+		public TreePage(FixedSizeSerializer si, FileAddress pos)
 		{
             splitLeft = false;
 			cache = new byte[1 + PageBase.EMap];
@@ -1152,60 +1152,60 @@ namespace lanlaNix.ByteCodes
             mvalues = new T[240];
             valuePoints = new Int64[240];
 			dataArray = new Orders(this);
-            visitedMnumber = new Dictionary<C35, OrderState>();
+            visitedMnumber = new Dictionary<ByteKey, OrderState>();
 			this.readComplete = writeComlete = true;
 		}
 
-		public C144<T> CalcCopyOnWrite(bool inplace)
+		public TreePage<T> CalcCopyOnWrite(bool inplace)
 		{
             if (splitLeft)
             {
                 if (inplace)
                 {
                     splitLeft = false;
-                    visitedMnumber = new Dictionary<C35, OrderState>();
+                    visitedMnumber = new Dictionary<ByteKey, OrderState>();
                     return this;
                 }
-                return new C144<T>(this);
+                return new TreePage<T>(this);
             }
-			return C281.m514<C144<T>>();
+			return ExceptionHelper.Throw<TreePage<T>>();
 		}
 
-		public void LoadFromBinaryReader(C172 s)
+		public void LoadFromBinaryReader(ByteArrayReader s)
 		{
 			s.Position = 0;
-			s.m342();
+			s.SkipStartMarker();
 
 			cache = s.ReadBytes(1 + PageBase.EMap);
-			var colsLen = si.m175();
+			var colsLen = si.GetSize();
 			Byte count = dataArray.Count;
 
 			for (int i = 1; i <= count; i++)
 			{
-                visitedMnumber.Add(C35.m129(cache[i]), OrderState.Load);
+                visitedMnumber.Add(ByteKey.From(cache[i]), OrderState.Load);
 			}
-			List<C35> orderList = new List<C35>(visitedMnumber.Keys);
+			List<ByteKey> orderList = new List<ByteKey>(visitedMnumber.Keys);
 			orderList.Sort();
 
 			Byte startIndex = 0;
 			foreach (var order in orderList)
 			{
 				OrderState orderRow = visitedMnumber[order];
-				var delta = order.f133 - startIndex - 1;
+				var delta = order.Value - startIndex - 1;
 				s.Position += (colsLen + 8) * delta;
 
-				startIndex = order.f133;
+				startIndex = order.Value;
 
 				Regions.FixedRegion reader = new Regions.FixedRegion(s, colsLen);
 				if (orderRow.IsNewValue)
 				{
-					mvalues[order.f133 - 1] = (T)si.m162(s);
+					mvalues[order.Value - 1] = (T)si.ReadObject(s);
 				}
 				reader.SkipToEnd();
 
 				if (orderRow.IsNewPos)
 				{
-					valuePoints[order.f133 - 1] = s.m319();
+					valuePoints[order.Value - 1] = s.ReadInt64();
 				}
 				else
 				{
@@ -1215,7 +1215,7 @@ namespace lanlaNix.ByteCodes
 	 
 			s.Position += (colsLen + 8) * (PageBase.EMap - startIndex);
 
-			this.pos = s.m322();
+			this.pos = s.ReadFileAddress();
 			s.ReadTestV1();
             setClusteringPage(pos);
 
@@ -1224,7 +1224,7 @@ namespace lanlaNix.ByteCodes
 			readComplete = writeComlete = false;
 		}
 
-        void setClusteringPage(C72 pos)
+        void setClusteringPage(FileAddress pos)
         {
 
         }
@@ -1236,7 +1236,7 @@ namespace lanlaNix.ByteCodes
 
         void NewOrderValue(Byte order, T value, Int64 posValue)
 		{
-			visitedMnumber[C35.m129(order)] = OrderState.Load;
+			visitedMnumber[ByteKey.From(order)] = OrderState.Load;
             order--;
 			mvalues[order] = value;
             valuePoints[order] = posValue;
@@ -1251,12 +1251,12 @@ namespace lanlaNix.ByteCodes
         void NewOrderValue(Byte order, Int64 posValue)
         {
             OrderState state;
-            if (!visitedMnumber.TryGetValue(C35.m129(order), out state))
+            if (!visitedMnumber.TryGetValue(ByteKey.From(order), out state))
             {
                 state = OrderState.Create(false, false);
             }
             state = OrderState.Create(state.IsNewValue, true);
-            visitedMnumber[C35.m129(order)] = state;
+            visitedMnumber[ByteKey.From(order)] = state;
             order--;
             valuePoints[order] = posValue;
         }
@@ -1277,89 +1277,89 @@ namespace lanlaNix.ByteCodes
 			readComplete = writeComlete = true;
 		}
 
-		public override I259 m174(C263 ic, C174 context)
+		public override IPageContent CreateView(PageEntry ic, ByteArrayBuffer context)
 		{
 			if (splitLeft)
 			{
-				return C281.m514<I259>();
+				return ExceptionHelper.Throw<IPageContent>();
 			}
 			splitLeft = true;
-			C179 s = new C179(context);
+			SparseWriter s = new SparseWriter(context);
 			if (readComplete)
 			{
-				s.f424.m340();
+				s.Output.WriteStartMarker();
 			}
 			else
 			{
-				s.m348(8);
+				s.Skip(8);
 			}
 			if (writeComlete)
 			{
 				int byteCount = dataArray.Count;
-				s.f424.m80(cache, 0, byteCount + 1);
-				s.m348(PageBase.EMap - byteCount);
+				s.Output.Write(cache, 0, byteCount + 1);
+				s.Skip(PageBase.EMap - byteCount);
 			}
 			else
 			{
-				s.m348(cache.Length);
+				s.Skip(cache.Length);
 			}
 
-			var colsLen = si.m175();
+			var colsLen = si.GetSize();
 
 			if (colsLen < 1)
 			{
-				C281.m514();
+				ExceptionHelper.Throw();
 			}
 
-            List<C35> orderList = new List<C35>(visitedMnumber.Keys);
+            List<ByteKey> orderList = new List<ByteKey>(visitedMnumber.Keys);
 			orderList.Sort();
 
 			Byte startIndex = 0;
 			foreach (var order in orderList)
 			{
                 OrderState orderRow = visitedMnumber[order];
-                var delta = order.f133 - startIndex - 1;
-				s.m348((colsLen + 8) * delta);
-				startIndex = order.f133;
+                var delta = order.Value - startIndex - 1;
+				s.Skip((colsLen + 8) * delta);
+				startIndex = order.Value;
 
 				if (orderRow.IsNewValue)
 				{
-                    var writer = new Regions.FixedRegion(s.f424, colsLen);
-					si.m161(s.f424, mvalues[order.f133 - 1]);
-					s.m348(writer.GetRemaining());
+                    var writer = new Regions.FixedRegion(s.Output, colsLen);
+					si.WriteObject(s.Output, mvalues[order.Value - 1]);
+					s.Skip(writer.GetRemaining());
 				}
 				else
 				{
-					s.m348(colsLen);
+					s.Skip(colsLen);
 				}
 
 				if (orderRow.IsNewPos)
 				{
-                    s.f424.m80(valuePoints[order.f133 - 1]);
+                    s.Output.Write(valuePoints[order.Value - 1]);
 				}
 				else
 				{
-					s.m348(8);
+					s.Skip(8);
 				}
 			}
 
 			var lastStartIndex = PageBase.EMap - startIndex;
-			s.m348((colsLen + 8) * lastStartIndex);
+			s.Skip((colsLen + 8) * lastStartIndex);
 
             setClusteringPage(pos);
 			if (readComplete)
 			{
-				s.f424.m321(pos);
-				s.f424.m341();
+				s.Output.WriteFileAddress(pos);
+				s.Output.WriteEndMarker();
 			}
 
             readComplete = writeComlete = false;
             visitedMnumber = null;
 
-			return s.m349(pos);
+			return s.Finish(pos);
 		}
 
-		public C72 m81()
+		public FileAddress GetFileAddress()
 		{
 			return this.pos;
 		}
@@ -1368,7 +1368,7 @@ namespace lanlaNix.ByteCodes
 		{
 			get
 			{
-				return pos.f209;
+				return pos.Start;
 			}
 		}
 
@@ -1401,8 +1401,8 @@ namespace lanlaNix.ByteCodes
         {
             public const Byte MAX = 240;
 
-            readonly C144<T> mgr;
-            public Orders(C144<T> main)
+            readonly TreePage<T> mgr;
+            public Orders(TreePage<T> main)
             {
                 this.mgr = main;
             }
@@ -1501,7 +1501,7 @@ namespace lanlaNix.ByteCodes
             {
                 if (mgr.splitLeft)
                 {
-                    C281.m514();
+                    ExceptionHelper.Throw();
                 }
                 var array = mgr.cache;
                 Byte nextIndex = NextIndex;
@@ -1517,7 +1517,7 @@ namespace lanlaNix.ByteCodes
             {
                 if (mgr.splitLeft)
                 {
-                    C281.m514();
+                    ExceptionHelper.Throw();
                 }
                 Byte index = ToOrder(order);
                 mgr.NewOrderValue(index, pvalue);
@@ -1527,7 +1527,7 @@ namespace lanlaNix.ByteCodes
             {
                 if (mgr.splitLeft)
                 {
-                    C281.m514();
+                    ExceptionHelper.Throw();
                 }
                 var array = mgr.cache;
                 Byte nextIndex = array[order];
@@ -1539,13 +1539,13 @@ namespace lanlaNix.ByteCodes
                 return true;
             }
 
-            List<C35> VacancyIndexs()
+            List<ByteKey> VacancyIndexs()
             {
                 var emptyOrderIndexList =
                     mgr.mnumbers;
                 if (emptyOrderIndexList == null)
                 {
-                    emptyOrderIndexList = new List<C35>(MAX);
+                    emptyOrderIndexList = new List<ByteKey>(MAX);
                     mgr.mnumbers = emptyOrderIndexList;
                     bool[] eindexs = new bool[MAX + 1];
                     Byte[] array = mgr.cache;
@@ -1558,7 +1558,7 @@ namespace lanlaNix.ByteCodes
                     {
                         if (!eindexs[i])
                         {
-                            emptyOrderIndexList.Add(C35.m129(i));
+                            emptyOrderIndexList.Add(ByteKey.From(i));
                         }
                     }
                 }
@@ -1571,22 +1571,22 @@ namespace lanlaNix.ByteCodes
                 {
                     if (mgr.splitLeft)
                     {
-                        C281.m514();
+                        ExceptionHelper.Throw();
                     }
                     var tempIndexList = VacancyIndexs();
                     var count = tempIndexList.Count;
-                    C35 vacancy = tempIndexList[count - 1];
+                    ByteKey vacancy = tempIndexList[count - 1];
                     tempIndexList.RemoveAt(count - 1);
-                    return vacancy.f133;
+                    return vacancy.Value;
                 }
             }
             void RecycleIndex(Byte index)
             {
                 if (mgr.splitLeft)
                 {
-                    C281.m514();
+                    ExceptionHelper.Throw();
                 }
-                VacancyIndexs().Add(C35.m129(index));
+                VacancyIndexs().Add(ByteKey.From(index));
             }
 
             public Byte ToOrder(int index)

@@ -8,301 +8,301 @@ using s = System;
 
 namespace lanlaNix.ByteCodes
 {
-    sealed class C198
+    sealed class TransactionIndex
     {
-        readonly C134<C138> f493;
-        readonly C57 f494;
-        readonly C84 f495;
-        readonly s::Comparison<C138> f496;
-        readonly s::Comparison<C138> f497;
-        public readonly C53 f498;
-        public readonly bool f499;
-        C150<C138> f500;
-        C136<C138> f501;
-        System.Collections.Generic.List<C200> f502;
-        int f503;
-        object f504;
-        object f505;
-        public C270.C272 f506;
-        private E131 f507 = E131.f329;
-        private C72 au;
-        bool f508;
+        readonly IndexSpace<IndexRow> pageSource;
+        readonly IndexDescriptor definition;
+        readonly IndexKeySerializer keySerializer;
+        readonly s::Comparison<IndexRow> keyComparison;
+        readonly s::Comparison<IndexRow> matchComparison;
+        public readonly KeyMapper KeyMapper;
+        public readonly bool IsKeyOnly;
+        MemoryPageCache<IndexRow> memoryPages;
+        TypedPageManager<IndexRow> storePages;
+        System.Collections.Generic.List<PendingChange> pendingChanges;
+        int appliedCount;
+        object currentKey;
+        object existingKey;
+        public TransactionManager.PageTransaction OwnerTransaction;
+        private CommitStatus applyResult = CommitStatus.Success;
+        private FileAddress au;
+        bool isCommitted;
 
-        public C198(C270.C272 p1, C57 p2, C84 p3, C53 p4)
+        public TransactionIndex(TransactionManager.PageTransaction p1, IndexDescriptor p2, IndexKeySerializer p3, KeyMapper p4)
         {
-            f506 = p1;
-            f493 = C133.m219(p3, p1, p2.f171);
-            f494 = p2;
-            f495 = p3;
-            p21 = p2.f176;
-            f496 = p3.Compare;
-            f497 = p3.m198;
-            f498 = p4;
-            f499 = C61.m165(p2.f172);
-            f500 = null;
-            f501 = null;
-            m378();
+            OwnerTransaction = p1;
+            pageSource = IndexTreeFactory.GetTableIndexSpace(p3, p1, p2.Name);
+            definition = p2;
+            keySerializer = p3;
+            RootAddress = p2.RootAddress;
+            keyComparison = p3.Compare;
+            matchComparison = p3.CompareMatch;
+            KeyMapper = p4;
+            IsKeyOnly = TableMap.HasKeyOnlyPrefix(p2.OwnerTableName);
+            memoryPages = null;
+            storePages = null;
+            ResetApplied();
         }
 
-        public string m364()
+        public string GetName()
         {
-            return f494.f171;
+            return definition.Name;
         }
 
-        public s::Comparison<C138> m368()
+        public s::Comparison<IndexRow> GetMatchComparison()
         {
 
-            return f497;
+            return matchComparison;
         }
-        object m369<V>(V p1, C72 p2, bool p3) where V : class
+        object QueueChange<V>(V p1, FileAddress p2, bool p3) where V : class
         {
-            if (f502 == null)
+            if (pendingChanges == null)
             {
-                f502 = new System.Collections.Generic.List<C200>();
+                pendingChanges = new System.Collections.Generic.List<PendingChange>();
             }
-            object a = FNone.Value == (object)p1 ? (object)p1 : m381(p1);//object FNone
+            object a = FNone.Value == (object)p1 ? (object)p1 : GetValidKey(p1);//object FNone
             if (a != FNone.Value)
             {
-                f502.Add(new C200(new C138(p2, a), p3));
+                pendingChanges.Add(new PendingChange(new IndexRow(p2, a), p3));
             }
-            else if (f494.m157())
+            else if (definition.IsPrimaryKey())
             {
-                C280.f716.m509(new object[] { f494.f171 + " , use box.NewId() or ConvertFieldType" });
+                MessageTemplate.NotField.ThrowError(new object[] { definition.Name + " , use box.NewId() or ConvertFieldType" });
             }
             return a;
         }
-        public object m71<V>(V p1, C72 p2) where V : class
+        public object QueueInsert<V>(V p1, FileAddress p2) where V : class
         {
-            return m369<V>(p1, p2, true);
+            return QueueChange<V>(p1, p2, true);
         }
-        public void m268<V>(V p1, C72 p2) where V : class
+        public void QueueDelete<V>(V p1, FileAddress p2) where V : class
         {
-            m369<V>(p1, p2, false);
+            QueueChange<V>(p1, p2, false);
         }
-        public void m108(object p1, object p2, C72 p3)
+        public void QueueUpdate(object p1, object p2, FileAddress p3)
         {
-            m268<object>(p1, p3);
-            m71<object>(p2, p3);
+            QueueDelete<object>(p1, p3);
+            QueueInsert<object>(p2, p3);
         }
-        bool m370()
+        bool HasFailed()
         {
-            return !(f507 == E131.f329);
+            return !(applyResult == CommitStatus.Success);
         }
-        C136<C138> m371()
+        TypedPageManager<IndexRow> ThrowCommitException()
         {
-            throw new E.CommitException(C12.m38(f507).ToString() + ":" + m364() + "  "
-                + ObjectStringHelper.ToObjectString<object>(f504) + " DB:"
-                + ObjectStringHelper.ToObjectString<object>(f505));
+            throw new E.CommitException(CommitResultConverter.FromStatus(applyResult).ToString() + ":" + GetName() + "  "
+                + ObjectStringHelper.ToObjectString<object>(currentKey) + " DB:"
+                + ObjectStringHelper.ToObjectString<object>(existingKey));
         }
-        public C72 p21
+        public FileAddress RootAddress
         {
             get { return au; }
             private set { au = value; }
         }
-        public C136<C138> m374()
+        public TypedPageManager<IndexRow> GetPageManager()
         {
-            if (m370())
+            if (HasFailed())
             {
-                return m371();
+                return ThrowCommitException();
             }
-            f507 = m377();
-            if (m370())
+            applyResult = ApplyPendingChanges();
+            if (HasFailed())
             {
-                return m371();
+                return ThrowCommitException();
             }
-            return f500;
+            return memoryPages;
         }
-        public C136<C138> m375()
+        public TypedPageManager<IndexRow> GetStorePageManager()
         {
-            if (f501 == null)
+            if (storePages == null)
             {
-                f501 = f493.m223();
+                storePages = pageSource.GetPages();
             }
-            return f501;
+            return storePages;
         }
-        public bool m376()
+        public bool HasPendingChanges()
         {
-            if (f502 == null)
+            if (pendingChanges == null)
             {
                 return false;
             }
-            return f503 < f502.Count;
+            return appliedCount < pendingChanges.Count;
         }
-        E131 m377()
+        CommitStatus ApplyPendingChanges()
         {
-            if (f500 == null)
+            if (memoryPages == null)
             {
-                f500 = f493.m225();
+                memoryPages = pageSource.GetMemoryPages();
             }
-            var quest = f502;
+            var quest = pendingChanges;
             if (quest == null)
             {
-                return E131.f329;
+                return CommitStatus.Success;
             }
-            if (f503 < quest.Count)
+            if (appliedCount < quest.Count)
             {
-                C143<C138> f = C133.m222<C138>(f500, p21, f496);
-                while (f503 < quest.Count)
+                BTreeIndex<IndexRow> f = IndexTreeFactory.OpenTree<IndexRow>(memoryPages, RootAddress, keyComparison);
+                while (appliedCount < quest.Count)
                 {
-                    var item = quest[f503];
-                    f504 = item.f512.m229();//object
-                    if (item.f511)
+                    var item = quest[appliedCount];
+                    currentKey = item.ChangedRow.GetRowKey();//object
+                    if (item.IsInsert)
                     {
-                        E131 rr = f.m237(item.f512);
-                        if (rr != E131.f329)
+                        CommitStatus rr = f.InsertItem(item.ChangedRow);
+                        if (rr != CommitStatus.Success)
                         {
-                            if (rr == E131.f330)
+                            if (rr == CommitStatus.DuplicateKey)
                             {
-                                return E131.f330;
+                                return CommitStatus.DuplicateKey;
                             }
-                            C281.m514((string)null, (s.Exception)null);
+                            ExceptionHelper.Throw((string)null, (s.Exception)null);
                         }
                     }
                     else
                     {
-                        C138 m1_o;
-                        if (!f.m238(item.f512, out m1_o))
+                        IndexRow m1_o;
+                        if (!f.DeleteItem(item.ChangedRow, out m1_o))
                         {//bool
-                            return E131.f330;
+                            return CommitStatus.DuplicateKey;
                         }
-                        if (m1_o.m228() != item.f512.m228())
+                        if (m1_o.GetPosition() != item.ChangedRow.GetPosition())
                         {//long
-                            f505 = m1_o.m229();//object
-                            return E131.f330;
+                            existingKey = m1_o.GetRowKey();//object
+                            return CommitStatus.DuplicateKey;
                         }
                     }
-                    f503++;
+                    appliedCount++;
                 }
             }
-            return E131.f329;
+            return CommitStatus.Success;
         }
 
-        public void m378()
+        public void ResetApplied()
         {
-            f503 = 0;
-            if (f500 == null)
+            appliedCount = 0;
+            if (memoryPages == null)
             {
                 return;
             }
-            f500.m278();
+            memoryPages.Clear();
         }
 
-        public E131 m379()
+        public CommitStatus Commit()
         {
-            if (m370())
+            if (HasFailed())
             {
-                return f507;
+                return applyResult;
             }
-            if (f508)
+            if (isCommitted)
             {
-                C281.m514((string)null, (s.Exception)null);
+                ExceptionHelper.Throw((string)null, (s.Exception)null);
             }
-            f508 = true;
-            var quest = f502;
+            isCommitted = true;
+            var quest = pendingChanges;
             if (quest == null)
             {
-                return E131.f329;
+                return CommitStatus.Success;
             }
-            if (f501 == null)
+            if (storePages == null)
             {
-                f501 = f493.m223();
+                storePages = pageSource.GetPages();
             }
-            C143<C138> f = C133.m222<C138>(f501, p21, f496);
+            BTreeIndex<IndexRow> f = IndexTreeFactory.OpenTree<IndexRow>(storePages, RootAddress, keyComparison);
             for (int i = 0; i < quest.Count; i++)
             {
                 var item = quest[i];
-                f504 = item.f512.m229();//object
-                if (item.f511)
+                currentKey = item.ChangedRow.GetRowKey();//object
+                if (item.IsInsert)
                 {
-                    if (f506.f681 && f494.m158())
+                    if (OwnerTransaction.NeedsCommitSequence && definition.IsUpdateIncrementIndex())
                     {
-                        object[] k = item.f512.m227();
+                        object[] k = item.ChangedRow.GetKeyValues();
                         if (k == null)
                         {
-                            if (item.f512.m229() is long)
+                            if (item.ChangedRow.GetRowKey() is long)
                             {//entity long key
-                                item.f512 = C138.m55(item.f512.m81(), (object)f506.f680);
+                                item.ChangedRow = IndexRow.CreateRow(item.ChangedRow.GetFileAddress(), (object)OwnerTransaction.CommitSequence);
                             }
                         }
                         else
                         {
                             if (k[k.Length - 1] is long)
                             {
-                                k[k.Length - 1] = f506.f680;
+                                k[k.Length - 1] = OwnerTransaction.CommitSequence;
                             }
                         }
                     }
-                    E131 rr = f.m237(item.f512);
-                    if (rr != E131.f329)
+                    CommitStatus rr = f.InsertItem(item.ChangedRow);
+                    if (rr != CommitStatus.Success)
                     {
-                        if (rr == E131.f330)
+                        if (rr == CommitStatus.DuplicateKey)
                         {
-                            return E131.f330;
+                            return CommitStatus.DuplicateKey;
                         }
-                        C281.m514((string)null, (s.Exception)null);
+                        ExceptionHelper.Throw((string)null, (s.Exception)null);
                     }
                 }
                 else
                 {
-                    C138 m1_o;
-                    if (!f.m238(item.f512, out m1_o))
+                    IndexRow m1_o;
+                    if (!f.DeleteItem(item.ChangedRow, out m1_o))
                     {
-                        return E131.f330;
+                        return CommitStatus.DuplicateKey;
                     }
 
-                    if (m1_o.m228() != item.f512.m228())
+                    if (m1_o.GetPosition() != item.ChangedRow.GetPosition())
                     {
-                        return E131.f330;
+                        return CommitStatus.DuplicateKey;
                     }
                 }
             }
-            f502 = null;
-            f503 = 0;
-            return E131.f329;
+            pendingChanges = null;
+            appliedCount = 0;
+            return CommitStatus.Success;
         }
-        public object m380()
+        public object GetCurrentKey()
         {
-            return f504;
+            return currentKey;
         }
-        internal object m381<K>(K p1) where K : class
+        internal object GetValidKey<K>(K p1) where K : class
         {
-            object m1_o = f498.m144<K>(p1);
-            if (FNone.Value != m1_o && !f495.f236.m192(m1_o))
+            object m1_o = KeyMapper.ExtractKey<K>(p1);
+            if (FNone.Value != m1_o && !keySerializer.Keys.AcceptsKey(m1_o))
             {
                 m1_o = FNone.Value;
             }
             return m1_o;
         }
-        public C138 m382<K>(K p1) where K : class
+        public IndexRow Find<K>(K p1) where K : class
         {
-            object m1_o = f498.m144<K>(p1);
-            C138 c2 = new C138(C72.f207, m1_o);
-            C138 qc;
-            if (C133.m222<C138>(m374(), p21, null).m251(f496, c2, out qc))
+            object m1_o = KeyMapper.ExtractKey<K>(p1);
+            IndexRow c2 = new IndexRow(FileAddress.Empty, m1_o);
+            IndexRow qc;
+            if (IndexTreeFactory.OpenTree<IndexRow>(GetPageManager(), RootAddress, null).Search(keyComparison, c2, out qc))
             { return qc; }
             return null;
         }
-        public System.Collections.Generic.IEnumerable<T> m250<T>(bool p1) where T : class, new()
+        public System.Collections.Generic.IEnumerable<T> SelectAll<T>(bool p1) where T : class, new()
         {
-            var it = C133.m222<C138>(m374(), p21, null);
-            return new C236<T>(this, it.m250(p1), false);
+            var it = IndexTreeFactory.OpenTree<IndexRow>(GetPageManager(), RootAddress, null);
+            return new MaterializedRows<T>(this, it.EnumerateAll(p1), false);
         }
 
-        public sealed class C200
+        public sealed class PendingChange
         {
-            public readonly bool f511;
-            public C138 f512;
-            public C200(C138 p1, bool p2)
+            public readonly bool IsInsert;
+            public IndexRow ChangedRow;
+            public PendingChange(IndexRow p1, bool p2)
             {
-                f512 = p1;
-                f511 = p2;
+                ChangedRow = p1;
+                IsInsert = p2;
             }
         }
 
-        private enum E199 : int
+        private enum ChangeKind : int
         {
-            f509 = 0,
-            f510 = 1,
+            Deletion = 0,
+            Insertion = 1,
         }
     }
 }

@@ -7,559 +7,559 @@ using linq = System.Linq;
 
 namespace lanlaNix.ByteCodes
 {
-    sealed class C201
+    sealed class NodeBuilder
     {
-        public C205 m383(object p1)
+        public ValueNode CreateValue(object p1)
         {
-            return new C205(p1);
+            return new ValueNode(p1);
         }
 
-        public C203 m384(E195 p1, params C203[] p2)
+        public ExpressionNode CreateNode(NodeKind p1, params ExpressionNode[] p2)
         {
-            return new C203(p1, p2);
+            return new ExpressionNode(p1, p2);
         }
 
-        public C204<T> m384<T>(E195 p1, params C203[] p2) where T : class
+        public TypedExpressionNode<T> CreateNode<T>(NodeKind p1, params ExpressionNode[] p2) where T : class
         {
-            return new C204<T>(p1, p2);
+            return new TypedExpressionNode<T>(p1, p2);
         }
     }
-    sealed class C202
+    sealed class NodeBuilders
     {
-        internal static readonly C201 f513 = new C201();
+        internal static readonly NodeBuilder Shared = new NodeBuilder();
     }
-    class C203
+    class ExpressionNode
     {
-        E195 f514;
-        C203[] f515;
-        public C203(E195 p1, params C203[] p2)
+        NodeKind nodeKind;
+        ExpressionNode[] childNodes;
+        public ExpressionNode(NodeKind p1, params ExpressionNode[] p2)
         {
-            f514 = p1;
-            f515 = p2;
+            nodeKind = p1;
+            childNodes = p2;
         }
-        public E195 p22
+        public NodeKind NodeKind
         {
-            get { return f514; }
+            get { return nodeKind; }
         }
-        public C203[] p23
+        public ExpressionNode[] ChildNodes
         {
-            get { return f515; }
+            get { return childNodes; }
         }
-        public virtual C203 m387(C203[] p1)
+        public virtual ExpressionNode WithChildNodes(ExpressionNode[] p1)
         {
-            return new C203(p22, p1);
+            return new ExpressionNode(NodeKind, p1);
         }
     }
 
-    sealed class C204<T> : C203 where T : class
+    sealed class TypedExpressionNode<T> : ExpressionNode where T : class
     {
-        public C204(E195 p1, params C203[] p2) : base(p1, p2) { }
-        public override C203 m387(C203[] p1)
+        public TypedExpressionNode(NodeKind p1, params ExpressionNode[] p2) : base(p1, p2) { }
+        public override ExpressionNode WithChildNodes(ExpressionNode[] p1)
         {
-            return new C204<T>(p22, p1);
+            return new TypedExpressionNode<T>(NodeKind, p1);
         }
     }
-    sealed class C205 : C203
+    sealed class ValueNode : ExpressionNode
     {
-        object f516;
+        object constantValue;
 
-        public C205(object p1) : base(E195.f457) //Value
+        public ValueNode(object p1) : base(NodeKind.ConstantValue) //Value
         {
-            f516 = p1;
+            constantValue = p1;
         }
 
-        public object p24
+        public object ConstantValue
         {
-            get { return f516; }
+            get { return constantValue; }
         }
-        public object p25
+        public object RuntimeValue
         {
             get
             {
-                return f516;
+                return constantValue;
             }
         }
-        public override C203 m387(C203[] p1)
+        public override ExpressionNode WithChildNodes(ExpressionNode[] p1)
         {
-            return new C205(p24);
+            return new ValueNode(ConstantValue);
         }
 
-        public static C205 m390(C203 p1)
+        public static ValueNode AsStringValue(ExpressionNode p1)
         {
-            if (p1 is C205 && ((C205)p1).p24 is string)
+            if (p1 is ValueNode && ((ValueNode)p1).ConstantValue is string)
             {
-                return (C205)p1;
-            }
-            return null;
-        }
-        public static C205 m391(C203 p1)
-        {
-            if (p1 is C205 && ((C205)p1).p24 is IFunction)
-            {
-                return (C205)p1;
+                return (ValueNode)p1;
             }
             return null;
         }
-    }
-    sealed class C206
-    {
-        public static readonly string f517 = "*";
-        public readonly C203 f518;
-        public C206(C203 p1)
+        public static ValueNode AsFunction(ExpressionNode p1)
         {
-            if (p1.p22 != E195.f459)
+            if (p1 is ValueNode && ((ValueNode)p1).ConstantValue is IFunction)
             {
-                C280.f723.m509(new object[] { E195.f459, p1.p22 });
+                return (ValueNode)p1;
             }
-            f518 = p1.p23[0];
-        }
-
-        public static C203 m392(C201 p1, C203 p2, C48 p3)
-        {
-            var w = new C246(p1, p2, p3);
-            C203 func = w.m440();
-            return p1.m384(E195.f459, func);
+            return null;
         }
     }
-    sealed class C207
+    sealed class QueryRoot
     {
-        public readonly string f519;
-        public readonly C203 f520;
-        public readonly System.Nullable<bool> f521;
-        public C207(string p1, C203 p2, System.Nullable<bool> p3)
+        public static readonly string Wildcard = "*";
+        public readonly ExpressionNode InnerNode;
+        public QueryRoot(ExpressionNode p1)
         {
-            f519 = p1;
-            f520 = p2;
-            f521 = p3;
-        }
-
-        public C207(string p1, C203 p2) : this(p1, p2, default(System.Nullable<bool>)) { }
-
-        public C207(C203 p1)
-        {
-            if (p1.p22 != E195.f466)
+            if (p1.NodeKind != NodeKind.QueryExpression)
             {
-                C280.f723.m509(new object[] { E195.f466, p1.p22 });
+                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.QueryExpression, p1.NodeKind });
             }
-            f519 = (string)((C205)p1.p23[0]).p24;
-            f520 = p1.p23[1];
-            f521 = (System.Nullable<bool>)((C205)p1.p23[2]).p24;
+            InnerNode = p1.ChildNodes[0];
         }
 
-        public C203 m393(C201 p1)
+        public static ExpressionNode BuildQuery(NodeBuilder p1, ExpressionNode p2, SchemaCatalog p3)
         {
-            return m394(p1, f519, f520, f521);
-        }
-
-        public static C203 m394(C201 p1, string p2, C203 p3)
-        {
-            return m394(p1, p2, p3, default(System.Nullable<bool>));
-        }
-
-        public static C203 m394(C201 p1, string p2, C203 p3, System.Nullable<bool> p4)
-        {
-            return p1.m384(E195.f466, p1.m383(p2), p3, p1.m383(p4));
+            var w = new QueryPlanner(p1, p2, p3);
+            ExpressionNode func = w.Execute();
+            return p1.CreateNode(NodeKind.QueryExpression, func);
         }
     }
-    sealed class C208
+    sealed class IndexField
     {
-        public readonly string f523;
-        public readonly C207[] f524;
-        public C208(C203 p1)
+        public readonly string Name;
+        public readonly ExpressionNode ConditionNode;
+        public readonly System.Nullable<bool> SortAscending;
+        public IndexField(string p1, ExpressionNode p2, System.Nullable<bool> p3)
         {
-            if (p1.p22 != E195.f465)
+            Name = p1;
+            ConditionNode = p2;
+            SortAscending = p3;
+        }
+
+        public IndexField(string p1, ExpressionNode p2) : this(p1, p2, default(System.Nullable<bool>)) { }
+
+        public IndexField(ExpressionNode p1)
+        {
+            if (p1.NodeKind != NodeKind.IndexField)
             {
-                C280.f723.m509(new object[] { E195.f465, p1.p22 });
+                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.IndexField, p1.NodeKind });
             }
-            f523 = (p1.p23[0] is C205) ? (string)((C205)p1.p23[0]).p24 : null;
-            if (p1.p23.Length > 1)
+            Name = (string)((ValueNode)p1.ChildNodes[0]).ConstantValue;
+            ConditionNode = p1.ChildNodes[1];
+            SortAscending = (System.Nullable<bool>)((ValueNode)p1.ChildNodes[2]).ConstantValue;
+        }
+
+        public ExpressionNode ToNode(NodeBuilder p1)
+        {
+            return CreateNode(p1, Name, ConditionNode, SortAscending);
+        }
+
+        public static ExpressionNode CreateNode(NodeBuilder p1, string p2, ExpressionNode p3)
+        {
+            return CreateNode(p1, p2, p3, default(System.Nullable<bool>));
+        }
+
+        public static ExpressionNode CreateNode(NodeBuilder p1, string p2, ExpressionNode p3, System.Nullable<bool> p4)
+        {
+            return p1.CreateNode(NodeKind.IndexField, p1.CreateValue(p2), p3, p1.CreateValue(p4));
+        }
+    }
+    sealed class FromNode
+    {
+        public readonly string SourceIndexName;
+        public readonly IndexField[] IndexFields;
+        public FromNode(ExpressionNode p1)
+        {
+            if (p1.NodeKind != NodeKind.FromTable)
             {
-                f524 = new C207[p1.p23.Length - 1];
-                for (int i = 0; i < f524.Length; i++)
+                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.FromTable, p1.NodeKind });
+            }
+            SourceIndexName = (p1.ChildNodes[0] is ValueNode) ? (string)((ValueNode)p1.ChildNodes[0]).ConstantValue : null;
+            if (p1.ChildNodes.Length > 1)
+            {
+                IndexFields = new IndexField[p1.ChildNodes.Length - 1];
+                for (int i = 0; i < IndexFields.Length; i++)
                 {
-                    f524[i] = new C207(p1.p23[i + 1]);
+                    IndexFields[i] = new IndexField(p1.ChildNodes[i + 1]);
                 }
             }
             else
             {
-                f524 = null;
+                IndexFields = null;
             }
         }
 
-        public static C203 m394(C201 p1, string p2, params C207[] p3)
+        public static ExpressionNode CreateNode(NodeBuilder p1, string p2, params IndexField[] p3)
         {
-            C203[] selectors = null;
+            ExpressionNode[] selectors = null;
             if (p3 != null && p3.Length != 0)
             {
-                selectors = new C203[p3.Length];
+                selectors = new ExpressionNode[p3.Length];
                 for (int i = 0; i < selectors.Length; i++)
                 {
-                    selectors[i] = p3[i].m393(p1);
+                    selectors[i] = p3[i].ToNode(p1);
                 }
             }
             if (selectors == null)
             {
-                return C281.m514<C203>((string)null, (System.Exception)null);
+                return ExceptionHelper.Throw<ExpressionNode>((string)null, (System.Exception)null);
             }
-            return p1.m384(E195.f465, C177.m345(selectors, p1.m383(p2)));
+            return p1.CreateNode(NodeKind.FromTable, ArrayHelper.InsertFirst(selectors, p1.CreateValue(p2)));
         }
 
-        public static C203 m395(C201 p1)
+        public static ExpressionNode CreateDefault(NodeBuilder p1)
         {
-            return p1.m384(E195.f465, p1.m383(default_from_id));
+            return p1.CreateNode(NodeKind.FromTable, p1.CreateValue(default_from_id));
         }
         static readonly object default_from_id = new Guid("{3C4F9636-1CD5-4D89-9FC7-583691E92F34}");
     }
-    sealed class C209
+    sealed class StatementParts
     {
-        public readonly C203 f525;
-        public readonly C203 f526;
-        public readonly C203 f527;
-        public readonly C203 f528;
-        public C209(C203 p1)
+        public readonly ExpressionNode TableNode;
+        public readonly ExpressionNode Projection;
+        public readonly ExpressionNode ClauseList;
+        public readonly ExpressionNode From;
+        public StatementParts(ExpressionNode p1)
         {
-            if (p1.p22 != E195.f464)
+            if (p1.NodeKind != NodeKind.Statement)
             {
-                C280.f723.m509(new object[] { E195.f464, p1.p22 });
+                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.Statement, p1.NodeKind });
             }
-            f525 = p1.p23[0];
-            f526 = p1.p23[1];
-            f527 = p1.p23[2];
-            f528 = p1.p23[3];
+            TableNode = p1.ChildNodes[0];
+            Projection = p1.ChildNodes[1];
+            ClauseList = p1.ChildNodes[2];
+            From = p1.ChildNodes[3];
         }
 
-        static C203 m394(C201 p1, C203 p2)
+        static ExpressionNode CreateDefault(NodeBuilder p1, ExpressionNode p2)
         {
-            C203 func = m398(p1);
-            C203 relation = p1.m384(E195.f456);
-            return m399(p1, p2, func, relation);
+            ExpressionNode func = CreateAllFields(p1);
+            ExpressionNode relation = p1.CreateNode(NodeKind.ClauseList);
+            return CreateStatement(p1, p2, func, relation);
         }
 
-        public static C203 m396(C201 p1, string p2)
+        public static ExpressionNode CreateForTable(NodeBuilder p1, string p2)
         {
             if (p2.Contains(" "))
             {
-                return C280.f707.m509<C203>(new object[] { p2 });
+                return MessageTemplate.QuerySyntax.ThrowError<ExpressionNode>(new object[] { p2 });
             }
-            C205 name = p1.m383(p2);
-            return m394(p1, name);
+            ValueNode name = p1.CreateValue(p2);
+            return CreateDefault(p1, name);
         }
 
-        public static C203 m397(C201 p1, C203 p2, C203 p3)
+        public static ExpressionNode WithFrom(NodeBuilder p1, ExpressionNode p2, ExpressionNode p3)
         {
-            C209 left = new C209(p2);
-            return m399(p1, left.f525, left.f526, left.f527, p3);
+            StatementParts left = new StatementParts(p2);
+            return CreateStatement(p1, left.TableNode, left.Projection, left.ClauseList, p3);
         }
 
-        public static C203 m398(C201 p1)
+        public static ExpressionNode CreateAllFields(NodeBuilder p1)
         {
-            return p1.m384(E195.f455);
+            return p1.CreateNode(NodeKind.Projection);
         }
 
 
-        public static C203 m399(C201 p1, C203 p2, C203 p3, C203 p4, C203 p5 = null)
+        public static ExpressionNode CreateStatement(NodeBuilder p1, ExpressionNode p2, ExpressionNode p3, ExpressionNode p4, ExpressionNode p5 = null)
         {
             if (p5 == null)
             {
-                p5 = C208.m395(p1);
+                p5 = FromNode.CreateDefault(p1);
             }
-            if (C205.m390(p2) != null && p3.p22 == E195.f455 && p4.p22 == E195.f456 && p5.p22 == E195.f465)
+            if (ValueNode.AsStringValue(p2) != null && p3.NodeKind == NodeKind.Projection && p4.NodeKind == NodeKind.ClauseList && p5.NodeKind == NodeKind.FromTable)
             {
-                return p1.m384(E195.f464, p2, p3, p4, p5);
+                return p1.CreateNode(NodeKind.Statement, p2, p3, p4, p5);
             }
-            return C281.m514<C203>((string)null, (System.Exception)null);
+            return ExceptionHelper.Throw<ExpressionNode>((string)null, (System.Exception)null);
         }
 
-        public static C203 m400(C201 p1, C203 p2, C203 p3)
+        public static ExpressionNode AddClause(NodeBuilder p1, ExpressionNode p2, ExpressionNode p3)
         {
-            if (p2.p22 != E195.f464)
+            if (p2.NodeKind != NodeKind.Statement)
             {
-                C280.f723.m509(new object[] { E195.f464, p2.p22 });
+                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.Statement, p2.NodeKind });
             }
-            if (p3.p22 == E195.f467)
+            if (p3.NodeKind == NodeKind.Parameter)
             {
-                return C281.m514<C203>((string)null, (System.Exception)null);
+                return ExceptionHelper.Throw<ExpressionNode>((string)null, (System.Exception)null);
             }
-            if (p3.p22 != E195.f469 && p3.p22 != E195.f468 && p3.p22 != E195.f470)
+            if (p3.NodeKind != NodeKind.Ordering && p3.NodeKind != NodeKind.WhereCondition && p3.NodeKind != NodeKind.RowLimit)
             {
-                return C281.m514<C203>((string)null, (System.Exception)null);
+                return ExceptionHelper.Throw<ExpressionNode>((string)null, (System.Exception)null);
             }
-            C203 name = p2.p23[0];
-            C203 name2 = p2.p23[1];
-            C203 link = p2.p23[2];
-            link = p1.m384(E195.f456, C177.m347<C203>(link.p23, new C203[] { p3 }));
-            return m399(p1, name, name2, link);
+            ExpressionNode name = p2.ChildNodes[0];
+            ExpressionNode name2 = p2.ChildNodes[1];
+            ExpressionNode link = p2.ChildNodes[2];
+            link = p1.CreateNode(NodeKind.ClauseList, ArrayHelper.ConcatArrays<ExpressionNode>(link.ChildNodes, new ExpressionNode[] { p3 }));
+            return CreateStatement(p1, name, name2, link);
         }
 
-        public void m401(E195 p1, List<C203> p2)
+        public void CollectClauses(NodeKind p1, List<ExpressionNode> p2)
         {
-            C203[] a = f527.p23;
+            ExpressionNode[] a = ClauseList.ChildNodes;
             for (int i = 0; i < a.Length; i++)
             {
-                if (a[i].p22 == p1)
+                if (a[i].NodeKind == p1)
                 {
                     p2.Add(a[i]);
                 }
             }
         }
     }
-    sealed class C210
+    sealed class TypedSelectNode
     {
-        public readonly string f529;
-        public readonly C203 f530;
+        public readonly string TypeName;
+        public readonly ExpressionNode InnerQuery;
 
-        public static C204<T> m394<T>(C201 p1, C203 p2) where T : class
+        public static TypedExpressionNode<T> CreateNode<T>(NodeBuilder p1, ExpressionNode p2) where T : class
         {
-            if (p2.p22 != E195.f459)
+            if (p2.NodeKind != NodeKind.QueryExpression)
             {
-                C280.f723.m509(new object[] { E195.f459, p2.p22 });
+                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.QueryExpression, p2.NodeKind });
             }
             string sql = typeof(T).Name;
-            C205 name = p1.m383(sql);
-            return p1.m384<T>(E195.f458, name, p2);
+            ValueNode name = p1.CreateValue(sql);
+            return p1.CreateNode<T>(NodeKind.TypedSelect, name, p2);
         }
-        public C210(C203 p1)
+        public TypedSelectNode(ExpressionNode p1)
         {
-            if (p1.p22 != E195.f458)
+            if (p1.NodeKind != NodeKind.TypedSelect)
             {
-                C280.f723.m509(new object[] { E195.f458, p1.p22 });
+                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.TypedSelect, p1.NodeKind });
             }
-            f530 = p1.p23[1];
-            f529 = (string)((C205)p1.p23[0]).p24;
+            InnerQuery = p1.ChildNodes[1];
+            TypeName = (string)((ValueNode)p1.ChildNodes[0]).ConstantValue;
         }
     }
-    sealed class C211
+    sealed class FunctionCallNode
     {
-        public readonly IFunction f531;
-        public readonly C203[] f532;
-        public C211(C203 p1)
+        public readonly IFunction HostFunction;
+        public readonly ExpressionNode[] Arguments;
+        public FunctionCallNode(ExpressionNode p1)
         {
-            if (p1.p22 != E195.f471)
+            if (p1.NodeKind != NodeKind.FunctionCall)
             {
-                C280.f723.m509(new object[] { E195.f471, p1.p22 });
+                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.FunctionCall, p1.NodeKind });
             }
-            f531 = (IFunction)((C205)p1.p23[0]).p24;
-            f532 = new C203[p1.p23.Length - 1];
-            Array.Copy(p1.p23, 1, f532, 0, f532.Length);
+            HostFunction = (IFunction)((ValueNode)p1.ChildNodes[0]).ConstantValue;
+            Arguments = new ExpressionNode[p1.ChildNodes.Length - 1];
+            Array.Copy(p1.ChildNodes, 1, Arguments, 0, Arguments.Length);
         }
 
-        public static C203 m394(C201 p1, C203 p2, params C203[] p3)
+        public static ExpressionNode CreateNode(NodeBuilder p1, ExpressionNode p2, params ExpressionNode[] p3)
         {
-            C203 left = p2;
-            if (C205.m391(left) != null || left.p22 == E195.f467)//hosting function
+            ExpressionNode left = p2;
+            if (ValueNode.AsFunction(left) != null || left.NodeKind == NodeKind.Parameter)//hosting function
             {
-                return p1.m384(E195.f471, C177.m347<C203>(new[] { left }, p3));
+                return p1.CreateNode(NodeKind.FunctionCall, ArrayHelper.ConcatArrays<ExpressionNode>(new[] { left }, p3));
             }
-            return C281.m514<C203>((string)null, (System.Exception)null);
+            return ExceptionHelper.Throw<ExpressionNode>((string)null, (System.Exception)null);
         }
 
-        static string[] f533 = new string[0];
+        static string[] emptyNames = new string[0];
     }
-    sealed class C212
+    sealed class BinaryNode
     {
-        public readonly C203 f534;
-        public readonly C203 f535;
-        public readonly E197 f536;
+        public readonly ExpressionNode LeftOperand;
+        public readonly ExpressionNode RightOperand;
+        public readonly BinaryOperator Operator;
 
-        public C212(C203 p1)
+        public BinaryNode(ExpressionNode p1)
         {
-            if (C196.m367(p1.p22))
+            if (ExpressionKinds.IsOperator(p1.NodeKind))
             {
-                f534 = p1.p23[0];
-                f535 = p1.p23[1];
-                f536 = (E197)p1.p22;
+                LeftOperand = p1.ChildNodes[0];
+                RightOperand = p1.ChildNodes[1];
+                Operator = (BinaryOperator)p1.NodeKind;
                 return;
             }
-            f534 = f535 = null;
-            f536 = E197.f482;
-            C280.f723.m509(new object[] { "ET.*", p1.p22 });
+            LeftOperand = RightOperand = null;
+            Operator = BinaryOperator.NoOperator;
+            MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { "ET.*", p1.NodeKind });
         }
 
 
-        public static C203 m351(C201 p1, C203 p2, C203 p3, C203 p4)
+        public static ExpressionNode CreateLike(NodeBuilder p1, ExpressionNode p2, ExpressionNode p3, ExpressionNode p4)
         {
-            if (C196.m367(p2.p22))
+            if (ExpressionKinds.IsOperator(p2.NodeKind))
             {
-                return p1.m384(p2.p22, p3, p4);
+                return p1.CreateNode(p2.NodeKind, p3, p4);
             }
-            return C281.m514<C203>((string)null, (System.Exception)null);
+            return ExceptionHelper.Throw<ExpressionNode>((string)null, (System.Exception)null);
         }
 
 
-        public static C203 m402<T>(C201 p1, C203 p2, E197 p3, T p4) where T : class
+        public static ExpressionNode CreateWithConstant<T>(NodeBuilder p1, ExpressionNode p2, BinaryOperator p3, T p4) where T : class
         {
-            C205 arg2 = p1.m383(p4);
-            return m394(p1, p2, p3, arg2);
+            ValueNode arg2 = p1.CreateValue(p4);
+            return CreateNode(p1, p2, p3, arg2);
         }
 
-        public static C203 m394(C201 p1, C203 p2, E197 p3, C203 p4)
+        public static ExpressionNode CreateNode(NodeBuilder p1, ExpressionNode p2, BinaryOperator p3, ExpressionNode p4)
         {
-            return p1.m384((E195)p3, p2, p4);
+            return p1.CreateNode((NodeKind)p3, p2, p4);
         }
     }
-    sealed class C213
+    sealed class FieldNode
     {
-        public readonly string f537;
-        public C213(C203 p1)
+        public readonly string FieldName;
+        public FieldNode(ExpressionNode p1)
         {
-            if (p1.p22 != E195.f462)
+            if (p1.NodeKind != NodeKind.FieldReference)
             {
-                C280.f723.m509(new object[] { E195.f462, p1.p22 });
+                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.FieldReference, p1.NodeKind });
             }
-            f537 = (string)((C205)p1.p23[0]).p24;
+            FieldName = (string)((ValueNode)p1.ChildNodes[0]).ConstantValue;
         }
 
-        public static string m403(C203 p1)
+        public static string GetFieldName(ExpressionNode p1)
         {
-            return (string)((C205)p1.p23[0]).p24;
+            return (string)((ValueNode)p1.ChildNodes[0]).ConstantValue;
         }
 
-        public static C203 m394(C201 p1, string p2)
+        public static ExpressionNode CreateNode(NodeBuilder p1, string p2)
         {
             if (p2.Contains(" "))
             {
-                return C280.f707.m509<C203>(new object[] { p2 });
+                return MessageTemplate.QuerySyntax.ThrowError<ExpressionNode>(new object[] { p2 });
             }
-            C205 sql = p1.m383(p2);
-            return p1.m384(E195.f462, sql);
+            ValueNode sql = p1.CreateValue(p2);
+            return p1.CreateNode(NodeKind.FieldReference, sql);
         }
     }
-    sealed class C214
+    sealed class KeyColumnNode
     {
-        public const int f538 = -1;
+        public const int WholeKey = -1;
 
-        public readonly int f539;
+        public readonly int ColumnIndex;
 
-        public C214(C203 p1)
+        public KeyColumnNode(ExpressionNode p1)
         {
-            if (p1.p22 != E195.f463)
+            if (p1.NodeKind != NodeKind.KeyColumnReference)
             {
-                C280.f723.m509(new object[] { E195.f463, p1.p22 });
+                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.KeyColumnReference, p1.NodeKind });
             }
-            f539 = (int)((C205)p1.p23[0]).p24;
+            ColumnIndex = (int)((ValueNode)p1.ChildNodes[0]).ConstantValue;
         }
 
-        public static int m404(C203 p1)
+        public static int GetColumnIndex(ExpressionNode p1)
         {
-            return (int)((C205)p1.p23[0]).p24;
+            return (int)((ValueNode)p1.ChildNodes[0]).ConstantValue;
         }
 
-        public static C203 m394(C201 p1, int p2)
+        public static ExpressionNode CreateNode(NodeBuilder p1, int p2)
         {
-            C205 index = p1.m383(p2);
-            return p1.m384(E195.f463, index);
+            ValueNode index = p1.CreateValue(p2);
+            return p1.CreateNode(NodeKind.KeyColumnReference, index);
         }
     }
-    sealed class C215
+    sealed class WhereNode
     {
-        public readonly C203 f540;
-        public C215(C203 p1)
+        public readonly ExpressionNode ConditionNode;
+        public WhereNode(ExpressionNode p1)
         {
-            if (p1.p22 != E195.f468)
+            if (p1.NodeKind != NodeKind.WhereCondition)
             {
-                C280.f723.m509(new object[] { E195.f468, p1.p22 });
+                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.WhereCondition, p1.NodeKind });
             }
-            f540 = p1.p23[0];
+            ConditionNode = p1.ChildNodes[0];
         }
-        public static C203 m394(C201 p1, C203 p2)
+        public static ExpressionNode CreateNode(NodeBuilder p1, ExpressionNode p2)
         {
-            return p1.m384(E195.f468, p2);
+            return p1.CreateNode(NodeKind.WhereCondition, p2);
         }
     }
-    sealed class C216
+    sealed class OrderByNode
     {
-        public readonly C203 f541;
-        public readonly bool f542;
-        public C216(C203 p1)
+        public readonly ExpressionNode SortExpression;
+        public readonly bool IsAscending;
+        public OrderByNode(ExpressionNode p1)
         {
-            if (p1.p22 != E195.f469)
+            if (p1.NodeKind != NodeKind.Ordering)
             {
-                C280.f723.m509(new object[] { E195.f469, p1.p22 });
+                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.Ordering, p1.NodeKind });
             }
-            f541 = p1.p23[0];
-            f542 = (bool)((C205)p1.p23[1]).p24;
+            SortExpression = p1.ChildNodes[0];
+            IsAscending = (bool)((ValueNode)p1.ChildNodes[1]).ConstantValue;
         }
 
-        public C216(C203 p1, bool p2)
+        public OrderByNode(ExpressionNode p1, bool p2)
         {
-            f541 = p1;
-            f542 = p2;
+            SortExpression = p1;
+            IsAscending = p2;
         }
 
-        public static C203 m394(C201 p1, C203 p2, bool p3)
+        public static ExpressionNode CreateNode(NodeBuilder p1, ExpressionNode p2, bool p3)
         {
-            return p1.m384(E195.f469, p2, p1.m383(p3));
+            return p1.CreateNode(NodeKind.Ordering, p2, p1.CreateValue(p3));
         }
     }
-    sealed class C217
+    sealed class LimitNode
     {
-        public readonly long f543;
-        public readonly long f544;
-        public C217(C203 p1)
+        public readonly long Start;
+        public readonly long MaxCount;
+        public LimitNode(ExpressionNode p1)
         {
-            if (p1.p22 != E195.f470)
+            if (p1.NodeKind != NodeKind.RowLimit)
             {
-                C280.f723.m509(new object[] { E195.f470, p1.p22 });
+                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.RowLimit, p1.NodeKind });
             }
-            object m1_o = ((C205)p1.p23[0]).p25;
-            f543 = m1_o is int ? (int)m1_o : (long)m1_o;
+            object m1_o = ((ValueNode)p1.ChildNodes[0]).RuntimeValue;
+            Start = m1_o is int ? (int)m1_o : (long)m1_o;
 
-            object m2_o = ((C205)p1.p23[1]).p25;
-            f544 = m2_o is int ? (int)m2_o : (long)m2_o;
+            object m2_o = ((ValueNode)p1.ChildNodes[1]).RuntimeValue;
+            MaxCount = m2_o is int ? (int)m2_o : (long)m2_o;
         }
 
-        public static C203 m394(C201 p1, C203 p2, C203 p3)
+        public static ExpressionNode CreateNode(NodeBuilder p1, ExpressionNode p2, ExpressionNode p3)
         {
             if (p3 == null)
             {
-                p3 = p1.m383(-1L);
+                p3 = p1.CreateValue(-1L);
             }
-            return p1.m384(E195.f470, p2, p3);
+            return p1.CreateNode(NodeKind.RowLimit, p2, p3);
         }
     }
-    sealed class C218
+    sealed class ParameterNode
     {
-        public readonly string f545;
+        public readonly string ParameterName;
 
-        public static C203 m394(C201 p1, string p2)
+        public static ExpressionNode CreateNode(NodeBuilder p1, string p2)
         {
-            C205 arg = p1.m383(p2);
-            return p1.m384(E195.f467, arg);
+            ValueNode arg = p1.CreateValue(p2);
+            return p1.CreateNode(NodeKind.Parameter, arg);
         }
 
-        public C218(C203 p1)
+        public ParameterNode(ExpressionNode p1)
         {
-            if (p1.p22 != E195.f467)
+            if (p1.NodeKind != NodeKind.Parameter)
             {
-                C280.f723.m509(new object[] { E195.f467, p1.p22 });
+                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.Parameter, p1.NodeKind });
             }
-            C205 param = (C205)p1.p23[0];
-            f545 = (string)param.p24;
+            ValueNode param = (ValueNode)p1.ChildNodes[0];
+            ParameterName = (string)param.ConstantValue;
         }
 
-        public static C203 m405(C201 p1, C203 p2, object[] p3)
+        public static ExpressionNode BindArguments(NodeBuilder p1, ExpressionNode p2, object[] p3)
         {
-            return C193.m363(p2, new D4<C203, C203>(delegate (C203 script)
+            return ExpressionTreeWalker.Replace(p2, new UnaryFunction<ExpressionNode, ExpressionNode>(delegate (ExpressionNode script)
             {
-                if (script.p22 == E195.f467)
+                if (script.NodeKind == NodeKind.Parameter)
                 {
-                    C218 paramref = new C218(script);
-                    object rr = p3[int.Parse(paramref.f545)];
+                    ParameterNode paramref = new ParameterNode(script);
+                    object rr = p3[int.Parse(paramref.ParameterName)];
                     IFunction function = rr as IFunction;
                     if (function != null)
                     {
-                        function = new C10(function);
-                        return p1.m383(function);
+                        function = new FunctionWrapper(function);
+                        return p1.CreateValue(function);
                     }
-                    return p1.m383(rr);
+                    return p1.CreateValue(rr);
                 }
                 return null;
             }));
         }
     }
-    sealed class C220
+    sealed class ObjectComparer
     {
-        public static bool m360(object p1, E197 p2, object p3)
+        public static bool ApplyOperator(object p1, BinaryOperator p2, object p3)
         {
             if (FNone.Value == p1 || FNone.Value == p3)//object FNone
             {
@@ -567,28 +567,28 @@ namespace lanlaNix.ByteCodes
             }
             switch (p2)
             {
-                case E197.f486:
-                    return (0 == m408(p1, p3));
-                case E197.f487:
-                    return (0 != m408(p1, p3));
-                case E197.f488:
-                    return (m408(p1, p3) < 0);
-                case E197.f489:
-                    return (m408(p1, p3) <= 0);
-                case E197.f490:
-                    return (m408(p1, p3) > 0);
-                case E197.f491:
-                    return (m408(p1, p3) >= 0);
-                case E197.f484:
+                case BinaryOperator.Equal:
+                    return (0 == CompareObjects(p1, p3));
+                case BinaryOperator.NotEqual:
+                    return (0 != CompareObjects(p1, p3));
+                case BinaryOperator.LessThan:
+                    return (CompareObjects(p1, p3) < 0);
+                case BinaryOperator.LessThanOrEqual:
+                    return (CompareObjects(p1, p3) <= 0);
+                case BinaryOperator.GreaterThan:
+                    return (CompareObjects(p1, p3) > 0);
+                case BinaryOperator.GreaterThanOrEqual:
+                    return (CompareObjects(p1, p3) >= 0);
+                case BinaryOperator.AndAlso:
                     return (bool)p1 && (bool)p3;
-                case E197.f485:
+                case BinaryOperator.OrElse:
                     return (bool)p1 || (bool)p3;
                 default:
-                    return C280.f722.m509<bool>(new object[] { p1, p2, p3 });
+                    return MessageTemplate.CannotFindBinaryExpressionExecutor.ThrowError<bool>(new object[] { p1, p2, p3 });
             }
         }
 
-        public static bool m407(object p1, object p2)
+        public static bool ValuesEqual(object p1, object p2)
         {
             if (p1 == p2)
             {
@@ -604,19 +604,19 @@ namespace lanlaNix.ByteCodes
                 object[] array2 = p2 as object[];
                 for (int i = 0; i < array.Length; i++)
                 {
-                    if (m408(array[i], array2[i]) != 0)
+                    if (CompareObjects(array[i], array2[i]) != 0)
                     {
                         return false;
                     }
                 }
                 return true;
             }
-            return m408(p1, p2) == 0;
+            return CompareObjects(p1, p2) == 0;
         }
 
 
 
-        public static int m408(object p1, object p2)
+        public static int CompareObjects(object p1, object p2)
         {
             if (p1 is Variant)//value
             {
@@ -650,168 +650,168 @@ namespace lanlaNix.ByteCodes
             }
         }
     }
-    sealed class C221
+    sealed class RowContext
     {
-        public readonly C198 f548;
-        public C138 f549;
-        public C221(C138 p1)
+        public readonly TransactionIndex SourceIndex;
+        public IndexRow CurrentRow;
+        public RowContext(IndexRow p1)
         {
-            f549 = p1;
-            f548 = null;
+            CurrentRow = p1;
+            SourceIndex = null;
         }
 
-        public C221(C198 p1)
+        public RowContext(TransactionIndex p1)
         {
-            f548 = p1;
+            SourceIndex = p1;
         }
     }
 
-    internal abstract class C222
+    internal abstract class ExpressionEvaluator
     {
-        static bool m409(object p1)
+        static bool IsBooleanTrue(object p1)
         {
             return p1 is bool && (bool)p1;
         }
-        public static object m410(C203 p1, C138 p2)
+        public static object Evaluate(ExpressionNode p1, IndexRow p2)
         {
-            return m360(p1, new C221(p2));
+            return EvaluateWithContext(p1, new RowContext(p2));
         }
-        public static object m360(C203 p1, C221 p2)
+        public static object EvaluateWithContext(ExpressionNode p1, RowContext p2)
         {
 
-            if (p1.p22 == E195.f457)//Value
+            if (p1.NodeKind == NodeKind.ConstantValue)//Value
             {
-                return ((C205)p1).p25;
+                return ((ValueNode)p1).RuntimeValue;
             }
-            if (p1.p22 == E195.f463)//Index
+            if (p1.NodeKind == NodeKind.KeyColumnReference)//Index
             {
-                int num = C214.m404(p1);
+                int num = KeyColumnNode.GetColumnIndex(p1);
                 if (num == -1)
                 {
-                    return p2.f549.m229();
+                    return p2.CurrentRow.GetRowKey();
                 }
-                return p2.f549.m227()[num];
+                return p2.CurrentRow.GetKeyValues()[num];
             }
-            if (p1.p22 == E195.f462)//Name
+            if (p1.NodeKind == NodeKind.FieldReference)//Name
             {
-                string name = C213.m403(p1);
-                Local m1_o = p2.f549.m230(p2.f548);
-                if (name.Equals(C206.f517))
+                string name = FieldNode.GetFieldName(p1);
+                Local m1_o = p2.CurrentRow.GetLocal(p2.SourceIndex);
+                if (name.Equals(QueryRoot.Wildcard))
                 {
                     return m1_o;
                 }
                 return DictionaryHelper.BGetValue(m1_o, name);
             }
-            if (p1.p22 == E195.f471)//HostingFunction
+            if (p1.NodeKind == NodeKind.FunctionCall)//HostingFunction
             {
-                C211 function = new C211(p1);
-                C10 m1_o = (C10)function.f531;
-                int argCount = function.f532.Length;
-                object[] parms = m1_o.m28(argCount);
+                FunctionCallNode function = new FunctionCallNode(p1);
+                FunctionWrapper m1_o = (FunctionWrapper)function.HostFunction;
+                int argCount = function.Arguments.Length;
+                object[] parms = m1_o.GetArgumentArray(argCount);
                 for (int i = 0; i < argCount; i++)
                 {
-                    parms[i] = m360(function.f532[i], p2);
+                    parms[i] = EvaluateWithContext(function.Arguments[i], p2);
                 }
                 return m1_o.Execute(argCount, parms);
             }
-            if (C196.m367(p1.p22))//EqualType
+            if (ExpressionKinds.IsOperator(p1.NodeKind))//EqualType
             {
-                C212 func = new C212(p1);
-                object m1_o = m360(func.f534, p2);
-                if (func.f536 == E197.f485 && m409(m1_o))
+                BinaryNode func = new BinaryNode(p1);
+                object m1_o = EvaluateWithContext(func.LeftOperand, p2);
+                if (func.Operator == BinaryOperator.OrElse && IsBooleanTrue(m1_o))
                 {
                     return true;
                 }
-                object m2_o = m360(func.f535, p2);
-                return C220.m360(m1_o, func.f536, m2_o);
+                object m2_o = EvaluateWithContext(func.RightOperand, p2);
+                return ObjectComparer.ApplyOperator(m1_o, func.Operator, m2_o);
             }
-            return C281.m514<object>((string)null, (System.Exception)null);
+            return ExceptionHelper.Throw<object>((string)null, (System.Exception)null);
         }
 
     }
 
-    sealed class C223 : System.Collections.IEnumerable, System.Collections.Generic.IEnumerable<C138>
+    sealed class IndexRangeScan : System.Collections.IEnumerable, System.Collections.Generic.IEnumerable<IndexRow>
     {
-        readonly C136<C138> f550;
-        readonly C72 f551;
-        readonly System.Comparison<C138> f552;
-        readonly C138 f553;
-        readonly C138 f554;
-        readonly D4<C138, bool> f555;
-        readonly bool f556;
-        public static System.Collections.Generic.IEnumerable<C138> m55(C136<C138> p1, C72 p2, bool p3, C207[] p4, System.Comparison<C138> p5)
+        readonly TypedPageManager<IndexRow> pageManager;
+        readonly FileAddress rootAddress;
+        readonly System.Comparison<IndexRow> keyComparison;
+        readonly IndexRow lowerBound;
+        readonly IndexRow upperBound;
+        readonly UnaryFunction<IndexRow, bool> rowFilter;
+        readonly bool isAscending;
+        public static System.Collections.Generic.IEnumerable<IndexRow> Create(TypedPageManager<IndexRow> p1, FileAddress p2, bool p3, IndexField[] p4, System.Comparison<IndexRow> p5)
         {
-            C223.C225 a = new C223.C225();
-            C241 t = new C241(p4);
-            C138 m1_o, m2_o;
-            if (t.m431(out m1_o, out m2_o, out a.f558))
+            IndexRangeScan.ConditionPredicate a = new IndexRangeScan.ConditionPredicate();
+            KeyRangeAnalyzer t = new KeyRangeAnalyzer(p4);
+            IndexRow m1_o, m2_o;
+            if (t.TryGetKeyRange(out m1_o, out m2_o, out a.ConditionNode))
             {
-                D4<C138, bool> m3_o = a.f558 != null ? new D4<C138, bool>(a.m291) : null;
-                return new C223(p1, p2, p5, m1_o, m2_o, m3_o, p3);
+                UnaryFunction<IndexRow, bool> m3_o = a.ConditionNode != null ? new UnaryFunction<IndexRow, bool>(a.Matches) : null;
+                return new IndexRangeScan(p1, p2, p5, m1_o, m2_o, m3_o, p3);
             }
-            return C167<C138>.f411;
+            return EnumeratorAdapter<IndexRow>.Empty;
         }
 
-        public C223(C136<C138> p1, C72 p2, System.Comparison<C138> p3, C138 p4, C138 p5, D4<C138, bool> p6, bool p7)
+        public IndexRangeScan(TypedPageManager<IndexRow> p1, FileAddress p2, System.Comparison<IndexRow> p3, IndexRow p4, IndexRow p5, UnaryFunction<IndexRow, bool> p6, bool p7)
         {
-            f550 = p1;
-            f551 = p2;
-            f552 = p3;
-            f553 = p4;
-            f554 = p5;
-            f555 = p6;
-            f556 = p7;
+            pageManager = p1;
+            rootAddress = p2;
+            keyComparison = p3;
+            lowerBound = p4;
+            upperBound = p5;
+            rowFilter = p6;
+            isAscending = p7;
         }
 
-        System.Collections.Generic.IEnumerable<C138> m411()
+        System.Collections.Generic.IEnumerable<IndexRow> ScanRange()
         {
-            C143<C138> f = C133.m222<C138>(f550, f551, null);
-            C152<C138>.C154 m1_o = new C152<C138>.C154();
-            C152<C138>.C154 m2_o = new C152<C138>.C154();
-            if (f553 != null)
+            BTreeIndex<IndexRow> f = IndexTreeFactory.OpenTree<IndexRow>(pageManager, rootAddress, null);
+            TreeScanner<IndexRow>.Bound m1_o = new TreeScanner<IndexRow>.Bound();
+            TreeScanner<IndexRow>.Bound m2_o = new TreeScanner<IndexRow>.Bound();
+            if (lowerBound != null)
             {
-                m1_o = new C152<C138>.C154(f552, f553);
+                m1_o = new TreeScanner<IndexRow>.Bound(keyComparison, lowerBound);
             }
-            if (f554 != null)
+            if (upperBound != null)
             {
-                m2_o = new C152<C138>.C154(f552, f554);
+                m2_o = new TreeScanner<IndexRow>.Bound(keyComparison, upperBound);
             }
-            return f.m252().m281(m1_o, m2_o, f556);
+            return f.GetScanner().ScanRange(m1_o, m2_o, isAscending);
         }
-        internal System.Collections.Generic.IEnumerator<C138> m412()
+        internal System.Collections.Generic.IEnumerator<IndexRow> CreateEnumerator()
         {
-            if (f555 == null)
+            if (rowFilter == null)
             {
-                return m411().GetEnumerator();
+                return ScanRange().GetEnumerator();
             }
-            return new C224(m411(), f555).GetEnumerator();
+            return new PredicateFilter(ScanRange(), rowFilter).GetEnumerator();
         }
-        sealed class C224 : C228
+        sealed class PredicateFilter : RowFilter
         {
-            D4<C138, bool> f557;
-            public C224(System.Collections.Generic.IEnumerable<C138> p1, D4<C138, bool> p2) : base(p1)
+            UnaryFunction<IndexRow, bool> predicate;
+            public PredicateFilter(System.Collections.Generic.IEnumerable<IndexRow> p1, UnaryFunction<IndexRow, bool> p2) : base(p1)
             {
-                f557 = p2;
+                predicate = p2;
             }
-            protected override bool m413(C138 p1)
+            protected override bool IsMatch(IndexRow p1)
             {
-                return f557.Invoke(p1);
+                return predicate.Invoke(p1);
             }
         }
 
-        sealed class C225
+        sealed class ConditionPredicate
         {
-            public C203 f558;
+            public ExpressionNode ConditionNode;
 
-            internal bool m291(C138 p1)
+            internal bool Matches(IndexRow p1)
             {
-                return C169.m299(C222.m410(f558, p1));
+                return ValueConversions.AsBoolean(ExpressionEvaluator.Evaluate(ConditionNode, p1));
             }
         }//end
 
-        public System.Collections.Generic.IEnumerator<C138> GetEnumerator()
+        public System.Collections.Generic.IEnumerator<IndexRow> GetEnumerator()
         {
-            return new C226(this);
+            return new IndexScanEnumerator(this);
         }
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
         {
@@ -820,26 +820,26 @@ namespace lanlaNix.ByteCodes
 
 
     }
-    sealed class C226 : System.IDisposable, System.Collections.IEnumerator, System.Collections.Generic.IEnumerator<C138>
+    sealed class IndexScanEnumerator : System.IDisposable, System.Collections.IEnumerator, System.Collections.Generic.IEnumerator<IndexRow>
     {
-        C223 f559;
-        System.Collections.Generic.IEnumerator<C138> f560;
-        public C226(C223 p1)
+        IndexRangeScan scan;
+        System.Collections.Generic.IEnumerator<IndexRow> rowEnumerator;
+        public IndexScanEnumerator(IndexRangeScan p1)
         {
-            f559 = p1;
-            f560 = p1.m412();
+            scan = p1;
+            rowEnumerator = p1.CreateEnumerator();
         }
-        public C138 Current
+        public IndexRow Current
         {
             get
             {
-                return f560.Current;
+                return rowEnumerator.Current;
             }
         }
         public void Dispose()
         {
-            f559 = null;
-            f560 = null;
+            scan = null;
+            rowEnumerator = null;
         }
         object System.Collections.IEnumerator.Current
         {
@@ -850,58 +850,58 @@ namespace lanlaNix.ByteCodes
         }
         public bool MoveNext()
         {
-            return f560.MoveNext();
+            return rowEnumerator.MoveNext();
         }
         public void Reset()
         {
-            f560 = f559.m412();
+            rowEnumerator = scan.CreateEnumerator();
         }
     }
 
 
-    sealed class C227 : System.Collections.IEnumerable, System.Collections.Generic.IComparer<C138>, System.Collections.Generic.IEnumerable<C138>
+    sealed class SortedRows : System.Collections.IEnumerable, System.Collections.Generic.IComparer<IndexRow>, System.Collections.Generic.IEnumerable<IndexRow>
     {
-        System.Collections.Generic.IEnumerable<C138> f561;
-        System.Collections.Generic.List<C216> f562;//IOrderList
-        readonly C221 f563;
-        System.Collections.Generic.List<C138> f564;
-        public static C227 m55(System.Collections.Generic.IEnumerable<C138> p1, C198 p2, System.Collections.Generic.List<C216> p3)
+        System.Collections.Generic.IEnumerable<IndexRow> sourceRows;
+        System.Collections.Generic.List<OrderByNode> orderByNodes;//IOrderList
+        readonly RowContext rowContext;
+        System.Collections.Generic.List<IndexRow> sortedList;
+        public static SortedRows Create(System.Collections.Generic.IEnumerable<IndexRow> p1, TransactionIndex p2, System.Collections.Generic.List<OrderByNode> p3)
         {
-            return new C227(p1, p2, p3);
+            return new SortedRows(p1, p2, p3);
         }
-        public C227(System.Collections.Generic.IEnumerable<C138> p1, C198 p2, System.Collections.Generic.List<C216> p3)
+        public SortedRows(System.Collections.Generic.IEnumerable<IndexRow> p1, TransactionIndex p2, System.Collections.Generic.List<OrderByNode> p3)
         {
-            f561 = p1;
-            f563 = new C221(p2);
-            f562 = p3;
-            f564 = null;
+            sourceRows = p1;
+            rowContext = new RowContext(p2);
+            orderByNodes = p3;
+            sortedList = null;
         }
-        public System.Collections.Generic.IEnumerator<C138> GetEnumerator()
+        public System.Collections.Generic.IEnumerator<IndexRow> GetEnumerator()
         {
-            if (f564 == null)
+            if (sortedList == null)
             {
-                f564 = new System.Collections.Generic.List<C138>(32);
-                foreach (C138 current in f561)
+                sortedList = new System.Collections.Generic.List<IndexRow>(32);
+                foreach (IndexRow current in sourceRows)
                 {
-                    f564.Add(current);
+                    sortedList.Add(current);
                 }
-                f564.Sort(this);
+                sortedList.Sort(this);
             }
-            return f564.GetEnumerator();
+            return sortedList.GetEnumerator();
         }
-        public int Compare(C138 x, C138 y)
+        public int Compare(IndexRow x, IndexRow y)
         {
-            for (int i = 0; i < f562.Count; i++)
+            for (int i = 0; i < orderByNodes.Count; i++)
             {
-                C216 expression = f562[i];
-                f563.f549 = x;
-                object o = C222.m360(expression.f541, f563);
-                f563.f549 = y;
-                object m1_o = C222.m360(expression.f541, f563);
-                int num = C220.m408(o, m1_o);
+                OrderByNode expression = orderByNodes[i];
+                rowContext.CurrentRow = x;
+                object o = ExpressionEvaluator.EvaluateWithContext(expression.SortExpression, rowContext);
+                rowContext.CurrentRow = y;
+                object m1_o = ExpressionEvaluator.EvaluateWithContext(expression.SortExpression, rowContext);
+                int num = ObjectComparer.CompareObjects(o, m1_o);
                 if (num != 0)
                 {
-                    if (!expression.f542)
+                    if (!expression.IsAscending)
                     {
                         return 0 - num;
                     }
@@ -918,25 +918,25 @@ namespace lanlaNix.ByteCodes
 
 
 
-    abstract class C228 : System.Collections.IEnumerable, System.Collections.Generic.IEnumerable<C138>
+    abstract class RowFilter : System.Collections.IEnumerable, System.Collections.Generic.IEnumerable<IndexRow>
     {
-        readonly System.Collections.Generic.IEnumerable<C138> f565;
-        public C228(System.Collections.Generic.IEnumerable<C138> p1)
+        readonly System.Collections.Generic.IEnumerable<IndexRow> sourceRows;
+        public RowFilter(System.Collections.Generic.IEnumerable<IndexRow> p1)
         {
-            f565 = p1;
+            sourceRows = p1;
         }
 
-        public System.Collections.Generic.IEnumerator<C138> GetEnumerator()
+        public System.Collections.Generic.IEnumerator<IndexRow> GetEnumerator()
         {
-            System.Collections.Generic.IEnumerator<C138> m1_o = f565.GetEnumerator();
-            return new C229(this, m1_o);
+            System.Collections.Generic.IEnumerator<IndexRow> m1_o = sourceRows.GetEnumerator();
+            return new RowFilterEnumerator(this, m1_o);
         }
 
-        protected abstract bool m413(C138 p1);
+        protected abstract bool IsMatch(IndexRow p1);
 
-        public static bool m414(object p1)
+        public static bool IsTrueValue(object p1)
         {
-            return C169.m299(p1);
+            return ValueConversions.AsBoolean(p1);
         }
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
@@ -944,33 +944,33 @@ namespace lanlaNix.ByteCodes
             return GetEnumerator();
         }
 
-        private class C229 : System.IDisposable, System.Collections.IEnumerator, System.Collections.Generic.IEnumerator<C138>
+        private class RowFilterEnumerator : System.IDisposable, System.Collections.IEnumerator, System.Collections.Generic.IEnumerator<IndexRow>
         {
-            private C228 f566;
-            private System.Collections.Generic.IEnumerator<C138> f567;
-            private C138 f568;
-            public C229(C228 p1, System.Collections.Generic.IEnumerator<C138> p2)
+            private RowFilter rowFilter;
+            private System.Collections.Generic.IEnumerator<IndexRow> sourceEnumerator;
+            private IndexRow currentRow;
+            public RowFilterEnumerator(RowFilter p1, System.Collections.Generic.IEnumerator<IndexRow> p2)
             {
-                f566 = p1;
-                f567 = p2;
+                rowFilter = p1;
+                sourceEnumerator = p2;
             }
-            public C138 Current
+            public IndexRow Current
             {
                 get
                 {
-                    return f568;
+                    return currentRow;
                 }
             }
             public void Dispose()
             {
-                f567 = C34.m128<System.Collections.Generic.IEnumerator<C138>>(f567);
+                sourceEnumerator = DisposeHelper.SafeDispose<System.Collections.Generic.IEnumerator<IndexRow>>(sourceEnumerator);
             }
             public bool MoveNext()
             {
-                while (f567.MoveNext())
+                while (sourceEnumerator.MoveNext())
                 {
-                    f568 = f567.Current;
-                    if (f566.m413(f568))
+                    currentRow = sourceEnumerator.Current;
+                    if (rowFilter.IsMatch(currentRow))
                     {
                         return true;
                     }
@@ -986,25 +986,25 @@ namespace lanlaNix.ByteCodes
             }
             public void Reset()
             {
-                f567.Reset();
+                sourceEnumerator.Reset();
             }
         }//end
     }
 
-    sealed class C230 : C228
+    sealed class FilterRows : RowFilter
     {
-        readonly C203 f569;
-        readonly C221 f570;
-        public C230(System.Collections.Generic.IEnumerable<C138> p1, C198 p2, C203 p3) : base(p1)
+        readonly ExpressionNode conditionNode;
+        readonly RowContext rowContext;
+        public FilterRows(System.Collections.Generic.IEnumerable<IndexRow> p1, TransactionIndex p2, ExpressionNode p3) : base(p1)
         {
-            f569 = p3;
-            f570 = new C221(p2);
+            conditionNode = p3;
+            rowContext = new RowContext(p2);
         }
 
-        protected override bool m413(C138 p1)
+        protected override bool IsMatch(IndexRow p1)
         {
-            f570.f549 = p1;
-            return C228.m414(C222.m360(f569, f570));
+            rowContext.CurrentRow = p1;
+            return RowFilter.IsTrueValue(ExpressionEvaluator.EvaluateWithContext(conditionNode, rowContext));
         }
     }
 }

@@ -1,10 +1,10 @@
 namespace lanlaNix.ByteCodes {
     internal sealed class FieldTypeInfo {
-        public readonly E105 Type;
-        private FieldTypeInfo(E105 type) {
+        public readonly FieldType Type;
+        private FieldTypeInfo(FieldType type) {
             Type = type;
         }
-        public static FieldTypeInfo Create(E105 type) {
+        public static FieldTypeInfo Create(FieldType type) {
             return new FieldTypeInfo(type);
         }
     }

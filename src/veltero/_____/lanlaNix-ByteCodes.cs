@@ -1,153 +1,153 @@
 namespace lanlaNix.ByteCodes {
-    internal sealed class C71 {
-        private volatile C48 tables;
-        private C72 root = C72.f207;
-        private C102<C54> tableSerializer = new ReadableRecordSerializer<C54>(C107.f317);
-        public C48 m93() {
+    internal sealed class TableCatalogStore {
+        private volatile SchemaCatalog tables;
+        private FileAddress root = FileAddress.Empty;
+        private RecordSerializerBase<TableDescriptor> tableSerializer = new ReadableRecordSerializer<TableDescriptor>(StandardSerializers.TableDefinitions);
+        public SchemaCatalog GetCatalog() {
             return tables;
         }
-        public void m179() {
+        public void ClearCache() {
             tables = null;
         }
-        internal C72 m140(C270.C272 transaction) {
-            C144<C67> newRoot = C133.m221(transaction).m224().m169();
-            root = C72.m186<C67>(newRoot);
+        internal FileAddress CreateRootPage(TransactionManager.PageTransaction transaction) {
+            TreePage<TableLocation> newRoot = IndexTreeFactory.GetCatalogSpace(transaction).GetCopyOnWritePages().AllocatePage();
+            root = FileAddress.From<TableLocation>(newRoot);
             return root;
         }
-        internal void m168(C270.C272 transaction, C72 address) {
+        internal void AssignRoot(TransactionManager.PageTransaction transaction, FileAddress address) {
             root = address;
-            m185(transaction);
+            Refresh(transaction);
         }
-        public C61 m180(C270.C272 transaction) {
-            C61 result = new C61();
-            C143<C67> index = OpenTableIndex(transaction);
-            C276 storage = transaction.f682;
-            foreach (C67 entry in index.m250(false)) {
-                C54 table = storage.m504<C54>(entry.f198, tableSerializer);
-                result.m164(table);
+        public TableMap ReadTables(TransactionManager.PageTransaction transaction) {
+            TableMap result = new TableMap();
+            BTreeIndex<TableLocation> index = OpenTableIndex(transaction);
+            RecordStorage storage = transaction.RecordStorage;
+            foreach (TableLocation entry in index.EnumerateAll(false)) {
+                TableDescriptor table = storage.Read<TableDescriptor>(entry.Location, tableSerializer);
+                result.RegisterTable(table);
             }
             return result;
         }
-        private void CreateIndexRoot(C270.C272 transaction, C57 index) {
-            C72 address = C72.m186<C138>(C133.m219(new C84(index), transaction, index.f171).m224().m169());
-            if (index.f176.m187()) {
-                index.f176 = address;
+        private void CreateIndexRoot(TransactionManager.PageTransaction transaction, IndexDescriptor index) {
+            FileAddress address = FileAddress.From<IndexRow>(IndexTreeFactory.GetTableIndexSpace(new IndexKeySerializer(index), transaction, index.Name).GetCopyOnWritePages().AllocatePage());
+            if (index.RootAddress.IsEmpty()) {
+                index.RootAddress = address;
                 return;
             }
-            C281.m514(null, null);
+            ExceptionHelper.Throw(null, null);
         }
-        internal void m182(C270.C272 transaction, string name, C54 table) {
-            if (!name.Equals(table.f161)) {
-                C281.m514(null, null);
+        internal void InsertTable(TransactionManager.PageTransaction transaction, string name, TableDescriptor table) {
+            if (!name.Equals(table.Name)) {
+                ExceptionHelper.Throw(null, null);
             }
-            C72 address;
-            foreach (C57 index in table.f166) {
-                index.f176 = C72.f207;
+            FileAddress address;
+            foreach (IndexDescriptor index in table.IndexList) {
+                index.RootAddress = FileAddress.Empty;
                 CreateIndexRoot(transaction, index);
             }
-            C143<C67> tableIndex = OpenTableIndex(transaction);
-            address = transaction.f682.m505<C54>(table, tableSerializer, null, 0);
-            if (tableIndex.m237(new C67(){f197 = name, f198 = address}) != E131.f329) {
-                C281.m514(null, null);
+            BTreeIndex<TableLocation> tableIndex = OpenTableIndex(transaction);
+            address = transaction.RecordStorage.Insert<TableDescriptor>(table, tableSerializer, null, 0);
+            if (tableIndex.InsertItem(new TableLocation(){Name = name, Location = address}) != CommitStatus.Success) {
+                ExceptionHelper.Throw(null, null);
             }
         }
-        private C143<C67> OpenTableIndex(C270.C272 transaction) {
-            return C133.m222<C67>(C133.m221(transaction).m224(), root, C67.__CMP__);
+        private BTreeIndex<TableLocation> OpenTableIndex(TransactionManager.PageTransaction transaction) {
+            return IndexTreeFactory.OpenTree<TableLocation>(IndexTreeFactory.GetCatalogSpace(transaction).GetCopyOnWritePages(), root, TableLocation.__CMP__);
         }
-        public bool m184(C270.C272 transaction, string name) {
-            C67 entry;
-            if (OpenTableIndex(transaction).m238(new C67(){f197 = name, f198 = C72.f207}, out entry)) {
-                C276 storage = transaction.f682;
-                foreach (C57 index in storage.m504<C54>(entry.f198, tableSerializer).f166) {
-                    storage.m177(index.f176);
+        public bool RemoveTable(TransactionManager.PageTransaction transaction, string name) {
+            TableLocation entry;
+            if (OpenTableIndex(transaction).DeleteItem(new TableLocation(){Name = name, Location = FileAddress.Empty}, out entry)) {
+                RecordStorage storage = transaction.RecordStorage;
+                foreach (IndexDescriptor index in storage.Read<TableDescriptor>(entry.Location, tableSerializer).IndexList) {
+                    storage.Deallocate(index.RootAddress);
                 }
-                storage.m177(entry.f198);
+                storage.Deallocate(entry.Location);
                 return true;
             }
             return false;
         }
-        internal void m185(C270.C272 transaction) {
-            C48 set = new C48();
-            foreach (C54 table in m180(transaction).Values) {
-                set.m71(table);
+        internal void Refresh(TransactionManager.PageTransaction transaction) {
+            SchemaCatalog set = new SchemaCatalog();
+            foreach (TableDescriptor table in ReadTables(transaction).Values) {
+                set.RegisterTable(table);
             }
-            set.m140();
+            set.PrepareIndexBuilders();
             tables = set;
         }
     }
-    internal sealed class C72 : System.IEquatable<C72> {
+    internal sealed class FileAddress : System.IEquatable<FileAddress> {
         public const int Size = 12;
-        public readonly long f209;
-        public readonly int f210;
-        public C72(long start, int length) {
-            f209 = start;
-            f210 = length;
+        public readonly long Start;
+        public readonly int Length;
+        public FileAddress(long start, int length) {
+            Start = start;
+            Length = length;
         }
-        public static C72 m186<T>(C144<T> indexRoot) where T : class {
-            return indexRoot.m81();
+        public static FileAddress From<T>(TreePage<T> indexRoot) where T : class {
+            return indexRoot.GetFileAddress();
         }
-        public bool m187() {
-            return f209 == f207.f209 && f210 == f207.f210;
+        public bool IsEmpty() {
+            return Start == Empty.Start && Length == Empty.Length;
         }
-        public long p2 {
+        public long Last {
             get {
-                return checked(f209 + f210 - 1L);
+                return checked(Start + Length - 1L);
             }
         }
-        public long p3 {
+        public long End {
             get {
-                return f209 + f210;
+                return Start + Length;
             }
         }
-        internal static C72 m55(long start, int length) {
-            return new C72(start, length);
+        internal static FileAddress Create(long start, int length) {
+            return new FileAddress(start, length);
         }
-        public bool Equals(C72 other) {
-            if (f209 == other.f209) {
-                if (f210 == other.f210) {
+        public bool Equals(FileAddress other) {
+            if (Start == other.Start) {
+                if (Length == other.Length) {
                     return true;
                 }
-                return C281.m514<bool>(string.Concat(new object[]{f209, ":", f210, " != ", other.f210}), null);
+                return ExceptionHelper.Throw<bool>(string.Concat(new object[]{Start, ":", Length, " != ", other.Length}), null);
             }
             return false;
         }
         public override bool Equals(object obj) {
-            return Equals((C72)obj);
+            return Equals((FileAddress)obj);
         }
         public override int GetHashCode() {
-            return f209.GetHashCode();
+            return Start.GetHashCode();
         }
-        public static readonly C72 f207 = m55(0L, 0);
-        public static readonly C72 f208 = m55(1L, 1);
-        public static readonly System.Comparison<C72> f211 = (newer, older) => newer.f209.CompareTo(older.f209);
+        public static readonly FileAddress Empty = Create(0L, 0);
+        public static readonly FileAddress First = Create(1L, 1);
+        public static readonly System.Comparison<FileAddress> CompareByStart = (newer, older) => newer.Start.CompareTo(older.Start);
     }
     internal abstract class ArraySerializers {
-        public static ArraySerializers.ArraySerializer<T> For<T>(C93 elementSerializer) {
+        public static ArraySerializers.ArraySerializer<T> For<T>(Serializer elementSerializer) {
             return new ArraySerializers.ArraySerializer<T>(elementSerializer);
         }
         public sealed class ArraySerializer<T> : ArraySerializerBase {
-            private C93 elementSerializer;
+            private Serializer elementSerializer;
             private readonly int elementSize;
-            public ArraySerializer(C93 elementSerializer) {
+            public ArraySerializer(Serializer elementSerializer) {
                 if (elementSerializer == null) {
-                    C281.m514(null, null);
+                    ExceptionHelper.Throw(null, null);
                 }
                 this.elementSerializer = elementSerializer;
-                E105 type = C106.m213(typeof(T));
-                if (C106.IsBlockCopyable(type)) {
-                    elementSize = C106.m211(type);
+                FieldType type = FieldTypeRegistry.LookupFieldType(typeof(T));
+                if (FieldTypeRegistry.IsBlockCopyable(type)) {
+                    elementSize = FieldTypeRegistry.GetSize(type);
                     return;
                 }
                 elementSize = -1;
             }
-            public override void m161(C173 writer, object value) {
+            public override void WriteObject(ByteArrayWriter writer, object value) {
                 T[] items = (T[])value;
                 if (items == null) {
-                    writer.m80(-1);
+                    writer.Write(-1);
                     return;
                 }
                 int count = items.Length;
-                writer.m80(count);
+                writer.Write(count);
                 if (elementSize > 0) {
                     int byteCount = count * elementSize;
                     writer.Seek(byteCount);
@@ -156,11 +156,11 @@ namespace lanlaNix.ByteCodes {
                     return;
                 }
                 for (int i = 0; i < count; i++) {
-                    elementSerializer.m161(writer, items[i]);
+                    elementSerializer.WriteObject(writer, items[i]);
                 }
             }
-            public override object m162(C172 reader) {
-                int count = reader.m317();
+            public override object ReadObject(ByteArrayReader reader) {
+                int count = reader.ReadInt32();
                 if (count == -1) {
                     return null;
                 }
@@ -171,7 +171,7 @@ namespace lanlaNix.ByteCodes {
                     reader.Position += byteCount;
                 } else {
                     for (int i = 0; i < count; i++) {
-                        items[i] = (T)elementSerializer.m162(reader);
+                        items[i] = (T)elementSerializer.ReadObject(reader);
                     }
                 }
                 return items;
@@ -179,75 +179,75 @@ namespace lanlaNix.ByteCodes {
         }
     }
     internal sealed class MapSerializer<D> : MapSerializerBase<D> where D : class {
-        private static readonly C185<D> Accessor = C185<D>.f438;
+        private static readonly MembersOf<D> Accessor = MembersOf<D>.Shared;
         private static readonly bool IsDictionary = typeof(D) == typeof(System.Collections.Generic.Dictionary<string, object>);
         private static readonly bool IsLocal = typeof(D) == typeof(lanlaNix.LocalServer.Local);
         private readonly byte[] header;
         private readonly MapSerializer<D>.Field[] fixedFields;
         public MapSerializer() {
-            if (C185<D>.IsDictionary) {
+            if (MembersOf<D>.IsDictionary) {
                 header = null;
                 fixedFields = null;
                 return;
             }
-            C174 buffer = new C174(8192);
+            ByteArrayBuffer buffer = new ByteArrayBuffer(8192);
             fixedFields = BuildFields(buffer);
             header = new byte[buffer.Length];
             System.Buffer.BlockCopy(buffer.GetBuffer(), 0, header, 0, header.Length);
         }
-        private static MapSerializer<D>.Field[] BuildFields(C173 writer) {
+        private static MapSerializer<D>.Field[] BuildFields(ByteArrayWriter writer) {
             System.Collections.Generic.ICollection<string> names = Accessor.GetNames(null);
             MapSerializer<D>.Field[] fields = new MapSerializer<D>.Field[names.Count];
             int index = 0;
-            writer.m80(names.Count);
+            writer.Write(names.Count);
             foreach (string name in names) {
                 System.Type memberType = Accessor.GetMemberType(null, name);
-                E105 type = C106.m213(memberType);
-                if (type == E105.f310) {
+                FieldType type = FieldTypeRegistry.LookupFieldType(memberType);
+                if (type == FieldType.Unsupported) {
                     fields = null;
-                    C280.f737.m509(new object[]{memberType.ToString()});
+                    MessageTemplate.TypeNotSupported.ThrowError(new object[]{memberType.ToString()});
                 }
-                writer.m329(name);
-                writer.m327(type);
+                writer.WriteString(name);
+                writer.WriteFieldType(type);
                 MemberValue getter = Accessor.GetAccessor(null, name);
                 if (getter == null) {
-                    C281.m514(null, null);
+                    ExceptionHelper.Throw(null, null);
                 }
-                fields[index++] = new MapSerializer<D>.Field(name, C106.GetSerializer(type), type == E105.f265, getter, lanlaNix.LocalServer.FNone.Value);
+                fields[index++] = new MapSerializer<D>.Field(name, FieldTypeRegistry.GetSerializer(type), type == FieldType.Long, getter, lanlaNix.LocalServer.FNone.Value);
             }
             return fields;
         }
-        private static MapSerializer<D>.Field[] WriteDictionaryFields(C173 writer, System.Collections.Generic.IDictionary<string, object> values) {
+        private static MapSerializer<D>.Field[] WriteDictionaryFields(ByteArrayWriter writer, System.Collections.Generic.IDictionary<string, object> values) {
             MapSerializer<D>.Field[] fields = new MapSerializer<D>.Field[values.Count];
             int index = 0;
-            writer.m80(values.Count);
+            writer.Write(values.Count);
             foreach (System.Collections.Generic.KeyValuePair<string, object> pair in values) {
-                E105 type = C106.m213(pair.Value == null ? typeof(C6) : pair.Value.GetType());
-                if (type == E105.f310) {
-                    return C280.f737.m509<MapSerializer<D>.Field[]>(new object[]{pair.Key + "|" + pair.Value + ", use new Dictionary<string,object>( obj )"});
+                FieldType type = FieldTypeRegistry.LookupFieldType(pair.Value == null ? typeof(C6) : pair.Value.GetType());
+                if (type == FieldType.Unsupported) {
+                    return MessageTemplate.TypeNotSupported.ThrowError<MapSerializer<D>.Field[]>(new object[]{pair.Key + "|" + pair.Value + ", use new Dictionary<string,object>( obj )"});
                 }
-                writer.m329(pair.Key);
-                writer.m327(type);
-                fields[index++] = new MapSerializer<D>.Field(pair.Key, C106.GetSerializer(type), type == E105.f265, null, pair.Value);
+                writer.WriteString(pair.Key);
+                writer.WriteFieldType(type);
+                fields[index++] = new MapSerializer<D>.Field(pair.Key, FieldTypeRegistry.GetSerializer(type), type == FieldType.Long, null, pair.Value);
             }
             return fields;
         }
-        private static MapSerializer<D>.Field[] ReadFields(C172 reader) {
-            int count = reader.m317();
+        private static MapSerializer<D>.Field[] ReadFields(ByteArrayReader reader) {
+            int count = reader.ReadInt32();
             MapSerializer<D>.Field[] fields = new MapSerializer<D>.Field[count];
             for (int i = 0; i < count; i++) {
-                fields[i] = new MapSerializer<D>.Field(reader.m330(), C106.GetSerializer(reader.m328()), false, null, null);
+                fields[i] = new MapSerializer<D>.Field(reader.ReadString(), FieldTypeRegistry.GetSerializer(reader.ReadFieldType()), false, null, null);
             }
             return fields;
         }
-        public override void m161(C173 writer, object value) {
-            m161(writer, value, null);
+        public override void WriteObject(ByteArrayWriter writer, object value) {
+            Write(writer, value, null);
         }
-        public override void m161(C173 writer, object value, C94 tracker) {
+        public override void Write(ByteArrayWriter writer, object value, IncrementTracker tracker) {
             if (!writer.WriteBit(value == null)) {
                 MapSerializer<D>.Field[] fields = null;
                 if (header != null) {
-                    writer.m80(header);
+                    writer.Write(header);
                     fields = fixedFields;
                 } else {
                     fields = WriteDictionaryFields(writer, (System.Collections.Generic.IDictionary<string, object>)value);
@@ -257,20 +257,20 @@ namespace lanlaNix.ByteCodes {
                     MapSerializer<D>.Field field = fields[i];
                     object fieldValue = field.Getter == null ? field.Value : field.Getter.GetValue(source);
                     if (field.IsLong && tracker != null && field.Name.Equals(tracker.FieldName)) {
-                        tracker.f250 = writer.Position;
+                        tracker.Offset = writer.Position;
                         tracker = null;
                     }
-                    field.Serializer.m161(writer, fieldValue);
+                    field.Serializer.WriteObject(writer, fieldValue);
                 }
             }
         }
-        public override object m162(C172 reader) {
+        public override object ReadObject(ByteArrayReader reader) {
             if (reader.ReadBit()) {
                 return null;
             }
             object result = CreateInstance();
             foreach (MapSerializer<D>.Field field in ReadFields(reader)) {
-                object fieldValue = field.Serializer.m162(reader);
+                object fieldValue = field.Serializer.ReadObject(reader);
                 Accessor.SetValue(result, field.Name, fieldValue);
             }
             return (D)result;
@@ -285,12 +285,12 @@ namespace lanlaNix.ByteCodes {
             return System.Activator.CreateInstance<D>();
         }
         private sealed class Field {
-            public readonly C93 Serializer;
+            public readonly Serializer Serializer;
             public readonly string Name;
             public readonly bool IsLong;
             public readonly MemberValue Getter;
             public readonly object Value;
-            public Field(string name, C93 serializer, bool isLong, MemberValue getter, object value) {
+            public Field(string name, Serializer serializer, bool isLong, MemberValue getter, object value) {
                 Name = name;
                 Serializer = serializer;
                 IsLong = isLong;
@@ -299,64 +299,64 @@ namespace lanlaNix.ByteCodes {
             }
         }
     }
-    internal sealed class C78 : C93 {
-        private C56[] columns;
+    internal sealed class ColumnKeySerializer : Serializer {
+        private KeyColumnDefinition[] columns;
         private int totalSize;
-        private C93 serializer;
+        private Serializer serializer;
         private System.Collections.IComparer comparer;
         private System.Collections.IComparer matchComparer;
-        public C78(C56[] columns) {
+        public ColumnKeySerializer(KeyColumnDefinition[] columns) {
             for (int i = 0; i < columns.Length; i++) {
-                C56 column = columns[i];
-                if (!C106.m208(column.f169)) {
-                    C280.f732.m509(new object[]{column.f168.ToString(), column.f169});
+                KeyColumnDefinition column = columns[i];
+                if (!FieldTypeRegistry.IsKeyColumnType(column.Type)) {
+                    MessageTemplate.InvalidFieldType.ThrowError(new object[]{column.Name.ToString(), column.Type});
                 }
             }
             this.columns = columns;
             totalSize = 0;
-            foreach (C56 column in this.columns) {
-                int size = column.f170;
+            foreach (KeyColumnDefinition column in this.columns) {
+                int size = column.ColumnLength;
                 if (size > 0) {
                     totalSize += size;
                 } else {
-                    C281.m514(null, null);
+                    ExceptionHelper.Throw(null, null);
                 }
             }
             if (totalSize < 1) {
-                C281.m514(null, null);
+                ExceptionHelper.Throw(null, null);
             }
             if (this.columns.Length < 1) {
-                C281.m514(null, null);
+                ExceptionHelper.Throw(null, null);
             }
             if (this.columns.Length == 1) {
-                serializer = C106.GetSerializer(this.columns[0].f169);
-                comparer = C78.ValueComparer.Instance;
+                serializer = FieldTypeRegistry.GetSerializer(this.columns[0].Type);
+                comparer = ColumnKeySerializer.ValueComparer.Instance;
                 matchComparer = comparer;
                 return;
             }
             {
-                C93[] parts = new C93[this.columns.Length];
+                Serializer[] parts = new Serializer[this.columns.Length];
                 for (int i = 0; i < parts.Length; i++) {
-                    parts[i] = C106.GetSerializer(this.columns[i].f169);
+                    parts[i] = FieldTypeRegistry.GetSerializer(this.columns[i].Type);
                 }
-                serializer = new C78.CompositeSerializer(parts);
-                comparer = new C78.ArrayComparer(this.columns.Length);
-                matchComparer = new C78.C81(this.columns.Length);
+                serializer = new ColumnKeySerializer.CompositeSerializer(parts);
+                comparer = new ColumnKeySerializer.ArrayComparer(this.columns.Length);
+                matchComparer = new ColumnKeySerializer.WildcardArrayComparer(this.columns.Length);
             }
         }
-        public override void m161(C173 writer, object value) {
-            serializer.m161(writer, value);
+        public override void WriteObject(ByteArrayWriter writer, object value) {
+            serializer.WriteObject(writer, value);
         }
-        public override object m162(C172 reader) {
-            return serializer.m162(reader);
+        public override object ReadObject(ByteArrayReader reader) {
+            return serializer.ReadObject(reader);
         }
-        public bool m192(object key) {
+        public bool AcceptsKey(object key) {
             if (columns.Length == 1) {
-                return C106.IsInstanceOf(columns[0].f169, key);
+                return FieldTypeRegistry.IsInstanceOf(columns[0].Type, key);
             }
             object[] values = (object[])key;
             for (int i = 0; i < columns.Length; i++) {
-                if (!C106.IsInstanceOf(columns[i].f169, values[i])) {
+                if (!FieldTypeRegistry.IsInstanceOf(columns[i].Type, values[i])) {
                     return false;
                 }
             }
@@ -373,9 +373,9 @@ namespace lanlaNix.ByteCodes {
         }
         private sealed class ValueComparer : System.Collections.IComparer {
             public int Compare(object x, object y) {
-                return C220.m408(x, y);
+                return ObjectComparer.CompareObjects(x, y);
             }
-            public static readonly C78.ValueComparer Instance = new C78.ValueComparer();
+            public static readonly ColumnKeySerializer.ValueComparer Instance = new ColumnKeySerializer.ValueComparer();
         }
         private sealed class ArrayComparer : System.Collections.IComparer {
             private readonly int length;
@@ -389,7 +389,7 @@ namespace lanlaNix.ByteCodes {
                 for (int i = 0; i < length; i++) {
                     object leftValue = left[i];
                     object rightValue = right[i];
-                    result = C78.ValueComparer.Instance.Compare(leftValue, rightValue);
+                    result = ColumnKeySerializer.ValueComparer.Instance.Compare(leftValue, rightValue);
                     if (result != 0) {
                         break;
                     }
@@ -397,26 +397,26 @@ namespace lanlaNix.ByteCodes {
                 return result;
             }
         }
-        public sealed class C81 : System.Collections.IComparer {
+        public sealed class WildcardArrayComparer : System.Collections.IComparer {
             private readonly int length;
-            public static bool m195(object[] values) {
+            public static bool AreAllWildcards(object[] values) {
                 for (int i = 0; i < values.Length; i++) {
-                    if (values[i] != f232) {
+                    if (values[i] != Wildcard) {
                         return false;
                     }
                 }
                 return true;
             }
             public static int CompareWithWildcard(object left, object right) {
-                if (right == f232) {
+                if (right == Wildcard) {
                     return 0;
                 }
-                if (left == f232) {
+                if (left == Wildcard) {
                     return 0;
                 }
-                return C78.ValueComparer.Instance.Compare(left, right);
+                return ColumnKeySerializer.ValueComparer.Instance.Compare(left, right);
             }
-            public C81(int length) {
+            public WildcardArrayComparer(int length) {
                 this.length = length;
             }
             public int Compare(object x, object y) {
@@ -433,7 +433,7 @@ namespace lanlaNix.ByteCodes {
                 }
                 return result;
             }
-            public static readonly object f232 = new C78.C81.Sentinel("Equals");
+            public static readonly object Wildcard = new ColumnKeySerializer.WildcardArrayComparer.Sentinel("Equals");
             private class Sentinel {
                 private readonly string name;
                 public Sentinel(string name) {
@@ -441,100 +441,100 @@ namespace lanlaNix.ByteCodes {
                 }
             }
         }
-        private sealed class CompositeSerializer : C93 {
-            private readonly C93[] parts;
-            public CompositeSerializer(C93[] parts) {
+        private sealed class CompositeSerializer : Serializer {
+            private readonly Serializer[] parts;
+            public CompositeSerializer(Serializer[] parts) {
                 this.parts = parts;
             }
-            public override void m161(C173 writer, object value) {
+            public override void WriteObject(ByteArrayWriter writer, object value) {
                 object[] values = (object[])value;
                 for (int i = 0; i < parts.Length; i++) {
-                    parts[i].m161(writer, values[i]);
+                    parts[i].WriteObject(writer, values[i]);
                 }
             }
-            public override object m162(C172 reader) {
+            public override object ReadObject(ByteArrayReader reader) {
                 object[] values = new object[parts.Length];
                 for (int i = 0; i < parts.Length; i++) {
-                    values[i] = parts[i].m162(reader);
+                    values[i] = parts[i].ReadObject(reader);
                 }
                 return values;
             }
         }
     }
-    internal sealed class C84 : KeySerializerBase, System.Collections.Generic.IComparer<C138> {
-        internal readonly C78 f236;
+    internal sealed class IndexKeySerializer : KeySerializerBase, System.Collections.Generic.IComparer<IndexRow> {
+        internal readonly ColumnKeySerializer Keys;
         private readonly int size;
         private readonly bool unique;
-        public C84(C57 index) {
-            f236 = new C78(index.f174);
-            if (f236.GetSize() <= 0) {
-                C281.m514(null, null);
+        public IndexKeySerializer(IndexDescriptor index) {
+            Keys = new ColumnKeySerializer(index.KeyColumns);
+            if (Keys.GetSize() <= 0) {
+                ExceptionHelper.Throw(null, null);
             }
-            size = C72.Size + f236.GetSize();
-            unique = index.f173;
+            size = FileAddress.Size + Keys.GetSize();
+            unique = index.IsUnique;
         }
-        public override void m161(C173 writer, object value) {
-            C138 entry = (C138)value;
-            writer.m321(entry.m81());
-            f236.m161(writer, entry.m229());
+        public override void WriteObject(ByteArrayWriter writer, object value) {
+            IndexRow entry = (IndexRow)value;
+            writer.WriteFileAddress(entry.GetFileAddress());
+            Keys.WriteObject(writer, entry.GetRowKey());
         }
-        public override object m162(C172 reader) {
-            C72 address = reader.m322();
-            object key = f236.m162(reader);
-            return new C138(address, key);
+        public override object ReadObject(ByteArrayReader reader) {
+            FileAddress address = reader.ReadFileAddress();
+            object key = Keys.ReadObject(reader);
+            return new IndexRow(address, key);
         }
-        public override int m175() {
+        public override int GetSize() {
             return size;
         }
         private static long ToSortKey(long id) {
             return id;
         }
-        public int Compare(C138 x, C138 y) {
-            int result = f236.Compare(x.m229(), y.m229());
+        public int Compare(IndexRow x, IndexRow y) {
+            int result = Keys.Compare(x.GetRowKey(), y.GetRowKey());
             if (result == 0 && !unique) {
-                result = ToSortKey(x.m228()).CompareTo(ToSortKey(y.m228()));
+                result = ToSortKey(x.GetPosition()).CompareTo(ToSortKey(y.GetPosition()));
             }
             return result;
         }
-        public int m198(C138 x, C138 y) {
-            int result = f236.CompareMatch(x.m229(), y.m229());
+        public int CompareMatch(IndexRow x, IndexRow y) {
+            int result = Keys.CompareMatch(x.GetRowKey(), y.GetRowKey());
             if (result == 0) {
-                result = x.m228().CompareTo(y.m228());
+                result = x.GetPosition().CompareTo(y.GetPosition());
             }
             return result;
         }
     }
     internal sealed class AddressSerializer : AddressSerializerBase {
         public const int Size = 12;
-        public override int m175() {
+        public override int GetSize() {
             return Size;
         }
-        public override void m161(C173 writer, object value) {
-            writer.m321((C72)value);
+        public override void WriteObject(ByteArrayWriter writer, object value) {
+            writer.WriteFileAddress((FileAddress)value);
         }
-        public override object m162(C172 reader) {
-            return reader.m322();
+        public override object ReadObject(ByteArrayReader reader) {
+            return reader.ReadFileAddress();
         }
     }
-    internal sealed class C86 : C93 {
+    internal sealed class ReplicationSocketSerializer : Serializer {
         internal const int Size = 40;
-        public override void m161(C173 writer, object value) {
+        public override void WriteObject(ByteArrayWriter writer, object value) {
             lanlaNix.LocalServer.Replication.Socket socket = (lanlaNix.LocalServer.Replication.Socket)value;
             writer.WriteGuid(socket.ID);
-            writer.m80(socket.SourceAddress);
-            writer.m80(socket.DestAddress);
-            writer.m80(socket.Actions);
+            writer.Write(socket.SourceAddress);
+            writer.Write(socket.DestAddress);
+            writer.Write(socket.Actions);
             if (socket.Tag == null) {
-                writer.m80(-1);
+                writer.Write(-1);
                 return;
             }
-            writer.m80(socket.Tag.Length);
-            writer.m80(socket.Tag, 0, socket.Tag.Length);
+            writer.Write(socket.Tag.Length);
+            writer.Write(socket.Tag, 0, socket.Tag.Length);
         }
-        public override object m162(C172 reader) {
-            lanlaNix.LocalServer.Replication.Socket socket = lanlaNix.LocalServer.Replication.Socket.m55(reader.ReadGuid(), reader.m319(), reader.m319(), null);
-            socket.Actions = reader.m317();
-            int tagLength = reader.m317();
+        public override object ReadObject(ByteArrayReader reader) {
+            lanlaNix.LocalServer.Replication.Socket socket = lanlaNix.LocalServer.Replication.Socket.CreateSocket(reader.ReadGuid(), reader.ReadInt64(), reader.ReadInt64(), null);
+            socket.Actions = reader.ReadInt32();
+            int tagLength = reader.ReadInt32();
             if (tagLength == -1) {
                 socket.Tag = null;
             } else if (tagLength == 0) {
@@ -552,10 +552,10 @@ namespace lanlaNix.ByteCodes {
         public sealed class FixedRegion {
             private readonly int start;
             private readonly int length;
-            private readonly C172 stream;
-            public FixedRegion(C172 stream, int length) {
+            private readonly ByteArrayReader stream;
+            public FixedRegion(ByteArrayReader stream, int length) {
                 if (length < 1) {
-                    C281.m514(null, null);
+                    ExceptionHelper.Throw(null, null);
                 }
                 this.stream = stream;
                 start = stream.Position;
@@ -575,7 +575,7 @@ namespace lanlaNix.ByteCodes {
                         return remaining;
                     }
                     if (remaining < 0) {
-                        throw new lanlaNix.E.OverLimitedException(C280.f736.m510(new object[]{length, used}));
+                        throw new lanlaNix.E.OverLimitedException(MessageTemplate.LengthOverLimit.Format(new object[]{length, used}));
                     }
                     return remaining;
                 }
@@ -586,278 +586,278 @@ namespace lanlaNix.ByteCodes {
     internal sealed class NullableSerializers {
         public static int GetNullableSize(int size) {
             if (size <= 0) {
-                C281.m514(null, null);
+                ExceptionHelper.Throw(null, null);
             }
             return size + 2;
         }
-        public static NullableSerializers.NullableSerializer Create(C93 inner, object defaultValue) {
+        public static NullableSerializers.NullableSerializer Create(Serializer inner, object defaultValue) {
             return new NullableSerializers.NullableSerializer(inner, defaultValue);
         }
-        public sealed class NullableSerializer : C93 {
-            private readonly C93 inner;
+        public sealed class NullableSerializer : Serializer {
+            private readonly Serializer inner;
             private readonly object defaultValue;
-            public NullableSerializer(C93 inner, object defaultValue) {
+            public NullableSerializer(Serializer inner, object defaultValue) {
                 this.inner = inner;
                 this.defaultValue = defaultValue;
             }
-            public override void m161(C173 writer, object value) {
+            public override void WriteObject(ByteArrayWriter writer, object value) {
                 if (writer.WriteBit(value == null)) {
-                    inner.m161(writer, defaultValue);
+                    inner.WriteObject(writer, defaultValue);
                     return;
                 }
-                inner.m161(writer, value);
+                inner.WriteObject(writer, value);
             }
-            public override object m162(C172 reader) {
+            public override object ReadObject(ByteArrayReader reader) {
                 if (reader.ReadBit()) {
-                    inner.m162(reader);
+                    inner.ReadObject(reader);
                     return null;
                 }
-                return inner.m162(reader);
+                return inner.ReadObject(reader);
             }
         }
     }
-    internal sealed class ReadableRecordSerializer<T> : C102<T> where T : class {
+    internal sealed class ReadableRecordSerializer<T> : RecordSerializerBase<T> where T : class {
         private readonly bool writeText;
         private readonly TrackingSerializer inner;
         public ReadableRecordSerializer(TrackingSerializer inner) {
             this.inner = inner;
             writeText = lanlaNix.LocalServer.BoxReadableAttribute.Haved<T>();
         }
-        public override void m161(C173 writer, object value, C94 tracker) {
-            writer.m340();
-            inner.m161(writer, value, tracker);
-            writer.m341();
+        public override void Write(ByteArrayWriter writer, object value, IncrementTracker tracker) {
+            writer.WriteStartMarker();
+            inner.Write(writer, value, tracker);
+            writer.WriteEndMarker();
             if (writeText) {
                 string text = lanlaNix.LocalServer.Helper.DictionaryHelper.ObjectFormat<T>((T)value, true);
-                writer.m80(text.ToCharArray());
+                writer.Write(text.ToCharArray());
             }
         }
-        public override void m161(C173 writer, object value) {
-            m161(writer, value, null);
+        public override void WriteObject(ByteArrayWriter writer, object value) {
+            Write(writer, value, null);
         }
-        public override object m162(C172 reader) {
-            reader.m342();
-            return inner.m162(reader);
+        public override object ReadObject(ByteArrayReader reader) {
+            reader.SkipStartMarker();
+            return inner.ReadObject(reader);
         }
     }
-    internal sealed class ObjectArraySerializer : C93 {
-        private C93 GetSerializer(E105 type) {
-            return C106.GetSerializer(type);
+    internal sealed class ObjectArraySerializer : Serializer {
+        private Serializer GetSerializer(FieldType type) {
+            return FieldTypeRegistry.GetSerializer(type);
         }
-        public override void m161(C173 writer, object value) {
+        public override void WriteObject(ByteArrayWriter writer, object value) {
             object[] items = (object[])value;
             int count = items.Length;
-            writer.m80(count);
+            writer.Write(count);
             for (int i = 0; i < count; i++) {
                 object item = items[i];
-                E105 type = C106.GetFieldTypeOf(item);
-                writer.m327(type);
-                GetSerializer(type).m161(writer, item);
+                FieldType type = FieldTypeRegistry.GetFieldTypeOf(item);
+                writer.WriteFieldType(type);
+                GetSerializer(type).WriteObject(writer, item);
             }
         }
-        public override object m162(C172 reader) {
-            int count = reader.m317();
+        public override object ReadObject(ByteArrayReader reader) {
+            int count = reader.ReadInt32();
             object[] items = new object[count];
             for (int i = 0; i < count; i++) {
-                E105 type = reader.m328();
-                items[i] = GetSerializer(type).m162(reader);
+                FieldType type = reader.ReadFieldType();
+                items[i] = GetSerializer(type).ReadObject(reader);
             }
             return items;
         }
     }
-    internal abstract class C93 {
-        public abstract void m161(C173 writer, object value);
-        public abstract object m162(C172 reader);
+    internal abstract class Serializer {
+        public abstract void WriteObject(ByteArrayWriter writer, object value);
+        public abstract object ReadObject(ByteArrayReader reader);
     }
-    internal sealed class C94 {
+    internal sealed class IncrementTracker {
         public string FieldName;
-        public int f250;
-        public byte[] f251;
-        public C94(string fieldName) {
+        public int Offset;
+        public byte[] Data;
+        public IncrementTracker(string fieldName) {
             FieldName = fieldName;
-            f250 = -1;
+            Offset = -1;
         }
     }
-    internal abstract class TrackingSerializer : C93 {
-        public abstract void m161(C173 writer, object value, C94 tracker);
+    internal abstract class TrackingSerializer : Serializer {
+        public abstract void Write(ByteArrayWriter writer, object value, IncrementTracker tracker);
     }
-    internal abstract class C96 : TrackingSerializer {
+    internal abstract class ObjectSerializerBase : TrackingSerializer {
     }
     internal abstract class MapSerializerBase<D> : TrackingSerializer where D : class {
     }
-    internal abstract class FixedSizeSerializer : C93 {
-        public abstract int m175();
+    internal abstract class FixedSizeSerializer : Serializer {
+        public abstract int GetSize();
     }
     internal abstract class KeySerializerBase : FixedSizeSerializer {
     }
     internal abstract class AddressSerializerBase : FixedSizeSerializer {
     }
-    internal abstract class C101 : FixedSizeSerializer {
+    internal abstract class SlotSerializerBase : FixedSizeSerializer {
     }
-    internal abstract class C102<T> : TrackingSerializer where T : class {
+    internal abstract class RecordSerializerBase<T> : TrackingSerializer where T : class {
     }
-    internal abstract class ArraySerializerBase : C93 {
+    internal abstract class ArraySerializerBase : Serializer {
     }
-    internal sealed class C106 {
-        public static readonly int f311;
+    internal sealed class FieldTypeRegistry {
+        public static readonly int DefaultStringByteSize;
         private const int InitialCapacity = 512;
         private const int NullableOffset = 20;
         private const int ArrayOffset = 40;
         private static readonly System.Collections.Generic.Dictionary<System.Type, FieldTypeInfo> typeMap;
-        private static readonly C93[] serializers;
-        static C106() {
-            f311 = C110.m201(32);
+        private static readonly Serializer[] serializers;
+        static FieldTypeRegistry() {
+            DefaultStringByteSize = StringSerializer.GetEncodedSize(32);
             C6.CheckRuntime();
             typeMap = new System.Collections.Generic.Dictionary<System.Type, FieldTypeInfo>(InitialCapacity);
-            serializers = new C93[214];
-            for (E105 type = E105.f257; type <= E105.f271; type++) {
+            serializers = new Serializer[214];
+            for (FieldType type = FieldType.Bool; type <= FieldType.Guid; type++) {
                 RegisterBuiltIn(type);
             }
-            typeMap.Add(typeof(string), FieldTypeInfo.Create(E105.f302));
-            serializers[(int)E105.f302] = new C110();
-            typeMap.Add(typeof(string[]), FieldTypeInfo.Create(E105.f303));
-            serializers[(int)E105.f303] = ArraySerializers.For<string>(new C110());
-            typeMap.Add(typeof(lanlaNix.LocalServer.UString), FieldTypeInfo.Create(E105.f304));
-            serializers[(int)E105.f304] = new UStringSerializer();
-            typeMap.Add(typeof(System.IO.MemoryStream), FieldTypeInfo.Create(E105.f305));
-            serializers[(int)E105.f305] = new MemoryStreamSerializer();
-            typeMap.Add(typeof(System.Collections.Generic.Dictionary<string, object>), FieldTypeInfo.Create(E105.f306));
-            serializers[(int)E105.f306] = new MapSerializer<System.Collections.Generic.Dictionary<string, object>>();
-            typeMap.Add(typeof(lanlaNix.LocalServer.FNone), FieldTypeInfo.Create(E105.f307));
-            serializers[(int)E105.f307] = new NoneSerializer();
-            typeMap.Add(typeof(object[]), FieldTypeInfo.Create(E105.f308));
-            serializers[(int)E105.f308] = new ObjectArraySerializer();
-            typeMap.Add(typeof(C6), FieldTypeInfo.Create(E105.f309));
-            serializers[(int)E105.f309] = new NullFlagSerializer();
+            typeMap.Add(typeof(string), FieldTypeInfo.Create(FieldType.String));
+            serializers[(int)FieldType.String] = new StringSerializer();
+            typeMap.Add(typeof(string[]), FieldTypeInfo.Create(FieldType.StringArray));
+            serializers[(int)FieldType.StringArray] = ArraySerializers.For<string>(new StringSerializer());
+            typeMap.Add(typeof(lanlaNix.LocalServer.UString), FieldTypeInfo.Create(FieldType.UString));
+            serializers[(int)FieldType.UString] = new UStringSerializer();
+            typeMap.Add(typeof(System.IO.MemoryStream), FieldTypeInfo.Create(FieldType.MemoryStream));
+            serializers[(int)FieldType.MemoryStream] = new MemoryStreamSerializer();
+            typeMap.Add(typeof(System.Collections.Generic.Dictionary<string, object>), FieldTypeInfo.Create(FieldType.Dictionary));
+            serializers[(int)FieldType.Dictionary] = new MapSerializer<System.Collections.Generic.Dictionary<string, object>>();
+            typeMap.Add(typeof(lanlaNix.LocalServer.FNone), FieldTypeInfo.Create(FieldType.NoneValue));
+            serializers[(int)FieldType.NoneValue] = new NoneSerializer();
+            typeMap.Add(typeof(object[]), FieldTypeInfo.Create(FieldType.ObjectArray));
+            serializers[(int)FieldType.ObjectArray] = new ObjectArraySerializer();
+            typeMap.Add(typeof(C6), FieldTypeInfo.Create(FieldType.Null));
+            serializers[(int)FieldType.Null] = new NullFlagSerializer();
         }
-        public static bool IsFixedType(E105 type) {
-            if (type >= E105.f257 && type <= E105.f271) {
+        public static bool IsFixedType(FieldType type) {
+            if (type >= FieldType.Bool && type <= FieldType.Guid) {
                 return true;
             }
             return false;
         }
-        public static bool IsNullableType(E105 type) {
-            if ((int)type >= (int)E105.f257 + NullableOffset && (int)type <= (int)E105.f271 + NullableOffset) {
+        public static bool IsNullableType(FieldType type) {
+            if ((int)type >= (int)FieldType.Bool + NullableOffset && (int)type <= (int)FieldType.Guid + NullableOffset) {
                 return true;
             }
             return false;
         }
-        public static E105 GetUnderlyingType(E105 type) {
+        public static FieldType GetUnderlyingType(FieldType type) {
             if (IsNullableType(type)) {
-                return (E105)((int)type - NullableOffset);
+                return (FieldType)((int)type - NullableOffset);
             }
-            return E105.f256;
+            return FieldType.None;
         }
-        public static bool IsBlockCopyable(E105 type) {
-            return type >= E105.f257 && !(type > E105.f268);
+        public static bool IsBlockCopyable(FieldType type) {
+            return type >= FieldType.Bool && !(type > FieldType.Double);
         }
-        public static bool IsArrayType(E105 type) {
-            if ((int)type >= (int)E105.f257 + ArrayOffset && (int)type <= (int)E105.f271 + ArrayOffset) {
+        public static bool IsArrayType(FieldType type) {
+            if ((int)type >= (int)FieldType.Bool + ArrayOffset && (int)type <= (int)FieldType.Guid + ArrayOffset) {
                 return true;
             }
-            return type == E105.f303;
+            return type == FieldType.StringArray;
         }
-        public static bool m208(E105 type) {
-            if ((int)type >= (int)E105.f257 && (int)type <= (int)E105.f271 + NullableOffset) {
+        public static bool IsKeyColumnType(FieldType type) {
+            if ((int)type >= (int)FieldType.Bool && (int)type <= (int)FieldType.Guid + NullableOffset) {
                 return true;
             }
-            return type == E105.f302;
+            return type == FieldType.String;
         }
-        public static bool IsIndexableType(E105 type) {
-            if (m208(type)) {
+        public static bool IsIndexableType(FieldType type) {
+            if (IsKeyColumnType(type)) {
                 return true;
             }
-            return type == E105.f304;
+            return type == FieldType.UString;
         }
-        public static C93 GetSerializer(E105 type) {
-            C93 serializer = serializers[(int)type];
+        public static Serializer GetSerializer(FieldType type) {
+            Serializer serializer = serializers[(int)type];
             if (serializer != null) {
                 return serializer;
             }
-            return C280.f737.m509<C93>(new object[]{""});
+            return MessageTemplate.TypeNotSupported.ThrowError<Serializer>(new object[]{""});
         }
-        private static System.Type Register<T>(E105 type, C93 serializer) where T : struct {
+        private static System.Type Register<T>(FieldType type, Serializer serializer) where T : struct {
             typeMap.Add(typeof(T), FieldTypeInfo.Create(type));
             serializers[(int)type] = serializer;
-            E105 nullableType = (E105)((int)type + NullableOffset);
+            FieldType nullableType = (FieldType)((int)type + NullableOffset);
             typeMap.Add(typeof(System.Nullable<T>), FieldTypeInfo.Create(nullableType));
             serializers[(int)nullableType] = NullableSerializers.Create(serializer, GetDefaultValue(type));
-            E105 arrayType = (E105)((int)type + ArrayOffset);
+            FieldType arrayType = (FieldType)((int)type + ArrayOffset);
             typeMap.Add(typeof(T[]), FieldTypeInfo.Create(arrayType));
             serializers[(int)arrayType] = ArraySerializers.For<T>(serializer);
             return typeof(T);
         }
-        private static System.Type RegisterBuiltIn(E105 type) {
+        private static System.Type RegisterBuiltIn(FieldType type) {
             switch (type) {
-            case E105.f256:
+            case FieldType.None:
                 return null;
-            case E105.f257:
+            case FieldType.Bool:
                 return Register<bool>(type, new BooleanSerializer());
-            case E105.f258:
+            case FieldType.Byte:
                 return Register<byte>(type, new ByteSerializer());
-            case E105.f259:
+            case FieldType.SByte:
                 return Register<sbyte>(type, new SByteSerializer());
-            case E105.f260:
+            case FieldType.Char:
                 return Register<char>(type, new CharSerializer());
-            case E105.f261:
+            case FieldType.Short:
                 return Register<short>(type, new Int16Serializer());
-            case E105.f262:
+            case FieldType.UShort:
                 return Register<ushort>(type, new UInt16Serializer());
-            case E105.f263:
+            case FieldType.Int:
                 return Register<int>(type, new Int32Serializer());
-            case E105.f264:
+            case FieldType.UInt:
                 return Register<uint>(type, new UInt32Serializer());
-            case E105.f265:
+            case FieldType.Long:
                 return Register<long>(type, new Int64Serializer());
-            case E105.f266:
+            case FieldType.ULong:
                 return Register<ulong>(type, new UInt64Serializer());
-            case E105.f267:
+            case FieldType.Float:
                 return Register<float>(type, new SingleSerializer());
-            case E105.f268:
+            case FieldType.Double:
                 return Register<double>(type, new DoubleSerializer());
-            case E105.f269:
+            case FieldType.Decimal:
                 return Register<decimal>(type, new DecimalSerializer());
-            case E105.f270:
+            case FieldType.DateTime:
                 return Register<System.DateTime>(type, new DateTimeSerializer());
-            case E105.f271:
+            case FieldType.Guid:
                 return Register<System.Guid>(type, new GuidSerializer());
             default:
                 return null;
             }
         }
-        public static bool IsInstanceOf(E105 type, object value) {
+        public static bool IsInstanceOf(FieldType type, object value) {
             switch (type) {
-            case E105.f257:
+            case FieldType.Bool:
                 return value is bool;
-            case E105.f258:
+            case FieldType.Byte:
                 return value is byte;
-            case E105.f259:
+            case FieldType.SByte:
                 return value is sbyte;
-            case E105.f260:
+            case FieldType.Char:
                 return value is char;
-            case E105.f261:
+            case FieldType.Short:
                 return value is short;
-            case E105.f262:
+            case FieldType.UShort:
                 return value is ushort;
-            case E105.f263:
+            case FieldType.Int:
                 return value is int;
-            case E105.f264:
+            case FieldType.UInt:
                 return value is uint;
-            case E105.f265:
+            case FieldType.Long:
                 return value is long;
-            case E105.f266:
+            case FieldType.ULong:
                 return value is ulong;
-            case E105.f267:
+            case FieldType.Float:
                 return value is float;
-            case E105.f268:
+            case FieldType.Double:
                 return value is double;
-            case E105.f269:
+            case FieldType.Decimal:
                 return value is decimal;
-            case E105.f270:
+            case FieldType.DateTime:
                 return value is System.DateTime;
-            case E105.f271:
+            case FieldType.Guid:
                 return value is System.Guid;
-            case E105.f302:
+            case FieldType.String:
                 return value is string || value == null;
             default:
                 if (IsNullableType(type)) {
@@ -869,142 +869,142 @@ namespace lanlaNix.ByteCodes {
                 return false;
             }
         }
-        public static int m211(E105 type) {
+        public static int GetSize(FieldType type) {
             switch (type) {
-            case E105.f257:
+            case FieldType.Bool:
                 return 1;
-            case E105.f258:
+            case FieldType.Byte:
                 return 1;
-            case E105.f259:
+            case FieldType.SByte:
                 return 1;
-            case E105.f260:
+            case FieldType.Char:
                 return 2;
-            case E105.f261:
+            case FieldType.Short:
                 return 2;
-            case E105.f262:
+            case FieldType.UShort:
                 return 2;
-            case E105.f263:
+            case FieldType.Int:
                 return 4;
-            case E105.f264:
+            case FieldType.UInt:
                 return 4;
-            case E105.f265:
+            case FieldType.Long:
                 return 8;
-            case E105.f266:
+            case FieldType.ULong:
                 return 8;
-            case E105.f267:
+            case FieldType.Float:
                 return 4;
-            case E105.f268:
+            case FieldType.Double:
                 return 8;
-            case E105.f269:
+            case FieldType.Decimal:
                 return 16;
-            case E105.f270:
+            case FieldType.DateTime:
                 return 12;
-            case E105.f271:
+            case FieldType.Guid:
                 return 16;
-            case E105.f309:
+            case FieldType.Null:
                 return 2;
             default:
                 if (IsNullableType(type)) {
-                    return NullableSerializers.GetNullableSize(m211(GetUnderlyingType(type)));
+                    return NullableSerializers.GetNullableSize(GetSize(GetUnderlyingType(type)));
                 }
                 return -1;
             }
         }
-        public static object GetDefaultValue(E105 type) {
+        public static object GetDefaultValue(FieldType type) {
             switch (type) {
-            case E105.f257:
+            case FieldType.Bool:
                 return false;
-            case E105.f258:
+            case FieldType.Byte:
                 return (byte)0;
-            case E105.f259:
+            case FieldType.SByte:
                 return (sbyte)0;
-            case E105.f260:
+            case FieldType.Char:
                 return '\0';
-            case E105.f261:
+            case FieldType.Short:
                 return (short)0;
-            case E105.f262:
+            case FieldType.UShort:
                 return (ushort)0;
-            case E105.f263:
+            case FieldType.Int:
                 return 0;
-            case E105.f264:
+            case FieldType.UInt:
                 return 0u;
-            case E105.f265:
+            case FieldType.Long:
                 return 0L;
-            case E105.f266:
+            case FieldType.ULong:
                 return 0ul;
-            case E105.f267:
+            case FieldType.Float:
                 return 0f;
-            case E105.f268:
+            case FieldType.Double:
                 return 0d;
-            case E105.f269:
+            case FieldType.Decimal:
                 return decimal.Zero;
-            case E105.f270:
+            case FieldType.DateTime:
                 return System.DateTime.MinValue;
-            case E105.f271:
+            case FieldType.Guid:
                 return System.Guid.Empty;
             default:
-                return C281.m514<object>(null, null);
+                return ExceptionHelper.Throw<object>(null, null);
             }
         }
-        public static E105 m213(System.Type type) {
+        public static FieldType LookupFieldType(System.Type type) {
             FieldTypeInfo info;
             if (typeMap.TryGetValue(type, out info)) {
                 return info.Type;
             }
-            return E105.f310;
+            return FieldType.Unsupported;
         }
-        public static void WriteValue(C173 writer, object value) {
-            E105 type = GetFieldTypeOf(value);
-            writer.m327(type);
-            GetSerializer(type).m161(writer, value);
+        public static void WriteValue(ByteArrayWriter writer, object value) {
+            FieldType type = GetFieldTypeOf(value);
+            writer.WriteFieldType(type);
+            GetSerializer(type).WriteObject(writer, value);
         }
-        public static object ReadValue(C172 reader) {
-            return GetSerializer(reader.m328()).m162(reader);
+        public static object ReadValue(ByteArrayReader reader) {
+            return GetSerializer(reader.ReadFieldType()).ReadObject(reader);
         }
-        internal static E105 GetFieldTypeOf(object value) {
+        internal static FieldType GetFieldTypeOf(object value) {
             if (value == null) {
-                return E105.f309;
+                return FieldType.Null;
             }
-            return m213(value.GetType());
+            return LookupFieldType(value.GetType());
         }
     }
-    internal sealed class C107 {
-        public static readonly NullFlagSerializer f315 = new NullFlagSerializer();
-        public static readonly C59 f316 = new C59();
-        public static readonly C58 f317 = new C58();
-        public static readonly C60 f318 = new C60();
-        public static readonly C69 f319 = new C69();
-        public static readonly AddressSerializer f320 = new AddressSerializer();
-        public static readonly NoneSerializer f321 = new NoneSerializer();
-        public static readonly C86 f322 = new C86();
+    internal sealed class StandardSerializers {
+        public static readonly NullFlagSerializer Null = new NullFlagSerializer();
+        public static readonly KeyColumnDefinitionSerializer KeyColumns = new KeyColumnDefinitionSerializer();
+        public static readonly TableDefinitionSerializer TableDefinitions = new TableDefinitionSerializer();
+        public static readonly IndexDefinitionSerializer IndexDefinitions = new IndexDefinitionSerializer();
+        public static readonly TableEntrySerializer CatalogEntries = new TableEntrySerializer();
+        public static readonly AddressSerializer FileAddresses = new AddressSerializer();
+        public static readonly NoneSerializer NoneValues = new NoneSerializer();
+        public static readonly ReplicationSocketSerializer ReplicationSockets = new ReplicationSocketSerializer();
     }
     internal sealed class SerializerCatalog {
     }
-    internal sealed class GuidSerializer : C93 {
+    internal sealed class GuidSerializer : Serializer {
         public const int Size = 16;
-        public override void m161(C173 writer, object value) {
+        public override void WriteObject(ByteArrayWriter writer, object value) {
             writer.WriteGuid((System.Guid)value);
         }
-        public override object m162(C172 reader) {
+        public override object ReadObject(ByteArrayReader reader) {
             return reader.ReadGuid();
         }
     }
-    internal sealed class C110 : C93 {
-        public override void m161(C173 writer, object value) {
-            writer.m329((string)value);
+    internal sealed class StringSerializer : Serializer {
+        public override void WriteObject(ByteArrayWriter writer, object value) {
+            writer.WriteString((string)value);
         }
-        public override object m162(C172 reader) {
-            return reader.m330();
+        public override object ReadObject(ByteArrayReader reader) {
+            return reader.ReadString();
         }
-        public static int m201(System.Nullable<int> length) {
+        public static int GetEncodedSize(System.Nullable<int> length) {
             if (length.HasValue) {
                 return 4 + length.Value * 2;
             }
             return 4;
         }
     }
-    internal sealed class UStringSerializer : C93 {
-        public override void m161(C173 writer, object value) {
+    internal sealed class UStringSerializer : Serializer {
+        public override void WriteObject(ByteArrayWriter writer, object value) {
             lanlaNix.LocalServer.UString text = (lanlaNix.LocalServer.UString)value;
             int length = -1;
             byte[] bytes = null;
@@ -1012,13 +1012,13 @@ namespace lanlaNix.ByteCodes {
                 bytes = System.Text.Encoding.UTF8.GetBytes(text.ToString());
                 length = bytes.Length;
             }
-            writer.m80(length);
+            writer.Write(length);
             if (length > 0) {
-                writer.m80(bytes);
+                writer.Write(bytes);
             }
         }
-        public override object m162(C172 reader) {
-            int length = reader.m317();
+        public override object ReadObject(ByteArrayReader reader) {
+            int length = reader.ReadInt32();
             if (length == -1) {
                 return null;
             }
@@ -1030,27 +1030,27 @@ namespace lanlaNix.ByteCodes {
         }
         private readonly lanlaNix.LocalServer.UString empty = new lanlaNix.LocalServer.UString("");
     }
-    internal sealed class Int32Serializer : C93 {
-        public override void m161(C173 writer, object value) {
-            writer.m80((int)value);
+    internal sealed class Int32Serializer : Serializer {
+        public override void WriteObject(ByteArrayWriter writer, object value) {
+            writer.Write((int)value);
         }
-        public override object m162(C172 reader) {
-            return reader.m317();
-        }
-    }
-    internal sealed class Int64Serializer : C93 {
-        public override void m161(C173 writer, object value) {
-            writer.m80((long)value);
-        }
-        public override object m162(C172 reader) {
-            return reader.m319();
+        public override object ReadObject(ByteArrayReader reader) {
+            return reader.ReadInt32();
         }
     }
-    internal sealed class UInt64Serializer : C93 {
-        public override void m161(C173 writer, object value) {
-            writer.m80((ulong)value);
+    internal sealed class Int64Serializer : Serializer {
+        public override void WriteObject(ByteArrayWriter writer, object value) {
+            writer.Write((long)value);
         }
-        public override object m162(C172 reader) {
+        public override object ReadObject(ByteArrayReader reader) {
+            return reader.ReadInt64();
+        }
+    }
+    internal sealed class UInt64Serializer : Serializer {
+        public override void WriteObject(ByteArrayWriter writer, object value) {
+            writer.Write((ulong)value);
+        }
+        public override object ReadObject(ByteArrayReader reader) {
             return reader.ReadUInt64();
         }
     }

@@ -6,18 +6,18 @@ using System.Collections.Generic;
 
 namespace lanlaNix.ByteCodes
 {
-    internal sealed class C27
+    internal sealed class DatabaseMaintenance
     {
         private static readonly int BatchSize = 100;
         private static readonly int MarkerLength = 16;
         private static readonly Guid CompleteMarker = new Guid("{D89A18F6-9A64-42A4-BB95-3C87CDEBF761}");
-        public static bool m82(C33 database, string targetPath)
+        public static bool CopyTo(DatabaseEngine database, string targetPath)
         {
             if (targetPath == null)
             {
                 return false;
             }
-            using (var stream = database.m125().CreateStream(targetPath, StreamAccess.Read))
+            using (var stream = database.GetConfig().CreateStream(targetPath, StreamAccess.Read))
             {
 
                 if (stream.Length > 0)
@@ -25,39 +25,39 @@ namespace lanlaNix.ByteCodes
                     return false;
                 }
             }
-            C280.m512(("CopyTo " + database.p1) + " TO " + targetPath, new object[0]);
-            using (var sourceBox = database.m127(Socket.Empty))
+            MessageTemplate.Print(("CopyTo " + database.Name) + " TO " + targetPath, new object[0]);
+            using (var sourceBox = database.NewBox(Socket.Empty))
             {
-                m87(database, targetPath, sourceBox.m41());
-                var targetConfig = new ForwardingConfig(database.m125());
-                using (var target = new C33(database.p4, targetPath, targetConfig, null))
+                BackupTables(database, targetPath, sourceBox.GetTableDefinitions());
+                var targetConfig = new ForwardingConfig(database.GetConfig());
+                using (var target = new DatabaseEngine(database.LocalAddress, targetPath, targetConfig, null))
                 {
-                    using (var targetBox = target.m127(Socket.Empty))
+                    using (var targetBox = target.NewBox(Socket.Empty))
                     {
                         for (int j = 0; j <= 255; j++)
                         {
-                            long n = sourceBox.m114((byte)j, 0L);
-                            targetBox.m114((byte)j, n);
+                            long n = sourceBox.NewId((byte)j, 0L);
+                            targetBox.NewId((byte)j, n);
                         }
-                        C12.m38(targetBox.m101(null)).Assert("");
+                        CommitResultConverter.FromStatus(targetBox.CommitChanges(null)).Assert("");
                     }
                 }
             }
             return true;
         }
-        public static string m83(C33 database)
+        public static string UpdateSchema(DatabaseEngine database)
         {
-            C280.m512("CheckingMetadata " + database.p1, new object[0]);
-            string text = m89(database.p1);
-            if (database.m125().ExistsStream(text))
+            MessageTemplate.Print("CheckingMetadata " + database.Name, new object[0]);
+            string text = GetFragmentPath(database.Name);
+            if (database.GetConfig().ExistsStream(text))
             {
-                m85(database, text);
+                LoadFragment(database, text);
             }
-            var src = database.m125().m41();
-            var dest = new C61();
-            using (var box = database.m127(Socket.Empty))
+            var src = database.GetConfig().GetTableDefinitions();
+            var dest = new TableMap();
+            using (var box = database.NewBox(Socket.Empty))
             {
-                var dict = box.m41();
+                var dict = box.GetTableDefinitions();
                 foreach (var entry in src)
                 {
 
@@ -65,31 +65,31 @@ namespace lanlaNix.ByteCodes
                     {
                         if (!dict[entry.Key].Equals(entry.Value))
                         {
-                            dest.m164(entry.Value);
+                            dest.RegisterTable(entry.Value);
                         }
                     }
                     else
                     {
-                        C280.m512("Creating Table " + database.p1 + "." + entry.Value.f161, new object[0]);
-                        box.m94(entry.Key, entry.Value);
+                        MessageTemplate.Print("Creating Table " + database.Name + "." + entry.Value.Name, new object[0]);
+                        box.DefineTable(entry.Key, entry.Value);
                     }
                 }
-                C12.m38(box.m101(null)).Assert("");
+                CommitResultConverter.FromStatus(box.CommitChanges(null)).Assert("");
             }
             string result = null;
             if (dest.Count > 0)
             {
                 try
                 {
-                    m87(database, text, dest);
-                    m88(database.m125(), text, CompleteMarker);
+                    BackupTables(database, text, dest);
+                    AppendMarker(database.GetConfig(), text, CompleteMarker);
                 }
                 catch (Exception ex)
                 {
                     result = "Exception Stopping Update " + ex.Message;
-                    C280.m512(result, new object[0]);
+                    MessageTemplate.Print(result, new object[0]);
                 }
-                m85(database, text);
+                LoadFragment(database, text);
             }
             return result;
         }
@@ -107,9 +107,9 @@ namespace lanlaNix.ByteCodes
                 return new Guid(array);
             }
         }
-        public static void m85(C33 database, string fragPath)
+        public static void LoadFragment(DatabaseEngine database, string fragPath)
         {
-            var fragConfig = new ForwardingConfig(database.m125());
+            var fragConfig = new ForwardingConfig(database.GetConfig());
             using (var iBStream = fragConfig.CreateStream(fragPath, StreamAccess.ReadWrite))
             {
                 if (!CompleteMarker.Equals(ReadMarker(fragConfig, fragPath)))
@@ -118,21 +118,21 @@ namespace lanlaNix.ByteCodes
                     return;
                 }
             }
-            C280.m512("Load " + fragPath + " To " + database.p1, new object[0]);
-            using (var fragment = new C33(database.p4, fragPath, fragConfig, null))
+            MessageTemplate.Print("Load " + fragPath + " To " + database.Name, new object[0]);
+            using (var fragment = new DatabaseEngine(database.LocalAddress, fragPath, fragConfig, null))
             {
-                C61 tables = null;
-                using (var fragmentBox = fragment.m127(Socket.Empty))
+                TableMap tables = null;
+                using (var fragmentBox = fragment.NewBox(Socket.Empty))
                 {
-                    tables = fragmentBox.m41();
+                    tables = fragmentBox.GetTableDefinitions();
                     foreach (var table in tables.Values)
                     {
                         bool flag = false;
-                        using (var checkBox = database.m127(Socket.Empty))
+                        using (var checkBox = database.NewBox(Socket.Empty))
                         {
-                            if (checkBox.m93() != null)
+                            if (checkBox.GetSchema() != null)
                             {
-                                if (checkBox.m93().m137(table.f161, out C54 existing))
+                                if (checkBox.GetSchema().TryGetTable(table.Name, out TableDescriptor existing))
                                 {
                                     flag = true;
                                 }
@@ -140,58 +140,58 @@ namespace lanlaNix.ByteCodes
                         }
                         if (flag)
                         {
-                            C280.m512("Deleting Records " + database.p1 + "." + table.f161, new object[0]);
-                            C29 next = null;
+                            MessageTemplate.Print("Deleting Records " + database.Name + "." + table.Name, new object[0]);
+                            BoxContext next = null;
                             long code = 0L;
-                            foreach (var record in fragmentBox.m97(table.m151().f171).m250<Dictionary<string, object>>(true))
+                            foreach (var record in fragmentBox.GetTable(table.GetPrimaryKey().Name).SelectAll<Dictionary<string, object>>(true))
                             {
                                 if (next == null)
                                 {
-                                    next = database.m127(Socket.Empty);
+                                    next = database.NewBox(Socket.Empty);
                                 }
-                                next.m110<Dictionary<string, object>>(table.f161, record);
+                                next.Delete<Dictionary<string, object>>(table.Name, record);
                                 code += 1L;
                                 if (code % BatchSize != 1L)
                                 {
                                     continue;
                                 }
-                                if (next.m101(null) != E131.f329)
+                                if (next.CommitChanges(null) != CommitStatus.Success)
                                 {
-                                    C280.m512("Delete Ignore " + table.f161, new object[0]);
+                                    MessageTemplate.Print("Delete Ignore " + table.Name, new object[0]);
                                 }
                                 next = null;
                             }
                             if (next != null)
                             {
-                                if (next.m101(null) != E131.f329)
+                                if (next.CommitChanges(null) != CommitStatus.Success)
                                 {
-                                    C280.m512("Delete Ignore " + table.f161, new object[0]);
+                                    MessageTemplate.Print("Delete Ignore " + table.Name, new object[0]);
                                 }
                                 next = null;
                             }
-                            C280.m512("Deleting Table " + database.p1 + "." + table.f161, new object[0]);
-                            using (next = database.m127(Socket.Empty))
+                            MessageTemplate.Print("Deleting Table " + database.Name + "." + table.Name, new object[0]);
+                            using (next = database.NewBox(Socket.Empty))
                             {
-                                next.m95(table.f161);
-                                C12.m38(next.m101(null)).Assert("");
+                                next.DropTable(table.Name);
+                                CommitResultConverter.FromStatus(next.CommitChanges(null)).Assert("");
                             }
                         }
                     }
-                    using (var createBox = database.m127(Socket.Empty))
+                    using (var createBox = database.NewBox(Socket.Empty))
                     {
                         foreach (var created in tables.Values)
                         {
-                            C280.m512("Creating Table " + database.p1 + "." + created.f161, new object[0]);
-                            createBox.m94(created.f161, created);
+                            MessageTemplate.Print("Creating Table " + database.Name + "." + created.Name, new object[0]);
+                            createBox.DefineTable(created.Name, created);
                         }
-                        C12.m38(createBox.m101(null)).Assert("");
+                        CommitResultConverter.FromStatus(createBox.CommitChanges(null)).Assert("");
                     }
                 }
-                using (var copyBox = fragment.m127(Socket.Empty))
+                using (var copyBox = fragment.NewBox(Socket.Empty))
                 {
                     foreach (var copied in tables.Values)
                     {
-                        m86(copyBox, database, copied.f161, copied.f161);
+                        CopyTable(copyBox, database, copied.Name, copied.Name);
                     }
                 }
             }
@@ -200,45 +200,45 @@ namespace lanlaNix.ByteCodes
                 iBStream2.SetLength(0L);
             }
         }
-        public static long m86(C29 source, C33 target, string sourceTable, string targetTable)
+        public static long CopyTable(BoxContext source, DatabaseEngine target, string sourceTable, string targetTable)
         {
-            C280.m512(string.Concat(new object[]
+            MessageTemplate.Print(string.Concat(new object[]
 			{
 				"Copying ",
-				source.f105.p1,
+				source.Engine.Name,
 				".",
 				sourceTable,
 				" To ",
-				target.p1,
+				target.Name,
 				".",
 				targetTable
 			}), new object[0]);
-            source.m93().m137(sourceTable, out C54 currentTab);
+            source.GetSchema().TryGetTable(sourceTable, out TableDescriptor currentTab);
             long num = 0L;
-            C29 box = null;
+            BoxContext box = null;
             try
             {
-                foreach (var entity in source.m97(currentTab.m151().f171).m250<BEntity>(true))
+                foreach (var entity in source.GetTable(currentTab.GetPrimaryKey().Name).SelectAll<BEntity>(true))
                 {
                     if (box == null)
                     {
-                        box = target.m127(Socket.Empty);
+                        box = target.NewBox(Socket.Empty);
                     }
                     if (entity.Value == null)
                     {
                         var values = entity.Select<Dictionary<string, object>>();
-                        box.m109<Dictionary<string, object>>(targetTable, values, 0);
+                        box.Insert<Dictionary<string, object>>(targetTable, values, 0);
                     }
                     else
                     {
-                        box.m109<byte[]>(targetTable, entity.Value, entity.Length);
+                        box.Insert<byte[]>(targetTable, entity.Value, entity.Length);
                     }
                     num += 1L;
                     if (num % BatchSize != 1L)
                     {
                         continue;
                     }
-                    C12.m38(box.m101(null)).Assert("");
+                    CommitResultConverter.FromStatus(box.CommitChanges(null)).Assert("");
                     box = null;
                 }
             }
@@ -253,13 +253,13 @@ namespace lanlaNix.ByteCodes
             }
             if (box != null)
             {
-                C12.m38(box.m101(null)).Assert("");
+                CommitResultConverter.FromStatus(box.CommitChanges(null)).Assert("");
                 box = null;
             }
-            C280.m512(string.Concat(new object[]
+            MessageTemplate.Print(string.Concat(new object[]
 			{
 				"Copied ",
-				target.p1,
+				target.Name,
 				".",
 				targetTable,
 				", Totals ",
@@ -267,24 +267,24 @@ namespace lanlaNix.ByteCodes
 			}), new object[0]);
             return num;
         }
-        public static void m87(C33 database, string targetPath, C61 tables)
+        public static void BackupTables(DatabaseEngine database, string targetPath, TableMap tables)
         {
-            C280.m512("Backup " + database.p1 + " To " + targetPath, new object[0]);
-            ForwardingConfig config = new ForwardingConfig(database.m125());
-            config.m42(tables);
-            using (var target = new C33(database.p4, targetPath, config, null))
+            MessageTemplate.Print("Backup " + database.Name + " To " + targetPath, new object[0]);
+            ForwardingConfig config = new ForwardingConfig(database.GetConfig());
+            config.SetTableDefinitions(tables);
+            using (var target = new DatabaseEngine(database.LocalAddress, targetPath, config, null))
             {
-                m83(target);
-                using (var box = database.m127(Socket.Empty))
+                UpdateSchema(target);
+                using (var box = database.NewBox(Socket.Empty))
                 {
                     foreach (var table in tables.Values)
                     {
-                        m86(box, target, table.f161, table.f161);
+                        CopyTable(box, target, table.Name, table.Name);
                     }
                 }
             }
         }
-        public static void m88(DatabaseConfig config, string path, Guid marker)
+        public static void AppendMarker(DatabaseConfig config, string path, Guid marker)
         {
             using (var iBStream = config.CreateStream(path, StreamAccess.ReadWrite))
             {
@@ -295,7 +295,7 @@ namespace lanlaNix.ByteCodes
                 iBStream.Flush();
             }
         }
-        public static string m89(string path)
+        public static string GetFragmentPath(string path)
         {
             return path + ".frag";
         }

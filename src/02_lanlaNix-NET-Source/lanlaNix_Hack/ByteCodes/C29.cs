@@ -8,123 +8,123 @@ using System.Collections.Generic;
 
 namespace lanlaNix.ByteCodes
 {
-    internal sealed class C29 : IDisposable
+    internal sealed class BoxContext : IDisposable
     {
         private bool valid = true;
-        internal volatile bool f99;
+        internal volatile bool Completed;
         private volatile int changeCount;
-        private C48 schema;
+        private SchemaCatalog schema;
         private readonly bool isLocal;
-        private C19 state;
-        internal C33 f105;
-        internal C270.C272 f106;
+        private CommitRecord state;
+        internal DatabaseEngine Engine;
+        internal TransactionManager.PageTransaction CurrentTransaction;
         private readonly bool hasRecycler;
-        private List<C94> increments;
-        private Dictionary<string, C198> indexes;
-        public C29(C33 database, C270.C272 transaction)
+        private List<IncrementTracker> increments;
+        private Dictionary<string, TransactionIndex> indexes;
+        public BoxContext(DatabaseEngine database, TransactionManager.PageTransaction transaction)
         {
-            f105 = database;
-            f106 = transaction;
-            schema = database.m122().m93();
-            isLocal = database.f124;
-            state = transaction.m490();
-            hasRecycler = (database.m126() != null);
+            Engine = database;
+            CurrentTransaction = transaction;
+            schema = database.GetTableStore().GetCatalog();
+            isLocal = database.IsMaster;
+            state = transaction.CreateCommitLog();
+            hasRecycler = (database.GetBoxRecycler() != null);
         }
-        public bool m90()
+        public bool HasRecycler()
         {
             return hasRecycler;
         }
-        public C19 m91()
+        public CommitRecord GetCommitLog()
         {
             return state;
         }
         private bool SchemaChanged()
         {
-            return !object.ReferenceEquals(schema, f105.m122().m93());
+            return !object.ReferenceEquals(schema, Engine.GetTableStore().GetCatalog());
         }
         public void Dispose()
         {
-            f99 = true;
-            f106 = C34.m128(f106);
-            f105 = null;
-            state.f80 = null;
-            state.f81 = null;
-            state.f77 = null;
+            Completed = true;
+            CurrentTransaction = DisposeHelper.SafeDispose(CurrentTransaction);
+            Engine = null;
+            state.ChangedPages = null;
+            state.LoggedActions = null;
+            state.Buffer = null;
             schema = null;
             indexes = null;
         }
-        public C48 m93()
+        public SchemaCatalog GetSchema()
         {
             return schema;
         }
-        public C61 m41()
+        public TableMap GetTableDefinitions()
         {
-            return new C61((Dictionary<string, C54>)f105.m122().m180(f106));
+            return new TableMap((Dictionary<string, TableDescriptor>)Engine.GetTableStore().ReadTables(CurrentTransaction));
         }
-        public void m94(string name, C54 table)
+        public void DefineTable(string name, TableDescriptor table)
         {
-            f105.m122().m182(f106, name, table);
-            state.f79 = true;
+            Engine.GetTableStore().InsertTable(CurrentTransaction, name, table);
+            state.HasSchemaChange = true;
         }
-        public void m95(string name)
+        public void DropTable(string name)
         {
-            f105.m122().m184(f106, name);
-            state.f79 = true;
+            Engine.GetTableStore().RemoveTable(CurrentTransaction, name);
+            state.HasSchemaChange = true;
         }
-        private void AddIncrement(C94 increment)
+        private void AddIncrement(IncrementTracker increment)
         {
             if (increments == null)
             {
-                increments = new List<C94>();
+                increments = new List<IncrementTracker>();
             }
             increments.Add(increment);
         }
-        public C198 m97(string name)
+        public TransactionIndex GetTable(string name)
         {
             if (indexes == null)
             {
-                indexes = new Dictionary<string, C198>();
+                indexes = new Dictionary<string, TransactionIndex>();
             }
-            if (indexes.TryGetValue(name, out C198 result))
+            if (indexes.TryGetValue(name, out TransactionIndex result))
             {
                 return result;
             }
-            C198 index;
-            var factory = schema.m141(name);
+            TransactionIndex index;
+            var factory = schema.GetIndexBuilder(name);
             if (factory == null)
             {
                 return null;
             }
-            index = factory(f106);
+            index = factory(CurrentTransaction);
             indexes.Add(name, index);
             return index;
         }
-        private E131 Validate()
+        private CommitStatus Validate()
         {
             if (SchemaChanged())
             {
-                return E131.f328;
+                return CommitStatus.Conflict;
             }
             if (increments != null)
             {
                 foreach (var increment in increments)
                 {
-                    C175.m80(f106.f680, increment.f251, increment.f250);
+                    ByteArrayStream.Write(CurrentTransaction.CommitSequence, increment.Data, increment.Offset);
                 }
             }
             if (indexes != null)
             {
                 foreach (var index in indexes.Values)
                 {
-                    var result = index.m379();
-                    if (result != E131.f329)
+                    var result = index.Commit();
+                    if (result != CommitStatus.Success)
                     {
-                        state.f75 = index.m364() + ": " + ObjectStringHelper.ToObjectString<object>(index.m380());
+                        state.ErrorMessage = index.GetName() + ": " + ObjectStringHelper.ToObjectString<object>(index.GetCurrentKey());
                         return result;
                     }
                 }
             }
-            return E131.f329;
+            return CommitStatus.Success;
         }
         private void RefreshIndexes()
         {
@@ -132,10 +132,10 @@ namespace lanlaNix.ByteCodes
             {
                 foreach (var index in indexes.Values)
                 {
-                    if (index.m376())
+                    if (index.HasPendingChanges())
                     {
                         changeCount++;
-                        index.m374();
+                        index.GetPageManager();
                     }
                 }
             }
@@ -147,31 +147,31 @@ namespace lanlaNix.ByteCodes
                 foreach (var index in indexes.Values)
                 {
                     changeCount++;
-                    index.m378();
+                    index.ResetApplied();
                 }
             }
         }
-        public E131 m101(D1 callback)
+        public CommitStatus CommitChanges(ActionCallback callback)
         {
             Touch();
-            if (f99)
+            if (Completed)
             {
-                C280.f724.m509();
+                MessageTemplate.RollbackOrCommitCalled.ThrowError();
             }
             if (!valid)
             {
                 Dispose();
-                return E131.f328;
+                return CommitStatus.Conflict;
             }
-            f99 = true;
-            E131 result;
+            Completed = true;
+            CommitStatus result;
             try
             {
                 if (callback != null)
                 {
                     ResetIndexes();
                 }
-                result = f106.m101(state, new C270.D271(Validate), callback);
+                result = CurrentTransaction.CommitChanges(state, new TransactionManager.CommitValidator(Validate), callback);
             }
             finally
             {
@@ -179,52 +179,52 @@ namespace lanlaNix.ByteCodes
             }
             return result;
         }
-        public E131 m102(C19 remoteState)
+        public CommitStatus ApplyLog(CommitRecord remoteState)
         {
-            if (f99)
+            if (Completed)
             {
-                C280.f724.m509();
+                MessageTemplate.RollbackOrCommitCalled.ThrowError();
             }
-            f99 = true;
-            E131 result;
+            Completed = true;
+            CommitStatus result;
             try
             {
-                result = f106.m102(remoteState);
+                result = CurrentTransaction.ApplyLog(remoteState);
             }
             finally
             {
-                f106 = C34.m128(f106);
+                CurrentTransaction = DisposeHelper.SafeDispose(CurrentTransaction);
             }
             return result;
         }
-        public IBEnumerable<V> m103<V>(C204<V> query, bool flagA, bool flagB) where V : class, new()
+        public IBEnumerable<V> Select<V>(TypedExpressionNode<V> query, bool flagA, bool flagB) where V : class, new()
         {
             RefreshIndexes();
-            var source = C190.m360(this, query, flagA, flagB);
+            var source = QueryEntryPoint.Select(this, query, flagA, flagB);
             return new QueryResult<V>(this, source, query);
         }
-        public V m104<V>(string tableName, object key) where V : class, new()
+        public V LoadByKey<V>(string tableName, object key) where V : class, new()
         {
-            if (!schema.m137(tableName, out C54 table))
+            if (!schema.TryGetTable(tableName, out TableDescriptor table))
             {
                 return default(V);
             }
-            string b = table.m151().f171;
-            return m97(b).f498.m147<V>(key);
+            string b = table.GetPrimaryKey().Name;
+            return GetTable(b).KeyMapper.CreateFromKey<V>(key);
         }
-        public bool m105<K, V>(string tableName, bool option, K key, ref V value) where K : class where V : class, new()
+        public bool SelectByKey<K, V>(string tableName, bool option, K key, ref V value) where K : class where V : class, new()
         {
-            if (!schema.m137(tableName, out C54 table))
+            if (!schema.TryGetTable(tableName, out TableDescriptor table))
             {
-                return C280.f733.m509<bool>(tableName.ToString());
+                return MessageTemplate.NoSuchTable.ThrowError<bool>(tableName.ToString());
             }
             RefreshIndexes();
-            string b = table.m151().f171;
-            C198 index = m97(b);
-            C138 found = index.m382(key);
+            string b = table.GetPrimaryKey().Name;
+            TransactionIndex index = GetTable(b);
+            IndexRow found = index.Find(key);
             if (found != null)
             {
-                value = found.m233<V>(index, option);
+                value = found.ReadAs<V>(index, option);
                 return true;
             }
             value = default(V);
@@ -235,54 +235,54 @@ namespace lanlaNix.ByteCodes
             changeCount++;
             if (!isLocal)
             {
-                C280.f726.m509();
+                MessageTemplate.NotMasterDatabase.ThrowError();
             }
         }
-        private C72 WriteValue<VN>(C54 table, VN value, C138 existing, int length) where VN : class
+        private FileAddress WriteValue<VN>(TableDescriptor table, VN value, IndexRow existing, int length) where VN : class
         {
-            C94 increment = null;
-            if (table.f162 != null)
+            IncrementTracker increment = null;
+            if (table.UpdateIncrementField != null)
             {
-                increment = new C94(table.f162);
+                increment = new IncrementTracker(table.UpdateIncrementField);
             }
-            C102<VN> valueTransfer = C139.m202<VN>();
-            C72 result;
+            RecordSerializerBase<VN> valueTransfer = RecordSerializers.ForType<VN>();
+            FileAddress result;
             if (existing != null)
             {
-                result = f106.f682.m507(existing.m81(), value, valueTransfer, increment);
+                result = CurrentTransaction.RecordStorage.Replace(existing.GetFileAddress(), value, valueTransfer, increment);
             }            
             else
             {
-                result = f106.f682.m505(value, valueTransfer, increment, length);
+                result = CurrentTransaction.RecordStorage.Insert(value, valueTransfer, increment, length);
             }
-            if (increment != null && increment.f250 > 0)
+            if (increment != null && increment.Offset > 0)
             {
-                f106.f681 = true;
-                increment.f251 = f106.f682.m28(result);
+                CurrentTransaction.NeedsCommitSequence = true;
+                increment.Data = CurrentTransaction.RecordStorage.ReadBytes(result);
                 AddIncrement(increment);
             }
             return result;
         }
-        public C138 m108<K, VN>(string tableName, K key, VN value) where K : class where VN : class
+        public IndexRow UpdateRecord<K, VN>(string tableName, K key, VN value) where K : class where VN : class
         {
             Touch();
-            if (C61.m165(tableName))
+            if (TableMap.HasKeyOnlyPrefix(tableName))
             {
                 return null;
             }
-            if (schema.m137(tableName, out C54 currentTab))
+            if (schema.TryGetTable(tableName, out TableDescriptor currentTab))
             {
                 try
                 {
-                    var storage = currentTab.m151();
-                    var index = m97(storage.f171);
-                    var existing = index.m382(key);
+                    var storage = currentTab.GetPrimaryKey();
+                    var index = GetTable(storage.Name);
+                    var existing = index.Find(key);
                     if (existing != null)
                     {
-                        var oldValue = existing.m28(index);
+                        var oldValue = existing.GetData(index);
                         var position = WriteValue(currentTab, value, existing, 0);
                         UpdateIndexes(currentTab, existing, oldValue, value, position);
-                        return C138.m55(position, existing.m229());
+                        return IndexRow.CreateRow(position, existing.GetRowKey());
                     }
                 }
                 catch (System.Exception e)
@@ -292,19 +292,19 @@ namespace lanlaNix.ByteCodes
                 }
                 return null;
             }
-            return C280.f733.m509<C138>(tableName.ToString());
+            return MessageTemplate.NoSuchTable.ThrowError<IndexRow>(tableName.ToString());
         }
-        public C138 m109<V>(string tableName, V value, int length) where V : class
+        public IndexRow Insert<V>(string tableName, V value, int length) where V : class
         {
             Touch();
-            C54 currentTab;
-            if (schema.m137(tableName, out currentTab))
+            TableDescriptor currentTab;
+            if (schema.TryGetTable(tableName, out currentTab))
             {
                 try
                 {
-                    C72 position = C61.m165(tableName) ? C72.f208 : WriteValue(currentTab, value, null, length);
+                    FileAddress position = TableMap.HasKeyOnlyPrefix(tableName) ? FileAddress.First : WriteValue(currentTab, value, null, length);
                     object newIndex = InsertIndexes(currentTab, position, value);
-                    return C138.m55(position, newIndex);
+                    return IndexRow.CreateRow(position, newIndex);
                 }
                 catch (System.Exception e)
                 {
@@ -312,32 +312,32 @@ namespace lanlaNix.ByteCodes
                     throw e;
                 }
             }
-            return C280.f733.m509<C138>(tableName.ToString());
+            return MessageTemplate.NoSuchTable.ThrowError<IndexRow>(tableName.ToString());
         }
-        public C138 m110<K>(string tableName, K key) where K : class
+        public IndexRow Delete<K>(string tableName, K key) where K : class
         {
             Touch();
-            C54 currentTab;
-            if (schema.m137(tableName, out currentTab))
+            TableDescriptor currentTab;
+            if (schema.TryGetTable(tableName, out currentTab))
             {
                 try
                 {
-                    var storage = currentTab.m151();
-                    var index = m97(storage.f171);
-                    var existing = index.m382(key);
+                    var storage = currentTab.GetPrimaryKey();
+                    var index = GetTable(storage.Name);
+                    var existing = index.Find(key);
                     if (existing != null)
                     {
-                        var position = existing.m81();
-                        if (index.f499)
+                        var position = existing.GetFileAddress();
+                        if (index.IsKeyOnly)
                         {
                             DeleteIndexes(currentTab, existing, null);
                         }
                         else
                         {
-                            DeleteIndexes(currentTab, existing, existing.m28(index));
-                            f106.f682.m177(position);
+                            DeleteIndexes(currentTab, existing, existing.GetData(index));
+                            CurrentTransaction.RecordStorage.Deallocate(position);
                         }
-                        return C138.m55(C72.m55(position.f209, 0 - position.f210), existing.m229());
+                        return IndexRow.CreateRow(FileAddress.Create(position.Start, 0 - position.Length), existing.GetRowKey());
                     }
                     return null;
                 }
@@ -347,52 +347,52 @@ namespace lanlaNix.ByteCodes
                     throw e;
                 }
             }
-            return C280.f733.m509<C138>(tableName.ToString());
+            return MessageTemplate.NoSuchTable.ThrowError<IndexRow>(tableName.ToString());
         }
-        private object InsertIndexes<V>(C54 table, C72 position, V value) where V : class
+        private object InsertIndexes<V>(TableDescriptor table, FileAddress position, V value) where V : class
         {
             object newIndex = FNone.Value;
             bool isByteArray = typeof(V) == typeof(byte[]);
             Dictionary<string, object> bytebuilder = isByteArray ? ByteTool.Convert<Dictionary<string, object>>((byte[])(object)value, 0) : null;
-            foreach (var st in table.m152())
+            foreach (var st in table.GetIndexArray())
             {
-                var index = m97(st.f171);
+                var index = GetTable(st.Name);
                 object obj;
                 if (isByteArray)
                 {
-                    obj = index.m71(bytebuilder, position);
+                    obj = index.QueueInsert(bytebuilder, position);
                 }
                 else
                 {
-                    obj = index.m71(value, position);
+                    obj = index.QueueInsert(value, position);
                 }
-                if (st.m157())
+                if (st.IsPrimaryKey())
                 {
                     newIndex = obj;
                 }
             }
             return newIndex;
         }
-        private void DeleteIndexes(C54 table, C138 existing, byte[] oldBytes)
+        private void DeleteIndexes(TableDescriptor table, IndexRow existing, byte[] oldBytes)
         {
-            var position = existing.m81();
-            var storages = table.m152();
+            var position = existing.GetFileAddress();
+            var storages = table.GetIndexArray();
             if (storages.Length == 1)
             {
                 var st = storages[0];
-                m97(st.f171).m268<object>(existing.m229(), position);
+                GetTable(st.Name).QueueDelete<object>(existing.GetRowKey(), position);
                 return;
             }
             var v = ByteTool.Convert<Dictionary<string, object>>(oldBytes, 0);
             for (int i = 0; i < storages.Length; i++)
             {
                 var st = storages[i];
-                m97(st.f171).m268<Dictionary<string, object>>(v, position);
+                GetTable(st.Name).QueueDelete<Dictionary<string, object>>(v, position);
             }
         }
-        private void UpdateIndexes<VN>(C54 table, C138 existing, byte[] oldBytes, VN value, C72 position) where VN : class
+        private void UpdateIndexes<VN>(TableDescriptor table, IndexRow existing, byte[] oldBytes, VN value, FileAddress position) where VN : class
         {
-            if (!position.Equals(existing.m81()))
+            if (!position.Equals(existing.GetFileAddress()))
             {
                 DeleteIndexes(table, existing, oldBytes);
                 InsertIndexes(table, position, value);
@@ -404,14 +404,14 @@ namespace lanlaNix.ByteCodes
             {
                 v2 = ByteTool.Convert<Dictionary<string, object>>((byte[])(object)value, 0);
             }
-            var storages = table.m152();
+            var storages = table.GetIndexArray();
             foreach (var st in storages)
             {
-                var index = m97(st.f171);
+                var index = GetTable(st.Name);
                 object oldValue;
                 if (storages.Length == 1)
                 {
-                    oldValue = existing.m229();
+                    oldValue = existing.GetRowKey();
                 }
                 else
                 {
@@ -419,45 +419,45 @@ namespace lanlaNix.ByteCodes
                     {
                         v = ByteTool.Convert<Dictionary<string, object>>(oldBytes, 0);
                     }
-                    oldValue = index.m381(v);
+                    oldValue = index.GetValidKey(v);
                 }
                 object newValue;
                 if (v2 == null)
                 {
-                    newValue = index.m381(value);
+                    newValue = index.GetValidKey(value);
                 }
                 else
                 {
-                    newValue = index.m381(v2);
+                    newValue = index.GetValidKey(v2);
                 }
-                if (st.m158() || !C220.m407(oldValue, newValue))
+                if (st.IsUpdateIncrementIndex() || !ObjectComparer.ValuesEqual(oldValue, newValue))
                 {
-                    index.m108(oldValue, newValue, position);
+                    index.QueueUpdate(oldValue, newValue, position);
                 }
             }
         }
-        public long m114(byte slot, long value)
+        public long NewId(byte slot, long value)
         {
             if (isLocal)
             {
-                return f105.m123().m170(slot, value);
+                return Engine.GetHeaderStore().IncrementCounter(slot, value);
             }
-            return f105.m123().m170(f106, slot, value);
+            return Engine.GetHeaderStore().IncrementCounter(CurrentTransaction, slot, value);
         }
-        public static long m115(C33 database, byte slot, long value)
+        public static long NewId(DatabaseEngine database, byte slot, long value)
         {
-            if (database.f124)
+            if (database.IsMaster)
             {
-                return database.m123().m170(slot, value);
+                return database.GetHeaderStore().IncrementCounter(slot, value);
             }
-            return C281.m514<long>(null, null);
+            return ExceptionHelper.Throw<long>(null, null);
         }
         private sealed class QueryResult<V> : IEnumerable<V>, IBEnumerable<V>, IEnumerable where V : class
         {
-            private readonly C29 owner;
+            private readonly BoxContext owner;
             private readonly IEnumerable<V> source;
-            private readonly C204<V> query;
-            public QueryResult(C29 owner, IEnumerable<V> source, C204<V> query)
+            private readonly TypedExpressionNode<V> query;
+            public QueryResult(BoxContext owner, IEnumerable<V> source, TypedExpressionNode<V> query)
             {
                 this.owner = owner;
                 this.source = source;
@@ -473,15 +473,15 @@ namespace lanlaNix.ByteCodes
             }
             public List<V> All()
             {
-                return new C7<V>(this);
+                return new ResultList<V>(this);
             }
             private sealed class QueryEnumerator : IEnumerator<V>, IDisposable, IEnumerator
             {
                 private readonly int expectedChanges;
-                private C29 owner;
+                private BoxContext owner;
                 private IEnumerator<V> inner;
-                private C204<V> query;
-                public QueryEnumerator(C29 owner, IEnumerable<V> source, C204<V> query)
+                private TypedExpressionNode<V> query;
+                public QueryEnumerator(BoxContext owner, IEnumerable<V> source, TypedExpressionNode<V> query)
                 {
                     this.owner = owner;
                     this.query = query;
@@ -492,12 +492,12 @@ namespace lanlaNix.ByteCodes
                     }
                     catch (Exception ex)
                     {
-                        C281.m514(DescribeQuery("GET", ex), ex);
+                        ExceptionHelper.Throw(DescribeQuery("GET", ex), ex);
                     }
                 }
                 public void Dispose()
                 {
-                    inner = C34.m128(inner);
+                    inner = DisposeHelper.SafeDispose(inner);
                     owner = null;
                 }
                 public V Current
@@ -518,7 +518,7 @@ namespace lanlaNix.ByteCodes
                 {
                     if (expectedChanges != owner.changeCount)
                     {
-                        return C280.f725.m509<bool>();
+                        return MessageTemplate.UpdateWhileSelecting.ThrowError<bool>();
                     }
                     return inner.MoveNext();
                 }
@@ -535,19 +535,19 @@ namespace lanlaNix.ByteCodes
                         error = error.InnerException;
                     }
                     list.Add("QL::");
-                    list.Add(C193.m364(query));
-                    C193.m362(query, delegate (C203 node)
+                    list.Add(ExpressionTreeWalker.FindTableName(query));
+                    ExpressionTreeWalker.VisitChildren(query, delegate (ExpressionNode node)
                     {
-                        if (node.p22 == E195.f462)
+                        if (node.NodeKind == NodeKind.FieldReference)
                         {
-                            list.Add(new C213(node).f537);
+                            list.Add(new FieldNode(node).FieldName);
                         }
                         return true;
                     });
-                    if (!C183.C184.m358(typeof(V)))
+                    if (!TypeMembers.TypeCheck.IsDictionary(typeof(V)))
                     {
                         list.Add("::Reference::");
-                        list.AddRange((IEnumerable<string>)C185<V>.f438.GetNames(null));
+                        list.AddRange((IEnumerable<string>)MembersOf<V>.Shared.GetNames(null));
                     }
                     string text = ObjectStringHelper.ToObjectString(list);
                     return action + " " + text;

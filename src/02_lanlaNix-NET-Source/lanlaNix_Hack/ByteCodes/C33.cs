@@ -5,138 +5,138 @@ using System;
 
 namespace lanlaNix.ByteCodes
 {
-    internal sealed class C33 : IDisposable
+    internal sealed class DatabaseEngine : IDisposable
     {
         private string filePath;
         private DatabaseConfig databaseConfig;
-        private C71 tableStore;
-        private C62 headerStore;
-        private C70 recordStore;
-        private C270 transactionManager;
-        internal readonly bool f124;
+        private TableCatalogStore tableStore;
+        private FileHeader headerStore;
+        private FreeSpaceManager recordStore;
+        private TransactionManager transactionManager;
+        internal readonly bool IsMaster;
         private readonly long localAddress;
-        internal IBoxRecycler f126;
-        internal long f127;
+        internal IBoxRecycler RecyclerCallback;
+        internal long FreeSpaceCount;
         private volatile bool isDisposed;
-        public C33(long address, string path, DatabaseConfig config, IBoxRecycler recycler)
+        public DatabaseEngine(long address, string path, DatabaseConfig config, IBoxRecycler recycler)
         {
             if (address == 0)
             {
-                C281.m514(null, null);
+                ExceptionHelper.Throw(null, null);
             }
             localAddress = address;
-            f124 = (address > 0);
-            f126 = recycler;
+            IsMaster = (address > 0);
+            RecyclerCallback = recycler;
             filePath = path;
             databaseConfig = config;
-            var storage = C256.m191(config, path, recycler);
-            var isNew = storage.p26;
-            headerStore = new C62();
-            recordStore = new C70();
-            tableStore = new C71();
-            transactionManager = new C270(storage, this);
+            var storage = SwapFileBase.Create(config, path, recycler);
+            var isNew = storage.IsEmpty;
+            headerStore = new FileHeader();
+            recordStore = new FreeSpaceManager();
+            tableStore = new TableCatalogStore();
+            transactionManager = new TransactionManager(storage, this);
             if (isNew)
             {
                 CreateNew();
                 return;
             }
-            using (var transaction = transactionManager.m486(Socket.m55(Guid.NewGuid(), localAddress, 0L, null)))
+            using (var transaction = transactionManager.BeginTransaction(Socket.CreateSocket(Guid.NewGuid(), localAddress, 0L, null)))
             {
-                var head = headerStore.m168(transaction);
-                f127 = recordStore.m168(transaction, head.f191);
-                tableStore.m168(transaction, head.f193);
+                var head = headerStore.LoadHeader(transaction);
+                FreeSpaceCount = recordStore.LoadFreeSpaces(transaction, head.FreeSpaceRoot);
+                tableStore.AssignRoot(transaction, head.TableRoot);
             }
         }
         private void CreateNew()
         {
-            recordStore.m178();
-            tableStore.m179();
-            using (var transaction = transactionManager.m486(Socket.m55(Guid.NewGuid(), localAddress, 0L, null)))
+            recordStore.ClearFreeSpaces();
+            tableStore.ClearCache();
+            using (var transaction = transactionManager.BeginTransaction(Socket.CreateSocket(Guid.NewGuid(), localAddress, 0L, null)))
             {
-                var head = headerStore.m140(transaction, databaseConfig.GetDatabaseCreater());
-                head.f191 = recordStore.m140(transaction);
-                head.f193 = tableStore.m140(transaction);
-                head.f192 = C72.f207;
-                var state = transaction.m490();
-                state.f79 = true;
-                var result = transaction.m101(state, null, null);
-                if (f124)
+                var head = headerStore.CreateHeader(transaction, databaseConfig.GetDatabaseCreater());
+                head.FreeSpaceRoot = recordStore.CreateRootPage(transaction);
+                head.TableRoot = tableStore.CreateRootPage(transaction);
+                head.ReservedRoot = FileAddress.Empty;
+                var state = transaction.CreateCommitLog();
+                state.HasSchemaChange = true;
+                var result = transaction.CommitChanges(state, null, null);
+                if (IsMaster)
                 {
-                    C12.m38(result).Assert("");
+                    CommitResultConverter.FromStatus(result).Assert("");
                 }
             }
         }
-        public void m24()
+        public void Close()
         {
             if (!isDisposed)
             {
                 isDisposed = true;
-                transactionManager = C34.m128(transactionManager);
-                f126 = C34.m128(f126);
-                databaseConfig = C34.m128(databaseConfig);
-                headerStore = C34.m128(headerStore);
+                transactionManager = DisposeHelper.SafeDispose(transactionManager);
+                RecyclerCallback = DisposeHelper.SafeDispose(RecyclerCallback);
+                databaseConfig = DisposeHelper.SafeDispose(databaseConfig);
+                headerStore = DisposeHelper.SafeDispose(headerStore);
                 tableStore = null;
                 recordStore = null;
             }
         }
         public void Dispose()
         {
-            m24();
+            Close();
         }
-        public IBStreamReader m119()
+        public IBStreamReader CreateFileReader()
         {
             return new IBStreamReader(databaseConfig.CreateStream(filePath, StreamAccess.Read));
         }
-        public long p4
+        public long LocalAddress
         {
             get
             {
                 return localAddress;
             }
         }
-        public string p1
+        public string Name
         {
             get
             {
                 return filePath;
             }
         }
-        public C270 m121()
+        public TransactionManager GetTransactionManager()
         {
             return transactionManager;
         }
-        public C71 m122()
+        public TableCatalogStore GetTableStore()
         {
             return tableStore;
         }
-        internal C62 m123()
+        internal FileHeader GetHeaderStore()
         {
             return headerStore;
         }
-        internal C70 m124()
+        internal FreeSpaceManager GetFreeSpaceManager()
         {
             return recordStore;
         }
-        internal DatabaseConfig m125()
+        internal DatabaseConfig GetConfig()
         {
             return databaseConfig;
         }
-        public IBoxRecycler m126()
+        public IBoxRecycler GetBoxRecycler()
         {
-            return f126;
+            return RecyclerCallback;
         }
-        public C29 m127(Socket socket)
+        public BoxContext NewBox(Socket socket)
         {
             if (isDisposed)
             {
-                return C280.f727.m509<C29>();
+                return MessageTemplate.DatabaseIsClosed.ThrowError<BoxContext>();
             }
             if (socket.SourceAddress == 0)
             {
-                socket = Socket.m55(socket.ID, localAddress, socket.DestAddress, socket.Tag);
+                socket = Socket.CreateSocket(socket.ID, localAddress, socket.DestAddress, socket.Tag);
             }
-            var transaction = transactionManager.m486(socket);
-            return new C29(this, transaction);
+            var transaction = transactionManager.BeginTransaction(socket);
+            return new BoxContext(this, transaction);
         }
     }
 }

@@ -2,9 +2,9 @@ using System;
 
 namespace lanlaNix.ByteCodes
 {
-    internal sealed class C34
+    internal sealed class DisposeHelper
     {
-        public static T m128<T>(T item) where T : class, IDisposable
+        public static T SafeDispose<T>(T item) where T : class, IDisposable
         {
             if (item != null)
             {

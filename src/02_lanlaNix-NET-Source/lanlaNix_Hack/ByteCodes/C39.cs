@@ -2,11 +2,11 @@ using System.Collections.Generic;
 
 namespace lanlaNix.ByteCodes
 {
-    internal abstract class C39
+    internal abstract class KeyValueEntries
     {
-        public static C40<TKey, TValue> m129<TKey, TValue>(KeyValuePair<TKey, TValue> pair) where TKey : class where TValue : class
+        public static KeyValueEntry<TKey, TValue> FromKeyValuePair<TKey, TValue>(KeyValuePair<TKey, TValue> pair) where TKey : class where TValue : class
         {
-            return C40<TKey, TValue>.m129(pair);
+            return KeyValueEntry<TKey, TValue>.FromKeyValuePair(pair);
         }
     }
 }

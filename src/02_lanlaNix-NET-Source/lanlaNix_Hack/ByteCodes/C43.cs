@@ -1,8 +1,8 @@
 namespace lanlaNix.ByteCodes
 {
-    internal sealed class C43
+    internal sealed class ResizeArgs
     {
-        public long f139;
-        public long f140;
+        public long OldLength;
+        public long NewLength;
     }
 }

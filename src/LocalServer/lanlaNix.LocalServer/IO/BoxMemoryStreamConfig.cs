@@ -59,7 +59,7 @@ namespace lanlaNix.LocalServer.IO
         public override void Dispose()
         {
             base.Dispose();
-            this.mainMS = ByteCodes.C34.m128(this.mainMS);
+            this.mainMS = ByteCodes.DisposeHelper.SafeDispose(this.mainMS);
             this.dic = null;
             this.mainPath = null;
         }

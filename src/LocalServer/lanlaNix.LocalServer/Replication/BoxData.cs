@@ -31,10 +31,10 @@ namespace lanlaNix.LocalServer.Replication
 
         public Actions GetActions()
         {
-            var tree = C19.Load(this.value, true);
-            var sPhases = tree.f81;
+            var tree = CommitRecord.Load(this.value, true);
+            var sPhases = tree.LoggedActions;
             var ret = new Actions();
-            ret.Socket = tree.f78;
+            ret.Socket = tree.ReplicationSocket;
             if (sPhases == null)
             {
                 return ret;
@@ -48,7 +48,7 @@ namespace lanlaNix.LocalServer.Replication
                     case ActionType.Update:
                         if (!IsKeyOnlyTable(block.TableName))
                         {
-                            obj = ((C19.CCBlock)tree.f80[block.Value].m474(null)).ToBytes();
+                            obj = ((CommitRecord.CCBlock)tree.ChangedPages[block.Value].GetView(null)).ToBytes();
                         }
                         break;
                     case ActionType.Delete:
@@ -63,8 +63,8 @@ namespace lanlaNix.LocalServer.Replication
                     ActionType = block.ActionType,
                     Key = block.Key,
                     Value = obj,
-                    Length = block.Value.f210,
-                    AppID = block.Value.f209
+                    Length = block.Value.Length,
+                    AppID = block.Value.Start
                 });
 
             }
@@ -167,12 +167,12 @@ namespace lanlaNix.LocalServer.Replication
 
                 
             }
-            return C281.m514<bool>();
+            return ExceptionHelper.Throw<bool>();
         }
 
         public static bool IsKeyOnlyTable(string tableName)
         {
-            return C61.m165(tableName);
+            return TableMap.HasKeyOnlyPrefix(tableName);
         }
     }
 

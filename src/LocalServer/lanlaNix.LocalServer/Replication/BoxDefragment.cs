@@ -18,7 +18,7 @@ namespace lanlaNix.LocalServer.Replication
         public static bool Copy(ILocalDatabase ldb, string toNewFile)
         {
             var miniDB = ((DatabaseInstance)ldb).box;
-            return C27.m82(miniDB, toNewFile);
+            return DatabaseMaintenance.CopyTo(miniDB, toNewFile);
         }
 
 

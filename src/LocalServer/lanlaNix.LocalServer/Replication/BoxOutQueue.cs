@@ -6,16 +6,16 @@ namespace lanlaNix.LocalServer.Replication
 {
     public class QBuffer : IDisposable
     {
-        static readonly C86 soc = C107.f322;
+        static readonly ReplicationSocketSerializer soc = StandardSerializers.ReplicationSockets;
 
         const long FreeLength = long.MaxValue - 12;
         const int ItemHeaderLength = 40;
 
-        C72 ar2, lar2;
+        FileAddress ar2, lar2;
         Guid lar2S = Guid.Empty;
         List<Zone> udp = new List<Zone>() { Zone.Create(12, FreeLength) };
-        C174 lbuf;
-        C256 mirror;
+        ByteArrayBuffer lbuf;
+        SwapFileBase mirror;
 
         public static string GetBufferName(string name)
         {
@@ -25,39 +25,39 @@ namespace lanlaNix.LocalServer.Replication
         public QBuffer(string name, DatabaseConfig config)
         {
             config.ReadStreamCount = 1;
-            this.mirror = C256.m191(config, name, null);
-            this.ar2 = C72.f207;
-            this.lar2 = C72.f207;
+            this.mirror = SwapFileBase.Create(config, name, null);
+            this.ar2 = FileAddress.Empty;
+            this.lar2 = FileAddress.Empty;
 
-            lbuf = C47.m134(32);
-            if (!this.mirror.p26)
+            lbuf = SwapFileBufferFactory.Create(32);
+            if (!this.mirror.IsEmpty)
             {
                 this.mirror.Setup();
                 lbuf.Position = 0;
                 lbuf.Seek(28);
                 this.mirror.Setup().Read(0, lbuf.GetBuffer(), 0, 12);
 
-                this.ar2 = lbuf.m322();
+                this.ar2 = lbuf.ReadFileAddress();
                 var x = this.ar2;
-                while (!x.m187())
+                while (!x.IsEmpty())
                 {
                     lar2 = x;
                     this.niCollect(lar2);
-                    this.mirror.Setup().Read(lar2.f209, lbuf.GetBuffer(), 0, 16);
+                    this.mirror.Setup().Read(lar2.Start, lbuf.GetBuffer(), 0, 16);
 
                     lbuf.Position = 0;
                     this.lar2S = lbuf.ReadGuid();
 
                     lbuf.Position = 0;
-                    this.mirror.Setup().Read(lar2.f209 + lar2.f210 - 12, lbuf.GetBuffer(), 0, 12);
+                    this.mirror.Setup().Read(lar2.Start + lar2.Length - 12, lbuf.GetBuffer(), 0, 12);
 
-                    x = lbuf.m322();
+                    x = lbuf.ReadFileAddress();
                 }
             }
 
         }
 
-        C72 niCalloc(int size)
+        FileAddress niCalloc(int size)
         {
             for (int i = 0; i < this.udp.Count; i++)
             {
@@ -65,28 +65,28 @@ namespace lanlaNix.LocalServer.Replication
                 if (x.Length == size)
                 {
                     this.udp.RemoveAt(i);
-                    return C72.m55(x.Address, (int)x.Length);
+                    return FileAddress.Create(x.Address, (int)x.Length);
                 }
                 if (x.Length > size)
                 {
-                    var ret = C72.m55(x.Address, size);
+                    var ret = FileAddress.Create(x.Address, size);
                     x = Zone.Create(x.Address + size, x.Length - size);
                     this.udp[i] = x;
                     return ret;
                 }
             }
-            return C281.m514<C72>();
+            return ExceptionHelper.Throw<FileAddress>();
 
         }
-        void niCollect(C72 p)
+        void niCollect(FileAddress p)
         {
             for (int i = 0; i < this.udp.Count; i++)
             {
                 var x = this.udp[i];
-                if (p.f209 >= x.Address && p.p2 <= x.Last)
+                if (p.Start >= x.Address && p.Last <= x.Last)
                 {
-                    var a = Zone.Create(x.Address, p.f209 - x.Address);
-                    var b = Zone.Create(p.p3, x.Last - p.p2);
+                    var a = Zone.Create(x.Address, p.Start - x.Address);
+                    var b = Zone.Create(p.End, x.Last - p.Last);
                     if (b.Length > 0)
                     {
                         this.udp[i] = b;
@@ -102,25 +102,25 @@ namespace lanlaNix.LocalServer.Replication
                     return;
                 }
             }
-            C280.f708.m509("AC");
+            MessageTemplate.StreamQueueFileFormatError.ThrowError("AC");
         }
 
 
-        void niLink(C72 p)
+        void niLink(FileAddress p)
         {
             for (int i = 0; i < this.udp.Count; i++)
             {
                 var x = this.udp[i];
 
-                if (p.p3 == x.Address)
+                if (p.End == x.Address)
                 {
-                    x = Zone.Create(p.f209, x.Length + p.f210);
+                    x = Zone.Create(p.Start, x.Length + p.Length);
                     this.udp[i] = x;
                     return;
                 }
-                else if (x.End == p.f209)
+                else if (x.End == p.Start)
                 {
-                    x = Zone.Create(x.Address, x.Length + p.f210);
+                    x = Zone.Create(x.Address, x.Length + p.Length);
                     this.udp[i] = x;
                     var next = this.udp[i + 1];
                     if (x.End == next.Address)
@@ -131,14 +131,14 @@ namespace lanlaNix.LocalServer.Replication
                     }
                     return;
                 }
-                else if (p.p3 < x.Address)
+                else if (p.End < x.Address)
                 {
-                    this.udp.Insert(i, Zone.Create(p.f209, p.f210));
+                    this.udp.Insert(i, Zone.Create(p.Start, p.Length));
                     return;
                 }
 
             }
-            C280.f708.m509("DA");
+            MessageTemplate.StreamQueueFileFormatError.ThrowError("DA");
         }
 
         public bool Enqueue(Socket socket, byte[] item)
@@ -163,30 +163,30 @@ namespace lanlaNix.LocalServer.Replication
 
                 int length = ItemHeaderLength + item.Length + 12;
                 var v = this.niCalloc(length);
-                var tems = new C19(Socket.Empty);
+                var tems = new CommitRecord(Socket.Empty);
 
                 lbuf.Position = 0;
-                lbuf.m321(v);
-                soc.m161(lbuf, socket);
-                lbuf.m80(item);
-                lbuf.m321(C72.f207);
-                if (!this.lar2.m187())
+                lbuf.WriteFileAddress(v);
+                soc.WriteObject(lbuf, socket);
+                lbuf.Write(item);
+                lbuf.WriteFileAddress(FileAddress.Empty);
+                if (!this.lar2.IsEmpty())
                 {
-                    long off = this.lar2.f209 + this.lar2.f210 - 12;
+                    long off = this.lar2.Start + this.lar2.Length - 12;
 
-                    C23.Write(tems, off, 12, lbuf.GetBuffer(), 0);
+                    CommitLogHelper.Write(tems, off, 12, lbuf.GetBuffer(), 0);
                 }
 
                 this.lar2 = v;
 
-                C23.Write(tems, v.f209, v.f210, lbuf.GetBuffer(), 12);
+                CommitLogHelper.Write(tems, v.Start, v.Length, lbuf.GetBuffer(), 12);
 
-                if (this.ar2.m187())
+                if (this.ar2.IsEmpty())
                 {
                     this.ar2 = v;
-                    C23.Write(tems, 0, 12, lbuf.GetBuffer(), 0);
+                    CommitLogHelper.Write(tems, 0, 12, lbuf.GetBuffer(), 0);
                 }
-                this.mirror.m466(tems);
+                this.mirror.WriteLog(tems);
 
                 return true;
 
@@ -198,7 +198,7 @@ namespace lanlaNix.LocalServer.Replication
         {
             lock (this)
             {
-                if (this.ar2.m187())
+                if (this.ar2.IsEmpty())
                 {
                     item = null;
                     socket = Socket.Empty;
@@ -206,11 +206,11 @@ namespace lanlaNix.LocalServer.Replication
                 }
 
                 lbuf.Position = 0;
-                lbuf.Seek(this.ar2.f210);
-                this.mirror.Setup().Read(this.ar2.f209, lbuf.GetBuffer(), 0, this.ar2.f210);
+                lbuf.Seek(this.ar2.Length);
+                this.mirror.Setup().Read(this.ar2.Start, lbuf.GetBuffer(), 0, this.ar2.Length);
 
-                socket = (Socket)soc.m162(lbuf);
-                item = new byte[this.ar2.f210 - 12 - ItemHeaderLength];
+                socket = (Socket)soc.ReadObject(lbuf);
+                item = new byte[this.ar2.Length - 12 - ItemHeaderLength];
                 lbuf.ReadBytes(item, 0, item.Length);
 
                 return true;
@@ -221,7 +221,7 @@ namespace lanlaNix.LocalServer.Replication
         {
             lock (this)
             {
-                if (this.ar2.m187())
+                if (this.ar2.IsEmpty())
                 {
                     return false;
                 }
@@ -229,19 +229,19 @@ namespace lanlaNix.LocalServer.Replication
 
                 this.niLink(this.ar2);
 
-                var off = this.ar2.f209 + this.ar2.f210 - 12;
+                var off = this.ar2.Start + this.ar2.Length - 12;
                 lbuf.Position = 0;
                 this.mirror.Setup().Read(off, lbuf.GetBuffer(), 0, 12);
 
-                this.ar2 = lbuf.m322();
-                if (this.ar2.m187())
+                this.ar2 = lbuf.ReadFileAddress();
+                if (this.ar2.IsEmpty())
                 {
-                    this.lar2 = C72.f207;
+                    this.lar2 = FileAddress.Empty;
                 }
 
-                var tems = new C19(Socket.Empty);
-                C23.Write(tems, 0, 12, lbuf.GetBuffer(), 0);
-                this.mirror.m466(tems);
+                var tems = new CommitRecord(Socket.Empty);
+                CommitLogHelper.Write(tems, 0, 12, lbuf.GetBuffer(), 0);
+                this.mirror.WriteLog(tems);
 
                 return true;
             }
@@ -253,15 +253,15 @@ namespace lanlaNix.LocalServer.Replication
             {
                 if (this.lbuf != null)
                 {
-                    if (this.ar2.m187())
+                    if (this.ar2.IsEmpty())
                     {
                         if (this.udp.Count != 1 || this.udp[0].Length != FreeLength || this.udp[0].Address != 12)
                         {
-                            C281.m514();
+                            ExceptionHelper.Throw();
                         }
                     }
-                    this.mirror = C34.m128(this.mirror);
-                    this.lbuf = C34.m128(this.lbuf);
+                    this.mirror = DisposeHelper.SafeDispose(this.mirror);
+                    this.lbuf = DisposeHelper.SafeDispose(this.lbuf);
                 }
             }
         }

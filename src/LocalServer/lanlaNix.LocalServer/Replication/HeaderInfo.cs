@@ -38,7 +38,7 @@ namespace lanlaNix.LocalServer.Replication
         public HeaderInfo ReadHeaderInfo()
         {
             var buffer = new byte[HeaderInfo.MaxLength];
-            this.Read(C62.C63.f189 - HeaderInfo.MaxLength, buffer, 0, buffer.Length);
+            this.Read(FileHeader.HeaderPage.HeaderSize - HeaderInfo.MaxLength, buffer, 0, buffer.Length);
             return new HeaderInfo(buffer);
         }
 
@@ -53,7 +53,7 @@ namespace lanlaNix.LocalServer.Replication
 
         public void Dispose()
         {
-            this.defstream = C34.m128(this.defstream);
+            this.defstream = DisposeHelper.SafeDispose(this.defstream);
         }
 
 
@@ -66,7 +66,7 @@ namespace lanlaNix.LocalServer.Replication
     public sealed class HeaderInfo
     {
         public static readonly int MaxLength = 64;
-        public static readonly int Start = C62.C63.f189 - MaxLength;
+        public static readonly int Start = FileHeader.HeaderPage.HeaderSize - MaxLength;
         public readonly byte[] Buffer;
         public HeaderInfo(byte[] bs)
         {
@@ -77,9 +77,9 @@ namespace lanlaNix.LocalServer.Replication
         { }
         public BoxData AsBoxData()
         {
-            var tree = new C19(Socket.Empty);
-            C23.Write(tree, C62.C63.f189 - HeaderInfo.MaxLength, HeaderInfo.MaxLength, this.Buffer, 0);
-            var buf = new C174(512);
+            var tree = new CommitRecord(Socket.Empty);
+            CommitLogHelper.Write(tree, FileHeader.HeaderPage.HeaderSize - HeaderInfo.MaxLength, HeaderInfo.MaxLength, this.Buffer, 0);
+            var buf = new ByteArrayBuffer(512);
             tree.ToStream(buf);
             var buffer = new byte[buf.Length];
             System.Buffer.BlockCopy(buf.GetBuffer(), 0, buffer, 0, buffer.Length);
@@ -92,7 +92,7 @@ namespace lanlaNix.LocalServer.Replication
             {
                 pos = MaxLength + pos;
             }
-            new C174(this.Buffer) { Position = pos }.m80(value);
+            new ByteArrayBuffer(this.Buffer) { Position = pos }.Write(value);
         }
 
         public long ReadLong(int pos)
@@ -101,7 +101,7 @@ namespace lanlaNix.LocalServer.Replication
             {
                 pos = MaxLength + pos;
             }
-            return new C174(this.Buffer) { Position = pos }.m319();
+            return new ByteArrayBuffer(this.Buffer) { Position = pos }.ReadInt64();
         }
 
     }

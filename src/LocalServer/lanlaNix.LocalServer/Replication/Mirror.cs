@@ -25,7 +25,7 @@ namespace lanlaNix.LocalServer.Replication
 
         }
 
-        C256 mirror;
+        SwapFileBase mirror;
         protected DatabaseConfig config;
 
         public Mirror(DatabaseConfig config, long address)
@@ -35,7 +35,7 @@ namespace lanlaNix.LocalServer.Replication
 
         public Mirror(DatabaseConfig config, string name)
         {
-            this.mirror = C256.m191(config, name, null);
+            this.mirror = SwapFileBase.Create(config, name, null);
             this.config = config;
         }
 
@@ -48,23 +48,23 @@ namespace lanlaNix.LocalServer.Replication
             }
             var boxBts = BoxData.GetBoxBytes(outBox);
 
-            var btree = C23.Write(boxBts);
-            mirror.m466(btree);
+            var btree = CommitLogHelper.Write(boxBts);
+            mirror.WriteLog(btree);
         }
 
         public void Write(long position, byte[] buffer, int offset, int count)
         {
-            var btree = new C19(Socket.Empty);
-            C23.Write(btree, position, count, buffer, offset);
-            mirror.m466(btree);
+            var btree = new CommitRecord(Socket.Empty);
+            CommitLogHelper.Write(btree, position, count, buffer, offset);
+            mirror.WriteLog(btree);
         }
 
 
 
         public void Dispose()
         {
-            this.mirror = C34.m128(this.mirror);
-            this.config = C34.m128(this.config);
+            this.mirror = DisposeHelper.SafeDispose(this.mirror);
+            this.config = DisposeHelper.SafeDispose(this.config);
         }
     }
 }

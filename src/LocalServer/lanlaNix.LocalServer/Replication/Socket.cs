@@ -10,7 +10,7 @@ namespace lanlaNix.LocalServer.Replication
         public byte[] Tag;
         public int Actions;
 
-        internal static Socket m55(Guid iD, long sourceAddress, long destAddress, byte[] tag)
+        internal static Socket CreateSocket(Guid iD, long sourceAddress, long destAddress, byte[] tag)
         {
             return new Socket(iD, sourceAddress, destAddress, tag);
         }
@@ -18,7 +18,7 @@ namespace lanlaNix.LocalServer.Replication
         {
             get
             {
-                return Socket.m55(Guid.NewGuid(), 0, 0, null);
+                return Socket.CreateSocket(Guid.NewGuid(), 0, 0, null);
             }
         }
 

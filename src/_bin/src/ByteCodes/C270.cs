@@ -7,58 +7,58 @@ using lanlaNix.LocalServer.IO;
 
 namespace lanlaNix.ByteCodes
 {
-    internal sealed class C270 : IDisposable
+    internal sealed class TransactionManager : IDisposable
     {
-        private volatile C270.C275 currentVersion;
-        private C33 database;
-        private C270.C272 committingSession;
-        private C268 storage;
-        internal int f677;
-        internal volatile Exception f678;
-        private C158 flushQueue = new C158();
+        private volatile TransactionManager.Snapshot currentVersion;
+        private DatabaseEngine database;
+        private TransactionManager.PageTransaction committingSession;
+        private PageCacheController storage;
+        internal int OpenTransactionCount;
+        internal volatile Exception ShutdownError;
+        private OrderedRunner flushQueue = new OrderedRunner();
         private object flushLock = new object();
         private object commitLock = new object();
         private object versionLock = new object();
-        public C270(C256 source, C33 db)
+        public TransactionManager(SwapFileBase source, DatabaseEngine db)
         {
-            f678 = null;
+            ShutdownError = null;
             database = db;
-            storage = new C268(source, db.m125().CacheLength, db.f124);
+            storage = new PageCacheController(source, db.GetConfig().CacheLength, db.IsMaster);
             object lockObject = versionLock;
             Monitor.Enter(lockObject);
             try
             {
-                currentVersion = new C270.C275(null, this);
-                currentVersion.m496();
+                currentVersion = new TransactionManager.Snapshot(null, this);
+                currentVersion.AddReference();
             }
             finally
             {
                 Monitor.Exit(lockObject);
             }
         }
-        public delegate E131 D271();
+        public delegate CommitStatus CommitValidator();
         public void Dispose()
         {
             object flushGuard = flushLock;
             Monitor.Enter(flushGuard);
             try
             {
-                if (f678 == null)
+                if (ShutdownError == null)
                 {
-                    f678 = new lanlaNix.E.DatabaseShutdownException("CD");
+                    ShutdownError = new lanlaNix.E.DatabaseShutdownException("CD");
                 }
-                storage = C34.m128<C268>(storage);
+                storage = DisposeHelper.SafeDispose<PageCacheController>(storage);
                 object versionGuard = versionLock;
                 Monitor.Enter(versionGuard);
                 try
                 {
-                    currentVersion.m497();
+                    currentVersion.RemoveReference();
                 }
                 finally
                 {
                     Monitor.Exit(versionGuard);
                 }
-                flushQueue = C34.m128<C158>(flushQueue);
+                flushQueue = DisposeHelper.SafeDispose<OrderedRunner>(flushQueue);
                 currentVersion = null;
                 database = null;
                 commitLock = null;
@@ -76,80 +76,80 @@ namespace lanlaNix.ByteCodes
             Monitor.Enter(lockObject);
             try
             {
-                C270.C275 previous = currentVersion;
-                currentVersion = new C270.C275(currentVersion, this);
-                currentVersion.m496();
-                previous.m497();
+                TransactionManager.Snapshot previous = currentVersion;
+                currentVersion = new TransactionManager.Snapshot(currentVersion, this);
+                currentVersion.AddReference();
+                previous.RemoveReference();
             }
             finally
             {
                 Monitor.Exit(lockObject);
             }
         }
-        public C270.C272 m486(lanlaNix.LocalServer.Replication.Socket socket)
+        public TransactionManager.PageTransaction BeginTransaction(lanlaNix.LocalServer.Replication.Socket socket)
         {
-            return new C270.C272(this, socket);
+            return new TransactionManager.PageTransaction(this, socket);
         }
-        private static void Invoke(D3<C19> act)
+        private static void Invoke(ResultCallback<CommitRecord> act)
         {
             if (act != null)
             {
                 act();
             }
         }
-        internal sealed class C272 : IDisposable
+        internal sealed class PageTransaction : IDisposable
         {
-            private Dictionary<C72, C263> changes = new Dictionary<C72, C263>();
-            private C174 buffer;
-            internal long f680;
-            internal bool f681;
-            internal C276 f682;
-            private List<C72> watched;
-            private C270.C275 version;
-            private C270 owner;
-            internal readonly lanlaNix.LocalServer.Replication.Socket f687;
+            private Dictionary<FileAddress, PageEntry> changes = new Dictionary<FileAddress, PageEntry>();
+            private ByteArrayBuffer buffer;
+            internal long CommitSequence;
+            internal bool NeedsCommitSequence;
+            internal RecordStorage RecordStorage;
+            private List<FileAddress> watched;
+            private TransactionManager.Snapshot version;
+            private TransactionManager owner;
+            internal readonly lanlaNix.LocalServer.Replication.Socket ReplicationSocket;
             private bool finished;
-            internal C272(C270 manager, lanlaNix.LocalServer.Replication.Socket socket)
+            internal PageTransaction(TransactionManager manager, lanlaNix.LocalServer.Replication.Socket socket)
             {
                 owner = manager;
-                f687 = socket;
+                ReplicationSocket = socket;
                 object lockObject = manager.versionLock;
                 Monitor.Enter(lockObject);
                 try
                 {
                     version = manager.currentVersion;
-                    version.m496();
+                    version.AddReference();
                 }
                 finally
                 {
                     Monitor.Exit(lockObject);
                 }
                 finished = false;
-                C170.m71(ref manager.f677, 1);
-                f682 = new C276(this);
+                PlatformHelper.AtomicAdd(ref manager.OpenTransactionCount, 1);
+                RecordStorage = new RecordStorage(this);
             }
-            public void m487(C72 address)
+            public void Watch(FileAddress address)
             {
                 if (watched == null)
                 {
-                    watched = new List<C72>();
+                    watched = new List<FileAddress>();
                 }
                 watched.Add(address);
             }
-            public C174 m488()
+            public ByteArrayBuffer GetByteBuffer()
             {
                 if (buffer == null)
                 {
-                    buffer = C46.m134(owner.database.m125().SwapMemoryBuffer);
+                    buffer = SwapMemoryBufferFactory.Create(owner.database.GetConfig().SwapMemoryBuffer);
                 }
                 return buffer;
             }
-            ~C272()
+            ~PageTransaction()
             {
-                Exception error = ((owner != null) ? owner.f678 : null);
+                Exception error = ((owner != null) ? owner.ShutdownError : null);
                 Dispose(false);
-                C280.f709.m511(
-                    string.Concat(f687.ID, " ", ((error != null) ? " CD " : ""))
+                MessageTemplate.WarningCallDispose.Log(
+                    string.Concat(ReplicationSocket.ID, " ", ((error != null) ? " CD " : ""))
                     );
             }
             public void Dispose()
@@ -158,11 +158,11 @@ namespace lanlaNix.ByteCodes
             }
             private void Dispose(bool inuser)
             {
-                if ((version != null) && (owner.f678 == null))
+                if ((version != null) && (owner.ShutdownError == null))
                 {
                     if (!finished)
                     {
-                        m491();
+                        Rollback();
                     }
                     if (version != null)
                     {
@@ -170,7 +170,7 @@ namespace lanlaNix.ByteCodes
                         Monitor.Enter(lockObject);
                         try
                         {
-                            version.m497();
+                            version.RemoveReference();
                             version = null;
                         }
                         finally
@@ -185,49 +185,49 @@ namespace lanlaNix.ByteCodes
                 }
                 if (owner != null)
                 {
-                    C170.m71(ref owner.f677, -1);
+                    PlatformHelper.AtomicAdd(ref owner.OpenTransactionCount, -1);
                 }
                 owner = null;
                 version = null;
                 changes = null;
                 buffer = null;
-                f682 = null;
+                RecordStorage = null;
             }
-            public C270 m489()
+            public TransactionManager GetManager()
             {
                 return owner;
             }
-            public C19 m490()
+            public CommitRecord CreateCommitLog()
             {
-                return new C19(f687);
+                return new CommitRecord(ReplicationSocket);
             }
-            public void m491()
+            public void Rollback()
             {
                 this.finished = true;
-                if (!owner.database.f124)
+                if (!owner.database.IsMaster)
                 {
                     return;
                 }
-                D3<C19> act = null;
+                ResultCallback<CommitRecord> act = null;
                 if (changes.Count > 0)
                 {
                     object lockObject = owner.commitLock;
                     Monitor.Enter(lockObject);
                     try
                     {
-                        if (owner.f678 != null)
+                        if (owner.ShutdownError != null)
                         {
-                            throw owner.f678;
+                            throw owner.ShutdownError;
                         }
                         owner.committingSession = this;
                         try
                         {
-                            C19 log = m490();
+                            CommitRecord log = CreateCommitLog();
                             act = Persist(false, log);
                         }
                         catch (Exception ex)
                         {
-                            owner.f678 = ex;
+                            owner.ShutdownError = ex;
                             throw;
                         }
                         finally
@@ -240,24 +240,24 @@ namespace lanlaNix.ByteCodes
                         Monitor.Exit(lockObject);
                     }
                 }
-                C270.Invoke(act);
+                TransactionManager.Invoke(act);
                 changes = null;
             }
-            public E131 m102(C19 log)
+            public CommitStatus ApplyLog(CommitRecord log)
             {
-                if (owner.database.f124)
+                if (owner.database.IsMaster)
                 {
-                    return E131.f330;
+                    return CommitStatus.DuplicateKey;
                 }
                 this.finished = true;
-                D3<C19> act = null;
+                ResultCallback<CommitRecord> act = null;
                 object lockObject = owner.commitLock;
                 Monitor.Enter(lockObject);
                 try
                 {
-                    if (owner.f678 != null)
+                    if (owner.ShutdownError != null)
                     {
-                        throw owner.f678;
+                        throw owner.ShutdownError;
                     }
                     owner.committingSession = this;
                     try
@@ -266,7 +266,7 @@ namespace lanlaNix.ByteCodes
                     }
                     catch (Exception ex)
                     {
-                        owner.f678 = ex;
+                        owner.ShutdownError = ex;
                         throw;
                     }
                     finally
@@ -278,56 +278,56 @@ namespace lanlaNix.ByteCodes
                 {
                     Monitor.Exit(lockObject);
                 }
-                C270.Invoke(act);
+                TransactionManager.Invoke(act);
                 changes = null;
-                return E131.f329;
+                return CommitStatus.Success;
             }
-            public E131 m101(C19 log, C270.D271 validate, D1 action)
+            public CommitStatus CommitChanges(CommitRecord log, TransactionManager.CommitValidator validate, ActionCallback action)
             {
-                if (!owner.database.f124)
+                if (!owner.database.IsMaster)
                 {
-                    return E131.f330;
+                    return CommitStatus.DuplicateKey;
                 }
                 this.finished = true;
-                D3<C19> act = null;
+                ResultCallback<CommitRecord> act = null;
                 object lockObject = owner.commitLock;
                 Monitor.Enter(lockObject);
                 try
                 {
-                    if (owner.f678 != null)
+                    if (owner.ShutdownError != null)
                     {
-                        throw owner.f678;
+                        throw owner.ShutdownError;
                     }
                     try
                     {
                         if (watched != null)
                         {
-                            foreach (C72 address in watched)
+                            foreach (FileAddress address in watched)
                             {
-                                if (version.m501(address))
+                                if (version.WasModified(address))
                                 {
-                                    m491();
-                                    return E131.f328;
+                                    Rollback();
+                                    return CommitStatus.Conflict;
                                 }
                             }
                         }
                         if (changes.Count > 0)
                         {
-                            foreach (KeyValuePair<C72, C263> change in changes)
+                            foreach (KeyValuePair<FileAddress, PageEntry> change in changes)
                             {
-                                if (!(change.Value.f647 is C267))
+                                if (!(change.Value.Status is NewPageState))
                                 {
-                                    if (version.m501(change.Key))
+                                    if (version.WasModified(change.Key))
                                     {
-                                        m491();
-                                        return E131.f328;
+                                        Rollback();
+                                        return CommitStatus.Conflict;
                                     }
                                 }
                             }
                         }
-                        if (f681)
+                        if (NeedsCommitSequence)
                         {
-                            f680 = m489().database.m123().m170(255, 1L);
+                            CommitSequence = GetManager().database.GetHeaderStore().IncrementCounter(255, 1L);
                         }
                         owner.committingSession = this;
                         if (action != null)
@@ -339,39 +339,39 @@ namespace lanlaNix.ByteCodes
                             }
                             catch (Exception ex)
                             {
-                                log.f75 = ex.Message;
-                                m491();
-                                return E131.f330;
+                                log.ErrorMessage = ex.Message;
+                                Rollback();
+                                return CommitStatus.DuplicateKey;
                             }
                         }
                         if (validate != null)
                         {
                             try
                             {
-                                E131 result = validate();
+                                CommitStatus result = validate();
                                 validate = null;
-                                if (result != E131.f329)
+                                if (result != CommitStatus.Success)
                                 {
-                                    m491();
+                                    Rollback();
                                     return result;
                                 }
-                                foreach (KeyValuePair<C72, C263> change in changes)
+                                foreach (KeyValuePair<FileAddress, PageEntry> change in changes)
                                 {
-                                    change.Value.m474(m488());
+                                    change.Value.GetView(GetByteBuffer());
                                 }
                             }
                             catch (lanlaNix.E.OverLimitedException ex)
                             {
-                                log.f75 = ex.Message;
-                                m491();
-                                return E131.f331;
+                                log.ErrorMessage = ex.Message;
+                                Rollback();
+                                return CommitStatus.IndexConstraint;
                             }
                         }
                         act = Persist(true, log);
                     }
                     catch (Exception ex)
                     {
-                        owner.f678 = ex;
+                        owner.ShutdownError = ex;
                         throw;
                     }
                     finally
@@ -383,54 +383,54 @@ namespace lanlaNix.ByteCodes
                 {
                     Monitor.Exit(lockObject);
                 }
-                C270.Invoke(act);
+                TransactionManager.Invoke(act);
                 changes = null;
-                return E131.f329;
+                return CommitStatus.Success;
             }
-            private D3<C19> Persist(bool isCommit, C19 log)
+            private ResultCallback<CommitRecord> Persist(bool isCommit, CommitRecord log)
             {
                 if (isCommit && (changes.Count > 0))
                 {
-                    foreach (KeyValuePair<C72, C263> change in changes)
+                    foreach (KeyValuePair<FileAddress, PageEntry> change in changes)
                     {
-                        log.f80.Add(change.Key, change.Value);
+                        log.ChangedPages.Add(change.Key, change.Value);
                     }
                 }
-                List<C72> freed = new List<C72>();
-                Dictionary<C72, C263> pending = new Dictionary<C72, C263>(changes);
+                List<FileAddress> freed = new List<FileAddress>();
+                Dictionary<FileAddress, PageEntry> pending = new Dictionary<FileAddress, PageEntry>(changes);
                 changes.Clear();
                 while (pending.Count > 0)
                 {
-                    foreach (KeyValuePair<C72, C263> change in pending)
+                    foreach (KeyValuePair<FileAddress, PageEntry> change in pending)
                     {
-                        change.Value.f645 = true;
+                        change.Value.IsProcessed = true;
                         if (isCommit)
                         {
-                            if (change.Value is C264)
+                            if (change.Value is RemovedPage)
                             {
                                 freed.Add(change.Key);
                             }
                         }
                         else
                         {
-                            if (change.Value.f647 is C267)
+                            if (change.Value.Status is NewPageState)
                             {
                                 freed.Add(change.Key);
                             }
                         }
                     }
-                    owner.database.m124().m108(this, isCommit, pending);
+                    owner.database.GetFreeSpaceManager().ApplyPageChanges(this, isCommit, pending);
                     isCommit = true;
                     if (changes.Count > 0)
                     {
-                        foreach (KeyValuePair<C72, C263> change in pending)
+                        foreach (KeyValuePair<FileAddress, PageEntry> change in pending)
                         {
-                            C263 existing;
-                            if ((change.Value.f647 == C266.f656) && changes.TryGetValue(change.Key, out existing))
+                            PageEntry existing;
+                            if ((change.Value.Status == PageStatus.ReusedCommitted) && changes.TryGetValue(change.Key, out existing))
                             {
-                                if (existing.f647 == C266.f657)
+                                if (existing.Status == PageStatus.Reused)
                                 {
-                                    existing.f647 = C266.f656;
+                                    existing.Status = PageStatus.ReusedCommitted;
                                 }
                             }
                         }
@@ -438,119 +438,119 @@ namespace lanlaNix.ByteCodes
                     pending.Clear();
                     if (changes.Count > 0)
                     {
-                        foreach (KeyValuePair<C72, C263> change in changes)
+                        foreach (KeyValuePair<FileAddress, PageEntry> change in changes)
                         {
-                            if (!change.Value.f645)
+                            if (!change.Value.IsProcessed)
                             {
                                 pending.Add(change.Key, change.Value);
                             }
                         }
                     }
                 }
-                version.m499(freed);
+                version.AddFreedAddresses(freed);
                 freed = null;
-                owner.database.m123().m72(this);
+                owner.database.GetHeaderStore().SaveCounters(this);
                 if (changes.Count > 0)
                 {
-                    foreach (KeyValuePair<C72, C263> change in changes)
+                    foreach (KeyValuePair<FileAddress, PageEntry> change in changes)
                     {
-                        log.f80.Add(change.Key, change.Value);
+                        log.ChangedPages.Add(change.Key, change.Value);
                     }
                 }
-                if (!(owner.database.f124 || (log.f80.Count <= 0)))
+                if (!(owner.database.IsMaster || (log.ChangedPages.Count <= 0)))
                 {
-                    C281.m514("!EMST", null);
+                    ExceptionHelper.Throw("!EMST", null);
                 }
                 return Publish(log);
             }
-            private D3<C19> Publish(C19 log)
+            private ResultCallback<CommitRecord> Publish(CommitRecord log)
             {
-                bool master = owner.database.f124;
+                bool master = owner.database.IsMaster;
                 bool replica = !master;
                 changes.Clear();
-                List<C40<C72, C263>> entries = new List<C40<C72, C263>>(64);
-                if (log.f80.Count > 0)
+                List<KeyValueEntry<FileAddress, PageEntry>> entries = new List<KeyValueEntry<FileAddress, PageEntry>>(64);
+                if (log.ChangedPages.Count > 0)
                 {
-                    foreach (KeyValuePair<C72, C263> pair in log.f80)
+                    foreach (KeyValuePair<FileAddress, PageEntry> pair in log.ChangedPages)
                     {
                         if (master)
                         {
-                            pair.Value.m474(m488());
+                            pair.Value.GetView(GetByteBuffer());
                         }
-                        entries.Add(C39.m129<C72, C263>(pair));
+                        entries.Add(KeyValueEntries.FromKeyValuePair<FileAddress, PageEntry>(pair));
                     }
                 }
-                entries.Sort(delegate(C40<C72, C263> left, C40<C72, C263> right)
+                entries.Sort(delegate(KeyValueEntry<FileAddress, PageEntry> left, KeyValueEntry<FileAddress, PageEntry> right)
                 {
-                    return C72.f211(left.f137, right.f137);
+                    return FileAddress.CompareByStart(left.Key, right.Key);
                 });
                 if (replica)
                 {
-                    foreach (C40<C72, C263> entry in entries)
+                    foreach (KeyValueEntry<FileAddress, PageEntry> entry in entries)
                     {
-                        C263 stored = owner.storage.m483(entry.f137);
-                        int length = Math.Min(stored.m28().Length, entry.f138.m28().Length);
-                        Buffer.BlockCopy(stored.m28(), 0,
-                                        entry.f138.m28(), 0, length);
-                        entry.f138.m474(null).m72(entry.f138);
+                        PageEntry stored = owner.storage.GetPage(entry.Key);
+                        int length = Math.Min(stored.GetBytes().Length, entry.Value.GetBytes().Length);
+                        Buffer.BlockCopy(stored.GetBytes(), 0,
+                                        entry.Value.GetBytes(), 0, length);
+                        entry.Value.GetView(null).WriteInto(entry.Value);
                     }
                 }
-                if (log.f80.Count > 0)
+                if (log.ChangedPages.Count > 0)
                 {
                     object versionGuard = owner.versionLock;
                     Monitor.Enter(versionGuard);
                     try
                     {
-                        C270.C275 current = owner.currentVersion;
-                        owner.storage.m481(log, entries, current);
+                        TransactionManager.Snapshot current = owner.currentVersion;
+                        owner.storage.AddLog(log, entries, current);
                     }
                     finally
                     {
                         Monitor.Exit(versionGuard);
                     }
-                    if (log.f79)
+                    if (log.HasSchemaChange)
                     {
-                        owner.database.m122().m185(this);
+                        owner.database.GetTableStore().Refresh(this);
                     }
                 }
-                if (log.f80.Count > 0)
+                if (log.ChangedPages.Count > 0)
                 {
-                    return owner.flushQueue.m55(delegate()
+                    return owner.flushQueue.WrapInOrder(delegate()
                     {
                         object flushGuard = owner.flushLock;
                         Monitor.Enter(flushGuard);
                         try
                         {
-                            if (log.f76)
+                            if (log.IsFlushed)
                             {
                                 return log;
                             }
-                            if (owner.f678 != null)
+                            if (owner.ShutdownError != null)
                             {
-                                throw owner.f678;
+                                throw owner.ShutdownError;
                             }
                             try
                             {
-                                C19[] records = this.owner.storage.m477();
-                                List<C19> batch = new List<C19>();
-                                foreach (C19 record in records)
+                                CommitRecord[] records = this.owner.storage.GetLogs();
+                                List<CommitRecord> batch = new List<CommitRecord>();
+                                foreach (CommitRecord record in records)
                                 {
-                                    if (record.f79 || (record.f78.DestAddress == long.MaxValue) || (record.f78.Tag != null))
+                                    if (record.HasSchemaChange || (record.ReplicationSocket.DestAddress == long.MaxValue) || (record.ReplicationSocket.Tag != null))
                                     {
                                         if (batch.Count > 0)
                                         {
-                                            C19 merged = C23.m76(batch.ToArray());
-                                            owner.storage.m478().m466(merged);
+                                            CommitRecord merged = CommitLogHelper.MergeRecords(batch.ToArray());
+                                            owner.storage.GetSwap().WriteLog(merged);
                                         }
                                         batch.Clear();
-                                        this.owner.storage.m478().m466(record);
+                                        this.owner.storage.GetSwap().WriteLog(record);
                                     }
                                     else
                                     {
-                                        if ((batch.Count > 0) && (record.f78.DestAddress != batch[batch.Count - 1].f78.DestAddress))
+                                        if ((batch.Count > 0) && (record.ReplicationSocket.DestAddress != batch[batch.Count - 1].ReplicationSocket.DestAddress))
                                         {
-                                            C19 merged = C23.m76(batch.ToArray());
-                                            owner.storage.m478().m466(merged);
+                                            CommitRecord merged = CommitLogHelper.MergeRecords(batch.ToArray());
+                                            owner.storage.GetSwap().WriteLog(merged);
                                             batch.Clear();
                                             batch.Add(record);
                                         }
@@ -562,20 +562,20 @@ namespace lanlaNix.ByteCodes
                                 }
                                 if (batch.Count > 0)
                                 {
-                                    C19 merged = C23.m76(batch.ToArray());
-                                    owner.storage.m478().m466(merged);
+                                    CommitRecord merged = CommitLogHelper.MergeRecords(batch.ToArray());
+                                    owner.storage.GetSwap().WriteLog(merged);
                                 }
-                                owner.storage.m482(records);
+                                owner.storage.RemoveLogs(records);
                                 owner.NextVersion();
-                                foreach (C19 record in records)
+                                foreach (CommitRecord record in records)
                                 {
-                                    record.f76 = true;
+                                    record.IsFlushed = true;
                                 }
                                 return log;
                             }
                             catch (Exception ex)
                             {
-                                owner.f678 = ex;
+                                owner.ShutdownError = ex;
                                 throw;
                             }
                         }
@@ -587,103 +587,103 @@ namespace lanlaNix.ByteCodes
                 }
                 return null;
             }
-            public C263 m176(int size, I258 value)
+            public PageEntry Allocate(int size, IParsedPage value)
             {
-                size = C62.m172(size);
-                C266 state = C266.f657;
-                C72 address = owner.database.m124().m176(size);
-                if (address.m187())
+                size = FileHeader.AlignSize(size);
+                PageStatus state = PageStatus.Reused;
+                FileAddress address = owner.database.GetFreeSpaceManager().TakeFreeSpace(size);
+                if (address.IsEmpty())
                 {
-                    state = C266.f658;
+                    state = PageStatus.Appended;
                     do
                     {
-                        address = owner.database.m123().m169(size);
+                        address = owner.database.GetHeaderStore().AllocateAddress(size);
                     }
-                    while (!owner.storage.m478().m463(address));
+                    while (!owner.storage.GetSwap().TryRead(address));
                 }
-                C263 entry = new C263(address, value);
-                entry.f647 = state;
+                PageEntry entry = new PageEntry(address, value);
+                entry.Status = state;
                 changes.Add(address, entry);
                 return entry;
             }
-            public void m177(C72 address)
+            public void Deallocate(FileAddress address)
             {
-                C266 state = C266.f654;
-                C263 existing;
+                PageStatus state = PageStatus.Deleted;
+                PageEntry existing;
                 if (changes.TryGetValue(address, out existing))
                 {
-                    if (existing is C264)
+                    if (existing is RemovedPage)
                     {
-                        C281.m514(null, null);
+                        ExceptionHelper.Throw(null, null);
                     }
-                    state = existing.f647;
+                    state = existing.Status;
                 }
-                C264 removed = new C264(address);
-                removed.f647 = state;
+                RemovedPage removed = new RemovedPage(address);
+                removed.Status = state;
                 changes[address] = removed;
             }
-            public void m108(C72 address, I258 value)
+            public void PutPage(FileAddress address, IParsedPage value)
             {
-                C263 existing;
+                PageEntry existing;
                 if (changes.TryGetValue(address, out existing))
                 {
-                    existing.m472(value);
+                    existing.SetParsed(value);
                     return;
                 }
-                C263 entry = new C263(address, value);
-                entry.f647 = C266.f655;
+                PageEntry entry = new PageEntry(address, value);
+                entry.Status = PageStatus.Updated;
                 changes.Add(address, entry);
             }
-            public C263 m37(C72 address)
+            public PageEntry Get(FileAddress address)
             {
-                C263 entry;
+                PageEntry entry;
                 if ((changes.Count > 0) && changes.TryGetValue(address, out entry))
                 {
                     return entry;
                 }
                 if (owner.committingSession == this)
                 {
-                    return owner.storage.m483(address);
+                    return owner.storage.GetPage(address);
                 }
-                return version.m37(address);
+                return version.GetPage(address);
             }
         }
-        internal sealed class C275
+        internal sealed class Snapshot
         {
-            private volatile Dictionary<C72, C263> snapshot;
-            private C270.C275 previous;
-            private C270 owner;
-            private List<C72> freed;
+            private volatile Dictionary<FileAddress, PageEntry> snapshot;
+            private TransactionManager.Snapshot previous;
+            private TransactionManager owner;
+            private List<FileAddress> freed;
             private int references;
-            public D1 f696;
-            public C275(C270.C275 prior, C270 manager)
+            public ActionCallback OnRelease;
+            public Snapshot(TransactionManager.Snapshot prior, TransactionManager manager)
             {
                 previous = prior;
                 owner = manager;
                 if (prior != null)
                 {
-                    prior.f696 = new D1(ReleasePrevious);
+                    prior.OnRelease = new ActionCallback(ReleasePrevious);
                 }
             }
-            public int m496()
+            public int AddReference()
             {
-                return C170.m71(ref references, 1);
+                return PlatformHelper.AtomicAdd(ref references, 1);
             }
-            public int m497()
+            public int RemoveReference()
             {
-                int count = C170.m71(ref references, -1);
+                int count = PlatformHelper.AtomicAdd(ref references, -1);
                 if (count < 0)
                 {
-                    C281.m514(null, null);
+                    ExceptionHelper.Throw(null, null);
                 }
                 if (count == 0)
                 {
-                    D1 release = f696;
+                    ActionCallback release = OnRelease;
                     if (release != null)
                     {
                         release();
                     }
-                    f696 = null;
+                    OnRelease = null;
                     owner = null;
                     previous = null;
                     snapshot = null;
@@ -693,20 +693,20 @@ namespace lanlaNix.ByteCodes
             }
             private void ReleasePrevious()
             {
-                C270.C275 released = previous;
+                TransactionManager.Snapshot released = previous;
                 previous = released.previous;
                 if (previous != null)
                 {
-                    previous.f696 = new D1(ReleasePrevious);
-                    previous.m499(released.freed);
+                    previous.OnRelease = new ActionCallback(ReleasePrevious);
+                    previous.AddFreedAddresses(released.freed);
                     return;
                 }
                 if (released.freed != null)
                 {
-                    owner.database.m124().m177(released.freed);
+                    owner.database.GetFreeSpaceManager().AddFreeSpaces(released.freed);
                 }
             }
-            internal void m499(List<C72> addresses)
+            internal void AddFreedAddresses(List<FileAddress> addresses)
             {
                 lock (this)
                 {
@@ -714,37 +714,37 @@ namespace lanlaNix.ByteCodes
                     {
                         if (freed == null)
                         {
-                            freed = new List<C72>();
+                            freed = new List<FileAddress>();
                         }
                         freed.AddRange(addresses);
                     }
                 }
             }
-            public C263 m37(C72 address)
+            public PageEntry GetPage(FileAddress address)
             {
-                C263 entry = owner.storage.m483(address);
-                C263 snapshotEntry;
+                PageEntry entry = owner.storage.GetPage(address);
+                PageEntry snapshotEntry;
                 if ((snapshot != null) && snapshot.TryGetValue(address, out snapshotEntry))
                 {
                     entry = snapshotEntry;
                 }
                 return entry;
             }
-            public void m500(Dictionary<C72, C263> changes)
+            public void PreserveOldPages(Dictionary<FileAddress, PageEntry> changes)
             {
                 if ((changes != null) && (changes.Count > 0))
                 {
-                    Dictionary<C72, C263> merged = new Dictionary<C72, C263>(((snapshot == null) ? changes.Count : (changes.Count + snapshot.Count)) * 2);
+                    Dictionary<FileAddress, PageEntry> merged = new Dictionary<FileAddress, PageEntry>(((snapshot == null) ? changes.Count : (changes.Count + snapshot.Count)) * 2);
                     if (snapshot != null)
                     {
-                        foreach (KeyValuePair<C72, C263> pair in snapshot)
+                        foreach (KeyValuePair<FileAddress, PageEntry> pair in snapshot)
                         {
                             merged.Add(pair.Key, pair.Value);
                         }
                     }
-                    Dictionary<C72, C263> source = changes;
-                    changes = new Dictionary<C72, C263>(changes.Count);
-                    foreach (KeyValuePair<C72, C263> pair in source)
+                    Dictionary<FileAddress, PageEntry> source = changes;
+                    changes = new Dictionary<FileAddress, PageEntry>(changes.Count);
+                    foreach (KeyValuePair<FileAddress, PageEntry> pair in source)
                     {
                         if (!merged.ContainsKey(pair.Key))
                         {
@@ -755,11 +755,11 @@ namespace lanlaNix.ByteCodes
                     snapshot = merged;
                     if (previous != null)
                     {
-                        previous.m500(changes);
+                        previous.PreserveOldPages(changes);
                     }
                 }
             }
-            public bool m501(C72 address)
+            public bool WasModified(FileAddress address)
             {
                 if (snapshot == null)
                 {

@@ -3,55 +3,55 @@ using lanlaNix.LocalServer.IO;
 
 namespace lanlaNix.ByteCodes
 {
-    sealed class C261 : I258
+    sealed class ConstParsedPage : IParsedPage
     {
-        readonly I259 m_View;
-        public static readonly C261 f642 = new C261(EmptyView.Instance);
+        readonly IPageContent m_View;
+        public static readonly ConstParsedPage Default = new ConstParsedPage(EmptyView.Instance);
 
-        public C261(I259 view)
+        public ConstParsedPage(IPageContent view)
         {
             m_View = view;
         }
 
-        public I259 m174(C263 page, C174 buffer)
+        public IPageContent CreateView(PageEntry page, ByteArrayBuffer buffer)
         {
             return m_View;
         }
 
-        public class EmptyView : I259
+        public class EmptyView : IPageContent
         {
             public static readonly EmptyView Instance = new EmptyView();
 
-            public void m72(I253 writer)
+            public void WriteInto(IRandomAccessWriter writer)
             {
 
             }
         }
     }
 
-    class C263 : I253
+    class PageEntry : IRandomAccessWriter
     {
-        public bool f645 = false;
-        public bool f646 = false;
-        public C266 f647;
+        public bool IsProcessed = false;
+        public bool ReleaseBytes = false;
+        public PageStatus Status;
 
-        volatile I258 m_Parsed;
-        I259 m_View;
+        volatile IParsedPage m_Parsed;
+        IPageContent m_View;
 
-        public void CSetView(I259 view)
+        public void SetView(IPageContent view)
         {
             m_View = view;
         }
 
-        public void m472(I258 parsed)
+        public void SetParsed(IParsedPage parsed)
         {
             m_Parsed = parsed;
         }
 
-        readonly C72 m_Key;
+        readonly FileAddress m_Key;
         byte[] m_Bytes;
 
-        public I258 m473(I260 parser)
+        public IParsedPage GetParsed(IPageDecoder parser)
         {
             if (m_Parsed != null)
             {
@@ -65,8 +65,8 @@ namespace lanlaNix.ByteCodes
                     return m_Parsed;
                 }
 
-                m_Parsed = parser.m168(this);
-                if (f646)
+                m_Parsed = parser.DecodePage(this);
+                if (ReleaseBytes)
                 {
                     m_Bytes = null;            
                 }
@@ -74,227 +74,227 @@ namespace lanlaNix.ByteCodes
             return m_Parsed;
         }
 
-        public I259 m474(C174 buffer)
+        public IPageContent GetView(ByteArrayBuffer buffer)
         {
             if (m_View == null)
             {
-                m_View = m_Parsed.m174(this, buffer);
+                m_View = m_Parsed.CreateView(this, buffer);
             }
             return m_View;
         }
 
-        public void CResetView()
+        public void ResetView()
         {
             m_View = null;
         }
 
-        public C263(C72 key, I258 parsed)
+        public PageEntry(FileAddress key, IParsedPage parsed)
         {
             m_Key = key;
             m_Bytes = null;
             m_Parsed = parsed;
         }
 
-        public C263(C72 key, I259 view)
+        public PageEntry(FileAddress key, IPageContent view)
         {
             m_Key = key;
             m_View = view;
-            m_Bytes = new byte[key.f210];
+            m_Bytes = new byte[key.Length];
         }
 
-        public byte[] m28()
+        public byte[] GetBytes()
         {
             return m_Bytes;
         }
 
-        public C174 m476()
+        public ByteArrayBuffer ToBuffer()
         {
             if (m_Bytes == null)
             {
-                C281.m514();
+                ExceptionHelper.Throw();
             }
-            return new C174(m_Bytes);
+            return new ByteArrayBuffer(m_Bytes);
         }
 
         public long Address
         {
-            get { return m_Key.f209; }
+            get { return m_Key.Start; }
         }
 
-        public C72 m81()
+        public FileAddress GetFileAddress()
         {
             return m_Key;
         }
 
-        void I253.m80(long address, byte[] _buffer, int offset, int count)
+        void IRandomAccessWriter.Write(long address, byte[] _buffer, int offset, int count)
         {
-            int ID = ((int)(address - m_Key.f209));
+            int ID = ((int)(address - m_Key.Start));
             Buffer.BlockCopy(_buffer, offset, m_Bytes, ID, count);
         }
     }
 
-    sealed class C264 : C263
+    sealed class RemovedPage : PageEntry
     {
-        public C264(C72 key)
-            : base(key, C261.f642)
+        public RemovedPage(FileAddress key)
+            : base(key, ConstParsedPage.Default)
         {
         }
     }
 
-    sealed class C265 : C263
+    sealed class FreshPage : PageEntry
     {
-        public C265(C72 key)
-            : base(key, (I259)null)
+        public FreshPage(FileAddress key)
+            : base(key, (IPageContent)null)
         {
         }
     }
 
-    class C266
+    class PageStatus
     {
-        protected C266(string name)
+        protected PageStatus(string name)
         {
             m_ToString = name;
         }
 
-        public static readonly C266 f652 = new C266("Load");
-        public static readonly C266 f653 = new C266("Update_BK");
-        public static readonly C266 f654 = new C266("Call_De");
-        public static readonly C266 f655 = new C266("Call_Update");
-        public static readonly C266 f656 = new C267("NewM_End");
-        public static readonly C266 f657 = new C267("NewM");
-        public static readonly C266 f658 = new C267("MewC");
+        public static readonly PageStatus Loaded = new PageStatus("Load");
+        public static readonly PageStatus Applied = new PageStatus("Update_BK");
+        public static readonly PageStatus Deleted = new PageStatus("Call_De");
+        public static readonly PageStatus Updated = new PageStatus("Call_Update");
+        public static readonly PageStatus ReusedCommitted = new NewPageState("NewM_End");
+        public static readonly PageStatus Reused = new NewPageState("NewM");
+        public static readonly PageStatus Appended = new NewPageState("MewC");
         readonly string m_ToString;
     }
 
-    sealed class C267 : C266
+    sealed class NewPageState : PageStatus
     {
-        public C267(string name)
+        public NewPageState(string name)
             : base(name)
         {
 
         }
     }
 
-    sealed class C268 : IDisposable
+    sealed class PageCacheController : IDisposable
     {
-        C256 m_Swap;
-        I254[] m_ReadStreams;
+        SwapFileBase m_Swap;
+        IRandomAccessReader[] m_ReadStreams;
         PageCache m_Cache;
         readonly bool m_ReleaseBytes;
         readonly CacheLimit m_CacheLimit;
-        volatile C19[] m_Logs;
+        volatile CommitRecord[] m_Logs;
         volatile byte m_NextStream;
-        public C268(C256 swap, long cacheLength, bool releaseBytes)
+        public PageCacheController(SwapFileBase swap, long cacheLength, bool releaseBytes)
         {
             m_ReleaseBytes = releaseBytes;
-            m_Logs = new C19[0];
+            m_Logs = new CommitRecord[0];
             m_Swap = swap;
-            m_ReadStreams = swap.CGetReadStreams();
+            m_ReadStreams = swap.GetReadStreams();
             m_CacheLimit = new CacheLimit(cacheLength, "DatabaseConfig.CacheLength");
             m_Cache = new PageCache(cacheLength);
-            m_CacheLimit.CRegister(m_Cache);
+            m_CacheLimit.Register(m_Cache);
         }
 
         public void Dispose()
         {
-            m_Swap = C34.m128(m_Swap);
+            m_Swap = DisposeHelper.SafeDispose(m_Swap);
             m_ReadStreams = null;
             m_Cache = null;
             m_Logs = null;
         }
 
-        public C19[] m477()
+        public CommitRecord[] GetLogs()
         {
             return m_Logs;
         }
 
-        public C256 m478()
+        public SwapFileBase GetSwap()
         {
             return m_Swap;
         }
 
-        C263 CReadPage(C72 key)
+        PageEntry ReadPage(FileAddress key)
         {
-            if (key.f210 < 0)
+            if (key.Length < 0)
             {
-                return C281.m514<C263>();
+                return ExceptionHelper.Throw<PageEntry>();
             }
-            C263 page = new C263(key, (I259)null);
-            return CReadPage(page);
+            PageEntry page = new PageEntry(key, (IPageContent)null);
+            return ReadPage(page);
         }
 
-        C263 CReadPage(C263 page)
+        PageEntry ReadPage(PageEntry page)
         {
-            C72 key = page.m81();
-            I254 Sel = m_ReadStreams[CNextStream()];
+            FileAddress key = page.GetFileAddress();
+            IRandomAccessReader Sel = m_ReadStreams[NextStream()];
             lock (Sel)
             {
-                Sel.m294(key.f209, page.m28(), 0, key.f210);
+                Sel.ReadAt(key.Start, page.GetBytes(), 0, key.Length);
             }
-            page.f646 = m_ReleaseBytes;
+            page.ReleaseBytes = m_ReleaseBytes;
             return page;
         }
 
-        int CNextStream()
+        int NextStream()
         {
             return ++m_NextStream % m_ReadStreams.Length;
         }
 
-        public void m481(C19 log, System.Collections.Generic.List<C40<C72, C263>> pages, C270.C275 batch)
+        public void AddLog(CommitRecord log, System.Collections.Generic.List<KeyValueEntry<FileAddress, PageEntry>> pages, TransactionManager.Snapshot batch)
         {
-            System.Collections.Generic.Dictionary<C72, C263> m_List = new System.Collections.Generic.Dictionary<C72, C263>(pages.Count + 1);
+            System.Collections.Generic.Dictionary<FileAddress, PageEntry> m_List = new System.Collections.Generic.Dictionary<FileAddress, PageEntry>(pages.Count + 1);
             lock (m_Cache)
             {
-                foreach (C40<C72, C263> pair in pages)
+                foreach (KeyValueEntry<FileAddress, PageEntry> pair in pages)
                 {
-                    C263 page;
-                    if (pair.f138.f647 is C267)
+                    PageEntry page;
+                    if (pair.Value.Status is NewPageState)
                     {
-                        page = new C265(pair.f137);
+                        page = new FreshPage(pair.Key);
                     }
                     else
                     {
-                        page = m483(pair.f137);
+                        page = GetPage(pair.Key);
                     }
-                    page.f647 = C266.f653;
-                    m_List.Add(pair.f137, page);
+                    page.Status = PageStatus.Applied;
+                    m_List.Add(pair.Key, page);
                 }
-                batch.m500(m_List);
+                batch.PreserveOldPages(m_List);
                 m_Cache.Enter();
-                m_Logs = C177.m347(m_Logs, new C19[] { log });
-                foreach (C40<C72, C263> pair in pages)
+                m_Logs = ArrayHelper.ConcatArrays(m_Logs, new CommitRecord[] { log });
+                foreach (KeyValueEntry<FileAddress, PageEntry> pair in pages)
                 {
-                    m_Cache.Set(pair.f137, pair.f138);
+                    m_Cache.Set(pair.Key, pair.Value);
                 }
             }
         }
 
-        internal void m482(C19[] logs)
+        internal void RemoveLogs(CommitRecord[] logs)
         {
             for (int I = 0; I < logs.Length; I++)
             {
                 if (!Object.ReferenceEquals(logs[I], m_Logs[I]))
                 {
-                    C281.m514();
+                    ExceptionHelper.Throw();
                 }
             }
             lock (m_Cache)
             {
-                m_Logs = CRemoveFirst(m_Logs, logs.Length);
+                m_Logs = RemoveFirst(m_Logs, logs.Length);
                 m_Cache.Exit(logs.Length);
             }
         }
 
-        static T[] CRemoveFirst<T>(T[] array, int count)
+        static T[] RemoveFirst<T>(T[] array, int count)
         {
             T[] result = new T[array.Length - count];
             Array.Copy(array, count, result, 0, result.Length);
             return result;
         }
 
-        public C263 m483(C72 key)
+        public PageEntry GetPage(FileAddress key)
         {
-            C263 page = null;
+            PageEntry page = null;
             lock (m_Cache)
             {
                 page = m_Cache.Get(key);
@@ -304,11 +304,11 @@ namespace lanlaNix.ByteCodes
                 }
                 m_Cache.Enter();
             }
-            page = CReadPage(key);
+            page = ReadPage(key);
 
             lock (m_Cache)
             {
-                page.f647 = C266.f652;
+                page.Status = PageStatus.Loaded;
                 page = m_Cache.GetOrAdd(key, page);
                 m_Cache.Exit(1);
                 return page;
@@ -326,9 +326,9 @@ namespace lanlaNix.ByteCodes
                 m_Name = name;
             }
 
-            public void CRegister(I42 target)
+            public void Register(ILimitNotifier target)
             {
-                C44.m131(target, m_Name, m_MaxLength, null);
+                LimitReporter.AttachReporter(target, m_Name, m_MaxLength, null);
             }
         }
     }

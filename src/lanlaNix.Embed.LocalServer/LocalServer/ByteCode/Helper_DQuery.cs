@@ -4,138 +4,138 @@ using lanlaNix.LocalServer.IO;
 
 namespace lanlaNix.ByteCodes
 {
-    sealed class C246
+    sealed class QueryPlanner
     {
-        readonly C201 m_Builder;
-        readonly C244 m_Query;
-        readonly C48 m_Catalog;
-        readonly C203 m_Node;
-        C203 m_IndexNode;
-        Dictionary<string, C36> m_IDLenCache;
-        public C246(C201 builder, C203 node, C48 catalog)
+        readonly NodeBuilder m_Builder;
+        readonly QueryAnalysis m_Query;
+        readonly SchemaCatalog m_Catalog;
+        readonly ExpressionNode m_Node;
+        ExpressionNode m_IndexNode;
+        Dictionary<string, IntKey> m_IDLenCache;
+        public QueryPlanner(NodeBuilder builder, ExpressionNode node, SchemaCatalog catalog)
         {
             m_Node = node;
             m_Builder = builder;
-            m_Query = new C244(builder, node);
+            m_Query = new QueryAnalysis(builder, node);
             m_Catalog = catalog;
             m_IndexNode = null;
             m_IDLenCache = null;
 
-            CQuery_SetIndex();
+            SetQueryIndex();
         }
 
-        public C203 m440()
+        public ExpressionNode Execute()
         {
-            C203 exec = C209.m397(m_Builder, m_Node, m_IndexNode);
+            ExpressionNode exec = StatementParts.WithFrom(m_Builder, m_Node, m_IndexNode);
             ReadParserHelper parser = new ReadParserHelper(m_Builder, exec);
-            return parser.CReadExec();
+            return parser.ReadExec();
         }
 
-        void CQuery_SetIndex()
+        void SetQueryIndex()
         {
-            C54 found = null;
+            TableDescriptor found = null;
             if (m_Query.TableName == null)
             {
-                C281.m514();
+                ExceptionHelper.Throw();
             }
-            if (!(m_Catalog.m137(m_Query.TableName, out found)))
+            if (!(m_Catalog.TryGetTable(m_Query.TableName, out found)))
             {
-                C280.f733.m509(m_Query.TableName);
+                MessageTemplate.NoSuchTable.ThrowError(m_Query.TableName);
             }
             else
             {
-                C54 table = found;
+                TableDescriptor table = found;
 
-                List<C57> indexes = table.f166;
+                List<IndexDescriptor> indexes = table.IndexList;
 
-                if (CQuery_SetIndexByColumns(indexes))
+                if (SetQueryIndexByColumns(indexes))
                 {
                     return;
                 }
-                C57 newIndex = table.m151();
-                m_IndexNode = CMakeQueryIndex(s_NoFields, new Rank(newIndex, 0));
+                IndexDescriptor newIndex = table.GetPrimaryKey();
+                m_IndexNode = MakeQueryIndex(s_NoFields, new Rank(newIndex, 0));
             }
         }
 
-        static C207[] s_NoFields = new C207[0];
+        static IndexField[] s_NoFields = new IndexField[0];
 
-        C203 CMakeQueryIndex(C207[] fields, Rank rank)
+        ExpressionNode MakeQueryIndex(IndexField[] fields, Rank rank)
         {
-            C57 index = rank.Index;
-            C207[] indexFields = new C207[index.f174.Length];
+            IndexDescriptor index = rank.Index;
+            IndexField[] indexFields = new IndexField[index.KeyColumns.Length];
             bool? asc = null;
             if (m_Query.OrderBy.Count > 0)
             {
-                for (int i = 0; i < index.f174.Length; i++)
+                for (int i = 0; i < index.KeyColumns.Length; i++)
                 {
-                    if ((index.f174[i].f168.Equals(m_Query.OrderBy[0].f519)))
+                    if ((index.KeyColumns[i].Name.Equals(m_Query.OrderBy[0].Name)))
                     {
-                        asc = m_Query.OrderBy[0].f521;
+                        asc = m_Query.OrderBy[0].SortAscending;
                         break;
                     }
                 }
             }
-            for (int i = 0; i < index.f174.Length; i++)
+            for (int i = 0; i < index.KeyColumns.Length; i++)
             {
-                C56 column = index.f174[i];
-                C207 field = C177.m153(fields, delegate(C207 CE)
+                KeyColumnDefinition column = index.KeyColumns[i];
+                IndexField field = ArrayHelper.FirstMatch(fields, delegate(IndexField CE)
                 {
-                    return column.f168.Equals(CE.f519);
+                    return column.Name.Equals(CE.Name);
                 }
                 );
-                if (field != null && field.f520 != null)
+                if (field != null && field.ConditionNode != null)
                 {
-                    indexFields[i] = new C207(field.f519, field.f520, asc);
+                    indexFields[i] = new IndexField(field.Name, field.ConditionNode, asc);
                 }
                 else
                 {
-                    indexFields[i] = new C207(column.f168, C213.m394(m_Builder, column.f168), asc);
+                    indexFields[i] = new IndexField(column.Name, FieldNode.CreateNode(m_Builder, column.Name), asc);
                 }
             }
-            return C208.m394(m_Builder, index.f171, indexFields);
+            return FromNode.CreateNode(m_Builder, index.Name, indexFields);
         }
 
-        List<string> CScanColumns(List<string> columns)
+        List<string> ScanColumns(List<string> columns)
         {
             List<string> result = new List<string>();
             foreach (string column in columns)
             {
-                C177.IsNotExist(result, column);
+                ArrayHelper.IsNotExist(result, column);
             }
             return result;
         }
 
 
-        bool CQuery_SetIndexByColumns(List<C57> indexes)
+        bool SetQueryIndexByColumns(List<IndexDescriptor> indexes)
         {
             if (m_Query.Conditions != null)
             {
-                List<Rank> hitRanks = CSortToHitRank(m_Query.Conditions, indexes);
-                bool preferShort = (m_Query.WhereFields == null || (CScanColumns(m_Query.WhereFields).Count == 1));
-                Rank best = CSortRank(hitRanks, preferShort);
+                List<Rank> hitRanks = SortToHitRank(m_Query.Conditions, indexes);
+                bool preferShort = (m_Query.WhereFields == null || (ScanColumns(m_Query.WhereFields).Count == 1));
+                Rank best = SortRank(hitRanks, preferShort);
                 if (best.Index != null)
                 {
-                    m_IndexNode = CMakeQueryIndex(m_Query.Conditions, best);
+                    m_IndexNode = MakeQueryIndex(m_Query.Conditions, best);
                 }
             }
 
             if (m_IndexNode == null && m_Query.WhereFields != null)
             {
-                List<Rank> orderRanks = CSortToRank(m_Query.WhereFields, indexes);
-                Rank best = CSortRank(orderRanks, false);
+                List<Rank> orderRanks = SortToRank(m_Query.WhereFields, indexes);
+                Rank best = SortRank(orderRanks, false);
                 if (best.Index != null)
                 {
-                    m_IndexNode = CMakeQueryIndex(s_NoFields, best);
+                    m_IndexNode = MakeQueryIndex(s_NoFields, best);
                 }
             }
 
             if (m_IndexNode == null && m_Query.OrderBy.Count > 0)
             {
-                List<Rank> idRanks = CSortIDRank(indexes);
-                Rank best = CSortRank(idRanks, true);
+                List<Rank> idRanks = SortIdRank(indexes);
+                Rank best = SortRank(idRanks, true);
                 if (best.Index != null)
                 {
-                    m_IndexNode = CMakeQueryIndex(s_NoFields, best);
+                    m_IndexNode = MakeQueryIndex(s_NoFields, best);
                 }
             }
 
@@ -144,30 +144,30 @@ namespace lanlaNix.ByteCodes
 
         sealed class Rank
         {
-            public readonly C57 Index;
+            public readonly IndexDescriptor Index;
             public readonly int Score;
 
-            public Rank(C57 index, int score)
+            public Rank(IndexDescriptor index, int score)
             {
                 Index = index;
                 Score = score;
             }
         }
 
-        int CGetIDLen(C57 index)
+        int GetIdLength(IndexDescriptor index)
         {
             if (m_IDLenCache == null)
             {
-                m_IDLenCache = new Dictionary<string, C36>();
+                m_IDLenCache = new Dictionary<string, IntKey>();
             }
-            C36 cached;
-            if (m_IDLenCache.TryGetValue(index.f171, out cached))
+            IntKey cached;
+            if (m_IDLenCache.TryGetValue(index.Name, out cached))
             {
-                return cached.f133;
+                return cached.Value;
             }
             int len = 0;
-            List<C207> keys = m_Query.OrderBy;
-            C56[] columns = index.f174;
+            List<IndexField> keys = m_Query.OrderBy;
+            KeyColumnDefinition[] columns = index.KeyColumns;
             if (keys.Count < 1)
             {
                 len = 0;
@@ -177,13 +177,13 @@ namespace lanlaNix.ByteCodes
                 for (int i = 0; i < columns.Length; i++)
                 {
                     int k = 0;
-                    if (columns[i].f168 == keys[k].f519)
+                    if (columns[i].Name == keys[k].Name)
                     {
                         len = 1;
                         k = 1;
                         for (; k < keys.Count; k++)
                         {
-                            if (columns.Length > (i + k) && (columns[i + k].f168 == keys[k].f519))
+                            if (columns.Length > (i + k) && (columns[i + k].Name == keys[k].Name))
                             {
                                 len++;
                             }
@@ -196,11 +196,11 @@ namespace lanlaNix.ByteCodes
                     }
                 }
             }
-            m_IDLenCache.Add(index.f171, C36.m129(len));
+            m_IDLenCache.Add(index.Name, IntKey.From(len));
             return len;
         }
 
-        Rank CSortRank(List<Rank> ranks, bool preferShort)
+        Rank SortRank(List<Rank> ranks, bool preferShort)
         {
             
             if (ranks.Count < 1)
@@ -212,24 +212,24 @@ namespace lanlaNix.ByteCodes
                 int CC = CA.Score.CompareTo(CB.Score);
                 if (CC == 0 && CA.Score > 0)
                 {
-                    if (CA.Index.f171 == CB.Index.f171)
+                    if (CA.Index.Name == CB.Index.Name)
                     {
                         return 0;
                     }
-                    int CD = CGetIDLen(CA.Index);
-                    int CE = CGetIDLen(CB.Index);
+                    int CD = GetIdLength(CA.Index);
+                    int CE = GetIdLength(CB.Index);
                     CC = CD.CompareTo(CE);
                     if (CC == 0)
                     {
-                        if (CA.Index.m157())
+                        if (CA.Index.IsPrimaryKey())
                         {
                             return 1;
                         }
-                        if (CB.Index.m157())
+                        if (CB.Index.IsPrimaryKey())
                         {
                             return -1;
                         }
-                        int CF = CA.Index.f174.Length - CB.Index.f174.Length;
+                        int CF = CA.Index.KeyColumns.Length - CB.Index.KeyColumns.Length;
                         if (preferShort)
                         {
                             CF = 0 - CF;
@@ -243,27 +243,27 @@ namespace lanlaNix.ByteCodes
             return ranks[ranks.Count - 1];
         }
 
-        List<Rank> CSortToHitRank(C207[] fields, List<C57> indexes)
+        List<Rank> SortToHitRank(IndexField[] fields, List<IndexDescriptor> indexes)
         {
             List<Rank> ranks = new List<Rank>();
-            foreach (C57 index in indexes)
+            foreach (IndexDescriptor index in indexes)
             {
-                ranks.Add(CSortToHitRank_one(fields, index));
+                ranks.Add(HitRankForIndex(fields, index));
             }
             return ranks;
         }
 
         const int HitRank = 33554432;
 
-        Rank CSortToHitRank_one(C207[] fields, C57 index)
+        Rank HitRankForIndex(IndexField[] fields, IndexDescriptor index)
         {
-            C56[] columns = index.f174;
+            KeyColumnDefinition[] columns = index.KeyColumns;
             if (fields.Length <= columns.Length)
             {
                 List<string> names = new List<string>();
-                foreach (C207 field in fields)
+                foreach (IndexField field in fields)
                 {
-                    names.Add(field.f519);
+                    names.Add(field.Name);
                 }
                 bool hit = true;
                 for (int i = 0; i < columns.Length; i++)
@@ -272,7 +272,7 @@ namespace lanlaNix.ByteCodes
                     {
                         break;
                     }
-                    if (!(names.Contains(columns[i].f168)))
+                    if (!(names.Contains(columns[i].Name)))
                     {
                         hit = false;
                         break;
@@ -281,12 +281,12 @@ namespace lanlaNix.ByteCodes
                 if (hit)
                 {
                     int score = HitRank;
-                    int idLen = CGetIDLen(index);
+                    int idLen = GetIdLength(index);
                     if (idLen > 0)
                     {
                         score += (idLen * 2);
                     }
-                    if (fields[0].f519.Equals(columns[0].f168))
+                    if (fields[0].Name.Equals(columns[0].Name))
                     {
                         score += 1;
                     }
@@ -301,7 +301,7 @@ namespace lanlaNix.ByteCodes
                 bool matched = false;
                 for (int k = 0; k < fields.Length; k++)
                 {
-                    if (columns[i].f168.Equals(fields[k].f519))
+                    if (columns[i].Name.Equals(fields[k].Name))
                     {
                         matched = true;
                         double weight = Math.Pow(2, (fields.Length - k));
@@ -315,7 +315,7 @@ namespace lanlaNix.ByteCodes
                 }
             }
 
-            if (fields.Length > 1 && rank.Score > 0 && fields[0].f519.Equals(columns[0].f168))
+            if (fields.Length > 1 && rank.Score > 0 && fields[0].Name.Equals(columns[0].Name))
             {
                 rank = new Rank(index, rank.Score + HitRank / 4);//plus lower rank
             }
@@ -325,13 +325,13 @@ namespace lanlaNix.ByteCodes
 
 
 
-        List<Rank> CSortIDRank(List<C57> indexes)
+        List<Rank> SortIdRank(List<IndexDescriptor> indexes)
         {
             List<Rank> ranks = new List<Rank>();
-            foreach (C57 index in indexes)
+            foreach (IndexDescriptor index in indexes)
             {
                 Rank rank = new Rank(null ,0);
-                int idLen = CGetIDLen(index);
+                int idLen = GetIdLength(index);
                 if (idLen > 0)
                 {
                     rank =  new Rank(index,idLen);
@@ -342,32 +342,32 @@ namespace lanlaNix.ByteCodes
         }
 
 
-        List<Rank> CSortToRank(List<string> orderBy, List<C57> indexes)
+        List<Rank> SortToRank(List<string> orderBy, List<IndexDescriptor> indexes)
         {
             List<Rank> ranks = new List<Rank>();
-            foreach (C57 index in indexes)
+            foreach (IndexDescriptor index in indexes)
             {
-                ranks.Add(CSortToRank_one(orderBy, index));
+                ranks.Add(OrderRankForIndex(orderBy, index));
             }
             return ranks;
         }
 
-        Rank CSortToRank_one(List<string> orderBy, C57 index)
+        Rank OrderRankForIndex(List<string> orderBy, IndexDescriptor index)
         {
-            C56[] columns = index.f174;
+            KeyColumnDefinition[] columns = index.KeyColumns;
             Rank rank = new Rank(null ,0);
             foreach (string name in orderBy)
             {
                 for (int i = 0; i < columns.Length; i++)
                 {
-                    if (columns[i].f168.Equals(name))
+                    if (columns[i].Name.Equals(name))
                     {
                         rank = new Rank(index,rank.Score + 1);
                     }
                 }
             }
 
-            if (orderBy.Count > 1 && rank.Score > 0 && orderBy[0].Equals(columns[0].f168))
+            if (orderBy.Count > 1 && rank.Score > 0 && orderBy[0].Equals(columns[0].Name))
             {
                  rank = new Rank(index,rank.Score + 256);
             }

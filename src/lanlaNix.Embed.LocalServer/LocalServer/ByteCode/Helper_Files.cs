@@ -4,17 +4,17 @@ using lanlaNix.LocalServer.IO;
 
 namespace lanlaNix.ByteCodes
 {
-    sealed class DirectSwapFile : C256
+    sealed class DirectSwapFile : SwapFileBase
     {
-        I254[] m_ReadStreams;
+        IRandomAccessReader[] m_ReadStreams;
         PageFile m_File;
         lanlaNix.LocalServer.Replication.IBoxRecycler2 m_Recycler2;
         public DirectSwapFile(string path, lanlaNix.LocalServer.DatabaseConfig config, lanlaNix.LocalServer.Replication.IBoxRecycler recycler)
             : base(config, recycler)
         {
-            if (config.ExistsStream(LastSwapFile.CMakeSwapFileName(path)))
+            if (config.ExistsStream(LastSwapFile.MakeSwapFileName(path)))
             {
-                C280.f710.m509(lanlaNix.LocalServer.SwapType.Last, LastSwapFile.CMakeSwapFileName(path));
+                MessageTemplate.DatabaseTypeMismatch.ThrowError(lanlaNix.LocalServer.SwapType.Last, LastSwapFile.MakeSwapFileName(path));
             }
             if (config.ReadStreamCount < 0)
             {
@@ -41,63 +41,63 @@ namespace lanlaNix.ByteCodes
             {
                 for (int i = 0; i < m_ReadStreams.Length; i++)
                 {
-                    m_ReadStreams[i] = C34.m128((ReadOnlyPageFile)m_ReadStreams[i]);
+                    m_ReadStreams[i] = DisposeHelper.SafeDispose((ReadOnlyPageFile)m_ReadStreams[i]);
                 }
             }
             m_ReadStreams = null;
-            m_File = C34.m128(m_File);
+            m_File = DisposeHelper.SafeDispose(m_File);
         }
 
-        public override bool m463(C72 key)
+        public override bool TryRead(FileAddress key)
         {
-            return m_File.CTryRead(key);
+            return m_File.TryRead(key);
         }
 
-        public override I254[] CGetReadStreams()
+        public override IRandomAccessReader[] GetReadStreams()
         {
             return m_ReadStreams;
         }
 
-        public override bool p26
+        public override bool IsEmpty
         {
             get { return m_File.Stream.Length == 0; }
         }
 
-        public override void m466(C19 log)
+        public override void WriteLog(CommitRecord log)
         {
-            if (log.f81 != null)
+            if (log.LoggedActions != null)
             {
-                log.f78.Actions = log.f81.Count;
+                log.ReplicationSocket.Actions = log.LoggedActions.Count;
             }
             if (m_Recycler2 != null)
             {
-                m_Recycler2.OnReceiving(log.f78);
+                m_Recycler2.OnReceiving(log.ReplicationSocket);
             }
-            lanlaNix.LocalServer.Replication.IBoxRecycler recycler = CGetRecycler();
-            C174 buffer = CGetBuffer();
+            lanlaNix.LocalServer.Replication.IBoxRecycler recycler = GetRecycler();
+            ByteArrayBuffer buffer = GetBuffer();
             if (recycler != null)
             {
                 log.ToStream(buffer);
             }
-            m_File.Save(log.f80);
+            m_File.Save(log.ChangedPages);
             lanlaNix.LocalServer.Replication.BoxData boxData = null;
             if (recycler != null)
             {
                 if (recycler is lanlaNix.LocalServer.Replication.IBoxRecycler3 ? ((lanlaNix.LocalServer.Replication.IBoxRecycler3)recycler).Enabled() : true)
                 {
-                    byte[] data = log.f77;
+                    byte[] data = log.Buffer;
                     if (data == null)
                     {
                         data = new byte[buffer.Length];
                         Buffer.BlockCopy(buffer.GetBuffer(), 0, data, 0, data.Length);
                     }
                     boxData = lanlaNix.LocalServer.Replication.BoxData.Create(data);
-                    recycler.OnReceived(log.f78, boxData, true);
+                    recycler.OnReceived(log.ReplicationSocket, boxData, true);
                 }
             }
             if (m_Recycler2 != null)
             {
-                m_Recycler2.OnFlushed(log.f78);
+                m_Recycler2.OnFlushed(log.ReplicationSocket);
             }
         }
     }

@@ -7,31 +7,31 @@ namespace lanlaNix.ByteCodes
 {
     sealed class ReadParserHelper
     {
-        C209 m_Exec;
-        C203 m_Node;
-        C201 m_Builder;
-        public ReadParserHelper(C201 builder, C203 node)
+        StatementParts m_Exec;
+        ExpressionNode m_Node;
+        NodeBuilder m_Builder;
+        public ReadParserHelper(NodeBuilder builder, ExpressionNode node)
         {
             m_Node = node;
-            m_Exec = new C209(node);
+            m_Exec = new StatementParts(node);
             m_Builder = builder;
         }
-        public C203 CReadExec()
+        public ExpressionNode ReadExec()
         {
-            if (m_Exec.f525 is C205)
+            if (m_Exec.TableNode is ValueNode)
             {
-                C208 CFake = new C208(m_Exec.f528);
-                List<C203> items = new List<C203>();
-                bool hasIDIndex = Scan_HasIDIndex(m_Exec.f527.p23, CFake.f524);
+                FromNode CFake = new FromNode(m_Exec.From);
+                List<ExpressionNode> items = new List<ExpressionNode>();
+                bool hasIDIndex = Scan_HasIDIndex(m_Exec.ClauseList.ChildNodes, CFake.IndexFields);
 
-                foreach (C203 ARow in m_Exec.f527.p23)
+                foreach (ExpressionNode ARow in m_Exec.ClauseList.ChildNodes)
                 {
-                    C203 item = ARow;
-                    if (ARow.p22 == E195.f469 && hasIDIndex)
+                    ExpressionNode item = ARow;
+                    if (ARow.NodeKind == NodeKind.Ordering && hasIDIndex)
                     {
                         item = null;
                     }
-                    else if (ARow.p22 == E195.f468)
+                    else if (ARow.NodeKind == NodeKind.WhereCondition)
                     {
                         item = Scan_WhereSubOrDel(ARow, CFake);
                     }
@@ -41,30 +41,30 @@ namespace lanlaNix.ByteCodes
                     }
                 }
 
-                C203 where = m_Exec.f527.m387(items.ToArray());
-                C203 query = C209.m399(m_Builder, m_Exec.f525, C209.m398(m_Builder), where, m_Exec.f528);
-                return Touch_WhereEqual_Index(m_Builder, query, CFake.f524);
+                ExpressionNode where = m_Exec.ClauseList.WithChildNodes(items.ToArray());
+                ExpressionNode query = StatementParts.CreateStatement(m_Builder, m_Exec.TableNode, StatementParts.CreateAllFields(m_Builder), where, m_Exec.From);
+                return Touch_WhereEqual_Index(m_Builder, query, CFake.IndexFields);
             }
-            return C281.m514<C203>();
+            return ExceptionHelper.Throw<ExpressionNode>();
         }
 
 
-        static C203 Touch_WhereEqual_Index(C201 builder, C203 node, C207[] fields)
+        static ExpressionNode Touch_WhereEqual_Index(NodeBuilder builder, ExpressionNode node, IndexField[] fields)
         {
-            return C193.m363(node, delegate(C203 CA)
+            return ExpressionTreeWalker.Replace(node, delegate(ExpressionNode CA)
             {
-                if (CA.p22 == E195.f462)
+                if (CA.NodeKind == NodeKind.FieldReference)
                 {
-                    C213 CIndex = new C213(CA);
+                    FieldNode CIndex = new FieldNode(CA);
                     for (int Out = 0; Out < fields.Length; Out++)
                     {
-                        if (CIndex.f537 == fields[Out].f519)
+                        if (CIndex.FieldName == fields[Out].Name)
                         {
                             if (fields.Length == 1)
                             {
-                                return C214.m394(builder, -1);
+                                return KeyColumnNode.CreateNode(builder, -1);
                             }
-                            return C214.m394(builder, Out);
+                            return KeyColumnNode.CreateNode(builder, Out);
                         }
                     }
                 }
@@ -73,22 +73,22 @@ namespace lanlaNix.ByteCodes
             );
         }
 
-        List<C216> ScanIDInChildren(C203[] children)
+        List<OrderByNode> ScanIDInChildren(ExpressionNode[] children)
         {
             bool? Beign = null;
-            List<C216> IDs = new List<C216>();
-            foreach (C203 sn in children)
+            List<OrderByNode> IDs = new List<OrderByNode>();
+            foreach (ExpressionNode sn in children)
             {
-                if (sn.p22 == E195.f469)
+                if (sn.NodeKind == NodeKind.Ordering)
                 {
-                    C216 ID = new C216(sn);
-                    if (ID.f541.p22 == E195.f462)
+                    OrderByNode ID = new OrderByNode(sn);
+                    if (ID.SortExpression.NodeKind == NodeKind.FieldReference)
                     {
-                        if (Beign != null && ID.f542 != Beign.Value)
+                        if (Beign != null && ID.IsAscending != Beign.Value)
                         {
                             return null;
                         }
-                        Beign = ID.f542;
+                        Beign = ID.IsAscending;
                         IDs.Add(ID);
                     }
                     else
@@ -100,16 +100,16 @@ namespace lanlaNix.ByteCodes
             return IDs;
         }
 
-        bool CIsOrAndWhereEqual(C203 node)
+        bool IsOrAndWhereEqual(ExpressionNode node)
         {
-            if (C196.m367(node.p22))
+            if (ExpressionKinds.IsOperator(node.NodeKind))
             {
-                C212 ex = new C212(node);
-                if (ex.f536 == E197.f486)
+                BinaryNode ex = new BinaryNode(node);
+                if (ex.Operator == BinaryOperator.Equal)
                 {
-                    if (ex.f534.p22 == E195.f467 || ex.f535.p22 == E195.f467)
+                    if (ex.LeftOperand.NodeKind == NodeKind.Parameter || ex.RightOperand.NodeKind == NodeKind.Parameter)
                     {
-                        if (ex.f534.p22 == E195.f462 || ex.f535.p22 == E195.f462)
+                        if (ex.LeftOperand.NodeKind == NodeKind.FieldReference || ex.RightOperand.NodeKind == NodeKind.FieldReference)
                         {
                             return true;
                         }
@@ -120,26 +120,26 @@ namespace lanlaNix.ByteCodes
         }
 
 
-        bool Scan_HasIDIndex(C203[] children, C207[] fields)
+        bool Scan_HasIDIndex(ExpressionNode[] children, IndexField[] fields)
         {
 
-            List<C216> ids = ScanIDInChildren(children);
+            List<OrderByNode> ids = ScanIDInChildren(children);
             if (ids == null || ids.Count < 1)
             {
                 return false;
             }
 
             int start = -1;
-            C213 first = new C213(ids[0].f541);
+            FieldNode first = new FieldNode(ids[0].SortExpression);
             for (int i = 0; i < fields.Length; i++)
             {
-                C207 field = fields[i];
-                if (field.f519 == first.f537)
+                IndexField field = fields[i];
+                if (field.Name == first.FieldName)
                 {
                     start = i;
                     break;
                 }
-                if (!CIsOrAndWhereEqual(field.f520))
+                if (!IsOrAndWhereEqual(field.ConditionNode))
                 {
                     return false;
                 }
@@ -156,8 +156,8 @@ namespace lanlaNix.ByteCodes
 
             for (int i = start; i < start + ids.Count; i++)
             {
-                C207 field = fields[i];
-                if (field.f521 != null && field.f521 == ids[i - start].f542 && field.f519 == (new C213(ids[i - start].f541).f537))
+                IndexField field = fields[i];
+                if (field.SortAscending != null && field.SortAscending == ids[i - start].IsAscending && field.Name == (new FieldNode(ids[i - start].SortExpression).FieldName))
                 {
                     continue;
                 }
@@ -166,31 +166,31 @@ namespace lanlaNix.ByteCodes
             return true;
         }
 
-        C203 Scan_WhereSubOrDel(C203 p11, C208 fake)
+        ExpressionNode Scan_WhereSubOrDel(ExpressionNode p11, FromNode fake)
         {
-            C203 inner = new C215(p11).f540;
-            List<C203> needDel = Get_ID_Or_Gt(fake);
+            ExpressionNode inner = new WhereNode(p11).ConditionNode;
+            List<ExpressionNode> needDel = Get_ID_Or_Gt(fake);
             inner = Scan_FilterNeedDelItems(inner, needDel);
             if (inner != null)
             {
-                inner = C215.m394(m_Builder, inner);
+                inner = WhereNode.CreateNode(m_Builder, inner);
             }
             return inner;
         }
 
-        C203 Scan_FilterNeedDelItems(C203 node, List<C203> needDel)
+        ExpressionNode Scan_FilterNeedDelItems(ExpressionNode node, List<ExpressionNode> needDel)
         {
             if (needDel.Contains(node))
             {
                 return null;
             }
-            if (C196.m367(node.p22))
+            if (ExpressionKinds.IsOperator(node.NodeKind))
             {
-                C212 ex = new C212(node);
-                if (ex.f536 == E197.f484)
+                BinaryNode ex = new BinaryNode(node);
+                if (ex.Operator == BinaryOperator.AndAlso)
                 {
-                    C203 left = Scan_FilterNeedDelItems(ex.f534, needDel);
-                    C203 right = Scan_FilterNeedDelItems(ex.f535, needDel);
+                    ExpressionNode left = Scan_FilterNeedDelItems(ex.LeftOperand, needDel);
+                    ExpressionNode right = Scan_FilterNeedDelItems(ex.RightOperand, needDel);
                     if (left == null)
                     {
                         return right;
@@ -199,34 +199,34 @@ namespace lanlaNix.ByteCodes
                     {
                         return left;
                     }
-                    return C212.m394(m_Builder, left, E197.f484, right);
+                    return BinaryNode.CreateNode(m_Builder, left, BinaryOperator.AndAlso, right);
                 }
             }
             return node;
         }
 
-        List<C203> Get_ID_Or_Gt(C208 fake)
+        List<ExpressionNode> Get_ID_Or_Gt(FromNode fake)
         {
-            List<C203> result = new List<C203>();
-            foreach (C207 field in fake.f524)
+            List<ExpressionNode> result = new List<ExpressionNode>();
+            foreach (IndexField field in fake.IndexFields)
             {
-                CScan_Touch_ID_Or_Gt(field.f520, result);
+                CollectAndOperands(field.ConditionNode, result);
             }
             return result;
         }
 
 
-        void CScan_Touch_ID_Or_Gt(C203 node, List<C203> result)
+        void CollectAndOperands(ExpressionNode node, List<ExpressionNode> result)
         {
             result.Add(node);
 
-            if (C196.m367(node.p22))
+            if (ExpressionKinds.IsOperator(node.NodeKind))
             {
-                C212 ex = new C212(node);
-                if (ex.f536 == E197.f484)
+                BinaryNode ex = new BinaryNode(node);
+                if (ex.Operator == BinaryOperator.AndAlso)
                 {
-                    CScan_Touch_ID_Or_Gt(ex.f534, result);
-                    CScan_Touch_ID_Or_Gt(ex.f535, result);
+                    CollectAndOperands(ex.LeftOperand, result);
+                    CollectAndOperands(ex.RightOperand, result);
                 }
             }
         }

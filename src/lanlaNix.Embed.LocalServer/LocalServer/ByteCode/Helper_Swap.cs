@@ -3,45 +3,45 @@ using lanlaNix.LocalServer.IO;
 
 namespace lanlaNix.ByteCodes
 {
-    abstract class C256 : IDisposable
+    abstract class SwapFileBase : IDisposable
     {
-        C174 m_Buffer;
+        ByteArrayBuffer m_Buffer;
         lanlaNix.LocalServer.Replication.IBoxRecycler m_Recycler;
-        public abstract bool p26 { get; }
-        public abstract I254[] CGetReadStreams();
-        public abstract bool m463(C72 key);
-        public abstract void m466(C19 log);
+        public abstract bool IsEmpty { get; }
+        public abstract IRandomAccessReader[] GetReadStreams();
+        public abstract bool TryRead(FileAddress key);
+        public abstract void WriteLog(CommitRecord log);
 
-        public C256(lanlaNix.LocalServer.DatabaseConfig config, lanlaNix.LocalServer.Replication.IBoxRecycler recycler)
+        public SwapFileBase(lanlaNix.LocalServer.DatabaseConfig config, lanlaNix.LocalServer.Replication.IBoxRecycler recycler)
         {
-            m_Buffer = C47.m134(config.SwapFileBuffer);
+            m_Buffer = SwapFileBufferFactory.Create(config.SwapFileBuffer);
             m_Recycler = recycler;
         }
 
-        protected C174 CGetBuffer()
+        protected ByteArrayBuffer GetBuffer()
         {
             return m_Buffer;
         }
 
-        protected lanlaNix.LocalServer.Replication.IBoxRecycler CGetRecycler()
+        protected lanlaNix.LocalServer.Replication.IBoxRecycler GetRecycler()
         {
             return m_Recycler;
         }
         
         public virtual void Dispose()
         {
-            m_Buffer = C34.m128(m_Buffer);
+            m_Buffer = DisposeHelper.SafeDispose(m_Buffer);
             m_Recycler = null;
         }
      
-        public I254 CGetFirstReadStream()
+        public IRandomAccessReader GetFirstReadStream()
         {
-            return CGetReadStreams()[0];
+            return GetReadStreams()[0];
         }
 
-        public static C256 m191(lanlaNix.LocalServer.DatabaseConfig config, string path, lanlaNix.LocalServer.Replication.IBoxRecycler recycler)
+        public static SwapFileBase Create(lanlaNix.LocalServer.DatabaseConfig config, string path, lanlaNix.LocalServer.Replication.IBoxRecycler recycler)
         {
-            C256 swap;
+            SwapFileBase swap;
             if (config.GetSwapType() == lanlaNix.LocalServer.SwapType.Last)
             {
                 swap = new LastSwapFile(path, config, recycler);
@@ -55,7 +55,7 @@ namespace lanlaNix.ByteCodes
 
         public ReadOnlyPageFile Setup()
         {
-            return (ReadOnlyPageFile)CGetFirstReadStream();
+            return (ReadOnlyPageFile)GetFirstReadStream();
         }
     }
 }

@@ -5,9 +5,9 @@ using lanlaNix.LocalServer.Replication;
 
 namespace lanlaNix.ByteCodes
 {
-    class LastSwapFile : C256
+    class LastSwapFile : SwapFileBase
     {
-        I254[] m_ReadStreams;
+        IRandomAccessReader[] m_ReadStreams;
         PageFile m_File;
         IBStream m_SwapStream;
         IBoxRecycler2 m_Recycler2;
@@ -15,7 +15,7 @@ namespace lanlaNix.ByteCodes
         volatile bool m_Ready;
         static readonly byte[] s_Empty =  new byte[4];
 
-        public static string CMakeSwapFileName(string path)
+        public static string MakeSwapFileName(string path)
         {
             return path + ".swp";
         }
@@ -32,14 +32,14 @@ namespace lanlaNix.ByteCodes
             {
                 config.ReadStreamCount = 99;
             }
-            m_SwapStream = config.CreateStream(CMakeSwapFileName(path), lanlaNix.LocalServer.StreamAccess.ReadWrite);
+            m_SwapStream = config.CreateStream(MakeSwapFileName(path), lanlaNix.LocalServer.StreamAccess.ReadWrite);
             m_File = new PageFile(config.CreateStream(path, lanlaNix.LocalServer.StreamAccess.ReadWrite), config.FileIncSize);
             m_ReadStreams = new ReadOnlyPageFile[config.ReadStreamCount];
             for (int i = 0; i < m_ReadStreams.Length; i++)
             {
                 m_ReadStreams[i] = new ReadOnlyPageFile(config.CreateStream(path, lanlaNix.LocalServer.StreamAccess.Read));
             }
-            C174 buffer = CGetBuffer();
+            ByteArrayBuffer buffer = GetBuffer();
             buffer.Position = 0;
             bool recovered = true;
             if (m_SwapStream.Length > 0)
@@ -49,32 +49,32 @@ namespace lanlaNix.ByteCodes
                     int Len;
                     if (buffer.Read(m_SwapStream, 0, out Len) && Len != 0)
                     {
-                        C280.f711.m511("Begin");
+                        MessageTemplate.TryingRepair.Log("Begin");
 
                         recovered = false;
                         byte[] Bs = new byte[Len];
                         if (m_SwapStream.Read(0, Bs, 0, Bs.Length) == Bs.Length)
                         {
-                            C19 log = C19.Load(Bs, true);
+                            CommitRecord log = CommitRecord.Load(Bs, true);
                             if (log != null)
                             {
                                 try
                                 {
-                                    m_File.Save(log.f80);
+                                    m_File.Save(log.ChangedPages);
                                     if (recycler != null)
                                     {
                                         if (recycler is IBoxRecycler3 ? ((IBoxRecycler3)recycler).Enabled() : true)
                                         {
-                                            recycler.OnReceived(log.f78, BoxData.Create(log.f77), false);
+                                            recycler.OnReceived(log.ReplicationSocket, BoxData.Create(log.Buffer), false);
                                         }
                                     }
-                                    C280.f711.m511("Fixed");
+                                    MessageTemplate.TryingRepair.Log("Fixed");
 
                                     recovered = true;
                                 }
                                 catch (Exception Er)
                                 {
-                                    C280.f713.m511(Er.Message);
+                                    MessageTemplate.SwapFileBroken.Log(Er.Message);
                                     return;
                                 }
                             }
@@ -83,12 +83,12 @@ namespace lanlaNix.ByteCodes
                 }
                 catch (Exception Er)
                 {
-                    C280.f713.m511(Er.Message);
+                    MessageTemplate.SwapFileBroken.Log(Er.Message);
                 }
             }
             if (!recovered)
             {
-                C280.f713.m511("Ignore");
+                MessageTemplate.SwapFileBroken.Log("Ignore");
             }
             m_SwapStream.BeginWrite(0, 0);
             m_SwapStream.Write(0, s_Empty, 0, s_Empty.Length);
@@ -111,71 +111,71 @@ namespace lanlaNix.ByteCodes
             {
                 for (int i = 0; i < m_ReadStreams.Length; i++)
                 {
-                    m_ReadStreams[i] = C34.m128((ReadOnlyPageFile)m_ReadStreams[i]);
+                    m_ReadStreams[i] = DisposeHelper.SafeDispose((ReadOnlyPageFile)m_ReadStreams[i]);
                 }
             }
             m_ReadStreams = null;
-            m_File = C34.m128(m_File);
-            m_SwapStream = C34.m128(m_SwapStream);
+            m_File = DisposeHelper.SafeDispose(m_File);
+            m_SwapStream = DisposeHelper.SafeDispose(m_SwapStream);
         }
 
-        public override bool m463(C72 key)
+        public override bool TryRead(FileAddress key)
         {
-            return m_File.CTryRead(key);
+            return m_File.TryRead(key);
         }
 
-        public override I254[] CGetReadStreams()
+        public override IRandomAccessReader[] GetReadStreams()
         {
             return m_ReadStreams;
         }
 
-        public override bool p26
+        public override bool IsEmpty
         {
             get { return m_File.Stream.Length == 0; }
         }
 
-        public override void m466(C19 log)
+        public override void WriteLog(CommitRecord log)
         {
-            if (log.f80.Count >0)
+            if (log.ChangedPages.Count >0)
             {
                 if (!m_Ready)
                 {
-                    C280.f713.m509("DBFile");
+                    MessageTemplate.SwapFileBroken.ThrowError("DBFile");
                 }
                 m_Ready = false;
 
-                if (log.f81 != null)
+                if (log.LoggedActions != null)
                 {
-                    log.f78.Actions = log.f81.Count;
+                    log.ReplicationSocket.Actions = log.LoggedActions.Count;
                 }
                 if (m_Recycler2 != null)
                 {
-                    m_Recycler2.OnReceiving(log.f78);
+                    m_Recycler2.OnReceiving(log.ReplicationSocket);
                 }
                                 
-                C174 buffer = CGetBuffer();
+                ByteArrayBuffer buffer = GetBuffer();
                 log.ToStream(buffer);
                 m_SwapStream.BeginWrite(0, 0);
                 m_SwapStream.Write(0, buffer.GetBuffer(), 0, buffer.Length);
                 m_SwapStream.EndWrite();
                 m_SwapStream.Flush();
                 
-                m_File.Save(log.f80);
+                m_File.Save(log.ChangedPages);
 
-                lanlaNix.LocalServer.Replication.IBoxRecycler recycler = CGetRecycler();
+                lanlaNix.LocalServer.Replication.IBoxRecycler recycler = GetRecycler();
                 lanlaNix.LocalServer.Replication.BoxData boxData = null;
                 if (recycler != null)
                 {
                     if (recycler is lanlaNix.LocalServer.Replication.IBoxRecycler3 ? ((lanlaNix.LocalServer.Replication.IBoxRecycler3)recycler).Enabled() : true)
                     {
-                        byte[] data = log.f77;
+                        byte[] data = log.Buffer;
                         if (data == null)
                         {
                             data = new byte[buffer.Length];
                             Buffer.BlockCopy(buffer.GetBuffer(), 0, data, 0, data.Length);
                         }
                         boxData = lanlaNix.LocalServer.Replication.BoxData.Create(data);
-                        recycler.OnReceived(log.f78, boxData, true);
+                        recycler.OnReceived(log.ReplicationSocket, boxData, true);
                     }
                 }
                 
@@ -187,7 +187,7 @@ namespace lanlaNix.ByteCodes
 
                 if (m_Recycler2 != null)
                 {
-                    m_Recycler2.OnFlushed(log.f78);
+                    m_Recycler2.OnFlushed(log.ReplicationSocket);
                 }
 
                 m_Ready = true;

@@ -7,54 +7,54 @@ using lanlaNix.LocalServer.Replication;
 
 namespace lanlaNix.ByteCodes
 {
-    internal sealed class C19
+    internal sealed class CommitRecord
     {
         private static readonly System.Guid Buf = new System.Guid("{A9BD3659-D43A-434F-9690-E597373DB6D5}");
-        private static readonly C86 SoleIO = C107.f322;
-        public string f75;
+        private static readonly ReplicationSocketSerializer SoleIO = StandardSerializers.ReplicationSockets;
+        public string ErrorMessage;
 
-        public volatile bool f76 = false;
+        public volatile bool IsFlushed = false;
 
-        public byte[] f77;
-        public Socket f78;
-        public bool f79;
-        internal List<VEntity<object, C72>> f81;
+        public byte[] Buffer;
+        public Socket ReplicationSocket;
+        public bool HasSchemaChange;
+        internal List<VEntity<object, FileAddress>> LoggedActions;
 
-        public Dictionary<C72, C263> f80 = new Dictionary<C72, C263>();
-        public C19(Socket so)
+        public Dictionary<FileAddress, PageEntry> ChangedPages = new Dictionary<FileAddress, PageEntry>();
+        public CommitRecord(Socket so)
         {
-            f79 = false;
-            f78 = so;
+            HasSchemaChange = false;
+            ReplicationSocket = so;
         }
 
-        internal void Add(string table, ActionType type, C138 w)
+        internal void Add(string table, ActionType type, IndexRow w)
         {
-            if (f81 == null)
+            if (LoggedActions == null)
             {
-                f81 = new List<VEntity<object, C72>>();
-                f81.Add(new VEntity<object, C72>()
+                LoggedActions = new List<VEntity<object, FileAddress>>();
+                LoggedActions.Add(new VEntity<object, FileAddress>()
                 {
                     TableName = string.Empty,
                     ActionType = ActionType.Begin,
-                    Key = f78.ID,
-                    Value = C72.f207
+                    Key = ReplicationSocket.ID,
+                    Value = FileAddress.Empty
                 });
             }
-            f81.Add(new VEntity<object, C72>()
+            LoggedActions.Add(new VEntity<object, FileAddress>()
             {
                 TableName = table,
                 ActionType = type,
-                Key = w.m229(),
-                Value = w.m81()
+                Key = w.GetRowKey(),
+                Value = w.GetFileAddress()
             });
         }
-        internal static C19 Load(byte[] Buffer, bool includeBoxes)
+        internal static CommitRecord Load(byte[] Buffer, bool includeBoxes)
         {
-            C19 tmp = new C19(Socket.Empty);
-            tmp.f77 = Buffer;
-            using (C174 ms = new C174(Buffer))
+            CommitRecord tmp = new CommitRecord(Socket.Empty);
+            tmp.Buffer = Buffer;
+            using (ByteArrayBuffer ms = new ByteArrayBuffer(Buffer))
             {
-                if (ms.m317() != Buffer.Length)
+                if (ms.ReadInt32() != Buffer.Length)
                 {
                     return null;
                 }
@@ -64,11 +64,11 @@ namespace lanlaNix.ByteCodes
                     return null;
                 }
 
-                tmp.f78 = (Socket)SoleIO.m162(ms);
-                tmp.f79 = ms.m307();
-                ReadHelper(ms, tmp.f80);
+                tmp.ReplicationSocket = (Socket)SoleIO.ReadObject(ms);
+                tmp.HasSchemaChange = ms.ReadBoolean();
+                ReadHelper(ms, tmp.ChangedPages);
 
-                if (ms.ReadGuid() != tmp.f78.ID)
+                if (ms.ReadGuid() != tmp.ReplicationSocket.ID)
                 {
                     return null;
                 }
@@ -77,21 +77,21 @@ namespace lanlaNix.ByteCodes
                 {
                     if (!ms.ReadBit())
                     {
-                        int c = ms.m317();
-                        tmp.f81 = new List<VEntity<object, C72>>();
+                        int c = ms.ReadInt32();
+                        tmp.LoggedActions = new List<VEntity<object, FileAddress>>();
                         for (int i = 0; i < c; i++)
                         {
-                            VEntity<object, C72> ve = new VEntity<object, C72>()
+                            VEntity<object, FileAddress> ve = new VEntity<object, FileAddress>()
                             {
-                                TableName = ms.m330(),
+                                TableName = ms.ReadString(),
                                 ActionType = ms.ReadActionType(),
-                                Key = C106.ReadValue(ms),
-                                Value = ms.m322(),
+                                Key = FieldTypeRegistry.ReadValue(ms),
+                                Value = ms.ReadFileAddress(),
                             };
-                            tmp.f81.Add(ve);
+                            tmp.LoggedActions.Add(ve);
                         }
                     }
-                    if (ms.ReadGuid() != tmp.f78.ID)
+                    if (ms.ReadGuid() != tmp.ReplicationSocket.ID)
                     {
                         return null;
                     }
@@ -100,76 +100,76 @@ namespace lanlaNix.ByteCodes
             return tmp;
         }
 
-        internal void ToStream(C174 ms)
+        internal void ToStream(ByteArrayBuffer ms)
         {
-            C174 ms2 = ms;
+            ByteArrayBuffer ms2 = ms;
             ms2.Position = 0;
-            if (f77 != null)
+            if (Buffer != null)
             {
-                ms2.m80(f77);
+                ms2.Write(Buffer);
                 return;
             }
 
-            ms2.m80(-1);
+            ms2.Write(-1);
             ms2.WriteGuid(Buf);
-            SoleIO.m161(ms2, f78);
-            ms2.m80(f79);
-            WriteHelper(f80, ms2);
-            ms2.WriteGuid(f78.ID);
+            SoleIO.WriteObject(ms2, ReplicationSocket);
+            ms2.Write(HasSchemaChange);
+            WriteHelper(ChangedPages, ms2);
+            ms2.WriteGuid(ReplicationSocket.ID);
 
-            if (!ms2.WriteBit(f81 == null))
+            if (!ms2.WriteBit(LoggedActions == null))
             {
-                ms2.m80(f81.Count);
-                foreach (VEntity<object, C72> ve in f81)
+                ms2.Write(LoggedActions.Count);
+                foreach (VEntity<object, FileAddress> ve in LoggedActions)
                 {
-                    ms2.m329(ve.TableName);
+                    ms2.WriteString(ve.TableName);
                     ms2.WriteActionType(ve.ActionType);
-                    C106.WriteValue(ms2, ve.Key);
-                    ms2.m321(ve.Value);
+                    FieldTypeRegistry.WriteValue(ms2, ve.Key);
+                    ms2.WriteFileAddress(ve.Value);
                 }
             }
-            ms2.WriteGuid(f78.ID);
+            ms2.WriteGuid(ReplicationSocket.ID);
 
             var eFlag = ms2.Length;
             ms2.Position = 0;
-            ms2.m80(eFlag);
+            ms2.Write(eFlag);
             ms2.Position = eFlag;
         }
-        public static void WriteHelper(Dictionary<C72, C263> CCallMap, C173 ms)
+        public static void WriteHelper(Dictionary<FileAddress, PageEntry> CCallMap, ByteArrayWriter ms)
         {
             Cbuild tIO = new Cbuild(ms);
             foreach (var kv in CCallMap)
             {
-                ms.m321(kv.Key);
-                kv.Value.m474(null).m72(tIO);
-                ms.m80(-1L);
+                ms.WriteFileAddress(kv.Key);
+                kv.Value.GetView(null).WriteInto(tIO);
+                ms.Write(-1L);
             }
-            ms.m321(C72.f207);
+            ms.WriteFileAddress(FileAddress.Empty);
         }
 
 
-        public static void ReadHelper(C172 ms, Dictionary<C72, C263> CCallMap)
+        public static void ReadHelper(ByteArrayReader ms, Dictionary<FileAddress, PageEntry> CCallMap)
         {
             while (true)
             {
-                C72 len = ms.m322();
-                if (len.m187())
+                FileAddress len = ms.ReadFileAddress();
+                if (len.IsEmpty())
                 {
                     break;
                 }
-                C19.CCBlock block = new CCBlock(ms.GetBuffer());
+                CommitRecord.CCBlock block = new CCBlock(ms.GetBuffer());
                 while (true)
                 {
-                    var address = ms.m319();
+                    var address = ms.ReadInt64();
                     if (address == -1)
                     {
                         break;
                     }
-                    int count = ms.m317();
+                    int count = ms.ReadInt32();
                     block.Write(address, count, ms.Position);
                     ms.Position += count;
                 }
-                C263 cc = new C263(len, (I259)block);
+                PageEntry cc = new PageEntry(len, (IPageContent)block);
                 CCallMap.Add(len, cc);
             }
         }
@@ -178,24 +178,24 @@ namespace lanlaNix.ByteCodes
         {
         }
 
-        private sealed class Cbuild : I253
+        private sealed class Cbuild : IRandomAccessWriter
         {
-            private C173 ms;
+            private ByteArrayWriter ms;
 
-            public Cbuild(C173 m)
+            public Cbuild(ByteArrayWriter m)
             {
                 ms = m;
             }
 
-            void I253.m80(Int64 address, byte[] buf, int off, int count)
+            void IRandomAccessWriter.Write(Int64 address, byte[] buf, int off, int count)
             {
-                ms.m80(address);
-                ms.m80(count);
-                ms.m80(buf, off, count);
+                ms.Write(address);
+                ms.Write(count);
+                ms.Write(buf, off, count);
             }
         }
 
-        public sealed class CCBlock : I259
+        public sealed class CCBlock : IPageContent
         {
             private List<Slot> slots;
             public readonly byte[] Buffer;
@@ -210,8 +210,8 @@ namespace lanlaNix.ByteCodes
                 if (slots != null && slots.Count == 1)
                 {
                     var slot = slots[0];
-                    var result = new byte[slot.Builder.f210];
-                    System.Buffer.BlockCopy(Buffer, slot.Offset, result, 0, slot.Builder.f210);
+                    var result = new byte[slot.Builder.Length];
+                    System.Buffer.BlockCopy(Buffer, slot.Offset, result, 0, slot.Builder.Length);
                     return result;
                 }
                 return null;
@@ -223,31 +223,31 @@ namespace lanlaNix.ByteCodes
                 {
                     slots = new List<Slot>();
                 }
-                slots.Add(Slot.Create(C72.m55(address, count), offset));
+                slots.Add(Slot.Create(FileAddress.Create(address, count), offset));
             }
 
-            public void m72(I253 writer)
+            public void WriteInto(IRandomAccessWriter writer)
             {
                 if (slots != null)
                 {
                     foreach (var slot in slots)
                     {
-                        writer.m80(slot.Builder.f209, Buffer, slot.Offset, slot.Builder.f210);
+                        writer.Write(slot.Builder.Start, Buffer, slot.Offset, slot.Builder.Length);
                     }
                 }
             }
 
             private sealed class Slot
             {
-                public readonly C72 Builder;
+                public readonly FileAddress Builder;
                 public readonly int Offset;
 
-                public static Slot Create(C72 builder, int offset)
+                public static Slot Create(FileAddress builder, int offset)
                 {
                     return new Slot(builder, offset);
                 }
 
-                private Slot(C72 builder, int offset)
+                private Slot(FileAddress builder, int offset)
                 {
                     Builder = builder;
                     Offset = offset;

@@ -11,13 +11,13 @@ namespace lanlaNix.LocalServer.Helper
             {
                 return (T)(object)buffer;
             }
-            var ms = new C174(buffer);
+            var ms = new ByteArrayBuffer(buffer);
             ms.Position = start;
-            return (T)C139.m202<T>().m162(ms);
+            return (T)RecordSerializers.ForType<T>().ReadObject(ms);
         }
         public static int Serialize<V>(V value, ref byte[] cache, int start) where V : class
         {
-            var ms = new C174(cache);
+            var ms = new ByteArrayBuffer(cache);
             ms.InitBuffer = true;
             ms.Position = start;
             Serialize(value, ms);
@@ -25,34 +25,34 @@ namespace lanlaNix.LocalServer.Helper
             return ms.Position - start;
         }
 
-        internal static void Serialize<V>(V value, C174 ms) where V : class
+        internal static void Serialize<V>(V value, ByteArrayBuffer ms) where V : class
         {
             if (value is byte[])
             {
                 byte[] bt = (byte[])(object)value;
-                ms.m80(bt);
+                ms.Write(bt);
                 return;
             }
-            C139.m202<V>().m161(ms, value);
+            RecordSerializers.ForType<V>().WriteObject(ms, value);
         }
 
         public static int Serialize(object[] objs, ref byte[] cache, int start)
         {
-            var ms = new C174(cache);
+            var ms = new ByteArrayBuffer(cache);
             ms.InitBuffer = true;
             ms.Position = start;
-            new ObjectArraySerializer().m161(ms, objs);
+            new ObjectArraySerializer().WriteObject(ms, objs);
             cache = ms.GetBuffer();
             return ms.Position - start;
         }
 
         public static Object[] DeSerialize(byte[] cache, ref int start)
         {
-            var ms = new C174(cache);
+            var ms = new ByteArrayBuffer(cache);
             ms.Position = start;
             try
             {
-                return (Object[])new ObjectArraySerializer().m162(ms);
+                return (Object[])new ObjectArraySerializer().ReadObject(ms);
             }
             finally
             {

@@ -21,7 +21,7 @@ namespace lanlaNix.LocalServer.Helper
 
         public static String ObjectFormat<T>(T src, bool addP) where T : class
         {
-            var acc = C185<T>.f438;
+            var acc = MembersOf<T>.Shared;
             if (BoxReadableAttribute.ObjectFormat != null)
             {
                 return BoxReadableAttribute.ObjectFormat(typeof(T), src, acc.GetNames(src));
@@ -108,7 +108,7 @@ namespace lanlaNix.LocalServer.Helper
 
             {
                 var n_obj = new Dictionary<String, Object>();
-                var acc = C185<D>.f438;
+                var acc = MembersOf<D>.Shared;
                 foreach (var key in acc.GetNames(obj))
                 {
                     var val = acc.GetValue(obj, key);

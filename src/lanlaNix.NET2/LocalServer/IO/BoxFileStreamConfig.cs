@@ -90,7 +90,7 @@ namespace lanlaNix.LocalServer.IO
         private IBStream CreateStream(bool flushBeforeRead, String path, StreamAccess access)
         {
             var fullPath = GetFullPath(path);
-            D1 closeEvent = null;
+            ActionCallback closeEvent = null;
             var strTwice = "File Opened Twice, ";
             if (AppTimeout == 0 && access == StreamAccess.ReadWrite && _openedFiles != null)
             {
@@ -98,7 +98,7 @@ namespace lanlaNix.LocalServer.IO
                 {
                     if (_openedFiles.ContainsKey(fullPath))
                     {
-                        C281.m514(strTwice + fullPath + ", Threads", null);
+                        ExceptionHelper.Throw(strTwice + fullPath + ", Threads", null);
                     }
                     else
                     {
@@ -113,7 +113,7 @@ namespace lanlaNix.LocalServer.IO
                 fs = _fileStream(fullPath, access);
                 if (access == StreamAccess.ReadWrite && _openedFiles != null && !BoxSystem.MS.File.Space(fs, long.MaxValue - 16, 1, AppTimeout))
                 {
-                    C281.m514(strTwice + fullPath + ", Applications", null);
+                    ExceptionHelper.Throw(strTwice + fullPath + ", Applications", null);
                 }
             }
             catch
@@ -155,7 +155,7 @@ namespace lanlaNix.LocalServer.IO
 
         public override void Dispose()
         {
-            adapter = C34.m128(adapter);
+            adapter = DisposeHelper.SafeDispose(adapter);
             base.Dispose();
         }
     }

@@ -5,152 +5,152 @@ using lanlaNix.LocalServer.IO;
 
 namespace lanlaNix.ByteCodes
 {
-    internal abstract class C281
+    internal abstract class ExceptionHelper
     {
-        public static void m513(string message = null)
+        public static void ThrowToDo(string message = null)
         {
             throw new lanlaNix.E.ToDoException(message);
         }
 
-        public static void m514(string message = null, Exception inner = null) {
-            m514<object>(message, inner);
+        public static void Throw(string message = null, Exception inner = null) {
+            Throw<object>(message, inner);
         }
         
-        public static T m514<T>(string message = null, Exception inner = null)
+        public static T Throw<T>(string message = null, Exception inner = null)
         {
             throw new lanlaNix.E.UnexpectedException("DB:" + message, inner);
         }
     }
-    internal sealed class C282
+    internal sealed class Watermark
     {
-        public C282()
+        public Watermark()
         { }
-        public static string f740 = " From 2011/3/21. you can't see me";
+        public static string WatermarkText = " From 2011/3/21. you can't see me";
     }
-    internal delegate void D1();
-    internal delegate void D2<T>(T t);
-    internal delegate TResult D3<TResult>();
-    internal delegate TResult D4<A, TResult>(A a);
-    internal delegate void D41(I42 self, C43 args, string msg);
-    internal delegate TResult D5<A, B, TResult>(A a, B b);
-    internal enum E104
+    internal delegate void ActionCallback();
+    internal delegate void ValueHandler<T>(T t);
+    internal delegate TResult ResultCallback<TResult>();
+    internal delegate TResult UnaryFunction<A, TResult>(A a);
+    internal delegate void LimitExceededHandler(ILimitNotifier self, ResizeArgs args, string msg);
+    internal delegate TResult BinaryFunction<A, B, TResult>(A a, B b);
+    internal enum FieldTypeGroup
     {
-        f252 = 128,
-        f253 = 148,
-        f254 = 168,
-        f255 = 188
+        FixedTypes = 128,
+        NullableTypes = 148,
+        ArrayTypes = 168,
+        ObjectTypes = 188
     }
-    internal enum E105
+    internal enum FieldType
     {
-        f256 = 0,
-        f257 = 129,
-        f258 = 130,
-        f259 = 131,
-        f260 = 132,
-        f261 = 133,
-        f262 = 134,
-        f263 = 135,
-        f264 = 136,
-        f265 = 137,
-        f266 = 138,
-        f267 = 139,
-        f268 = 140,
-        f269 = 141,
-        f270 = 142,
-        f271 = 143,
-        f272 = 149,
-        f273 = 150,
-        f274 = 151,
-        f275 = 152,
-        f276 = 153,
-        f277 = 154,
-        f278 = 155,
-        f279 = 156,
-        f280 = 157,
-        f281 = 158,
-        f282 = 159,
-        f283 = 160,
-        f284 = 161,
-        f285 = 162,
-        f286 = 163,
-        f287 = 169,
-        f288 = 170,
-        f289 = 171,
-        f290 = 172,
-        f291 = 173,
-        f292 = 174,
-        f293 = 175,
-        f294 = 176,
-        f295 = 177,
-        f296 = 178,
-        f297 = 179,
-        f298 = 180,
-        f299 = 181,
-        f300 = 182,
-        f301 = 183,
-        f302 = 189,
-        f303 = 190,
-        f304 = 191,
-        f305 = 192,
-        f306 = 193,
-        f307 = 194,
-        f308 = 196,
-        f309 = 197,
-        f310 = 198
+        None = 0,
+        Bool = 129,
+        Byte = 130,
+        SByte = 131,
+        Char = 132,
+        Short = 133,
+        UShort = 134,
+        Int = 135,
+        UInt = 136,
+        Long = 137,
+        ULong = 138,
+        Float = 139,
+        Double = 140,
+        Decimal = 141,
+        DateTime = 142,
+        Guid = 143,
+        NullableBool = 149,
+        NullableByte = 150,
+        NullableSByte = 151,
+        NullableChar = 152,
+        NullableShort = 153,
+        NullableUShort = 154,
+        NullableInt = 155,
+        NullableUInt = 156,
+        NullableLong = 157,
+        NullableULong = 158,
+        NullableFloat = 159,
+        NullableDouble = 160,
+        NullableDecimal = 161,
+        NullableDateTime = 162,
+        NullableGuid = 163,
+        BoolArray = 169,
+        ByteArray = 170,
+        SByteArray = 171,
+        CharArray = 172,
+        ShortArray = 173,
+        UShortArray = 174,
+        IntArray = 175,
+        UIntArray = 176,
+        LongArray = 177,
+        ULongArray = 178,
+        FloatArray = 179,
+        DoubleArray = 180,
+        DecimalArray = 181,
+        DateTimeArray = 182,
+        GuidArray = 183,
+        String = 189,
+        StringArray = 190,
+        UString = 191,
+        MemoryStream = 192,
+        Dictionary = 193,
+        NoneValue = 194,
+        ObjectArray = 196,
+        Null = 197,
+        Unsupported = 198
     }
-    internal enum E131
+    internal enum CommitStatus
     {
-        f328 = 0,
-        f329 = 1,
-        f330 = 2,
-        f331 = 3
+        Conflict = 0,
+        Success = 1,
+        DuplicateKey = 2,
+        IndexConstraint = 3
     }
-    internal enum E195
+    internal enum NodeKind
     {
-        f454 = 0,
-        f455 = 1,
-        f456 = 2,
-        f457 = 3,
-        f458 = 4,
-        f459 = 5,
-        f460 = 6,
-        f461 = 7,
-        f462 = 8,
-        f463 = 9,
-        f464 = 10,
-        f465 = 11,
-        f466 = 12,
-        f467 = 13,
-        f468 = 14,
-        f469 = 15,
-        f470 = 16,
-        f471 = 17,
-        f472 = 18,
-        f473 = 19,
-        f474 = 20,
-        f475 = 21,
-        f476 = 22,
-        f477 = 23,
-        f478 = 24,
-        f479 = 25,
-        f480 = 26,
-        f481 = 27
+        Undefined = 0,
+        Projection = 1,
+        ClauseList = 2,
+        ConstantValue = 3,
+        TypedSelect = 4,
+        QueryExpression = 5,
+        Reserved6 = 6,
+        Reserved7 = 7,
+        FieldReference = 8,
+        KeyColumnReference = 9,
+        Statement = 10,
+        FromTable = 11,
+        IndexField = 12,
+        Parameter = 13,
+        WhereCondition = 14,
+        Ordering = 15,
+        RowLimit = 16,
+        FunctionCall = 17,
+        BinaryBegin = 18,
+        AndAlso = 19,
+        OrElse = 20,
+        Equal = 21,
+        NotEqual = 22,
+        LessThan = 23,
+        LessThanOrEqual = 24,
+        GreaterThan = 25,
+        GreaterThanOrEqual = 26,
+        BinaryEnd = 27
     }
-    internal enum E197
+    internal enum BinaryOperator
     {
-        f482 = 0,
-        f483 = 18,
-        f484 = 19,
-        f485 = 20,
-        f486 = 21,
-        f487 = 22,
-        f488 = 23,
-        f489 = 24,
-        f490 = 25,
-        f491 = 26,
-        f492 = 27
+        NoOperator = 0,
+        BinaryBegin = 18,
+        AndAlso = 19,
+        OrElse = 20,
+        Equal = 21,
+        NotEqual = 22,
+        LessThan = 23,
+        LessThanOrEqual = 24,
+        GreaterThan = 25,
+        GreaterThanOrEqual = 26,
+        BinaryEnd = 27
     }
-    internal interface I171 : IDisposable
+    internal interface IOutputBuffer : IDisposable
     {
         byte[] GetBuffer();
         int Position
@@ -163,16 +163,16 @@ namespace lanlaNix.ByteCodes
             get;
         }
     }
-    internal interface I253
+    internal interface IRandomAccessWriter
     {
-        void m80(long position, byte[] buffer, int offset, int count);
+        void Write(long position, byte[] buffer, int offset, int count);
     }
-    internal interface I254
+    internal interface IRandomAccessReader
     {
-        int m294(long position, byte[] buffer, int offset, int count);
+        int ReadAt(long position, byte[] buffer, int offset, int count);
     }
-    internal interface I258
+    internal interface IParsedPage
     {
-        I259 m174(C263 entry, C174 buffer);
+        IPageContent CreateView(PageEntry entry, ByteArrayBuffer buffer);
     }
 }
