@@ -425,7 +425,7 @@ namespace lanlaNix.ByteCodes
 			return BEntity;
 		}
 
-		T ToM<T>(TransactionIndex c)
+		T ReadRecord<T>(TransactionIndex c)
 			where T : class, new()
 		{
 			if (c.IsKeyOnly)
@@ -503,7 +503,7 @@ namespace lanlaNix.ByteCodes
 			{
 				return (T)(Object)GetADBEntity(c);
 			}
-			return this.ToM<T>(c);
+			return this.ReadRecord<T>(c);
 		}
 
         readonly static object[] FIELDS_TABLE_NULL_KEY = new object[0];
@@ -597,7 +597,7 @@ namespace lanlaNix.ByteCodes
 
         bool delete(Int64 pos, T key, out T result)
         {
-            LinkedList<SV<TreePage<T>, IntKey>> stack = LinkedList<SV<TreePage<T>, IntKey>>.Create();
+            ItemStack<StackItem<TreePage<T>, IntKey>> stack = ItemStack<StackItem<TreePage<T>, IntKey>>.Create();
             while (true)
             {
                 TreePage<T> node = mgr.MoveFrom(pos);
@@ -610,7 +610,7 @@ namespace lanlaNix.ByteCodes
                 {
                     splitleft(ref node);
                 }
-                LLS.Push<TreePage<T>, IntKey>(stack, node, IntKey.From(check));
+                ItemStacks.Push<TreePage<T>, IntKey>(stack, node, IntKey.From(check));
                 if (check > 0)
                 {
                     Int64 p = node.dataArray.ToSuffixLeft(check);
@@ -660,9 +660,9 @@ namespace lanlaNix.ByteCodes
             bool rootpageDeleted = false;
             do
             {
-                SV<TreePage<T>, IntKey> sv = stack.Pop();
-                TreePage<T> node = sv.sV;
-                int check = sv.V.Value;
+                StackItem<TreePage<T>, IntKey> sv = stack.Pop();
+                TreePage<T> node = sv.First;
+                int check = sv.Second.Value;
                 if (check > 0)
                 {
                     if (node.PagePos == rootpos)
@@ -722,7 +722,7 @@ namespace lanlaNix.ByteCodes
         CommitStatus insertOrUpate(Int64 pos, T value, Int64 valuepos)
         {
             Int64 setPosAfterInsert = pos;
-            var stack = LinkedList<SV<TreePage<T>, IntKey>>.Create();
+            var stack = ItemStack<StackItem<TreePage<T>, IntKey>>.Create();
             while (true)
             {
                 TreePage<T> node = mgr.MoveFrom(pos);
@@ -737,7 +737,7 @@ namespace lanlaNix.ByteCodes
                     return CommitStatus.DuplicateKey;
                 }
                 check = ~check;
-                LLS.Push<TreePage<T>, IntKey>(stack, node, IntKey.From(check));
+                ItemStacks.Push<TreePage<T>, IntKey>(stack, node, IntKey.From(check));
                 if (check > count)
                 {
                     break;
@@ -753,9 +753,9 @@ namespace lanlaNix.ByteCodes
             do
             {
                 loopCount++;
-                SV<TreePage<T>, IntKey> tpl = stack.Pop();
-                TreePage<T> node = tpl.sV;
-                int check = tpl.V.Value;
+                StackItem<TreePage<T>, IntKey> tpl = stack.Pop();
+                TreePage<T> node = tpl.First;
+                int check = tpl.Second.Value;
                 Byte count = node.dataArray.Count;
                 if (count < ORDER_MAX && check <= ORDER_MAX)
                 {
@@ -889,7 +889,7 @@ namespace lanlaNix.ByteCodes
             {
                 ExceptionHelper.Throw();
             }
-            var stack = LinkedList<SV<TreePage<T>, ByteKey, T, LongKey>>.Create();
+            var stack = ItemStack<StackItem<TreePage<T>, ByteKey, T, LongKey>>.Create();
             gotRemoveMax = false;
             T lastValue;
             while (true)
@@ -900,7 +900,7 @@ namespace lanlaNix.ByteCodes
                 pos = node.dataArray.ToSuffixLeft(count);
                 splitleft(ref node);
                 node.dataArray.Remove(count);
-                LLS.Push<TreePage<T>, ByteKey, T, LongKey>(stack, node, ByteKey.From(count), lastValue, LongKey.From(pos));
+                ItemStacks.Push<TreePage<T>, ByteKey, T, LongKey>(stack, node, ByteKey.From(count), lastValue, LongKey.From(pos));
                 if (pos == 0)
                 {
                     break;
@@ -910,10 +910,10 @@ namespace lanlaNix.ByteCodes
             lastValue = default(T);
             do
             {
-                SV<TreePage<T>, ByteKey, T, LongKey> tpl = stack.Pop();
-                TreePage<T> node = tpl.sV;
-                Byte order = tpl.V.Value;
-                pos = tpl.V1.Value;
+                StackItem<TreePage<T>, ByteKey, T, LongKey> tpl = stack.Pop();
+                TreePage<T> node = tpl.First;
+                Byte order = tpl.Second.Value;
+                pos = tpl.Fourth.Value;
 
                 if (pos == 0)
                 {
@@ -932,7 +932,7 @@ namespace lanlaNix.ByteCodes
                     }
                     node.dataArray.Insert(order, lastValue, pos);
                 }
-                lastValue = tpl.V2;
+                lastValue = tpl.Third;
             } while (!stack.IsEmpty);
             return lastValue;
         }
@@ -943,7 +943,7 @@ namespace lanlaNix.ByteCodes
             {
                 ExceptionHelper.Throw();
             }
-            var stack = LinkedList<SV<TreePage<T>, LongKey>>.Create();
+            var stack = ItemStack<StackItem<TreePage<T>, LongKey>>.Create();
             T fValue = default(T);
             removed = false;
             const Byte order = 1;
@@ -957,13 +957,13 @@ namespace lanlaNix.ByteCodes
                     splitleft(ref node);
                     node.dataArray.Remove(order);
                 }
-                LLS.Push<TreePage<T>, LongKey>(stack, node, LongKey.From(pos));
+                ItemStacks.Push<TreePage<T>, LongKey>(stack, node, LongKey.From(pos));
             } while (pos != 0);
             do
             {
-                SV<TreePage<T>, LongKey> tpl = stack.Pop();
-                TreePage<T> node = tpl.sV;
-                pos = tpl.V.Value;
+                StackItem<TreePage<T>, LongKey> tpl = stack.Pop();
+                TreePage<T> node = tpl.First;
+                pos = tpl.Second.Value;
                 if (pos == 0)
                 {
                     if (node.dataArray.Count == 0)

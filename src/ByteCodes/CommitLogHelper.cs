@@ -17,7 +17,7 @@ namespace lanlaNix.ByteCodes
                 ExceptionHelper.Throw("Buffer.Length", null);
             }
             var bi = FileAddress.Create(address, len);
-            var wb = new CBlock(bi, buffer, offset);
+            var wb = new BufferContent(bi, buffer, offset);
             data.ChangedPages.Add(bi, new PageEntry(bi, (IPageContent)wb));
         }
 
@@ -56,13 +56,13 @@ namespace lanlaNix.ByteCodes
                     if (tmp.ChangedPages.TryGetValue(kv.Key, out mtmp))
                     {
                         IPageContent v = mtmp.GetView(null);
-                        if (!(v is CCStreamSlim))
+                        if (!(v is SegmentedContent))
                         {
-                            v = new CCStreamSlim(kv.Key, v);
+                            v = new SegmentedContent(kv.Key, v);
                             mtmp.SetView(v);
                         }
                         var kvv = kv.Value.GetView(null);
-                        ((CCStreamSlim)v).AppendTop(kvv);
+                        ((SegmentedContent)v).AppendTop(kvv);
                     }
                     else
                     {
@@ -98,17 +98,17 @@ namespace lanlaNix.ByteCodes
             return AppendCC(list, true);
         }
 
-        public class CCStreamSlim : IRandomAccessWriter, IPageContent
+        public class SegmentedContent : IRandomAccessWriter, IPageContent
         {
             private FileAddress range;
             private List<Segment> segments = new List<Segment>(32);
 
-            public CCStreamSlim(FileAddress range)
+            public SegmentedContent(FileAddress range)
             {
                 this.range = range;
             }
 
-            public CCStreamSlim(FileAddress range, IPageContent data)
+            public SegmentedContent(FileAddress range, IPageContent data)
                 : this(range)
             {
                 AppendTop(data);
@@ -238,13 +238,13 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        private sealed class CBlock : IPageContent
+        private sealed class BufferContent : IPageContent
         {
             private FileAddress builder;
             private byte[] buffer;
             private int offset;
 
-            public CBlock(FileAddress builder, byte[] buffer, int offset)
+            public BufferContent(FileAddress builder, byte[] buffer, int offset)
             {
                 this.builder = builder;
                 this.buffer = buffer;

@@ -137,7 +137,7 @@ namespace lanlaNix.ByteCodes
         }
         public static void WriteHelper(Dictionary<FileAddress, PageEntry> CCallMap, ByteArrayWriter ms)
         {
-            Cbuild tIO = new Cbuild(ms);
+            ByteWriterAdapter tIO = new ByteWriterAdapter(ms);
             foreach (var kv in CCallMap)
             {
                 ms.WriteFileAddress(kv.Key);
@@ -157,7 +157,7 @@ namespace lanlaNix.ByteCodes
                 {
                     break;
                 }
-                CommitRecord.CCBlock block = new CCBlock(ms.GetBuffer());
+                CommitRecord.SlotContent block = new SlotContent(ms.GetBuffer());
                 while (true)
                 {
                     var address = ms.ReadInt64();
@@ -178,11 +178,11 @@ namespace lanlaNix.ByteCodes
         {
         }
 
-        private sealed class Cbuild : IRandomAccessWriter
+        private sealed class ByteWriterAdapter : IRandomAccessWriter
         {
             private ByteArrayWriter ms;
 
-            public Cbuild(ByteArrayWriter m)
+            public ByteWriterAdapter(ByteArrayWriter m)
             {
                 ms = m;
             }
@@ -195,12 +195,12 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        public sealed class CCBlock : IPageContent
+        public sealed class SlotContent : IPageContent
         {
             private List<Slot> slots;
             public readonly byte[] Buffer;
 
-            public CCBlock(byte[] buffer)
+            public SlotContent(byte[] buffer)
             {
                 Buffer = buffer;
             }

@@ -144,15 +144,15 @@ namespace lanlaNix.ByteCodes
             System.Buffer.BlockCopy(Output.GetBuffer(), 0, srcArray, 0, srcArray.Length);
 
 
-            return new IBytesOut(srcArray, _ranges, tag);
+            return new RangesContent(srcArray, _ranges, tag);
         }
 
-        sealed class IBytesOut : IPageContent
+        sealed class RangesContent : IPageContent
         {
             byte[] data;
             List<FileAddress> hBuffer;
             FileAddress ftag;
-            public IBytesOut(byte[] data, List<FileAddress> buffer, FileAddress ftag)
+            public RangesContent(byte[] data, List<FileAddress> buffer, FileAddress ftag)
             {
                 this.data = data;
                 this.hBuffer = buffer;

@@ -206,9 +206,9 @@ namespace lanlaNix.ByteCodes
 
         public static ExpressionNode CreateDefault(NodeBuilder p1)
         {
-            return p1.CreateNode(NodeKind.FromTable, p1.CreateValue(default_from_id));
+            return p1.CreateNode(NodeKind.FromTable, p1.CreateValue(DefaultFromId));
         }
-        static readonly object default_from_id = new Guid("{3C4F9636-1CD5-4D89-9FC7-583691E92F34}");
+        static readonly object DefaultFromId = new Guid("{3C4F9636-1CD5-4D89-9FC7-583691E92F34}");
     }
     sealed class StatementParts
     {

@@ -10,14 +10,14 @@ namespace lanlaNix.ByteCodes
         where T : class
     {
         protected C state;
-        protected LinkedList<S> stack;
+        protected ItemStack<S> stack;
         protected T current;
 
         public abstract bool MoveNext();
 
         public EnumeratorBase()
         {
-            stack = LinkedList<S>.Create();
+            stack = ItemStack<S>.Create();
         }
 
         public T Current
@@ -46,44 +46,44 @@ namespace lanlaNix.ByteCodes
         }
     }
 
-    internal class LLS
+    internal class ItemStacks
     {
-        public static void Push<T1, T2, T3, T4>(LinkedList<SV<T1, T2, T3, T4>> stack, T1 first, T2 second, T3 third, T4 fourth)
+        public static void Push<T1, T2, T3, T4>(ItemStack<StackItem<T1, T2, T3, T4>> stack, T1 first, T2 second, T3 third, T4 fourth)
             where T1 : class
             where T2 : class
             where T3 : class
             where T4 : class
         {
-            stack.Push(new SV<T1, T2, T3, T4>(first, second, third, fourth));
+            stack.Push(new StackItem<T1, T2, T3, T4>(first, second, third, fourth));
         }
 
-        public static void Push<T1, T2>(LinkedList<SV<T1, T2>> stack, T1 key, T2 value)
+        public static void Push<T1, T2>(ItemStack<StackItem<T1, T2>> stack, T1 key, T2 value)
             where T1 : class
             where T2 : class
         {
-            stack.Push(new SV<T1, T2>(key, value));
+            stack.Push(new StackItem<T1, T2>(key, value));
         }
 
         public static readonly int DefaultCapacity = 32;
     }
 
-    internal sealed class LinkedList<T> : LLS where T : class
+    internal sealed class ItemStack<T> : ItemStacks where T : class
     {
         private List<T> items;
         private int capacity;
 
-        public static LinkedList<T> Create()
+        public static ItemStack<T> Create()
         {
-            return new LinkedList<T>(DefaultCapacity);
+            return new ItemStack<T>(DefaultCapacity);
         }
 
-        private LinkedList(int capacity)
+        private ItemStack(int capacity)
         {
             this.capacity = capacity;
             items = new List<T>(capacity);
         }
 
-        public LinkedList()
+        public ItemStack()
         {
             items = new List<T>();
         }

@@ -7,7 +7,7 @@ namespace lanlaNix.ByteCodes
     internal sealed class PlatformHelper
     {
         private static readonly object _lock = new object();
-        private static long g_LongAdd(ref long x, long y)
+        private static long LockedAdd(ref long x, long y)
         {
             object obj = _lock;
             lock (obj)
@@ -25,7 +25,7 @@ namespace lanlaNix.ByteCodes
             }
             catch
             {
-                return g_LongAdd(ref x, y);
+                return LockedAdd(ref x, y);
             }
         }
 

@@ -22,7 +22,7 @@ namespace lanlaNix.ByteCodes
             {
                 FromNode CFake = new FromNode(m_Exec.From);
                 List<ExpressionNode> items = new List<ExpressionNode>();
-                bool hasIDIndex = Scan_HasIDIndex(m_Exec.ClauseList.ChildNodes, CFake.IndexFields);
+                bool hasIDIndex = HasIdIndex(m_Exec.ClauseList.ChildNodes, CFake.IndexFields);
 
                 foreach (ExpressionNode ARow in m_Exec.ClauseList.ChildNodes)
                 {
@@ -33,7 +33,7 @@ namespace lanlaNix.ByteCodes
                     }
                     else if (ARow.NodeKind == NodeKind.WhereCondition)
                     {
-                        item = Scan_WhereSubOrDel(ARow, CFake);
+                        item = WhereWithoutIndexConditions(ARow, CFake);
                     }
                     if (item != null)
                     {
@@ -43,13 +43,13 @@ namespace lanlaNix.ByteCodes
 
                 ExpressionNode where = m_Exec.ClauseList.WithChildNodes(items.ToArray());
                 ExpressionNode query = StatementParts.CreateStatement(m_Builder, m_Exec.TableNode, StatementParts.CreateAllFields(m_Builder), where, m_Exec.From);
-                return Touch_WhereEqual_Index(m_Builder, query, CFake.IndexFields);
+                return TouchWhereEqualIndex(m_Builder, query, CFake.IndexFields);
             }
             return ExceptionHelper.Throw<ExpressionNode>();
         }
 
 
-        static ExpressionNode Touch_WhereEqual_Index(NodeBuilder builder, ExpressionNode node, IndexField[] fields)
+        static ExpressionNode TouchWhereEqualIndex(NodeBuilder builder, ExpressionNode node, IndexField[] fields)
         {
             return ExpressionTreeWalker.Replace(node, delegate(ExpressionNode CA)
             {
@@ -120,7 +120,7 @@ namespace lanlaNix.ByteCodes
         }
 
 
-        bool Scan_HasIDIndex(ExpressionNode[] children, IndexField[] fields)
+        bool HasIdIndex(ExpressionNode[] children, IndexField[] fields)
         {
 
             List<OrderByNode> ids = ScanIDInChildren(children);
@@ -166,11 +166,11 @@ namespace lanlaNix.ByteCodes
             return true;
         }
 
-        ExpressionNode Scan_WhereSubOrDel(ExpressionNode p11, FromNode fake)
+        ExpressionNode WhereWithoutIndexConditions(ExpressionNode p11, FromNode fake)
         {
             ExpressionNode inner = new WhereNode(p11).ConditionNode;
-            List<ExpressionNode> needDel = Get_ID_Or_Gt(fake);
-            inner = Scan_FilterNeedDelItems(inner, needDel);
+            List<ExpressionNode> needDel = CollectIndexConditions(fake);
+            inner = FilterOutConditions(inner, needDel);
             if (inner != null)
             {
                 inner = WhereNode.CreateNode(m_Builder, inner);
@@ -178,7 +178,7 @@ namespace lanlaNix.ByteCodes
             return inner;
         }
 
-        ExpressionNode Scan_FilterNeedDelItems(ExpressionNode node, List<ExpressionNode> needDel)
+        ExpressionNode FilterOutConditions(ExpressionNode node, List<ExpressionNode> needDel)
         {
             if (needDel.Contains(node))
             {
@@ -189,8 +189,8 @@ namespace lanlaNix.ByteCodes
                 BinaryNode ex = new BinaryNode(node);
                 if (ex.Operator == BinaryOperator.AndAlso)
                 {
-                    ExpressionNode left = Scan_FilterNeedDelItems(ex.LeftOperand, needDel);
-                    ExpressionNode right = Scan_FilterNeedDelItems(ex.RightOperand, needDel);
+                    ExpressionNode left = FilterOutConditions(ex.LeftOperand, needDel);
+                    ExpressionNode right = FilterOutConditions(ex.RightOperand, needDel);
                     if (left == null)
                     {
                         return right;
@@ -205,7 +205,7 @@ namespace lanlaNix.ByteCodes
             return node;
         }
 
-        List<ExpressionNode> Get_ID_Or_Gt(FromNode fake)
+        List<ExpressionNode> CollectIndexConditions(FromNode fake)
         {
             List<ExpressionNode> result = new List<ExpressionNode>();
             foreach (IndexField field in fake.IndexFields)

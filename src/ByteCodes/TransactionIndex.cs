@@ -25,7 +25,7 @@ namespace lanlaNix.ByteCodes
         object existingKey;
         public TransactionManager.PageTransaction OwnerTransaction;
         private CommitStatus applyResult = CommitStatus.Success;
-        private FileAddress au;
+        private FileAddress rootAddress;
         bool isCommitted;
 
         public TransactionIndex(TransactionManager.PageTransaction p1, IndexDescriptor p2, IndexKeySerializer p3, KeyMapper p4)
@@ -96,8 +96,8 @@ namespace lanlaNix.ByteCodes
         }
         public FileAddress RootAddress
         {
-            get { return au; }
-            private set { au = value; }
+            get { return rootAddress; }
+            private set { rootAddress = value; }
         }
         public TypedPageManager<IndexRow> GetPageManager()
         {

@@ -645,15 +645,15 @@ namespace lanlaNix.LocalServer
     }
     public abstract class DatabaseConfig : IDisposable
     {
-        private TableMap f_Linker = new TableMap();
+        private TableMap tables = new TableMap();
 
         internal TableMap GetTableDefinitions()
         {
-            return f_Linker;
+            return tables;
         }
         internal void SetTableDefinitions(TableMap value)
         {
-            f_Linker = value;
+            tables = value;
         }
 
         protected DatabaseConfig()
@@ -702,17 +702,17 @@ namespace lanlaNix.LocalServer
         public DatabaseConfig EnsureTable<T>(string tableName, params string[] key) where T : class
         {
             TableDescriptor info = TableDescriptor.DefineTable<T>(tableName, key);
-            this.f_Linker.RegisterTable(info);
+            this.tables.RegisterTable(info);
             return this;
         }
 
         public DatabaseConfig EnsureIndex<T>(string tableName, bool isUnique, params string[] names) where T : class
         {
-            if (!this.f_Linker.ContainsKey(tableName))
+            if (!this.tables.ContainsKey(tableName))
             {
                 ExceptionHelper.Throw("NO " + tableName, null);
             }
-            this.f_Linker[tableName].AddIndex<T>(isUnique, names);
+            this.tables[tableName].AddIndex<T>(isUnique, names);
             return this;
         }
 
@@ -724,11 +724,11 @@ namespace lanlaNix.LocalServer
 
         public DatabaseConfig EnsureUpdateIncrementIndex<T>(string tableName, params string[] names) where T : class
         {
-            if (!this.f_Linker.ContainsKey(tableName))
+            if (!this.tables.ContainsKey(tableName))
             {
                 ExceptionHelper.Throw("NO " + tableName, null);
             }
-            this.f_Linker[tableName].DefineUpdateIncrementIndex<T>(names);
+            this.tables[tableName].DefineUpdateIncrementIndex<T>(names);
             return this;
         }
 
@@ -766,7 +766,7 @@ namespace lanlaNix.LocalServer
             return false;
         }
 
-        private void FormatF_protoType()
+        private void FormatLocalPrototype()
         {
             var pfields = DictionaryMembers<Local>.TemplateTypes;
             var clocal = new Dictionary<string, object>();
@@ -797,7 +797,7 @@ namespace lanlaNix.LocalServer
                             protoType.Keys.CopyTo(key, 0);
                         }
                     }
-                    FormatF_protoType();
+                    FormatLocalPrototype();
                     return this.EnsureTable<Local>(tableName, key);
                 }
                 finally
@@ -836,7 +836,7 @@ namespace lanlaNix.LocalServer
                             protoType.Keys.CopyTo(names, 0);
                         }
                     }
-                    FormatF_protoType();
+                    FormatLocalPrototype();
                     return this.EnsureIndex<Local>(tableName, isUnique, names);
                 }
                 finally
@@ -865,7 +865,7 @@ namespace lanlaNix.LocalServer
                             protoType.Keys.CopyTo(names, 0);
                         }
                     }
-                    FormatF_protoType();
+                    FormatLocalPrototype();
                     return this.EnsureUpdateIncrementIndex<Local>(tableName, names);
                 }
                 finally

@@ -48,7 +48,7 @@ namespace lanlaNix.LocalServer.Replication
                     case ActionType.Update:
                         if (!IsKeyOnlyTable(block.TableName))
                         {
-                            obj = ((CommitRecord.CCBlock)tree.ChangedPages[block.Value].GetView(null)).ToBytes();
+                            obj = ((CommitRecord.SlotContent)tree.ChangedPages[block.Value].GetView(null)).ToBytes();
                         }
                         break;
                     case ActionType.Delete:

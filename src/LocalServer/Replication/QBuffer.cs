@@ -6,14 +6,14 @@ namespace lanlaNix.LocalServer.Replication
 {
     public class QBuffer : IDisposable
     {
-        static readonly ReplicationSocketSerializer soc = StandardSerializers.ReplicationSockets;
+        static readonly ReplicationSocketSerializer socketSerializer = StandardSerializers.ReplicationSockets;
 
         const long FreeLength = long.MaxValue - 12;
         const int ItemHeaderLength = 40;
 
-        FileAddress ar2, lar2;
-        Guid lar2S = Guid.Empty;
-        List<Zone> udp = new List<Zone>() { Zone.Create(12, FreeLength) };
+        FileAddress head, tail;
+        Guid tailSocketId = Guid.Empty;
+        List<Zone> freeZones = new List<Zone>() { Zone.Create(12, FreeLength) };
         ByteArrayBuffer lbuf;
         SwapFileBase mirror;
 
@@ -26,8 +26,8 @@ namespace lanlaNix.LocalServer.Replication
         {
             config.ReadStreamCount = 1;
             this.mirror = SwapFileBase.Create(config, name, null);
-            this.ar2 = FileAddress.Empty;
-            this.lar2 = FileAddress.Empty;
+            this.head = FileAddress.Empty;
+            this.tail = FileAddress.Empty;
 
             lbuf = SwapFileBufferFactory.Create(32);
             if (!this.mirror.IsEmpty)
@@ -37,19 +37,19 @@ namespace lanlaNix.LocalServer.Replication
                 lbuf.Seek(28);
                 this.mirror.Setup().Read(0, lbuf.GetBuffer(), 0, 12);
 
-                this.ar2 = lbuf.ReadFileAddress();
-                var x = this.ar2;
+                this.head = lbuf.ReadFileAddress();
+                var x = this.head;
                 while (!x.IsEmpty())
                 {
-                    lar2 = x;
-                    this.niCollect(lar2);
-                    this.mirror.Setup().Read(lar2.Start, lbuf.GetBuffer(), 0, 16);
+                    tail = x;
+                    this.ReserveZone(tail);
+                    this.mirror.Setup().Read(tail.Start, lbuf.GetBuffer(), 0, 16);
 
                     lbuf.Position = 0;
-                    this.lar2S = lbuf.ReadGuid();
+                    this.tailSocketId = lbuf.ReadGuid();
 
                     lbuf.Position = 0;
-                    this.mirror.Setup().Read(lar2.Start + lar2.Length - 12, lbuf.GetBuffer(), 0, 12);
+                    this.mirror.Setup().Read(tail.Start + tail.Length - 12, lbuf.GetBuffer(), 0, 12);
 
                     x = lbuf.ReadFileAddress();
                 }
@@ -57,47 +57,47 @@ namespace lanlaNix.LocalServer.Replication
 
         }
 
-        FileAddress niCalloc(int size)
+        FileAddress AllocateZone(int size)
         {
-            for (int i = 0; i < this.udp.Count; i++)
+            for (int i = 0; i < this.freeZones.Count; i++)
             {
-                var x = this.udp[i];
+                var x = this.freeZones[i];
                 if (x.Length == size)
                 {
-                    this.udp.RemoveAt(i);
+                    this.freeZones.RemoveAt(i);
                     return FileAddress.Create(x.Address, (int)x.Length);
                 }
                 if (x.Length > size)
                 {
                     var ret = FileAddress.Create(x.Address, size);
                     x = Zone.Create(x.Address + size, x.Length - size);
-                    this.udp[i] = x;
+                    this.freeZones[i] = x;
                     return ret;
                 }
             }
             return ExceptionHelper.Throw<FileAddress>();
 
         }
-        void niCollect(FileAddress p)
+        void ReserveZone(FileAddress p)
         {
-            for (int i = 0; i < this.udp.Count; i++)
+            for (int i = 0; i < this.freeZones.Count; i++)
             {
-                var x = this.udp[i];
+                var x = this.freeZones[i];
                 if (p.Start >= x.Address && p.Last <= x.Last)
                 {
                     var a = Zone.Create(x.Address, p.Start - x.Address);
                     var b = Zone.Create(p.End, x.Last - p.Last);
                     if (b.Length > 0)
                     {
-                        this.udp[i] = b;
+                        this.freeZones[i] = b;
                     }
                     else
                     {
-                        this.udp.RemoveAt(i);
+                        this.freeZones.RemoveAt(i);
                     }
                     if (a.Length > 0)
                     {
-                        this.udp.Insert(i, a);
+                        this.freeZones.Insert(i, a);
                     }
                     return;
                 }
@@ -106,34 +106,34 @@ namespace lanlaNix.LocalServer.Replication
         }
 
 
-        void niLink(FileAddress p)
+        void ReleaseZone(FileAddress p)
         {
-            for (int i = 0; i < this.udp.Count; i++)
+            for (int i = 0; i < this.freeZones.Count; i++)
             {
-                var x = this.udp[i];
+                var x = this.freeZones[i];
 
                 if (p.End == x.Address)
                 {
                     x = Zone.Create(p.Start, x.Length + p.Length);
-                    this.udp[i] = x;
+                    this.freeZones[i] = x;
                     return;
                 }
                 else if (x.End == p.Start)
                 {
                     x = Zone.Create(x.Address, x.Length + p.Length);
-                    this.udp[i] = x;
-                    var next = this.udp[i + 1];
+                    this.freeZones[i] = x;
+                    var next = this.freeZones[i + 1];
                     if (x.End == next.Address)
                     {
                         next = Zone.Create(x.Address, next.Length + x.Length);
-                        this.udp[i + 1] = next;
-                        this.udp.RemoveAt(i);
+                        this.freeZones[i + 1] = next;
+                        this.freeZones.RemoveAt(i);
                     }
                     return;
                 }
                 else if (p.End < x.Address)
                 {
-                    this.udp.Insert(i, Zone.Create(p.Start, p.Length));
+                    this.freeZones.Insert(i, Zone.Create(p.Start, p.Length));
                     return;
                 }
 
@@ -149,7 +149,7 @@ namespace lanlaNix.LocalServer.Replication
                 {
                     return false;
                 }
-                if (socket.ID != Guid.Empty && lar2S == socket.ID)
+                if (socket.ID != Guid.Empty && tailSocketId == socket.ID)
                 {
                     return false;
                 }
@@ -158,32 +158,32 @@ namespace lanlaNix.LocalServer.Replication
                     return false;
                 }
 
-                this.lar2S = socket.ID;
+                this.tailSocketId = socket.ID;
 
 
                 int length = ItemHeaderLength + item.Length + 12;
-                var v = this.niCalloc(length);
+                var v = this.AllocateZone(length);
                 var tems = new CommitRecord(Socket.Empty);
 
                 lbuf.Position = 0;
                 lbuf.WriteFileAddress(v);
-                soc.WriteObject(lbuf, socket);
+                socketSerializer.WriteObject(lbuf, socket);
                 lbuf.Write(item);
                 lbuf.WriteFileAddress(FileAddress.Empty);
-                if (!this.lar2.IsEmpty())
+                if (!this.tail.IsEmpty())
                 {
-                    long off = this.lar2.Start + this.lar2.Length - 12;
+                    long off = this.tail.Start + this.tail.Length - 12;
 
                     CommitLogHelper.Write(tems, off, 12, lbuf.GetBuffer(), 0);
                 }
 
-                this.lar2 = v;
+                this.tail = v;
 
                 CommitLogHelper.Write(tems, v.Start, v.Length, lbuf.GetBuffer(), 12);
 
-                if (this.ar2.IsEmpty())
+                if (this.head.IsEmpty())
                 {
-                    this.ar2 = v;
+                    this.head = v;
                     CommitLogHelper.Write(tems, 0, 12, lbuf.GetBuffer(), 0);
                 }
                 this.mirror.WriteLog(tems);
@@ -198,7 +198,7 @@ namespace lanlaNix.LocalServer.Replication
         {
             lock (this)
             {
-                if (this.ar2.IsEmpty())
+                if (this.head.IsEmpty())
                 {
                     item = null;
                     socket = Socket.Empty;
@@ -206,11 +206,11 @@ namespace lanlaNix.LocalServer.Replication
                 }
 
                 lbuf.Position = 0;
-                lbuf.Seek(this.ar2.Length);
-                this.mirror.Setup().Read(this.ar2.Start, lbuf.GetBuffer(), 0, this.ar2.Length);
+                lbuf.Seek(this.head.Length);
+                this.mirror.Setup().Read(this.head.Start, lbuf.GetBuffer(), 0, this.head.Length);
 
-                socket = (Socket)soc.ReadObject(lbuf);
-                item = new byte[this.ar2.Length - 12 - ItemHeaderLength];
+                socket = (Socket)socketSerializer.ReadObject(lbuf);
+                item = new byte[this.head.Length - 12 - ItemHeaderLength];
                 lbuf.ReadBytes(item, 0, item.Length);
 
                 return true;
@@ -221,22 +221,22 @@ namespace lanlaNix.LocalServer.Replication
         {
             lock (this)
             {
-                if (this.ar2.IsEmpty())
+                if (this.head.IsEmpty())
                 {
                     return false;
                 }
 
 
-                this.niLink(this.ar2);
+                this.ReleaseZone(this.head);
 
-                var off = this.ar2.Start + this.ar2.Length - 12;
+                var off = this.head.Start + this.head.Length - 12;
                 lbuf.Position = 0;
                 this.mirror.Setup().Read(off, lbuf.GetBuffer(), 0, 12);
 
-                this.ar2 = lbuf.ReadFileAddress();
-                if (this.ar2.IsEmpty())
+                this.head = lbuf.ReadFileAddress();
+                if (this.head.IsEmpty())
                 {
-                    this.lar2 = FileAddress.Empty;
+                    this.tail = FileAddress.Empty;
                 }
 
                 var tems = new CommitRecord(Socket.Empty);
@@ -253,9 +253,9 @@ namespace lanlaNix.LocalServer.Replication
             {
                 if (this.lbuf != null)
                 {
-                    if (this.ar2.IsEmpty())
+                    if (this.head.IsEmpty())
                     {
-                        if (this.udp.Count != 1 || this.udp[0].Length != FreeLength || this.udp[0].Address != 12)
+                        if (this.freeZones.Count != 1 || this.freeZones[0].Length != FreeLength || this.freeZones[0].Address != 12)
                         {
                             ExceptionHelper.Throw();
                         }
