@@ -437,7 +437,7 @@ namespace lanlaNix.ByteCodes
             }
             else
             {
-                Write((int)-1);
+                Write(-1);
             }
         }
 

@@ -28,8 +28,7 @@ namespace lanlaNix.ByteCodes
                 signal.Reset();
                 try
                 {
-                    CommitRecord result = func();
-                    return result;
+                    return func();
                 }
                 finally
                 {

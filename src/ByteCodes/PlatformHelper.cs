@@ -9,8 +9,7 @@ namespace lanlaNix.ByteCodes
         private static readonly object _lock = new object();
         private static long LockedAdd(ref long x, long y)
         {
-            object obj = _lock;
-            lock (obj)
+            lock (_lock)
             {
                 x += y;
                 return x;

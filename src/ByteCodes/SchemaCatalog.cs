@@ -1164,7 +1164,7 @@ namespace lanlaNix.ByteCodes
 
         public long IncrementCounter(byte slot, long delta)
         {
-            return this.Add((int)(slot + 1), delta);
+            return this.Add(slot + 1, delta);
         }
 
         private long Add(int slot, long delta)
@@ -1182,7 +1182,7 @@ namespace lanlaNix.ByteCodes
 
         internal long IncrementCounter(TransactionManager.PageTransaction box, byte slot, long delta)
         {
-            int index = (int)(slot + 1);
+            int index = slot + 1;
             return ((FileHeader.CounterPage)box.Get(this.countersAddress).GetParsed(new FileHeader.CounterPage.CounterPageParser())).Counters[index] + delta;
         }
 

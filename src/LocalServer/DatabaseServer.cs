@@ -1072,8 +1072,7 @@ namespace lanlaNix.ByteCodes
 
         public DBStatus GetStatus()
         {
-            var status = new DBStatus() { BoxCount = PlatformHelper.AtomicAdd(ref box.GetTransactionManager().OpenTransactionCount, 0), Shutdown = box.GetTransactionManager().ShutdownError };
-            return status;
+            return new DBStatus() { BoxCount = PlatformHelper.AtomicAdd(ref box.GetTransactionManager().OpenTransactionCount, 0), Shutdown = box.GetTransactionManager().ShutdownError };
         }
     }
 }
