@@ -1216,7 +1216,7 @@ namespace lanlaNix.ByteCodes
 			s.Position += (colsLen + 8) * (PageBase.EMap - startIndex);
 
 			this.pos = s.ReadFileAddress();
-			s.ReadTestV1();
+			s.SkipEndMarker();
             setClusteringPage(pos);
 
 			splitLeft = true;

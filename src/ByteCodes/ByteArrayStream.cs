@@ -10,9 +10,9 @@ namespace lanlaNix.ByteCodes
         internal bool resize;
         private byte[] buffer;
         LimitExceededHandler aBox;
-        public const int Int = 2;
-        public const int Int2 = 4;
-        public const int Int3 = 8;
+        public const int Int16Size = 2;
+        public const int Int32Size = 4;
+        public const int Int64Size = 8;
 
         public ByteArrayStream(byte[] ary)
         {
@@ -33,8 +33,8 @@ namespace lanlaNix.ByteCodes
 
         public bool Read(IBStream stream, long pos, out int result)
         {
-            Seek(Int2);
-            if (stream.Read(pos, buffer, Position, Int2) == Int2)
+            Seek(Int32Size);
+            if (stream.Read(pos, buffer, Position, Int32Size) == Int32Size)
             {
                 result = ReadInt32();
                 return true;
@@ -143,7 +143,7 @@ namespace lanlaNix.ByteCodes
         [CLSCompliant(false)]
         public void Write(ushort value)
         {
-            int size = Int;
+            int size = Int16Size;
             int wpos = Position;
             Seek(size);
             var dbytes = GetBuffer();
@@ -154,7 +154,7 @@ namespace lanlaNix.ByteCodes
 
         public void Write(short value)
         {
-            int size = Int;
+            int size = Int16Size;
             int wpos = this.Position;
             Seek(size);
             var dbytes = GetBuffer();
@@ -165,7 +165,7 @@ namespace lanlaNix.ByteCodes
 
         public void Write(int value)
         {
-            int size = Int2;
+            int size = Int32Size;
             int wpos = this.Position;
             Seek(size);
             var dbytes = GetBuffer();
@@ -178,7 +178,7 @@ namespace lanlaNix.ByteCodes
         [CLSCompliant(false)]
         public void Write(uint value)
         {
-            int size = Int2;
+            int size = Int32Size;
             int wpos = this.Position;
             Seek(size);
             var dbytes = GetBuffer();
@@ -191,7 +191,7 @@ namespace lanlaNix.ByteCodes
 
         public void Write(long value)
         {
-            int size = Int3;
+            int size = Int64Size;
             int wpos = this.Position;
             Seek(size);
             var array = GetBuffer();
@@ -214,7 +214,7 @@ namespace lanlaNix.ByteCodes
         [CLSCompliant(false)]
         public void Write(ulong value)
         {
-            int size = Int3;
+            int size = Int64Size;
             int wpos = this.Position;
             Seek(size);
             var dbytes = GetBuffer();
@@ -306,7 +306,7 @@ namespace lanlaNix.ByteCodes
         }
         public short ReadInt16()
         {
-            int size = Int;
+            int size = Int16Size;
             int rpos = this.Position;
             var buf = this.GetBuffer();
             Position = rpos + size;
@@ -316,7 +316,7 @@ namespace lanlaNix.ByteCodes
 
         public ushort ReadUInt16()
         {
-            int size = Int;
+            int size = Int16Size;
             int rpos = this.Position;
             var buf = GetBuffer();
             Position = rpos + size;
@@ -326,7 +326,7 @@ namespace lanlaNix.ByteCodes
 
         public int ReadInt32()
         {
-            int size = Int2;
+            int size = Int32Size;
             int rpos = this.Position;
             var buf = GetBuffer();
             Position = rpos + size;
@@ -338,7 +338,7 @@ namespace lanlaNix.ByteCodes
         [CLSCompliant(false)]
         public uint ReadUInt32()
         {
-            int size = Int2;
+            int size = Int32Size;
             int rpos = this.Position;
             var buf = GetBuffer();
             Position = rpos + size;
@@ -349,7 +349,7 @@ namespace lanlaNix.ByteCodes
         }
         public long ReadInt64()
         {
-            int size = Int3;
+            int size = Int64Size;
             int rpos = this.Position;
             var buf = GetBuffer();
             Position = rpos + size;
@@ -371,7 +371,7 @@ namespace lanlaNix.ByteCodes
         [CLSCompliant(false)]
         public ulong ReadUInt64()
         {
-            int size = Int3;
+            int size = Int64Size;
             int rpos = this.Position;
             var buf = GetBuffer();
             Position = rpos + size;
@@ -508,7 +508,7 @@ namespace lanlaNix.ByteCodes
             return ReadInt16() == 0;
         }
 
-        static readonly ulong V2 = Make('<', '!', '-', '-');
+        static readonly ulong StartMarker = Make('<', '!', '-', '-');
         static ulong Make(char a, char b, char c, char d)
         {
             return (ulong)a
@@ -516,10 +516,10 @@ namespace lanlaNix.ByteCodes
                 + (((ulong)(c)) << 32)
                 + (((ulong)(d)) << 48);
         }
-        static readonly ulong V1 = Make(' ', '-', '-', '>');
+        static readonly ulong EndMarker = Make(' ', '-', '-', '>');
         public void WriteStartMarker()
         {
-            Write(V2);
+            Write(StartMarker);
         }
         public void WriteEndMarker()
         {
@@ -527,16 +527,16 @@ namespace lanlaNix.ByteCodes
             {
                 Write((byte)0);
             }
-            Write(V1);
+            Write(EndMarker);
 
         }
         public void SkipStartMarker()
         {
-            Position += 8;
+            Position += Int64Size;
         }
-        public void ReadTestV1()
+        public void SkipEndMarker()
         {
-            int size = Int3;
+            int size = Int64Size;
             if (Position % 2 == 1)
             {
                 size++;

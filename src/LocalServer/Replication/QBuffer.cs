@@ -8,12 +8,12 @@ namespace lanlaNix.LocalServer.Replication
     {
         static readonly ReplicationSocketSerializer socketSerializer = StandardSerializers.ReplicationSockets;
 
-        const long FreeLength = long.MaxValue - 12;
+        const long FreeLength = long.MaxValue - FileAddress.Size;
         const int ItemHeaderLength = 40;
 
         FileAddress head, tail;
         Guid tailSocketId = Guid.Empty;
-        List<Zone> freeZones = new List<Zone>() { Zone.Create(12, FreeLength) };
+        List<Zone> freeZones = new List<Zone>() { Zone.Create(FileAddress.Size, FreeLength) };
         ByteArrayBuffer lbuf;
         SwapFileBase mirror;
 
@@ -35,7 +35,7 @@ namespace lanlaNix.LocalServer.Replication
                 this.mirror.Setup();
                 lbuf.Position = 0;
                 lbuf.Seek(28);
-                this.mirror.Setup().Read(0, lbuf.GetBuffer(), 0, 12);
+                this.mirror.Setup().Read(0, lbuf.GetBuffer(), 0, FileAddress.Size);
 
                 this.head = lbuf.ReadFileAddress();
                 var x = this.head;
@@ -49,7 +49,7 @@ namespace lanlaNix.LocalServer.Replication
                     this.tailSocketId = lbuf.ReadGuid();
 
                     lbuf.Position = 0;
-                    this.mirror.Setup().Read(tail.Start + tail.Length - 12, lbuf.GetBuffer(), 0, 12);
+                    this.mirror.Setup().Read(tail.Start + tail.Length - FileAddress.Size, lbuf.GetBuffer(), 0, FileAddress.Size);
 
                     x = lbuf.ReadFileAddress();
                 }
@@ -161,7 +161,7 @@ namespace lanlaNix.LocalServer.Replication
                 this.tailSocketId = socket.ID;
 
 
-                int length = ItemHeaderLength + item.Length + 12;
+                int length = ItemHeaderLength + item.Length + FileAddress.Size;
                 var v = this.AllocateZone(length);
                 var tems = new CommitRecord(Socket.Empty);
 
@@ -172,19 +172,19 @@ namespace lanlaNix.LocalServer.Replication
                 lbuf.WriteFileAddress(FileAddress.Empty);
                 if (!this.tail.IsEmpty())
                 {
-                    long off = this.tail.Start + this.tail.Length - 12;
+                    long off = this.tail.Start + this.tail.Length - FileAddress.Size;
 
-                    CommitLogHelper.Write(tems, off, 12, lbuf.GetBuffer(), 0);
+                    CommitLogHelper.Write(tems, off, FileAddress.Size, lbuf.GetBuffer(), 0);
                 }
 
                 this.tail = v;
 
-                CommitLogHelper.Write(tems, v.Start, v.Length, lbuf.GetBuffer(), 12);
+                CommitLogHelper.Write(tems, v.Start, v.Length, lbuf.GetBuffer(), FileAddress.Size);
 
                 if (this.head.IsEmpty())
                 {
                     this.head = v;
-                    CommitLogHelper.Write(tems, 0, 12, lbuf.GetBuffer(), 0);
+                    CommitLogHelper.Write(tems, 0, FileAddress.Size, lbuf.GetBuffer(), 0);
                 }
                 this.mirror.WriteLog(tems);
 
@@ -210,7 +210,7 @@ namespace lanlaNix.LocalServer.Replication
                 this.mirror.Setup().Read(this.head.Start, lbuf.GetBuffer(), 0, this.head.Length);
 
                 socket = (Socket)socketSerializer.ReadObject(lbuf);
-                item = new byte[this.head.Length - 12 - ItemHeaderLength];
+                item = new byte[this.head.Length - FileAddress.Size - ItemHeaderLength];
                 lbuf.ReadBytes(item, 0, item.Length);
 
                 return true;
@@ -229,9 +229,9 @@ namespace lanlaNix.LocalServer.Replication
 
                 this.ReleaseZone(this.head);
 
-                var off = this.head.Start + this.head.Length - 12;
+                var off = this.head.Start + this.head.Length - FileAddress.Size;
                 lbuf.Position = 0;
-                this.mirror.Setup().Read(off, lbuf.GetBuffer(), 0, 12);
+                this.mirror.Setup().Read(off, lbuf.GetBuffer(), 0, FileAddress.Size);
 
                 this.head = lbuf.ReadFileAddress();
                 if (this.head.IsEmpty())
@@ -240,7 +240,7 @@ namespace lanlaNix.LocalServer.Replication
                 }
 
                 var tems = new CommitRecord(Socket.Empty);
-                CommitLogHelper.Write(tems, 0, 12, lbuf.GetBuffer(), 0);
+                CommitLogHelper.Write(tems, 0, FileAddress.Size, lbuf.GetBuffer(), 0);
                 this.mirror.WriteLog(tems);
 
                 return true;
@@ -255,7 +255,7 @@ namespace lanlaNix.LocalServer.Replication
                 {
                     if (this.head.IsEmpty())
                     {
-                        if (this.freeZones.Count != 1 || this.freeZones[0].Length != FreeLength || this.freeZones[0].Address != 12)
+                        if (this.freeZones.Count != 1 || this.freeZones[0].Length != FreeLength || this.freeZones[0].Address != FileAddress.Size)
                         {
                             ExceptionHelper.Throw();
                         }
