@@ -5,30 +5,30 @@ namespace lanlaNix.ByteCodes
         protected readonly TransactionManager.PageTransaction itable;
         protected readonly FixedSizeSerializer cacheprovider;
         protected readonly ICacheFillZero fillProvider;
-        public LazyCache(TransactionManager.PageTransaction p1, FixedSizeSerializer p2)
+        public LazyCache(TransactionManager.PageTransaction transaction, FixedSizeSerializer serializer)
         {
-            itable = p1;
-            cacheprovider = p2;
-            fillProvider = new ICacheFillZero(p2);
+            itable = transaction;
+            cacheprovider = serializer;
+            fillProvider = new ICacheFillZero(serializer);
         }
 
-        protected FileAddress MakeAddress(long p1)
+        protected FileAddress MakeAddress(long position)
         {
-            return FileAddress.Create(p1, FileHeader.AlignSize(PageBase.Length(cacheprovider)));
+            return FileAddress.Create(position, FileHeader.AlignSize(PageBase.Length(cacheprovider)));
         }
 
-        public TreePage<T> Read(long p1)
+        public TreePage<T> Read(long position)
         {
-            FileAddress addr = MakeAddress(p1);
+            FileAddress addr = MakeAddress(position);
             return (TreePage<T>)itable.Get(addr).GetParsed(fillProvider);
         }
 
         protected class ICacheFillZero : IPageDecoder
         {
             private readonly FixedSizeSerializer cacheProvider;
-            public ICacheFillZero(FixedSizeSerializer p1)
+            public ICacheFillZero(FixedSizeSerializer serializer)
             {
-                cacheProvider = p1;
+                cacheProvider = serializer;
             }
             public TreePage<T> Create(FileAddress addr)
             {
@@ -37,10 +37,10 @@ namespace lanlaNix.ByteCodes
                 return block;
             }
 
-            public IParsedPage DecodePage(PageEntry p1)
+            public IParsedPage DecodePage(PageEntry page)
             {
-                ByteArrayBuffer buffer = p1.ToBuffer();
-                TreePage<T> block = new TreePage<T>(cacheProvider, p1.GetFileAddress());
+                ByteArrayBuffer buffer = page.ToBuffer();
+                TreePage<T> block = new TreePage<T>(cacheProvider, page.GetFileAddress());
                 block.LoadFromBinaryReader(buffer);
                 return block;
             }

@@ -10,34 +10,34 @@ namespace lanlaNix.ByteCodes
         private Dictionary<long, TreePage<T>> Dict;
         long id = -1;
 
-        public MemoryPageCache(TransactionManager.PageTransaction p1, FixedSizeSerializer p2)
-            : base(p1, p2)
+        public MemoryPageCache(TransactionManager.PageTransaction transaction, FixedSizeSerializer serializer)
+            : base(transaction, serializer)
         {
             Dict = new Dictionary<long, TreePage<T>>();
         }
 
-        public override void SetCacheWillUpdate(long p1)
+        public override void SetCacheWillUpdate(long position)
         {
             TreePage<T> cb;
-            if (Dict.TryGetValue(p1, out cb))
+            if (Dict.TryGetValue(position, out cb))
             {
                 if (cb == null)
                 {
                     ExceptionHelper.Throw(null, null);
                 }
             }
-            Dict[p1] = null;
+            Dict[position] = null;
         }
 
-        public override TreePage<T> MoveFrom(long p1)
+        public override TreePage<T> MoveFrom(long position)
         {
             TreePage<T> block;
-            if (Dict.TryGetValue(p1, out block))
+            if (Dict.TryGetValue(position, out block))
             {
                 return block;
             }
 
-            block = Read(p1);
+            block = Read(position);
             return block;
         }
 
@@ -51,16 +51,16 @@ namespace lanlaNix.ByteCodes
 
         }
 
-        public override TreePage<T> DuplicatePage(long p1)
+        public override TreePage<T> DuplicatePage(long position)
         {
             TreePage<T> block;
-            if (Dict.TryGetValue(p1, out block))
+            if (Dict.TryGetValue(position, out block))
             {
                 return block;
             }
-            block = Read(p1);
+            block = Read(position);
             TreePage<T> nblock = block.CalcCopyOnWrite(false);
-            Dict.Add(p1, nblock);
+            Dict.Add(position, nblock);
             return nblock;
         }
 

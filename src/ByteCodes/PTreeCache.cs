@@ -9,21 +9,21 @@ namespace lanlaNix.ByteCodes
     {
         private bool cloneOption;
 
-        public PTreeCache(TransactionManager.PageTransaction p1, FixedSizeSerializer p2, bool p3)
-            : base(p1, p2)
+        public PTreeCache(TransactionManager.PageTransaction transaction, FixedSizeSerializer serializer, bool copyOnWrite)
+            : base(transaction, serializer)
         { 
-            cloneOption = p3;
+            cloneOption = copyOnWrite;
         }
 
-        public override void SetCacheWillUpdate(long p1)
+        public override void SetCacheWillUpdate(long position)
         {
-            FileAddress addr = MakeAddress(p1);
+            FileAddress addr = MakeAddress(position);
             itable.Deallocate(addr);
         }
 
-        public override TreePage<T> DuplicatePage(long p1)
+        public override TreePage<T> DuplicatePage(long position)
         {
-            TreePage<T> result = MoveFrom(p1);
+            TreePage<T> result = MoveFrom(position);
             if (result.IsPersisted)
             {
                 result = result.CalcCopyOnWrite(cloneOption);
@@ -32,9 +32,9 @@ namespace lanlaNix.ByteCodes
             return result;
         }
 
-        public override TreePage<T> MoveFrom(long p1)
+        public override TreePage<T> MoveFrom(long position)
         {
-            return Read(p1);
+            return Read(position);
         }
 
         public override TreePage<T> AllocatePage()

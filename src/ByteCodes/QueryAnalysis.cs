@@ -127,18 +127,18 @@ namespace lanlaNix.ByteCodes
                     for (int i = 0; i < rt1.Length; i++)
                     {
                         List<IntKey> deIndex = new List<IntKey>();
-                        IndexField m12 = rt1[i];
+                        IndexField current = rt1[i];
 
                         for (int j = 0; j < zz.Count; j++)
                         {
-                            IndexField m13 = zz[j];
-                            if (m12.Name == m13.Name)
+                            IndexField other = zz[j];
+                            if (current.Name == other.Name)
                             {
-                                m12 = new IndexField(m12.Name, BinaryNode.CreateNode(factory, m12.ConditionNode, BinaryOperator.AndAlso, m13.ConditionNode));
+                                current = new IndexField(current.Name, BinaryNode.CreateNode(factory, current.ConditionNode, BinaryOperator.AndAlso, other.ConditionNode));
                                 deIndex.Add(IntKey.From(j));
                             }
                         }
-                        rt1[i] = m12;
+                        rt1[i] = current;
                         foreach (IntKey j in deIndex)
                         {
                             zz.RemoveAt(j.Value);

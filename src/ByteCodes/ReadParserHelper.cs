@@ -166,9 +166,9 @@ namespace lanlaNix.ByteCodes
             return true;
         }
 
-        ExpressionNode WhereWithoutIndexConditions(ExpressionNode p11, FromNode fake)
+        ExpressionNode WhereWithoutIndexConditions(ExpressionNode node, FromNode fake)
         {
-            ExpressionNode inner = new WhereNode(p11).ConditionNode;
+            ExpressionNode inner = new WhereNode(node).ConditionNode;
             List<ExpressionNode> needDel = CollectIndexConditions(fake);
             inner = FilterOutConditions(inner, needDel);
             if (inner != null)

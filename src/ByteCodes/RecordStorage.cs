@@ -68,20 +68,20 @@ namespace lanlaNix.ByteCodes
             buffer.Position = 0;//start
             ByteArrayWriter after = buffer;
             serializer.Write(after, value, context);
-            var p20 = after.Length;
+            var capacity = after.Length;
 
             if (size > 0)
             {
-                if (size > p20)
+                if (size > capacity)
                 {
-                    p20 = size;
+                    capacity = size;
                 }
             }
             else
             {
-                p20 = FileHeader.RoundUpToPowerOfTwo(p20);
+                capacity = FileHeader.RoundUpToPowerOfTwo(capacity);
             }
-            return this.AllocateAndWrite(p20, after.GetBuffer(), 0, after.Length);
+            return this.AllocateAndWrite(capacity, after.GetBuffer(), 0, after.Length);
         }
 
         /// <summary>

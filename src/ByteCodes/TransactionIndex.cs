@@ -28,17 +28,17 @@ namespace lanlaNix.ByteCodes
         private FileAddress rootAddress;
         bool isCommitted;
 
-        public TransactionIndex(TransactionManager.PageTransaction p1, IndexDescriptor p2, IndexKeySerializer p3, KeyMapper p4)
+        public TransactionIndex(TransactionManager.PageTransaction transaction, IndexDescriptor indexDefinition, IndexKeySerializer serializer, KeyMapper mapper)
         {
-            OwnerTransaction = p1;
-            pageSource = IndexTreeFactory.GetTableIndexSpace(p3, p1, p2.Name);
-            definition = p2;
-            keySerializer = p3;
-            RootAddress = p2.RootAddress;
-            keyComparison = p3.Compare;
-            matchComparison = p3.CompareMatch;
-            KeyMapper = p4;
-            IsKeyOnly = TableMap.HasKeyOnlyPrefix(p2.OwnerTableName);
+            OwnerTransaction = transaction;
+            pageSource = IndexTreeFactory.GetTableIndexSpace(serializer, transaction, indexDefinition.Name);
+            definition = indexDefinition;
+            keySerializer = serializer;
+            RootAddress = indexDefinition.RootAddress;
+            keyComparison = serializer.Compare;
+            matchComparison = serializer.CompareMatch;
+            KeyMapper = mapper;
+            IsKeyOnly = TableMap.HasKeyOnlyPrefix(indexDefinition.OwnerTableName);
             memoryPages = null;
             storePages = null;
             ResetApplied();
@@ -54,16 +54,16 @@ namespace lanlaNix.ByteCodes
 
             return matchComparison;
         }
-        object QueueChange<V>(V p1, FileAddress p2, bool p3) where V : class
+        object QueueChange<V>(V record, FileAddress address, bool isInsert) where V : class
         {
             if (pendingChanges == null)
             {
                 pendingChanges = new System.Collections.Generic.List<PendingChange>();
             }
-            object a = FNone.Value == (object)p1 ? (object)p1 : GetValidKey(p1);//object FNone
+            object a = FNone.Value == (object)record ? (object)record : GetValidKey(record);//object FNone
             if (a != FNone.Value)
             {
-                pendingChanges.Add(new PendingChange(new IndexRow(p2, a), p3));
+                pendingChanges.Add(new PendingChange(new IndexRow(address, a), isInsert));
             }
             else if (definition.IsPrimaryKey())
             {
@@ -71,18 +71,18 @@ namespace lanlaNix.ByteCodes
             }
             return a;
         }
-        public object QueueInsert<V>(V p1, FileAddress p2) where V : class
+        public object QueueInsert<V>(V record, FileAddress address) where V : class
         {
-            return QueueChange<V>(p1, p2, true);
+            return QueueChange<V>(record, address, true);
         }
-        public void QueueDelete<V>(V p1, FileAddress p2) where V : class
+        public void QueueDelete<V>(V record, FileAddress address) where V : class
         {
-            QueueChange<V>(p1, p2, false);
+            QueueChange<V>(record, address, false);
         }
-        public void QueueUpdate(object p1, object p2, FileAddress p3)
+        public void QueueUpdate(object oldRecord, object newRecord, FileAddress address)
         {
-            QueueDelete<object>(p1, p3);
-            QueueInsert<object>(p2, p3);
+            QueueDelete<object>(oldRecord, address);
+            QueueInsert<object>(newRecord, address);
         }
         bool HasFailed()
         {
@@ -264,38 +264,38 @@ namespace lanlaNix.ByteCodes
         {
             return currentKey;
         }
-        internal object GetValidKey<K>(K p1) where K : class
+        internal object GetValidKey<K>(K record) where K : class
         {
-            object m1_o = KeyMapper.ExtractKey<K>(p1);
+            object m1_o = KeyMapper.ExtractKey<K>(record);
             if (FNone.Value != m1_o && !keySerializer.Keys.AcceptsKey(m1_o))
             {
                 m1_o = FNone.Value;
             }
             return m1_o;
         }
-        public IndexRow Find<K>(K p1) where K : class
+        public IndexRow Find<K>(K record) where K : class
         {
-            object m1_o = KeyMapper.ExtractKey<K>(p1);
+            object m1_o = KeyMapper.ExtractKey<K>(record);
             IndexRow c2 = new IndexRow(FileAddress.Empty, m1_o);
             IndexRow qc;
             if (IndexTreeFactory.OpenTree<IndexRow>(GetPageManager(), RootAddress, null).Search(keyComparison, c2, out qc))
             { return qc; }
             return null;
         }
-        public System.Collections.Generic.IEnumerable<T> SelectAll<T>(bool p1) where T : class, new()
+        public System.Collections.Generic.IEnumerable<T> SelectAll<T>(bool reverse) where T : class, new()
         {
             var it = IndexTreeFactory.OpenTree<IndexRow>(GetPageManager(), RootAddress, null);
-            return new MaterializedRows<T>(this, it.EnumerateAll(p1), false);
+            return new MaterializedRows<T>(this, it.EnumerateAll(reverse), false);
         }
 
         public sealed class PendingChange
         {
             public readonly bool IsInsert;
             public IndexRow ChangedRow;
-            public PendingChange(IndexRow p1, bool p2)
+            public PendingChange(IndexRow row, bool isInsert)
             {
-                ChangedRow = p1;
-                IsInsert = p2;
+                ChangedRow = row;
+                IsInsert = isInsert;
             }
         }
 

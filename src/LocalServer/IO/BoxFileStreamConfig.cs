@@ -22,21 +22,21 @@ namespace lanlaNix.LocalServer.IO
             return path;
         }
 
-        internal static String RutRoot(String p1)
+        internal static String RutRoot(String path)
         {
-            p1 = p1.Trim();
-            if (!(p1.Length < 1 || p1.EndsWith("/") || p1.EndsWith("\\")))
+            path = path.Trim();
+            if (!(path.Length < 1 || path.EndsWith("/") || path.EndsWith("\\")))
             {
-                if (p1.Contains("\\"))
+                if (path.Contains("\\"))
                 {
-                    p1 += "\\";
+                    path += "\\";
                 }
                 else
                 {
-                    p1 += "/";
+                    path += "/";
                 }
             }
-            return p1;
+            return path;
         }
 
         public string LocalRootPath = RootPath;
@@ -61,10 +61,10 @@ namespace lanlaNix.LocalServer.IO
             return CreateStream(FlushBeforeRead, path, access);
         }
 
-        private System.IO.FileStream _fileStream(String p1, StreamAccess p2)
+        private System.IO.FileStream _fileStream(String path, StreamAccess streamAccess)
         {
-            var access = p2 == StreamAccess.ReadWrite ? FileAccess.ReadWrite : FileAccess.Read;
-            var share = p2 == StreamAccess.ReadWrite ? FileShare.Read : FileShare.ReadWrite;
+            var access = streamAccess == StreamAccess.ReadWrite ? FileAccess.ReadWrite : FileAccess.Read;
+            var share = streamAccess == StreamAccess.ReadWrite ? FileShare.Read : FileShare.ReadWrite;
             if (AppTimeout > 0)
             {
                 share = FileShare.ReadWrite;
@@ -74,7 +74,7 @@ namespace lanlaNix.LocalServer.IO
             FileStream fs = null;
             try
             {
-                fs = MTable.FileStreamHelper(p1, FileMode.OpenOrCreate, access, share, len, option);
+                fs = MTable.FileStreamHelper(path, FileMode.OpenOrCreate, access, share, len, option);
             }
             catch
             {
@@ -82,7 +82,7 @@ namespace lanlaNix.LocalServer.IO
                 {
                     BoxSystem.FileStreamInfo = "use simple";
                 }
-                fs = MTable.FileStreamHelper(p1, FileMode.OpenOrCreate, access, share, len);
+                fs = MTable.FileStreamHelper(path, FileMode.OpenOrCreate, access, share, len);
             }
             return fs;
         }
