@@ -44,7 +44,7 @@ namespace lanlaNix.ByteCodes
         {
             this.Text = text;
         }
-        #region C2
+        #region Formatting, throwing and logging
         [System.Runtime.CompilerServices.SpecialName]
         public static MessageTemplate FromText(string text)
         {

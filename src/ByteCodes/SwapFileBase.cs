@@ -53,7 +53,7 @@ namespace lanlaNix.ByteCodes
             return swap;
         }
 
-        public ReadOnlyPageFile Setup()
+        public ReadOnlyPageFile GetFirstPageFile()
         {
             return (ReadOnlyPageFile)GetFirstReadStream();
         }

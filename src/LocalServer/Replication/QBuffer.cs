@@ -32,10 +32,10 @@ namespace lanlaNix.LocalServer.Replication
             lbuf = SwapFileBufferFactory.Create(32);
             if (!this.mirror.IsEmpty)
             {
-                this.mirror.Setup();
+                this.mirror.GetFirstPageFile();
                 lbuf.Position = 0;
                 lbuf.Seek(28);
-                this.mirror.Setup().Read(0, lbuf.GetBuffer(), 0, FileAddress.Size);
+                this.mirror.GetFirstPageFile().Read(0, lbuf.GetBuffer(), 0, FileAddress.Size);
 
                 this.head = lbuf.ReadFileAddress();
                 var x = this.head;
@@ -43,13 +43,13 @@ namespace lanlaNix.LocalServer.Replication
                 {
                     tail = x;
                     this.ReserveZone(tail);
-                    this.mirror.Setup().Read(tail.Start, lbuf.GetBuffer(), 0, 16);
+                    this.mirror.GetFirstPageFile().Read(tail.Start, lbuf.GetBuffer(), 0, 16);
 
                     lbuf.Position = 0;
                     this.tailSocketId = lbuf.ReadGuid();
 
                     lbuf.Position = 0;
-                    this.mirror.Setup().Read(tail.Start + tail.Length - FileAddress.Size, lbuf.GetBuffer(), 0, FileAddress.Size);
+                    this.mirror.GetFirstPageFile().Read(tail.Start + tail.Length - FileAddress.Size, lbuf.GetBuffer(), 0, FileAddress.Size);
 
                     x = lbuf.ReadFileAddress();
                 }
@@ -207,7 +207,7 @@ namespace lanlaNix.LocalServer.Replication
 
                 lbuf.Position = 0;
                 lbuf.Seek(this.head.Length);
-                this.mirror.Setup().Read(this.head.Start, lbuf.GetBuffer(), 0, this.head.Length);
+                this.mirror.GetFirstPageFile().Read(this.head.Start, lbuf.GetBuffer(), 0, this.head.Length);
 
                 socket = (Socket)socketSerializer.ReadObject(lbuf);
                 item = new byte[this.head.Length - FileAddress.Size - ItemHeaderLength];
@@ -231,7 +231,7 @@ namespace lanlaNix.LocalServer.Replication
 
                 var off = this.head.Start + this.head.Length - FileAddress.Size;
                 lbuf.Position = 0;
-                this.mirror.Setup().Read(off, lbuf.GetBuffer(), 0, FileAddress.Size);
+                this.mirror.GetFirstPageFile().Read(off, lbuf.GetBuffer(), 0, FileAddress.Size);
 
                 this.head = lbuf.ReadFileAddress();
                 if (this.head.IsEmpty())
