@@ -9,19 +9,19 @@ namespace lanlaNix.ByteCodes
 {
     sealed class NodeBuilder
     {
-        public ValueNode CreateValue(object p1)
+        public ValueNode CreateValue(object value)
         {
-            return new ValueNode(p1);
+            return new ValueNode(value);
         }
 
-        public ExpressionNode CreateNode(NodeKind p1, params ExpressionNode[] p2)
+        public ExpressionNode CreateNode(NodeKind kind, params ExpressionNode[] children)
         {
-            return new ExpressionNode(p1, p2);
+            return new ExpressionNode(kind, children);
         }
 
-        public TypedExpressionNode<T> CreateNode<T>(NodeKind p1, params ExpressionNode[] p2) where T : class
+        public TypedExpressionNode<T> CreateNode<T>(NodeKind kind, params ExpressionNode[] children) where T : class
         {
-            return new TypedExpressionNode<T>(p1, p2);
+            return new TypedExpressionNode<T>(kind, children);
         }
     }
     sealed class NodeBuilders
@@ -32,10 +32,10 @@ namespace lanlaNix.ByteCodes
     {
         NodeKind nodeKind;
         ExpressionNode[] childNodes;
-        public ExpressionNode(NodeKind p1, params ExpressionNode[] p2)
+        public ExpressionNode(NodeKind kind, params ExpressionNode[] children)
         {
-            nodeKind = p1;
-            childNodes = p2;
+            nodeKind = kind;
+            childNodes = children;
         }
         public NodeKind NodeKind
         {
@@ -45,27 +45,27 @@ namespace lanlaNix.ByteCodes
         {
             get { return childNodes; }
         }
-        public virtual ExpressionNode WithChildNodes(ExpressionNode[] p1)
+        public virtual ExpressionNode WithChildNodes(ExpressionNode[] children)
         {
-            return new ExpressionNode(NodeKind, p1);
+            return new ExpressionNode(NodeKind, children);
         }
     }
 
     sealed class TypedExpressionNode<T> : ExpressionNode where T : class
     {
-        public TypedExpressionNode(NodeKind p1, params ExpressionNode[] p2) : base(p1, p2) { }
-        public override ExpressionNode WithChildNodes(ExpressionNode[] p1)
+        public TypedExpressionNode(NodeKind kind, params ExpressionNode[] children) : base(kind, children) { }
+        public override ExpressionNode WithChildNodes(ExpressionNode[] children)
         {
-            return new TypedExpressionNode<T>(NodeKind, p1);
+            return new TypedExpressionNode<T>(NodeKind, children);
         }
     }
     sealed class ValueNode : ExpressionNode
     {
         object constantValue;
 
-        public ValueNode(object p1) : base(NodeKind.ConstantValue) //Value
+        public ValueNode(object value) : base(NodeKind.ConstantValue) //Value
         {
-            constantValue = p1;
+            constantValue = value;
         }
 
         public object ConstantValue
@@ -79,24 +79,24 @@ namespace lanlaNix.ByteCodes
                 return constantValue;
             }
         }
-        public override ExpressionNode WithChildNodes(ExpressionNode[] p1)
+        public override ExpressionNode WithChildNodes(ExpressionNode[] children)
         {
             return new ValueNode(ConstantValue);
         }
 
-        public static ValueNode AsStringValue(ExpressionNode p1)
+        public static ValueNode AsStringValue(ExpressionNode node)
         {
-            if (p1 is ValueNode && ((ValueNode)p1).ConstantValue is string)
+            if (node is ValueNode && ((ValueNode)node).ConstantValue is string)
             {
-                return (ValueNode)p1;
+                return (ValueNode)node;
             }
             return null;
         }
-        public static ValueNode AsFunction(ExpressionNode p1)
+        public static ValueNode AsFunction(ExpressionNode node)
         {
-            if (p1 is ValueNode && ((ValueNode)p1).ConstantValue is IFunction)
+            if (node is ValueNode && ((ValueNode)node).ConstantValue is IFunction)
             {
-                return (ValueNode)p1;
+                return (ValueNode)node;
             }
             return null;
         }
@@ -105,20 +105,20 @@ namespace lanlaNix.ByteCodes
     {
         public static readonly string Wildcard = "*";
         public readonly ExpressionNode InnerNode;
-        public QueryRoot(ExpressionNode p1)
+        public QueryRoot(ExpressionNode node)
         {
-            if (p1.NodeKind != NodeKind.QueryExpression)
+            if (node.NodeKind != NodeKind.QueryExpression)
             {
-                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.QueryExpression, p1.NodeKind });
+                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.QueryExpression, node.NodeKind });
             }
-            InnerNode = p1.ChildNodes[0];
+            InnerNode = node.ChildNodes[0];
         }
 
-        public static ExpressionNode BuildQuery(NodeBuilder p1, ExpressionNode p2, SchemaCatalog p3)
+        public static ExpressionNode BuildQuery(NodeBuilder builder, ExpressionNode node, SchemaCatalog catalog)
         {
-            var w = new QueryPlanner(p1, p2, p3);
+            var w = new QueryPlanner(builder, node, catalog);
             ExpressionNode func = w.Execute();
-            return p1.CreateNode(NodeKind.QueryExpression, func);
+            return builder.CreateNode(NodeKind.QueryExpression, func);
         }
     }
     sealed class IndexField
@@ -126,39 +126,39 @@ namespace lanlaNix.ByteCodes
         public readonly string Name;
         public readonly ExpressionNode ConditionNode;
         public readonly System.Nullable<bool> SortAscending;
-        public IndexField(string p1, ExpressionNode p2, System.Nullable<bool> p3)
+        public IndexField(string name, ExpressionNode condition, System.Nullable<bool> ascending)
         {
-            Name = p1;
-            ConditionNode = p2;
-            SortAscending = p3;
+            Name = name;
+            ConditionNode = condition;
+            SortAscending = ascending;
         }
 
-        public IndexField(string p1, ExpressionNode p2) : this(p1, p2, default(System.Nullable<bool>)) { }
+        public IndexField(string name, ExpressionNode condition) : this(name, condition, default(System.Nullable<bool>)) { }
 
-        public IndexField(ExpressionNode p1)
+        public IndexField(ExpressionNode node)
         {
-            if (p1.NodeKind != NodeKind.IndexField)
+            if (node.NodeKind != NodeKind.IndexField)
             {
-                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.IndexField, p1.NodeKind });
+                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.IndexField, node.NodeKind });
             }
-            Name = (string)((ValueNode)p1.ChildNodes[0]).ConstantValue;
-            ConditionNode = p1.ChildNodes[1];
-            SortAscending = (System.Nullable<bool>)((ValueNode)p1.ChildNodes[2]).ConstantValue;
+            Name = (string)((ValueNode)node.ChildNodes[0]).ConstantValue;
+            ConditionNode = node.ChildNodes[1];
+            SortAscending = (System.Nullable<bool>)((ValueNode)node.ChildNodes[2]).ConstantValue;
         }
 
-        public ExpressionNode ToNode(NodeBuilder p1)
+        public ExpressionNode ToNode(NodeBuilder builder)
         {
-            return CreateNode(p1, Name, ConditionNode, SortAscending);
+            return CreateNode(builder, Name, ConditionNode, SortAscending);
         }
 
-        public static ExpressionNode CreateNode(NodeBuilder p1, string p2, ExpressionNode p3)
+        public static ExpressionNode CreateNode(NodeBuilder builder, string name, ExpressionNode condition)
         {
-            return CreateNode(p1, p2, p3, default(System.Nullable<bool>));
+            return CreateNode(builder, name, condition, default(System.Nullable<bool>));
         }
 
-        public static ExpressionNode CreateNode(NodeBuilder p1, string p2, ExpressionNode p3, System.Nullable<bool> p4)
+        public static ExpressionNode CreateNode(NodeBuilder builder, string name, ExpressionNode condition, System.Nullable<bool> ascending)
         {
-            return p1.CreateNode(NodeKind.IndexField, p1.CreateValue(p2), p3, p1.CreateValue(p4));
+            return builder.CreateNode(NodeKind.IndexField, builder.CreateValue(name), condition, builder.CreateValue(ascending));
         }
     }
     sealed class FromNode
@@ -186,27 +186,27 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        public static ExpressionNode CreateNode(NodeBuilder p1, string p2, params IndexField[] p3)
+        public static ExpressionNode CreateNode(NodeBuilder builder, string indexName, params IndexField[] fields)
         {
             ExpressionNode[] selectors = null;
-            if (p3 != null && p3.Length != 0)
+            if (fields != null && fields.Length != 0)
             {
-                selectors = new ExpressionNode[p3.Length];
+                selectors = new ExpressionNode[fields.Length];
                 for (int i = 0; i < selectors.Length; i++)
                 {
-                    selectors[i] = p3[i].ToNode(p1);
+                    selectors[i] = fields[i].ToNode(builder);
                 }
             }
             if (selectors == null)
             {
                 return ExceptionHelper.Throw<ExpressionNode>((string)null, (System.Exception)null);
             }
-            return p1.CreateNode(NodeKind.FromTable, ArrayHelper.InsertFirst(selectors, p1.CreateValue(p2)));
+            return builder.CreateNode(NodeKind.FromTable, ArrayHelper.InsertFirst(selectors, builder.CreateValue(indexName)));
         }
 
-        public static ExpressionNode CreateDefault(NodeBuilder p1)
+        public static ExpressionNode CreateDefault(NodeBuilder builder)
         {
-            return p1.CreateNode(NodeKind.FromTable, p1.CreateValue(DefaultFromId));
+            return builder.CreateNode(NodeKind.FromTable, builder.CreateValue(DefaultFromId));
         }
         static readonly object DefaultFromId = new Guid("{3C4F9636-1CD5-4D89-9FC7-583691E92F34}");
     }
@@ -216,89 +216,89 @@ namespace lanlaNix.ByteCodes
         public readonly ExpressionNode Projection;
         public readonly ExpressionNode ClauseList;
         public readonly ExpressionNode From;
-        public StatementParts(ExpressionNode p1)
+        public StatementParts(ExpressionNode node)
         {
-            if (p1.NodeKind != NodeKind.Statement)
+            if (node.NodeKind != NodeKind.Statement)
             {
-                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.Statement, p1.NodeKind });
+                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.Statement, node.NodeKind });
             }
-            TableNode = p1.ChildNodes[0];
-            Projection = p1.ChildNodes[1];
-            ClauseList = p1.ChildNodes[2];
-            From = p1.ChildNodes[3];
+            TableNode = node.ChildNodes[0];
+            Projection = node.ChildNodes[1];
+            ClauseList = node.ChildNodes[2];
+            From = node.ChildNodes[3];
         }
 
-        static ExpressionNode CreateDefault(NodeBuilder p1, ExpressionNode p2)
+        static ExpressionNode CreateDefault(NodeBuilder builder, ExpressionNode table)
         {
-            ExpressionNode func = CreateAllFields(p1);
-            ExpressionNode relation = p1.CreateNode(NodeKind.ClauseList);
-            return CreateStatement(p1, p2, func, relation);
+            ExpressionNode func = CreateAllFields(builder);
+            ExpressionNode relation = builder.CreateNode(NodeKind.ClauseList);
+            return CreateStatement(builder, table, func, relation);
         }
 
-        public static ExpressionNode CreateForTable(NodeBuilder p1, string p2)
+        public static ExpressionNode CreateForTable(NodeBuilder builder, string tableName)
         {
-            if (p2.Contains(" "))
+            if (tableName.Contains(" "))
             {
-                return MessageTemplate.QuerySyntax.ThrowError<ExpressionNode>(new object[] { p2 });
+                return MessageTemplate.QuerySyntax.ThrowError<ExpressionNode>(new object[] { tableName });
             }
-            ValueNode name = p1.CreateValue(p2);
-            return CreateDefault(p1, name);
+            ValueNode name = builder.CreateValue(tableName);
+            return CreateDefault(builder, name);
         }
 
-        public static ExpressionNode WithFrom(NodeBuilder p1, ExpressionNode p2, ExpressionNode p3)
+        public static ExpressionNode WithFrom(NodeBuilder builder, ExpressionNode statement, ExpressionNode fromClause)
         {
-            StatementParts left = new StatementParts(p2);
-            return CreateStatement(p1, left.TableNode, left.Projection, left.ClauseList, p3);
+            StatementParts left = new StatementParts(statement);
+            return CreateStatement(builder, left.TableNode, left.Projection, left.ClauseList, fromClause);
         }
 
-        public static ExpressionNode CreateAllFields(NodeBuilder p1)
+        public static ExpressionNode CreateAllFields(NodeBuilder builder)
         {
-            return p1.CreateNode(NodeKind.Projection);
+            return builder.CreateNode(NodeKind.Projection);
         }
 
 
-        public static ExpressionNode CreateStatement(NodeBuilder p1, ExpressionNode p2, ExpressionNode p3, ExpressionNode p4, ExpressionNode p5 = null)
+        public static ExpressionNode CreateStatement(NodeBuilder builder, ExpressionNode table, ExpressionNode projection, ExpressionNode clauses, ExpressionNode fromClause = null)
         {
-            if (p5 == null)
+            if (fromClause == null)
             {
-                p5 = FromNode.CreateDefault(p1);
+                fromClause = FromNode.CreateDefault(builder);
             }
-            if (ValueNode.AsStringValue(p2) != null && p3.NodeKind == NodeKind.Projection && p4.NodeKind == NodeKind.ClauseList && p5.NodeKind == NodeKind.FromTable)
+            if (ValueNode.AsStringValue(table) != null && projection.NodeKind == NodeKind.Projection && clauses.NodeKind == NodeKind.ClauseList && fromClause.NodeKind == NodeKind.FromTable)
             {
-                return p1.CreateNode(NodeKind.Statement, p2, p3, p4, p5);
+                return builder.CreateNode(NodeKind.Statement, table, projection, clauses, fromClause);
             }
             return ExceptionHelper.Throw<ExpressionNode>((string)null, (System.Exception)null);
         }
 
-        public static ExpressionNode AddClause(NodeBuilder p1, ExpressionNode p2, ExpressionNode p3)
+        public static ExpressionNode AddClause(NodeBuilder builder, ExpressionNode statement, ExpressionNode clause)
         {
-            if (p2.NodeKind != NodeKind.Statement)
+            if (statement.NodeKind != NodeKind.Statement)
             {
-                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.Statement, p2.NodeKind });
+                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.Statement, statement.NodeKind });
             }
-            if (p3.NodeKind == NodeKind.Parameter)
-            {
-                return ExceptionHelper.Throw<ExpressionNode>((string)null, (System.Exception)null);
-            }
-            if (p3.NodeKind != NodeKind.Ordering && p3.NodeKind != NodeKind.WhereCondition && p3.NodeKind != NodeKind.RowLimit)
+            if (clause.NodeKind == NodeKind.Parameter)
             {
                 return ExceptionHelper.Throw<ExpressionNode>((string)null, (System.Exception)null);
             }
-            ExpressionNode name = p2.ChildNodes[0];
-            ExpressionNode name2 = p2.ChildNodes[1];
-            ExpressionNode link = p2.ChildNodes[2];
-            link = p1.CreateNode(NodeKind.ClauseList, ArrayHelper.ConcatArrays<ExpressionNode>(link.ChildNodes, new ExpressionNode[] { p3 }));
-            return CreateStatement(p1, name, name2, link);
+            if (clause.NodeKind != NodeKind.Ordering && clause.NodeKind != NodeKind.WhereCondition && clause.NodeKind != NodeKind.RowLimit)
+            {
+                return ExceptionHelper.Throw<ExpressionNode>((string)null, (System.Exception)null);
+            }
+            ExpressionNode name = statement.ChildNodes[0];
+            ExpressionNode name2 = statement.ChildNodes[1];
+            ExpressionNode link = statement.ChildNodes[2];
+            link = builder.CreateNode(NodeKind.ClauseList, ArrayHelper.ConcatArrays<ExpressionNode>(link.ChildNodes, new ExpressionNode[] { clause }));
+            return CreateStatement(builder, name, name2, link);
         }
 
-        public void CollectClauses(NodeKind p1, List<ExpressionNode> p2)
+        public void CollectClauses(NodeKind kind, List<ExpressionNode> clauses)
         {
             ExpressionNode[] a = ClauseList.ChildNodes;
             for (int i = 0; i < a.Length; i++)
             {
-                if (a[i].NodeKind == p1)
+                if (a[i].NodeKind == kind)
                 {
-                    p2.Add(a[i]);
+                    clauses.Add(a[i]);
                 }
             }
         }
@@ -308,24 +308,24 @@ namespace lanlaNix.ByteCodes
         public readonly string TypeName;
         public readonly ExpressionNode InnerQuery;
 
-        public static TypedExpressionNode<T> CreateNode<T>(NodeBuilder p1, ExpressionNode p2) where T : class
+        public static TypedExpressionNode<T> CreateNode<T>(NodeBuilder builder, ExpressionNode query) where T : class
         {
-            if (p2.NodeKind != NodeKind.QueryExpression)
+            if (query.NodeKind != NodeKind.QueryExpression)
             {
-                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.QueryExpression, p2.NodeKind });
+                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.QueryExpression, query.NodeKind });
             }
             string sql = typeof(T).Name;
-            ValueNode name = p1.CreateValue(sql);
-            return p1.CreateNode<T>(NodeKind.TypedSelect, name, p2);
+            ValueNode name = builder.CreateValue(sql);
+            return builder.CreateNode<T>(NodeKind.TypedSelect, name, query);
         }
-        public TypedSelectNode(ExpressionNode p1)
+        public TypedSelectNode(ExpressionNode node)
         {
-            if (p1.NodeKind != NodeKind.TypedSelect)
+            if (node.NodeKind != NodeKind.TypedSelect)
             {
-                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.TypedSelect, p1.NodeKind });
+                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.TypedSelect, node.NodeKind });
             }
-            InnerQuery = p1.ChildNodes[1];
-            TypeName = (string)((ValueNode)p1.ChildNodes[0]).ConstantValue;
+            InnerQuery = node.ChildNodes[1];
+            TypeName = (string)((ValueNode)node.ChildNodes[0]).ConstantValue;
         }
     }
     sealed class FunctionCallNode
@@ -343,12 +343,12 @@ namespace lanlaNix.ByteCodes
             Array.Copy(p1.ChildNodes, 1, Arguments, 0, Arguments.Length);
         }
 
-        public static ExpressionNode CreateNode(NodeBuilder p1, ExpressionNode p2, params ExpressionNode[] p3)
+        public static ExpressionNode CreateNode(NodeBuilder builder, ExpressionNode function, params ExpressionNode[] arguments)
         {
-            ExpressionNode left = p2;
+            ExpressionNode left = function;
             if (ValueNode.AsFunction(left) != null || left.NodeKind == NodeKind.Parameter)//hosting function
             {
-                return p1.CreateNode(NodeKind.FunctionCall, ArrayHelper.ConcatArrays<ExpressionNode>(new[] { left }, p3));
+                return builder.CreateNode(NodeKind.FunctionCall, ArrayHelper.ConcatArrays<ExpressionNode>(new[] { left }, arguments));
             }
             return ExceptionHelper.Throw<ExpressionNode>((string)null, (System.Exception)null);
         }
@@ -361,67 +361,67 @@ namespace lanlaNix.ByteCodes
         public readonly ExpressionNode RightOperand;
         public readonly BinaryOperator Operator;
 
-        public BinaryNode(ExpressionNode p1)
+        public BinaryNode(ExpressionNode node)
         {
-            if (ExpressionKinds.IsOperator(p1.NodeKind))
+            if (ExpressionKinds.IsOperator(node.NodeKind))
             {
-                LeftOperand = p1.ChildNodes[0];
-                RightOperand = p1.ChildNodes[1];
-                Operator = (BinaryOperator)p1.NodeKind;
+                LeftOperand = node.ChildNodes[0];
+                RightOperand = node.ChildNodes[1];
+                Operator = (BinaryOperator)node.NodeKind;
                 return;
             }
             LeftOperand = RightOperand = null;
             Operator = BinaryOperator.NoOperator;
-            MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { "ET.*", p1.NodeKind });
+            MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { "ET.*", node.NodeKind });
         }
 
 
-        public static ExpressionNode CreateLike(NodeBuilder p1, ExpressionNode p2, ExpressionNode p3, ExpressionNode p4)
+        public static ExpressionNode CreateLike(NodeBuilder builder, ExpressionNode template, ExpressionNode left, ExpressionNode right)
         {
-            if (ExpressionKinds.IsOperator(p2.NodeKind))
+            if (ExpressionKinds.IsOperator(template.NodeKind))
             {
-                return p1.CreateNode(p2.NodeKind, p3, p4);
+                return builder.CreateNode(template.NodeKind, left, right);
             }
             return ExceptionHelper.Throw<ExpressionNode>((string)null, (System.Exception)null);
         }
 
 
-        public static ExpressionNode CreateWithConstant<T>(NodeBuilder p1, ExpressionNode p2, BinaryOperator p3, T p4) where T : class
+        public static ExpressionNode CreateWithConstant<T>(NodeBuilder builder, ExpressionNode left, BinaryOperator binaryOperator, T value) where T : class
         {
-            ValueNode arg2 = p1.CreateValue(p4);
-            return CreateNode(p1, p2, p3, arg2);
+            ValueNode arg2 = builder.CreateValue(value);
+            return CreateNode(builder, left, binaryOperator, arg2);
         }
 
-        public static ExpressionNode CreateNode(NodeBuilder p1, ExpressionNode p2, BinaryOperator p3, ExpressionNode p4)
+        public static ExpressionNode CreateNode(NodeBuilder builder, ExpressionNode left, BinaryOperator binaryOperator, ExpressionNode right)
         {
-            return p1.CreateNode((NodeKind)p3, p2, p4);
+            return builder.CreateNode((NodeKind)binaryOperator, left, right);
         }
     }
     sealed class FieldNode
     {
         public readonly string FieldName;
-        public FieldNode(ExpressionNode p1)
+        public FieldNode(ExpressionNode node)
         {
-            if (p1.NodeKind != NodeKind.FieldReference)
+            if (node.NodeKind != NodeKind.FieldReference)
             {
-                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.FieldReference, p1.NodeKind });
+                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.FieldReference, node.NodeKind });
             }
-            FieldName = (string)((ValueNode)p1.ChildNodes[0]).ConstantValue;
+            FieldName = (string)((ValueNode)node.ChildNodes[0]).ConstantValue;
         }
 
-        public static string GetFieldName(ExpressionNode p1)
+        public static string GetFieldName(ExpressionNode node)
         {
-            return (string)((ValueNode)p1.ChildNodes[0]).ConstantValue;
+            return (string)((ValueNode)node.ChildNodes[0]).ConstantValue;
         }
 
-        public static ExpressionNode CreateNode(NodeBuilder p1, string p2)
+        public static ExpressionNode CreateNode(NodeBuilder builder, string fieldName)
         {
-            if (p2.Contains(" "))
+            if (fieldName.Contains(" "))
             {
-                return MessageTemplate.QuerySyntax.ThrowError<ExpressionNode>(new object[] { p2 });
+                return MessageTemplate.QuerySyntax.ThrowError<ExpressionNode>(new object[] { fieldName });
             }
-            ValueNode sql = p1.CreateValue(p2);
-            return p1.CreateNode(NodeKind.FieldReference, sql);
+            ValueNode sql = builder.CreateValue(fieldName);
+            return builder.CreateNode(NodeKind.FieldReference, sql);
         }
     }
     sealed class KeyColumnNode
@@ -430,128 +430,128 @@ namespace lanlaNix.ByteCodes
 
         public readonly int ColumnIndex;
 
-        public KeyColumnNode(ExpressionNode p1)
+        public KeyColumnNode(ExpressionNode node)
         {
-            if (p1.NodeKind != NodeKind.KeyColumnReference)
+            if (node.NodeKind != NodeKind.KeyColumnReference)
             {
-                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.KeyColumnReference, p1.NodeKind });
+                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.KeyColumnReference, node.NodeKind });
             }
-            ColumnIndex = (int)((ValueNode)p1.ChildNodes[0]).ConstantValue;
+            ColumnIndex = (int)((ValueNode)node.ChildNodes[0]).ConstantValue;
         }
 
-        public static int GetColumnIndex(ExpressionNode p1)
+        public static int GetColumnIndex(ExpressionNode node)
         {
-            return (int)((ValueNode)p1.ChildNodes[0]).ConstantValue;
+            return (int)((ValueNode)node.ChildNodes[0]).ConstantValue;
         }
 
-        public static ExpressionNode CreateNode(NodeBuilder p1, int p2)
+        public static ExpressionNode CreateNode(NodeBuilder builder, int columnIndex)
         {
-            ValueNode index = p1.CreateValue(p2);
-            return p1.CreateNode(NodeKind.KeyColumnReference, index);
+            ValueNode index = builder.CreateValue(columnIndex);
+            return builder.CreateNode(NodeKind.KeyColumnReference, index);
         }
     }
     sealed class WhereNode
     {
         public readonly ExpressionNode ConditionNode;
-        public WhereNode(ExpressionNode p1)
+        public WhereNode(ExpressionNode node)
         {
-            if (p1.NodeKind != NodeKind.WhereCondition)
+            if (node.NodeKind != NodeKind.WhereCondition)
             {
-                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.WhereCondition, p1.NodeKind });
+                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.WhereCondition, node.NodeKind });
             }
-            ConditionNode = p1.ChildNodes[0];
+            ConditionNode = node.ChildNodes[0];
         }
-        public static ExpressionNode CreateNode(NodeBuilder p1, ExpressionNode p2)
+        public static ExpressionNode CreateNode(NodeBuilder builder, ExpressionNode condition)
         {
-            return p1.CreateNode(NodeKind.WhereCondition, p2);
+            return builder.CreateNode(NodeKind.WhereCondition, condition);
         }
     }
     sealed class OrderByNode
     {
         public readonly ExpressionNode SortExpression;
         public readonly bool IsAscending;
-        public OrderByNode(ExpressionNode p1)
+        public OrderByNode(ExpressionNode node)
         {
-            if (p1.NodeKind != NodeKind.Ordering)
+            if (node.NodeKind != NodeKind.Ordering)
             {
-                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.Ordering, p1.NodeKind });
+                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.Ordering, node.NodeKind });
             }
-            SortExpression = p1.ChildNodes[0];
-            IsAscending = (bool)((ValueNode)p1.ChildNodes[1]).ConstantValue;
+            SortExpression = node.ChildNodes[0];
+            IsAscending = (bool)((ValueNode)node.ChildNodes[1]).ConstantValue;
         }
 
-        public OrderByNode(ExpressionNode p1, bool p2)
+        public OrderByNode(ExpressionNode expression, bool ascending)
         {
-            SortExpression = p1;
-            IsAscending = p2;
+            SortExpression = expression;
+            IsAscending = ascending;
         }
 
-        public static ExpressionNode CreateNode(NodeBuilder p1, ExpressionNode p2, bool p3)
+        public static ExpressionNode CreateNode(NodeBuilder builder, ExpressionNode expression, bool ascending)
         {
-            return p1.CreateNode(NodeKind.Ordering, p2, p1.CreateValue(p3));
+            return builder.CreateNode(NodeKind.Ordering, expression, builder.CreateValue(ascending));
         }
     }
     sealed class LimitNode
     {
         public readonly long Start;
         public readonly long MaxCount;
-        public LimitNode(ExpressionNode p1)
+        public LimitNode(ExpressionNode node)
         {
-            if (p1.NodeKind != NodeKind.RowLimit)
+            if (node.NodeKind != NodeKind.RowLimit)
             {
-                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.RowLimit, p1.NodeKind });
+                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.RowLimit, node.NodeKind });
             }
-            object m1_o = ((ValueNode)p1.ChildNodes[0]).RuntimeValue;
+            object m1_o = ((ValueNode)node.ChildNodes[0]).RuntimeValue;
             Start = m1_o is int ? (int)m1_o : (long)m1_o;
 
-            object m2_o = ((ValueNode)p1.ChildNodes[1]).RuntimeValue;
+            object m2_o = ((ValueNode)node.ChildNodes[1]).RuntimeValue;
             MaxCount = m2_o is int ? (int)m2_o : (long)m2_o;
         }
 
-        public static ExpressionNode CreateNode(NodeBuilder p1, ExpressionNode p2, ExpressionNode p3)
+        public static ExpressionNode CreateNode(NodeBuilder builder, ExpressionNode start, ExpressionNode count)
         {
-            if (p3 == null)
+            if (count == null)
             {
-                p3 = p1.CreateValue(-1L);
+                count = builder.CreateValue(-1L);
             }
-            return p1.CreateNode(NodeKind.RowLimit, p2, p3);
+            return builder.CreateNode(NodeKind.RowLimit, start, count);
         }
     }
     sealed class ParameterNode
     {
         public readonly string ParameterName;
 
-        public static ExpressionNode CreateNode(NodeBuilder p1, string p2)
+        public static ExpressionNode CreateNode(NodeBuilder builder, string parameterName)
         {
-            ValueNode arg = p1.CreateValue(p2);
-            return p1.CreateNode(NodeKind.Parameter, arg);
+            ValueNode arg = builder.CreateValue(parameterName);
+            return builder.CreateNode(NodeKind.Parameter, arg);
         }
 
-        public ParameterNode(ExpressionNode p1)
+        public ParameterNode(ExpressionNode node)
         {
-            if (p1.NodeKind != NodeKind.Parameter)
+            if (node.NodeKind != NodeKind.Parameter)
             {
-                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.Parameter, p1.NodeKind });
+                MessageTemplate.UnexpectedNodeKind.ThrowError(new object[] { NodeKind.Parameter, node.NodeKind });
             }
-            ValueNode param = (ValueNode)p1.ChildNodes[0];
+            ValueNode param = (ValueNode)node.ChildNodes[0];
             ParameterName = (string)param.ConstantValue;
         }
 
-        public static ExpressionNode BindArguments(NodeBuilder p1, ExpressionNode p2, object[] p3)
+        public static ExpressionNode BindArguments(NodeBuilder builder, ExpressionNode node, object[] arguments)
         {
-            return ExpressionTreeWalker.Replace(p2, new UnaryFunction<ExpressionNode, ExpressionNode>(delegate (ExpressionNode script)
+            return ExpressionTreeWalker.Replace(node, new UnaryFunction<ExpressionNode, ExpressionNode>(delegate (ExpressionNode script)
             {
                 if (script.NodeKind == NodeKind.Parameter)
                 {
                     ParameterNode paramref = new ParameterNode(script);
-                    object rr = p3[int.Parse(paramref.ParameterName)];
+                    object rr = arguments[int.Parse(paramref.ParameterName)];
                     IFunction function = rr as IFunction;
                     if (function != null)
                     {
                         function = new FunctionWrapper(function);
-                        return p1.CreateValue(function);
+                        return builder.CreateValue(function);
                     }
-                    return p1.CreateValue(rr);
+                    return builder.CreateValue(rr);
                 }
                 return null;
             }));
@@ -559,49 +559,49 @@ namespace lanlaNix.ByteCodes
     }
     sealed class ObjectComparer
     {
-        public static bool ApplyOperator(object p1, BinaryOperator p2, object p3)
+        public static bool ApplyOperator(object left, BinaryOperator binaryOperator, object right)
         {
-            if (FNone.Value == p1 || FNone.Value == p3)//object FNone
+            if (FNone.Value == left || FNone.Value == right)//object FNone
             {
                 return false;
             }
-            switch (p2)
+            switch (binaryOperator)
             {
                 case BinaryOperator.Equal:
-                    return (0 == CompareObjects(p1, p3));
+                    return (0 == CompareObjects(left, right));
                 case BinaryOperator.NotEqual:
-                    return (0 != CompareObjects(p1, p3));
+                    return (0 != CompareObjects(left, right));
                 case BinaryOperator.LessThan:
-                    return (CompareObjects(p1, p3) < 0);
+                    return (CompareObjects(left, right) < 0);
                 case BinaryOperator.LessThanOrEqual:
-                    return (CompareObjects(p1, p3) <= 0);
+                    return (CompareObjects(left, right) <= 0);
                 case BinaryOperator.GreaterThan:
-                    return (CompareObjects(p1, p3) > 0);
+                    return (CompareObjects(left, right) > 0);
                 case BinaryOperator.GreaterThanOrEqual:
-                    return (CompareObjects(p1, p3) >= 0);
+                    return (CompareObjects(left, right) >= 0);
                 case BinaryOperator.AndAlso:
-                    return (bool)p1 && (bool)p3;
+                    return (bool)left && (bool)right;
                 case BinaryOperator.OrElse:
-                    return (bool)p1 || (bool)p3;
+                    return (bool)left || (bool)right;
                 default:
-                    return MessageTemplate.CannotFindBinaryExpressionExecutor.ThrowError<bool>(new object[] { p1, p2, p3 });
+                    return MessageTemplate.CannotFindBinaryExpressionExecutor.ThrowError<bool>(new object[] { left, binaryOperator, right });
             }
         }
 
-        public static bool ValuesEqual(object p1, object p2)
+        public static bool ValuesEqual(object left, object right)
         {
-            if (p1 == p2)
+            if (left == right)
             {
                 return true;
             }
-            if (FNone.Value == p1 || FNone.Value == p2)//object FNone
+            if (FNone.Value == left || FNone.Value == right)//object FNone
             {
                 return false;
             }
-            object[] array = p1 as object[];
+            object[] array = left as object[];
             if (array != null)
             {
-                object[] array2 = p2 as object[];
+                object[] array2 = right as object[];
                 for (int i = 0; i < array.Length; i++)
                 {
                     if (CompareObjects(array[i], array2[i]) != 0)
@@ -611,7 +611,7 @@ namespace lanlaNix.ByteCodes
                 }
                 return true;
             }
-            return CompareObjects(p1, p2) == 0;
+            return CompareObjects(left, right) == 0;
         }
 
 
@@ -654,27 +654,27 @@ namespace lanlaNix.ByteCodes
     {
         public readonly TransactionIndex SourceIndex;
         public IndexRow CurrentRow;
-        public RowContext(IndexRow p1)
+        public RowContext(IndexRow row)
         {
-            CurrentRow = p1;
+            CurrentRow = row;
             SourceIndex = null;
         }
 
-        public RowContext(TransactionIndex p1)
+        public RowContext(TransactionIndex index)
         {
-            SourceIndex = p1;
+            SourceIndex = index;
         }
     }
 
     internal abstract class ExpressionEvaluator
     {
-        static bool IsBooleanTrue(object p1)
+        static bool IsBooleanTrue(object value)
         {
-            return p1 is bool && (bool)p1;
+            return value is bool && (bool)value;
         }
-        public static object Evaluate(ExpressionNode p1, IndexRow p2)
+        public static object Evaluate(ExpressionNode node, IndexRow row)
         {
-            return EvaluateWithContext(p1, new RowContext(p2));
+            return EvaluateWithContext(node, new RowContext(row));
         }
         public static object EvaluateWithContext(ExpressionNode p1, RowContext p2)
         {
@@ -739,28 +739,28 @@ namespace lanlaNix.ByteCodes
         readonly IndexRow upperBound;
         readonly UnaryFunction<IndexRow, bool> rowFilter;
         readonly bool isAscending;
-        public static System.Collections.Generic.IEnumerable<IndexRow> Create(TypedPageManager<IndexRow> p1, FileAddress p2, bool p3, IndexField[] p4, System.Comparison<IndexRow> p5)
+        public static System.Collections.Generic.IEnumerable<IndexRow> Create(TypedPageManager<IndexRow> pages, FileAddress root, bool ascending, IndexField[] fields, System.Comparison<IndexRow> comparison)
         {
             IndexRangeScan.ConditionPredicate a = new IndexRangeScan.ConditionPredicate();
-            KeyRangeAnalyzer t = new KeyRangeAnalyzer(p4);
+            KeyRangeAnalyzer t = new KeyRangeAnalyzer(fields);
             IndexRow m1_o, m2_o;
             if (t.TryGetKeyRange(out m1_o, out m2_o, out a.ConditionNode))
             {
                 UnaryFunction<IndexRow, bool> m3_o = a.ConditionNode != null ? new UnaryFunction<IndexRow, bool>(a.Matches) : null;
-                return new IndexRangeScan(p1, p2, p5, m1_o, m2_o, m3_o, p3);
+                return new IndexRangeScan(pages, root, comparison, m1_o, m2_o, m3_o, ascending);
             }
             return EnumeratorAdapter<IndexRow>.Empty;
         }
 
-        public IndexRangeScan(TypedPageManager<IndexRow> p1, FileAddress p2, System.Comparison<IndexRow> p3, IndexRow p4, IndexRow p5, UnaryFunction<IndexRow, bool> p6, bool p7)
+        public IndexRangeScan(TypedPageManager<IndexRow> pages, FileAddress root, System.Comparison<IndexRow> comparison, IndexRow lower, IndexRow upper, UnaryFunction<IndexRow, bool> filter, bool ascending)
         {
-            pageManager = p1;
-            rootAddress = p2;
-            keyComparison = p3;
-            lowerBound = p4;
-            upperBound = p5;
-            rowFilter = p6;
-            isAscending = p7;
+            pageManager = pages;
+            rootAddress = root;
+            keyComparison = comparison;
+            lowerBound = lower;
+            upperBound = upper;
+            rowFilter = filter;
+            isAscending = ascending;
         }
 
         System.Collections.Generic.IEnumerable<IndexRow> ScanRange()
@@ -789,13 +789,13 @@ namespace lanlaNix.ByteCodes
         sealed class PredicateFilter : RowFilter
         {
             UnaryFunction<IndexRow, bool> predicate;
-            public PredicateFilter(System.Collections.Generic.IEnumerable<IndexRow> p1, UnaryFunction<IndexRow, bool> p2) : base(p1)
+            public PredicateFilter(System.Collections.Generic.IEnumerable<IndexRow> rows, UnaryFunction<IndexRow, bool> filter) : base(rows)
             {
-                predicate = p2;
+                predicate = filter;
             }
-            protected override bool IsMatch(IndexRow p1)
+            protected override bool IsMatch(IndexRow row)
             {
-                return predicate.Invoke(p1);
+                return predicate.Invoke(row);
             }
         }
 
@@ -803,9 +803,9 @@ namespace lanlaNix.ByteCodes
         {
             public ExpressionNode ConditionNode;
 
-            internal bool Matches(IndexRow p1)
+            internal bool Matches(IndexRow row)
             {
-                return ValueConversions.AsBoolean(ExpressionEvaluator.Evaluate(ConditionNode, p1));
+                return ValueConversions.AsBoolean(ExpressionEvaluator.Evaluate(ConditionNode, row));
             }
         }//end
 
@@ -824,10 +824,10 @@ namespace lanlaNix.ByteCodes
     {
         IndexRangeScan scan;
         System.Collections.Generic.IEnumerator<IndexRow> rowEnumerator;
-        public IndexScanEnumerator(IndexRangeScan p1)
+        public IndexScanEnumerator(IndexRangeScan rangeScan)
         {
-            scan = p1;
-            rowEnumerator = p1.CreateEnumerator();
+            scan = rangeScan;
+            rowEnumerator = rangeScan.CreateEnumerator();
         }
         public IndexRow Current
         {
@@ -865,15 +865,15 @@ namespace lanlaNix.ByteCodes
         System.Collections.Generic.List<OrderByNode> orderByNodes;//IOrderList
         readonly RowContext rowContext;
         System.Collections.Generic.List<IndexRow> sortedList;
-        public static SortedRows Create(System.Collections.Generic.IEnumerable<IndexRow> p1, TransactionIndex p2, System.Collections.Generic.List<OrderByNode> p3)
+        public static SortedRows Create(System.Collections.Generic.IEnumerable<IndexRow> rows, TransactionIndex index, System.Collections.Generic.List<OrderByNode> orderings)
         {
-            return new SortedRows(p1, p2, p3);
+            return new SortedRows(rows, index, orderings);
         }
-        public SortedRows(System.Collections.Generic.IEnumerable<IndexRow> p1, TransactionIndex p2, System.Collections.Generic.List<OrderByNode> p3)
+        public SortedRows(System.Collections.Generic.IEnumerable<IndexRow> rows, TransactionIndex index, System.Collections.Generic.List<OrderByNode> orderings)
         {
-            sourceRows = p1;
-            rowContext = new RowContext(p2);
-            orderByNodes = p3;
+            sourceRows = rows;
+            rowContext = new RowContext(index);
+            orderByNodes = orderings;
             sortedList = null;
         }
         public System.Collections.Generic.IEnumerator<IndexRow> GetEnumerator()
@@ -921,9 +921,9 @@ namespace lanlaNix.ByteCodes
     abstract class RowFilter : System.Collections.IEnumerable, System.Collections.Generic.IEnumerable<IndexRow>
     {
         readonly System.Collections.Generic.IEnumerable<IndexRow> sourceRows;
-        public RowFilter(System.Collections.Generic.IEnumerable<IndexRow> p1)
+        public RowFilter(System.Collections.Generic.IEnumerable<IndexRow> rows)
         {
-            sourceRows = p1;
+            sourceRows = rows;
         }
 
         public System.Collections.Generic.IEnumerator<IndexRow> GetEnumerator()
@@ -932,11 +932,11 @@ namespace lanlaNix.ByteCodes
             return new RowFilterEnumerator(this, m1_o);
         }
 
-        protected abstract bool IsMatch(IndexRow p1);
+        protected abstract bool IsMatch(IndexRow row);
 
-        public static bool IsTrueValue(object p1)
+        public static bool IsTrueValue(object value)
         {
-            return ValueConversions.AsBoolean(p1);
+            return ValueConversions.AsBoolean(value);
         }
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
@@ -949,10 +949,10 @@ namespace lanlaNix.ByteCodes
             private RowFilter rowFilter;
             private System.Collections.Generic.IEnumerator<IndexRow> sourceEnumerator;
             private IndexRow currentRow;
-            public RowFilterEnumerator(RowFilter p1, System.Collections.Generic.IEnumerator<IndexRow> p2)
+            public RowFilterEnumerator(RowFilter filter, System.Collections.Generic.IEnumerator<IndexRow> enumerator)
             {
-                rowFilter = p1;
-                sourceEnumerator = p2;
+                rowFilter = filter;
+                sourceEnumerator = enumerator;
             }
             public IndexRow Current
             {
@@ -995,15 +995,15 @@ namespace lanlaNix.ByteCodes
     {
         readonly ExpressionNode conditionNode;
         readonly RowContext rowContext;
-        public FilterRows(System.Collections.Generic.IEnumerable<IndexRow> p1, TransactionIndex p2, ExpressionNode p3) : base(p1)
+        public FilterRows(System.Collections.Generic.IEnumerable<IndexRow> rows, TransactionIndex index, ExpressionNode condition) : base(rows)
         {
-            conditionNode = p3;
-            rowContext = new RowContext(p2);
+            conditionNode = condition;
+            rowContext = new RowContext(index);
         }
 
-        protected override bool IsMatch(IndexRow p1)
+        protected override bool IsMatch(IndexRow row)
         {
-            rowContext.CurrentRow = p1;
+            rowContext.CurrentRow = row;
             return RowFilter.IsTrueValue(ExpressionEvaluator.EvaluateWithContext(conditionNode, rowContext));
         }
     }
